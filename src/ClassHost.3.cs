@@ -767,7 +767,7 @@ namespace RepoRPG
                 {
                     PlayerAvatar component = collider.GetComponentInParent<PlayerAvatar>();
                     // In Aggressive mode the owner is ignored, so the cart does not wait for them.
-                    if (!(component != null) || pl.Mode != CartMode.Aggressive || !(component == pl.Owner))
+                    if (!(component != null) || pl.Mode != PilotMode.Follow || !(component == pl.Owner))
                     {
                         // People and enemies are never steered around; they stop the cart and run
                         // the waiting timer.

@@ -89,12 +89,12 @@ namespace RepoRPG
             }
 
             // Research acts are handled on their own and stop here.
-            if (act >= Act.Brace && act <= Act.Provoke)
+            if (act >= Act.ResE1 && act <= Act.ResC4)
             {
                 if (Host && from != null)
                 {
-                    if (act <= Act.Pull) HandleResearchE(from, act, pos, a, viewId);
-                    else if (act <= Act.Roil) HandleResearchX(from, act, pos, a, viewId);
+                    if (act <= Act.ResE4) HandleResearchE(from, act, pos, a, viewId);
+                    else if (act <= Act.ResX4) HandleResearchX(from, act, pos, a, viewId);
                     else HandleResearchC(from, act, pos, a, viewId);
                 }
                 return;
@@ -276,211 +276,6 @@ namespace RepoRPG
             }
         }
 
-        void TickClientCartLog()
-        {
-            if (!Plugin.Cfg.CartSpeedLog.Value || Host || !Game.InLevel() || Time.time < _clientLogAt) return;
-            _clientLogAt = Time.time + 0.5f;
-            RefreshScene();
-            foreach (var cart in _carts)
-            {
-                if (cart == null) continue;
-                var now = cart.transform.position;
-                if (_seenCarts.TryGetValue(cart, out var before) && Time.time - before.At > 0.01f)
-                {
-                    var d = now - before.Pos; d.y = 0f;
-                    var meters = d.magnitude / (Time.time - before.At);
-                    if (meters > 0.3f) Plugin.Log.LogInfo($"[cart speed] client view: {cart.name} moving {meters:0.00} m/s");
-                }
-                _seenCarts[cart] = (now, Time.time);
-            }
-        }
-
-        // --- cart driving ---------------------------------------------------------
-        void DrivePilots()
-        {
-            var dt = Time.fixedDeltaTime;
-            foreach (var pr in _pilots)
-            {
-                var pl = pr.Value;
-                if (pr.Key == null || pl.Rb == null || !pl.Moving || pl.Rb.isKinematic) continue;
-                if (pl.Pgo != null && pl.Pgo.playerGrabbing != null && pl.Pgo.playerGrabbing.Count > 0) continue;   // a player has hold of it
-                var pos = pl.Cart.transform.position;
-                Vector3 dir;
-                float want;
-                if (Time.time < pl.BackUntil)
-                {
-                    dir = pl.BackDir;
-                    want = 0.8f;
-                }
-                else
-                {
-                    if (pl.Path.Length == 0) continue;
-                    while (pl.Index < pl.Path.Length - 1
-                           && new Vector3(pl.Path[pl.Index].x - pos.x, 0f, pl.Path[pl.Index].z - pos.z).sqrMagnitude < 0.8f)
-                        pl.Index++;
-                    dir = SteerDir(pl, pos);
-                    if (Mathf.Abs(pl.Nudge) > 0.01f) dir = (dir + Vector3.Cross(Vector3.up, dir) * pl.Nudge).normalized;
-                    pl.Nudge = Mathf.MoveTowards(pl.Nudge, 0f, 1.5f * dt);
-                    want = pl.BaseSpeed * LoadFactor(pl) * pl.SpeedLimit;
-                    if (pl.Mode == PilotMode.Overdrive)
-                    {
-                        // Ease off in time to stop at the end of the path.
-                        var left = pl.Path[pl.Path.Length - 1] - pos; left.y = 0f;
-                        want = Mathf.Min(want, Mathf.Sqrt(0.25f + 2f * Decel(pl) * Mathf.Max(0f, left.magnitude - ArriveDist)));
-                    }
-                }
-                want = Mathf.Min(want, Plugin.Cfg.CartMaxSpeed.Value);
-                pl.CurSpeed = Mathf.MoveTowards(pl.CurSpeed, want, (want > pl.CurSpeed ? Accel(pl) : Decel(pl)) * dt);
-                var vel = pl.Rb.linearVelocity;
-                var flat = new Vector3(vel.x, 0f, vel.z);
-                var along = Vector3.Dot(flat, dir);
-                pl.Actual = along;
-                // Boost makes up for what friction and load take off the commanded speed.
-                if (pl.SpeedLimit > 0.2f && Time.time >= pl.BackUntil && pl.CurSpeed > 0.5f)
-                    pl.Boost = Mathf.Clamp(pl.Boost + (pl.CurSpeed - along) * 4f * dt, 0f, 0.6f * pl.CurSpeed + 0.5f);
-                else
-                    pl.Boost = Mathf.MoveTowards(pl.Boost, 0f, 4f * dt);
-                var sent = dir * (pl.CurSpeed + pl.Boost);
-                var next = Vector3.MoveTowards(flat, sent, (Accel(pl) * 2f + 15f) * dt);
-                pl.LastDv = (next - flat).magnitude / dt;
-                pl.Rb.linearVelocity = new Vector3(next.x, Mathf.Min(vel.y, 1.5f), next.z);
-                if (next.sqrMagnitude > 0.05f && Time.time >= pl.BackUntil)
-                {
-                    var turn = Vector3.SignedAngle(pl.Cart.transform.forward, next, Vector3.up);
-                    pl.Rb.angularVelocity = new Vector3(0f, Mathf.Clamp(turn * Mathf.Deg2Rad * 3f, -2.5f, 2.5f), 0f);
-                }
-                // Carry the loose load along with the cart.
-                var carry = Mathf.Lerp(0.35f, 0.6f, Mathf.InverseLerp(2f, 7f, next.magnitude));
-                foreach (var o in pl.Cargo)
-                {
-                    if (o == null || o.rb == null || o.rb.isKinematic) continue;
-                    if (o.playerGrabbing != null && o.playerGrabbing.Count > 0) continue;
-                    if (!InCartBox(pl, o)) continue;
-                    var ov = o.rb.linearVelocity;
-                    var ot = Vector3.Lerp(new Vector3(ov.x, 0f, ov.z), new Vector3(next.x, 0f, next.z), carry);
-                    o.rb.linearVelocity = new Vector3(ot.x, Mathf.Clamp(ov.y, -6f, 0.8f), ot.z);
-                }
-                if ((Plugin.Cfg.CartSpeedLog.Value || Diag) && Time.time >= pl.LogAt) LogPilot(pl, want, sent.magnitude);
-            }
-        }
-
-        static float Drag(Rigidbody rb)
-        {
-            if (!_dragLooked)
-            {
-                _dragLooked = true;
-                _dragProp = typeof(Rigidbody).GetProperty("linearDamping") ?? typeof(Rigidbody).GetProperty("drag");
-            }
-            try { return _dragProp != null ? Convert.ToSingle(_dragProp.GetValue(rb)) : -1f; }
-            catch { return -1f; }
-        }
-
-        void LogPilot(Pilot pl, float want, float commanded)
-        {
-            pl.LogAt = Time.time + 0.5f;
-            var wheels = "?";
-            var caps = Game.Get<List<Collider>>(pl.Cart, "capsuleColliders", null);
-            if (caps != null && caps.Count > 0 && caps[0] != null && caps[0].material != null)
-                wheels = caps[0].material.name.Replace(" (Instance)", "");
-            var mass = pl.Rb.mass;
-            var slow = pl.Slow != "" ? " [" + pl.Slow + "]" : "";
-            var owner = pl.Mode == default(PilotMode) && pl.Owner != null
-                ? $"; Cartwright {pl.OwnerDist:0.0}m away at {PlayerSpeed(pl.Owner):0.0} m/s, sprint {SprintRef(pl.Owner):0.0}"
-                : $"; sprint ref {SprintRef(pl.Owner):0.0}";
-            Plugin.Log.LogInfo(
-                $"[cart speed] {pl.Mode} {pl.Cart.name}: target {pl.BaseSpeed:0.00} (top {pl.Top:0.00}) x load {LoadFactor(pl):0.00} x limit {pl.SpeedLimit:0.00}"
-                + $"{slow} = want {want:0.00}; ramped {pl.CurSpeed:0.00} + boost {pl.Boost:0.00} = sent {commanded:0.00}; "
-                + $"actual {pl.Actual:0.00} m/s; dv {pl.LastDv:0.0} m/s2 (force ~{mass * pl.LastDv:0} N); accel {Accel(pl):0.0}/decel {Decel(pl):0.0}; "
-                + $"cart mass {mass:0.#} + load {pl.LoadMass:0.#} ({pl.Cargo.Count} items); drag {Drag(pl.Rb):0.##}; wheels {wheels}; brakes off {pl.BrakesOff}"
-                + owner
-                + $"; path {pl.Index}/{pl.Path.Length}");
-        }
-
-        void ReleaseBrakes(Pilot pl)
-        {
-            if (pl.BrakesOff) return;
-            pl.BrakesOff = true;
-            var slip = Game.Get<PhysicsMaterial>(pl.Cart, "physMaterialSlippery", null);
-            var caps = Game.Get<List<Collider>>(pl.Cart, "capsuleColliders", null);
-            if (slip != null && caps != null) foreach (var c in caps) if (c != null) c.material = slip;
-        }
-
-        void RestorePhysics(Pilot pl)
-        {
-            if (pl.Rb == null) return;
-            if (pl.BrakesOff)
-            {
-                pl.BrakesOff = false;
-                var state = Game.Get<object>(pl.Cart, "currentState", null)?.ToString() ?? "Locked";
-                PhysicsMaterial m = state == "Locked" ? Game.Get<PhysicsMaterial>(pl.Cart, "physMaterialNormal", null)
-                    : state == "Dragged" ? Game.Get<PhysicsMaterial>(pl.Cart, "physMaterialALilSlippery", null)
-                    : Game.Get<PhysicsMaterial>(pl.Cart, "physMaterialSlippery", null);
-                var caps = Game.Get<List<Collider>>(pl.Cart, "capsuleColliders", null);
-                if (m != null && caps != null) foreach (var c in caps) if (c != null) c.material = m;
-            }
-        }
-
-        // --- Drive safety: remember where the ground is, and save a car that slides off the world -------
-        void NoteSafe(Pilot pl, Vector3 pos)
-        {
-            // Only genuinely grounded, level spots count - an edge or an in-air moment is never a respawn target.
-            if (Mathf.Abs(pl.Rb.linearVelocity.y) > 1f) return;
-            if (!NavMesh.SamplePosition(pos, out var nav, 1f, NavMesh.AllAreas)) return;   // not on walkable ground
-            if (GroundY(pl, pos + Vector3.up * 0.5f, out _) == null) return;                // nothing under us: we are at an edge
-            pl.LastSafe = nav.position;
-            pl.HasSafe = true;
-        }
-
-        void FallFailsafe(Pilot pl, Vector3 pos, float now)
-        {
-            if (!pl.HasSafe) return;
-            // Two ways to be "fallen": a quick drop (y well below the ground we had, while sinking), or
-            // being far below the level.
-            var fell = (pos.y < pl.LastSafe.y - 6f && pl.Rb.linearVelocity.y < -2f) || pos.y < -60f;
-            if (!fell) return;
-            var back = pl.LastSafe + Vector3.up * 0.4f;
-            // Carry the load along: remember each item's offset from the cart and put it back the same way.
-            var cargo = new List<(PhysGrabObject o, Vector3 off)>();
-            foreach (var o in pl.Cargo) if (o != null) cargo.Add((o, o.transform.position - pos));
-            try
-            {
-                pl.Pgo?.Teleport(back, Quaternion.Euler(0f, pl.Cart.transform.eulerAngles.y, 0f));
-                pl.Rb.linearVelocity = Vector3.zero;
-                foreach (var (o, off) in cargo)
-                {
-                    o.Teleport(back + off + Vector3.up * 0.2f, o.transform.rotation);
-                    if (o.rb != null) o.rb.linearVelocity = Vector3.zero;
-                }
-            }
-            catch (Exception e) { Game.WarnOnce("Cart recovery failed: " + e.GetBaseException().Message); }
-            Halt(pl, "recovered");
-            pl.Path = Array.Empty<Vector3>();
-            pl.ResumeAt = now + 1f;
-            if (pl.Owner != null) Net.SendNotice(pl.Owner, Notice.Popup, 0f, "Your cart fell - brought it back with its load");
-        }
-
-        // --- Cartwright cart state: sent to the owner only when it changes ---
-        void SendCartState(Pilot pl, string state)
-        {
-            if (state == pl.SentState || pl.Owner == null) return;
-            pl.SentState = state;
-            Net.SendNotice(pl.Owner, Notice.CartState, 0f, state);
-        }
-
-        /// <summary>Guard, in percent, for an object riding in the cargo of a moving pilot: the owner's
-        /// cart guard, at least 50 and at most 90. Objects outside such cargo get 0.</summary>
-        float PilotGuard(PhysGrabObject obj)
-        {
-            foreach (var pr in _pilots)
-            {
-                var pl = pr.Value;
-                if (!pl.Moving || !pl.Cargo.Contains(obj)) continue;
-                var guard = pl.Owner != null ? ClassStats.Get(pl.Owner, "cartwright.cart_guard") : 0f;
-                return Mathf.Clamp(Mathf.Max(guard, 50f), 0f, 90f);
-            }
-            return 0f;
-        }
-
         // --- host physics ---------------------------------------------------------
         void FixedUpdate()
         {
@@ -501,6 +296,42 @@ namespace RepoRPG
             var pgr = p.physGrabber;
             if (pgr == null || !Game.Get<bool>(pgr, "grabbed", false)) return null;
             return Game.Get<PhysGrabObject>(pgr, "grabbedPhysGrabObject", null);
+        }
+
+        private void TrackHolding(List<PlayerAvatar> players) {
+            foreach (var p in players) {
+                if (p == null) continue;
+                int actor = Game.ActorNumber(p);
+                string cls = ClassStats.ClassOf(p);
+                var held = HeldBy(p);
+                _held.TryGetValue(actor, out var prev);
+                if (prev != null && prev != held) OnReleased(p, cls, prev);
+                if (held != null && held != prev && _perkThrows.Count > 0) PerkOnGrabbed(p, held);
+                bool fresh = held != prev;
+                _held[actor] = held;
+                if (held == null) continue;
+                AttrOnHolding(p, held, fresh);
+                GearOnHolding(p, held, fresh);
+                TeamPlay.HostHeld(held, actor);
+                if (cls == "cartwright") {
+                    var cart = held.GetComponent<PhysGrabCart>();
+                    if (cart != null) _lastCart[actor] = cart;
+                }
+                if (cls == "physicist") {
+                    float mass = Mathf.Clamp(ClassStats.Get(p, "physicist.held_mass"), 0f, 80f);
+                    if (mass > 0f && held.rb != null) held.OverrideMass(Mathf.Max(0.1f, held.massOriginal * (1f - mass / 100f)), 0.25f);
+                    float drag = ClassStats.Get(p, "physicist.held_drag");
+                    if (drag > 0f) held.OverrideAngularDrag(1f + drag / 10f, 0.25f);
+                }
+                float setMass = Mathf.Clamp(ClassStats.Get(p, "set.held_mass"), 0f, 60f);
+                if (setMass > 0f && held.rb != null && held.GetComponent<ValuableObject>() != null)
+                    held.OverrideMass(Mathf.Max(0.1f, held.massOriginal * (1f - setMass / 100f)), 0.25f);
+                if (cls == "hauler" && Synergies.Has(p, "featherweight") && held.rb != null)
+                    held.OverrideMass(Mathf.Max(0.1f, held.massOriginal * (1f - Mathf.Clamp(Synergies.V("featherweight"), 0f, 50f) / 100f)), 0.25f);
+                if (cls == "undertaker" && ClassStats.Get(p, "undertaker.head_guard") > 0f
+                    && held.GetComponent<PlayerDeathHead>() != null)
+                    held.OverrideIndestructible(0.25f);
+            }
         }
     }
 }

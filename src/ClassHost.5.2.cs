@@ -5,42 +5,6 @@ namespace RepoRPG {
     // Host-side world effects: cart speed and ram, battery charging, mass reduction, indestructible
     // carry, reboot, lures, false steps, fields and charges.
     internal sealed partial class ClassHost : MonoBehaviour {
-        private void TrackHolding(List<PlayerAvatar> players) {
-            foreach (var p in players) {
-                if (p == null) continue;
-                int actor = Game.ActorNumber(p);
-                string cls = ClassStats.ClassOf(p);
-                var held = HeldBy(p);
-                _held.TryGetValue(actor, out var prev);
-                if (prev != null && prev != held) OnReleased(p, cls, prev);
-                if (held != null && held != prev && _perkThrows.Count > 0) PerkOnGrabbed(p, held);
-                bool fresh = held != prev;
-                _held[actor] = held;
-                if (held == null) continue;
-                AttrOnHolding(p, held, fresh);
-                GearOnHolding(p, held, fresh);
-                TeamPlay.HostHeld(held, actor);
-                if (cls == "cartwright") {
-                    var cart = held.GetComponent<PhysGrabCart>();
-                    if (cart != null) _lastCart[actor] = cart;
-                }
-                if (cls == "physicist") {
-                    float mass = Mathf.Clamp(ClassStats.Get(p, "physicist.held_mass"), 0f, 80f);
-                    if (mass > 0f && held.rb != null) held.OverrideMass(Mathf.Max(0.1f, held.massOriginal * (1f - mass / 100f)), 0.25f);
-                    float drag = ClassStats.Get(p, "physicist.held_drag");
-                    if (drag > 0f) held.OverrideAngularDrag(1f + drag / 10f, 0.25f);
-                }
-                float setMass = Mathf.Clamp(ClassStats.Get(p, "set.held_mass"), 0f, 60f);
-                if (setMass > 0f && held.rb != null && held.GetComponent<ValuableObject>() != null)
-                    held.OverrideMass(Mathf.Max(0.1f, held.massOriginal * (1f - setMass / 100f)), 0.25f);
-                if (cls == "hauler" && Synergies.Has(p, "featherweight") && held.rb != null)
-                    held.OverrideMass(Mathf.Max(0.1f, held.massOriginal * (1f - Mathf.Clamp(Synergies.V("featherweight"), 0f, 50f) / 100f)), 0.25f);
-                if (cls == "undertaker" && ClassStats.Get(p, "undertaker.head_guard") > 0f
-                    && held.GetComponent<PlayerDeathHead>() != null)
-                    held.OverrideIndestructible(0.25f);
-            }
-        }
-
         // A release while moving fast is a throw, not a laydown.
         private void OnReleased(PlayerAvatar p, string cls, PhysGrabObject obj) {
             if (obj == null || obj.rb == null) return;

@@ -307,7 +307,7 @@ namespace RepoRPG
             /// An unnamed four-item tuple of position, float, string and int, read as Item1 to
             /// Item4.
             /// </summary>
-            public readonly List<(Vector3, float, string, int)> EdgeSpots = new List<(Vector3, float, string, int)>();
+            public readonly List<(Vector3 Pos, float At, string Kind, int Count)> EdgeSpots = new List<(Vector3 Pos, float At, string Kind, int Count)>();
             public string StopWhy = "";
             public string BlockName = "";
             /// <summary>

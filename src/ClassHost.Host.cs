@@ -58,7 +58,7 @@ internal sealed partial class ClassHost
             // Transfusion lowers the blood cost but never below zero, and no notice is sent when
             // nothing is owed.
             if (Synergies.Has(p, "transfusion")) cost = Mathf.Max(0f, cost - Synergies.V("transfusion"));
-            if (cost > 0f) Net.SendNotice(p, Notice.BloodCost, cost);
+            if (cost > 0f) Net.SendNotice(p, Notice.BloodCost, cost, "");
         }
     }
 
@@ -166,7 +166,7 @@ internal sealed partial class ClassHost
             // dist 6 give 16 around a point 6 units behind.
             Investigate(stepsAt, radius + dist);
             Net.SendFx(Fx.Steps, stepsAt, 1f, 0.6f);
-            Net.SendNotice(p, Notice.Slip, ClassStats.Get(p, "trickster.slip"));
+            Net.SendNotice(p, Notice.Slip, ClassStats.Get(p, "trickster.slip"), "");
         }
     }
 
@@ -204,7 +204,7 @@ internal sealed partial class ClassHost
         if (heads.Count == 0)
         {
             Net.SendNotice(from, Notice.Text, 0f, "No head in sight");
-            Net.SendNotice(from, Notice.RefundAbility);
+            Net.SendNotice(from, Notice.RefundAbility, 0f, "");
             return;
         }
         if (!mass)

@@ -91,7 +91,7 @@ internal static class Game
         return d as AccessTools.FieldRef<object, T>;
     }
 
-    public static T Get<T>(object obj, string name, T fallback)
+    public static T Get<T>(object obj, string name, T fallback = default)
     {
         if (obj == null) return fallback;
         var t = obj.GetType();

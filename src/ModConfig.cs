@@ -108,7 +108,8 @@ namespace RepoRPG {
       public readonly ConfigEntry<float> CartMonsterWaitMax;
       public readonly ConfigEntry<float> CartExtractionWaitRange;
       public readonly ConfigEntry<float> CartDoorwaySpeed;
-      public readonly ConfigEntry<bool> CartDebugDraw;
+      public readonly ConfigEntry<bool> CartDebugDraw, CartDoorwayReport;
+      public readonly ConfigEntry<float> CartEdgeMemory, CartLeadIn, CartLookMin, CartLookMax, CartLookTight, CartNudge, CartProbeMax, CartStuckSeconds;
       public readonly ConfigEntry<float> ContractsHudOffset;
       public readonly ConfigEntry<bool> ScanMarkers;
       public readonly ConfigEntry<bool> ScanOutlines;
@@ -249,6 +250,7 @@ namespace RepoRPG {
       public readonly ConfigEntry<int> StartingScrap;
       public readonly ConfigEntry<bool> AllowGifting;
       public readonly ConfigEntry<bool> PopupCurrency;  // Scrap earnings pop-ups
+      public readonly ConfigEntry<bool> PopupResearch;
       public readonly ConfigEntry<int> ConfigVersion;
       public readonly ConfigEntry<bool> Synergies, Highlights, CallOuts;
       public readonly ConfigEntry<bool> SynergyHud;
@@ -257,7 +259,7 @@ namespace RepoRPG {
       public readonly ConfigEntry<float> ClutchReviveBonus;
       public readonly ConfigEntry<int> HighlightCount, CallOutMax;
       public readonly ConfigEntry<KeyCode> CallOutKey, HighlightsKey, TeamPanelKey;
-      public readonly ConfigEntry<bool> LobbyRoster, RosterInShop, Nameplates, NameplatesThroughWalls, TeamPanel, BossMarker;
+      public readonly ConfigEntry<bool> LobbyRoster, RosterInShop, Nameplates, NameplatesThroughWalls, TeamPanel, BossMarker, VotesShowWho;
       public readonly ConfigEntry<float> NameplateRange, BossMarkerRange, OverclockBatteryCost;
       public readonly ConfigEntry<TeamSort> TeamPanelSort;
       public readonly ConfigEntry<string> PadCallOutButton, LastGuideTopic;
@@ -332,6 +334,18 @@ namespace RepoRPG {
       public readonly ConfigEntry<float> HudScale;
       public readonly ConfigEntry<float> HudBackgroundOpacity;
       public readonly ConfigEntry<bool> HudCompact;
+      public readonly ConfigEntry<HudShow> HudCardShow, HudClassLines, HudContracts;
+      public readonly ConfigEntry<bool> HudIdentity, HudScrap, HudXpBar, HudAbility, HudAbilityName, HudExtraKeys,
+          HudChipChapter, HudChipStreak, HudChipHeat, HudChipAscension, HudChipCrew, HudChipPayout, HudChipMapMod, HudChipRoute,
+          HudChipPoints, HudChipCatchUp, HudAlerts, HudScanMarkers, HudScanOutlines, HudElementIcons, HudThreatLabels,
+          HudHighlights, HudEliteLines, HudBeams;
+      public readonly ConfigEntry<string> HudProbePoint;
+      // Performance
+      public readonly ConfigEntry<PerfPreset> PerfPreset;
+      public readonly ConfigEntry<string> PerfAutoPicked;
+      public readonly ConfigEntry<float> PerfBarRange;
+      public readonly ConfigEntry<int> PerfFxRings;
+      public readonly ConfigEntry<bool> PerfProbe;
       public readonly ConfigEntry<bool> NoticeBanner, NoticeSound, NoticeOpenToTab, NoticeFinalReminder,
           NoticeHideVotes, NoticeHideChoices, NoticeHideReminders;
       public readonly ConfigEntry<float> NoticeAutoHide;
@@ -383,6 +397,7 @@ namespace RepoRPG {
           PopupPerks = c.Bind("Notifications", "Perks", true, "Perk picks and unlocks.");
           PopupOther = c.Bind("Notifications", "Other", true, "Mod shop purchases and other small notices.");
           PopupCurrency = c.Bind("Notifications", "Currency", true, "Currency earned (and gifts).");
+          PopupResearch = c.Bind("Notifications", "Research", true, "Research Data earned and research projects finished.");
           PopupDuration = c.Bind("Notifications", "Duration", 2.5f, new ConfigDescription("Seconds each notification stays.", new AcceptableValueRange<float>(1f, 8f)));
           PopupMaxStack = c.Bind("Notifications", "MaxStack", 5, new ConfigDescription("Most notifications shown at once.", new AcceptableValueRange<int>(1, 8)));
           if (UiTextSize.Value != TextSize.Medium && Mathf.Approximately(UiTextScale.Value, 1f))
@@ -568,6 +583,15 @@ namespace RepoRPG {
           CartExtractionWaitRange = c.Bind("Carts", "ExtractionWaitRange", 12f, new ConfigDescription("How far (m) you can go from a cart waiting at an extraction point before it follows you again.", new AcceptableValueRange<float>(0f, 30f)));
           CartDoorwaySpeed = c.Bind("Carts", "DoorwaySpeed", 55f, new ConfigDescription("% of its speed a self-driving cart keeps while lining up for and driving through a doorway or narrow walkway.", new AcceptableValueRange<float>(20f, 100f)));
           CartDebugDraw = c.Bind("Debug", "CartDebugDraw", false, "Host: draws each self-driving cart's footprint (cyan), route (green, opening centres yellow), ground probes (green floor, red drop, blue wall beside), side grazes (orange) and blocking hits (red), and logs every reason it stops as [cart stop].");
+          CartDoorwayReport = c.Bind("Debug", "CartDoorwayReport", false, "Host: logs every doorway and narrow walkway a self-driving cart passes (gap, clearance each side, speed) and every reason it stops, as [cart doorway], without CartDebugDraw's drawing.");
+          CartEdgeMemory = c.Bind("Carts", "EdgeMemory", 60f, new ConfigDescription("Seconds a self-driving cart remembers a ledge, step or drop it braked at; a route past a spot met twice is refused meanwhile (0 = off).", new AcceptableValueRange<float>(0f, 120f)));
+          CartLeadIn = c.Bind("Carts", "DoorwayLeadIn", 1.2f, new ConfigDescription("How far (m) before a doorway or narrow walkway the route lines the cart up with the opening's centre.", new AcceptableValueRange<float>(0.3f, 3f)));
+          CartLookMin = c.Bind("Carts", "LookAheadMin", 1f, new ConfigDescription("Steering look-ahead (m) along the route at low speed; it grows with speed up to LookAheadMax.", new AcceptableValueRange<float>(0.3f, 3f)));
+          CartLookMax = c.Bind("Carts", "LookAheadMax", 2.5f, new ConfigDescription("Steering look-ahead (m) at full speed (never below LookAheadMin).", new AcceptableValueRange<float>(0.3f, 5f)));
+          CartLookTight = c.Bind("Carts", "LookAheadTight", 0.6f, new ConfigDescription("Steering look-ahead (m) near walls and when lining up to follow a player: shorter keeps corners tight.", new AcceptableValueRange<float>(0.2f, 2f)));
+          CartNudge = c.Bind("Carts", "FrameNudge", 0.15f, new ConfigDescription("How far (m) a cart shifts away from a door frame beside it, per hit (two steps at most either way).", new AcceptableValueRange<float>(0.05f, 1f)));
+          CartProbeMax = c.Bind("Carts", "ProbeMax", 3f, new ConfigDescription("Longest obstacle check ahead of a self-driving cart (m); it grows with speed up to this.", new AcceptableValueRange<float>(1f, 6f)));
+          CartStuckSeconds = c.Bind("Carts", "StuckSeconds", 3f, new ConfigDescription("Seconds without progress before a cart backs up and re-routes (the third time it gives up as stuck).", new AcceptableValueRange<float>(1f, 10f)));
           CartSpeedLog = c.Bind("Debug", "CartSpeedLog", false, "Logs self-driving carts twice a second: target and actual speed, applied velocity change, mass, load, drag, what is slowing it, and measured player speeds. Clients log the speed they see.");
           NetDelayMs = c.Bind("Debug", "NetDelayMs", 0, new ConfigDescription("Testing only: delays every RepoRPG message your game receives by this many milliseconds. 0 = off.", new AcceptableValueRange<int>(0, 20000)));
           DebugTools = c.Bind("Debug", "DebugTools", false, "Host only: adds a Debug tab with test tools (XP, levels, gear, elites, money, skip level, class switch, set level, skill points, run any active, simulated deaths, stat breakdown) and logs each ability stage. Never synced to clients.");
@@ -603,6 +627,38 @@ namespace RepoRPG {
           HudScale = c.Bind("Controls", "HudScale", 1f, new ConfigDescription("Accessibility: size of the bottom-left HUD card (1 = normal), separate from the text size.", new AcceptableValueRange<float>(1f, 1.6f)));
           HudBackgroundOpacity = c.Bind("Interface", "HudBackgroundOpacity", 0.55f, new ConfigDescription("Bottom-left HUD card: how dark its background is (0 = none, 1 = solid).", new AcceptableValueRange<float>(0f, 1f)));
           HudCompact = c.Bind("Interface", "HudCompact", false, "Bottom-left HUD card: compact mode - short status icons, no class status lines.");
+          HudCardShow = c.Bind("Interface", "HudCard", HudShow.Always, "Bottom-left HUD card: where it shows - Always, TruckAndShop, LevelsOnly or Never.");
+          HudIdentity = c.Bind("Interface", "HudClassAndLevel", true, "HUD card: your class and level.");
+          HudScrap = c.Bind("Interface", "HudScrap", true, "HUD card: your Scrap.");
+          HudXpBar = c.Bind("Interface", "HudXpBar", true, "HUD card: the XP bar.");
+          HudAbility = c.Bind("Interface", "HudAbility", true, "HUD card: the ability row (key, ring and cooldown).");
+          HudAbilityName = c.Bind("Interface", "HudAbilityName", true, "HUD card: the ability's name in its row.");
+          HudExtraKeys = c.Bind("Interface", "HudExtraKeys", true, "HUD card: your class's extra keys (cart follow, hum, hand off, swap copy) and their state.");
+          HudClassLines = c.Bind("Interface", "HudClassLines", HudShow.Always, "HUD card: the class status lines - Always, TruckAndShop, LevelsOnly or Never (never in compact mode).");
+          HudChipChapter = c.Bind("Interface", "RunChipChapter", true, "Run status line: chapter and next milestone.");
+          HudChipStreak = c.Bind("Interface", "RunChipStreak", true, "Run status line: the team streak.");
+          HudChipHeat = c.Bind("Interface", "RunChipHeat", true, "Run status line: heat.");
+          HudChipAscension = c.Bind("Interface", "RunChipAscension", true, "Run status line: the Ascension level.");
+          HudChipCrew = c.Bind("Interface", "RunChipCrew", true, "Run status line: the crew level.");
+          HudChipPayout = c.Bind("Interface", "RunChipPayout", true, "Run status line: the payout tier.");
+          HudChipMapMod = c.Bind("Interface", "RunChipMapModifier", true, "Run status line: this level's map modifier.");
+          HudChipRoute = c.Bind("Interface", "HudChipRoute", true, "HUD card: the route chosen for this level (in levels).");
+          HudChipPoints = c.Bind("Interface", "HudChipPoints", true, "HUD card: a chip when you have skill or attribute points to spend.");
+          HudChipCatchUp = c.Bind("Interface", "HudChipCatchUp", true, "HUD card: a chip while you get catch-up XP (behind the team's level).");
+          HudAlerts = c.Bind("Notices", "Panel", true, "Action needed: the banner and the compact list above the HUD card. Off keeps the tab badges and a vote's last reminder.");
+          HudScanMarkers = c.Bind("Interface", "HudScanMarkers", true, "Appraisal Scan markers on your screen (Classes/ScanMarkers is the host's switch).");
+          HudScanOutlines = c.Bind("Interface", "HudScanOutlines", true, "Appraisal Scan outlines on your screen (Classes/ScanOutlines is the host's switch). Costly on weak PCs.");
+          HudElementIcons = c.Bind("Interface", "HudElementIcons", true, "Element status icons over monsters.");
+          HudThreatLabels = c.Bind("Interface", "HudThreatLabels", true, "Lookout threat labels over monsters on your screen (Classes/ThreatLabels is the host's switch).");
+          HudHighlights = c.Bind("Interface", "HudHighlights", true, "The end-of-level highlights card on your screen (Team/Highlights is the host's switch).");
+          HudEliteLines = c.Bind("Interface", "HudEliteLines", true, "HUD: a line for each boss, and each elite within 20 m (tier, modifiers, distance).");
+          HudBeams = c.Bind("Interface", "HudBeams", true, "Light beams marking class effects in the world (e.g. a Drop Pad or a recall). Costly on weak PCs.");
+          HudProbePoint = c.Bind("Debug", "HudProbePoint", "", "HUD probe: one more point to list what is drawn under, as screen percentages \"x,y\" (e.g. 50,25). Empty = none.");
+          PerfPreset = c.Bind("Performance", "Preset", RepoRPG.PerfPreset.Auto, "Visuals preset for slower computers: Auto (picks Low, Medium or High after your first minute in a level), Low, Medium, High, or Custom (set one by one). Only how things look; gameplay is the same.");
+          PerfAutoPicked = c.Bind("Performance", "AutoPicked", "", "The preset Auto picked (managed by the mod; empty = not yet).");
+          PerfBarRange = c.Bind("Performance", "HealthBarRange", 60f, new ConfigDescription("Longest distance (m) teammates' health bars show (Medic's Field Triage range applies too).", new AcceptableValueRange<float>(10f, 120f)));
+          PerfFxRings = c.Bind("Performance", "FloorRings", 8, new ConfigDescription("Most effect rings on the floor at once (auras, pads, pings).", new AcceptableValueRange<int>(4, 12)));
+          PerfProbe = c.Bind("Debug", "PerfProbe", false, "Measures what RepoRPG costs on your computer: once a minute writes BepInEx/config/RepoRPG_perf.txt (frame rate, the mod's own time per frame and where it goes, allocations, heap, network rate) and a summary line to the log.");
           NoticeBanner = c.Bind("Notices", "Banner", true, "Action needed: a banner near the top middle when a vote or choice arrives (then it stays in the compact list until it's done).");
           NoticeListPos = c.Bind("Notices", "ListPosition", NoticeListPosition.AboveHud, "Action needed: where the compact list sits - AboveHud (just above the HUD card), LeftMiddle, or BottomCentre.");
           NoticeSound = c.Bind("Notices", "Sound", true, "Action needed: a short alert sound when a vote or choice arrives (not for reminders).");
@@ -646,6 +702,7 @@ namespace RepoRPG {
           BossMarkerRange = c.Bind("Interface", "BossMarkerRange", 60f, new ConfigDescription("Boss marker: how far away (metres) the label shows.", new AcceptableValueRange<float>(10f, 200f)));
           TeamPanel = c.Bind("Interface", "TeamPanel", true, "Hold the team panel key to see every player's class, level and XP.");
           TeamPanelSort = c.Bind("Interface", "TeamPanelSort", TeamSort.Level, "Team panel order: by class level (highest first) or by join order.");
+          VotesShowWho = c.Bind("Team", "VotesShowWho", true, "Vote cards show who voted for which option (off: only how many have voted). Team contract votes always show it.");
           TeamPanelKey = c.Bind("Controls", "TeamPanelKey", KeyCode.L, "Hold to show the team panel (every player's class, level and XP).");
           PadTeamPanelButton = c.Bind("Controller", "TeamPanelButton", "lb+x", "Hold to show the team panel.");
           LastGuideTopic = c.Bind("Internal", "LastGuideTopic", "start", "The Guide topic shown last (managed by the mod).");

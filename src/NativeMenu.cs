@@ -31,8 +31,12 @@ internal static class NativeMenu
 	public static void TryRegister()
 	{
 		if (_registered) return;
-		MenuLibCheck.CheckLoaded(Available);
+		bool available = Available;
+		MenuLibCheck.CheckLoaded(available);
 		_registered = true;
+		if (!available) return;
+		try { Register(); }
+		catch (Exception e) { Plugin.Log.LogWarning("[MenuLib] couldn't add the RepoRPG button to the game's menus: " + e.Message); }
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

@@ -26,17 +26,21 @@ namespace RepoRPG {
 		private static bool _statsTried;
 		private static long _photonOut0 = -1L;
 		private static long _photonIn0 = -1L;
+		/// <summary>Messages sent / received since start, never reset (Perf takes its own differences).</summary>
+		public static long TotalOut, TotalIn;
 
 		public static bool On => Plugin.Cfg.NetMeter.Value;
 
 		public static void Sent(byte type, object payload, int recipients) {
 			Out.TryGetValue(type, out (int count, long bytes) a);
 			Out[type] = (a.count + Mathf.Max(1, recipients), a.bytes + Size(payload) * Mathf.Max(1, recipients));
+			TotalOut += Mathf.Max(1, recipients);
 		}
 
 		public static void Received(byte type, object payload) {
 			In.TryGetValue(type, out (int count, long bytes) a);
 			In[type] = (a.count + 1, a.bytes + Size(payload));
+			TotalIn++;
 		}
 
 		/// <summary>Rough serialized size of a payload, in bytes.</summary>

@@ -189,7 +189,7 @@ namespace RepoRPG
         private static HealFeedbackLevel HealLevel => Plugin.Cfg.HealFeedback.Value;
 
         /// <summary>One entry point for the gate; a revive is always said.</summary>
-        public void NoteHeal(int amount, HealKind kind, string source, string fromPlayer = "")
+        public void NoteHeal(int amount, HealKind kind, string source = "", string fromPlayer = "")
         {
             var level = HealLevel;
             // Off and any level below Popups are silent, revives included, because this return

@@ -351,18 +351,18 @@ namespace RepoRPG
             BarNote(summary);
         }
 
-        void BarAct(string label, BtnKind kind, bool enabled, Action run, bool right = false, string why = "")
+        void BarAct(string label, BtnKind kind, bool enabled, Action run, bool right = false, string noHint = "", bool danger = false)
         {
             // Reuses UiAction objects from _barPool by the _barUsed index, adding one only when
             // the pool is exhausted.
             if (_barUsed >= _barPool.Count) _barPool.Add(new UiAction());
             var a = _barPool[_barUsed++];
             a.Label = label;
-            a.Kind = kind;
+            a.Kind = danger ? BtnKind.Danger : kind;
             a.Enabled = enabled;
             a.Run = run;
             a.Right = right;
-            a.Why = why;
+            a.Why = noHint;
             _barActs.Add(a);
         }
 

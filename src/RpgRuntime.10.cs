@@ -14,7 +14,6 @@ namespace RepoRPG;
 
 using System;
 using BepInEx.Configuration;
-using Data;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;

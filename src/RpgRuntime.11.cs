@@ -499,7 +499,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // Temporary buffs are replaced by this active's buffs, scaled by mult. A damage-taken
             // effect of -100 or lower also grants invulnerability for the duration.
             _stats.SetTemp(a.buffs, mult);
-            if (!copied) foreach (EffectDef e in a.buffs) if (e.StatIndex == (int)Stat.Damage && e.value <= -100f)
+            if (!copied) foreach (EffectDef e in a.buffs) if (e.StatIndex == (int)Stat.DamageTaken && e.value <= -100f)
                     _invulnUntil = Mathf.Max(_invulnUntil, Time.time + duration);   // invincibility: no damage could take this
             if (!copied)
                 foreach (RiderDef rd in a.riders)

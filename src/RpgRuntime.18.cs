@@ -371,7 +371,7 @@ internal sealed partial class RpgRuntime
         // NEW.
         foreach (var t in AttrBonus.Active(id => AttrPtsAfter(run, id), classId))
         {
-            string hl = _attrActiveNow.Contains(t.key) ? $"<color=#73ff66><b>{t.title}</b></color>" : $"<color=#ffd75a><b>NEW {t.title}</b></color>";
+            string hl = _attrActiveNow.Contains(t.key) ? $"<color=#73ff66><b>{t.name}</b></color>" : $"<color=#ffd75a><b>NEW {t.name}</b></color>";
             _sTotals.Add((hl + ": " + t.desc, hl));
         }
         if (_sTotals.Count == 0) _sTotals.Add(("<color=#9a9ca0>Nothing yet: reach 5 points in an attribute for its first milestone.</color>",

@@ -366,7 +366,7 @@ namespace RepoRPG
         /// only when it changes. The panel is kept in screen pixels for ScanOverlaps every 0.25 s,
         /// and the instance count is checked every 2 s.
         /// </summary>
-        private void ContractsDiag(bool drawn, string why, Rect panel, GUIStyle st)
+        private void ContractsDiag(bool drawn, string why, Rect panel, GUIStyle st = null)
         {
             if (!HudDiag) return;
             int frame = Time.frameCount;
@@ -627,7 +627,7 @@ namespace RepoRPG
         }
 
         /// <summary>Sets this frame's hover tip for the area <paramref name="r"/>, stored in screen space.</summary>
-        private void SetTip(Rect r, string title, string body, string foot)
+        private void SetTip(Rect r, string title, string body, string foot = "")
         {
             if (_probeOn) return; // A probe read must not open a drawn panel.
             // The corners are stored in screen space so DrawClassTip can map them back under

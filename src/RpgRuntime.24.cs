@@ -23,7 +23,6 @@ using Random = UnityEngine.Random;
 using BepInEx;
 using BepInEx.Configuration;
 using RepoRPG;
-using RepoRPG.Actions;
 
 namespace RepoRPG
 {

@@ -533,7 +533,7 @@ namespace RepoRPG
             // Anchor is the lip when one was found, even for a plain Stand where the lip is low,
             // and otherwise the top.
             plan.Anchor = lip ?? top;
-            plan.Kind = (lip.HasValue && lip.Value.y > here.y + 0.3f) ? HookAim.Mantle : HookAim.Stand;
+            plan.Kind = (lip.HasValue && lip.Value.y > here.y + 0.3f) ? HookAim.Ledge : HookAim.Floor;
             return true;
         }
 

@@ -155,7 +155,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     // that nobody picks up lapses after two seconds), and keeps a pulsing ring with a badge for
     // as long as the notice is active.
     // </summary>
-    private void NoticeHighlight(string anchor, Rect panel, Rect firstButton)
+    private void NoticeHighlight(string anchor, Rect panel, Rect firstButton = default)
     {
         if (_noticeFocus == anchor)
         {

@@ -621,5 +621,244 @@ namespace RepoRPG
         /// uses it for unknown reasons, so "bonus" becomes "Bonus".
         /// </summary>
         static string Capital(string s) => string.IsNullOrEmpty(s) ? s : char.ToUpperInvariant(s[0]) + s[1..];
+
+        private void PopupXpGain(int amount, string reason)
+        {
+            _xpPulseUntil = Time.unscaledTime + 0.6f;   // the top-right bar pulses whether or not the text is on
+            if (!KindEnabled(PopupKind.Xp)) return;
+            var p = Merge("xp:" + reason, PopupKind.Xp, PopXp);
+            p.Amount += amount;
+            var (one, many) = XpLabel(reason);
+            p.Text = p.Count > 1 ? "+" + p.Amount + " XP – " + many + " (x" + p.Count + ")" : "+" + p.Amount + " XP – " + one;
+        }
+
+        // Public for callers in other parts. Repeats of one reason merge into a single growing popup.
+        public void PopupScrap(double amount, string reason)
+        {
+            if (!KindEnabled(PopupKind.Currency)) return;
+            var p = Merge("scrap:" + reason, PopupKind.Currency, Scrap.Color);
+            if (p.Count == 1) p.Total = 0; // new group, not a continuation of an old total
+            p.Total += amount;
+            var whole = p.Total >= 10 ? Scrap.Format(p.Total) : p.Total.ToString("0.#");
+            p.Text = "+" + whole + " " + Scrap.Short + " – " + reason + (p.Count > 1 ? " (x" + p.Count + ")" : "");
+        }
+
+        public void Notify(PopupKind kind, string text, Color? color = null, string key = "")
+        {
+            if (!KindEnabled(kind)) return;
+            Merge(key == "" ? "" : kind + ":" + key, kind, color ?? KindColor(kind)).Text = text;
+        }
+
+        // Returns the slot to write the text into (new, or the one absorbing a repeat).
+        private Popup Merge(string key, PopupKind kind, Color color)
+        {
+            var now = Time.unscaledTime;
+            var cfg = Plugin.Cfg;
+            var life = Mathf.Clamp(cfg.PopupDuration.Value, 1f, 10f);
+            Popup p = null;
+            if (key != "")
+                foreach (var q in _popups)
+                    if (q.Active && !q.Fading && q.Key == key && q.End - now > 0.45f) { p = q; break; }
+            if (p != null)
+            {
+                // Refresh in place: the line stays put and just counts upward a beat longer.
+                p.Count++;
+            }
+            else
+            {
+                p = FreeSlot(now);
+                p.Active = true;
+                p.Key = key;
+                p.Kind = kind;
+                p.Amount = 0;
+                p.Count = 1;
+                p.Start = now;
+                p.Y = -1f;          // snap to the target on the first draw
+                p.Fading = false;
+            }
+
+            p.Color = color;
+            p.End = now + life;
+            p.Seq = ++_popupSeq;
+            LimitStack(now);
+            return p;
+        }
+
+        private Popup FreeSlot(float now)
+        {
+            // Slots free themselves as lifetimes lapse. Failing that, recycle the oldest.
+            Popup oldest = null;
+            foreach (var q in _popups)
+            {
+                if (!q.Active || q.End <= now) { q.Active = false; return q; }
+                if (oldest == null || q.Seq < oldest.Seq) oldest = q;
+            }
+
+            return oldest;
+        }
+
+        // The cap counts lines, not slots, so a sustained drip cannot fill the ring.
+        // Lines past it keep their slot (and their Y) but exit quickly instead of re-rising.
+        private void LimitStack(float now)
+        {
+            var cap = Mathf.Clamp(Plugin.Cfg.PopupMaxStack.Value, 1, 8);
+            for (var guard = 0; guard <= 8; guard++)
+            {
+                var lines = 0;
+                Popup oldest = null;
+                foreach (var q in _popups)
+                {
+                    if (!q.Active || q.Fading || q.End - now <= 0.35f) continue;
+                    lines++;
+                    if (oldest == null || q.Seq < oldest.Seq) oldest = q;
+                }
+
+                if (lines <= cap || oldest == null) return;
+                // Finish it soon rather than cutting it off mid-read.
+                oldest.End = Mathf.Min(oldest.End, now + 0.35f);
+                oldest.Fading = true;
+            }
+        }
+
+        // Drawn on Repaint only. Newest first, so the latest line sits nearest the anchor and older ones stack upward.
+        private void DrawPopups(float vw, float vh, float anchorTop)
+        {
+            if (Event.current.type != EventType.Repaint) return;
+            if (_menuOpen)
+            {
+                // unscaledTime keeps running while the menu is open, so every lifetime is shifted forward instead.
+                var dt = Time.unscaledDeltaTime;
+                foreach (var p in _popups)
+                    if (p.Active) { p.Start += dt; p.End += dt; }
+                return;
+            }
+
+            var now = Time.unscaledTime;
+            _drawOrder.Clear();
+            foreach (var p in _popups)
+            {
+                if (!p.Active) continue;
+                if (now >= p.End) { p.Active = false; continue; }
+                _drawOrder.Add(p);
+            }
+
+            if (_drawOrder.Count == 0) return;
+            _drawOrder.Sort(static (a, b) => b.Seq.CompareTo(a.Seq)); // newest first: index 0 nearest the gauge
+            var hud = _hud;
+            var lineH = 28 * _fontMul;
+            var w = Mathf.Min(560 * _fontMul, vw - 48f);
+            var gap = 10f;
+            // Above the anchor (or the bottom edge without one), and above any game UI found in the popups' column.
+            var floor = (anchorTop > 0 ? anchorTop : vh - 20f) - gap;
+            if (_blockedTopPx > 0) floor = Mathf.Min(floor,
+                _blockedTopPx / Mathf.Max(0.01f, _lastUiScale) - gap);
+            var still = Plugin.Cfg.ReducedEffects.Value;
+            var lerpK = 14f * Mathf.Min(0.1f, Time.unscaledDeltaTime); // frame-rate independent, and capped against long stalls
+            for (var i = 0; i < _drawOrder.Count; i++)
+            {
+                var p = _drawOrder[i];
+                var target = floor - (i + 1) * lineH;
+                if (p.Y < 0 || still) p.Y = target; else p.Y += (target - p.Y) * Mathf.Min(1f, lerpK); // "still" reads the toggle live
+                var age = Mathf.Clamp01((now - p.Start) / 0.18f);
+                var life = Mathf.Clamp01((p.End - now) / 0.4f);
+                var alpha = Mathf.Min(age, life);
+                var slide = still ? 0f : (1f - age) * (1f - age) * -28f;
+                var c = p.Color;
+                ShadowLabel(new Rect(PopupX + slide, p.Y, w, lineH), p.Text, hud, new Color(c.r, c.g, c.b, c.a * alpha),
+                    2f);
+            }
+        }
+
+        // Finds visible game UI in the popups' column, so the stack can rise above it.
+        private void ScanBlockingUi(float hudTopPx)
+        {
+            // About once a second: scanning every canvas each frame is too costly.
+            var now = Time.unscaledTime;
+            if (now < _nextBlockScan) return;
+            _nextBlockScan = now + 1f;
+            var any = false;
+            foreach (var p in _popups)
+                if (p.Active) { any = true; break; }
+
+            if (_nlShown) any = true;
+            if (!any) { _blockedTopPx = -1f; return; }
+            var sw = Screen.width;
+            var sh = Screen.height;
+            var s = Mathf.Max(0.01f, _lastUiScale);
+            var pad = S4 * s;
+            var lineTop = pad;
+            var lineBottom = pad + Mathf.Min(560 * _fontMul, sw / s - 48f) * s;
+            var lines = Mathf.Clamp(Plugin.Cfg.PopupMaxStack.Value, 1, 8);
+            var lineH = lines * 28 * _fontMul * s + 10f * s;
+            var bottom = hudTopPx > 0 ? hudTopPx : sh - 20f * s; // popups grow upward from here
+            var lowest = -1f;
+            try
+            {
+                // Each hit moves the stack up, which can bring other UI into range:
+                // repeat until nothing moves, at most four passes.
+                for (var pass = 0; pass < 4; pass++)
+                {
+                    var more = false;
+                    foreach (var canvas in FindObjectsByType<Canvas>(FindObjectsSortMode.None))
+                    {
+                        if (canvas == null || !canvas.isActiveAndEnabled ||
+                            canvas.renderMode == RenderMode.WorldSpace || !canvas.isRootCanvas) continue;
+                        var cam = canvas.renderMode == RenderMode.ScreenSpaceCamera ? canvas.worldCamera : null;
+                        canvas.GetComponentsInChildren(false, _crs);
+                        foreach (var cr in _crs)
+                        {
+                            // Only what is actually seen: a live renderer with real opacity. Many game canvases
+                            // stay active while hidden by fading their graphics away.
+                            if (cr == null || cr.cull || cr.GetInheritedAlpha() < 0.05f) continue;
+                            if (cr.transform is not RectTransform rt || !ScreenRect(rt, cam, sw, sh, out var r)) continue;
+                            if (r.width < 2 || r.height < 2 || r.width > sw * 0.6f || r.height > sh * 0.5f) continue;
+                            if (r.xMax < lineTop || r.xMin > lineBottom) continue; // not in the popups' column
+                            var bottomY = sh - r.yMax; // screen Y is bottom-up; GUI Y is top-down
+                            if (sh - r.yMin <= bottom - lineH || bottomY >= bottom) continue;
+                            bottom = bottomY - 6f * s;
+                            lowest = bottom;
+                            more = true;
+                        }
+                    }
+
+                    if (!more) break;
+                }
+            }
+            catch
+            {
+                lowest = -1f;
+            }
+
+            // A block too near the top would push the stack off screen; it is ignored then.
+            _blockedTopPx = lowest > sh * 0.45f ? lowest : -1f;
+        }
+
+        // World-space corners give the extents; the camera maps them to pixels, and a render
+        // texture adds one more scale factor. The game's UI runs through that path.
+        private bool ScreenRect(RectTransform rt, Camera cam, float sw, float sh, out Rect r)
+        {
+            rt.GetWorldCorners(_corners);
+            var minX = float.MaxValue;
+            var minY = float.MaxValue;
+            var maxX = float.MinValue;
+            var maxY = float.MinValue;
+            for (var i = 0; i < 4; i++)
+            {
+                var p = cam == null ? _corners[i] : cam.WorldToScreenPoint(_corners[i]);
+                if (cam != null && cam.targetTexture != null)
+                {
+                    p.x *= sw / Mathf.Max(1, cam.targetTexture.width);
+                    p.y *= sh / Mathf.Max(1, cam.targetTexture.height);
+                }
+
+                minX = Mathf.Min(minX, p.x);
+                maxX = Mathf.Max(maxX, p.x);
+                minY = Mathf.Min(minY, p.y);
+                maxY = Mathf.Max(maxY, p.y);
+            }
+
+            r = Rect.MinMaxRect(minX, minY, maxX, maxY);
+            return maxX > minX && maxY > minY;
+        }
     }
 }

@@ -17,7 +17,6 @@ using BepInEx;
 using MenuLib;
 using UnityEngine;
 using UnityEngine.UI;
-using RepoRPG.UI;
 using UnityEngine.EventSystems;
 using Object = UnityEngine.Object;
 

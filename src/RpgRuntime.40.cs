@@ -294,7 +294,7 @@ namespace RepoRPG
             }
             return _setByLabel.TryGetValue(label, out var e) ? e : null;
         }
-        private void NoteSetting(Rect r, string label, BepInEx.Configuration.ConfigEntryBase entry,
+        private void NoteSetting(Rect r, string label, BepInEx.Configuration.ConfigEntryBase entry = null,
             string boundTo = "")
         {
             // The pick is recorded only on Repaint and never during a probe pass, so hidden
@@ -571,7 +571,7 @@ namespace RepoRPG
                     {
                         SettingsSync.SaveLocalChange(ResetAllSettings);
                         _rebind = Rebind.None; MenuSound(UiSound.Back);
-                    }, danger: true),
+                    }, focusCancel: true),
                 danger: true);
             int n = unsaved ? SettingsSync.UnsavedCount() : 0;
             BarNote(n > 0

@@ -513,5 +513,268 @@ namespace RepoRPG
             {
             }
         }
+
+        private void TickResearch(PlayerAvatar local)
+        {
+            // Ascension: a delayed revive leaves the player at 75% health
+            {
+                if (_ascReviveAt > 0f && Time.time >= _ascReviveAt)
+                {
+                    _ascReviveAt = -1f;
+                    if (local != null && local.playerHealth != null && Game.IsAlive(local))
+                    {
+                        int cur = Game.Health(local.playerHealth);
+                        int to75 = Mathf.Max(1, Mathf.RoundToInt(cur * 0.75f));
+                        if (to75 < cur)
+                        {
+                            SetHealthDirect(local, to75);
+                            Toast("Ascension: Slow Recovery", new Color(0.8f, 0.6f, 1f), 3f);
+                        }
+                    }
+                }
+            }
+            if (!Research.On)
+            {
+                return;
+            }
+
+            TickResearchE(local);
+            TickResearchX(local);
+            TickResearchC(local);
+            float now = Time.unscaledTime;
+            if (now >= _nextResearchTick)
+            {
+                _nextResearchTick = now + 2f;
+                Research.TickProgress();
+            }
+
+            // The host ticks the research samples
+            if (Game.IsMaster())
+            {
+                ResearchSamples.HostTick();
+            }
+
+            if (local == null || !Game.InLevel() || !Game.IsAlive(local))
+            {
+                _winchCart = null;
+                return;
+            }
+
+            // Sample waypoints: the scanner range widens with Scanner Array
+            // or in the Appraiser role
+            if (ResearchSamples.Live.Count > 0 && now >= _nextScannerPing)
+            {
+                _nextScannerPing = now + 1f;
+                float rangeSq = Research.Has("sample_scanner") || CurrentId == "appraiser" ? 25f * 25f : 10f * 10f;
+                foreach (ValuableObject v in ResearchSamples.Live)
+                {
+                    if (v != null && (v.transform.position - local.transform.position).sqrMagnitude <= rangeSq)
+                    {
+                        AddWorldMark("sample:" + v.GetInstanceID(), v.transform.position + Vector3.up * 0.8f, "RESEARCH SAMPLE", ResTeal, 1.3f);
+                    }
+                }
+            }
+
+            // Cart Winch: hold interact on a cart you are looking at, 3 to 10 m away
+            if (!Research.Has("cart_winch"))
+            {
+                return;
+            }
+
+            if (Time.time >= _nextWinchLook)
+            {
+                _nextWinchLook = Time.time + 0.25f;
+                _winchCart = null;
+                Camera cam = Camera.main;
+                if (cam != null && !Game.IsHoldingSomething() && Physics.Raycast(cam.transform.position, cam.transform.forward, out RaycastHit rh, 11f, -1, QueryTriggerInteraction.Ignore))
+                {
+                    PhysGrabCart cart = rh.collider != null ? rh.collider.GetComponentInParent<PhysGrabCart>() : null;
+                    float d = cart != null ? Vector3.Distance(cart.transform.position, local.transform.position) : 0f;
+                    if (cart != null && d >= 3f && d <= 10f)
+                    {
+                        _winchCart = cart;
+                    }
+                }
+            }
+
+            bool holding = false;
+            try
+            {
+                holding = _winchCart != null && !_menuOpen && SemiFunc.InputHold(InputKey.Interact);
+            }
+            catch
+            {
+            }
+
+            if (holding && Time.time - _winchSentAt >= 0.25f)
+            {
+                _winchSentAt = Time.time;
+                int vid = Elites.ViewId(_winchCart);
+                if (Game.IsMaster() || !Game.IsMultiplayer())
+                {
+                    ClassHost.Instance?.HostWinchLocal(local, _winchCart);
+                }
+                else if (vid != 0)
+                {
+                    Net.SendClassAction(ClassHost.Act.CartWinch, local.transform.position, Array.Empty<float>(), vid);
+                }
+            }
+        }
+
+        private void DrawResearchPrompts(float vw, float vh)
+        {
+            if (Event.current.type != EventType.Repaint || _menuOpen || _winchCart == null || !Research.Has("cart_winch"))
+            {
+                return;
+            }
+
+            string hint = "[Hold " + InteractKey() + "] Reel in cart";
+            float gap = LineH(_smallCenter) + 2f;
+            ShadowLabel(new Rect(0, vh * 0.6f + gap * 1.6f, vw, gap), hint, _smallCenter, TextMain, 1f);
+        }
+
+        public void OnResearchFinished(ResearchDef d)
+        {
+            if (d != null)
+            {
+                Notify(PopupKind.Other, "Research finished: " + d.name + " - " + d.unlock, ResTeal, "research");
+                Notices.Poke();
+            }
+        }
+
+        private void ResearchLevelEndLine()
+        {
+            if (!Research.On)
+            {
+                return;
+            }
+
+            float gained = _resLevelFor == RunInfo.LevelIndex ? _resLevelData : 0f;
+            int left = ResearchSamples.Left;
+            if (gained <= 0f && left <= 0)
+            {
+                return;
+            }
+
+            string line = string.Format("Level research: +{0:0} Data ({1} now)", gained, Mathf.FloorToInt(Research.Mine.data))
+                          + (left > 0 ? string.Format(" · {0} sample{1} left behind", left, left == 1 ? "" : "s") : "");
+            Notify(PopupKind.Currency, line, ResTeal, "researchlevel");
+            Plugin.Log.LogInfo("[research] " + line);
+        }
+
+        public void OnResearchData(float amount, string reason)
+        {
+            if (_resLevelFor != RunInfo.LevelIndex)
+            {
+                _resLevelFor = RunInfo.LevelIndex;
+                _resLevelData = 0f;
+            }
+
+            _resLevelData += amount;
+            Notify(PopupKind.Currency, string.Format("+{0:0} Research Data ({1})", amount, reason), ResTeal, "researchdata");
+            Notices.Poke();
+        }
+
+        private void ProvideResearchNotices(List<ActionNotice> into)
+        {
+            if (!Research.On)
+            {
+                return;
+            }
+
+            ResearchSave s = Research.Mine;
+            if (s.unseen.Count > 0)
+            {
+                ResearchDef d = Research.Def(s.unseen[0]);
+                into.Add(new ActionNotice { Id = "research.done." + s.unseen[0], Title = s.unseen.Count > 1 ? s.unseen.Count + " research projects finished" : "Research finished: " + (d != null ? d.name : null), Tab = "Research", Anchor = "research", Kind = NoticeKind.Minor, Short = "RESEARCH" });
+            }
+
+            if (s.active.Count < Research.Slots)
+            {
+                foreach (ResearchDef d in Research.File.projects)
+                {
+                    if (Research.CanStart(d, out _))
+                    {
+                        into.Add(new ActionNotice { Id = "research.start", Title = "Enough Data to start research", Short = "DATA", Tab = "Research", Anchor = "research", Kind = NoticeKind.Minor });
+                        break;
+                    }
+                }
+            }
+        }
+
+        private void DrawResearchTab(Rect area)
+        {
+            ResearchSave bank = Research.Mine;
+            if (bank.unseen.Count > 0 && !_probeOn)
+            {
+                bank.unseen.Clear();
+                Account.MarkDirty();
+                Notices.Poke();
+            }
+
+            if (!Research.On)
+            {
+                EmptyState(area, "crate", "Research is off",
+                    "The host has turned research off in this lobby. Your Data and finished projects are kept for lobbies that have it on.", "",
+                    null);
+                return;
+            }
+
+            float y = area.y;
+            string head = string.Format("<color=#9a9ca0>Lab slots {0}/{1}  ·  {2}/{3} done  ·  Kept across runs  ·  One dot: Personal, three: {4}</color>", bank.active.Count, Research.Slots, bank.done.Count, Research.File.projects.Length, LobbyWord());
+            float hh = TextH(head, _small, area.width);
+            Label(new Rect(area.x, y, area.width, hh + 2f), head, _small);
+            y += hh + 4f;
+            foreach (ResearchActive a in bank.active)
+            {
+                ResearchDef d = Research.Def(a.id);
+                if (d != null)
+                {
+                    Rect prog = new Rect(area.x, y, area.width, BtnH);
+                    Fill(prog, new Color(0f, 0f, 0f, 0.35f));
+                    Fill(new Rect(prog.x, prog.yMax - 4f, prog.width * Mathf.Clamp01((float)a.progress / Mathf.Max(1, a.need)), 4f), ResTeal);
+                    Label(new Rect(prog.x + 12f, prog.y + (BtnH - LineH(_smallLine)) / 2f, prog.width - 24f, LineH(_smallLine) + 2f), string.Format("<b>RESEARCHING:</b> {0}  <color=#40f2d9>{1}/{2} levels</color>  <color=#9a9ca0>· {3}</color>", d.name, a.progress, a.need, d.unlock), _smallLine);
+                    y += BtnH + 4f;
+                }
+            }
+
+            if (Research.Has("recall_beacon") && Game.InLevel())
+            {
+                if (Btn(new Rect(area.x, y, Mathf.Min(area.width, 420f * _fontMul), BtnH), "Recall Beacon: call an empty cart", true))
+                {
+                    PlayerAvatar lp = Game.LocalPlayer();
+                    if (lp != null)
+                    {
+                        Net.SendClassAction(ClassHost.Act.RecallCart, lp.transform.position);
+                    }
+                }
+
+                y += BtnH + 4f;
+            }
+
+            y = DrawResearchToolsX(area, y);
+            y = DrawResearchTabC(area, y);
+            y += 4f;
+            // The tree fills the room above the detail panel so every
+            // project can scroll into view
+            DrawResearchTree(new Rect(area.x, y, area.width, area.yMax - y));
+            ShowDetail(ResearchDetail());
+            ResearchDef sel = Research.Def(_resSel);
+            if (sel != null)
+            {
+                Research.St st = Research.StateOf(sel);
+                if (st == Research.St.Active)
+                {
+                    BarAct("Cancel (half back)", BtnKind.Danger, true, () => AskCancelResearch(sel));
+                }
+                else if (st != Research.St.Done && st != Research.St.InDev)
+                {
+                    bool ok = Research.CanStart(sel, out string why);
+                    BarAct("Start research", BtnKind.Primary, ok, () => AskStartResearch(sel), false, why);
+                }
+            }
+
+            BarNote(string.Format("{0} lab slot{1}", Research.Slots, Research.Slots == 1 ? "" : "s") + (Research.Slots == 1 ? " · Parallel Lab adds a second" : ""));
+        }
     }
 }

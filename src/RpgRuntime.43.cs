@@ -617,7 +617,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     float BtnW(string label, float min = 110f) => Mathf.Max(min, TextW("> " + label.ToUpperInvariant(), _btn) + S4);
 
     // The base card plus an optional 4px colour edge down its left side.
-    void Card(Rect r, bool selected, bool hovered, bool dim = false, Color? edge = null)
+    void Card(Rect r, bool selected = false, bool hovered = false, bool dim = false, Color? edge = null)
     {
         // The edge is drawn after Box, so it paints over the card's own left border.
         Box(r, selected, hovered, dim);

@@ -23,7 +23,7 @@ namespace RepoRPG
         /// Wraps up a layout check: writes the report, logs and announces the result. If the
         /// check was stopped because the menu closed, the HUD part is skipped.
         /// </summary>
-        private void FinishLayoutCheck(bool stopped)
+        private void FinishLayoutCheck(bool abandoned)
         {
             // This is the number of stored lines, which LcIssue caps at 2000, while the per-kind
             // counts from ByKind keep growing past that cap.
@@ -32,7 +32,7 @@ namespace RepoRPG
             // The whole report is built in memory before any write is tried, so a failed write
             // still leaves the summary, the log and the toast below intact.
             report.AppendLine($"RepoRPG 1.0.100 layout check, {DateTime.Now:yyyy-MM-dd HH:mm}" +
-                              (stopped ? " (STOPPED: the menu closed)" : ""));
+                              (abandoned ? " (STOPPED: the menu closed)" : ""));
             report.AppendLine("Tabs: " + string.Join(", ", TabNames) + " (each in the state it was in when the check ran).");
             // Each entry of CheckSizes is a tuple, and its third item is the label used here for
             // that window size.
@@ -64,7 +64,7 @@ namespace RepoRPG
             // Example: a stopped check with 3 issues gives "Stopped. 3 issues: 2 overflow, 1
             // regions." followed by the report location, with the kinds in _lcByKind's enumeration
             // order.
-            LayoutCheckSummary = (stopped ? "Stopped. " : "")
+            LayoutCheckSummary = (abandoned ? "Stopped. " : "")
                 + (total == 0
                     ? $"No issues ({_lcTexts:N0} texts checked)."
                     : $"{total} issues: " + string.Join(", ", ByKind()) + ".")
@@ -80,7 +80,7 @@ namespace RepoRPG
 
             // _lcStep is set to -1 on both paths, before the HUD probe is started.
             _lcStep = -1;
-            if (!stopped)
+            if (!abandoned)
             {
                 // The HUD part of the check runs once the menu is closed; tell the player.
                 StartHudProbe(1.5f, true);

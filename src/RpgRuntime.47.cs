@@ -17,27 +17,6 @@ namespace RepoRPG;
 
 internal sealed partial class RpgRuntime : MonoBehaviour
 {
-    private const float MantleReach = 1.5f;
-    private const float TopRightX = 0.6f;
-
-    /// <summary>
-    /// When this is null, MakeStyle keeps the font from the skin's label style.
-    /// </summary>
-    private UnityEngine.Font _font;
-
-    public RunSave Run { get; }
-
-    /// <summary>
-    /// Every RowButton uses this height, so all buttons in a row line up. It is expression-bodied,
-    /// so S is called again on every read.
-    /// </summary>
-    private float BtnH => S(26);
-
-    /// <summary>
-    /// Builds a new dark Color on each read. MakeStyle sets it as the normal text colour of every
-    /// style it builds.
-    /// </summary>
-    private static Color TextMain => new Color(0.14f, 0.13f, 0.13f);
     private static readonly Color CcDim = new Color(0.72f, 0.74f, 0.78f, 0.9f);
 
     // Lazily resolved PlayerVoiceChat.instance; yields null when it is not there.
@@ -639,5 +618,62 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         public PullPhase Phase;
         public bool CanMantle;
         public float Timeout;
+        public readonly List<Vector3> Points = new();
+        public float BestDist = float.MaxValue;
+        public void Reset() { Points.Clear(); Index = 0; Start = LastProgressAt = Speed = FeetOffset = Timeout = 0;
+            Anchor = Face = Hand = KickDir = MantleTop = MantleLip = Vector3.zero; BestDist = float.MaxValue;
+            HealthAtStart = 0; Kind = HookAim.None; Phase = PullPhase.Travel;
+            ClingSeconds = ClingUntil = ClingStart = Drain = KickUntil = 0; CanMantle = false; }
     }
+
+    private static readonly Lazy<Func<bool>> ChatOpen = new(() =>
+    {
+        var t = AccessTools.TypeByName("ChatManager");
+        var inst = t == null ? null : AccessTools.Field(t, "instance");
+        var active = t == null ? null : AccessTools.Field(t, "chatActive");
+        var state = t == null ? null : AccessTools.Field(t, "chatState");
+        if (inst == null || (active == null && state == null)) return () => false;
+        return () => { try {
+            var o = inst.GetValue(null) as MonoBehaviour; if (!o) return false;
+            if (active != null && (bool)active.GetValue(o)) return true;
+            if (state != null && active == null) return !Enum.Equals(state.GetValue(o), Enum.ToObject(state.FieldType, 0));
+            return false; } catch { return false; } };
+    });
+
+    // A minted ping the host has not answered yet. The stable request id stops a retry from minting twice.
+    private sealed class CtRequest { public byte What; public string Uid = ""; public float SentAt; public int Tries; public Action Resend; }
+
+    private sealed class PendingBuy { public Action OnPaid; public float SentAt; public int Cost; public bool Retried; public string Label = "", Item = ""; }
+
+    private sealed class WorldMark { public string Id = ""; public Vector3 Pos; public Color Color; public float Until; public string Text = ""; }
+
+    private sealed class PartDrop { public Vector3 Pos; public int[] Counts = new int[4]; public float Until, AskedAt = -99f; public bool Taken; }
+
+    private sealed class NumSpec
+    {
+        public bool Ranged; public bool Whole; public double Lo, Hi, Step;
+        public Array EnumValues;   // non-null for an enum row: the choices, cycled rather than stepped
+    }
+
+    // One slider/number row on the Host Settings page.
+    private sealed class HostRowActs
+    {
+        public string Title = "", TitlePending = "", Tag = "", ShownText = "", ShownBold = "";
+        public NumSpec Spec;
+        public Action Dec, Inc, Reset;
+        public Action<double> Commit;
+        public object ShownFor;
+    }
+
+    // A pending gear trade request the lobby owner is being asked about.
+    private sealed class GearTrade { public int Id; public int From, To; public string FromUid = "", FromName = "", ToName = ""; public float Until; }
+    private sealed class PendingPawn { public string Uid = ""; public GearItem Item; public float At; }
+
+    private sealed class PendingSalvage { public string Uid = "", Name = ""; public int Rarity; public float SentAt; public bool Retried, Bulk; }
+
+    private sealed class CallOut { public int Actor; public string Name = ""; public Vector3 Pos; public float Until; }
+
+    private sealed class BossMark { public string Name = ""; public EnemyHealth Eh; public float Health = 1f; public int ViewId; }
+
+    private sealed partial class HudBlock { public GUIStyle Style, Base; }
 }

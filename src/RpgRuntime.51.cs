@@ -41,14 +41,14 @@ namespace RepoRPG
         private float _sentThrow;
 
         private readonly List<TimedBuff> _buffs = new();
-        private readonly List<(Stat, float, float)> _selfDyn = new();
+        private readonly List<(Stat Stat, float Value, float Until)> _selfDyn = new();
         private float _lastInspireSent;
         private PhysGrabCart[] _cartsNear;
 
         private readonly string[] _copies = new string[10];
         private readonly string[] _copyFrom = new string[10];
         private int _copyCandidate;
-        private readonly (int, float)[] _slotState;
+        private readonly (int charges, float end)[] _slotState = new (int charges, float end)[2];
         private float _lastCopyLook;
 
         private string _cartState;
@@ -147,7 +147,7 @@ namespace RepoRPG
         private float _medPatchLevel;
         private string _vendorLine;
 
-        private readonly List<(string, string, int, Action)> _cart = new();
+        private readonly List<(string label, string key, int price, Action buy)> _cart = new();
         private readonly Queue<Action> _cartQueue = new();
         private readonly Dictionary<string, float> _shopFlash = new();
         private string _purchaseTitle;
@@ -278,7 +278,7 @@ namespace RepoRPG
         private string _attrTitleAfter;
         private readonly DetailInfo _attrDetailInfo = new();
         private int _attrDetailSig;
-        private readonly List<(float, string)> _attrHeads = new();
+        private readonly List<(float y, string name)> _attrHeads = new();
         private int _attrSideKey;
 
         private string _sNow;
@@ -462,7 +462,7 @@ namespace RepoRPG
         private float _nDismissDownAt;
         private string _nSelId;
         private string _noticeFocus;
-        private readonly Dictionary<string, (string, string)> _waitCache = new();
+        private readonly Dictionary<string, (string sig, string text)> _waitCache = new();
 
         private readonly List<FocusItem> _focusItems = new();
         private readonly List<FocusItem> _focusBuilding = new();

@@ -36,11 +36,9 @@ namespace RepoRPG
 
         private sealed class Pull
         {
-            public readonly List<Vector3> Points = new();
             public int Index;
             public float Start;
             public float LastProgressAt;
-            public float BestDist = float.MaxValue;
             public float Speed;
             public float FeetOffset;
             public float Timeout;
@@ -59,10 +57,6 @@ namespace RepoRPG
             public bool CanMantle;
             public Vector3 MantleTop;
             public Vector3 MantleLip;
-            public void Reset() { Points.Clear(); Index = 0; Start = LastProgressAt = Speed = FeetOffset = Timeout = 0;
-                Anchor = Face = Hand = KickDir = MantleTop = MantleLip = Vector3.zero; BestDist = float.MaxValue;
-                HealthAtStart = 0; Kind = HookAim.None; Phase = PullPhase.Travel;
-                ClingSeconds = ClingUntil = ClingStart = Drain = KickUntil = 0; CanMantle = false; }
         }
 
         private static readonly Color CourierCol = new(.1f, .64f, 1f);
@@ -122,60 +116,10 @@ namespace RepoRPG
         private static readonly Color BossGold = new(1f, .78f, .25f);
         private static readonly Color BossBarBg = new(0f, 0f, 0f, .6f);
         private static readonly Color BossBar = new(.95f, .3f, .2f, .95f);
-        private static readonly Lazy<Func<bool>> ChatOpen = new(() =>
-        {
-            var t = AccessTools.TypeByName("ChatManager");
-            var inst = t == null ? null : AccessTools.Field(t, "instance");
-            var active = t == null ? null : AccessTools.Field(t, "chatActive");
-            var state = t == null ? null : AccessTools.Field(t, "chatState");
-            if (inst == null || (active == null && state == null)) return () => false;
-            return () => { try {
-                var o = inst.GetValue(null) as MonoBehaviour; if (!o) return false;
-                if (active != null && (bool)active.GetValue(o)) return true;
-                if (state != null && active == null) return !Enum.Equals(state.GetValue(o), Enum.ToObject(state.FieldType, 0));
-                return false; } catch { return false; } };
-        });
-
         private sealed class BetMark { public int Actor; public float Mult; public float Remaining, Armed, At; public string Text = ""; public Transform Target; public float LookedUp; }
 
         private sealed class NewMark { public MarkKind Kind; public Vector3 Pos; public Transform Follow, Attacker; public float End; }
 
-        // A minted ping the host has not answered yet. The stable request id stops a retry from minting twice.
-        private sealed class CtRequest { public byte What; public string Uid = ""; public float SentAt; public int Tries; public Action Resend; }
-
-        private sealed class PendingBuy { public Action OnPaid; public float SentAt; public int Cost; public bool Retried; public string Label = "", Item = ""; }
-
-        private sealed class WorldMark { public string Id = ""; public Vector3 Pos; public Color Color; public float Until; public string Text = ""; }
-
-        private sealed class PartDrop { public Vector3 Pos; public int[] Counts = new int[4]; public float Until, AskedAt = -99f; public bool Taken; }
-
-        private sealed class NumSpec
-        {
-            public bool Ranged; public bool Whole; public double Lo, Hi, Step;
-            public Array EnumValues;   // non-null for an enum row: the choices, cycled rather than stepped
-        }
-
-        // One slider/number row on the Host Settings page.
-        private sealed class HostRowActs
-        {
-            public string Title = "", TitlePending = "", Tag = "", ShownText = "", ShownBold = "";
-            public NumSpec Spec;
-            public Action Dec, Inc, Reset;
-            public Action<double> Commit;
-            public object ShownFor;
-        }
-
-        // A pending gear trade request the lobby owner is being asked about.
-        private sealed class GearTrade { public int Id; public int From, To; public string FromUid = "", FromName = "", ToName = ""; public float Until; }
-        private sealed class PendingPawn { public string Uid = ""; public GearItem Item; public float At; }
-
-        private sealed class PendingSalvage { public string Uid = "", Name = ""; public int Rarity; public float SentAt; public bool Retried, Bulk; }
-
-        private sealed class CallOut { public int Actor; public string Name = ""; public Vector3 Pos; public float Until; }
-
-        private sealed class BossMark { public string Name = ""; public EnemyHealth Eh; public float Health = 1f; public int ViewId; }
-
-        private sealed partial class HudBlock { public GUIStyle Style, Base; }
 
         private static readonly string[] GroupOrder = { "Combat", "Support", "Control", "Utility", "Mobility", "Economy" };
         private static readonly string[] Probes = { "Ag", "Ag\nAg", "Ag\nAg\nAg", "Ag\nAg\nAg\nAg", "Ag\nAg\nAg\nAg\nAg", "Ag\nAg\nAg\nAg\nAg\nAg" };

@@ -48,8 +48,9 @@ namespace RepoRPG
             public int MaxCh = 1;
             public string CopyInitial = "";
             public Color CopyCol = Color.white;
-            public readonly List<(string, Color)> Chips = new List<(string, Color)>();
-            public readonly List<(string, Color)> Lines = new List<(string, Color)>();
+            public readonly List<(string Text, Color Col)> Chips = new List<(string Text, Color Col)>();
+            public readonly List<(string Text, Color Col)> Lines = new List<(string Text, Color Col)>();
+            public readonly List<HcKey> Keys = new List<HcKey>();
 
             public void Clear()
             {
@@ -65,6 +66,7 @@ namespace RepoRPG
                 RunChips = 0;
                 Chips.Clear();
                 Lines.Clear();
+                Keys.Clear();
             }
         }
 
@@ -229,7 +231,7 @@ namespace RepoRPG
 
         private enum GKind { Head, Text, Bullet, Tip, Note, Term, Goto, Walk, Filter, ClassRow, Row, Space }
 
-        public enum HealKind : byte { OverTime, Instant, Revive }
+        public enum HealKind : byte { OverTime, Instant, Revive, Passive = OverTime }
 
         private enum HookAim { None, Item, Ledge, Floor, Wall, Ceiling, Invalid }
 
@@ -239,6 +241,7 @@ namespace RepoRPG
         private enum HostChip
         {
             Changed = 1,
+            Modified = Changed,
             Pending = 2,
             Now = 4,
             NextLevel = 8,
@@ -257,8 +260,6 @@ namespace RepoRPG
             public float BottomH;
             public bool ChipsCompact;
         }
-
-        private enum MarkKind { Countdown, Cancelled, Landed, Fight }
 
         private enum NavDevice { Mouse, Keyboard, Pad }
 
@@ -334,7 +335,7 @@ namespace RepoRPG
             public float ContentH;
         }
 
-        private enum SearchAct { None, Type, Clear, Keys }
+        private enum SearchAct { None, Type, Clear, Keys, Pad = Keys, Typing = Type }
 
         private struct Threat
         {
@@ -365,7 +366,7 @@ namespace RepoRPG
             public bool Scroll;
         }
 
-        internal enum UiSound { Hover, Click, Confirm, Back, Error, Tick }
+        internal enum UiSound { Hover, Click, Confirm, Back, Error, Tick, Toggle }
 
         private enum UndoKind : byte { Talent, Attribute }
 

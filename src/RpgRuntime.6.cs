@@ -246,7 +246,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (_attrKnownActive != null) foreach (var bonus in act)
             if (!_attrKnownActive.Contains(bonus.key))
             {
-                Notify(PopupKind.Level, (bonus.key.StartsWith("p:") ? "Pairing" : "Milestone") + " unlocked: " + bonus.what + " – " + bonus.desc,
+                Notify(PopupKind.Level, (bonus.key.StartsWith("p:") ? "Pairing" : "Milestone") + " unlocked: " + bonus.name + " – " + bonus.desc,
                        new Color(1f, 0.85f, 0.35f));
                 // The flash time uses unscaledTime, which keeps counting while Time.timeScale is
                 // 0.
@@ -280,7 +280,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // Only a reminder: opening the dialog is left to the player.
             if (!Game.InShopLevel() || Plugin.Cfg.ShopClassReminder.Value)
                 Notify(PopupKind.Other, Pad.Connected ? "Choose your class - " + MenuPrompt
-                                                       : "Choose your class - press " + MenuPrompt, Accent, Key: "chooseclass");
+                                                       : "Choose your class - press " + MenuPrompt, Accent, key: "chooseclass");
         // Stored after both change checks, which need the previous value.
         _classWindowOpen = open;
         if (Game.LevelReady())
@@ -450,7 +450,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _store.MarkDirty();
         // The popup appears only for a fresh, non-empty board.
         if (!reroll && fresh.Count > 0)
-            Notify(PopupKind.Contract, "New contracts on the board (" + MenuPrompt + ")", CtGold, Key: "board");
+            Notify(PopupKind.Contract, "New contracts on the board (" + MenuPrompt + ")", CtGold, key: "board");
     }
 
     /// <summary>The class changed since the shop opened: swap the class-offer cards to the current class's (or to

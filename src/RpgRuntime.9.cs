@@ -340,7 +340,7 @@ namespace RepoRPG
 
         // A counter-perk reached one or more thresholds: the new names show at once and the
         // neon dot fires.
-        private void PerkBump(string counter, int amount)
+        private void PerkBump(string counter, int amount = 1)
         {
             RunSave save = _store.Data;
             if (amount <= 0 || !Perks.Tracking(save, counter)) return;

@@ -463,43 +463,6 @@ namespace RepoRPG
             }
             return area.y + bodyH + 8;
         }
-
-        /// <summary>Every module, so you pick yours instead of the chain's tier.</summary>
-        private void DrawModulePick(Rect r, ContractState c)
-        {
-            ShadowLabel(new Rect(r.x, r.y, r.width, LineH(_h2)), "CHOOSE A MODULE", _h2, Accent, 2);
-            float y = r.y + LineH(_h2) + 4;
-            if (Btn(new Rect(r.x, y, Mathf.Min(220, r.width), BtnH), "Back", true)) { _ctModulePick = ""; _ctScroll = Vector2.zero; return; }
-            y += BtnH + 8;
-            Rect list = new Rect(r.x, y, r.width, r.yMax - y);
-            float w = ScrollW(list);
-            int cols = w >= 700 ? 2 : 1;
-            float cellW = (w - (cols - 1) * 8f) / cols;
-            List<GearModuleDef> all = new List<GearModuleDef>(GearX.AllModules);
-            all.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
-            float cellH = S4 + LineH(_bodyB) + 4 + LineH(_small) * 2;
-            int rows = (all.Count + cols - 1) / cols;
-            _ctScroll = BeginScroll(ScrollCtModules, list, _ctScroll, new Rect(0, 0, w, rows * (cellH + 8)));
-            GearModuleDef pick = null;
-            for (int i = 0; i < all.Count; i++)
-            {
-                GearModuleDef md = all[i];
-                Rect cell = new Rect((i % cols) * (cellW + 8), (i / cols) * (cellH + 8), cellW, cellH);
-                Box(cell, false, Hover(cell), false);
-                float cx = cell.x + PadIn, cwNm = cellW - S4;
-                ShadowLabel(new Rect(cx, cell.y + PadIn, cwNm, LineH(_bodyB)), md.name.ToUpperInvariant(), _bodyB, new Color(0.55f, 0.85f, 1f), 1);
-                string fx = FxLine(md.effects);
-                Label(new Rect(cx, cell.y + PadIn + LineH(_bodyB) + 4, cwNm, Mathf.Min(LineH(_small) * 2, TextH(fx, _small, cwNm)) + 1), fx, _small);
-                if (Clicked(cell)) pick = md;
-            }
-            EndScroll();
-            if (pick != null)
-            {
-                GearModuleDef m = pick;
-                ContractState cc = c;
-                AskPurchase("TAKE THIS MODULE?", m.name + ": " + FxLine(m.effects) + "\n\nIt goes into your module bag.", () => TakeReward(cc, "module", m.id));
-            }
-        }
         #endregion
     }
 }

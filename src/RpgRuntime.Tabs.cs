@@ -469,7 +469,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         }
     }
 
-    private void OpenDialog(DialogKind kind, Action after)
+    private void OpenDialog(DialogKind kind, Action after = null)
     {
         // A second open while one is showing is ignored, so the first dialog's action is kept.
         if (_dialogOpen) return;

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
-using RepoRPG.Net;
 using UnityEngine;
 
 namespace RepoRPG;
@@ -78,7 +77,11 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     private float _nextCartLook;
 
-    private (float, float) _inspireFromAllies;
+    /// <summary>
+    /// Strongest inspire speed and grip from allies' auras. It is recomputed every 0.5 s but
+    /// re-added to _stats on every tick.
+    /// </summary>
+    private (float speed, float grip) _inspireFromAllies;
 
     private float _nextAudienceCheck;
 
@@ -255,8 +258,6 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     /// change needs those callers rebuilt as well.
     /// </summary>
     public const int LoadoutCount = 3;
-
-    private float _ljShieldUntil;
 
     private bool _ljJoining;
 

@@ -46,7 +46,7 @@ namespace RepoRPG
                 Plugin.Log.LogWarning("[starters] " + d.cls + ": unknown slot '" + d.slot + "'.");
                 return null;
             }
-            var g = GearX.RollItem(new System.Random(), 0, R.slots[si], slotForced: false, mythic: false, exclude: null);
+            var g = GearX.RollItem(new System.Random(), 0, R.slots[si], allowUnique: false, forceUnique: false, exclude: null);
             var effs = new List<EffectDef>();       // the base stat, then the data's stats
             if (g.hasBase && g.effects.Length > 0) effs.Add(g.effects[0]);
             foreach (var e in d.effects) effs.Add(new EffectDef { stat = e.stat, value = e.value });

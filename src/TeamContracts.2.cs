@@ -197,14 +197,14 @@ namespace RepoRPG
             Votes.Clear();
             Participants.Clear();
 
-            Net.SendTeamOffer(_def.id, _target, _level, VoteLeft(), _scale);
+            Net.SendTeamOffer(new object[] { _def.id, _target, _level, VoteLeft(), _scale });
             Broadcast("");
             _resendAt = Time.time + 5f;
         }
         public static void Resend()
         {
             if (!Game.IsMaster() || _def == null) return;
-            Net.SendTeamOffer(_def.id, _target, _level, VoteLeft(), _scale);
+            Net.SendTeamOffer(new object[] { _def.id, _target, _level, VoteLeft(), _scale });
             Broadcast("");
             SendCurseIfAny();
         }
@@ -288,7 +288,7 @@ namespace RepoRPG
             }
             // Haul progress for Big Haul, computed on the host; zero for other contracts.
             var (haulNow, haulGoal) = HaulProgress();
-            Net.SendTeamState(_state, _def.id, yes, Votes.Count, VoteLeft(), Participants.ToArray(), text ?? "", _level, yesWho.ToArray(), noWho.ToArray(), haulNow, haulGoal);
+            Net.SendTeamState(new object[] { _state, _def.id, yes, Votes.Count, VoteLeft(), Participants.ToArray(), text ?? "", _level, yesWho.ToArray(), noWho.ToArray(), haulNow, haulGoal });
         }
 
         // ------------------------------------------------------------- conditions, host side

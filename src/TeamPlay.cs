@@ -86,7 +86,7 @@ namespace RepoRPG
             return row;
         }
 
-        public static void HostAdd(int actor, Ev e, float amount)
+        public static void HostAdd(int actor, Ev e, float amount = 1f)
         {
             if (actor <= 0 && Game.IsMultiplayer() || amount <= 0 || !Game.IsMaster() || !Game.InLevel()) return;
             HostRow(actor)[(int)e] += amount;

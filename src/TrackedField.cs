@@ -7,7 +7,9 @@ namespace RepoRPG;
 internal sealed class TrackedField
 {
     public enum Mode { Additive, Rebase }
-    public static void OpenRebaseWindow(float seconds = 6f) { }
+    /// <summary>For the next few seconds (a scene or level start, while the game sets its own values) an outside change is taken as the new base in every mode, so a half-initialised first sample doesn't stick.</summary>
+    public static void OpenRebaseWindow(float seconds = 6f) { _rebaseUntil = Time.unscaledTime + seconds; }
+    private static float _rebaseUntil = -1f;
 
     public TrackedField(Type type, string name, Mode mode = Mode.Additive, Func<object, bool> ready = null, Func<object, bool> paused = null, Func<object, double> original = null)
     {
@@ -42,7 +44,7 @@ internal sealed class TrackedField
             else if (Math.Abs(cur - _lastWritten) > 0.0001)
             {
                 double original = _original != null ? _original(target) : double.NaN;
-                if (_mode == Mode.Rebase) _base = cur;
+                if (_mode == Mode.Rebase || Time.unscaledTime < _rebaseUntil) _base = cur;
                 else if (!double.IsNaN(original) && original > 0 && Math.Abs(cur - original) < 0.0001) _base = cur;
                 else if (Math.Abs(cur - _base) < 0.0001) _base = cur;
                 else _base += cur - _lastWritten;

@@ -1,25 +1,88 @@
-// Stand-in for the game's executable with BepInEx: loads the plug-ins and runs Unity's frame loop.
+// Stand-in for the game's executable with BepInEx: lays out BepInEx, loads the plug-ins and runs frames on typed commands.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using MenuLib.StandIn;
+using UnityEngine;
+using UnityEngine.StandIn;
 
 namespace Host
 {
     public static class Program
     {
+        private static readonly List<string> Logged = new List<string>();
+
         public static int Main(string[] args)
         {
-            string root = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "RepoRPG-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "plugins"));
-            Console.WriteLine("[host] game folder: " + root);
-            var asm = Assembly.Load("RepoRPG");
-            var plugin = asm.GetType("RepoRPG.Plugin", false);
-            Console.WriteLine(plugin == null
-                ? "[host] RepoRPG loaded (" + asm.GetTypes().Length + " types); its Plugin class is not in the build yet, so nothing starts."
-                : "[host] RepoRPG.Plugin found.");
+            Start(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "RepoRPG-" + Guid.NewGuid().ToString("N").Substring(0, 8)));
+            string line;
+            while ((line = Console.ReadLine()) != null)
+                if (!Command(line)) break;
             return 0;
+        }
+
+        /// <summary>Lays out the game folder, loads MenuLib and RepoRPG like BepInEx's chainloader, and sets up the world.</summary>
+        public static void Start(string root)
+        {
+            root = Path.GetFullPath(root);
+            Paths.SetRoot(root);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+            Engine.DataPath = root;
+            Engine.Log += Console.WriteLine;
+            BepInEx.Logging.Logger.LogMessage += (_, e) => Logged.Add(e.ToString());
+            Console.WriteLine("[host] game folder: " + root);
+            Chainloader.LoadPlugins(typeof(MenuLib.MenuAPI).Assembly);
+            if (Chainloader.LoadPlugins(Assembly.Load("RepoRPG")).Count == 0)
+                Console.WriteLine("[host] RepoRPG.dll holds no loadable [BepInPlugin] class (Plugin isn't in the build yet); carrying on.");
+            WorldCommands.Setup();
+        }
+
+        /// <summary>Runs one typed command; false after quit.</summary>
+        public static bool Command(string line)
+        {
+            var parts = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0 || parts[0].StartsWith("#")) return true;
+            string cmd = parts[0].ToLowerInvariant(), rest = string.Join(" ", parts.Skip(1));
+            var args = parts.Skip(1).ToArray();
+            switch (cmd)
+            {
+                case "frames":
+                    int n = args.Length > 0 && int.TryParse(args[0], out var v) ? v : 1;
+                    for (int i = 0; i < n; i++) Engine.Frame();
+                    break;
+                case "key":
+                    if (args.Length == 0 || !Enum.TryParse<KeyCode>(args[0], true, out var key)) { Console.WriteLine("[host] key K: K is a KeyCode (K, F, Escape, Alpha1 ...)"); break; }
+                    Engine.PressKey(key);
+                    Engine.Frame();
+                    break;
+                case "click":
+                    if (!Engine.Click(rest) && !Menus.Click(rest)) Console.WriteLine("[host] nothing drawn holds '" + rest + "'");
+                    Engine.Frame();
+                    break;
+                case "menu":
+                    if (args.Length == 0 || !Menus.OpenMenu(args[0])) Console.WriteLine("[host] menu escape|lobby|main");
+                    break;
+                case "screen":
+                    foreach (var s in Engine.Screen().Concat(Menus.Screen())) Console.WriteLine(s);
+                    break;
+                case "log":
+                    foreach (var s in Logged) Console.WriteLine(s);
+                    Logged.Clear();
+                    break;
+                case "quit":
+                    Engine.Quit();
+                    return false;
+                default:
+                    if (!WorldCommands.Run(cmd, args))
+                        Console.WriteLine("[host] commands: frames N, key K, click TEXT, menu escape|lobby|main, screen, log, quit, and the world's (level, shop, lobby, enemy, hurt N D, ...)");
+                    break;
+            }
+            return true;
         }
     }
 }

@@ -1,1 +1,0 @@
-// Stand-in for the MenuLib assembly: members are added as src/ calls them.
