@@ -155,6 +155,15 @@ namespace RepoRPG
             Plugin.Log.LogInfo($"[ascension] win at A{lvl} credited to {Game.Players().Count} player(s).");
         }
 
+        /// <summary>Debug page: the host credits everyone with a win at the run's ascension, which opens the next one.</summary>
+        public static string DebugWinNext()
+        {
+            if (!Game.IsMaster()) return "Only the host can credit an ascension win";
+            int lvl = Level;
+            HostCreditWin();
+            return lvl < Max ? $"Ascension {lvl} win credited to everyone; Ascension {lvl + 1} is open" : $"Ascension {lvl} win credited to everyone";
+        }
+
         /// <summary>Client: the run's ascension won; credit the account (Research + records).</summary>
         public static void OnWin(int lvl, string cls)
         {

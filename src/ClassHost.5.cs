@@ -82,8 +82,8 @@ namespace RepoRPG
                 float bestSq = reach * reach;
                 foreach (var e in Game.Valuables())
                 {
-                    Vector3 d = e.Item1.transform.position - from.transform.position;
-                    float dsq = d.sqrMagnitude;
+                    Vector3 dv = e.Item1.transform.position - from.transform.position;
+                    float dsq = dv.sqrMagnitude;
                     if (dsq <= bestSq) { bestSq = dsq; val = e.Item1; }
                 }
             }

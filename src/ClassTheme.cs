@@ -231,7 +231,7 @@ static class ClassTheme
     /// lighter/darker than the background points) until it does. Only if no step reaches it is a fixed
     /// near-white or near-black returned.
     /// </summary>
-    public static Color Readable(Color fg, Color bg, float min)
+    public static Color Readable(Color fg, Color bg, float min = 4.5f)
     {
         if (Ratio(fg, bg) >= min) return fg;
         var src = new Color(fg.r, fg.g, fg.b, 1f);

@@ -39,7 +39,7 @@ namespace RepoRPG
                 progress = false;
                 foreach (BranchDef br in c.branches)
                     foreach (NodeDef n in br.nodes)
-                        if (want.TryGetValue(n.id, out int left) && ClassDatabase.CanRankUp(c, br, n, sim) == ClassDatabase.RankBlock.Ok)
+                        if (want.TryGetValue(n.id, out int left) && ClassDatabase.CanRankUp(c, br, n, sim) == ClassDatabase.RankBlock.None)
                         {
                             sim.SetRank(n.id, sim.RankOf(n.id) + 1);
                             applied[n.id] = (applied.TryGetValue(n.id, out int a) ? a : 0) + 1;

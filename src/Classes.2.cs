@@ -191,7 +191,7 @@ namespace RepoRPG
             return GearX.RollItem(rng, MaxRarity, rpg.slots[slots[rng.Next(slots.Count)]], true, true, owned);
         }
 
-        public static GearItem RollExact(System.Random rng, int rarity, string forcedSlot, bool allowUnique = true)
+        public static GearItem RollExact(System.Random rng, int rarity, string forcedSlot = null, bool allowUnique = true)
         {
             var rpg = Plugin.Rpg;
             rarity = Mathf.Clamp(rarity, 0, MaxRarity);

@@ -421,6 +421,27 @@ namespace RepoRPG
 
         public static void HostSendTo(int actor) { if (Game.IsMaster() && Team != null) Net.SendMarket(Cur, actor); }
 
+        /// <summary>Debug page: the host starts the event after the current one in Events, from this level on.</summary>
+        public static string DebugNextEvent()
+        {
+            TeamRunSave t = Team;
+            if (t == null || !Game.IsMaster()) return "Only the host can start a market event";
+            Ensure(t);
+            int at = 0;
+            for (int i = 0; i < Events.Length; i++) if (Events[i].Id == t.marketEvent) at = i + 1;
+            EventDef d = Events[at % Events.Length];
+            var rng = new Random();
+            t.marketEvent = d.Id; t.marketEventFrom = RunInfo.LevelIndex; t.marketEventUntil = t.marketEventFrom + d.Levels;
+            t.marketEventCat = d.NeedsCat ? rng.Next(N) : -1;
+            t.marketEventSec = d.NeedsSection ? rng.Next(Sections.Length) : -1;
+            t.marketEventItem = d.NeedsItem ? PickValuable(rng) : "";
+            if (d.Id == "frenzy" && t.marketEventItem == "") { t.marketEvent = "boom"; t.marketEventCat = rng.Next(N); }
+            if (d.Id == "stimulus") for (int i = 0; i < N; i++) t.market[i] = 1f;
+            RpgRuntime.Instance?.MarkRunDirty();
+            HostBroadcast();
+            return "Market event started: " + (EventOf(t.marketEvent)?.Name ?? t.marketEvent);
+        }
+
         /// <summary>Takes a received state as current, ignoring one with the wrong number of categories.</summary>
         public static void Apply(State s)
         {

@@ -1531,7 +1531,7 @@ namespace RepoRPG
         public static void SendRunShape(RunShape.State s, int actor)
         {
             if (!Online || !PhotonNetwork.IsMasterClient) return;
-            var payload = new object[] { KSync, new[] { s.Streak, s.BestStreak, s.Milestones, s.VoteFor, s.Votes, s.Voters, s.SecondWindLevel, s.Seq, s.CrewXp, s.TeamLevel10, (s.SeasonWon ? 1 : 0) | (s.Endless ? 2 : 0) | (s.Complete ? 4 : 0), s.RouteFor, s.RouteChosen, s.RouteVotes, s.Heat, s.HeatFor, s.HeatVotes }, s.Boons, s.VoteOptions, s.Owed, s.Note, s.BoonFrom, s.VoteFrom, s.RouteOptions, s.HeatCards, s.HeatOffer };
+            var payload = new object[] { KSync, new[] { s.Streak, s.BestStreak, s.Milestones, s.VoteFor, s.Votes, s.Voters, s.SecondWindLevel, s.Seq, s.CrewXp, s.TeamLevel10, (s.SeasonWon ? 1 : 0) | (s.Endless ? 2 : 0) | (s.Complete ? 4 : 0), s.RouteFor, s.RouteChosen, s.RouteVotes, s.Heat, s.HeatFor, s.HeatVotes }, s.Boons, s.VoteOptions, s.Owed, s.Note, s.BoonFrom, s.VoteFrom, s.RouteOptions, s.HeatCards, s.HeatOffer, s.BoonBy, s.RouteBy, s.HeatBy };
             if (actor > 0) SendTo(MsgModule, payload, actor);
             else Send(MsgModule, payload, ReceiverGroup.Others);
         }
@@ -1598,7 +1598,7 @@ namespace RepoRPG
             switch (k)
             {
                 case KSync:
-                    if (IsFromHost(sender)) { if (d.Length < 6 || !(d[1] is int[] i)) return; if (i.Length < 8) return; RunShape.Apply(new RunShape.State { Streak = Mathf.Clamp(i[0], 0, 10000), BestStreak = Mathf.Clamp(i[1], 0, 10000), Milestones = Mathf.Clamp(i[2], 0, 1000), VoteFor = Mathf.Clamp(i[3], 0, 100000), Votes = Mathf.Clamp(i[4], 0, 64), Voters = Mathf.Clamp(i[5], 1, 64), SecondWindLevel = i[6], Seq = i[7], Boons = Strs(d[2], 40, 40), VoteOptions = Strs(d[3], 3, 40), Owed = Strs(d[4], 400, 80), Note = Cut(d[5], 300), CrewXp = i.Length > 8 ? Mathf.Clamp(i[8], 0, 1000000) : 0, TeamLevel10 = i.Length > 9 ? Mathf.Clamp(i[9], 0, 10000) : 0, BoonFrom = d.Length > 6 ? Strs(d[6], 40, 60) : Array.Empty<string>(), VoteFrom = d.Length > 7 ? Cut(d[7], 60) : "", SeasonWon = i.Length > 10 && (i[10] & 1) != 0, Endless = i.Length > 10 && (i[10] & 2) != 0, Complete = i.Length > 10 && (i[10] & 4) != 0, RouteFor = i.Length > 11 ? Mathf.Clamp(i[11], -1, 100000) : -1, RouteChosen = i.Length > 12 ? Mathf.Clamp(i[12], -1, 8) : -1, RouteVotes = i.Length > 13 ? Mathf.Clamp(i[13], 0, 64) : 0, RouteOptions = d.Length > 8 ? Strs(d[8], 4, 60) : Array.Empty<string>(), Heat = i.Length > 14 ? Mathf.Clamp(i[14], 0, 1000) : 0, HeatFor = i.Length > 15 ? Mathf.Clamp(i[15], 0, 100000) : 0, HeatVotes = i.Length > 16 ? Mathf.Clamp(i[16], 0, 64) : 0, HeatCards = d.Length > 9 ? Strs(d[9], 40, 40) : Array.Empty<string>(), HeatOffer = d.Length > 10 ? Strs(d[10], 6, 40) : Array.Empty<string>() }); }
+                    if (IsFromHost(sender)) { if (d.Length < 6 || !(d[1] is int[] i)) return; if (i.Length < 8) return; RunShape.Apply(new RunShape.State { Streak = Mathf.Clamp(i[0], 0, 10000), BestStreak = Mathf.Clamp(i[1], 0, 10000), Milestones = Mathf.Clamp(i[2], 0, 1000), VoteFor = Mathf.Clamp(i[3], 0, 100000), Votes = Mathf.Clamp(i[4], 0, 64), Voters = Mathf.Clamp(i[5], 1, 64), SecondWindLevel = i[6], Seq = i[7], Boons = Strs(d[2], 40, 40), VoteOptions = Strs(d[3], 3, 40), Owed = Strs(d[4], 400, 80), Note = Cut(d[5], 300), CrewXp = i.Length > 8 ? Mathf.Clamp(i[8], 0, 1000000) : 0, TeamLevel10 = i.Length > 9 ? Mathf.Clamp(i[9], 0, 10000) : 0, BoonFrom = d.Length > 6 ? Strs(d[6], 40, 60) : Array.Empty<string>(), VoteFrom = d.Length > 7 ? Cut(d[7], 60) : "", SeasonWon = i.Length > 10 && (i[10] & 1) != 0, Endless = i.Length > 10 && (i[10] & 2) != 0, Complete = i.Length > 10 && (i[10] & 4) != 0, RouteFor = i.Length > 11 ? Mathf.Clamp(i[11], -1, 100000) : -1, RouteChosen = i.Length > 12 ? Mathf.Clamp(i[12], -1, 8) : -1, RouteVotes = i.Length > 13 ? Mathf.Clamp(i[13], 0, 64) : 0, RouteOptions = d.Length > 8 ? Strs(d[8], 4, 60) : Array.Empty<string>(), Heat = i.Length > 14 ? Mathf.Clamp(i[14], 0, 1000) : 0, HeatFor = i.Length > 15 ? Mathf.Clamp(i[15], 0, 100000) : 0, HeatVotes = i.Length > 16 ? Mathf.Clamp(i[16], 0, 64) : 0, HeatCards = d.Length > 9 ? Strs(d[9], 40, 40) : Array.Empty<string>(), HeatOffer = d.Length > 10 ? Strs(d[10], 6, 40) : Array.Empty<string>(), BoonBy = d.Length > 11 && d[11] is int[] bb ? bb : Array.Empty<int>(), RouteBy = d.Length > 12 && d[12] is int[] rb ? rb : Array.Empty<int>(), HeatBy = d.Length > 13 && d[13] is int[] hb ? hb : Array.Empty<int>() }); }
                     return;
                 case KVote:
                     if (master) { if (d.Length < 3 || !(d[1] is int m) || !(d[2] is int opt)) return; RunShape.HostVote(sender, m, opt); } return;
@@ -1637,7 +1637,7 @@ namespace RepoRPG
             if (actor <= 0) ResearchCrew.Apply(s); // the host's own copy
             if (!Online || !PhotonNetwork.IsMasterClient) return;
             var payload = new object[] { KCrew, string.Join(",", s.Drills), s.DrillFor, string.Join(",", s.DrillOffer),
-                s.DrillVotes, s.Sponsor ?? "", string.Join(",", s.SponsorOffer), s.SponsorVotes, s.Voters, s.SponsorLine ?? "" };
+                s.DrillVotes, s.Sponsor ?? "", string.Join(",", s.SponsorOffer), s.SponsorVotes, s.Voters, s.SponsorLine ?? "", s.DrillBy, s.SponsorBy };
             if (actor > 0) SendTo(MsgModule, payload, actor);
             else Send(MsgModule, payload, ReceiverGroup.Others);
         }
@@ -1671,7 +1671,7 @@ namespace RepoRPG
             switch (kind)
             {
                 case KCrew:
-                    if (IsFromHost(sender)) { if (d.Length > 9 && d[2] is int df && d[4] is int dv && d[7] is int sv && d[8] is int vo) ResearchCrew.Apply(new ResearchCrew.State { Drills = Csv(d[1]), DrillFor = df, DrillOffer = Csv(d[3]), DrillVotes = dv, Sponsor = Cut(d[5], 40), SponsorOffer = Csv(d[6]), SponsorVotes = sv, Voters = vo, SponsorLine = Cut(d[9], 200) }); return true; }
+                    if (IsFromHost(sender)) { if (d.Length > 9 && d[2] is int df && d[4] is int dv && d[7] is int sv && d[8] is int vo) ResearchCrew.Apply(new ResearchCrew.State { Drills = Csv(d[1]), DrillFor = df, DrillOffer = Csv(d[3]), DrillVotes = dv, Sponsor = Cut(d[5], 40), SponsorOffer = Csv(d[6]), SponsorVotes = sv, Voters = vo, SponsorLine = Cut(d[9], 200), DrillBy = d.Length > 10 && d[10] is int[] db ? db : Array.Empty<int>(), SponsorBy = d.Length > 11 && d[11] is int[] sb ? sb : Array.Empty<int>() }); return true; }
                     break;
                 case KCrewVote:
                     if (master) { if (d.Length > 3 && d[1] is int which && d[2] is int forId && d[3] is int opt) ResearchCrew.HostVote(sender, which, forId, opt); return true; }

@@ -88,7 +88,7 @@ namespace RepoRPG
                     if (held == null) continue;
 
                     if (Time.time >= _nextGlow) // a glow around the held item while charged
-                        ClassFx.Show(held.transform.position, 0.35f, 0.55f, GlowCol, period: 2f);
+                        ClassFx.Show(held.transform.position, 0.35f, 0.55f, GlowCol, pulse: 2f);
 
                     if (held.GetComponent<ItemGun>() != null) continue;   // game gun: left to the game
                     // A modded weapon on the game's battery keeps its charge while overclocked.

@@ -12,7 +12,7 @@ namespace RepoRPG
 //   pay too. ResearchDataMult scales all awards (0.5 gentler, 2 generous),
 //   and the DataMine path adds 20% on top.
 
-internal static class Research
+internal static partial class Research
 {
     // Research.File is the file on disk, verbatim - the points, the section
     // headings and their order live there, in research.json. ById is the same

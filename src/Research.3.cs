@@ -195,6 +195,23 @@ namespace RepoRPG
             _level = int.MinValue;
         }
 
+        /// <summary>Debug page: the host makes the valuable nearest the point a research sample of this level.</summary>
+        public static string DebugNearest(Vector3 at)
+        {
+            if (!Game.IsMaster() || !Research.On) return "Only the host can pick research samples";
+            ValuableObject best = null;
+            float bestD = float.MaxValue;
+            foreach (var v in UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
+            {
+                if (v == null || Pv(v) == 0 || Ids.Contains(Pv(v))) continue;
+                float d = (v.transform.position - at).sqrMagnitude;
+                if (d < bestD) { bestD = d; best = v; }
+            }
+            if (best == null) return "No valuable left to mark";
+            Net.SendSamples(RunInfo.LevelIndex, new[] { Pv(best) }, -1);
+            return best.name + " is now a research sample";
+        }
+
         // Host only: makes a Scavenger's find a research sample on this level.
         public static void HostAdd(GameObject go)
         {

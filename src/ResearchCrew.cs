@@ -19,6 +19,8 @@ internal static class ResearchCrew
         public string Sponsor = "";
         public string[] SponsorOffer = Array.Empty<string>();
         public int SponsorVotes;
+        // Who voted what: (actor, option) pairs.
+        public int[] DrillBy = Array.Empty<int>(), SponsorBy = Array.Empty<int>();
         public int Voters = 1;
         public string SponsorLine = "";
     }
@@ -392,6 +394,7 @@ internal static class ResearchCrew
             Sponsor = r.sponsor,
             SponsorOffer = r.sponsor == "" ? r.sponsorOffer.ToArray() : Array.Empty<string>(),
             SponsorVotes = SponsorVotes.Count,
+            DrillBy = RunShape.Pairs(DrillVotes), SponsorBy = RunShape.Pairs(SponsorVotes),
             Voters = Mathf.Max(1, Game.Players().Count),
             SponsorLine = SponsorLine(t, r)
         };
@@ -403,7 +406,7 @@ internal static class ResearchCrew
 
         var sig = string.Join(",", s.Drills) + "|" + s.DrillFor + "|" + string.Join(",", s.DrillOffer) + "|" +
                   s.DrillVotes + "|" + s.Sponsor + "|" + string.Join(",", s.SponsorOffer) + "|" + s.SponsorVotes + "|" +
-                  s.Voters + "|" + s.SponsorLine;
+                  s.Voters + "|" + s.SponsorLine + "|" + string.Join(",", s.DrillBy) + "|" + string.Join(",", s.SponsorBy);
         if (sig == _sentSig) return;
         _sentSig = sig;
         Net.SendCrewState(s, -1);

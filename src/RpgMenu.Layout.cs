@@ -571,7 +571,7 @@ namespace RepoRPG
 
         /// <param name="click">Run on a tap of the value when it isn't typed in.</param>
         void Stepper(Rect r, string value, Action dec, Action inc, Action<double> commit = null, string editText = "", Action click = null,
-            bool enabled = true, string secondaryLabel = "", Action secondary = null)
+            bool enabled = true, string secondaryLabel = "", Action secondary = null, bool labelled = false)
         {
             // Disabling nulls every callback, so the arrows and the field draw inert.
             if (!enabled) { inc = dec = null; commit = null; click = null; }

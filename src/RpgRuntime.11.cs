@@ -405,19 +405,19 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 case "CartOverdrive":   // Cartwright: the prop becomes a cart — ride it, fast, then take cover
                     AbilityDiag($"Cart Overdrive: asking the host (radius {radius:0.#}m, {duration:0}s, power x{mult:0.##})"
                         + (Game.IsMaster() ? " - we are the host" : ""));
-                    Net.SendClassAction(ClassHost.Act.CartOverdrive, origin,
+                    Net.SendClassAction(ClassHost.Act.CartDrive, origin,
                         new[] { radius, duration, mult, ClassStat("cartwright.convoy") > 0f ? 1f : 0f });
                     break;
                 case "ZeroGField":  // Physicist: gravity off; optional pull that wants YOUR hands
-                    Net.SendClassAction(ClassHost.Act.ZeroGField, origin,
+                    Net.SendClassAction(ClassHost.Act.ZeroG, origin,
                         new[] { radius * (copied ? scale : 1f), duration, ClassStat("physicist.zerog_vuln"), ClassStat("physicist.pull") > 0f ? 1f : 0f });
                     break;
                 case "DecoyBeacon": // Trickster: mimic the truck — monsters answer the wrong call
-                    Net.SendClassAction(ClassHost.Act.DecoyBeacon, origin,
+                    Net.SendClassAction(ClassHost.Act.Beacon, origin,
                         new[] { radius * (copied ? scale : 1f), duration, ClassStat("trickster.beacon_bang") });
                     break;
                 case "BreachCharge": // Demolitionist: short-fuse charge that blows holes in the map
-                    Net.SendClassAction(ClassHost.Act.BreachCharge, origin,
+                    Net.SendClassAction(ClassHost.Act.Breach, origin,
                         new[] { radius * (copied ? scale : 1f), act.value * mult, duration * (copied ? scale : 1f), ClassStat("demolitionist.fast_fuse") > 0f ? 1f : 2f });
                     break;
                 case "Resupply":    // Quartermaster: top up a held supplier

@@ -548,6 +548,7 @@ namespace RepoRPG
             }
             // A fresh array starts fully transparent, so every rebuild begins from a clear canvas.
             Color32[] px = new Color32[size * size];
+            List<float> xs = new(); List<bool> cross = new();
             // 3px margin so the outline survives the bilinear filtering when the
             // texture is up-scaled.
             float R = size / 2f - 3f, cx = size / 2f, cy = size / 2f;

@@ -168,7 +168,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _ccHoldStart = -1f;
         _ccWaitRelease = true;
         // The client sends only the request with the player's position.
-        Net.SendClassAction(ClassHost.Act.CartRecharge, local.transform.position);
+        Net.SendClassAction(ClassHost.Act.CartRecharge, local.transform.position, System.Array.Empty<float>());
         MenuSound(UiSound.Tick);
     }
 

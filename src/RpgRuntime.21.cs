@@ -587,6 +587,7 @@ namespace RepoRPG
             // they are cleared before the base styles are made again.
             _sizedStyles.Clear();
             ClearFitCache();
+            GUIStyle rp(int size, FontStyle fs, TextAnchor anchor, bool wrap) => MakeStyle(size, fs, anchor, wrap);
             _title = rp(34, FontStyle.Bold, TextAnchor.UpperLeft, false);
             _h2 = rp(21, FontStyle.Bold, TextAnchor.UpperLeft, false);
             _body = rp(17, FontStyle.Normal, TextAnchor.UpperLeft, true);

@@ -719,13 +719,13 @@ namespace RepoRPG
             return 3 * side + 2 * gap;
         }
 
-        private float DrawComplexityBadge(Rect r, ClassDef c, GUIStyle st, bool label = true)
+        private float DrawComplexityBadge(Rect r, ClassDef c, GUIStyle st, bool label = true, bool compact = false)
         {
             // lv is the number of filled squares out of three; it is also used as an index into
             // Complexity.Names.
             int lv = Complexity.Of(c);
             float g = LineH(st);
-            float side = Mathf.Max(6f, Mathf.Round(g * 0.42f)), gap = Mathf.Max(2f, side * 0.4f);
+            float side = Mathf.Max(6f, Mathf.Round(g * (compact ? 0.34f : 0.42f))), gap = Mathf.Max(2f, side * 0.4f);
             // Squares are centred vertically in the smaller of the rect height and one line
             // height.
             float y = r.y + (Mathf.Min(r.height, g) - side) / 2f;

@@ -137,7 +137,7 @@ namespace RepoRPG
             }
             // The second number is the copy's scale, held between 0.3 and 0.99, so a scale of 1.2
             // sends 0.99 and 0.1 sends 0.3. The learned Dispatch always sends 1.
-            SendAimed(ClassHost.Act.Courier, local.transform.position,
+            SendAimed(ClassHost.Act.Dispatch, local.transform.position,
                 new[] { range, copied ? Mathf.Clamp(scale, 0.3f, 0.99f) : 1f }, obj);
             return true;
         }
@@ -198,7 +198,7 @@ namespace RepoRPG
             // The host receives the radius, the duration, the power and a 1/0 flag for a copy. A
             // copied duration is scaled and kept at 1 s or more: 8 s at scale 0.5 sends 4 s, and
             // 1.5 s at scale 0.5 sends 1 s.
-            SendAimed(ClassHost.Act.Instigator, local.transform.position,
+            SendAimed(ClassHost.Act.Provoke, local.transform.position,
                 new[] { radius, Mathf.Max(1f, copied ? duration * scale : duration), power,
                         copied ? 1f : 0f },
                 victim);

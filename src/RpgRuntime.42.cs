@@ -326,6 +326,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     void BuildEffects(ClassDef vc, ClassProgress vp, ClassProgress shown, bool isCurrent, float wLeft, float wRight)
     {
         float w = wLeft;                                      // width the lines are measured at
+        void tn(string t, GUIStyle st) { var lay = new EffectsLayout { w = w }; AddEffectLine(t, st, ref lay); }
         _effectsLines.Clear();
         // int.MaxValue means no split, so an early return leaves every line in the left column.
         _effectsSplit = int.MaxValue;

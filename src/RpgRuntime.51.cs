@@ -29,7 +29,7 @@ namespace RepoRPG
         private float _ccHoldStart;
         private float _ccSentAt;
         private float _ccHold;
-        private PhysGrabCart[] _ccCarts;
+        private PhysGrabCart[] _ccCarts = Array.Empty<PhysGrabCart>();
         private readonly List<ItemBattery> _ccTmp = new();
         private readonly List<CartMark> _ccMarks = new();
         private string _ccKey;
@@ -43,7 +43,7 @@ namespace RepoRPG
         private readonly List<TimedBuff> _buffs = new();
         private readonly List<(Stat Stat, float Value, float Until)> _selfDyn = new();
         private float _lastInspireSent;
-        private PhysGrabCart[] _cartsNear;
+        private PhysGrabCart[] _cartsNear = Array.Empty<PhysGrabCart>();
 
         private readonly string[] _copies = new string[10];
         private readonly string[] _copyFrom = new string[10];
@@ -51,7 +51,7 @@ namespace RepoRPG
         private readonly (int charges, float end)[] _slotState = new (int charges, float end)[2];
         private float _lastCopyLook;
 
-        private string _cartState;
+        private string _cartState = "";
         private bool _cartFollowOn;
 
         private readonly List<(string, Color)> _headLines = new();
@@ -68,7 +68,7 @@ namespace RepoRPG
         private string _hookTextWhy;
         private string _hookTextCling;
         private string _hookText;
-        private string _hookAimWhy;
+        private string _hookAimWhy = "";
 
         private readonly List<Ping> _pings = new();
 
@@ -88,7 +88,7 @@ namespace RepoRPG
         private readonly Dictionary<string, float> _ctClaimRetry = new();
         private readonly HashSet<string> _ctRefused = new();
         private readonly HashSet<int> _ctScanned = new();
-        private string _ctModulePick;
+        private string _ctModulePick = "";
         private readonly Queue<(string, float, int, int)> _ctEvQueue = new();
         private readonly HashSet<string> _ctPaid = new();
 
@@ -112,20 +112,20 @@ namespace RepoRPG
 
         private readonly Dictionary<int, int> _angelUsed = new();       // targetViewID → perkLevel
 
-        private readonly RunStore _store;
+        private readonly RunStore _store = new();
         private float _waitForHostSince;
-        private readonly StatSheet _stats;
+        private readonly StatSheet _stats = new();
         private bool _statsDirty;
-        private readonly TrackedField _maxHealth;
-        private readonly TrackedField _move;
-        private readonly TrackedField _sprint;
-        private readonly TrackedField _crouch;
-        private readonly TrackedField _jumpForce;
-        private readonly TrackedField _jumpExtra;
-        private readonly TrackedField _energyMax;
-        private readonly TrackedField _grabStrength;
-        private readonly TrackedField _grabRange;
-        private readonly TrackedField _throw;
+        private readonly TrackedField _maxHealth = new(typeof(PlayerHealth), "maxHealth", TrackedField.Mode.Additive, HealthReady);
+        private readonly TrackedField _move = new(typeof(PlayerController), "MoveSpeed", TrackedField.Mode.Additive, PcReady, PcOverridden);
+        private readonly TrackedField _sprint = new(typeof(PlayerController), "SprintSpeed", TrackedField.Mode.Additive, PcReady, PcOverridden, pc => Game.Get<float>(pc, "playerOriginalSprintSpeed", 0f));
+        private readonly TrackedField _crouch = new(typeof(PlayerController), "CrouchSpeed", TrackedField.Mode.Additive, PcReady, PcOverridden);
+        private readonly TrackedField _jumpForce = new(typeof(PlayerController), "JumpForce", TrackedField.Mode.Additive, PcReady);
+        private readonly TrackedField _jumpExtra = new(typeof(PlayerController), "ExtraJumps", TrackedField.Mode.Additive, PcReady);
+        private readonly TrackedField _energyMax = new(typeof(PlayerController), "EnergyStart", TrackedField.Mode.Additive, PcReady);
+        private readonly TrackedField _grabStrength = new(typeof(PhysGrabber), "grabStrength");
+        private readonly TrackedField _grabRange = new(typeof(PhysGrabber), "grabRange");
+        private readonly TrackedField _throw = new(typeof(PhysGrabber), "throwStrength");
 
         private int _charges;
         private float _lastDamageTime;
@@ -152,8 +152,8 @@ namespace RepoRPG
         private readonly Dictionary<string, float> _shopFlash = new();
         private string _purchaseTitle;
         private string _purchaseBody;
-        private string _purchaseOk;
-        private string _purchaseOkProbe;
+        private string _purchaseOk = "";
+        private string _purchaseOkProbe = "";
 
         private readonly Dictionary<int, Aura> _auras = new();
         private int _guardActor;
@@ -161,11 +161,11 @@ namespace RepoRPG
 
         private float _stDiagStartE = -1f;
         private int _vuScene;
-        private string _vuWhy;
+        private string _vuWhy = "";
         private readonly Dictionary<string, float> _vuSince = new();
         private readonly Dictionary<string, int> _vuDone = new();
 
-        private string _banner;
+        private string _banner = "";
         private Color _bannerColor;
         private string _bossShown;
         private readonly HashSet<string> _bossRewarded = new();
@@ -173,26 +173,26 @@ namespace RepoRPG
         private readonly List<WorldMark> _worldMarks = new();
         private readonly Dictionary<int, PartDrop> _partDrops = new();
 
-        private string _craftUid;
+        private string _craftUid = "";
         private string _craftTarget;
-        private string _upPickUid;
+        private string _upPickUid = "";
 
         // Settings page state. Not part of any save.
         private readonly Dictionary<ConfigEntryBase, object> _hostPending = new();
         private readonly HashSet<string> _hostOpen = new();
-        private string _presetName;
+        private string _presetName = "";
         private string _presetFrom;
-        private string _loadedPreset;
-        private string _presetNote;
+        private string _loadedPreset = "";
+        private string _presetNote = "";
         private float _settingsWaitSince;
-        private string _hostHead;
+        private string _hostHead = "";
         private float _hostHeadAt;
         private float _hostHeadW;
-        private string _hostQuery;
+        private string _hostQuery = "";
         private int _hsChipsFor;
         private Color _hsAccentFor;
         private string _hsHex;
-        private string _hsCountText;
+        private string _hsCountText = "";
         private string _hsEmptyText = "";
         private readonly HashSet<ConfigEntryBase> _hsVisible = new();
         private readonly Dictionary<string, int> _hsGroupCount = new();
@@ -201,13 +201,13 @@ namespace RepoRPG
         private readonly Dictionary<ConfigEntryBase, SearchDoc> _hsDocs = new();
         private readonly Dictionary<ConfigEntryBase, (string, string, string)> _hsHL = new();
         private readonly Dictionary<string, string> _chipUpper = new();
-        private string _hostStatus;
-        private string _applyLabel;
-        private string _presetsLabel;
+        private string _hostStatus = "";
+        private string _applyLabel = "";
+        private string _presetsLabel = "";
         private string _stName;
         private int _stCount, _stSched, _stPresets;
-        private string _presetEmpty;
-        private string _presetNamerTitle;
+        private string _presetEmpty = "";
+        private string _presetNamerTitle = "";
         private string _presetField;
         private string _presetFieldFor;
         private readonly Dictionary<ConfigEntryBase, string> _hostDesc = new();
@@ -224,7 +224,7 @@ namespace RepoRPG
         private readonly List<PlayerAvatar> _tradeMates = new();
         private readonly Dictionary<string, string> _tradeText = new();
         private int _resELevel = -1;
-        private string _resESpotText;
+        private string _resESpotText = "";
         private readonly Dictionary<int, float> _resETracer = new();
         private string _resEPawnTarget;
         private readonly List<(string place, int fusePid, int n)> _resEFuseGroups = new();
@@ -239,9 +239,9 @@ namespace RepoRPG
         private int _tcState;
         private int _tcLevel;
         private float _tcScale;
-        private int[] _tcParticipants;
-        private int[] _tcYesBy;
-        private int[] _tcNoBy;
+        private int[] _tcParticipants = Array.Empty<int>();
+        private int[] _tcYesBy = Array.Empty<int>();
+        private int[] _tcNoBy = Array.Empty<int>();
         private float _tcHoldStart;
 
         private readonly List<CallOut> _callOuts = new();
@@ -254,7 +254,7 @@ namespace RepoRPG
 
         private int _cardCountedLevel;
         private float _cardKeyDownAt;
-        private string _cardPrompt;
+        private string _cardPrompt = "";
         private string _cardPromptKey;
 
         private float _ringReadyPulse;
@@ -265,7 +265,7 @@ namespace RepoRPG
 
         private float _summaryAt;
         private string _summarySent;
-        private string _ascText;
+        private string _ascText = "";
         private int _ascTextFor;
 
         private int _attrRequestId;
@@ -282,14 +282,14 @@ namespace RepoRPG
         private int _attrSideKey;
 
         private string _sNow;
-        private string _sAfter;
+        private string _sAfter = "";
         private string _sNext;
         private readonly List<(string, string)> _sMiles = new();
         private readonly List<(string, string)> _sPairs = new();
         private readonly List<(string, string)> _sTotals = new();
         private string _sMilesSum;
         private string _sPairsSum;
-        private string _sTotalsText;
+        private string _sTotalsText = "";
 
         private int _radarKey;
         private readonly List<BossMark> _bossMarks = new();
@@ -321,8 +321,8 @@ namespace RepoRPG
         private string _stripFor;
         private readonly DetailInfo _classDetail = new();
         private string _cdTitle;
-        private string _cdBody;
-        private string _cdFoot;
+        private string _cdBody = "";
+        private string _cdFoot = "";
         private string _cdClass;
         private bool _classTalents;
         private readonly Dictionary<ClassDef, string> _treeThemes = new();
@@ -330,18 +330,18 @@ namespace RepoRPG
         private readonly Dictionary<string, string> _fitText = new();
         private readonly HudBlock _contractsBlock = new();
         private readonly HudBlock _rightBlock = new();
-        private string _contractSig;
+        private string _contractSig = "";
         private string _contractLevelKey;
         private float _contractLastHave;
         private readonly StringBuilder _sigSb = new();
         private readonly List<(string, Color)> _teamLines = new();
         private float _rightTop;
-        private readonly Vector3[] _rtCorners;
+        private readonly Vector3[] _rtCorners = new Vector3[4];
         private string _cDiagLast;
         private int _cDiagFrame;
         private string _overlapLast;
         private readonly List<string> _overlapParts = new();
-        private readonly Vector3[] _hudCorners;
+        private readonly Vector3[] _hudCorners = new Vector3[4];
         private readonly HashSet<string> _padCapture = new();
         private float _controlsContentH;
         private readonly List<float> _flowW = new();
@@ -349,11 +349,11 @@ namespace RepoRPG
         private readonly List<Rect> _cursorCover = new();
         private Rect _gameCursorUv;
         private Color _gameCursorCol;
-        private string _downText;
+        private string _downText = "";
         private readonly Dictionary<string, float> _dbgCustom = new();
 
         private int _diffHover;
-        private string _diffStatus;
+        private string _diffStatus = "";
         private string _diffStatusFor;
         private int _diffStatusPending;
         private int _diffStatusCount;
@@ -361,32 +361,32 @@ namespace RepoRPG
         private readonly List<ElemMark> _elemMarks = new();
         private int _elemMarksFor;
         private readonly Dictionary<int, bool> _weaponLike = new();
-        private string _elemHeldText;
+        private string _elemHeldText = "";
         private Color _elemHeldColor;
         private int _dbgElem;
 
-        private string _gearFilter;
+        private string _gearFilter = "";
         private int _gearRarityF;
-        private string _gearQuery;
-        private string _gearCompare;
-        private string _gearCompareNext;
-        private string _gearSel;
+        private string _gearQuery = "";
+        private string _gearCompare = "";
+        private string _gearCompareNext = "";
+        private string _gearSel = "";
         private int _gearSig;
         private readonly List<GearItem> _gearItems = new();
         private readonly Dictionary<string, string> _gearRowText = new();
         private readonly Dictionary<string, string[]> _rowLabels = new();
         private readonly Dictionary<string, string> _inspectText = new();
-        private readonly float[] _gearTotals;
-        private readonly float[] _gearAfter;
-        private string _gearSideText;
+        private readonly float[] _gearTotals = new float[StatInfo.Count];
+        private readonly float[] _gearAfter = new float[StatInfo.Count];
+        private string _gearSideText = "";
         private int _modPick;
         private float _gearRevealAt;
         private readonly DetailInfo _gearDetail = new();
         private int _gearDetailSig;
         private readonly List<string> _distinctMods = new();
 
-        private string _guideTopic;
-        private string _guideQuery;
+        private string _guideTopic = "";
+        private string _guideQuery = "";
         private readonly List<GItem> _gItems = new();
         private string _gKey;
         private string _gVisibleKey;
@@ -405,8 +405,8 @@ namespace RepoRPG
         private readonly List<Rect> _hcChipRects = new();
         private readonly List<Rect> _hcLineRects = new();
         private float _hcLayoutMul;
-        private readonly float[] _hcRowSince;
-        private readonly bool[] _hcRowOn;
+        private readonly float[] _hcRowSince = new float[5];
+        private readonly bool[] _hcRowOn = new bool[5];
         private int _hcLastLevel;
         private string _hcLastClass;
         private float _hcLeftX;
@@ -414,7 +414,7 @@ namespace RepoRPG
         private readonly List<(string, Color)> _runChips = new();
         private string _runChipsFor;
         private readonly HashSet<char> _hudExtra = new();
-        private string _hudExtraText;
+        private string _hudExtraText = "";
         private readonly HashSet<(int, FontStyle)> _hudSizes = new();
         private bool _prewarmDirty;
         private float _noPlayerSince;
@@ -432,8 +432,8 @@ namespace RepoRPG
         private string _marketText = "";
 
         private string _hintKey;
-        private string _hintLabel;
-        private string _hintGlyph;
+        private string _hintLabel = "";
+        private string _hintGlyph = "";
         private bool _hintPageOk;
         private string _bannerShown;
 
@@ -444,7 +444,7 @@ namespace RepoRPG
         private float _nlLastTop;
         private int _nbBuilt;
         private int _nbSecond;
-        private string _nbTitle;
+        private string _nbTitle = "";
         private readonly List<string> _nbLines = new();
         private Color _nbColor;
         private readonly List<ActionNotice> _nbNow = new();
@@ -453,15 +453,15 @@ namespace RepoRPG
         private int _nlCtx;
         private string _nlSelBuilt;
         private readonly List<(string, Color, bool)> _nlRows = new();
-        private string _nlHead;
-        private string _nlFoot;
+        private string _nlHead = "";
+        private string _nlFoot = "";
         private readonly HashSet<string> _nDismissed = new();
         private readonly HashSet<string> _nRecalled = new();
         private readonly List<string> _nlRowIds = new();
         private readonly List<(Rect, string)> _nlXRects = new();
         private float _nDismissDownAt;
-        private string _nSelId;
-        private string _noticeFocus;
+        private string _nSelId = "";
+        private string _noticeFocus = "";
         private readonly Dictionary<string, (string sig, string text)> _waitCache = new();
 
         private readonly List<FocusItem> _focusItems = new();
@@ -473,7 +473,7 @@ namespace RepoRPG
         private float _navHeldSince;
         private float _menuHoldStart;
         private readonly Dictionary<int, int> _tabFocus = new();
-        private readonly int[] _tabKeys;
+        private readonly int[] _tabKeys = new int[TabsDebug.Length];
         private readonly HashSet<KeyCode> _kbPressed = new();
         private string _secondaryLabel;
         private readonly List<(string[], string)> _prompts = new();
@@ -489,21 +489,21 @@ namespace RepoRPG
         private int _perkView;
         private int _perkRarityF;
         private int _perkTagF;
-        private string _perkQuery;
-        private string _banishArmed;
+        private string _perkQuery = "";
+        private string _banishArmed = "";
         private readonly List<PerkDef> _ownedList = new();
         private readonly List<PerkDef> _allList = new();
         private (int, int, int, int, int) _ownedKey;
         private (int, int, int, int, int, int, string) _allKey;
         private readonly Dictionary<string, string> _perkSummary = new();
 
-        private readonly Popup[] _popups;
+        private readonly Popup[] _popups = CreatePool();
         private readonly List<Popup> _drawOrder = new();
         private float _blockedTopPx;
         private readonly List<CanvasRenderer> _crs = new();
-        private readonly Vector3[] _corners;
+        private readonly Vector3[] _corners = new Vector3[4];
 
-        private string _classQuery;
+        private string _classQuery = "";
         private int _searchEndFrame;
         private string _visibleKey;
         private readonly Dictionary<string, string> _classSummary = new();
@@ -518,7 +518,7 @@ namespace RepoRPG
         private string _seenRunKey;
         private int _seenBoardLevel;
 
-        private string _resSel;
+        private string _resSel = "";
         private readonly Dictionary<string, float> _haggled = new();
         private int _haggleLevel;
         private float _ascReviveAt;
@@ -531,11 +531,11 @@ namespace RepoRPG
         private readonly Dictionary<string, Color> _readableClass = new();
         private readonly List<RosterLine> _rosterLines = new();
         private readonly List<string> _rosterSyn = new();
-        private string _rosterHeader;
+        private string _rosterHeader = "";
         private int _rosterFor;
         private float _rosterX;
         private readonly List<Rect> _vanillaRects = new();
-        private readonly Vector3[] _rosterCorners;
+        private readonly Vector3[] _rosterCorners = new Vector3[4];
         private readonly Dictionary<int, Plate> _plates = new();
         private readonly List<TeamLine> _teamPanelLines = new();
         private int _teamFor;
@@ -562,43 +562,43 @@ namespace RepoRPG
         private int _rsNoteSeq;
         private readonly HashSet<int> _rsAsked = new();
         private readonly Dictionary<string, string> _boonLines = new();
-        private string _boonsText, _crewText;
+        private string _boonsText = "", _crewText = "";
         private int _crewTextFor;
-        private string _rsHud, _rsBanner;
+        private string _rsHud = "", _rsBanner = "";
         private int _rsHudFor, _rsBannerFor;
         private string _boonsHud;
         private int _boonsHudFor;
 
         // # Run summary
         private readonly List<string> _recapRecords = new();
-        private string _recapText;
-        private string _historyText;
-        private string _recordsText;
+        private string _recapText = "";
+        private string _historyText = "";
+        private string _recordsText = "";
         private int _historyFor;
         private string _runDetailsFor;
         private string _runDetails;
-        private string _runSnap;
+        private string _runSnap = "";
         private int _runSnapLevel;
         private float _runCardStart;
-        private string _runCardText;
+        private string _runCardText = "";
 
         private readonly List<PoolItem> _scanPool = new();
-        private PhysGrabCart[] _carts;
+        private PhysGrabCart[] _carts = Array.Empty<PhysGrabCart>();
         private HashSet<int> _inCarts = new();
         private HashSet<int> _inCartsNext = new();
         private readonly List<int> _shareIds = new();
         private readonly List<Tracked> _tracked = new();
         private readonly List<Rect> _keepClear = new();
 
-        private string _sbShown;
+        private string _sbShown = "";
         private string _sbFor;
         private string _sbPh;
         private readonly List<string> _ctlCats = new();
         private readonly List<string> _ctlCatsShown = new();
         private string _ctlCurName;
-        private string _setPickLabel;
+        private string _setPickLabel = "";
         private string _setPickCat;
-        private string _setPickExtra;
+        private string _setPickExtra = "";
         private string _setPickRaw;
         private string _setPickBound;
         private readonly DetailInfo _setDetail = new();
@@ -612,7 +612,7 @@ namespace RepoRPG
         private int _shopHoverShown;
         private readonly DetailInfo _shopDetail = new();
         private int _shopDetailSig;
-        private string _shopVote;
+        private string _shopVote = "";
         private int _routeSeenFor;
         private readonly List<VoteRow> _voteRows = new();
         private string _effectsSig;
@@ -623,7 +623,7 @@ namespace RepoRPG
         private float _matesAt;
         private readonly List<string> _triageDiag = new();
         private int _moreN;
-        private string _moreText;
+        private string _moreText = "";
 
         private int _hoverId;
         private int _hoverIdThisFrame;
@@ -644,16 +644,16 @@ namespace RepoRPG
         private readonly List<string> _lcIssues = new();
         private readonly HashSet<string> _lcSeen = new();
         private readonly Dictionary<string, int> _lcByKind = new();
-        private string _lcRegion;
+        private string _lcRegion = "";
         private readonly List<Rect> _lcScrolls = new();
         private readonly Dictionary<string, Rect> _lcRegions = new();
 
-        private readonly int[] _navLastSub;
+        private readonly int[] _navLastSub = new int[NavGroups.Length];
         private readonly List<int> _navSubs = new();
         private int _ctxSig;
-        private string _ctxClass;
-        private string _ctxLevel;
-        private string _ctxXp;
+        private string _ctxClass = "";
+        private string _ctxLevel = "";
+        private string _ctxXp = "";
         private Color _ctxClassCol;
         private readonly List<(string, string)> _ctxItems = new();
         private string _detailScrollKey;
@@ -663,10 +663,10 @@ namespace RepoRPG
         private string _tabDetailId;
         private readonly List<UiAction> _barActs = new();
         private readonly List<UiAction> _barPool = new();
-        private string _barNote;
-        private string _numEditText;
-        private string _numEditShown;
-        private string _voteSel;
+        private string _barNote = "";
+        private string _numEditText = "";
+        private string _numEditShown = "";
+        private string _voteSel = "";
         private float _voteContentH;
     }
 }

@@ -909,7 +909,7 @@ namespace RepoRPG
             // position sent is the player's current spot.
             PlayerAvatar lp = Game.LocalPlayer();
             if (lp == null || CurrentId != "cartwright") return;
-            Net.SendClassAction(ClassHost.Act.Cart, lp.transform.position,
+            Net.SendClassAction(ClassHost.Act.CartFollow, lp.transform.position,
                 new[] { _cartFollowOn ? 1f : 0f }, 0, false);
         }
 

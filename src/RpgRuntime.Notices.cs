@@ -10,6 +10,7 @@
  * closes the menu, and TickTransition ends the transition once the new scene settles or 45 seconds
  * pass.
  */
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace RepoRPG

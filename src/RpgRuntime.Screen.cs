@@ -334,10 +334,10 @@ internal sealed partial class RpgRuntime {
         Fill(new Rect(r.xMax - t, r.y, t, r.height), c);
     }
 
-    void Box(Rect r, bool selected = false, bool hovered = false, bool dim = false) {
+    void Box(Rect r, bool selected = false, bool hovered = false, bool muted = false) {
         ClassTheme.Palette p = ClassTheme.Cur;
         // fill priority is dim, then selected, then hovered, then plain.
-        Fill(r, dim ? p.PanelDim : selected ? p.PanelSel : hovered ? p.PanelHi : p.Panel);
+        Fill(r, muted ? p.PanelDim : selected ? p.PanelSel : hovered ? p.PanelHi : p.Panel);
         bool lit = selected || hovered;
         Border(r, lit ? Accent : p.Line, lit ? 2f : 1f);
         // a selected box also gets a 5-unit accent stripe down its left edge.

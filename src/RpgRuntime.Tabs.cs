@@ -164,7 +164,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Steps to the next title, wrapping around at the end. When `cur` is not in the list,
         // IndexOf gives -1 and the step lands on index 0. An empty choice is stored as null, and
         // every change is saved at once.
-        Action doTitle = () => { int i = titles.IndexOf(cur); cur = titles[(i + 1 + titles.Count) % titles.Count]; Account.Data.title = cur == "" ? null : cur; Account.Save(); };
+        Action doTitle = () => { int i = titles.IndexOf(cur); cur = titles[(i + 1 + titles.Count) % titles.Count]; Account.Data.title = cur == "" ? null : cur; Account.SaveNow(); };
         Rect titleRect = new(area.x, y, fw, BtnH);
         if (Btn(titleRect, "Title: " + (cur == "" ? "none" : cur), titles.Count > 0))
         {
@@ -175,6 +175,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // direction as a click.
         AdjustHandlers(titleRect, doTitle, doTitle, null);
         y += BtnH + Gap;
+        void AccountToggle(string unlock, string label, bool on, Action flip) { bool has = Account.Has(unlock); Action act = () => { flip(); Account.SaveNow(); }; Rect r = new(area.x, y, fw, BtnH); if (Btn(r, label + (!has ? ": locked" : on ? ": on" : ": off"), has)) act(); if (has) AdjustHandlers(r, act, act, null); y += BtnH + Gap; }
         AccountToggle("alt_colours", "Alternate class colours", Account.Data.altColours, () => Account.Data.altColours = !Account.Data.altColours);
         AccountToggle("gold_frame", "Gold HUD frame", Account.Data.goldFrame, () => Account.Data.goldFrame = !Account.Data.goldFrame);
         AccountToggle("flare_callout", "Flare call-out", Account.Data.flareCallout, () => Account.Data.flareCallout = !Account.Data.flareCallout);

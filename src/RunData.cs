@@ -184,6 +184,7 @@ namespace RepoRPG
         }
 
         public static int VoteCount { get { return Votes.Count; } }
+        public static int[] VoteBy => RunShape.Pairs(Votes);
 
         public static bool Voted(int actor) { return Votes.ContainsKey(actor); }
 

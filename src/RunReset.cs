@@ -21,7 +21,7 @@ internal static class RunReset
 					Plugin.Log.LogInfo((object)("[run] NEW RUN in save '" + saveId + "' (" + why + "): run id '" + runId + "'. Every player's run progress and Scrap reset; account progress kept."));
 					RunInfo.SetRunId(runId);
 					PatchGuard.Run("new run (run info)", Net.BroadcastRunInfo);
-					PlayerAvatar[] players = Game.Players();
+					var players = Game.Players();
 					foreach (PlayerAvatar player in players)
 					{
 						if (!((UnityEngine.Object)player == (UnityEngine.Object)null))

@@ -160,6 +160,8 @@ namespace RepoRPG
             public int RouteFor = -1;
             public int RouteChosen = -1;
             public int RouteVotes;
+            // Who voted what: (actor, option) pairs for the boon, route and heat votes.
+            public int[] BoonBy = Array.Empty<int>(), RouteBy = Array.Empty<int>(), HeatBy = Array.Empty<int>();
             public string[] RouteOptions = Array.Empty<string>();
             public int Heat;
             public int HeatFor;
@@ -208,6 +210,7 @@ namespace RepoRPG
                 RouteOptions = t.routeOptions.ToArray(),
                 Heat = t.heat, HeatFor = t.heatFor, HeatVotes = Heat.VoteCount,
                 HeatCards = t.heatCards.ToArray(), HeatOffer = t.heatOffer.ToArray(),
+                BoonBy = Pairs(Votes), RouteBy = Routes.VoteBy, HeatBy = Heat.VoteBy,
             };
             Apply(s);
             Net.SendRunShape(s, -1);
@@ -238,7 +241,17 @@ namespace RepoRPG
                 RouteOptions = s.RouteOptions,
                 Heat = s.Heat, HeatFor = s.HeatFor, HeatVotes = s.HeatVotes,
                 HeatCards = s.HeatCards, HeatOffer = s.HeatOffer,
+                BoonBy = s.BoonBy, RouteBy = s.RouteBy, HeatBy = s.HeatBy,
             }, actor);
+        }
+
+        /// <summary>A vote table as flat (actor, option) pairs, for the vote cards' who-voted-what.</summary>
+        internal static int[] Pairs(Dictionary<int, int> votes)
+        {
+            var a = new int[votes.Count * 2];
+            int i = 0;
+            foreach (var kv in votes) { a[i++] = kv.Key; a[i++] = kv.Value; }
+            return a;
         }
 
         public static float HostTeamLevel()

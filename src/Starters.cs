@@ -71,6 +71,13 @@ namespace RepoRPG
                 + "<color=#9a9ca0>" + head + " only. Salvages for 0 Scrap; can't be rerolled, upgraded or crafted. A class switch swaps it for the new class's.</color>\n";
         }
 
+        /// <summary>Debug page: the local player's tool counts as not given yet, so the host's tick hands it over again.</summary>
+        public static void DebugResetTools()
+        {
+            var me = Game.LocalPlayer();
+            if (me != null) ToolsGiven.Remove(RunInfo.Key + "#" + Game.SteamId(me));
+        }
+
         // Host, ~once per second in a level: give each player whose class is the one alive the tool, once.
         public static void HostTick(float sinceLevelStart)
         {

@@ -52,7 +52,7 @@ namespace RepoRPG
         public readonly List<(string, string, string, bool)> Next = new List<(string, string, string, bool)>();
         public string NextHead = "CHANGES NEXT", NextNote = "";
         public string Needs = "", NeedsHead = "NEEDS";
-        public Action<Rect> Custom;
+        public Func<Rect, float> Custom;
         public float CustomH;
         public string EmptyTitle = "", EmptyText = "";
         public readonly List<UiAction> Actions = new List<UiAction>();

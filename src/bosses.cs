@@ -171,6 +171,23 @@ internal static class Bosses
     // ---------------------------------------------------------------------------
     // Kill rewards
     // ---------------------------------------------------------------------------
+    /// <summary>Debug page: the host makes the nearest living monster that is no elite a boss, with the usual modifiers.</summary>
+    public static string DebugPromoteNearest(Vector3 at)
+    {
+        if (!Game.IsMaster()) return "Only the host can promote a boss";
+        EnemyHealth best = null;
+        float bestD = float.MaxValue;
+        foreach (var eh in Game.LivingEnemies())
+        {
+            if (eh == null || Elites.TryGet(eh, out _) || BossGraveyard.IsRetired(eh)) continue;
+            float d = (eh.transform.position - at).sqrMagnitude;
+            if (d < bestD) { bestD = d; best = eh; }
+        }
+        if (best == null) return "No monster to promote";
+        Promote(new System.Random(), best);
+        return NameFor(Elites.ViewId(best)) + " is now a boss";
+    }
+
     public static bool IsBoss(EnemyHealth eh)
         => eh != null && Elites.TryGet(eh, out var info) && info.Tier >= 3;
 

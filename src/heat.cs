@@ -90,6 +90,7 @@ namespace RepoRPG
 
         // ---------------- host engine ----------------
         public static int VoteCount => Votes.Count;
+        public static int[] VoteBy => RunShape.Pairs(Votes);
         public static bool Voted(int actor) => Votes.ContainsKey(actor);
 
         /// <summary>Offer Skip plus N forward-only cards (never one already taken).</summary>

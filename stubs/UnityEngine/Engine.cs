@@ -21,8 +21,6 @@ namespace UnityEngine.StandIn
         static readonly Queue<Event> queued = new Queue<Event>();
         internal static List<GUI.Drawn> lastDrawn = new List<GUI.Drawn>();
 
-        internal sealed class Invocation { public string method; public float at, repeat; }
-
         // ---- messages by name, cached per type ----
         static readonly Dictionary<Type, Dictionary<string, MethodInfo>> methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
         internal static MethodInfo Method(Type type, string name)
@@ -31,21 +29,20 @@ namespace UnityEngine.StandIn
             if (d.TryGetValue(name, out var m)) return m;
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Object); t = t.BaseType)
             {
-                var ms = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x => x.Name == name && !x.IsGenericMethodDefinition && x.GetParameters().Length <= 1).OrderBy(x => x.GetParameters().Length).ToArray();
-                if (ms.Length > 0) { m = ms[0]; break; }
+                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) break;
             }
             return d[name] = m;
         }
-        internal static object Call(Object target, string name, object arg = null)
+        internal static object Call(Object target, string name)
         {
             var m = Method(target.GetType(), name);
             if (m == null) return null;
-            try { return m.Invoke(target, m.GetParameters().Length == 1 ? new[] { arg } : null); }
-            catch (TargetInvocationException e) { if (!(e.InnerException is ExitGUIException)) Debug.LogException(e.InnerException ?? e, target); }
+            try { return m.Invoke(target, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, target); }
             catch (Exception e) { Debug.LogException(e, target); }
             return null;
         }
-        internal static void Send(MonoBehaviour mb, string name, object arg) { if (Method(mb.GetType(), name) != null) Call(mb, name, arg); }
 
         // ---- activation ----
         internal static void Wake(Component c)
@@ -99,13 +96,10 @@ namespace UnityEngine.StandIn
         internal static void QueueDestroy(Object o, float at) { if (!o.destroyQueued) { o.destroyQueued = true; doomed.Add(new KeyValuePair<Object, float>(o, at)); } }
 
         // ---- the frame ----
-        static int Order(MonoBehaviour mb) => (mb.GetType().GetCustomAttributes(typeof(DefaultExecutionOrder), true).FirstOrDefault() as DefaultExecutionOrder)?.order ?? 0;
-        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
         static List<MonoBehaviour> Live(bool needStarted)
         {
             behaviours.RemoveAll(b => b.destroyed);
-            var l = behaviours.Where(b => !b.destroyed && b.m_enabled && b.gameObject != null && b.gameObject.activeInHierarchy && (!needStarted || b.started)).ToList();
-            return l.OrderBy(b => { var t = b.GetType(); if (!orders.TryGetValue(t, out var o)) orders[t] = o = Order(b); return o; }).ToList();
+            return behaviours.Where(b => !b.destroyed && b.m_enabled && b.gameObject != null && b.gameObject.activeInHierarchy && (!needStarted || b.started)).ToList();
         }
         static void Each(string message, bool needStarted = true)
         {
@@ -134,19 +128,6 @@ namespace UnityEngine.StandIn
                 foreach (var c in mb.routines.ToArray()) if (!c.done && c.Ready(phase)) c.Step();
             }
         }
-        static void Invokes()
-        {
-            foreach (var mb in behaviours.ToArray())
-            {
-                if (mb.destroyed || mb.invokes.Count == 0) continue;
-                foreach (var inv in mb.invokes.ToArray())
-                {
-                    if (Time.time < inv.at || !mb.invokes.Contains(inv)) continue;
-                    if (inv.repeat > 0) inv.at += Math.Max(inv.repeat, Step); else mb.invokes.Remove(inv);
-                    if (mb.m_enabled && mb.gameObject.activeInHierarchy || inv.repeat <= 0) Call(mb, inv.method);
-                }
-            }
-        }
 
         public static void Frame()
         {
@@ -159,14 +140,12 @@ namespace UnityEngine.StandIn
             Coroutines(1);
             Starts();
             Each("Update");
-            Invokes();
             Coroutines(0);
             Each("LateUpdate");
             Gui();
             Coroutines(2);
             var due = doomed.Where(d => d.Value <= Time.time).ToList();
             foreach (var d in due) { doomed.Remove(d); if (!d.Key.destroyed) d.Key.DestroyNow(); }
-            Input.EndFrame();
         }
 
         static void Gui()
@@ -214,18 +193,15 @@ namespace UnityEngine.StandIn
             var p = hit.screenRect.center;
             Input.mousePosition = new Vector3(p.x, UnityEngine.Screen.height - p.y, 0);
             pressed.Add(KeyCode.Mouse0);
-            queued.Enqueue(new Event { type = EventType.MouseDown, button = 0, screenMouse = p, clickCount = 1 });
-            queued.Enqueue(new Event { type = EventType.MouseUp, button = 0, screenMouse = p, clickCount = 1 });
+            queued.Enqueue(new Event { type = EventType.MouseDown, button = 0, screenMouse = p });
+            queued.Enqueue(new Event { type = EventType.MouseUp, button = 0, screenMouse = p });
             return true;
         }
-        public static List<string> Screen() => lastDrawn.Where(d => !string.IsNullOrEmpty(d.text)).Select(d => d.text).ToList();
+        public static List<string> Screen() => lastDrawn.Where(d => !string.IsNullOrEmpty(d.text)).Select(d => d.text + " @" + d.screenRect + " " + d.kind).ToList();
 
         public static void Quit()
         {
-            Application.isQuitting = true;
             foreach (var mb in behaviours.ToArray()) if (!mb.destroyed && Method(mb.GetType(), "OnApplicationQuit") != null) Call(mb, "OnApplicationQuit");
-            Application.RaiseQuitting();
-            PlayerPrefs.SaveIfLoaded();
         }
     }
 }

@@ -9,9 +9,6 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum PhysicsMaterialCombine { Average, Minimum = 2, Multiply = 1, Maximum = 3 }
 
     public struct RaycastHit
     {
@@ -22,18 +19,11 @@ namespace UnityEngine
         public Collider collider => m_Collider;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Transform transform => rigidbody != null ? rigidbody.transform : m_Collider != null ? m_Collider.transform : null;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
     }
 
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
-        public PhysicsMaterialCombine bounceCombine { get; set; }
         public PhysicsMaterial() { }
-        public PhysicsMaterial(string name) { this.name = name; }
     }
 
     public class Collider : Component
@@ -41,7 +31,6 @@ namespace UnityEngine
         bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get => sharedMaterial ?? (sharedMaterial = new PhysicsMaterial()); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
@@ -53,9 +42,6 @@ namespace UnityEngine
                 b.Encapsulate(t.TransformPoint(localCenter + Vector3.Scale(localSize * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
             return b;
         }
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.Cast(this, ray.origin, ray.direction, maxDistance, Vector3.zero, out hitInfo);
     }
 
     public class BoxCollider : Collider
@@ -80,66 +66,26 @@ namespace UnityEngine
     }
     public class MeshCollider : Collider
     {
-        public bool convex { get; set; }
         public Mesh sharedMesh { get; set; }
-    }
-    public class CharacterController : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public Vector3 velocity { get; private set; }
-        public bool isGrounded => true;
-        public override Bounds bounds { get { var s = Vector3.one * radius * 2; s.y = Mathf.Max(height, radius * 2); return Box(center, s); } }
-        public void Move(Vector3 motion) { transform.position += motion; velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero; }
-        public void SimpleMove(Vector3 speed) => Move(speed * Time.deltaTime);
     }
 
     public class Rigidbody : Component
     {
         Vector3 v, w;
         public Vector3 linearVelocity { get => v; set => v = value; }
-        public Vector3 velocity { get => v; set => v = value; }
         public Vector3 angularVelocity { get => w; set => w = value; }
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
         public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxAngularVelocity { get; set; } = 7f;
-        public float maxLinearVelocity { get; set; } = 1e16f;
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         bool sleeping;
-        public bool IsSleeping() => sleeping;
-        public void Sleep() { sleeping = true; v = w = Vector3.zero; }
-        public void WakeUp() => sleeping = false;
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z));
         public void AddForce(Vector3 force, ForceMode mode) { if (isKinematic) return; sleeping = false; v += Delta(force, mode); }
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (isKinematic) return; sleeping = false; w += Delta(torque, mode); }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode); }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            var d = worldCenterOfMass - explosionPosition; var dist = d.magnitude;
-            if (explosionRadius > 0 && dist > explosionRadius) return;
-            var dir = (dist > 0 ? d / dist : Vector3.up) + Vector3.up * upwardsModifier;
-            AddForce(dir.normalized * explosionForce * (explosionRadius > 0 ? 1 - dist / explosionRadius : 1), mode);
-        }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => v + Vector3.Cross(w, worldPoint - worldCenterOfMass);
         Vector3 Delta(Vector3 f, ForceMode mode)
         {
             var m = Math.Max(mass, 1e-7f);
@@ -165,15 +111,9 @@ namespace UnityEngine
         public Rigidbody connectedBody { get; set; }
         public Vector3 anchor { get; set; }
         public Vector3 connectedAnchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
         public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
-        public Vector3 currentForce => Vector3.zero;
     }
     public class SpringJoint : Joint
     {
@@ -183,27 +123,14 @@ namespace UnityEngine
         public float maxDistance { get; set; }
         public float tolerance { get; set; } = 0.025f;
     }
-    public class FixedJoint : Joint { }
-    public class HingeJoint : Joint { public bool useSpring { get; set; } public bool useLimits { get; set; } public bool useMotor { get; set; } public float angle => 0f; }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static void SyncTransforms() { }
-        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { if (ignore) ignored.Add((collider1, collider2)); else ignored.Remove((collider1, collider2)); }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains((collider1, collider2)) || ignored.Contains((collider2, collider1));
-        static readonly HashSet<int> ignoredLayers = new HashSet<int>();
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { var k = Math.Min(layer1, layer2) * 32 + Math.Max(layer1, layer2); if (ignore) ignoredLayers.Add(k); else ignoredLayers.Remove(k); }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignoredLayers.Contains(Math.Min(layer1, layer2) * 32 + Math.Max(layer1, layer2));
 
-        public static void Simulate(float step) { foreach (var o in Object.live.ToArray()) if (o is Rigidbody rb && !rb.destroyed) rb.Step(step); }
+        internal static void Simulate(float step) { foreach (var o in Object.live.ToArray()) if (o is Rigidbody rb && !rb.destroyed) rb.Step(step); }
 
         static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q)
         {
@@ -231,22 +158,14 @@ namespace UnityEngine
         static int Fill<T>(T[] from, T[] into) { int n = Math.Min(from.Length, into?.Length ?? 0); Array.Copy(from, into ?? new T[0], n); return n; }
         static bool First(RaycastHit[] hits, out RaycastHit hit) { hit = hits.Length > 0 ? hits[0] : default; return hits.Length > 0; }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(All(origin, direction, maxDistance, Vector3.zero, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => All(origin, direction, maxDistance, Vector3.zero, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(All(origin, direction, maxDistance, Vector3.one * radius, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => All(origin, direction, maxDistance, Vector3.one * radius, layerMask, queryTriggerInteraction);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(BoxCastAll(center, halfExtents, direction, orientation, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => All(center, direction, maxDistance, Grown(halfExtents, orientation), layerMask, queryTriggerInteraction);
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(BoxCastAll(center, halfExtents, direction, orientation, maxDistance, layerMask, queryTriggerInteraction), results);
         static Vector3 Grown(Vector3 half, Quaternion q)
@@ -264,24 +183,14 @@ namespace UnityEngine
         }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Colliders(layerMask, queryTriggerInteraction).Where(c => SegDist(c.bounds, point0, point1) <= radius).ToArray();
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var b = new Bounds(center, Grown(halfExtents, orientation.w == 0 && orientation.x == 0 && orientation.y == 0 && orientation.z == 0 ? Quaternion.identity : orientation) * 2);
-            return Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(b)).ToArray();
-        }
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Length > 0;
     }
 }
 
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
 
     public struct NavMeshHit
     {
@@ -297,7 +206,6 @@ namespace UnityEngine.AI
         internal Vector3[] m_corners = new Vector3[0];
         public Vector3[] corners => (Vector3[])m_corners.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public int GetCornersNonAlloc(Vector3[] results) { int n = Math.Min(results.Length, m_corners.Length); Array.Copy(m_corners, results, n); return n; }
         public void ClearCorners() { m_corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
     }
 
@@ -318,46 +226,16 @@ namespace UnityEngine.AI
         {
             hit = new NavMeshHit { position = targetPosition, distance = (targetPosition - sourcePosition).magnitude, normal = Vector3.up }; return false;
         }
-        public static int GetAreaFromName(string areaName) => areaName == "Walkable" ? 0 : areaName == "Not Walkable" ? 1 : areaName == "Jump" ? 2 : -1;
     }
 
     public class NavMeshAgent : Behaviour
     {
-        public Vector3 destination { get => dest; set => SetDestination(value); }
-        Vector3 dest;
         public float speed { get; set; } = 3.5f;
-        public float angularSpeed { get; set; } = 120f;
         public float acceleration { get; set; } = 8f;
-        public float stoppingDistance { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
-        public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public bool isStopped { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
-        public int agentTypeID { get; set; }
-        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; }
-        public Vector3 velocity { get; set; }
-        public Vector3 desiredVelocity => hasPath && !isStopped ? (dest - transform.position).normalized * speed : Vector3.zero;
-        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
         public bool hasPath { get; private set; }
-        public bool pathPending => false;
-        public bool isOnNavMesh => true;
-        public bool isOnOffMeshLink => false;
         public NavMeshPath path { get; set; } = new NavMeshPath();
-        public NavMeshPathStatus pathStatus => path.status;
-        public float remainingDistance => hasPath ? (dest - transform.position).magnitude : 0f;
-        public Vector3 steeringTarget => dest;
-        public bool SetDestination(Vector3 target) { dest = target; hasPath = NavMesh.CalculatePath(transform.position, target, areaMask, path); return hasPath; }
-        public bool SetPath(NavMeshPath p) { path = p; hasPath = p.m_corners.Length > 0; if (hasPath) dest = p.m_corners[p.m_corners.Length - 1]; return hasPath; }
+        public bool SetDestination(Vector3 target) { hasPath = NavMesh.CalculatePath(transform.position, target, areaMask, path); return hasPath; }
         public void ResetPath() { hasPath = false; path.ClearCorners(); }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; ResetPath(); return true; }
-        public void Move(Vector3 offset) => transform.position += offset;
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath p) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, p);
-        public bool SamplePathPosition(int areaMask, float maxDistance, out NavMeshHit hit) => NavMesh.SamplePosition(transform.position, out hit, maxDistance, areaMask);
-        public bool FindClosestEdge(out NavMeshHit hit) => NavMesh.FindClosestEdge(transform.position, out hit, areaMask);
     }
 }
