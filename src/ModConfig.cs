@@ -635,6 +635,7 @@ namespace RepoRPG {
           HudAbilityName = c.Bind("Interface", "HudAbilityName", true, "HUD card: the ability's name in its row.");
           HudExtraKeys = c.Bind("Interface", "HudExtraKeys", true, "HUD card: your class's extra keys (cart follow, hum, hand off, swap copy) and their state.");
           HudClassLines = c.Bind("Interface", "HudClassLines", HudShow.Always, "HUD card: the class status lines - Always, TruckAndShop, LevelsOnly or Never (never in compact mode).");
+          HudContracts = c.Bind("Interface", "HudContracts", HudShow.LevelsOnly, "The contracts panel: where it shows - Always, TruckAndShop, LevelsOnly or Never.");
           HudChipChapter = c.Bind("Interface", "RunChipChapter", true, "Run status line: chapter and next milestone.");
           HudChipStreak = c.Bind("Interface", "RunChipStreak", true, "Run status line: the team streak.");
           HudChipHeat = c.Bind("Interface", "RunChipHeat", true, "Run status line: heat.");

@@ -366,7 +366,7 @@ namespace RepoRPG
         private int _dbgElem;
 
         private string _gearFilter = "";
-        private int _gearRarityF;
+        private int _gearRarityF = -1;
         private string _gearQuery = "";
         private string _gearCompare = "";
         private string _gearCompareNext = "";

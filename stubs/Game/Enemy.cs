@@ -23,13 +23,12 @@ public class EnemyHealth : MonoBehaviour
         if (healthCurrent <= 0) DeathImpulseRPC();
     }
 
-    /// <summary>Death: the enemy is gone until its parent spawns it again.</summary>
+    /// <summary>Death: the body stays until the frame's end (the game plays its death first), then the enemy is
+    /// gone until its parent spawns it again.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DeathImpulseRPC()
-    {
-        dead = true;
-        enemy?.EnemyParent?.Despawn();
-    }
+    public void DeathImpulseRPC() => dead = true;
+
+    void LateUpdate() { if (dead && enemy?.EnemyParent != null && enemy.EnemyParent.Spawned) enemy.EnemyParent.Despawn(); }
 }
 
 public class Enemy : MonoBehaviour

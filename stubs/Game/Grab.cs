@@ -12,7 +12,7 @@ public class PhysGrabber : MonoBehaviour
     public bool grabbed;
     public PhysGrabObject grabbedPhysGrabObject;
     public Transform grabbedObjectTransform;
-    public float grabStrength = 1f, throwStrength = 1f;
+    public float grabStrength = 1f, throwStrength = 1f, grabRange = 4f;
 
     void Awake() { photonView = GetComponent<PhotonView>(); playerAvatar = GetComponent<PlayerAvatar>(); }
     void Start() { if (playerAvatar != null && playerAvatar.isLocal) instance = this; }

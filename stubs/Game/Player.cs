@@ -106,6 +106,8 @@ public class PlayerController : MonoBehaviour
     public float EnergyStart = 40f, EnergyCurrent = 40f, EnergySprintDrain = 1f;
     public float sprintRechargeTime = 1f, sprintRechargeTimer, SprintSpeedUpgrades;
     public float MoveSpeed = 0.5f, playerOriginalSprintSpeed = 5f, overrideSpeedTimer, overrideTimeScaleTimer;
+    public float SprintSpeed = 5f, CrouchSpeed = 1f, JumpForce = 17f;
+    public int ExtraJumps;
     public float InputDisableTimer, kinematicTimer, antiGravityTimer, MoveForceTimer;
     public bool sprinting;
     Vector3 _force;
@@ -128,7 +130,7 @@ public class PlayerController : MonoBehaviour
         if (antiGravityTimer > 0f) antiGravityTimer -= Time.fixedDeltaTime;
         var move = InputDisableTimer > 0f ? Vector2.zero : SemiFunc.InputMovement();
         sprinting = Input.GetKey(KeyCode.LeftShift) && EnergyCurrent > 0f;
-        transform.position += new Vector3(move.x, 0f, move.y) * ((sprinting ? playerOriginalSprintSpeed : playerOriginalSprintSpeed / 2f) * Time.fixedDeltaTime);
+        transform.position += new Vector3(move.x, 0f, move.y) * ((sprinting ? SprintSpeed : SprintSpeed / 2f) * Time.fixedDeltaTime);
         if (playerAvatarScript != null) playerAvatarScript.isSprinting = sprinting;
         if (sprinting) { EnergyCurrent = Mathf.Max(0f, EnergyCurrent - EnergySprintDrain * Time.fixedDeltaTime); sprintRechargeTimer = sprintRechargeTime; }
         else if (sprintRechargeTimer > 0f) sprintRechargeTimer -= Time.fixedDeltaTime;

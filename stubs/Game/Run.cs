@@ -26,7 +26,7 @@ public class RunManager : MonoBehaviour
         SceneManager.sceneLoaded += (s, m) => LevelGenerator.Build(levelCurrent);
     }
 
-    /// <summary>Leaves this level for the next: a level once completed goes to the shop, the shop and menus to the lobby, the lobby to a run level.</summary>
+    /// <summary>Leaves this level for the next (saving the run unless it goes to a menu): a level once completed goes to the shop, the shop and menus to the lobby, the lobby to a run level.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType = ChangeLevelType.Normal)
     {
@@ -44,6 +44,7 @@ public class RunManager : MonoBehaviour
         if (StatsManager.instance != null) StatsManager.instance.runStats["level"] = levelsCompleted;
         levelPrevious = levelCurrent;
         levelCurrent = next;
+        if (next != levelMainMenu && next != levelLobbyMenu) StatsManager.instance?.SaveFileSave(); // a run in play is saved at each level change
         if (GameDirector.instance != null) GameDirector.instance.currentState = GameDirector.gameState.Load;
         SceneManager.LoadScene(next.name);
     }
@@ -109,14 +110,13 @@ public class RoundDirector : MonoBehaviour
         }
     }
 
-    /// <summary>An extraction point finished: its haul is banked (money in thousands) and the point closes.</summary>
+    /// <summary>An extraction point finished: its haul is counted and the point closes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ExtractionCompleted()
     {
         totalHaul += currentHaul;
         var stats = StatsManager.instance.runStats;
         stats["totalHaul"] = (stats.TryGetValue("totalHaul", out int run) ? run : 0) + currentHaul;
-        SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + currentHaul / 1000);
         currentHaul = 0;
         extractionPointsCompleted++;
         extractionPointActive = false;
@@ -165,6 +165,7 @@ public class ExtractionPoint : MonoBehaviour
             DestroyTheFirstPhysObjectsInHaulList();
             DestroyAllPhysObjectsInHaulList();
             rd.ExtractionCompleted();
+            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + haulCurrent / 1000); // the haul is paid out once the point has closed
             currentState = State.Complete;
             Debug.Log("Extraction complete: $" + haulCurrent);
         }

@@ -58,7 +58,8 @@ namespace Host
                 case "key":
                     if (args.Length == 0 || !Enum.TryParse<KeyCode>(args[0], true, out var key)) { Console.WriteLine("[host] key K: K is a KeyCode (K, F, Escape, Alpha1 ...)"); break; }
                     Engine.PressKey(key);
-                    Engine.Frame();
+                    Engine.Frame(); // the frame the key goes down
+                    Engine.Frame(); // the frame it comes up
                     break;
                 case "click":
                     if (!Engine.Click(rest) && !Menus.Click(rest)) Console.WriteLine("[host] nothing drawn holds '" + rest + "'");

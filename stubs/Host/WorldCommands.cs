@@ -80,6 +80,15 @@ public static class WorldCommands
                 me.playerHealth.Hurt(me.playerHealth.health, false);
                 Say(me.playerName + (me.deadSet ? " is dead" : $" has {me.playerHealth.health} health"));
                 return true;
+            case "me":
+            {
+                if (me == null) { Say("no local player"); return true; }
+                var pc = PlayerController.instance; var g = me.physGrabber;
+                Say($"{me.playerName}: health {me.playerHealth.health}/{me.playerHealth.maxHealth}, move {pc.MoveSpeed:0.##}, sprint {pc.SprintSpeed:0.##}, crouch {pc.CrouchSpeed:0.##}, jump {pc.JumpForce:0.##}+{pc.ExtraJumps}, stamina {pc.EnergyStart:0.#}, grab {g.grabStrength:0.##} range {g.grabRange:0.##} throw {g.throwStrength:0.##}");
+                return true;
+            }
+            case "load": StatsManager.instance.LoadGame(Arg0(args)); Say($"loaded save '{Arg0(args)}' at level {run.levelsCompleted}"); return true;
+            case "delete": StatsManager.instance.SaveFileDelete(Arg0(args)); Say($"deleted save '{Arg0(args)}'"); return true;
             case "revive":
                 if (me == null) { Say("no local player"); return true; }
                 me.Revive(false);
@@ -115,5 +124,6 @@ public static class WorldCommands
 
     static T Find<T>(int viewId) where T : Component { var pv = PhotonView.Find(viewId); return pv != null ? pv.GetComponent<T>() : null; }
     static int Arg(string[] args, int i) => args.Length > i && int.TryParse(args[i], out int v) ? v : 0;
+    static string Arg0(string[] args) => args.Length > 0 ? args[0] : "";
     static void Say(string line) => Console.WriteLine(line);
 }

@@ -133,7 +133,7 @@ namespace UnityEngine.StandIn
         {
             Time.Advance(Step);
             Input.BeginFrame(held, pressed);
-            pressed.Clear();
+            var down = pressed.ToList(); pressed.Clear();
             Starts();
             Each("FixedUpdate");
             Physics.Simulate(Time.fixedDeltaTime);
@@ -143,6 +143,8 @@ namespace UnityEngine.StandIn
             Coroutines(0);
             Each("LateUpdate");
             Gui();
+            // a pressed key is released after its frame: its KeyUp event comes with the next frame's GUI events
+            foreach (var k in down) if (!held.Contains(k) && k < KeyCode.Mouse0) queued.Enqueue(KeyEvent(EventType.KeyUp, k));
             Coroutines(2);
             var due = doomed.Where(d => d.Value <= Time.time).ToList();
             foreach (var d in due) { doomed.Remove(d); if (!d.Key.destroyed) d.Key.DestroyNow(); }
@@ -176,9 +178,10 @@ namespace UnityEngine.StandIn
         public static void PressKey(KeyCode key)
         {
             pressed.Add(key);
-            if (key < KeyCode.Mouse0) queued.Enqueue(new Event { type = EventType.KeyDown, screenMouse = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y), keyCode = key, character = Input.CharOf(key, held.Contains(KeyCode.LeftShift) || held.Contains(KeyCode.RightShift)) });
+            if (key < KeyCode.Mouse0) queued.Enqueue(KeyEvent(EventType.KeyDown, key));
         }
-        public static void HoldKey(KeyCode key, bool down) { if (down) held.Add(key); else held.Remove(key); }
+        static Event KeyEvent(EventType type, KeyCode key) => new Event { type = type, screenMouse = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y), keyCode = key, character = type == EventType.KeyDown ? Input.CharOf(key, held.Contains(KeyCode.LeftShift) || held.Contains(KeyCode.RightShift)) : '\0' };
+        public static void HoldKey(KeyCode key, bool down) { if (down) held.Add(key); else if (held.Remove(key) && key < KeyCode.Mouse0) queued.Enqueue(KeyEvent(EventType.KeyUp, key)); }
 
         public static bool Click(string text)
         {
@@ -197,7 +200,7 @@ namespace UnityEngine.StandIn
             queued.Enqueue(new Event { type = EventType.MouseUp, button = 0, screenMouse = p });
             return true;
         }
-        public static List<string> Screen() => lastDrawn.Where(d => !string.IsNullOrEmpty(d.text)).Select(d => d.text + " @" + d.screenRect + " " + d.kind).ToList();
+        public static List<string> Screen() => lastDrawn.Where(d => !string.IsNullOrEmpty(d.text)).Select(d => d.text).ToList();
 
         public static void Quit()
         {

@@ -184,7 +184,7 @@ namespace UnityEngine
             if (!d.screenRect.Overlaps(visible) && d.screenRect.width > 0) return;
             // text drawn twice a few pixels apart (a drop shadow) reads as one line
             var last = drawn.Count > 0 ? drawn[drawn.Count - 1] : null;
-            if (last != null && text != null && last.text == text && last.kind == kind && (last.screenRect.position - d.screenRect.position).sqrMagnitude <= 16 && last.screenRect.size == d.screenRect.size) drawn[drawn.Count - 1] = d;
+            if (last != null && text != null && last.text == text && last.kind == kind && (last.screenRect.position - d.screenRect.position).sqrMagnitude <= 16 && (last.screenRect.size - d.screenRect.size).sqrMagnitude < 0.25f) drawn[drawn.Count - 1] = d;
             else drawn.Add(d);
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's math types (Vector2/3/4, Quaternion, Matrix4x4, Color, Rect, Bounds, Mathf, Random ...).
+// Stand-in for UnityEngine's math types (Vector2/3, Quaternion, Matrix4x4, Color, Color32, ColorUtility, Rect, Bounds, Ray, Mathf, Random, LayerMask).
 using System;
 using System.Globalization;
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Time, Debug, Application, Input, KeyCode, Cursor, Screen, PlayerPrefs, SystemInfo, QualitySettings.
+// Stand-in for UnityEngine's Time, Debug, Application, KeyCode, Input, Cursor, Screen, SystemInfo and QualitySettings (Unity engine).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
