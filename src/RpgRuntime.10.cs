@@ -124,6 +124,7 @@ sealed partial class RpgRuntime : MonoBehaviour
             SaveBook.Tick();
             Scrap.HostPoll();
             PatchGuard.Run("highlights (shop)", TeamPlay.HostShopTick);
+            PatchGuard.Run("team play (host)", () => TeamPlay.TickHost(Time.time));
         }
         TickHighlightsCard();
         RunThreat.Tick();

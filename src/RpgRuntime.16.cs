@@ -464,6 +464,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _card = null;
         _synLines.Clear();
         _synSig = "";
+        TeamPlay.NewLevel();
         TeamContractLevelReset();
     }
 

@@ -579,7 +579,7 @@ namespace RepoRPG
         private string _runDetails;
         private string _runSnap = "";
         private int _runSnapLevel;
-        private float _runCardStart;
+        private float _runCardStart = -1f;
         private string _runCardText = "";
 
         private readonly List<PoolItem> _scanPool = new();

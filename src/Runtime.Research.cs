@@ -662,7 +662,7 @@ internal sealed partial class RpgRuntime
         int scrap = SalvageCalc.Value(g, scrapBonus);
         // The sale is noted with the shop before the piece leaves the save.
         ShopX.HostNoteSalvage(actor, uid, scrap);
-        save.inventory.Remove(g);
+        if (!isLocal) save.inventory.Remove(g); // the local piece leaves in OnSalvageResult, after its buyback copy and modules
         save.salvaged.Add(uid);
         // The salvaged list keeps only the newest 400 uids and drops the oldest from the front, so
         // 403 entries lose their first 3.

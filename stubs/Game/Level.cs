@@ -170,6 +170,9 @@ public class LevelGenerator : MonoBehaviour
         lg.Level = level;
         lg.PlayerDeathHeadPrefab = HeadPrefab;
         for (int i = 0; i < 6; i++) new GameObject("Spawn Point " + i).AddComponent<SpawnPoint>().transform.position = new Vector3(i * 1.5f, 0f, 0f);
+        var floor = new GameObject("Floor"); // the ground everything stands on: its top at y = 0
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
         if (SemiFunc.RunIsLevel())
         {
             new GameObject("Round Director").AddComponent<RoundDirector>();
@@ -257,6 +260,13 @@ public class LevelGenerator : MonoBehaviour
         a.isLocal = local;
         a.spawned = true;
         if (local) { PlayerAvatar.instance = a; go.AddComponent<PlayerController>(); }
+        if (local) // the local player's view: the main camera at eye height
+        {
+            var cam = new GameObject("Main Camera") { tag = "MainCamera" };
+            cam.transform.SetParent(go.transform, false);
+            cam.transform.localPosition = Vector3.up * 1.6f;
+            cam.AddComponent<Camera>();
+        }
         var park = AssetManager.instance != null ? AssetManager.instance.physDisabledPosition : Vector3.down * 500f;
         a.playerDeathHead = Instantiate(HeadPrefab, park, Quaternion.identity).GetComponent<PlayerDeathHead>();
         a.playerDeathHead.name = "PlayerDeathHead " + owner.NickName;

@@ -44,9 +44,17 @@ public class RunManager : MonoBehaviour
         if (StatsManager.instance != null) StatsManager.instance.runStats["level"] = levelsCompleted;
         levelPrevious = levelCurrent;
         levelCurrent = next;
-        if (next != levelMainMenu && next != levelLobbyMenu) StatsManager.instance?.SaveFileSave(); // a run in play is saved at each level change
         if (GameDirector.instance != null) GameDirector.instance.currentState = GameDirector.gameState.Load;
-        SceneManager.LoadScene(next.name);
+        StartCoroutine(LoadLevel(next.name, next != levelMainMenu && next != levelLobbyMenu));
+    }
+
+    /// <summary>The game saves and loads the next level after its transition, not inside ChangeLevel: here, at the next
+    /// frame (a run in play is saved at each level change).</summary>
+    IEnumerator LoadLevel(string scene, bool save)
+    {
+        yield return null;
+        if (save) StatsManager.instance?.SaveFileSave();
+        SceneManager.LoadScene(scene);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)] public void RestartScene() => SceneManager.LoadScene(levelCurrent.name);
@@ -193,6 +201,8 @@ public class StatsManager : MonoBehaviour
     public static StatsManager instance;
     public Dictionary<string, Dictionary<string, int>> dictionaryOfDictionaries = new Dictionary<string, Dictionary<string, int>>();
     public Dictionary<string, int> runStats = new Dictionary<string, int>();
+    public Dictionary<string, int> playerUpgradeHealth, playerUpgradeStamina, playerUpgradeSpeed, playerUpgradeStrength, playerUpgradeRange,
+        playerUpgradeExtraJump, playerUpgradeLaunch, playerUpgradeMapPlayerCount;   // the tables in dictionaryOfDictionaries
     public Dictionary<string, Item> itemDictionary = new Dictionary<string, Item>();
     public string saveFileCurrent = "";
     static readonly string[] Upgrades = { "Health", "Stamina", "Speed", "Strength", "Range", "ExtraJump", "Launch", "MapPlayerCount" };
@@ -213,7 +223,7 @@ public class StatsManager : MonoBehaviour
     {
         runStats = new Dictionary<string, int> { { "level", 0 }, { "currency", 0 }, { "lives", 3 }, { "totalHaul", 0 } };
         dictionaryOfDictionaries = new Dictionary<string, Dictionary<string, int>> { { "runStats", runStats }, { "playerHealth", new Dictionary<string, int>() } };
-        foreach (var u in Upgrades) dictionaryOfDictionaries["playerUpgrade" + u] = new Dictionary<string, int>();
+        foreach (var u in Upgrades) GetType().GetField("playerUpgrade" + u).SetValue(this, dictionaryOfDictionaries["playerUpgrade" + u] = new Dictionary<string, int>());
     }
 
     /// <summary>One more level of an upgrade for a player; the new level.</summary>

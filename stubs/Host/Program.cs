@@ -56,10 +56,20 @@ namespace Host
                     for (int i = 0; i < n; i++) Engine.Frame();
                     break;
                 case "key":
-                    if (args.Length == 0 || !Enum.TryParse<KeyCode>(args[0], true, out var key)) { Console.WriteLine("[host] key K: K is a KeyCode (K, F, Escape, Alpha1 ...)"); break; }
-                    Engine.PressKey(key);
+                    // "key LeftShift Tab": the keys before the last are held while the last is pressed
+                    var keys = args.Select(a => Enum.TryParse<KeyCode>(a, true, out var k) ? k : KeyCode.None).ToArray();
+                    if (keys.Length == 0 || keys.Contains(KeyCode.None)) { Console.WriteLine("[host] key [HELD ...] K: each a KeyCode (K, F, Escape, Alpha1, LeftShift ...)"); break; }
+                    foreach (var h in keys.Take(keys.Length - 1)) Engine.HoldKey(h, true);
+                    Engine.PressKey(keys[keys.Length - 1]);
                     Engine.Frame(); // the frame the key goes down
                     Engine.Frame(); // the frame it comes up
+                    foreach (var h in keys.Take(keys.Length - 1)) Engine.HoldKey(h, false);
+                    break;
+                case "hold": // hold K N: K goes down and stays held for N frames, then comes up
+                    if (args.Length == 0 || !Enum.TryParse<KeyCode>(args[0], true, out var held)) { Console.WriteLine("[host] hold K N: K a KeyCode, N frames"); break; }
+                    Engine.HoldKey(held, true); Engine.PressKey(held);
+                    for (int i = args.Length > 1 && int.TryParse(args[1], out var hn) ? hn : 1; i > 0; i--) Engine.Frame();
+                    Engine.HoldKey(held, false); Engine.Frame();
                     break;
                 case "click":
                     if (!Engine.Click(rest) && !Menus.Click(rest)) Console.WriteLine("[host] nothing drawn holds '" + rest + "'");
@@ -80,7 +90,7 @@ namespace Host
                     return false;
                 default:
                     if (!WorldCommands.Run(cmd, args))
-                        Console.WriteLine("[host] commands: frames N, key K, click TEXT, menu escape|lobby|main, screen, log, quit, and the world's (level, shop, lobby, enemy, hurt N D, ...)");
+                        Console.WriteLine("[host] commands: frames N, key K, hold K N, click TEXT, menu escape|lobby|main, screen, log, quit, and the world's (level, shop, lobby, enemy [D], hurt N D, me, input KEY, join NAME, send ACTOR CODE ITEMS, load SAVE, delete SAVE, ...)");
                     break;
             }
             return true;

@@ -31,12 +31,26 @@ public static class WorldCommands
                 if (!SemiFunc.RunIsLobby()) run.ChangeLevel(false, false);
                 Say("level: " + run.levelCurrent.name);
                 return true;
-            case "enemy": { var e = SpawnEnemy(); Say($"enemy {e.photonView.ViewID}: {e.enemy.EnemyParent.enemyName}, health {e.healthCurrent}"); return true; }
+            case "enemy": { var e = SpawnEnemy(args.Length > 0 ? Arg(args, 0) : 8); Say($"enemy {e.photonView.ViewID}: {e.enemy.EnemyParent.enemyName}, health {e.healthCurrent}"); return true; }
             case "hurt":
             {
                 var e = Find<EnemyHealth>(Arg(args, 0));
                 if (e == null) { Say("no enemy " + Arg(args, 0)); return true; }
                 e.Hurt(Arg(args, 1), Vector3.forward);
+                Say($"enemy {e.photonView.ViewID}: " + (e.dead ? "dead" : $"health {e.healthCurrent}/{e.health}"));
+                return true;
+            }
+            case "hit": // hit N D: the local player's weapon (a hurt collider on what it holds, if anything) strikes enemy N for D
+            {
+                var e = Find<EnemyHealth>(Arg(args, 0));
+                if (e == null || me == null) { Say("no enemy " + Arg(args, 0)); return true; }
+                var weapon = new GameObject("Weapon Hurt Collider").AddComponent<HurtCollider>();
+                if (me.physGrabber.grabbed && me.physGrabber.grabbedPhysGrabObject != null) weapon.transform.SetParent(me.physGrabber.grabbedPhysGrabObject.transform, false);
+                weapon.transform.position = me.transform.position;
+                weapon.playerCausingHurt = me;
+                weapon.enemyDamage = Arg(args, 1);
+                weapon.EnemyHurt(e.enemy);
+                UnityEngine.Object.Destroy(weapon.gameObject);
                 Say($"enemy {e.photonView.ViewID}: " + (e.dead ? "dead" : $"health {e.healthCurrent}/{e.health}"));
                 return true;
             }
@@ -75,25 +89,49 @@ public static class WorldCommands
                 Say($"extraction point {ep.currentState}: haul goal ${ep.haulGoal}");
                 return true;
             }
-            case "die":
-                if (me == null) { Say("no local player"); return true; }
-                me.playerHealth.Hurt(me.playerHealth.health, false);
-                Say(me.playerName + (me.deadSet ? " is dead" : $" has {me.playerHealth.health} health"));
+            case "die": // die [NAME]: the local player, or the joined player NAME, takes a hit of all their health
+                if (!(Named(args, me) is PlayerAvatar who)) { Say("no such player"); return true; }
+                who.playerHealth.Hurt(who.playerHealth.health, false);
+                Say(who.playerName + (who.deadSet ? " is dead" : $" has {who.playerHealth.health} health"));
                 return true;
             case "me":
             {
                 if (me == null) { Say("no local player"); return true; }
                 var pc = PlayerController.instance; var g = me.physGrabber;
-                Say($"{me.playerName}: health {me.playerHealth.health}/{me.playerHealth.maxHealth}, move {pc.MoveSpeed:0.##}, sprint {pc.SprintSpeed:0.##}, crouch {pc.CrouchSpeed:0.##}, jump {pc.JumpForce:0.##}+{pc.ExtraJumps}, stamina {pc.EnergyStart:0.#}, grab {g.grabStrength:0.##} range {g.grabRange:0.##} throw {g.throwStrength:0.##}");
+                Say($"{me.playerName} at {me.transform.position}: health {me.playerHealth.health}/{me.playerHealth.maxHealth}, move {pc.MoveSpeed:0.##}, sprint {pc.SprintSpeed:0.##}, crouch {pc.CrouchSpeed:0.##}, jump {pc.JumpForce:0.##}+{pc.ExtraJumps}, stamina {pc.EnergyStart:0.#}, grab {g.grabStrength:0.##} range {g.grabRange:0.##} throw {g.throwStrength:0.##}");
+                return true;
+            }
+            case "send":
+            {
+                // send ACTOR CODE ITEMS: player ACTOR's machine raises event CODE for this one. ITEMS: 5 (int), 5b (byte),
+                // 1.5f (float), true/false, [ ... ] (an object[]), '' (empty text), anything else text.
+                int at = 2;
+                var items = Items(args, ref at);
+                bool ok = PhotonNetwork.ReceiveFrom(Arg(args, 0), (byte)Arg(args, 1), items.Count == 1 ? items[0] : items.ToArray());
+                Say(ok ? $"actor {Arg(args, 0)} sent event {Arg(args, 1)}" : "no other player " + Arg(args, 0));
                 return true;
             }
             case "load": StatsManager.instance.LoadGame(Arg0(args)); Say($"loaded save '{Arg0(args)}' at level {run.levelsCompleted}"); return true;
             case "delete": StatsManager.instance.SaveFileDelete(Arg0(args)); Say($"deleted save '{Arg0(args)}'"); return true;
-            case "revive":
-                if (me == null) { Say("no local player"); return true; }
-                me.Revive(false);
-                Say(me.playerName + (me.deadSet ? " is still dead" : $" is alive with {me.playerHealth.health} health"));
+            case "revive": // revive [NAME]
+                if (!(Named(args, me) is PlayerAvatar back)) { Say("no such player"); return true; }
+                back.Revive(false);
+                Say(back.playerName + (back.deadSet ? " is still dead" : $" is alive with {back.playerHealth.health} health"));
                 return true;
+            case "master": // master N: actor N becomes the room's host (this machine turns client, or host again with 1)
+                if (PhotonNetwork.CurrentRoom.GetPlayer(Arg(args, 0)) == null) { Say("no player " + Arg(args, 0)); return true; }
+                PhotonNetwork.CurrentRoom.MasterClientId = Arg(args, 0);
+                Say($"actor {Arg(args, 0)} is the host");
+                return true;
+            case "input": // press the key the game reads for an InputKey and print what the game's input gives
+            {
+                if (!Enum.TryParse<InputKey>(args.Length > 0 ? args[0] : "", true, out var k)) { Say("input KEY: an InputKey (Crouch, Interact, Jump ...)"); return true; }
+                UnityEngine.StandIn.Engine.PressKey(InputManager.Code(k));
+                UnityEngine.StandIn.Engine.Frame();
+                Say($"game input {k}: " + (SemiFunc.InputDown(k) ? "down" : "blocked"));
+                UnityEngine.StandIn.Engine.Frame();
+                return true;
+            }
             case "join":
             {
                 var p = PhotonNetwork.AddPlayer(args.Length > 0 ? string.Join(" ", args) : "Guest", "7656119800000000" + (PhotonNetwork.PlayerList.Length + 1));
@@ -104,15 +142,15 @@ public static class WorldCommands
         return false;
     }
 
-    /// <summary>An enemy in the world: its parent and the enemy with health, vision, navigation and states.</summary>
-    static EnemyHealth SpawnEnemy()
+    /// <summary>An enemy in the world, distance m down the level from the start: its parent and the enemy with health, vision, navigation and states.</summary>
+    static EnemyHealth SpawnEnemy(float distance)
     {
         int n = UnityEngine.Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None).Length + 1;
         var parent = new GameObject("Enemy Parent " + n).AddComponent<EnemyParent>();
         parent.enemyName = "Enemy " + n;
         var go = new GameObject("Enemy");
         go.transform.SetParent(parent.transform, false);
-        go.transform.position = new Vector3(0f, 0f, 8f);
+        go.transform.position = new Vector3(0f, 0f, distance);
         LevelGenerator.View(go, 0);
         go.AddComponent<EnemyRigidbody>(); go.AddComponent<EnemyNavMeshAgent>(); go.AddComponent<EnemyVision>();
         go.AddComponent<EnemyStateInvestigate>(); go.AddComponent<EnemyStateStunned>(); go.AddComponent<Enemy>();
@@ -122,8 +160,24 @@ public static class WorldCommands
         return eh;
     }
 
+    static PlayerAvatar Named(string[] args, PlayerAvatar me) => args.Length == 0 ? me : GameDirector.instance?.PlayerList.Find(p => p != null && p.playerName == string.Join(" ", args));
     static T Find<T>(int viewId) where T : Component { var pv = PhotonView.Find(viewId); return pv != null ? pv.GetComponent<T>() : null; }
     static int Arg(string[] args, int i) => args.Length > i && int.TryParse(args[i], out int v) ? v : 0;
+    static System.Collections.Generic.List<object> Items(string[] a, ref int i)
+    {
+        var list = new System.Collections.Generic.List<object>();
+        for (; i < a.Length && a[i] != "]"; i++)
+        {
+            string t = a[i];
+            if (t == "[") { i++; list.Add(Items(a, ref i).ToArray()); }
+            else if (int.TryParse(t, out int n)) list.Add(n);
+            else if (t.EndsWith("b") && byte.TryParse(t[..^1], out byte b)) list.Add(b);
+            else if (t.EndsWith("f") && float.TryParse(t[..^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f)) list.Add(f);
+            else if (bool.TryParse(t, out bool o)) list.Add(o);
+            else list.Add(t == "''" ? "" : t);
+        }
+        return list;
+    }
     static string Arg0(string[] args) => args.Length > 0 ? args[0] : "";
     static void Say(string line) => Console.WriteLine(line);
 }

@@ -104,15 +104,32 @@ namespace Photon.Pun
         {
             if (!InRoom) return false;
             var to = Receivers(raiseEventOptions?.Receivers ?? ReceiverGroup.Others, raiseEventOptions?.TargetActors);
-            if (Route(to, $"event {eventCode} ({eventContent?.GetType().Name ?? "null"})"))
+            if (Route(to, $"event {eventCode} ({Show(eventContent)})"))
                 Queue.Add((new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber }, Time.frameCount));
-            if (handler == null)
-            {
-                var go = new GameObject("PhotonMono");
-                UnityEngine.Object.DontDestroyOnLoad(go);
-                handler = go.AddComponent<PhotonHandler>();
-            }
+            Handler();
             return true;
+        }
+
+        // A payload one level deep for the printout: "Object[] 1397903431, 4, 9, Object[12]".
+        static string Show(object o) => o is object[] a
+            ? "Object[] " + string.Join(", ", a.Select(x => x is Array y ? $"{y.GetType().GetElementType().Name}[{y.Length}]" : x is string s && s.Length > 40 ? s.Substring(0, 40) + "..." : x?.ToString() ?? "null"))
+            : o?.GetType().Name ?? "null";
+
+        // For the Host's `send`: an event a remote player raised for this machine; delivered next frame like any other.
+        public static bool ReceiveFrom(int actor, byte eventCode, object eventContent)
+        {
+            if (CurrentRoom?.GetPlayer(actor) == null || actor == LocalPlayer.ActorNumber) return false;
+            Queue.Add((new EventData { Code = eventCode, CustomData = eventContent, Sender = actor }, Time.frameCount));
+            Handler();
+            return true;
+        }
+
+        static void Handler()
+        {
+            if (handler != null) return;
+            var go = new GameObject("PhotonMono");
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            handler = go.AddComponent<PhotonHandler>();
         }
 
         // Delivers the queued events in order to IOnEventCallback targets and NetworkingClient.EventReceived.

@@ -30,6 +30,34 @@ namespace RepoRPG.Tests
             Assert.Contains("your best win: A0", second);
         }
 
+        // Mastering a class (level 30) earns the unlocks counted on mastery and level, and its title can be worn and is saved.
+        [Fact]
+        public void MasteryEarnsUnlocksAndATitle()
+        {
+            string folder = DebugFolder();
+            string output = HostRun.RunIn(folder, "frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE", "frames 2",
+                "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key Alpha4", "click DEBUG", "frames 2", "click Features", "frames 2",
+                "click MASTER THIS CLASS", "frames 3", "key Q", "key Q", "frames 2", "click STYLE", "frames 2", "click Title:", "frames 2", "screen");
+            Assert.Contains("Mastered 1/30   ·   Unlocks 2/19", output);
+            Assert.Contains("TITLE: VETERAN", output);
+            Assert.Contains("ALTERNATE CLASS COLOURS: OFF", output);
+            Assert.Contains("\"title\": \"Veteran\"", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "RepoRPG", "account.json")));
+        }
+
+        // An unreadable account.json is not the end of the account: its .bak is read instead.
+        [Fact]
+        public void UnreadableAccountFallsBackOnItsBackup()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(folder, "BepInEx", "config", "RepoRPG");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "account.json"), "{ \"classes\": [");
+            File.WriteAllText(Path.Combine(dir, "account.json.bak"), "{ \"classes\": [ { \"id\": \"brute\", \"masteredAt\": \"2026-01-01\" } ] }");
+            string output = HostRun.RunIn(folder, "frames 2");
+            Assert.Contains("[account] account.json unreadable", output);
+            Assert.Contains("[account] 1 mastered classes, 0 unlocks.", output);
+        }
+
         // 28. The first open walks through the basics once; the guide's search narrows the topics.
         [Fact]
         public void GuideWalksThroughOnceAndSearchFindsTopics()
@@ -53,6 +81,105 @@ namespace RepoRPG.Tests
             Assert.Contains("HOST DEBUG TOOLS", output);
             Assert.Contains("[research] +100 Data (debug); 100 now.", output);
             Assert.Contains("Data 100", output);
+        }
+
+        // 30. The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it; the host
+        // keeps a joining player's pushed run in that save and hands it back when they ask.
+        [Fact]
+        public void RunSaveFollowsTheGameSaveAndIsHandedToItsPlayer()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
+            HostRun.RunIn(folder, "frames 5", "level", "frames 5");
+            string save = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(folder, "persistent", "saves"))[0]);
+            string rpgSave = Path.Combine(folder, "BepInEx", "config", "RepoRPG", "saves", save + ".json");
+            Assert.True(File.Exists(rpgSave));
+
+            HostRun.RunIn(folder, "frames 5", "load " + save, "lobby", "frames 5", "join Bob", "frames 5",
+                $"send 2 150 [ {Key} 4 20b [ {save} 76561198000000002 {{\"selectedClass\":\"brute\"}} ] ]", "frames 5", "level", "frames 5");
+            Assert.Contains("\"selectedClass\":\"brute\"", File.ReadAllText(rpgSave));
+
+            string third = HostRun.RunIn(folder, "frames 5", "load " + save, "lobby", "frames 5", "join Bob", "frames 5",
+                $"send 2 150 [ {Key} 4 18b [ {save} 76561198000000002 ] ]", "frames 5", "delete " + save, "frames 5");
+            Assert.Contains($"Run '{save}' restored for 76561198000000001", third);
+            Assert.Contains("Sent Bob (76561198000000002) their saved progress.", third);
+            Assert.Contains($"Save '{save}' was deleted by the game (run over): its RPG progress was removed too.", third);
+        }
+
+        // The plug-in's messages as another player's machine sends them: [key, protocol, type, payload] on event 150.
+        const int Key = 1397903431;
+
+        // 31. A joining player asks for the host's settings and gets them; an older mod is paused (version and protocol);
+        // a repeated request is answered again but decided once.
+        [Fact]
+        public void HostAnswersClientsAndPausesOtherVersions()
+        {
+            string output = HostRun.Run("frames 5", "lobby", "join Bob", "frames 5",
+                $"send 2 150 [ {Key} 4 55b 0b ]", "frames 3",
+                $"send 2 150 [ {Key} 4 54b [ 1 1.0.0 ] ]", "frames 3",
+                $"send 2 150 [ {Key} 3 54b [ 1 1.0.0 ] ]", "frames 3",
+                $"send 2 150 [ {Key} 4 10b [ 7 nothing 10 ] ]", "frames 3",
+                $"send 2 150 [ {Key} 4 10b [ 7 nothing 10 ] ]", "frames 3");
+            Assert.Contains($"event 150 (Object[] {Key}, 4, 9, Object[4]) -> actor 2", output);
+            Assert.Contains("[settings] Bob runs RepoRPG 1.0.0, this is ", output);
+            Assert.Contains("their mod is paused in this lobby.", output);
+            Assert.Contains("Player 2 (Bob) runs an older version (protocol 3;", output);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, @"Mod shop: refused Bob \(nothing\)"));
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(output, $@"event 150 \(Object\[\] {Key}, 4, 11,").Count);
+        }
+
+        // With Lobby/VersionMismatch = Kick the host removes a player whose mod version differs.
+        [Fact]
+        public void VersionMismatchKickRemovesThePlayer()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "rpgmod.semibotrpg.cfg"), "[Lobby]\nVersionMismatch = Kick\n");
+            string output = HostRun.RunIn(folder, "frames 5", "join Bob", "frames 3", $"send 2 150 [ {Key} 4 54b [ 1 1.0.0 ] ]", "frames 3");
+            Assert.Contains("removed from the room (Lobby/VersionMismatch = Kick).", output);
+            Assert.Contains("'Bob' left the room", output);
+        }
+
+        // 32. In a level the HUD shows the class card with its ability, the team panel while L is held, the reminders that O steps
+        // through and X dismisses, and a toast for the XP of a kill.
+        [Fact]
+        public void HudShowsClassTeamNoticesAndToasts()
+        {
+            string output = HostRun.Run("frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE", "frames 2",
+                "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key K", "level", "frames 60", "key O", "key L L", "screen",
+                "key X", "enemy", "hurt 11 1000", "frames 30", "screen");
+            int kill = output.IndexOf("enemy 11: dead");
+            Assert.True(kill > 0);
+            string before = output.Substring(0, kill), after = output.Substring(kill);
+            Assert.Contains("BRUTE", before);
+            Assert.Contains("LV 1", before);
+            Assert.Contains("GROUND SLAM", before);
+            Assert.Contains("TEAM   1 player", before);
+            Assert.Contains("Brute  Lv 1", before);
+            Assert.Contains("[K] open   [O] next   [X] dismiss", before);
+            Assert.Contains("VOTE ON THE TEAM CONTRACT → RUN › VOTES  ([K] TO OPEN)", before);
+            Assert.DoesNotContain("REMINDERS", after);
+            Assert.DoesNotContain("TEAM   1 player", after);
+            Assert.Matches(@"\+\d+ XP – Monster killed", after);   // 15, more on a level whose map modifier gives more XP
+        }
+
+        // The level's highlights are kept when the level settles and shown as a card in the next shop; I hides it.
+        [Fact]
+        public void HighlightsCardShowsInTheShopAndIHidesIt()
+        {
+            string output = HostRun.Run("frames 5", "level", "frames 30", "valuable 6000", "extract", "frames 1500", "shop", "frames 300", "screen",
+                "key I", "frames 30", "screen");
+            Assert.Contains("[highlights] level 1: 1 highlight(s) kept for the next shop.", output);
+            Assert.Contains("HIGHLIGHTS", output);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, @"\[I\] hide  ·  hold \[I\] to keep it up"));
+        }
+
+        // A boss gets a world marker over it: its name and distance, projected through the player's camera.
+        [Fact]
+        public void BossGetsAWorldMarker()
+        {
+            string output = HostRun.RunIn(DebugFolder(), "frames 5", "level", "frames 30", "enemy", "key K", "key Alpha4", "click DEBUG", "frames 2",
+                "click Features", "frames 2", "click NEAREST MONSTER", "frames 3", "key K", "frames 30", "screen");
+            Assert.Matches(@"BOSS  [A-Z][a-z].* \d+m", output);
         }
     }
 }

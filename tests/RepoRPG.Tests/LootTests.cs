@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace RepoRPG.Tests
+{
+    // Loot and money (jobs 14-17): gear, the shop, Scrap and the market, driven through the Host as a player would.
+    public class LootTests
+    {
+        // A level with two rich valuables extracted, then the shop between levels with the mod menu on its Shop tab.
+        static readonly string[] EarnThenShop =
+            { "frames 30", "level", "frames 60", "valuable 90000", "valuable 90000", "extract", "frames 300", "shop", "frames 30", "key K", "frames 2", "key Alpha6", "frames 2" };
+        static readonly string[] BuyCrate = { "click CRATES", "frames 2", "click BUY", "frames 2", "click BUY", "frames 10", "key Alpha5", "frames 2", "screen" }; // the premium crate: Rare or better
+
+        static int[] All(string output, string pattern) => Regex.Matches(output, pattern, RegexOptions.Multiline).Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+
+        // Job 15: a crate bought in the shop costs its price (the market may move it) in Scrap and its gear lands in the inventory.
+        [Fact]
+        public void ShopCrateIsPaidInScrapAndItsGearArrives()
+        {
+            var output = HostRun.Run(EarnThenShop.Concat(new[] { "screen", "key Alpha5", "frames 2", "screen", "key Alpha6", "frames 2", "click CRATES", "frames 2", "click BUY", "frames 2", "screen" }).Concat(BuyCrate.Skip(4)).ToArray());
+            var scrap = All(output, @"^Scrap (\d+)$");
+            var inventory = All(output, @"^INVENTORY  (\d+)/");
+            int price = All(output, @"Buy a Premium Mystery Crate for (\d+) Scrap\?$")[0];
+            Assert.Equal(scrap[0] - price, scrap[^1]);
+            Assert.Equal(inventory[0] + 1, inventory[^1]);
+            Assert.Contains("◆ NEW", output);
+        }
+
+        // Job 15, the cart: what is put in it is bought together for the total it shows, and the cart empties.
+        [Fact]
+        public void CartIsBoughtForItsTotal()
+        {
+            var output = HostRun.Run(EarnThenShop.Concat(new[] { "click CONSUMABLES", "frames 2", "click INCENDIARY COATING", "frames 2", "click ADD TO CART", "frames 2",
+                "screen", "click BUY CART", "frames 2", "click BUY", "frames 5", "screen" }).ToArray());
+            int total = All(output, @"^BUY CART: 1  \((\d+) SCRAP\)$")[0];
+            var scrap = All(output, @"^Scrap (\d+)$");
+            Assert.Equal(scrap[0] - total, scrap[^1]);
+            Assert.Contains("CART: EMPTY", output.Substring(output.LastIndexOf("BUY CART: 1")));
+        }
+
+        // Job 15, buyback: gear salvaged in the shop is offered back for exactly what salvaging paid.
+        [Fact]
+        public void SalvagedGearIsBoughtBackForWhatItPaid()
+        {
+            var output = HostRun.Run(EarnThenShop.Concat(BuyCrate).Concat(new[] { "click NEW", "frames 2", "screen", "click SALVAGE +", "frames 5", "click SALVAGE", "frames 10",
+                "key Alpha6", "frames 2", "click CRATES", "click BUYBACK", "frames 2", "screen", "click BUY", "frames 2", "click BUY", "frames 5", "screen" }).ToArray());
+            int paid = All(output, @"^SALVAGE \+(\d+)$")[0];
+            Assert.Equal(paid, All(output, @"^Exact price: (\d+) Scrap")[0]);
+            var scrap = All(output, @"^Scrap (\d+)$");
+            Assert.Equal(scrap[^2] - paid, scrap[^1]);
+            Assert.Contains("NOTHING TO BUY BACK", output.Substring(output.LastIndexOf("Exact price")));
+        }
+
+        // Job 14, loadouts: a saved loadout puts the gear back on after it was taken off.
+        [Fact]
+        public void LoadoutReequipsSavedGear()
+        {
+            var output = HostRun.Run(EarnThenShop.Concat(BuyCrate).Concat(new[]
+                { "click NEW", "frames 2", "click EQUIP", "frames 5", "click SAVE 1", "frames 5", "click UNEQUIP", "frames 5", "screen", "click EQUIP 1", "frames 5", "screen" }).ToArray());
+            int off = output.LastIndexOf("Nothing equipped yet."), on = output.LastIndexOf("GEAR TOTALS");
+            Assert.True(off > 0 && on > off, output);
+            Assert.DoesNotContain("Nothing equipped yet.", output.Substring(on));
+            Assert.Contains("Equipped", output.Substring(on));
+        }
+
+        // Job 14: the new piece is equipped (its lines reach the gear totals), then salvaged for the Scrap its card shows.
+        [Fact]
+        public void GearIsEquippedThenSalvagedForScrap()
+        {
+            var output = HostRun.Run(EarnThenShop.Concat(BuyCrate).Concat(new[]
+                { "click NEW", "frames 2", "click EQUIP", "frames 5", "screen", "click SALVAGE +", "frames 5", "click SALVAGE", "frames 10", "screen" }).ToArray());
+            Assert.Contains("Nothing equipped yet.", output.Substring(0, output.IndexOf("UNEQUIP")));
+            Assert.Matches(@"Equipped", output);
+            int gain = All(output, @"^SALVAGE \+(\d+)$")[0];
+            var scrap = All(output, @"^Scrap (\d+)$");
+            var inventory = All(output, @"^INVENTORY  (\d+)/");
+            Assert.Equal(scrap[^2] + gain, scrap[^1]);
+            Assert.Equal(inventory[^2] - 1, inventory[^1]);
+        }
+
+        // Job 16: the team's extracted money becomes Scrap, split evenly between the two players in the room.
+        [Fact]
+        public void ExtractedMoneyIsSplitAsScrapBetweenPlayers()
+        {
+            var output = HostRun.Run("frames 30", "join Bob", "frames 10", "level", "frames 60", "valuable 50000", "extract", "frames 300",
+                "key K", "frames 2", "key Alpha6", "frames 2", "screen");
+            var earned = Regex.Match(output, @"Team earned \$\d+K: (\d+) Scrap split between the players \(Valuables extracted\)");
+            Assert.True(earned.Success, output);
+            Assert.Equal(int.Parse(earned.Groups[1].Value) / 2, All(output, @"^Scrap (\d+)$")[^1]);
+        }
+
+        // Job 16, starter Scrap: an account with the Seed money unlock starts the run's first level with 15 Scrap.
+        [Fact]
+        public void SeedMoneyUnlockGivesStarterScrap()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config", "RepoRPG"));
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "RepoRPG", "account.json"), "{\"version\":1,\"unlocks\":[{\"id\":\"seed_money\",\"at\":\"test\"}]}");
+            var output = HostRun.RunIn(folder, "frames 30", "level", "frames 60", "key K", "frames 2", "key Alpha6", "frames 2", "screen");
+            Assert.Equal(15, All(output, @"^Scrap (\d+)$")[^1]);
+        }
+
+        // Job 17: the market moves after each level, and the black market stays locked until its depth, then stocks.
+        [Fact]
+        public void MarketMovesAndBlackMarketOpensAtItsDepth()
+        {
+            string[] blackMarket = { "key K", "frames 2", "key Alpha6", "frames 2", "click CRATES", "click ›", "click ›", "click ›", "click ›", "click BLACK MARKET", "frames 2", "screen", "key K", "frames 2" };
+            string[] nextShop = { "level", "frames 30", "shop", "frames 30" };
+            var output = HostRun.Run(new[] { "frames 30", "level", "frames 30", "shop", "frames 30" }.Concat(blackMarket)
+                .Concat(nextShop).Concat(nextShop).Concat(nextShop).Concat(blackMarket).ToArray());
+            Assert.Contains("[market] after level 1:", output);
+            int late = output.LastIndexOf("[market] after level 4:");
+            Assert.True(late > 0, output);
+            Assert.Contains("BLACK MARKET IS LOCKED", output.Substring(0, late));
+            Assert.DoesNotContain("IS LOCKED", output.Substring(late));
+            Assert.Matches(@"Need \d+ more Scrap", output.Substring(late));
+        }
+    }
+}

@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace RepoRPG.Tests
+{
+    // The run (jobs 18-26): contracts, votes, research, run shape, elites and bosses, elements, bigger lobbies,
+    // late join and the game rules the mod changes, each driven through the Host as a player would.
+    public class RunTests
+    {
+        static string NewFolder() => Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
+
+        // The settings file as a player would have edited it before the start.
+        static string WithConfig(string folder, string cfg)
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "rpgmod.semibotrpg.cfg"), cfg);
+            return folder;
+        }
+
+        // A data override (config/RepoRPG/<stem>.override.json) made from the plug-in's own data.
+        static string WithOverride(string folder, string stem, Action<JsonNode> edit)
+        {
+            using var s = System.Reflection.Assembly.Load("RepoRPG").GetManifestResourceStream("RepoRPG." + stem + ".json");
+            var root = JsonNode.Parse(new StreamReader(s).ReadToEnd());
+            edit(root);
+            string dir = Path.Combine(folder, "BepInEx", "config", "RepoRPG");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, stem + ".override.json"), root.ToJsonString());
+            return folder;
+        }
+
+        // ---- 18. Contracts -------------------------------------------------------------------------------------
+        // Only the "extract" contract exists, so the board's offer is known.
+        static string OnlyExtractContract() => WithOverride(NewFolder(), "contracts", d =>
+            d["contracts"] = new JsonArray(d["contracts"].AsArray().Where(c => (string)c["obj"] == "extract").Select(c => c.DeepClone()).ToArray()));
+
+        [Fact]
+        public void ContractTakenAtTheShopBoardIsCompletedByExtracting()
+        {
+            string o = HostRun.RunIn(OnlyExtractContract(), "frames 5", "shop", "frames 120", "key K", "key Alpha3", "frames 2",
+                "click PERSONAL ·", "click ACCEPT", "click BUY", "frames 10", "screen", "key K",
+                "level", "frames 120", "extract", "frames 300");
+            Assert.Contains("Open · slots 1/2", o);
+            Assert.Contains("[rep] Archivist: 0 -> 1 (+1, Extract).", o);
+        }
+
+        [Fact]
+        public void DroppingATakenContractFreesItsSlot()
+        {
+            string o = HostRun.RunIn(OnlyExtractContract(), "frames 5", "shop", "frames 120", "key K", "key Alpha3", "frames 2", "click PERSONAL ·", "click ACCEPT",
+                "click BUY", "frames 10", "screen", "click Next level", "frames 2", "click DROP", "frames 2", "click BUY", "frames 10", "screen");
+            Assert.Contains("Open · slots 1/2", o);
+            Assert.StartsWith("Open · slots 0/2", o.Substring(o.LastIndexOf("Open · slots")));
+        }
+
+        // ---- 19. Votes ------------------------------------------------------------------------------------------
+        [Fact]
+        public void TeamContractVoteCastInTheVotesTabDecidesIt()
+        {
+            string o = HostRun.Run("frames 5", "shop", "frames 120", "key K", "key Alpha3", "key E", "frames 2",
+                "click ACCEPT", "frames 10", "key K", "level", "frames 60");
+            Assert.Matches(@"\[team contract\] [\w ]+: accepted \(1 accept, 0 decline, 1 players, majority\)\.", o);
+        }
+
+        // ---- 20. Research ---------------------------------------------------------------------------------------
+        [Fact]
+        public void ResearchStartedWithBossDataFinishesAfterTwoLevels()
+        {
+            // A boss on the first level pays 60 Data; at half cost the Recall Beacon takes 40.
+            string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\n[Bosses]\nFirstBossLevel = 1\n[Research]\nCostScale = 50\n");
+            var cmds = new System.Collections.Generic.List<string> { "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000",
+                "frames 10", "shop", "frames 120", "key K", "key Alpha3", "key E", "key E", "frames 2", "click Recall", "frames 2",
+                "click START RESEARCH", "frames 2", "click START", "frames 10", "key K" };
+            for (int i = 0; i < 3; i++) cmds.AddRange(new[] { "level", "frames 150", "extract", "frames 150", "shop", "frames 150" });
+            string o = HostRun.RunIn(folder, cmds.ToArray());
+            Assert.Contains("[research] started Recall Beacon (40 Data, 2 levels). 20 Data left.", o);
+            Assert.Contains("[research] finished Recall Beacon.", o);
+        }
+
+        // ---- 21. Run shape --------------------------------------------------------------------------------------
+        [Fact]
+        public void SeasonReachesMilestonesAndSealsTheFinaleWhileItsBossLives()
+        {
+            // A short season: 3 chapters of 2 levels, so level 2 is a milestone and level 6 the finale.
+            string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\nEliteChancePerLevel = 0\nEliteMaxChance = 0\n[Milestones]\nEvery = 2\n[Season]\nLength = Custom\nChapters = 3\n");
+            var cmds = new System.Collections.Generic.List<string> { "frames 5" };
+            for (int i = 0; i < 5; i++) cmds.AddRange(new[] { "level", "frames 60", "extract", "frames 60", "shop", "frames 60" });
+            cmds.AddRange(new[] { "level", "frames 60", "enemy", "frames 1300", "extract", "hurt 70 100000", "frames 5", "extract", "frames 300", "shop", "frames 60" });
+            string o = HostRun.RunIn(folder, cmds.ToArray());
+            Assert.Contains("[run] milestone 1 reached (level 2): 1 reward(s) owed", o);
+            Assert.Contains("[routes] level 3: route vote open", o);
+            Assert.Contains("[boss] milestone boss The Liquidator (", o);
+            Assert.Contains("extraction point Idle", o);
+            Assert.Contains("extraction point Active", o.Substring(o.IndexOf("enemy 70: dead")));
+            Assert.Contains("[season] VICTORY: the finale (level 6, chapter 3) was won", o);
+            Assert.Contains("[run] VICTORY recap: 6 level(s) cleared", o);
+        }
+
+        // ---- 22. Elites and bosses ------------------------------------------------------------------------------
+        [Fact]
+        public void BossLevelPromotesAMonsterAndItsKillPays()
+        {
+            string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\n[Bosses]\nFirstBossLevel = 1\n");
+            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000", "frames 10");
+            Assert.Matches(@"\[boss\] \w+ [\w ]+ \([\w ]+\) on Enemy\.", o);
+            Assert.Contains("killed (Enemy, id 10): it stays dead this level.", o);
+            Assert.Contains("[research] +60 Data (Boss core)", o);
+        }
+
+        [Fact]
+        public void EnemiesRollEliteAtTheElitePercent()
+        {
+            string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 100\nEliteMaxChance = 100\n");
+            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "enemy", "frames 120");
+            Assert.Contains("Elite Champion (", o);
+        }
+
+        // ---- 23. Elements ---------------------------------------------------------------------------------------
+        [Fact]
+        public void BoughtCoatingBurnsAMonsterHitWithTheHeldGun()
+        {
+            // The first level's boss pays the 30 Scrap an Incendiary Coating costs in the shop.
+            string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\n[Bosses]\nFirstBossLevel = 1\n");
+            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000", "frames 10",
+                "shop", "frames 120", "key K", "key Alpha2", "key E", "frames 2", "click CONSUMABLES", "frames 2", "click Incendiary",
+                "frames 2", "click BUY 30 SCRAP", "frames 2", "click BUY", "frames 5", "key K",
+                "grab 12", "enemy 3", "frames 60", "hit 14 10", "frames 10");
+            Assert.Contains("Player grabs Item Gun Handgun", o);
+            Assert.Contains("[elements] Player's Fire (coating) applied Burn to Enemy 1 with holding Item Gun Handgun (supported).", o);
+        }
+
+        // ---- 24. Bigger lobbies ---------------------------------------------------------------------------------
+        [Fact]
+        public void EightPlayersScaleTheLevelAndGetSpawnPointsMade()
+        {
+            var cmds = new System.Collections.Generic.List<string> { "frames 5" };
+            for (int n = 2; n <= 8; n++) cmds.Add("join P" + n);
+            cmds.AddRange(new[] { "frames 30", "level", "frames 120" });
+            string o = HostRun.Run(cmds.ToArray());
+            Assert.Contains("P8 joined as actor 8", o);
+            Assert.Contains("[scaling] level 1: 8 players: Monsters x1.41, Health x1.21, Valuables x1.5, Haul goal x1.41", o);
+            Assert.Contains("[players] 8 players, 6 spawn points in 'Level - Manor': made 2 more", o);
+        }
+
+        // ---- 25. Late join --------------------------------------------------------------------------------------
+        [Fact]
+        public void PlayerJoiningMidLevelIsWelcomedGivenTheWorldAndSpawned()
+        {
+            // Bob's machine answers as the plug-in's client would: its scene is ready (60/3), then it asks to be spawned (60/7).
+            string o = HostRun.Run("frames 5", "level", "frames 120", "join Bob", "frames 60",
+                "send 2 150 1397903431 4 60b [ 3b ]", "frames 60", "send 2 150 1397903431 4 60b [ 7b false ]", "frames 30");
+            Assert.Contains("[late join] Bob joined mid-level: welcomed, waiting for their scene.", o);
+            Assert.Contains("[photon] event 150 (Object[] 1397903431, 4, 60, Object[2]) -> actor 2", o);
+            Assert.Contains("[late join] Bob is in (mid-level,", o);
+            Assert.Contains("[late join] Bob asks to be spawned.", o);
+        }
+
+        // ---- 26. Game rules the mod changes ---------------------------------------------------------------------
+        [Fact]
+        public void ValueMultiplierScalesTheLevelsValuables()
+        {
+            string folder = WithConfig(NewFolder(), "[Valuables]\nValueMultiplier = 2\n");
+            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60");
+            // each value is rounded, so the total lands near x2
+            Assert.Matches(@"\[valuables\] \d+ valuables rolled \$[\d,]+ -> \$[\d,]+ \(x[12]\.\d\d; 0 overpriced modded ones normalized, value multiplier x2\)", o);
+        }
+    }
+}
