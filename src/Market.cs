@@ -332,12 +332,7 @@ namespace RepoRPG
             if (t.marketEvent == "" && rng.NextDouble() * 100 < Mathf.Clamp(C.MarketEventChance.Value, 0f, 100f))
             {
                 EventDef d = Events[rng.Next(Events.Length)];
-                t.marketEvent = d.Id; t.marketEventFrom = RunInfo.LevelIndex; t.marketEventUntil = t.marketEventFrom + d.Levels;
-                t.marketEventCat = d.NeedsCat ? rng.Next(N) : -1;
-                t.marketEventSec = d.NeedsSection ? rng.Next(Sections.Length) : -1;
-                t.marketEventItem = d.NeedsItem ? PickValuable(rng) : "";
-                if (d.Id == "frenzy" && t.marketEventItem == "") { t.marketEvent = "boom"; t.marketEventCat = rng.Next(N); }
-                if (d.Id == "stimulus") for (int i = 0; i < N; i++) t.market[i] = 1f;
+                BeginEvent(t, d, rng);
                 Plugin.Log.LogInfo($"[market] event announced: {t.marketEvent} (cat {t.marketEventCat}, section {t.marketEventSec}, item '{t.marketEventItem}') for levels {t.marketEventFrom + 1}-{t.marketEventUntil}.");
             }
             var sb = new StringBuilder("[market] after level ").Append(RunInfo.LevelIndex).Append(':');
@@ -431,15 +426,21 @@ namespace RepoRPG
             for (int i = 0; i < Events.Length; i++) if (Events[i].Id == t.marketEvent) at = i + 1;
             EventDef d = Events[at % Events.Length];
             var rng = new Random();
+            BeginEvent(t, d, rng);
+            RpgRuntime.Instance?.MarkRunDirty();
+            HostBroadcast();
+            return "Market event started: " + (EventOf(t.marketEvent)?.Name ?? t.marketEvent);
+        }
+
+        /// <summary>Starts event <paramref name="d"/> at this level, with its category, section or item rolled.</summary>
+        static void BeginEvent(TeamRunSave t, EventDef d, Random rng)
+        {
             t.marketEvent = d.Id; t.marketEventFrom = RunInfo.LevelIndex; t.marketEventUntil = t.marketEventFrom + d.Levels;
             t.marketEventCat = d.NeedsCat ? rng.Next(N) : -1;
             t.marketEventSec = d.NeedsSection ? rng.Next(Sections.Length) : -1;
             t.marketEventItem = d.NeedsItem ? PickValuable(rng) : "";
             if (d.Id == "frenzy" && t.marketEventItem == "") { t.marketEvent = "boom"; t.marketEventCat = rng.Next(N); }
             if (d.Id == "stimulus") for (int i = 0; i < N; i++) t.market[i] = 1f;
-            RpgRuntime.Instance?.MarkRunDirty();
-            HostBroadcast();
-            return "Market event started: " + (EventOf(t.marketEvent)?.Name ?? t.marketEvent);
         }
 
         /// <summary>Takes a received state as current, ignoring one with the wrong number of categories.</summary>

@@ -487,7 +487,7 @@ namespace RepoRPG
         private readonly Dictionary<int, (byte, InFlight)> _lateCommits = new();
 
         private int _perkView;
-        private int _perkRarityF;
+        private int _perkRarityF = -1;
         private int _perkTagF;
         private string _perkQuery = "";
         private string _banishArmed = "";

@@ -14,14 +14,14 @@ namespace RepoRPG.Tests
             { "frames 30", "level", "frames 60", "valuable 90000", "valuable 90000", "extract", "frames 300", "shop", "frames 30", "key K", "frames 2", "key Alpha6", "frames 2" };
         static readonly string[] BuyCrate = { "click CRATES", "frames 2", "click BUY", "frames 2", "click BUY", "frames 10", "key Alpha5", "frames 2", "screen" }; // the premium crate: Rare or better
 
-        static int[] All(string output, string pattern) => Regex.Matches(output, pattern, RegexOptions.Multiline).Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+        static int[] All(string output, string pattern) => Regex.Matches(output, pattern, RegexOptions.Multiline).Select(m => int.Parse(m.Groups[1].Value.Replace(",", ""))).ToArray();
 
         // Job 15: a crate bought in the shop costs its price (the market may move it) in Scrap and its gear lands in the inventory.
         [Fact]
         public void ShopCrateIsPaidInScrapAndItsGearArrives()
         {
             var output = HostRun.Run(EarnThenShop.Concat(new[] { "screen", "key Alpha5", "frames 2", "screen", "key Alpha6", "frames 2", "click CRATES", "frames 2", "click BUY", "frames 2", "screen" }).Concat(BuyCrate.Skip(4)).ToArray());
-            var scrap = All(output, @"^Scrap (\d+)$");
+            var scrap = All(output, @"^Scrap ([\d,]+)$");
             var inventory = All(output, @"^INVENTORY  (\d+)/");
             int price = All(output, @"Buy a Premium Mystery Crate for (\d+) Scrap\?$")[0];
             Assert.Equal(scrap[0] - price, scrap[^1]);
@@ -36,7 +36,7 @@ namespace RepoRPG.Tests
             var output = HostRun.Run(EarnThenShop.Concat(new[] { "click CONSUMABLES", "frames 2", "click INCENDIARY COATING", "frames 2", "click ADD TO CART", "frames 2",
                 "screen", "click BUY CART", "frames 2", "click BUY", "frames 5", "screen" }).ToArray());
             int total = All(output, @"^BUY CART: 1  \((\d+) SCRAP\)$")[0];
-            var scrap = All(output, @"^Scrap (\d+)$");
+            var scrap = All(output, @"^Scrap ([\d,]+)$");
             Assert.Equal(scrap[0] - total, scrap[^1]);
             Assert.Contains("CART: EMPTY", output.Substring(output.LastIndexOf("BUY CART: 1")));
         }
@@ -49,7 +49,7 @@ namespace RepoRPG.Tests
                 "key Alpha6", "frames 2", "click CRATES", "click BUYBACK", "frames 2", "screen", "click BUY", "frames 2", "click BUY", "frames 5", "screen" }).ToArray());
             int paid = All(output, @"^SALVAGE \+(\d+)$")[0];
             Assert.Equal(paid, All(output, @"^Exact price: (\d+) Scrap")[0]);
-            var scrap = All(output, @"^Scrap (\d+)$");
+            var scrap = All(output, @"^Scrap ([\d,]+)$");
             Assert.Equal(scrap[^2] - paid, scrap[^1]);
             Assert.Contains("NOTHING TO BUY BACK", output.Substring(output.LastIndexOf("Exact price")));
         }
@@ -75,7 +75,7 @@ namespace RepoRPG.Tests
             Assert.Contains("Nothing equipped yet.", output.Substring(0, output.IndexOf("UNEQUIP")));
             Assert.Matches(@"Equipped", output);
             int gain = All(output, @"^SALVAGE \+(\d+)$")[0];
-            var scrap = All(output, @"^Scrap (\d+)$");
+            var scrap = All(output, @"^Scrap ([\d,]+)$");
             var inventory = All(output, @"^INVENTORY  (\d+)/");
             Assert.Equal(scrap[^2] + gain, scrap[^1]);
             Assert.Equal(inventory[^2] - 1, inventory[^1]);
@@ -89,7 +89,7 @@ namespace RepoRPG.Tests
                 "key K", "frames 2", "key Alpha6", "frames 2", "screen");
             var earned = Regex.Match(output, @"Team earned \$\d+K: (\d+) Scrap split between the players \(Valuables extracted\)");
             Assert.True(earned.Success, output);
-            Assert.Equal(int.Parse(earned.Groups[1].Value) / 2, All(output, @"^Scrap (\d+)$")[^1]);
+            Assert.Equal(int.Parse(earned.Groups[1].Value) / 2, All(output, @"^Scrap ([\d,]+)$")[^1]);
         }
 
         // Job 16, starter Scrap: an account with the Seed money unlock starts the run's first level with 15 Scrap.
@@ -100,7 +100,7 @@ namespace RepoRPG.Tests
             Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config", "RepoRPG"));
             File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "RepoRPG", "account.json"), "{\"version\":1,\"unlocks\":[{\"id\":\"seed_money\",\"at\":\"test\"}]}");
             var output = HostRun.RunIn(folder, "frames 30", "level", "frames 60", "key K", "frames 2", "key Alpha6", "frames 2", "screen");
-            Assert.Equal(15, All(output, @"^Scrap (\d+)$")[^1]);
+            Assert.Equal(15, All(output, @"^Scrap ([\d,]+)$")[^1]);
         }
 
         // Job 17: the market moves after each level, and the black market stays locked until its depth, then stocks.
