@@ -168,12 +168,16 @@ public class ExtractionPoint : MonoBehaviour
             else if (currentState == State.Warning && !met) currentState = State.Active;
             else if (currentState == State.Warning && (stateTimer -= Time.deltaTime) <= 0f) currentState = State.Success;
         }
-        else if (currentState == State.Success)
+        else if (currentState == State.Success && stateTimer <= 0f)
+        {
+            rd.ExtractionCompleted();   // the point counts as done, and is paid, before its haul is taken away a moment later
+            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + haulCurrent / 1000); // the haul is paid out once the point has closed
+            stateTimer = 0.02f;
+        }
+        else if (currentState == State.Success && (stateTimer -= Time.deltaTime) <= 0f)
         {
             DestroyTheFirstPhysObjectsInHaulList();
             DestroyAllPhysObjectsInHaulList();
-            rd.ExtractionCompleted();
-            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + haulCurrent / 1000); // the haul is paid out once the point has closed
             currentState = State.Complete;
             Debug.Log("Extraction complete: $" + haulCurrent);
         }

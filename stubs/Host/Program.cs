@@ -75,6 +75,11 @@ namespace Host
                     if (!Engine.Click(rest) && !Menus.Click(rest)) Console.WriteLine("[host] nothing drawn holds '" + rest + "'");
                     Engine.Frame();
                     break;
+                case "scroll": // scroll N [TEXT]: the wheel turns N steps (down when N > 0), over the drawn TEXT if given
+                    if (args.Length == 0 || !float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var steps) || !Engine.Scroll(steps, string.Join(" ", args.Skip(1))))
+                        Console.WriteLine("[host] scroll N [TEXT]: N wheel steps (down when N > 0), over the drawn TEXT");
+                    Engine.Frame();
+                    break;
                 case "menu":
                     if (args.Length == 0 || !Menus.OpenMenu(args[0])) Console.WriteLine("[host] menu escape|lobby|main");
                     break;

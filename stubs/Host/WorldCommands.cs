@@ -94,6 +94,11 @@ public static class WorldCommands
                 who.playerHealth.Hurt(who.playerHealth.health, false);
                 Say(who.playerName + (who.deadSet ? " is dead" : $" has {who.playerHealth.health} health"));
                 return true;
+            case "fall": // fall M: the local player drops M metres (off the level if M is large)
+                if (me == null) { Say("no local player"); return true; }
+                me.transform.position += Vector3.down * Arg(args, 0);
+                Say($"{me.playerName} falls to {me.transform.position}");
+                return true;
             case "me":
             {
                 if (me == null) { Say("no local player"); return true; }
@@ -104,7 +109,7 @@ public static class WorldCommands
             case "send":
             {
                 // send ACTOR CODE ITEMS: player ACTOR's machine raises event CODE for this one. ITEMS: 5 (int), 5b (byte),
-                // 1.5f (float), true/false, [ ... ] (an object[]), '' (empty text), anything else text.
+                // 1.5f (float), true/false, [ ... ] (an object[]), s[ ... ] (a string[]), '' (empty text), anything else text.
                 int at = 2;
                 var items = Items(args, ref at);
                 bool ok = PhotonNetwork.ReceiveFrom(Arg(args, 0), (byte)Arg(args, 1), items.Count == 1 ? items[0] : items.ToArray());
@@ -170,6 +175,7 @@ public static class WorldCommands
         {
             string t = a[i];
             if (t == "[") { i++; list.Add(Items(a, ref i).ToArray()); }
+            else if (t == "s[") { int from = ++i; while (i < a.Length && a[i] != "]") i++; list.Add(a[from..i]); }
             else if (int.TryParse(t, out int n)) list.Add(n);
             else if (t.EndsWith("b") && byte.TryParse(t[..^1], out byte b)) list.Add(b);
             else if (t.EndsWith("f") && float.TryParse(t[..^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f)) list.Add(f);

@@ -200,6 +200,16 @@ namespace UnityEngine.StandIn
             queued.Enqueue(new Event { type = EventType.MouseUp, button = 0, screenMouse = p });
             return true;
         }
+        // turns the wheel N steps (down when N > 0) for the next frame, the pointer over the drawn text `over` if given
+        public static bool Scroll(float steps, string over = null)
+        {
+            var hit = string.IsNullOrEmpty(over) ? null : lastDrawn.LastOrDefault(d => d.text != null && d.text.IndexOf(over, StringComparison.OrdinalIgnoreCase) >= 0);
+            if (hit == null && !string.IsNullOrEmpty(over)) return false;
+            if (hit != null) Input.mousePosition = new Vector3(hit.screenRect.center.x, UnityEngine.Screen.height - hit.screenRect.center.y, 0);
+            Input.wheel = new Vector2(0, -steps);
+            queued.Enqueue(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, 3 * steps), screenMouse = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y) });
+            return true;
+        }
         public static List<string> Screen() => lastDrawn.Where(d => !string.IsNullOrEmpty(d.text)).Select(d => d.text).ToList();
 
         public static void Quit()

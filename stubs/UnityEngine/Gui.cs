@@ -22,6 +22,7 @@ namespace UnityEngine
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public int button { get; set; }
+        public Vector2 delta { get; set; }
         internal Vector2 screenMouse;
         // the pointer in the coordinates of the current GUI.matrix and clip
         public Vector2 mousePosition { get => GUI.ToLocal(screenMouse); set => screenMouse = GUI.ToScreen(value); }
@@ -220,6 +221,8 @@ namespace UnityEngine
         public static void EndClip() { if (clips.Count > 0) (offset, visible) = clips.Pop(); }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
         {
+            var e = Event.current; // the wheel over the view moves it 20 px a step, as Unity's does
+            if (e.type == EventType.ScrollWheel && ScreenRect(position).Contains(e.screenMouse)) { scrollPosition += e.delta * 20f; e.Use(); }
             scrollPosition.x = Mathf.Clamp(scrollPosition.x, 0, Math.Max(0, viewRect.width - position.width));
             scrollPosition.y = Mathf.Clamp(scrollPosition.y, 0, Math.Max(0, viewRect.height - position.height));
             BeginClip(position, -scrollPosition - viewRect.position);

@@ -173,7 +173,7 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (var t = tr; !(t is null); t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent(type); if (c != null) return c; }
+                if (includeInactive || ReferenceEquals(t, tr) || t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent(type); if (c != null) return c; }   // its own object is always searched
             return null;
         }
 

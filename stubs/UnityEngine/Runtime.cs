@@ -71,9 +71,10 @@ namespace UnityEngine
     public static class Input
     {
         static HashSet<KeyCode> now = new HashSet<KeyCode>(), before = new HashSet<KeyCode>();
+        internal static Vector2 wheel;
         internal static void BeginFrame(HashSet<KeyCode> held, HashSet<KeyCode> pressed)
         {
-            before = now; now = new HashSet<KeyCode>(held); now.UnionWith(pressed);
+            before = now; now = new HashSet<KeyCode>(held); now.UnionWith(pressed); mouseScrollDelta = wheel; wheel = Vector2.zero;
         }
         internal static char CharOf(KeyCode k, bool shift)
         {
@@ -95,7 +96,7 @@ namespace UnityEngine
         public static bool anyKey => now.Count > 0;
         public static bool anyKeyDown => now.Except(before).Any();
         public static Vector3 mousePosition { get; internal set; }
-        public static Vector2 mouseScrollDelta => Vector2.zero; // the Host turns no wheel
+        public static Vector2 mouseScrollDelta { get; internal set; } // set by Engine.Scroll for one frame
         public static string[] GetJoystickNames() => new string[0];
     }
 

@@ -166,7 +166,7 @@ namespace RepoRPG.Tests
         [Fact]
         public void HighlightsCardShowsInTheShopAndIHidesIt()
         {
-            string output = HostRun.Run("frames 5", "level", "frames 30", "valuable 6000", "extract", "frames 1500", "shop", "frames 300", "screen",
+            string output = HostRun.Run("frames 5", "level", "frames 30", "valuable 6000", "extract", "frames 300", "shop", "frames 300", "screen",
                 "key I", "frames 30", "screen");
             Assert.Contains("[highlights] level 1: 1 highlight(s) kept for the next shop.", output);
             Assert.Contains("HIGHLIGHTS", output);

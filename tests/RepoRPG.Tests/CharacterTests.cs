@@ -45,7 +45,7 @@ namespace RepoRPG.Tests
         [Fact]
         public void KillsExtractionLevelClearUpgradesAndRevivesGiveXpAndLevelUps()
         {
-            string o = Run(Pick("BRUTE"), LevelUp, new[] { "screen", "extract", "frames 300", "screen", "shop", "frames 60", "screen",
+            string o = Run(Pick("BRUTE"), LevelUp, new[] { "screen", "extract", "frames 300", "screen", "shop", "frames 3", "screen", "frames 57", "screen",
                 "grab 22", "key E", "frames 30", "screen", "join Bob", "frames 30", "die Bob", "frames 30", "revive Bob", "frames 5", "screen" });
             Assert.Contains("XP – Monsters killed (x12)", o);
             Assert.Contains("Level up! Brute Lv 2 – 1 skill / 2 attribute points", o);
@@ -69,23 +69,25 @@ namespace RepoRPG.Tests
             Assert.Contains("Skill points: 1", o);   // only after the refund: the screens before show it pending or spent
         }
 
-        // 8. The rank rules in their order: max rank, points, unlock level, the node before.
+        // 8. The rank rules in their order (max rank, points, unlock level, the node before), on classes.json as
+        // ClassDatabase.Load reads it.
         [Fact]
         public void RankUpNeedsRoomPointsLevelAndTheNodeBefore()
         {
-            Plugin.Cfg ??= new ModConfig(new ConfigFile(Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N") + ".cfg"), false));
-            var first = new NodeDef { id = "a", tier = 1, maxRank = 1 };
-            var second = new NodeDef { id = "b", tier = 2, maxRank = 3 };
-            var branch = new BranchDef { nodes = new[] { first, second } };
-            var cls = new ClassDef { branches = new[] { branch } };
+            BepInEx.Paths.SetRoot(Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N")));
+            Plugin.Log ??= BepInEx.Logging.Logger.CreateLogSource("RepoRPG");
+            Plugin.Cfg ??= new ModConfig(new ConfigFile(Path.Combine(BepInEx.Paths.ConfigPath, "rules.cfg"), false));
+            var cls = ClassDatabase.Load().Get("brute");
+            var branch = cls.branches[0];
+            NodeDef first = branch.nodes[0], second = branch.nodes[1];
             var p = new ClassProgress { level = 1 };
             Assert.Equal(ClassDatabase.RankBlock.NoPoints, ClassDatabase.CanRankUp(cls, branch, first, p));
-            p.level = 6;
+            p.level = ClassDatabase.UnlockLevel(second) - 1;
             Assert.Equal(ClassDatabase.RankBlock.None, ClassDatabase.CanRankUp(cls, branch, first, p));
             Assert.Equal(ClassDatabase.RankBlock.LevelTooLow, ClassDatabase.CanRankUp(cls, branch, second, p));
-            p.level = 7;
+            p.level++;
             Assert.Equal(ClassDatabase.RankBlock.NeedsPrevious, ClassDatabase.CanRankUp(cls, branch, second, p));
-            p.SetRank("a", 1);
+            p.SetRank(first.id, first.maxRank);
             Assert.Equal(ClassDatabase.RankBlock.Maxed, ClassDatabase.CanRankUp(cls, branch, first, p));
             Assert.Equal(ClassDatabase.RankBlock.None, ClassDatabase.CanRankUp(cls, branch, second, p));
         }

@@ -81,6 +81,17 @@ namespace RepoRPG.Tests
             Assert.Equal(inventory[^2] - 1, inventory[^1]);
         }
 
+        // Job 14, upgrade: with a third valuable's Scrap to spare, RARITY UP on the new crate item, confirmed, costs its price in Scrap and upgrades the gear.
+        [Fact]
+        public void RarityUpCostsItsPriceAndUpgradesTheGear()
+        {
+            var output = HostRun.Run(new[] { "frames 30", "level", "frames 60", "valuable 90000" }.Concat(EarnThenShop.Skip(3)).Concat(BuyCrate).Concat(new[]
+                { "click NEW", "frames 2", "screen", "click RARITY UP", "frames 2", "click RARITY UP", "frames 5", "screen" }).ToArray());
+            Assert.Contains("[gear] upgraded", output);
+            var scrap = All(output, @"^Scrap ([\d,]+)$");
+            Assert.Equal(scrap[^2] - All(output, @"^RARITY UP (\d+) SCRAP$")[0], scrap[^1]);
+        }
+
         // Job 16: the team's extracted money becomes Scrap, split evenly between the two players in the room.
         [Fact]
         public void ExtractedMoneyIsSplitAsScrapBetweenPlayers()
@@ -90,6 +101,19 @@ namespace RepoRPG.Tests
             var earned = Regex.Match(output, @"Team earned \$\d+K: (\d+) Scrap split between the players \(Valuables extracted\)");
             Assert.True(earned.Success, output);
             Assert.Equal(int.Parse(earned.Groups[1].Value) / 2, All(output, @"^Scrap ([\d,]+)$")[^1]);
+        }
+
+        // Job 16, gifts: where the host allows gifting, "10 to Bob" (below the shop's services, scrolled to) gives 10 of the player's Scrap.
+        [Fact]
+        public void ScrapGiftToAJoinedPlayerCostsTheGiverTen()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "rpgmod.semibotrpg.cfg"), "[Currency]\nAllowGifting = true\n");
+            var output = HostRun.RunIn(folder, new[] { "frames 30", "join Bob", "frames 10" }.Concat(EarnThenShop.Skip(1)).Concat(new[]
+                { "click SERVICES", "frames 2", "screen", "scroll 30 paid with your own Scrap", "frames 2", "click 10 to Bob", "frames 5", "screen" }).ToArray());
+            var scrap = All(output, @"^Scrap ([\d,]+)$");
+            Assert.Equal(scrap[^2] - 10, scrap[^1]);
         }
 
         // Job 16, starter Scrap: an account with the Seed money unlock starts the run's first level with 15 Scrap.

@@ -104,10 +104,24 @@ namespace RepoRPG.Tests
         public void BossLevelPromotesAMonsterAndItsKillPays()
         {
             string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\n[Bosses]\nFirstBossLevel = 1\n");
-            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000", "frames 10");
+            // past the game's 60 s despawn the parent tries to spawn it again
+            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000", "frames 10", "frames 3700", "hurt 10 0");
             Assert.Matches(@"\[boss\] \w+ [\w ]+ \([\w ]+\) on Enemy\.", o);
             Assert.Contains("killed (Enemy, id 10): it stays dead this level.", o);
             Assert.Contains("[research] +60 Data (Boss core)", o);
+            Assert.Contains("[boss] respawn of killed Enemy Parent 1 (id 10) blocked: it stays dead this level.", o);
+            Assert.EndsWith("enemy 10: dead", o.Substring(0, o.LastIndexOf("enemy 10:") + 14));
+        }
+
+        [Fact]
+        public void KilledBossComesBackOnlyAsANormalMonsterWhenSetTo()
+        {
+            string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\n[Bosses]\nFirstBossLevel = 1\nKilledBossRespawn = AsNormalMonster\n[Debug]\nBossDebug = true\n");
+            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000", "frames 3710", "hurt 10 0", "frames 1300");
+            Assert.Contains("killed (Enemy, id 10): it can come back only as a normal monster.", o);
+            Assert.Contains("[boss] Enemy Parent 1 (id 10) respawns as a normal monster.", o);
+            Assert.Contains("enemy 10: health 100/100", o);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(o, @"\[boss\] [\w ]+ \([\w ]+\) on Enemy\."));
         }
 
         [Fact]
@@ -166,6 +180,14 @@ namespace RepoRPG.Tests
             string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60");
             // each value is rounded, so the total lands near x2
             Assert.Matches(@"\[valuables\] \d+ valuables rolled \$[\d,]+ -> \$[\d,]+ \(x[12]\.\d\d; 0 overpriced modded ones normalized, value multiplier x2\)", o);
+        }
+
+        [Fact]
+        public void FallingOffTheLevelKillsUnlessLethalFallsIsOff()
+        {
+            string[] cmds = { "frames 5", "level", "frames 60", "fall 100", "frames 60", "me" };
+            Assert.Contains("Player at (0.00, -100.00, 0.00): health 0/100", HostRun.Run(cmds));
+            Assert.Contains("Player at (0.00, -100.00, 0.00): health 100/100", HostRun.RunIn(WithConfig(NewFolder(), "[Rules]\nLethalFalls = false\n"), cmds));
         }
     }
 }
