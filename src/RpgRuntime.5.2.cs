@@ -582,5 +582,4 @@ internal sealed partial class RpgRuntime
         return best;
     }
     float SmallMass => Plugin.Cfg.GrapplerSmallMass.Value + Mathf.Clamp(ClassStat("grappler.heavy"), 0f, 10f);
-    private enum MarkKind { Countdown, Cancelled, Landed, Fight }
 }
