@@ -202,7 +202,7 @@ namespace RepoRPG
             // a threshold of 25, an instant heal of 30 is large and one of 20 is not.
             bool large = kind == HealKind.Instant && amount >= Mathf.Max(1, Plugin.Cfg.LargeHealThreshold.Value);
             // Revives always speak.
-            bool say = kind == HealKind.Revive || (team && kind != HealKind.Passive)
+            bool say = kind == HealKind.Revive || (team && kind != HealKind.OverTime)
                        || large || level == HealFeedbackLevel.Detailed;
             // At Popups level a small self heal, or any passive teammate heal, is dropped;
             // Detailed shows every heal.
@@ -230,7 +230,7 @@ namespace RepoRPG
                                : "self:" + source, amount, label);
             }
             // The heal sound for a non-passive team heal or a revive.
-            if (team && kind != HealKind.Passive || kind == HealKind.Revive)
+            if (team && kind != HealKind.OverTime || kind == HealKind.Revive)
                 if (Plugin.Cfg.HealSounds.Value) MenuSound(UiSound.Tick);
         }
 

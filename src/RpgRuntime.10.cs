@@ -622,7 +622,7 @@ sealed partial class RpgRuntime : MonoBehaviour
         if (Current == null || CurrentProgress == null) return false;
         // All rules (cost, prerequisites, max rank) are left to CanRankUp; only Ok lets the rank
         // rise by exactly one.
-        if (ClassDatabase.CanRankUp(Current, branch, node, CurrentProgress) != TalentLock.Ok) return false;
+        if (ClassDatabase.CanRankUp(Current, branch, node, CurrentProgress) != ClassDatabase.RankBlock.None) return false;
         CurrentProgress.SetRank(node.id, CurrentProgress.RankOf(node.id) + 1);
         _store.MarkDirty();
         _statsDirty = true;

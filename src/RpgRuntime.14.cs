@@ -484,7 +484,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             {
                 if (keep.Length != 0 && !TextSearch.Matches(DocOf(e, gName, gDesc), keep)) continue;
                 // chips: "modified" hides settings still at their default
-                if ((_hostChips & (int)HostChip.Modified) != 0 && object.Equals(HostShown(e), e.DefaultValue)) continue;
+                if ((_hostChips & (int)HostChip.Changed) != 0 && object.Equals(HostShown(e), e.DefaultValue)) continue;
                 if ((_hostChips & (int)HostChip.Pending) != 0 && !_hostPending.ContainsKey(e)) continue;
                 if (when != 0)
                 {

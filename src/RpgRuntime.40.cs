@@ -114,7 +114,7 @@ namespace RepoRPG
                 // A mouse click gives Type. A controller press gives Pad only when the last prompt
                 // device was a pad, and Typing otherwise.
                 if (GUI.Button(main, GUIContent.none, GUIStyle.none)) { MenuSound(true); act = SearchAct.Type; }
-                else if (PadActivated(main)) act = _promptDevice == NavDevice.Pad ? SearchAct.Pad : SearchAct.Typing;
+                else if (PadActivated(main)) act = _promptDevice == NavDevice.Pad ? SearchAct.Keys : SearchAct.Type;
             }
             // The X button sits 4 pixels to the right of the shrunken box, spanning the full
             // height.

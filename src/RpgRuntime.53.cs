@@ -231,7 +231,7 @@ namespace RepoRPG
 
         private enum GKind { Head, Text, Bullet, Tip, Note, Term, Goto, Walk, Filter, ClassRow, Row, Space }
 
-        public enum HealKind : byte { OverTime, Instant, Revive, Passive = OverTime }
+        public enum HealKind : byte { OverTime, Instant, Revive }
 
         private enum HookAim { None, Item, Ledge, Floor, Wall, Ceiling, Invalid }
 
@@ -241,7 +241,6 @@ namespace RepoRPG
         private enum HostChip
         {
             Changed = 1,
-            Modified = Changed,
             Pending = 2,
             Now = 4,
             NextLevel = 8,
@@ -335,7 +334,7 @@ namespace RepoRPG
             public float ContentH;
         }
 
-        private enum SearchAct { None, Type, Clear, Keys, Pad = Keys, Typing = Type }
+        private enum SearchAct { None, Type, Clear, Keys }
 
         private struct Threat
         {

@@ -101,12 +101,6 @@ namespace RepoRPG
         public bool On, Usable = true, HasState;
     }
 
-    /// <summary>The talent rank-up check's answer as the Class tab names it: Ok is ClassDatabase.CanRankUp's "nothing blocks it".</summary>
-    internal static class TalentLock
-    {
-        public const ClassDatabase.RankBlock Ok = ClassDatabase.RankBlock.None;
-    }
-
     /// <summary>Brought in with `using static RepoRPG.Ui` by the runtime's screens.</summary>
     internal static class Ui
     {
