@@ -13,7 +13,5 @@ namespace RepoRPG
         GuardRadius, StabilizeAura, MomentumPower, MomentumMax, MomentumGrace, FrenzyPower, FrenzyMax, LinkStamina,
         LinkRadius, ShadowstepSpeed, DodgeRefund, ScarTissue, ScarTissueMax, MarkDamage, MarkDuration,
         NoiseReduction, ScrapBonus, AppraiseRareBonus,
-        /// <summary>Not one of Describe's; nothing in the data names it (index 65).</summary>
-        Damage,
     }
 }
