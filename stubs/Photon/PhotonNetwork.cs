@@ -133,9 +133,7 @@ namespace Photon.Pun
         }
 
         // Delivers the queued events in order to IOnEventCallback targets and NetworkingClient.EventReceived.
-        // The Host may call it at the start of a frame; the hidden PhotonMono object also calls it each frame.
-        public static void DeliverQueued() => Deliver(int.MaxValue);
-
+        // The hidden PhotonMono object calls it each frame.
         internal static void Deliver(int raisedBefore)
         {
             var due = Queue.Where(q => q.frame < raisedBefore).ToList();

@@ -10,9 +10,7 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
         // Root: no enabled canvas above it in the hierarchy.
         public bool isRootCanvas
         {
@@ -23,17 +21,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (var t = transform.parent; !(t is null); t = t.parent)
-                    if (t.GetComponent<Canvas>() is Canvas c && c.enabled) root = c;
-                return root;
-            }
-        }
-        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -68,7 +55,6 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public enum Edge { Left, Right, Top, Bottom }
-        public enum Axis { Horizontal, Vertical }
         private Vector2 _anchorMin = new Vector2(0.5f, 0.5f), _anchorMax = new Vector2(0.5f, 0.5f), _pivot = new Vector2(0.5f, 0.5f), _sizeDelta = new Vector2(100f, 100f);
 
         private Canvas ScreenCanvas => GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace && c.isRootCanvas ? c : null;
@@ -103,8 +89,6 @@ namespace UnityEngine
             set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); }
         }
         private void Keep(System.Action change) { var a = anchoredPosition; change(); anchoredPosition = a; }
-        public Vector2 anchorMin { get => _anchorMin; set => Keep(() => _anchorMin = value); }
-        public Vector2 anchorMax { get => _anchorMax; set => Keep(() => _anchorMax = value); }
         public Vector2 pivot { get => _pivot; set => Keep(() => _pivot = value); }
         public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
         public Vector2 offsetMin
@@ -146,12 +130,6 @@ namespace UnityEngine
             PlaceRoots();
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
-        }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis; var s = _sizeDelta;
-            s[i] = size - ParentSize[i] * (_anchorMax[i] - _anchorMin[i]);
-            sizeDelta = s;
         }
         public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
         {
