@@ -178,8 +178,11 @@ namespace RepoRPG.Tests
         {
             string folder = WithConfig(NewFolder(), "[Valuables]\nValueMultiplier = 2\n");
             string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60");
-            // each value is rounded, so the total lands near x2
-            Assert.Matches(@"\[valuables\] \d+ valuables rolled \$[\d,]+ -> \$[\d,]+ \(x[12]\.\d\d; 0 overpriced modded ones normalized, value multiplier x2\)", o);
+            var m = System.Text.RegularExpressions.Regex.Match(o, @"\[valuables\] (\d+) valuables rolled \$([\d,]+) -> \$([\d,]+) \(x[\d.]+; 0 overpriced modded ones normalized, value multiplier x2\)");
+            Assert.True(m.Success, o);
+            int Num(int g) => int.Parse(m.Groups[g].Value.Replace(",", ""));
+            // each value is doubled, then rounded to whole hundreds
+            Assert.InRange(Num(3) - 2 * Num(2), -50 * Num(1), 50 * Num(1));
         }
 
         [Fact]
