@@ -368,8 +368,9 @@ sealed partial class RpgRuntime : MonoBehaviour
     {
         // Writing the loaded save before Use replaces it keeps its data in the old key's file.
         string key = RunInfo.Key;
-        // Switching to another save: write the current save to its own file first.
-        if (_store.Loaded && _store.RunKey != key) _store.SaveNow();
+        // Switching to another save: write the current save's unsaved changes to its own file first (once, not
+        // on every frame a client waits for the host's answer).
+        if (_store.Loaded && _store.RunKey != key && _store.Dirty) _store.SaveNow();
 
         // A temporary key always starts from an empty save and never reads or prunes caches.
         if (RunStore.IsTempKey(key))

@@ -199,6 +199,7 @@ namespace RepoRPG
         }
 
         public void MarkDirty() => _dirty = true;
+        public bool Dirty => _dirty;
 
         public void Tick()
         {

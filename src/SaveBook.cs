@@ -223,7 +223,8 @@ namespace RepoRPG
         {
             if (string.IsNullOrEmpty(steamId) || Ended.Contains(saveId)) return;
             Open(saveId);
-            if (_book == null || saveId != _saveId) return;
+            // A run from an earlier run id (the save was deleted or restarted) is never written into this one.
+            if (_book == null || saveId != _saveId || run.runId != "" && run.runId != _book.runId) return;
             run.runId = _book.runId;     // every stored run is bound to THIS save's run id
             foreach (PlayerEntry p in _book.players)
             {

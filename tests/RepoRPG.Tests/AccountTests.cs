@@ -83,7 +83,7 @@ namespace RepoRPG.Tests
             Assert.Contains("Data 100", output);
         }
 
-        // 30. The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it; the host
+        // 30. The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it for good; the host
         // keeps a joining player's pushed run in that save and hands it back when they ask.
         [Fact]
         public void RunSaveFollowsTheGameSaveAndIsHandedToItsPlayer()
@@ -98,18 +98,20 @@ namespace RepoRPG.Tests
                 $"send 2 150 [ {Key} 4 20b [ {save} 76561198000000002 {{\"selectedClass\":\"brute\"}} ] ]", "frames 5", "level", "frames 5");
             Assert.Contains("\"selectedClass\":\"brute\"", File.ReadAllText(rpgSave));
 
-            string third = HostRun.RunIn(folder, "frames 5", "load " + save, "lobby", "frames 5", "join Bob", "frames 5",
-                $"send 2 150 [ {Key} 4 18b [ {save} 76561198000000002 ] ]", "frames 5", "delete " + save, "frames 5");
+            string third = HostRun.RunIn(folder, "frames 5", "load " + save, "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2",
+                "click BRUTE", "frames 2", "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key K", "level", "frames 60", "enemy",
+                "hurt 11 1000", "join Bob", "frames 5", $"send 2 150 [ {Key} 4 18b [ {save} 76561198000000002 ] ]", "frames 5", "delete " + save, "frames 5");
             Assert.Contains($"Run '{save}' restored for 76561198000000001", third);
             Assert.Contains("Sent Bob (76561198000000002) their saved progress.", third);
             Assert.Contains($"Save '{save}' was deleted by the game (run over): its RPG progress was removed too.", third);
+            Assert.False(File.Exists(rpgSave));   // the host's Brute and its XP are not written back under the new run
         }
 
         // The plug-in's messages as another player's machine sends them: [key, protocol, type, payload] on event 150.
         const int Key = 1397903431;
 
         // 31. A joining player asks for the host's settings and gets them; an older mod is paused (version and protocol);
-        // a repeated request is answered again but decided once.
+        // a repeated request is answered again but decided once; a client waiting for its progress asks, not floods, and takes the answer.
         [Fact]
         public void HostAnswersClientsAndPausesOtherVersions()
         {
@@ -118,13 +120,21 @@ namespace RepoRPG.Tests
                 $"send 2 150 [ {Key} 4 54b [ 1 1.0.0 ] ]", "frames 3",
                 $"send 2 150 [ {Key} 3 54b [ 1 1.0.0 ] ]", "frames 3",
                 $"send 2 150 [ {Key} 4 10b [ 7 nothing 10 ] ]", "frames 3",
-                $"send 2 150 [ {Key} 4 10b [ 7 nothing 10 ] ]", "frames 3");
+                $"send 2 150 [ {Key} 4 10b [ 7 nothing 10 ] ]", "frames 3",
+                "master 2", "frames 3", $"send 2 150 [ {Key} 4 9b [ s[ ] s[ ] ] ]", "frames 3", $"send 2 150 [ {Key} 4 9b [ s[ ] s[ ] ] ]",
+                $"send 2 150 [ {Key} 4 3b [ other 1 0 3 abc ] ]", "frames 150", $"send 2 150 [ {Key} 4 19b [ other {{\"selectedClass\":\"brute\"}} ] ]", "frames 3");
             Assert.Contains($"event 150 (Object[] {Key}, 4, 9, Object[4]) -> actor 2", output);
             Assert.Contains("[settings] Bob runs RepoRPG 1.0.0, this is ", output);
             Assert.Contains("their mod is paused in this lobby.", output);
             Assert.Contains("Player 2 (Bob) runs an older version (protocol 3;", output);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, @"Mod shop: refused Bob \(nothing\)"));
             Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(output, $@"event 150 \(Object\[\] {Key}, 4, 11,").Count);
+            // As a client (Bob hosts) asking for its progress and waiting for the answer: a push or two, not one a frame; the answer used once.
+            int host = output.IndexOf("actor 2 is the host"), answer = output.IndexOf("Run 'other' restored for 76561198000000001: class 'brute'");
+            string waiting = output.Substring(host, answer - host);
+            Assert.Contains($"{Key}, 4, 18,", waiting);
+            Assert.InRange(System.Text.RegularExpressions.Regex.Matches(waiting, $@"{Key}, 4, 20,").Count, 1, 3);
+            Assert.Equal(answer, output.LastIndexOf("Run 'other' restored for"));
         }
 
         // With Lobby/VersionMismatch = Kick the host removes a player whose mod version differs.
