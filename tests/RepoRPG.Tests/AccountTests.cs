@@ -16,7 +16,8 @@ namespace RepoRPG.Tests
             return folder;
         }
 
-        // 27. An ascension win is written to account.json; the next start reads it and the host may pick the level it opened.
+        // 27. An ascension win is written to account.json; the next start reads it and the host may pick the level it opened;
+        // a win there earns the Ascended title.
         [Fact]
         public void AccountIsKeptBetweenRunsAndOpensTheNextAscension()
         {
@@ -24,10 +25,13 @@ namespace RepoRPG.Tests
             HostRun.RunIn(folder, "frames 5", "key K", "key Alpha4", "click DEBUG", "click Features", "click ASCENSION WIN", "frames 3");
             Assert.Contains("\"highest\": 0", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "RepoRPG", "account.json")));
 
-            string second = HostRun.RunIn(folder, "frames 5", "key K", "key Alpha4", "click SETTINGS", "click Lobby", "click ›", "frames 2", "screen");
+            string second = HostRun.RunIn(folder, "frames 5", "key K", "key Alpha4", "click SETTINGS", "click Lobby", "click ›", "frames 2", "screen",
+                "key Alpha4", "click DEBUG", "click Features", "click ASCENSION WIN", "frames 3", "key Q", "key Q", "frames 2", "click STYLE", "frames 2",
+                "click Title:", "frames 2", "screen");
             Assert.Contains("[ascension] host picked A1.", second);
             Assert.Contains("ASCENSION 1  up to A1", second);
             Assert.Contains("your best win: A0", second);
+            Assert.Contains("TITLE: ASCENDED", second);
         }
 
         // Mastering a class (level 30) earns the unlocks counted on mastery and level, and its title can be worn and is saved.
@@ -38,7 +42,7 @@ namespace RepoRPG.Tests
             string output = HostRun.RunIn(folder, "frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE", "frames 2",
                 "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key Alpha4", "click DEBUG", "frames 2", "click Features", "frames 2",
                 "click MASTER THIS CLASS", "frames 3", "key Q", "key Q", "frames 2", "click STYLE", "frames 2", "click Title:", "frames 2", "screen");
-            Assert.Contains("Mastered 1/30   ·   Unlocks 2/19", output);
+            Assert.Contains("Mastered 1/30   ·   Unlocks 2/24", output);
             Assert.Contains("TITLE: VETERAN", output);
             Assert.Contains("ALTERNATE CLASS COLOURS: OFF", output);
             Assert.Contains("\"title\": \"Veteran\"", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "RepoRPG", "account.json")));

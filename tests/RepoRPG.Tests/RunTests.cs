@@ -41,9 +41,10 @@ namespace RepoRPG.Tests
         public void ContractTakenAtTheShopBoardIsCompletedByExtracting()
         {
             string o = HostRun.RunIn(OnlyExtractContract(), "frames 5", "shop", "frames 120", "key K", "key Alpha3", "frames 2",
-                "click PERSONAL ·", "click ACCEPT", "click BUY", "frames 10", "screen", "key K",
+                "click PERSONAL ·", "screen", "click ACCEPT", "click BUY", "frames 10", "screen", "key K",
                 "level", "frames 120", "extract", "frames 300");
             Assert.Contains("Open · slots 1/2", o);
+            Assert.Contains("Complete 1 extraction.", o);
             Assert.Contains("[rep] Archivist: 0 -> 1 (+1, Extract).", o);
         }
 
@@ -57,12 +58,17 @@ namespace RepoRPG.Tests
         }
 
         // ---- 19. Votes ------------------------------------------------------------------------------------------
+        // With the Sponsors research done (account.json) the run also opens a sponsor vote of three givers.
         [Fact]
         public void TeamContractVoteCastInTheVotesTabDecidesIt()
         {
-            string o = HostRun.Run("frames 5", "shop", "frames 120", "key K", "key Alpha3", "key E", "frames 2",
+            string folder = NewFolder(), dir = Path.Combine(folder, "BepInEx", "config", "RepoRPG");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "account.json"), "{ \"research\": { \"done\": [ \"crew_drills\", \"sponsors\" ] } }");
+            string o = HostRun.RunIn(folder, "frames 5", "shop", "frames 120", "key K", "key Alpha3", "key E", "frames 2",
                 "click ACCEPT", "frames 10", "key K", "level", "frames 60");
             Assert.Matches(@"\[team contract\] [\w ]+: accepted \(1 accept, 0 decline, 1 players, majority\)\.", o);
+            Assert.Matches(@"\[research\] sponsor vote: \w+, \w+, \w+\.", o);
         }
 
         // ---- 20. Research ---------------------------------------------------------------------------------------
@@ -180,6 +186,19 @@ namespace RepoRPG.Tests
             string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60");
             // each value is rounded, so the total lands near x2
             Assert.Matches(@"\[valuables\] \d+ valuables rolled \$[\d,]+ -> \$[\d,]+ \(x[12]\.\d\d; 0 overpriced modded ones normalized, value multiplier x2\)", o);
+        }
+
+        // Curses: the Debug page's cursed item (only the Rift Striders here), worn in a level, blocks Jump.
+        [Fact]
+        public void WornRiftStridersBlockJump()
+        {
+            string folder = WithOverride(WithConfig(NewFolder(), "[Debug]\nDebugTools = true\n"), "gear", d =>
+                d["cursed"] = new JsonArray(d["cursed"].AsArray().Where(c => (string)c["id"] == "rift").Select(c => c.DeepClone()).ToArray()));
+            string o = HostRun.RunIn(folder, "frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE", "frames 2",
+                "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key Alpha4", "click DEBUG", "click SPAWN CURSED", "frames 2",
+                "key Alpha5", "frames 2", "click NEW", "frames 2", "click EQUIP", "frames 5", "key K", "level", "frames 60", "input Jump", "input Crouch");
+            Assert.Contains("game input Jump: blocked", o);
+            Assert.Contains("game input Crouch: down", o);
         }
 
         [Fact]
