@@ -107,7 +107,8 @@ public class EnemyStateStunned : MonoBehaviour
 public class EnemyStateInvestigate : MonoBehaviour
 {
     public Vector3 onInvestigateTriggeredPosition;
-    public void Set(Vector3 position, bool pathfindOnly) { onInvestigateTriggeredPosition = position; GetComponent<EnemyNavMeshAgent>()?.SetDestination(position); }
+    public bool onInvestigateTriggered;
+    public void Set(Vector3 position, bool pathfindOnly) { onInvestigateTriggered = true; onInvestigateTriggeredPosition = position; GetComponent<EnemyNavMeshAgent>()?.SetDestination(position); }
 }
 
 public class EnemyVision : MonoBehaviour

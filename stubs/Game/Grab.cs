@@ -102,6 +102,15 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
         if (v.dollarValueCurrent <= 0f) DestroyObject();
     }
 
+    /// <summary>A collision of a force: from 50, 150 and 300 on a light, medium and heavy break, a valuable losing 1%, 5% and 15% of its
+    /// first value; nothing breaks while the object is indestructible.</summary>
+    public void Impact(float force, Vector3 contactPoint)
+    {
+        int level = force >= 300f ? 3 : force >= 150f ? 2 : force >= 50f ? 1 : 0;
+        var v = GetComponent<ValuableObject>();
+        if (level > 0 && v != null && GetComponent<PhysGrabObject>()?.indestructibleTimer <= 0f) Break(v.dollarValueOriginal * new[] { 0f, 0.01f, 0.05f, 0.15f }[level], contactPoint, level);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyObject(bool effects = true) => GetComponent<PhysGrabObject>()?.DestroyPhysGrabObject();
 }

@@ -9,8 +9,8 @@ public class Item : ScriptableObject
     public string itemName = "Item";
     public PrefabRef prefab;
 
-    /// <summary>An item with its template: an inactive object standing for the prefab, also in Photon's prefab pool.</summary>
-    public static Item Make(string assetName, string itemName, params System.Type[] parts)
+    /// <summary>An item with its template (priced value, in thousands): an inactive object standing for the prefab, also in Photon's prefab pool.</summary>
+    public static Item Make(string assetName, string itemName, int value, params System.Type[] parts)
     {
         var it = CreateInstance<Item>();
         it.name = assetName;
@@ -22,7 +22,7 @@ public class Item : ScriptableObject
         go.AddComponent<PhysGrabObject>();
         go.AddComponent<ItemToggle>();
         var a = go.AddComponent<ItemAttributes>();
-        a.item = it; a.itemName = itemName;
+        a.item = it; a.itemName = itemName; a.value = value;
         foreach (var t in parts) go.AddComponent(t);
         it.prefab = new PrefabRef { Prefab = go, ResourcePath = "Items/" + assetName };
         PhotonNetwork.PrefabPool.ResourceCache[it.prefab.ResourcePath] = go;
@@ -30,7 +30,7 @@ public class Item : ScriptableObject
     }
 }
 
-public class ItemAttributes : MonoBehaviour { public Item item; public string itemName = "Item"; }
+public class ItemAttributes : MonoBehaviour { public Item item; public string itemName = "Item"; public int value; }
 
 public class ItemToggle : MonoBehaviour
 {

@@ -163,7 +163,8 @@ public class LevelGenerator : MonoBehaviour
     void Awake() => Instance = this;
     void Start() => StartCoroutine(Generate());
 
-    /// <summary>The objects of a level just loaded: the generator and spawn points; in run levels the directors, an extraction point and (host) the valuables; a shop gets an upgrade.</summary>
+    /// <summary>The objects of a level just loaded: the generator and spawn points; in run levels the directors, an extraction point,
+    /// a cart and (host) the team's purchased items (the valuables come at generation); a shop gets one of each item and its extraction point.</summary>
     public static void Build(Level level)
     {
         var lg = new GameObject("Level Generator").AddComponent<LevelGenerator>();
@@ -183,25 +184,38 @@ public class LevelGenerator : MonoBehaviour
                 vd.bigValuables.AddRange(set.big); vd.wideValuables.AddRange(set.wide); vd.tallValuables.AddRange(set.tall); vd.veryTallValuables.AddRange(set.veryTall);
             }
             new GameObject("Enemy Director").AddComponent<EnemyDirector>();
-            var ep = new GameObject("Extraction Point");
-            ep.transform.position = new Vector3(0f, 0f, -10f);
-            ep.AddComponent<ExtractionPoint>();
+            ExtractionPointAt(new Vector3(0f, 0f, -10f), false);
             var cart = new GameObject("Cart");
             cart.transform.position = new Vector3(-3f, 0.5f, 0f);
             View(cart, 0);
             cart.AddComponent<PhysGrabCart>();
+            float x = 0f; // the team's purchases for the run, by the truck (host)
+            if (SemiFunc.IsMasterClientOrSingleplayer())
+                foreach (var kv in StatsManager.instance.itemsPurchased)
+                    for (int i = 0; i < kv.Value; i++) SpawnItem(StatsManager.instance.itemDictionary[kv.Key], new Vector3(x += 1.5f, 0.5f, -2f));
         }
         if (SemiFunc.RunIsShop())
         {
             float x = 0f;
-            foreach (var it in StatsManager.instance.itemDictionary.Values)
-            {
-                var go = Instantiate(it.prefab.Prefab, new Vector3(x += 2f, 0.5f, 3f), Quaternion.identity);
-                go.name = it.name;
-                go.SetActive(true);
-                View(go, 0);
-            }
+            foreach (var it in StatsManager.instance.itemDictionary.Values) SpawnItem(it, new Vector3(x += 2f, 0.5f, 3f));
+            ExtractionPointAt(new Vector3(0f, 0f, -10f), true);
         }
+    }
+
+    static void ExtractionPointAt(Vector3 at, bool shop)
+    {
+        var ep = new GameObject("Extraction Point");
+        ep.transform.position = at;
+        ep.AddComponent<ExtractionPoint>().isShop = shop;
+    }
+
+    /// <summary>An item from its template, owned by the room.</summary>
+    static void SpawnItem(Item it, Vector3 at)
+    {
+        var go = Instantiate(it.prefab.Prefab, at, Quaternion.identity);
+        go.name = it.name;
+        go.SetActive(true);
+        View(go, 0);
     }
 
     IEnumerator Generate()

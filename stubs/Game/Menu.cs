@@ -59,7 +59,22 @@ public class MenuPlayerListed : MonoBehaviour
     public PlayerAvatar playerAvatar;
     public int listSpot;
     public bool forceCrown;
-    [MethodImpl(MethodImplOptions.NoInlining)] void Update() { }
+
+    /// <summary>The escape and lobby menus list the players: a row each under the menu, its listSpot its place in the list.</summary>
+    public static void ListPlayers(Transform menu)
+    {
+        var players = GameDirector.instance.PlayerList;
+        for (int i = 0; i < players.Count; i++)
+        {
+            var row = new GameObject("Player Listed " + players[i].playerName, typeof(RectTransform)).AddComponent<MenuPlayerListed>();
+            row.transform.SetParent(menu, false);
+            row.playerAvatar = players[i];
+            row.listSpot = i;
+        }
+    }
+
+    /// <summary>The row stands at its place, one under another.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update() => transform.localPosition = new Vector3(0f, -listSpot * 22f, 0f);
 }
 
 public class LoadingUI : MonoBehaviour

@@ -139,15 +139,17 @@ public class ExtractionPoint : MonoBehaviour
     public State currentState;
     public GameObject extractionArea;
     public int haulGoal, haulCurrent;
-    public bool isLocked;
+    public bool isLocked, isShop;
     public float stateTimer;
 
     void Awake() => extractionArea = gameObject;
 
-    /// <summary>The button: an idle point opens when no other point is active. Once the haul in it meets the goal a 3 s count-down (Warning) runs, then the haul is extracted.</summary>
+    /// <summary>The button: an idle point opens when no other point is active. Once the haul in it meets the goal a 3 s count-down (Warning) runs, then the haul is extracted.
+    /// The shop's point instead buys, a second later, the items standing in it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnClick()
     {
+        if (isShop && currentState == State.Idle) { currentState = State.Active; stateTimer = 1f; return; }
         var rd = RoundDirector.instance;
         if (isLocked || currentState != State.Idle || rd == null || rd.extractionPointActive) return;
         currentState = State.Active;
@@ -157,6 +159,7 @@ public class ExtractionPoint : MonoBehaviour
 
     void Update()
     {
+        if (isShop) { if (currentState == State.Active && (stateTimer -= Time.deltaTime) <= 0f) ShopBuy(); return; }
         var rd = RoundDirector.instance;
         if (rd == null || currentState == State.Idle || currentState == State.Complete) return;
         if (currentState == State.Active || currentState == State.Warning)
@@ -181,6 +184,22 @@ public class ExtractionPoint : MonoBehaviour
             currentState = State.Complete;
             Debug.Log("Extraction complete: $" + haulCurrent);
         }
+    }
+
+    /// <summary>The items in the shop's point are bought for their price when the team's money covers it: paid, recorded as the
+    /// team's for the run, and taken away. The point is idle again either way.</summary>
+    void ShopBuy()
+    {
+        currentState = State.Idle;
+        var items = new List<ItemAttributes>();
+        foreach (var it in FindObjectsByType<ItemAttributes>(FindObjectsSortMode.InstanceID))
+            if (it.GetComponent<RoomVolumeCheck>() is RoomVolumeCheck c && c.inExtractionPoint) items.Add(it);
+        int cost = 0, money = SemiFunc.StatGetRunCurrency();
+        foreach (var it in items) cost += it.value;
+        Debug.Log($"Shop: {items.Count} item(s) for ${cost}K, the team has ${money}K" + (items.Count > 0 && cost <= money ? ": bought" : ""));
+        if (items.Count == 0 || cost > money) return;
+        SemiFunc.StatSetRunCurrency(money - cost);
+        foreach (var it in items) { StatsManager.instance.ItemPurchase(it.item.name); it.GetComponent<PhysGrabObject>().DestroyPhysGrabObject(); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -208,13 +227,14 @@ public class StatsManager : MonoBehaviour
     public Dictionary<string, int> playerUpgradeHealth, playerUpgradeStamina, playerUpgradeSpeed, playerUpgradeStrength, playerUpgradeRange,
         playerUpgradeExtraJump, playerUpgradeLaunch, playerUpgradeMapPlayerCount;   // the tables in dictionaryOfDictionaries
     public Dictionary<string, Item> itemDictionary = new Dictionary<string, Item>();
+    public Dictionary<string, int> itemsPurchased;   // the team's items for the run: how many of each (a table in dictionaryOfDictionaries)
     public string saveFileCurrent = "";
     static readonly string[] Upgrades = { "Health", "Stamina", "Speed", "Strength", "Range", "ExtraJump", "Launch", "MapPlayerCount" };
 
     void Awake()
     {
         instance = this;
-        foreach (var it in new[] { Item.Make("Item Upgrade Player Health", "Health Upgrade", typeof(ItemUpgrade)), Item.Make("Item Gun Handgun", "Handgun", typeof(ItemBattery), typeof(ItemGun)) })
+        foreach (var it in new[] { Item.Make("Item Upgrade Player Health", "Health Upgrade", 1, typeof(ItemUpgrade)), Item.Make("Item Gun Handgun", "Handgun", 2, typeof(ItemBattery), typeof(ItemGun)) })
             itemDictionary[it.name] = it;
         ResetAllStats();
     }
@@ -226,7 +246,7 @@ public class StatsManager : MonoBehaviour
     public void ResetAllStats()
     {
         runStats = new Dictionary<string, int> { { "level", 0 }, { "currency", 0 }, { "lives", 3 }, { "totalHaul", 0 } };
-        dictionaryOfDictionaries = new Dictionary<string, Dictionary<string, int>> { { "runStats", runStats }, { "playerHealth", new Dictionary<string, int>() } };
+        dictionaryOfDictionaries = new Dictionary<string, Dictionary<string, int>> { { "runStats", runStats }, { "playerHealth", new Dictionary<string, int>() }, { "itemsPurchased", itemsPurchased = new Dictionary<string, int>() } };
         foreach (var u in Upgrades) GetType().GetField("playerUpgrade" + u).SetValue(this, dictionaryOfDictionaries["playerUpgrade" + u] = new Dictionary<string, int>());
     }
 
@@ -237,6 +257,9 @@ public class StatsManager : MonoBehaviour
         d.TryGetValue(steamID, out int n);
         return d[steamID] = n + 1;
     }
+
+    /// <summary>One more of an item bought for the run.</summary>
+    public void ItemPurchase(string itemName) => itemsPurchased[itemName] = (itemsPurchased.TryGetValue(itemName, out int n) ? n : 0) + 1;
 
     /// <summary>A player's health kept between levels.</summary>
     public void SetPlayerHealth(string steamID, int health, bool persistent) => dictionaryOfDictionaries["playerHealth"][steamID] = health;

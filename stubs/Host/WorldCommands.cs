@@ -37,7 +37,7 @@ public static class WorldCommands
                 var e = Find<EnemyHealth>(Arg(args, 0));
                 if (e == null) { Say("no enemy " + Arg(args, 0)); return true; }
                 e.Hurt(Arg(args, 1), Vector3.forward);
-                Say($"enemy {e.photonView.ViewID}: " + (e.dead ? "dead" : $"health {e.healthCurrent}/{e.health}"));
+                Say(Status(e));
                 return true;
             }
             case "hit": // hit N D: the local player's weapon (a hurt collider on what it holds, if anything) strikes enemy N for D
@@ -51,7 +51,7 @@ public static class WorldCommands
                 weapon.enemyDamage = Arg(args, 1);
                 weapon.EnemyHurt(e.enemy);
                 UnityEngine.Object.Destroy(weapon.gameObject);
-                Say($"enemy {e.photonView.ViewID}: " + (e.dead ? "dead" : $"health {e.healthCurrent}/{e.health}"));
+                Say(Status(e));
                 return true;
             }
             case "valuable":
@@ -72,7 +72,7 @@ public static class WorldCommands
                 {
                     var all = new System.Collections.Generic.List<string>();
                     foreach (var g in System.Linq.Enumerable.OrderBy(UnityEngine.Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None), g => g.photonView.ViewID))
-                        all.Add(g.photonView.ViewID + " " + g.name + (g.GetComponent<ValuableObject>() is ValuableObject v ? $" (${v.dollarValueCurrent:0})" : ""));
+                        all.Add(g.photonView.ViewID + " " + g.name + (g.GetComponent<ValuableObject>() is ValuableObject v ? $" (${v.dollarValueCurrent:0})" : "") + " at " + g.transform.position);
                     Say("objects: " + (all.Count > 0 ? string.Join(", ", all) : "none"));
                     return true;
                 }
@@ -80,13 +80,30 @@ public static class WorldCommands
                 Say($"{me.playerName} grabs {o.name}");
                 return true;
             }
-            case "extract":
+            case "extract": // extract [N ...]: objects N (else every valuable) are hauled into the extraction point, and its button pressed
             {
                 var ep = UnityEngine.Object.FindFirstObjectByType<ExtractionPoint>();
                 if (ep == null) { Say("no extraction point here"); return true; }
-                foreach (var v in UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None)) v.physGrabObject.Teleport(ep.transform.position, Quaternion.identity);
+                if (args.Length == 0) foreach (var v in UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None)) v.physGrabObject.Teleport(ep.transform.position, Quaternion.identity);
+                for (int i = 0; i < args.Length; i++) Find<PhysGrabObject>(Arg(args, i))?.Teleport(ep.transform.position, Quaternion.identity);
                 ep.OnClick();
-                Say($"extraction point {ep.currentState}: haul goal ${ep.haulGoal}");
+                Say($"extraction point {ep.currentState}: " + (ep.isShop ? "buys the items in it" : $"haul goal ${ep.haulGoal}"));
+                return true;
+            }
+            case "impact": // impact N [FORCE]: object N hits something with FORCE (300, a heavy break, if not given)
+            {
+                var o = Find<PhysGrabObject>(Arg(args, 0));
+                if (o == null) { Say("no object " + Arg(args, 0)); return true; }
+                o.impactDetector.Impact(args.Length > 1 ? Arg(args, 1) : 300, o.transform.position);
+                Say($"{o.name} {Arg(args, 0)}: " + (o.dead ? "destroyed" : o.GetComponent<ValuableObject>() is ValuableObject v ? $"worth ${v.dollarValueCurrent:0}" : "no value to lose"));
+                return true;
+            }
+            case "face": // face NAME: the local player turns toward the player NAME
+            {
+                if (me == null || args.Length == 0 || !(Named(args, me) is PlayerAvatar to)) { Say("no such player"); return true; }
+                var look = to.transform.position - me.transform.position;
+                me.transform.rotation = Quaternion.LookRotation(new Vector3(look.x, 0f, look.z));
+                Say($"{me.playerName} faces {to.playerName}");
                 return true;
             }
             case "die": // die [NAME]: the local player, or the joined player NAME, takes a hit of all their health
@@ -99,11 +116,13 @@ public static class WorldCommands
                 me.transform.position += Vector3.down * Arg(args, 0);
                 Say($"{me.playerName} falls to {me.transform.position}");
                 return true;
-            case "me":
+            case "me": // me [NAME]: the local player, or the joined player NAME (whose controller is on their machine)
             {
-                if (me == null) { Say("no local player"); return true; }
-                var pc = PlayerController.instance; var g = me.physGrabber;
-                Say($"{me.playerName} at {me.transform.position}: health {me.playerHealth.health}/{me.playerHealth.maxHealth}, move {pc.MoveSpeed:0.##}, sprint {pc.SprintSpeed:0.##}, crouch {pc.CrouchSpeed:0.##}, jump {pc.JumpForce:0.##}+{pc.ExtraJumps}, stamina {pc.EnergyStart:0.#}, grab {g.grabStrength:0.##} range {g.grabRange:0.##} throw {g.throwStrength:0.##}");
+                if (!(Named(args, me) is PlayerAvatar them)) { Say("no such player"); return true; }
+                var pc = them.GetComponent<PlayerController>(); var g = them.physGrabber;
+                Say($"{them.playerName} at {them.transform.position}: health {them.playerHealth.health}/{them.playerHealth.maxHealth}"
+                    + (pc == null ? "" : $", move {pc.MoveSpeed:0.##}, sprint {pc.SprintSpeed:0.##}, crouch {pc.CrouchSpeed:0.##}, jump {pc.JumpForce:0.##}+{pc.ExtraJumps}, stamina {pc.EnergyStart:0.#}")
+                    + $", grab {g.grabStrength:0.##} range {g.grabRange:0.##} throw {g.throwStrength:0.##}");
                 return true;
             }
             case "send":
@@ -165,6 +184,9 @@ public static class WorldCommands
         return eh;
     }
 
+    /// <summary>A monster's health, and where it went to look after a noise.</summary>
+    static string Status(EnemyHealth e) => $"enemy {e.photonView.ViewID}: " + (e.dead ? "dead" : $"health {e.healthCurrent}/{e.health}")
+        + (e.enemy.StateInvestigate is EnemyStateInvestigate s && s.onInvestigateTriggered ? $", investigating {s.onInvestigateTriggeredPosition}" : "");
     static PlayerAvatar Named(string[] args, PlayerAvatar me) => args.Length == 0 ? me : GameDirector.instance?.PlayerList.Find(p => p != null && p.playerName == string.Join(" ", args));
     static T Find<T>(int viewId) where T : Component { var pv = PhotonView.Find(viewId); return pv != null ? pv.GetComponent<T>() : null; }
     static int Arg(string[] args, int i) => args.Length > i && int.TryParse(args[i], out int v) ? v : 0;

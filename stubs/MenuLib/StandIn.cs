@@ -13,7 +13,7 @@ namespace MenuLib.StandIn
         private static readonly Dictionary<string, GameObject> Open = new Dictionary<string, GameObject>();
         private static readonly HashSet<GameObject> Made = new HashSet<GameObject>();   // menu objects made here, not the game's
 
-        /// <summary>Opens the game's "escape", "lobby" or "main" menu: a fresh menu object, and MenuLib's builders run on it.</summary>
+        /// <summary>Opens the game's "escape", "lobby" or "main" menu: a fresh menu object (escape and lobby list the players), and MenuLib's builders run on it.</summary>
         public static bool OpenMenu(string which)
         {
             which = which.ToLowerInvariant();
@@ -21,6 +21,7 @@ namespace MenuLib.StandIn
             CloseMenu(which);
             var menu = new GameObject("Menu " + which, typeof(RectTransform));
             Made.Add(menu);
+            if (which != "main") MenuPlayerListed.ListPlayers(menu.transform);
             Build(which, menu);
             return true;
         }
@@ -45,6 +46,7 @@ namespace MenuLib.StandIn
             {
                 lines.Add("[menu " + kv.Key + "]");
                 lines.AddRange(kv.Value.GetComponentsInChildren<REPOElement>().Select(Describe));
+                lines.AddRange(kv.Value.GetComponentsInChildren<MenuPlayerListed>().Select(r => $"  [player {r.listSpot}] {r.playerAvatar.playerName} at {r.transform.localPosition}"));
             }
             foreach (var page in REPOPopupPage.OpenPages.Where(p => p != null))
             {

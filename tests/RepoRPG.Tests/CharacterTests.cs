@@ -13,7 +13,7 @@ namespace RepoRPG.Tests
     public class CharacterTests
     {
         // In the lobby: the menu's Class tab, the class found by search, "Play as", Confirm, then the menu closed.
-        static string[] Pick(string cls) => new[] { "lobby", "frames 30", "key K", "key Alpha1", "frames 2", "click SEARCH" }
+        internal static string[] Pick(string cls) => new[] { "lobby", "frames 30", "key K", "key Alpha1", "frames 2", "click SEARCH" }
             .Concat(cls.Take(4).Select(c => "key " + c)).Concat(new[] { "key Return", "frames 2", "click " + cls, "frames 2",
             "click PLAY AS " + cls, "frames 2", "click CONFIRM", "frames 90", "key K", "frames 2" }).ToArray();
 
@@ -136,9 +136,9 @@ namespace RepoRPG.Tests
         }
 
         // 12. N: a Cartwright with Loyal Cart has the host make the cart follow; Y: a death head calls for help; C held: a Herald
-        // humming near a teammate builds Inspire.
+        // humming near a teammate builds Inspire; J: a Quartermaster hands the held item to a teammate.
         [Fact]
-        public void CartFollowCallOutAndHumKeys()
+        public void CartFollowCallOutHumAndHandOffKeys()
         {
             string o = Run(Pick("CARTWRIGHT"), LevelUp, new[] { "key K", "frames 2", "key Alpha1", "frames 2", "click DURATION", "frames 2",
                 "click CONFIRM", "frames 10", "key K", "frames 30", "key N", "frames 30", "screen", "die", "frames 30", "key Y", "frames 3", "screen" });
@@ -148,6 +148,13 @@ namespace RepoRPG.Tests
 
             string herald = Run(Pick("HERALD"), new[] { "join Bob", "level", "frames 60", "hold C 300", "screen" });   // C held: a hum
             Assert.Matches(@"INSPIRE [1-9]\d*  \[\|+\.*\]  \(SPEAKING\)", herald);
+
+            // J: a Quartermaster (reach 4 m here) turned to Bob, 1.5 m away, hands him the held valuable: it lands in front of him.
+            string folder = RunTests.WithOverride(RunTests.NewFolder(), "classes", d => d["classes"].AsArray().First(c => (string)c["id"] == "quartermaster")
+                ["passives"][0]["effects"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["stat"] = "quartermaster.handoff", ["value"] = 4 }));
+            string qm = HostRun.RunIn(folder, Pick("QUARTERMASTER").Concat(new[] { "join Bob", "level", "frames 60", "valuable 100", "grab 12",
+                "face Bob", "key J", "frames 30", "grab" }).ToArray());
+            Assert.Matches(@"12 Valuable Small\(Clone\) \(\$\d+\) at \(1\.50, 1\.20, 0\.80\)", qm);
         }
 
         // 13. Passives on incoming hits: the Survivor's death save holds a killing hit at 1; the Demolitionist takes 5% less.

@@ -10,7 +10,7 @@ namespace RepoRPG.Tests
     // late join and the game rules the mod changes, each driven through the Host as a player would.
     public class RunTests
     {
-        static string NewFolder() => Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
+        internal static string NewFolder() => Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
 
         // The settings file as a player would have edited it before the start.
         static string WithConfig(string folder, string cfg)
@@ -21,7 +21,7 @@ namespace RepoRPG.Tests
         }
 
         // A data override (config/RepoRPG/<stem>.override.json) made from the plug-in's own data.
-        static string WithOverride(string folder, string stem, Action<JsonNode> edit)
+        internal static string WithOverride(string folder, string stem, Action<JsonNode> edit)
         {
             using var s = System.Reflection.Assembly.Load("RepoRPG").GetManifestResourceStream("RepoRPG." + stem + ".json");
             var root = JsonNode.Parse(new StreamReader(s).ReadToEnd());
@@ -133,30 +133,35 @@ namespace RepoRPG.Tests
         }
 
         // ---- 23. Elements ---------------------------------------------------------------------------------------
+        // The first level's haul pays for the gun, hauled to the shop's extraction point (id 12), and it waits by the truck in the next level (id 15).
+        static string[] BuyGunAndHoldIt(params string[] inShop) => new[] { "extract", "frames 300", "shop", "frames 120", "extract 12", "frames 90" }
+            .Concat(inShop).Concat(new[] { "level", "frames 60", "grab 15" }).ToArray();
+
         [Fact]
         public void BoughtCoatingBurnsAMonsterHitWithTheHeldGun()
         {
-            // The first level's boss pays the 30 Scrap an Incendiary Coating costs in the shop.
+            // The first level's boss pays the 30 Scrap an Incendiary Coating costs in the mod's shop.
             string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\n[Bosses]\nFirstBossLevel = 1\n");
-            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000", "frames 10",
-                "shop", "frames 120", "key K", "key Alpha2", "key E", "frames 2", "click CONSUMABLES", "frames 2", "click Incendiary",
-                "frames 2", "click BUY 30 SCRAP", "frames 2", "click BUY", "frames 5", "key K",
-                "grab 12", "enemy 3", "frames 60", "hit 14 10", "frames 10");
-            Assert.Contains("Player grabs Item Gun Handgun", o);
+            string o = HostRun.RunIn(folder, new[] { "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000", "frames 10" }
+                .Concat(BuyGunAndHoldIt("key K", "key Alpha2", "key E", "frames 2", "click CONSUMABLES", "frames 2", "click Incendiary",
+                "frames 2", "click BUY 30 SCRAP", "frames 2", "click BUY", "frames 5", "key K")).Concat(new[] { "enemy 3", "frames 60", "hit 21 10", "frames 120", "hurt 21 0" }).ToArray());
+            Assert.Contains("Shop: 1 item(s) for $2K", o);
             Assert.Contains("[elements] Player's Fire (coating) applied Burn to Enemy 1 with holding Item Gun Handgun (supported).", o);
+            Assert.Matches(@"enemy 21: health 90/100\r?\nenemy 21: health [1-8]\d/100", o);   // the burn ticks on after the hit
         }
 
         // ---- 24. Bigger lobbies ---------------------------------------------------------------------------------
         [Fact]
-        public void EightPlayersScaleTheLevelAndGetSpawnPointsMade()
+        public void TwelvePlayersScaleTheLevelGetSpawnPointsMadeAndAreListedInColumns()
         {
             var cmds = new System.Collections.Generic.List<string> { "frames 5" };
-            for (int n = 2; n <= 8; n++) cmds.Add("join P" + n);
-            cmds.AddRange(new[] { "frames 30", "level", "frames 120" });
+            for (int n = 2; n <= 12; n++) cmds.Add("join P" + n);
+            cmds.AddRange(new[] { "frames 30", "level", "frames 120", "menu escape", "frames 1", "screen" });
             string o = HostRun.Run(cmds.ToArray());
-            Assert.Contains("P8 joined as actor 8", o);
-            Assert.Contains("[scaling] level 1: 8 players: Monsters x1.41, Health x1.21, Valuables x1.5, Haul goal x1.41", o);
-            Assert.Contains("[players] 8 players, 6 spawn points in 'Level - Manor': made 2 more", o);
+            Assert.Contains("[scaling] level 1: 12 players: Monsters x1.73, Health x1.37, Valuables x1.88, Haul goal x1.73", o);
+            Assert.Contains("[players] 12 players, 6 spawn points in 'Level - Manor': made 6 more", o);
+            Assert.Contains("[player 9] P10 at (0.00, -198.00, 0.00)", o);
+            Assert.Contains("[player 10] P11 at (-131.00, 0.00, 0.00)", o);   // the eleventh row heads a second column
         }
 
         // ---- 25. Late join --------------------------------------------------------------------------------------
@@ -180,6 +185,25 @@ namespace RepoRPG.Tests
             string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60");
             // each value is rounded, so the total lands near x2
             Assert.Matches(@"\[valuables\] \d+ valuables rolled \$[\d,]+ -> \$[\d,]+ \(x[12]\.\d\d; 0 overpriced modded ones normalized, value multiplier x2\)", o);
+        }
+
+        [Fact]
+        public void HaulersHeldValuableLosesLessInAHardImpact()
+        {
+            string o = HostRun.Run(CharacterTests.Pick("HAULER").Concat(new[] { "level", "frames 60", "valuable 1000", "valuable 1000", "grab 10", "impact 10", "impact 11" }).ToArray());
+            var lost = System.Text.RegularExpressions.Regex.Matches(o, @"Valuable Small\(Clone\) 1[01]: worth \$(\d+)").Select(m => 1000 - int.Parse(m.Groups[1].Value)).ToArray();
+            Assert.InRange(lost[0], lost[1] * 0.85 - 1, lost[1] * 0.85 + 1);   // the Hauler's held one is spared 15% of the loss
+        }
+
+        [Fact]
+        public void GunsmithOverclocksTheBoughtGunWhoseShotDrawsTheMonster()
+        {
+            string o = HostRun.Run(new[] { "frames 5" }.Concat(CharacterTests.Pick("GUNSMITH")).Concat(new[] { "level", "frames 60" }).Concat(BuyGunAndHoldIt())
+                .Concat(new[] { "enemy 3", "frames 60", "key F", "frames 5", "input Interact", "frames 60", "hurt 21 0" }).ToArray());
+            Assert.Contains("[overclock] on for 10s: +40% fire rate, +30% gun damage, no battery; held Item Gun Handgun", o);
+            Assert.Contains("[overclock] battery Item Gun Handgun: 20 -> 0 (drain, cost x0).", o);
+            Assert.Contains("[overclock] Item Gun Handgun (ItemGun): shooting 0.5s -> 0.357s.", o);
+            Assert.Matches(@"enemy 21: health \d+/\d+, investigating \(1\.50, 0\.50, -2\.00\)", o);   // it went to look where the gun went off
         }
 
         [Fact]
