@@ -149,9 +149,14 @@ namespace RepoRPG.Tests
             string herald = Run(Pick("HERALD"), new[] { "join Bob", "level", "frames 60", "hold C 300", "screen" });   // C held: a hum
             Assert.Matches(@"INSPIRE [1-9]\d*  \[\|+\.*\]  \(SPEAKING\)", herald);
 
-            // J: a Quartermaster (reach 4 m here) turned to Bob, 1.5 m away, hands him the held valuable: it lands in front of him.
-            string folder = RunTests.WithOverride(RunTests.NewFolder(), "classes", d => d["classes"].AsArray().First(c => (string)c["id"] == "quartermaster")
-                ["passives"][0]["effects"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["stat"] = "quartermaster.handoff", ["value"] = 4 }));
+            // J: a Quartermaster with the Handoff node's reach (given here as a passive) turned to Bob, 1.5 m away, hands him the
+            // held valuable: it lands in front of him.
+            string folder = RunTests.WithOverride(RunTests.NewFolder(), "classes", d =>
+            {
+                var qm = d["classes"].AsArray().First(c => (string)c["id"] == "quartermaster");
+                var handoff = qm["branches"].AsArray().SelectMany(b => b["nodes"].AsArray()).First(n => (string)n["name"] == "Handoff");
+                qm["passives"][0]["effects"].AsArray().Add(handoff["effects"][0].DeepClone());
+            });
             string qm = HostRun.RunIn(folder, Pick("QUARTERMASTER").Concat(new[] { "join Bob", "level", "frames 60", "valuable 100", "grab 12",
                 "face Bob", "key J", "frames 30", "grab" }).ToArray());
             Assert.Matches(@"12 Valuable Small\(Clone\) \(\$\d+\) at \(1\.50, 1\.20, 0\.80\)", qm);

@@ -176,11 +176,12 @@ namespace RepoRPG.Tests
         {
             // Bob's machine answers as the plug-in's client would: its scene is ready (60/3), then it asks to be spawned (60/7).
             string o = HostRun.Run("frames 5", "level", "frames 120", "join Bob", "frames 60",
-                "send 2 150 1397903431 4 60b [ 3b ]", "frames 60", "send 2 150 1397903431 4 60b [ 7b false ]", "frames 30");
+                "send 2 150 1397903431 4 60b [ 3b ]", "frames 60", "send 2 150 1397903431 4 60b [ 7b false ]", "frames 30", "me Bob");
             Assert.Contains("[late join] Bob joined mid-level: welcomed, waiting for their scene.", o);
             Assert.Contains("[photon] event 150 (Object[] 1397903431, 4, 60, Object[2]) -> actor 2", o);
             Assert.Contains("[late join] Bob is in (mid-level,", o);
             Assert.Contains("[late join] Bob asks to be spawned.", o);
+            Assert.Matches(@"Bob at \([-\d., ]+\): health [1-9]\d*/100", o.Substring(o.LastIndexOf("asks to be spawned")));
         }
 
         // ---- 26. Game rules the mod changes ---------------------------------------------------------------------
