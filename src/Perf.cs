@@ -516,7 +516,7 @@ internal static class Perf
         string[] qn = QualitySettings.names;
         // The clamp guards against a quality level outside the names list.
         string qs = qn.Length > 0 ? qn[Mathf.Clamp(QualitySettings.GetQualityLevel(), 0, qn.Length - 1)] : "?";
-        sb.Append(string.Format("RepoRPG {0} performance - {1:yyyy-MM-dd HH:mm} - {2}, {3} MB RAM, {4}, {5}x{6}, ", "1.0.100", DateTime.Now, SystemInfo.processorType, SystemInfo.systemMemorySize, SystemInfo.graphicsDeviceName, Screen.width, Screen.height) +
+        sb.Append(string.Format("RepoRPG {0} performance - {1:yyyy-MM-dd HH:mm} - {2}, {3} MB RAM, {4}, {5}x{6}, ", Plugin.Version, DateTime.Now, SystemInfo.processorType, SystemInfo.systemMemorySize, SystemInfo.graphicsDeviceName, Screen.width, Screen.height) +
             string.Format("quality {0}, frame cap {1}, vsync {2}\n", qs, Application.targetFrameRate, QualitySettings.vSyncCount));
         sb.Append("Allocation counter: " + (_allocExact ? "exact (this thread)" : "approximate (Mono heap growth; '~')") + ". RepoRPG ms = the mod's own work per frame, on the main thread.\n\n");
 

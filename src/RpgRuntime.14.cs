@@ -162,8 +162,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         var older = SettingsSync.IsOlder(hostVersion);
         Notify(PopupKind.Other, older
-                ? "The host runs an older version (" + hostVersion + "; Semibot RPG is RepoRPG's old name). Ask them to update to RepoRPG 1.0.100. The mod is paused in this lobby."
-                : "The host runs RepoRPG " + hostVersion + ", you run 1.0.100. The mod is paused in this lobby - everyone needs the same version.",
+                ? "The host runs an older version (" + hostVersion + "; Semibot RPG is RepoRPG's old name). Ask them to update to RepoRPG " + Plugin.Version + ". The mod is paused in this lobby."
+                : "The host runs RepoRPG " + hostVersion + ", you run " + Plugin.Version + ". The mod is paused in this lobby - everyone needs the same version.",
             new Color(1f, 0.5f, 0.4f), "version");
         Banner(older ? "REPORPG PAUSED: THE HOST NEEDS TO UPDATE" : "REPORPG PAUSED: HOST HAS VERSION " + hostVersion.ToUpperInvariant(),
             new Color(1f, 0.5f, 0.4f), 10f);
@@ -272,7 +272,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 ? $"You're the host: these rules apply to everyone. Settings version {SettingsSync.Version}, confirmed by {HostSettings.AckedCount(SettingsSync.Version)} player(s)."
                 : "Your settings (singleplayer). In a lobby the host's apply to everyone.")
             : (SettingsSync.VersionBlocked
-                ? "<color=#ff9999>Paused: the host runs RepoRPG " + SettingsSync.HostModVersion + ", you run 1.0.100.</color>"
+                ? "<color=#ff9999>Paused: the host runs RepoRPG " + SettingsSync.HostModVersion + ", you run " + Plugin.Version + ".</color>"
                 : "<color=#9a9ca0>[LOCKED] Set by host - read only. Your own config file is never changed.</color>");
         // Per-level player scaling is added only inside a level once scaling is known; the threat
         // and lobby-size lines only when they have text.

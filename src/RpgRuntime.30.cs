@@ -111,7 +111,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         }
         // The location is chosen by testing level, then shop, then lobby, so the first test that
         // holds names the place.
-        sb.AppendLine($"RepoRPG 1.0.100 HUD probe, {DateTime.Now:yyyy-MM-dd HH:mm:ss}. Screen {Screen.width}x{Screen.height}, class '{CurrentId}' " +
+        sb.AppendLine($"RepoRPG {Plugin.Version} HUD probe, {DateTime.Now:yyyy-MM-dd HH:mm:ss}. Screen {Screen.width}x{Screen.height}, class '{CurrentId}' " +
             $"(colour #{ColorUtility.ToHtmlStringRGB(cls)}), HUD scale {Plugin.Cfg.HudScale.Value:0.##}, compact {HcCompact}, " +
             $"{(Game.InLevel() ? "in a level" : Game.InShopLevel() ? "in the shop" : Game.InLobby() ? "in the truck" : "elsewhere")}.");
         sb.AppendLine($"{items.Count} elements recorded. Rectangles are screen pixels from the top-left: x, y, width x height.");

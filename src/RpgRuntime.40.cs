@@ -611,7 +611,7 @@ namespace RepoRPG
             Reset(cfg.PopupMaxStack); Reset(cfg.HealFeedback); Reset(cfg.HealSounds); Reset(cfg.LargeHealThreshold);
             Reset(cfg.MenuUndoKey);
             Reset(cfg.HudScale); Reset(cfg.ColorblindMode); Reset(cfg.ReducedMotion);
-            Reset(cfg.ShowHud); Reset(cfg.UiSounds);
+            Reset(cfg.ShowHud); Reset(cfg.UiSounds); Reset(cfg.HudCompact); Reset(cfg.NameplateRange);
             HudVis.ResetAll();
             Reset(cfg.PopupResearch);
             Reset(cfg.PerfPreset); Reset(cfg.PerfBarRange); Reset(cfg.PerfFxRings); Reset(cfg.ElementVfx);

@@ -31,7 +31,7 @@ namespace RepoRPG
             var report = new StringBuilder();
             // The whole report is built in memory before any write is tried, so a failed write
             // still leaves the summary, the log and the toast below intact.
-            report.AppendLine($"RepoRPG 1.0.100 layout check, {DateTime.Now:yyyy-MM-dd HH:mm}" +
+            report.AppendLine($"RepoRPG {Plugin.Version} layout check, {DateTime.Now:yyyy-MM-dd HH:mm}" +
                               (abandoned ? " (STOPPED: the menu closed)" : ""));
             report.AppendLine("Tabs: " + string.Join(", ", TabNames) + " (each in the state it was in when the check ran).");
             // Each entry of CheckSizes is a tuple, and its third item is the label used here for

@@ -518,7 +518,7 @@ namespace RepoRPG
                 sig.Add(_gearFilter); sig.Add(_gearSort); sig.Add(_gearRarityF); sig.Add(_gearKindF); sig.Add(_gearQuery);
                 foreach (var g in run.inventory)
                 {
-                    sig.Add(g.uid); sig.Add(g.rarity); sig.Add(g.attune);
+                    sig.Add(g.uid); sig.Add(g.rarity); sig.Add(g.attune); sig.Add(g.up);
                     // The identity hash changes when an item object is replaced, even if its uid,
                     // rarity and attunement stay the same.
                     sig.Add(RuntimeHelpers.GetHashCode(g));

@@ -109,7 +109,7 @@ namespace RepoRPG.Tests
         const int Key = 1397903431;
 
         // 31. A joining player asks for the host's settings and gets them; an older mod is paused (version and protocol);
-        // a repeated request is answered again but decided once.
+        // a repeated request is answered again but decided once. When Bob hosts with another version, the Host tab says we are paused.
         [Fact]
         public void HostAnswersClientsAndPausesOtherVersions()
         {
@@ -118,7 +118,9 @@ namespace RepoRPG.Tests
                 $"send 2 150 [ {Key} 4 54b [ 1 1.0.0 ] ]", "frames 3",
                 $"send 2 150 [ {Key} 3 54b [ 1 1.0.0 ] ]", "frames 3",
                 $"send 2 150 [ {Key} 4 10b [ 7 nothing 10 ] ]", "frames 3",
-                $"send 2 150 [ {Key} 4 10b [ 7 nothing 10 ] ]", "frames 3");
+                $"send 2 150 [ {Key} 4 10b [ 7 nothing 10 ] ]", "frames 3",
+                "master 2", "frames 30", $"send 2 150 [ {Key} 4 9b [ s[ ] s[ ] 1 1.0.99 ] ]", "frames 5", "key K", "key Alpha4", "key E", "frames 5", "screen");
+            Assert.Contains("Paused: the host runs RepoRPG 1.0.99, you run 1.0.88.", output);
             Assert.Contains($"event 150 (Object[] {Key}, 4, 9, Object[4]) -> actor 2", output);
             Assert.Contains("[settings] Bob runs RepoRPG 1.0.0, this is ", output);
             Assert.Contains("their mod is paused in this lobby.", output);

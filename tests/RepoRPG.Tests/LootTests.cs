@@ -81,13 +81,15 @@ namespace RepoRPG.Tests
             Assert.Equal(inventory[^2] - 1, inventory[^1]);
         }
 
-        // Job 14, upgrade: with a third valuable's Scrap to spare, RARITY UP on the new crate item, confirmed, costs its price in Scrap and upgrades the gear.
+        // Job 14, upgrade: with a third valuable's Scrap to spare, UPGRADE +1 on the new crate item (the extraction's Sinew; its row is scrolled to once
+        // the first open's layout check is over) shows at once on its card; then RARITY UP, confirmed, costs its price in Scrap and upgrades the gear.
         [Fact]
         public void RarityUpCostsItsPriceAndUpgradesTheGear()
         {
             var output = HostRun.Run(new[] { "frames 30", "level", "frames 60", "valuable 90000" }.Concat(EarnThenShop.Skip(3)).Concat(BuyCrate).Concat(new[]
-                { "click NEW", "frames 2", "screen", "click RARITY UP", "frames 2", "click RARITY UP", "frames 5", "screen" }).ToArray());
-            Assert.Contains("[gear] upgraded", output);
+                { "click NEW", "frames 300", "scroll 10 DOES NOW", "frames 2", "click Upgrade +1", "click Upgrade", "screen",
+                  "click RARITY UP", "frames 2", "click RARITY UP", "frames 5", "screen" }).ToArray());
+            Assert.Contains("UPGRADE ■□□□□ +1/5", output.Substring(0, output.LastIndexOf("[gear] upgraded")));
             var scrap = All(output, @"^Scrap ([\d,]+)$");
             Assert.Equal(scrap[^2] - All(output, @"^RARITY UP (\d+) SCRAP$")[0], scrap[^1]);
         }
