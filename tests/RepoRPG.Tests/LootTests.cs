@@ -83,10 +83,12 @@ namespace RepoRPG.Tests
 
         // Job 14, upgrade: with a third valuable's Scrap to spare, UPGRADE +1 on the new crate item (the extraction's Sinew; its row is scrolled to once
         // the first open's layout check is over) shows at once on its card; then RARITY UP, confirmed, costs its price in Scrap and upgrades the gear.
+        // Legendary, which has no rarity above it, is taken out of the crate's roll.
         [Fact]
         public void RarityUpCostsItsPriceAndUpgradesTheGear()
         {
-            var output = HostRun.Run(new[] { "frames 30", "level", "frames 60", "valuable 90000" }.Concat(EarnThenShop.Skip(3)).Concat(BuyCrate).Concat(new[]
+            string folder = RunTests.WithOverride(RunTests.NewFolder(), "rpg", d => d["rarities"][4]["weight"] = 0);
+            var output = HostRun.RunIn(folder, new[] { "frames 30", "level", "frames 60", "valuable 90000" }.Concat(EarnThenShop.Skip(3)).Concat(BuyCrate).Concat(new[]
                 { "click NEW", "frames 300", "scroll 10 DOES NOW", "frames 2", "click Upgrade +1", "click Upgrade", "screen",
                   "click RARITY UP", "frames 2", "click RARITY UP", "frames 5", "screen" }).ToArray());
             Assert.Contains("UPGRADE ■□□□□ +1/5", output.Substring(0, output.LastIndexOf("[gear] upgraded")));
