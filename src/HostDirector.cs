@@ -335,6 +335,9 @@ namespace RepoRPG
             _bleeds.Clear();
             _rng = RunInfo.RngFor(RunInfo.LevelIndex * 9973 + 5);
             if (Game.IsMaster()) Elites.Clear();
+            ContractHost.NewLevel();
+            Bosses.NewLevel();
+            Crafting.NewLevel();
         }
 
         // Combat stats per remote player, keyed by actor number.

@@ -445,7 +445,7 @@ internal static class ResearchCrew
     public static void HostLevelStart()
     {
         var t = Team;
-        if (t == null || !Game.IsMaster()) return;
+        if (t == null || !Game.IsMaster() || !Game.InLevel()) return;
         var r = Res(t);
         var dirty = false;
         if (r.drillFor != 0)

@@ -465,6 +465,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _synLines.Clear();
         _synSig = "";
         TeamPlay.NewLevel();
+        TeamContracts.NewLevel();
+        Synergies.NewLevel();
         TeamContractLevelReset();
     }
 

@@ -638,7 +638,7 @@ namespace RepoRPG
         private float _confirmAt;
         private float _detailChangedAt;
 
-        private int _lcStep;
+        private int _lcStep = -1;
         private string _lcSize;
         private string _lcTab;
         private readonly List<string> _lcIssues = new();

@@ -42,6 +42,7 @@ namespace RepoRPG
             _transitioning = true;
             _transitionAt = Time.unscaledTime;
             _sceneLoadedSinceTransition = false;
+            Game.SceneLoaded();   // the next level counts as loading from here, not from its scene load
             RpgRuntime rt = Instance;
             if (rt == null) return;
             // _card is cleared before the close attempt, so it is reset even when

@@ -501,7 +501,7 @@ namespace RepoRPG
         public static void HostLevelStart()
         {
             var t = Team;
-            if (t == null || !Game.IsMaster()) return;
+            if (t == null || !Game.IsMaster() || !Game.InLevel()) return;
             HostRouteDecide();
             if (t.voteFor != 0) Decide(t); // nobody cast: keep the first offer
             else HostBroadcast("");

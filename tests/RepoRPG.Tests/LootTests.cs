@@ -46,7 +46,7 @@ namespace RepoRPG.Tests
         public void SalvagedGearIsBoughtBackForWhatItPaid()
         {
             var output = HostRun.Run(EarnThenShop.Concat(BuyCrate).Concat(new[] { "click NEW", "frames 2", "screen", "click SALVAGE +", "frames 5", "click SALVAGE", "frames 10",
-                "key Alpha6", "frames 2", "click CRATES", "click BUYBACK", "frames 2", "screen", "click BUY", "frames 2", "click BUY", "frames 5", "screen" }).ToArray());
+                "key Alpha6", "frames 2", "click CRATES", "click ›", "click BUYBACK", "frames 2", "screen", "click BUY", "frames 2", "click BUY", "frames 5", "screen" }).ToArray());
             int paid = All(output, @"^SALVAGE \+(\d+)$")[0];
             Assert.Equal(paid, All(output, @"^Exact price: (\d+) Scrap")[0]);
             var scrap = All(output, @"^Scrap ([\d,]+)$");
@@ -131,7 +131,7 @@ namespace RepoRPG.Tests
         [Fact]
         public void MarketMovesAndBlackMarketOpensAtItsDepth()
         {
-            string[] blackMarket = { "key K", "frames 2", "key Alpha6", "frames 2", "click CRATES", "click ›", "click ›", "click ›", "click ›", "click BLACK MARKET", "frames 2", "screen", "key K", "frames 2" };
+            string[] blackMarket = { "key K", "frames 2", "key Alpha6", "frames 2", "click CRATES", "click ›", "click ›", "click ›", "click ›", "click ›", "click BLACK MARKET", "frames 2", "screen", "key K", "frames 2" };
             string[] nextShop = { "level", "frames 30", "shop", "frames 30" };
             var output = HostRun.Run(new[] { "frames 30", "level", "frames 30", "shop", "frames 30" }.Concat(blackMarket)
                 .Concat(nextShop).Concat(nextShop).Concat(nextShop).Concat(blackMarket).ToArray());

@@ -33,18 +33,25 @@ namespace RepoRPG.Tests
         }
 
         // ---- 18. Contracts -------------------------------------------------------------------------------------
-        // Only the "extract" contract exists, so the board's offer is known.
-        static string OnlyExtractContract() => WithOverride(NewFolder(), "contracts", d =>
-            d["contracts"] = new JsonArray(d["contracts"].AsArray().Where(c => (string)c["obj"] == "extract").Select(c => c.DeepClone()).ToArray()));
+        // Only the "extract" and "rival carry" contracts exist, so the board's offers are known; rerolls are free.
+        static string OnlyExtractContract() => WithOverride(WithConfig(NewFolder(), "[Contracts]\nRerollScrap = 0\nRerollStep = 0\n"), "contracts", d =>
+            d["contracts"] = new JsonArray(d["contracts"].AsArray().Where(c => (string)c["obj"] is "extract" or "rival.carry").Select(c => c.DeepClone()).ToArray()));
 
         [Fact]
         public void ContractTakenAtTheShopBoardIsCompletedByExtracting()
         {
-            string o = HostRun.RunIn(OnlyExtractContract(), "frames 5", "shop", "frames 120", "key K", "key Alpha3", "frames 2",
+            var cmds = new System.Collections.Generic.List<string> { "frames 5", "join Bob", "shop", "frames 120", "key K", "key Alpha3", "frames 2",
                 "click PERSONAL ·", "click ACCEPT", "click BUY", "frames 10", "screen", "key K",
-                "level", "frames 120", "extract", "frames 300");
+                "level", "frames 120", "extract", "frames 300", "shop", "frames 120", "key K", "key Alpha3", "frames 2" };
+            // On the second level the host races Bob (his accept as his machine sends it) on a rival contract; a board
+            // offers one half the time, so it is rerolled until it does.
+            for (int i = 0; i < 20; i++) cmds.AddRange(new[] { "click RIVAL CARRY", "click ACCEPT", "click BUY", "click REROLL", "click BUY" });
+            cmds.AddRange(new[] { "key K", "send 2 150 1397903431 4 59b [ 1b 7 b1 rival_carry 1 1 2 ]", "frames 2",
+                "level", "frames 120", "valuable 5000", "grab 27", "extract", "frames 300", "screen" });
+            string o = HostRun.RunIn(OnlyExtractContract(), cmds.ToArray());
             Assert.Contains("Open · slots 1/2", o);
             Assert.Contains("[rep] Archivist: 0 -> 1 (+1, Extract).", o);
+            Assert.Contains("Rival carry: 1. Player 1  2. Bob 0", o);
         }
 
         [Fact]
@@ -60,9 +67,10 @@ namespace RepoRPG.Tests
         [Fact]
         public void TeamContractVoteCastInTheVotesTabDecidesIt()
         {
-            string o = HostRun.Run("frames 5", "shop", "frames 120", "key K", "key Alpha3", "key E", "frames 2",
-                "click ACCEPT", "frames 10", "key K", "level", "frames 60");
+            string o = HostRun.Run("frames 5", "level", "frames 60", "extract", "frames 300", "shop", "frames 120", "key K", "key Alpha3", "key E", "frames 2",
+                "click ACCEPT", "click SAFE ROUTE", "frames 10", "key K", "level", "frames 60");
             Assert.Matches(@"\[team contract\] [\w ]+: accepted \(1 accept, 0 decline, 1 players, majority\)\.", o);
+            Assert.Contains("[routes] level 2: Safe Route (1 of 1 vote(s), everyone voted).", o);
         }
 
         // ---- 20. Research ---------------------------------------------------------------------------------------
@@ -84,14 +92,16 @@ namespace RepoRPG.Tests
         [Fact]
         public void SeasonReachesMilestonesAndSealsTheFinaleWhileItsBossLives()
         {
-            // A short season: 3 chapters of 2 levels, so level 2 is a milestone and level 6 the finale.
+            // A short season: 3 chapters of 2 levels, so level 2 is a milestone and level 6 the finale. Level 2 takes long
+            // enough (20 s) for its boss to be picked.
             string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\nEliteChancePerLevel = 0\nEliteMaxChance = 0\n[Milestones]\nEvery = 2\n[Season]\nLength = Custom\nChapters = 3\n");
             var cmds = new System.Collections.Generic.List<string> { "frames 5" };
-            for (int i = 0; i < 5; i++) cmds.AddRange(new[] { "level", "frames 60", "extract", "frames 60", "shop", "frames 60" });
+            for (int i = 0; i < 5; i++) cmds.AddRange(new[] { "level", i == 1 ? "frames 1300" : "frames 60", "extract", "frames 60", "shop", "frames 60" });
             cmds.AddRange(new[] { "level", "frames 60", "enemy", "frames 1300", "extract", "hurt 70 100000", "frames 5", "extract", "frames 300", "shop", "frames 60" });
             string o = HostRun.RunIn(folder, cmds.ToArray());
             Assert.Contains("[run] milestone 1 reached (level 2): 1 reward(s) owed", o);
             Assert.Contains("[routes] level 3: route vote open", o);
+            Assert.Contains("[boss] no eligible monster this level.", o);
             Assert.Contains("[boss] milestone boss The Liquidator (", o);
             Assert.Contains("extraction point Idle", o);
             Assert.Contains("extraction point Active", o.Substring(o.IndexOf("enemy 70: dead")));

@@ -60,11 +60,11 @@ namespace RepoRPG.Tests
         public void MenuKeysMoveBetweenGroupsAndTabsAskBeforeLeavingAndCloseOnASceneChange()
         {
             string o = HostRun.Run("frames 60", "input Crouch", "key K", "input Crouch", "key Tab", "screen", "key E", "screen", "key Alpha3", "screen",
-                "key LeftShift Tab", "screen", "key Escape", "frames 10", "input Crouch",
+                "key LeftShift Tab", "screen", "key Escape", "key Escape", "frames 10", "input Crouch",
                 "key K", "key Alpha9", "click HUD", "click Compact mode", "key K", "frames 10", "screen", "level");
             InOrder(o, "game input Crouch: down", "game input Crouch: blocked", // the game doesn't see keys while the menu is open
                 "Character · 1 of 3", "Character · 2 of 3", "Run · 1 of 3", "Loot · 1 of 2",
-                "game input Crouch: down",                                      // Esc closed it
+                "game input Crouch: down",                                      // Esc to the tab bar, Esc closed it
                 "APPLY CHANGES?", "Settings: 1 change not saved", "Mod menu closed: a level transition started");
         }
 
