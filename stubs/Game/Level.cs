@@ -163,13 +163,14 @@ public class LevelGenerator : MonoBehaviour
     void Awake() => Instance = this;
     void Start() => StartCoroutine(Generate());
 
-    /// <summary>The objects of a level just loaded: the generator and spawn points; in run levels the directors, an extraction point,
+    /// <summary>The objects of a level just loaded: the generator, the UI's EventSystem and spawn points; in run levels the directors, an extraction point,
     /// a cart and (host) the team's purchased items (the valuables come at generation); a shop gets one of each item and its extraction point.</summary>
     public static void Build(Level level)
     {
         var lg = new GameObject("Level Generator").AddComponent<LevelGenerator>();
         lg.Level = level;
         lg.PlayerDeathHeadPrefab = HeadPrefab;
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>(); // the scene's UI input: the menus take clicks through it
         for (int i = 0; i < 6; i++) new GameObject("Spawn Point " + i).AddComponent<SpawnPoint>().transform.position = new Vector3(i * 1.5f, 0f, 0f);
         var floor = new GameObject("Floor"); // the ground everything stands on: its top at y = 0
         floor.transform.position = new Vector3(0f, -0.5f, 0f);

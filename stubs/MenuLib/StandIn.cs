@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using MenuLib.MonoBehaviors;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace MenuLib.StandIn
 {
@@ -56,7 +57,7 @@ namespace MenuLib.StandIn
             return lines;
         }
 
-        /// <summary>Presses the enabled button, topmost first, whose text holds text.</summary>
+        /// <summary>Presses the enabled button, topmost first, whose text holds text; the game's UI takes the click only while an EventSystem is enabled.</summary>
         public static bool Click(string text)
         {
             var containers = REPOPopupPage.OpenPages.Where(p => p != null).Select(p => p.gameObject).Reverse()
@@ -65,7 +66,8 @@ namespace MenuLib.StandIn
                 foreach (var button in container.GetComponentsInChildren<REPOButton>())
                     if (Usable(button) && Plain(button.labelTMP?.text).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        button.onClick();
+                        if (UnityEngine.Object.FindObjectsByType<EventSystem>(FindObjectsSortMode.None).Any(e => e.enabled)) button.onClick();
+                        else Console.WriteLine("[host] '" + Plain(button.labelTMP?.text) + "' takes no click: no EventSystem is enabled");
                         return true;
                     }
             return false;
