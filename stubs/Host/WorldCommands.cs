@@ -15,6 +15,7 @@ public static class WorldCommands
         go.AddComponent<InputManager>(); go.AddComponent<MenuManager>(); go.AddComponent<MenuCursor>(); go.AddComponent<ChatManager>();
         go.AddComponent<AssetManager>(); go.AddComponent<AudioManager>(); go.AddComponent<PunManager>(); go.AddComponent<NetworkManager>();
         go.AddComponent<NetworkConnect>(); go.AddComponent<LoadingUI>(); go.AddComponent<HealthUI>(); go.AddComponent<ParticleScriptExplosion>();
+        PhotonNetwork.CurrentRoom.MaxPlayers = GameManager.instance.maxPlayers; // the room holds the game's own player limit
         UnityEngine.SceneManagement.SceneManager.LoadScene(RunManager.instance.levelCurrent.name);
     }
 

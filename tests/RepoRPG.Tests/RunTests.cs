@@ -173,11 +173,21 @@ namespace RepoRPG.Tests
             var cmds = new System.Collections.Generic.List<string> { "frames 5" };
             for (int n = 2; n <= 12; n++) cmds.Add("join P" + n);
             cmds.AddRange(new[] { "frames 30", "level", "frames 120", "menu escape", "frames 1", "screen" });
-            string o = HostRun.Run(cmds.ToArray());
+            string o = HostRun.RunIn(WithConfig(NewFolder(), "[Players]\nMaxPlayers = 12\n"), cmds.ToArray());
             Assert.Contains("[scaling] level 1: 12 players: Monsters x1.73, Health x1.37, Valuables x1.88, Haul goal x1.73", o);
             Assert.Contains("[players] 12 players, 6 spawn points in 'Level - Manor': made 6 more", o);
             Assert.Contains("[player 9] P10 at (0.00, -198.00, 0.00)", o);
             Assert.Contains("[player 10] P11 at (-131.00, 0.00, 0.00)", o);   // the eleventh row heads a second column
+        }
+
+        // The game's room holds 6 players unless MaxPlayers says otherwise: a seventh is refused.
+        [Fact]
+        public void TheGamesRoomOfSixRefusesASeventhPlayer()
+        {
+            string o = HostRun.Run("frames 5", "join P2", "join P3", "join P4", "join P5", "join P6", "join P7", "frames 5");
+            Assert.Contains("P6 joined as actor 6", o);
+            Assert.Contains("the room is full", o);
+            Assert.DoesNotContain("P7 joined", o);
         }
 
         // ---- 25. Late join --------------------------------------------------------------------------------------
