@@ -81,6 +81,12 @@ namespace Host
                     Engine.Frame();
                     break;
                 case "menu":
+                    if (args.Length > 0 && args[0].ToLowerInvariant() == "lobby" && !SemiFunc.RunIsLobbyMenu())
+                    {   // the game's lobby menu is a level of its own: the game goes there first, and the menu opens once it is generated
+                        RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
+                        for (int i = 0; i < 60 && GameDirector.instance.currentState != GameDirector.gameState.Main; i++) Engine.Frame();
+                        Console.WriteLine("level: " + RunManager.instance.levelCurrent.name);
+                    }
                     if (args.Length == 0 || !Menus.OpenMenu(args[0])) Console.WriteLine("[host] menu escape|lobby|main");
                     break;
                 case "screen":

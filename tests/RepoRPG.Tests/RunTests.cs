@@ -172,12 +172,15 @@ namespace RepoRPG.Tests
         {
             var cmds = new System.Collections.Generic.List<string> { "frames 5" };
             for (int n = 2; n <= 12; n++) cmds.Add("join P" + n);
-            cmds.AddRange(new[] { "frames 30", "level", "frames 120", "menu escape", "frames 1", "screen" });
+            cmds.AddRange(new[] { "frames 30", "level", "frames 120", "menu escape", "frames 1", "screen", "menu lobby", "frames 1", "screen" });
             string o = HostRun.RunIn(WithConfig(NewFolder(), "[Players]\nMaxPlayers = 12\n"), cmds.ToArray());
             Assert.Contains("[scaling] level 1: 12 players: Monsters x1.73, Health x1.37, Valuables x1.88, Haul goal x1.73", o);
             Assert.Contains("[players] 12 players, 6 spawn points in 'Level - Manor': made 6 more", o);
             Assert.Contains("[player 9] P10 at (0.00, -198.00, 0.00)", o);
             Assert.Contains("[player 10] P11 at (-131.00, 0.00, 0.00)", o);   // the eleventh row heads a second column
+            string lobby = o.Substring(o.IndexOf("level: Level - Lobby Menu"));
+            Assert.Contains("[player 10] P11 at (108.00, 0.00, 0.00)", lobby);   // the lobby menu's columns go right, 32 px a row
+            Assert.Contains("[player 11] P12 at (108.00, -32.00, 0.00)", lobby);
         }
 
         // The game's room holds 6 players unless MaxPlayers says otherwise: a seventh is refused.
