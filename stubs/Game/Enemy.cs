@@ -14,14 +14,15 @@ public class EnemyHealth : MonoBehaviour
 
     void Awake() { enemy = GetComponent<Enemy>(); photonView = GetComponent<PhotonView>(); }
 
-    /// <summary>Takes damage; at zero the enemy dies.</summary>
+    /// <summary>Takes damage; at zero the enemy dies in its next update.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hurt(int _damage, Vector3 _hurtDirection)
     {
         if (dead || _damage <= 0) return;
         healthCurrent = Mathf.Max(0, healthCurrent - _damage);
-        if (healthCurrent <= 0) DeathImpulseRPC();
     }
+
+    void Update() { if (!dead && healthCurrent <= 0) DeathImpulseRPC(); }
 
     /// <summary>Death: the body stays until the frame's end (the game plays its death first), then the enemy is
     /// gone until its parent spawns it again.</summary>

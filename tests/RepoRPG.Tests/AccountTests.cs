@@ -165,7 +165,7 @@ namespace RepoRPG.Tests
             string output = HostRun.Run("frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE", "frames 2",
                 "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key K", "level", "frames 60", "key O", "key L L", "screen",
                 "key X", "enemy", "hurt 11 1000", "frames 30", "screen");
-            int kill = output.IndexOf("enemy 11: dead");
+            int kill = output.IndexOf("enemy 11: health 0/");
             Assert.True(kill > 0);
             string before = output.Substring(0, kill), after = output.Substring(kill);
             Assert.Contains("BRUTE", before);
@@ -180,14 +180,16 @@ namespace RepoRPG.Tests
             Assert.Matches(@"\+\d+ XP – Monster killed", after);   // 15, more on a level whose map modifier gives more XP
         }
 
-        // The level's highlights are kept when the level settles and shown as a card in the next shop; I hides it.
+        // The level's highlights are kept when the level settles and shown as a card in the next shop; I hides it. The player's three
+        // one-hit kills are each credited to them (Monster slayer).
         [Fact]
         public void HighlightsCardShowsInTheShopAndIHidesIt()
         {
-            string output = HostRun.Run("frames 5", "level", "frames 30", "valuable 6000", "extract", "frames 300", "shop", "frames 300", "screen",
-                "key I", "frames 30", "screen");
-            Assert.Contains("[highlights] level 1: 1 highlight(s) kept for the next shop.", output);
+            string output = HostRun.Run("frames 5", "level", "frames 30", "enemy", "enemy", "enemy", "hit 10 1000", "hit 11 1000", "hit 12 1000",
+                "valuable 6000", "extract", "frames 300", "shop", "frames 300", "screen", "key I", "frames 30", "screen");
+            Assert.Contains("[highlights] level 1: 2 highlight(s) kept for the next shop.", output);
             Assert.Contains("HIGHLIGHTS", output);
+            Assert.Contains("3 monsters finished off", output);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, @"\[I\] hide  ·  hold \[I\] to keep it up"));
         }
 

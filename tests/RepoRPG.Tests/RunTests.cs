@@ -110,7 +110,7 @@ namespace RepoRPG.Tests
             Assert.Contains("[boss] no eligible monster this level.", o);
             Assert.Contains("[boss] milestone boss The Liquidator (", o);
             Assert.Contains("extraction point Idle", o);
-            Assert.Contains("extraction point Active", o.Substring(o.IndexOf("enemy 70: dead")));
+            Assert.Contains("extraction point Active", o.Substring(o.IndexOf("enemy 70: health 0/")));
             Assert.Contains("[season] VICTORY: the finale (level 6, chapter 3) was won", o);
             Assert.Contains("[run] VICTORY recap: 6 level(s) cleared", o);
         }
