@@ -53,7 +53,7 @@ public class ItemUpgrade : MonoBehaviour
     public bool isPlayerUpgrade = true, upgradeDone;
     public string upgradeType = "Health";
 
-    /// <summary>The player who toggled the pack gets one level of its upgrade.</summary>
+    /// <summary>The player who toggled the pack gets one level of its upgrade; the pack is used up, no longer one of the team's purchases.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerUpgrade()
     {
@@ -62,6 +62,9 @@ public class ItemUpgrade : MonoBehaviour
         if (who == null || upgradeDone) return;
         StatsManager.instance.UpgradePlayer(upgradeType, SemiFunc.PlayerGetSteamID(who));
         upgradeDone = true;
+        var bought = StatsManager.instance.itemsPurchased;
+        string key = GetComponent<ItemAttributes>().item.name;
+        if (bought.TryGetValue(key, out int n) && n > 1) bought[key] = n - 1; else bought.Remove(key);
     }
 }
 

@@ -42,17 +42,20 @@ namespace RepoRPG.Tests
         }
 
         // 7. Kills, an extraction, the level cleared, an upgrade pack and a teammate's revive give XP; enough is a level-up with points.
+        // The pack, bought in the shop and used in the next level, is used up: it is not by the truck in the level after.
         [Fact]
         public void KillsExtractionLevelClearUpgradesAndRevivesGiveXpAndLevelUps()
         {
             string o = Run(Pick("BRUTE"), LevelUp, new[] { "screen", "extract", "frames 300", "screen", "shop", "frames 3", "screen", "frames 57", "screen",
-                "grab 22", "key E", "frames 30", "screen", "join Bob", "frames 30", "die Bob", "frames 30", "revive Bob", "frames 5", "screen" });
+                "extract 22", "frames 90", "level", "frames 60", "grab 26", "key E", "frames 30", "screen", "join Bob", "frames 30", "die Bob", "frames 30",
+                "revive Bob", "frames 5", "screen", "shop", "frames 60", "level", "frames 60", "grab" });
             Assert.Contains("XP – Monsters killed (x12)", o);
             Assert.Contains("Level up! Brute Lv 2 – 1 skill / 2 attribute points", o);
             Assert.Contains("XP – Extraction complete", o);
             Assert.Contains("XP – Level complete", o);
             Assert.Contains("XP – Shop upgrade used", o);
             Assert.Contains("XP – Revived teammate", o);
+            Assert.DoesNotContain("Item Upgrade Player Health", o.Substring(o.LastIndexOf("objects:")));
         }
 
         // 8. A rank is added and confirmed (the point is spent), then bought back with a respec in the shop.
