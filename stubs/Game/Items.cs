@@ -98,7 +98,7 @@ public class ItemGun : MonoBehaviour
     public State stateCurrent;
     public ItemBattery itemBattery;
     public float shootCooldown = 1f, gunRecoilForce = 1f, gunRange = 50f, gunRandomSpread, cameraShakeMultiplier = 1f, investigateRadius = 15f;
-    public float stateTimeMax = 0.5f, stateTimer, shootTime, batteryDrain = 20f;
+    public float stateTimeMax, stateTimer, shootTime = 0.5f, batteryDrain = 20f;   // shootTime: how long the shooting state lasts
     public int numberOfBullets = 1, damage = 10;
     public bool stateStart = true;
 
@@ -118,23 +118,22 @@ public class ItemGun : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void StateShooting()
     {
-        if (stateStart) { stateStart = false; ShootRPC(); }
+        if (stateStart) { stateStart = false; stateTimeMax = shootTime; ShootRPC(); }
         if ((stateTimer += Time.deltaTime) >= stateTimeMax) StateSet(State.Reloading);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void StateReloading()
     {
-        stateStart = false;
-        if ((stateTimer += Time.deltaTime) >= shootCooldown) StateSet(State.Idle);
+        if (stateStart) { stateStart = false; stateTimeMax = shootCooldown; }
+        if ((stateTimer += Time.deltaTime) >= stateTimeMax) StateSet(State.Idle);
     }
 
-    /// <summary>One shot: drains the battery and hurts the first enemy on the line of fire.</summary>
+    /// <summary>One shot: takes its cost from the battery and hurts the first enemy on the line of fire.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootRPC()
     {
-        shootTime = Time.time;
-        itemBattery.Drain(batteryDrain);
+        itemBattery.batteryLife = Mathf.Max(0f, itemBattery.batteryLife - batteryDrain);
         if (EnemyDirector.instance != null) EnemyDirector.instance.SetInvestigate(transform.position, investigateRadius);
         for (int i = 0; i < numberOfBullets; i++)
             if (Physics.Raycast(transform.position, transform.forward, out RaycastHit hit, gunRange))

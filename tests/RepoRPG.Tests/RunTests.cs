@@ -228,14 +228,18 @@ namespace RepoRPG.Tests
             Assert.InRange(lost[0], lost[1] * 0.85 - 1, lost[1] * 0.85 + 1);   // the Hauler's held one is spared 15% of the loss
         }
 
+        // At OverclockBatteryCost 50 an overclocked shot costs half of its 20; each overclock shortens the shooting and reload it
+        // starts, and the next overclock (after the 45 s cooldown) starts again from the gun's own pace.
         [Fact]
         public void GunsmithOverclocksTheBoughtGunWhoseShotDrawsTheMonster()
         {
-            string o = HostRun.Run(new[] { "frames 5" }.Concat(CharacterTests.Pick("GUNSMITH")).Concat(new[] { "level", "frames 60" }).Concat(BuyGunAndHoldIt())
-                .Concat(new[] { "enemy 3", "frames 60", "key F", "frames 5", "input Interact", "frames 60", "hurt 21 0" }).ToArray());
+            string o = HostRun.RunIn(WithConfig(NewFolder(), "[Classes]\nOverclockBatteryCost = 50\n"), new[] { "frames 5" }.Concat(CharacterTests.Pick("GUNSMITH"))
+                .Concat(new[] { "level", "frames 60" }).Concat(BuyGunAndHoldIt()).Concat(new[] { "enemy 3", "frames 60", "key F", "frames 5",
+                "input Interact", "frames 60", "hurt 21 0", "frames 2700", "key F", "frames 5", "input Interact", "frames 60" }).ToArray());
             Assert.Contains("[overclock] on for 10s: +40% fire rate, +30% gun damage, no battery; held Item Gun Handgun", o);
-            Assert.Contains("[overclock] battery Item Gun Handgun: 20 -> 0 (drain, cost x0).", o);
-            Assert.Contains("[overclock] Item Gun Handgun (ItemGun): shooting 0.5s -> 0.357s.", o);
+            Assert.Contains("[overclock] battery Item Gun Handgun: 100 -> 90 (shot, cost x0.5).", o);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(o, @"\(ItemGun\): shooting 0\.5s -> 0\.357s\.").Count);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(o, @"\(ItemGun\): reload 1s -> 0\.714s\.").Count);
             Assert.Matches(@"enemy 21: health \d+/\d+, investigating \(1\.50, 0\.50, -2\.00\)", o);   // it went to look where the gun went off
         }
 
