@@ -91,16 +91,21 @@ namespace UnityEngine
             var m = Math.Max(mass, 1e-7f);
             switch (mode) { case ForceMode.Force: return f / m * Time.fixedDeltaTime; case ForceMode.Acceleration: return f * Time.fixedDeltaTime; case ForceMode.Impulse: return f / m; default: return f; }
         }
-        // One step of motion: velocities move the body (no ground to fall on, so no gravity), damped by drag.
+        // One step of motion: velocities move the body, damped by drag. A body at rest stays where it was put (there are no
+        // shapes to stand on but the level's floor); a moving one falls and comes to rest on the collider it lands on.
         internal void Step(float dt)
         {
             if (isKinematic || sleeping || !gameObject.activeInHierarchy) return;
+            if (useGravity && v.sqrMagnitude > 0) v.y -= 9.81f * dt;
             if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0;
             if ((constraints & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0;
             if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0;
             if ((constraints & RigidbodyConstraints.FreezeRotation) != 0) w = Vector3.zero;
             w = Vector3.ClampMagnitude(w, maxAngularVelocity);
+            var from = transform.position + Vector3.up * 0.01f;
             if (v.sqrMagnitude > 0) transform.position += v * dt;
+            if (v.y < 0 && Physics.Raycast(from, Vector3.down, out var ground, from.y - transform.position.y, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            { transform.position = new Vector3(transform.position.x, ground.point.y, transform.position.z); v = w = Vector3.zero; }
             if (w.sqrMagnitude > 0) transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * transform.rotation;
             v *= 1f / (1f + linearDamping * dt); w *= 1f / (1f + angularDamping * dt);
         }

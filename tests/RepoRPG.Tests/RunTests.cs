@@ -243,6 +243,16 @@ namespace RepoRPG.Tests
             Assert.Matches(@"enemy 21: health \d+/\d+, investigating \(1\.50, 0\.50, -2\.00\)", o);   // it went to look where the gun went off
         }
 
+        // Monster fights: the Instigator provokes the monster 9 m ahead and the one beside it goes after it; each hit's shove leaves
+        // it on the floor within reach, so the fight lands more than one hit.
+        [Fact]
+        public void ProvokedMonsterIsHitMoreThanOnce()
+        {
+            string o = HostRun.Run(CharacterTests.Pick("INSTIGATOR").Concat(new[] { "level", "frames 60", "enemy 8", "enemy 9", "frames 40", "key F", "frames 900" }).ToArray());
+            Assert.Contains("[provoke] host: Enemy 1 (?, 1 m away) goes after Enemy 2 (?).", o);
+            Assert.Matches(@"\[provoke\] host: fight over - time's up \([2-9] hits", o);
+        }
+
         [Fact]
         public void FallingOffTheLevelKillsUnlessLethalFallsIsOff()
         {
