@@ -110,7 +110,7 @@ namespace RepoRPG.Tests
             Assert.Contains("[boss] no eligible monster this level.", o);
             Assert.Contains("[boss] milestone boss The Liquidator (", o);
             Assert.Contains("extraction point Idle", o);
-            Assert.Contains("extraction point Active", o.Substring(o.IndexOf("enemy 70: dead")));
+            Assert.Contains("extraction point Active", o.Substring(o.IndexOf("enemy 70: health 0/")));
             Assert.Contains("[season] VICTORY: the finale (level 6, chapter 3) was won", o);
             Assert.Contains("[run] VICTORY recap: 6 level(s) cleared", o);
         }
@@ -241,15 +241,29 @@ namespace RepoRPG.Tests
             Assert.InRange(lost[0], lost[1] * 0.85 - 1, lost[1] * 0.85 + 1);   // the Hauler's held one is spared 15% of the loss
         }
 
+        // At OverclockBatteryCost 50 an overclocked shot costs half of its 20; each overclock shortens the shooting and reload it
+        // starts, and the next overclock (after the 45 s cooldown) starts again from the gun's own pace.
         [Fact]
         public void GunsmithOverclocksTheBoughtGunWhoseShotDrawsTheMonster()
         {
-            string o = HostRun.Run(new[] { "frames 5" }.Concat(CharacterTests.Pick("GUNSMITH")).Concat(new[] { "level", "frames 60" }).Concat(BuyGunAndHoldIt())
-                .Concat(new[] { "enemy 3", "frames 60", "key F", "frames 5", "input Interact", "frames 60", "hurt 21 0" }).ToArray());
+            string o = HostRun.RunIn(WithConfig(NewFolder(), "[Classes]\nOverclockBatteryCost = 50\n"), new[] { "frames 5" }.Concat(CharacterTests.Pick("GUNSMITH"))
+                .Concat(new[] { "level", "frames 60" }).Concat(BuyGunAndHoldIt()).Concat(new[] { "enemy 3", "frames 60", "key F", "frames 5",
+                "input Interact", "frames 60", "hurt 21 0", "frames 2700", "key F", "frames 5", "input Interact", "frames 60" }).ToArray());
             Assert.Contains("[overclock] on for 10s: +40% fire rate, +30% gun damage, no battery; held Item Gun Handgun", o);
-            Assert.Contains("[overclock] battery Item Gun Handgun: 20 -> 0 (drain, cost x0).", o);
-            Assert.Contains("[overclock] Item Gun Handgun (ItemGun): shooting 0.5s -> 0.357s.", o);
+            Assert.Contains("[overclock] battery Item Gun Handgun: 100 -> 90 (shot, cost x0.5).", o);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(o, @"\(ItemGun\): shooting 0\.5s -> 0\.357s\.").Count);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(o, @"\(ItemGun\): reload 1s -> 0\.714s\.").Count);
             Assert.Matches(@"enemy 21: health \d+/\d+, investigating \(1\.50, 0\.50, -2\.00\)", o);   // it went to look where the gun went off
+        }
+
+        // Monster fights: the Instigator provokes the monster 9 m ahead and the one beside it goes after it; each hit's shove leaves
+        // it on the floor within reach, so the fight lands more than one hit.
+        [Fact]
+        public void ProvokedMonsterIsHitMoreThanOnce()
+        {
+            string o = HostRun.Run(CharacterTests.Pick("INSTIGATOR").Concat(new[] { "level", "frames 60", "enemy 8", "enemy 9", "frames 40", "key F", "frames 900" }).ToArray());
+            Assert.Contains("[provoke] host: Enemy 1 (?, 1 m away) goes after Enemy 2 (?).", o);
+            Assert.Matches(@"\[provoke\] host: fight over - time's up \([2-9] hits", o);
         }
 
         [Fact]
