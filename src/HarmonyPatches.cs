@@ -156,7 +156,8 @@ namespace RepoRPG
         }
     }
 
-    // Host: leaving a level counts it as cleared, or as lost when the game reports a failure.
+    // Host: leaving a level counts it as cleared, or as lost when the game reports a failure;
+    // leaving the shop decides an open season vote while the team is still topside.
     [HarmonyPatch(typeof(RunManager), nameof(RunManager.ChangeLevel))]
     internal static class LevelCompletePatch
     {
@@ -164,7 +165,7 @@ namespace RepoRPG
         static void Prefix(out bool __state)
         {
             if (!Guard.On(nameof(LevelCompletePatch))) { __state = false; return; }
-            try { __state = Game.InLevel(); }
+            try { __state = Game.InLevel(); if (Game.InShopLevel()) PatchGuard.Run("run shape (shop left)", RunShape.HostShopLeft); }
             catch (Exception e) { Guard.Fail(nameof(LevelCompletePatch), e); __state = false; }
         }
 

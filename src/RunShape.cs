@@ -507,6 +507,13 @@ namespace RepoRPG
             else HostBroadcast("");
         }
 
+        // Leaving the shop for the next level: the season vote is decided topside.
+        public static void HostShopLeft()
+        {
+            var t = Team;
+            if (t != null && Game.IsMaster() && Season.IsSeasonVote(t.voteFor)) Decide(t);
+        }
+
         private static void Decide(TeamRunSave t)
         {
             if (t.voteFor == 0 || t.voteOptions.Count == 0) return;

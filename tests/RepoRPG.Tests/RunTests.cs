@@ -99,11 +99,13 @@ namespace RepoRPG.Tests
         public void SeasonReachesMilestonesAndSealsTheFinaleWhileItsBossLives()
         {
             // A short season: 3 chapters of 2 levels, so level 2 is a milestone and level 6 the finale. Level 2 takes long
-            // enough (20 s) for its boss to be picked.
+            // enough (20 s) for its boss to be picked. After the victory Bob joins and the host alone votes to end the run;
+            // leaving the shop decides it, and the team goes back to the main menu 15 s later.
             string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\nEliteChancePerLevel = 0\nEliteMaxChance = 0\n[Milestones]\nEvery = 2\n[Season]\nLength = Custom\nChapters = 3\n");
             var cmds = new System.Collections.Generic.List<string> { "frames 5" };
             for (int i = 0; i < 5; i++) cmds.AddRange(new[] { "level", i == 1 ? "frames 1300" : "frames 60", "extract", "frames 60", "shop", "frames 60" });
-            cmds.AddRange(new[] { "level", "frames 60", "enemy", "frames 1300", "extract", "hurt 70 100000", "frames 5", "extract", "frames 300", "shop", "frames 60" });
+            cmds.AddRange(new[] { "level", "frames 60", "enemy", "frames 1300", "extract", "hurt 70 100000", "frames 5", "extract", "frames 300", "shop", "frames 60",
+                "join Bob", "frames 5", "key K", "key Alpha3", "key E", "frames 2", "click END THE RUN", "frames 2", "click END THE RUN", "key K", "lobby", "frames 960" });
             string o = HostRun.RunIn(folder, cmds.ToArray());
             Assert.Contains("[run] milestone 1 reached (level 2): 1 reward(s) owed", o);
             Assert.Contains("[routes] level 3: route vote open", o);
