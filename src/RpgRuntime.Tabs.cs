@@ -159,6 +159,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
         // Title cycler: none + what's earned.
         List<string> titles = Account.EarnedTitles();
+        titles.Insert(0, "");
         // A stored title that is no longer among the earned titles is shown and cycled as "none".
         string cur = titles.Contains(Account.Data.title) ? Account.Data.title : "";
         // Steps to the next title, wrapping around at the end. When `cur` is not in the list,
@@ -166,7 +167,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // every change is saved at once.
         Action doTitle = () => { int i = titles.IndexOf(cur); cur = titles[(i + 1 + titles.Count) % titles.Count]; Account.Data.title = cur == "" ? null : cur; Account.SaveNow(); };
         Rect titleRect = new(area.x, y, fw, BtnH);
-        if (Btn(titleRect, "Title: " + (cur == "" ? "none" : cur), titles.Count > 0))
+        if (Btn(titleRect, "Title: " + (cur == "" ? "none" : cur), titles.Count > 1))
         {
             doTitle();
         }
