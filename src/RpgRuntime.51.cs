@@ -363,7 +363,7 @@ namespace RepoRPG
         private readonly Dictionary<int, bool> _weaponLike = new();
         private string _elemHeldText = "";
         private Color _elemHeldColor;
-        private int _dbgElem;
+        private int _dbgElem = 1;
 
         private string _gearFilter = "";
         private int _gearRarityF = -1;

@@ -440,7 +440,7 @@ namespace RepoRPG
             ShadowLabel(new Rect(0f, vh * TopRightX + lh * 2.8f, vw, lh), _elemHeldText, _smallCenter, _elemHeldColor);
         }
         /// <summary>
-        /// Clamped so that an unset or out-of-range index still names an element.
+        /// Clamped so that an out-of-range index still names an element.
         /// </summary>
         private string DbgElemName => Elements.Names[Mathf.Clamp(_dbgElem, 1, 5)];
         /// <summary>

@@ -78,15 +78,18 @@ namespace RepoRPG.Tests
             Assert.DoesNotContain("This is the RPG menu.", again);
         }
 
-        // 29. With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button.
+        // 29. With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button. The
+        // first element coating it gives in a level is Fire.
         [Fact]
         public void DebugTabActionsRun()
         {
-            string output = HostRun.RunIn(DebugFolder(), "frames 5", "key K", "key Alpha4", "click DEBUG", "click +100 Research Data", "frames 40", "screen");
+            string output = HostRun.RunIn(DebugFolder(), "frames 5", "key K", "key Alpha4", "click DEBUG", "click +100 Research Data", "frames 40", "screen",
+                "key K", "level", "frames 60", "key K", "key Alpha4", "click DEBUG", "click Element coating", "key K", "frames 80");
             Assert.Contains("HOST DEBUG TOOLS", output);
             Assert.Contains("[research] +100 Data (debug); 100 now.", output);
             Assert.Contains("Data 100", output);
             Assert.DoesNotContain("[layout]", output);
+            Assert.Contains("[elements] weapon elements: Player Fire (coating)", output);
         }
 
         // 30. The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it for good; the host
