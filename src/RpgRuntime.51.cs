@@ -92,7 +92,7 @@ namespace RepoRPG
         private readonly Queue<(string, float, int, int)> _ctEvQueue = new();
         private readonly HashSet<string> _ctPaid = new();
 
-        private int _hollowLevel;
+        private int _hollowLevel = -1;
         private float _hollowAt;
         private float _odLastEnergy;
         private float _parasiteMult = 1f;

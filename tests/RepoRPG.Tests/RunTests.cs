@@ -115,6 +115,8 @@ namespace RepoRPG.Tests
             Assert.Contains("extraction point Active", o.Substring(o.IndexOf("enemy 70: dead")));
             Assert.Contains("[season] VICTORY: the finale (level 6, chapter 3) was won", o);
             Assert.Contains("[run] VICTORY recap: 6 level(s) cleared", o);
+            Assert.Contains("[season] the team chose End: the run is complete (1 of 1 vote(s)).", o);
+            Assert.Contains("[season] run complete: back to the main menu.", o);
         }
 
         // ---- 22. Elites and bosses ------------------------------------------------------------------------------
@@ -209,17 +211,21 @@ namespace RepoRPG.Tests
             Assert.InRange(Num(3) - 2 * Num(2), -50 * Num(1), 50 * Num(1));
         }
 
-        // Curses: the Debug page's cursed item (only the Rift Striders here), worn in a level, blocks Jump.
+        // Curses: the Debug page's cursed items (only the Rift Striders and the Hollow Plating here). The Rift Striders, worn in
+        // a level, block Jump; the Hollow Plating, put on in their place, halves health on the run's first level too.
         [Fact]
-        public void WornRiftStridersBlockJump()
+        public void WornRiftStridersBlockJumpAndHollowPlatingHalvesHealth()
         {
             string folder = WithOverride(WithConfig(NewFolder(), "[Debug]\nDebugTools = true\n"), "gear", d =>
-                d["cursed"] = new JsonArray(d["cursed"].AsArray().Where(c => (string)c["id"] == "rift").Select(c => c.DeepClone()).ToArray()));
+                d["cursed"] = new JsonArray(d["cursed"].AsArray().Where(c => (string)c["id"] is "rift" or "hollow").Select(c => c.DeepClone()).ToArray()));
             string o = HostRun.RunIn(folder, "frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE", "frames 2",
-                "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key Alpha4", "click DEBUG", "click SPAWN CURSED", "frames 2",
-                "key Alpha5", "frames 2", "click NEW", "frames 2", "click EQUIP", "frames 5", "key K", "level", "frames 60", "input Jump", "input Crouch");
+                "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key Alpha4", "click DEBUG", "click SPAWN CURSED", "click SPAWN CURSED", "frames 2",
+                "key Alpha5", "frames 30", "click Rift Striders", "frames 2", "click EQUIP", "frames 5", "key K", "level", "frames 60", "input Jump", "input Crouch",
+                "key K", "frames 2", "click Hollow Plating", "frames 2", "click EQUIP", "key K", "frames 200", "me");
             Assert.Contains("game input Jump: blocked", o);
             Assert.Contains("game input Crouch: down", o);
+            var m = System.Text.RegularExpressions.Regex.Match(o, @"Player at \([-\d., ]+\): health (\d+)/(\d+)");
+            Assert.InRange(int.Parse(m.Groups[1].Value), 1, (int.Parse(m.Groups[2].Value) + 1) / 2);
         }
 
         [Fact]
