@@ -92,7 +92,7 @@ namespace RepoRPG
         private readonly Queue<(string, float, int, int)> _ctEvQueue = new();
         private readonly HashSet<string> _ctPaid = new();
 
-        private int _hollowLevel;
+        private int _hollowLevel = -1;
         private float _hollowAt;
         private float _odLastEnergy;
         private float _parasiteMult = 1f;
@@ -363,7 +363,7 @@ namespace RepoRPG
         private readonly Dictionary<int, bool> _weaponLike = new();
         private string _elemHeldText = "";
         private Color _elemHeldColor;
-        private int _dbgElem;
+        private int _dbgElem = 1;
 
         private string _gearFilter = "";
         private int _gearRarityF = -1;

@@ -27,11 +27,12 @@ namespace RepoRPG.Tests
 
             string second = HostRun.RunIn(folder, "frames 5", "key K", "key Alpha4", "click SETTINGS", "click Lobby", "click ›", "frames 2", "screen",
                 "key Alpha4", "click DEBUG", "click Features", "click ASCENSION WIN", "frames 3", "key Q", "key Q", "frames 2", "click STYLE", "frames 2",
-                "click Title:", "frames 2", "screen");
+                "click Title:", "frames 2", "screen", "click Title:", "frames 2", "screen");
             Assert.Contains("[ascension] host picked A1.", second);
             Assert.Contains("ASCENSION 1  up to A1", second);
             Assert.Contains("your best win: A0", second);
             Assert.Contains("TITLE: ASCENDED", second);
+            Assert.StartsWith("TITLE: NONE", second.Substring(second.LastIndexOf("TITLE:")));   // the cycler comes back to none
         }
 
         // Mastering a class (level 30) earns the unlocks counted on mastery and level, and its title can be worn and is saved.
@@ -77,15 +78,18 @@ namespace RepoRPG.Tests
             Assert.DoesNotContain("This is the RPG menu.", again);
         }
 
-        // 29. With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button.
+        // 29. With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button. The
+        // first element coating it gives in a level is Fire.
         [Fact]
         public void DebugTabActionsRun()
         {
-            string output = HostRun.RunIn(DebugFolder(), "frames 5", "key K", "key Alpha4", "click DEBUG", "click +100 Research Data", "frames 40", "screen");
+            string output = HostRun.RunIn(DebugFolder(), "frames 5", "key K", "key Alpha4", "click DEBUG", "click +100 Research Data", "frames 40", "screen",
+                "key K", "level", "frames 60", "key K", "key Alpha4", "click DEBUG", "click Element coating", "key K", "frames 80");
             Assert.Contains("HOST DEBUG TOOLS", output);
             Assert.Contains("[research] +100 Data (debug); 100 now.", output);
             Assert.Contains("Data 100", output);
             Assert.DoesNotContain("[layout]", output);
+            Assert.Contains("[elements] weapon elements: Player Fire (coating)", output);
         }
 
         // 30. The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it for good; the host
