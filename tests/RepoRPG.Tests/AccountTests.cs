@@ -79,17 +79,20 @@ namespace RepoRPG.Tests
         }
 
         // 29. With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button. The
-        // first element coating it gives in a level is Fire.
+        // first element coating it gives in a level is Fire; the element module and weapon buttons give the next elements'.
         [Fact]
         public void DebugTabActionsRun()
         {
             string output = HostRun.RunIn(DebugFolder(), "frames 5", "key K", "key Alpha4", "click DEBUG", "click +100 Research Data", "frames 40", "screen",
-                "key K", "level", "frames 60", "key K", "key Alpha4", "click DEBUG", "click Element coating", "key K", "frames 80");
+                "key K", "level", "frames 60", "key K", "key Alpha4", "click DEBUG", "click Element coating", "click Element module", "click Element Weapon",
+                "key K", "frames 80", "screen");
             Assert.Contains("HOST DEBUG TOOLS", output);
             Assert.Contains("[research] +100 Data (debug); 100 now.", output);
             Assert.Contains("Data 100", output);
             Assert.DoesNotContain("[layout]", output);
             Assert.Contains("[elements] weapon elements: Player Fire (coating)", output);
+            Assert.Contains("Module: Shock Module (debug)", output);   // the element buttons give gear.json's own module and weapon
+            Assert.Contains("Frost Weapon Module given", output);
         }
 
         // 30. The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it for good; the host
