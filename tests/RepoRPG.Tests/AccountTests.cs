@@ -49,7 +49,8 @@ namespace RepoRPG.Tests
             Assert.Contains("\"title\": \"Veteran\"", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "RepoRPG", "account.json")));
         }
 
-        // An unreadable account.json is not the end of the account: its .bak is read instead.
+        // An unreadable account.json is not the end of the account: its .bak is read instead, and the Brute mastered there has
+        // its prestige tree.
         [Fact]
         public void UnreadableAccountFallsBackOnItsBackup()
         {
@@ -58,9 +59,11 @@ namespace RepoRPG.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "account.json"), "{ \"classes\": [");
             File.WriteAllText(Path.Combine(dir, "account.json.bak"), "{ \"classes\": [ { \"id\": \"brute\", \"masteredAt\": \"2026-01-01\" } ] }");
-            string output = HostRun.RunIn(folder, "frames 2");
+            string output = HostRun.RunIn(folder, "frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE",
+                "frames 2", "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "click Prestige tree", "frames 3", "screen");
             Assert.Contains("[account] account.json unreadable", output);
             Assert.Contains("[account] 1 mastered classes, 0 unlocks.", output);
+            Assert.Contains("PRESTIGE: COLOSSUS", output);
         }
 
         // 28. The first open walks through the basics once; the guide's search narrows the topics.
