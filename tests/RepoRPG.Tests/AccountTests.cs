@@ -49,7 +49,8 @@ namespace RepoRPG.Tests
             Assert.Contains("\"title\": \"Veteran\"", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "RepoRPG", "account.json")));
         }
 
-        // An unreadable account.json is not the end of the account: its .bak is read instead.
+        // An unreadable account.json is not the end of the account: its .bak is read instead, and the Brute mastered there has
+        // its prestige tree.
         [Fact]
         public void UnreadableAccountFallsBackOnItsBackup()
         {
@@ -58,9 +59,11 @@ namespace RepoRPG.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "account.json"), "{ \"classes\": [");
             File.WriteAllText(Path.Combine(dir, "account.json.bak"), "{ \"classes\": [ { \"id\": \"brute\", \"masteredAt\": \"2026-01-01\" } ] }");
-            string output = HostRun.RunIn(folder, "frames 2");
+            string output = HostRun.RunIn(folder, "frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE",
+                "frames 2", "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "click Prestige tree", "frames 3", "screen");
             Assert.Contains("[account] account.json unreadable", output);
             Assert.Contains("[account] 1 mastered classes, 0 unlocks.", output);
+            Assert.Contains("PRESTIGE: COLOSSUS", output);
         }
 
         // 28. The first open walks through the basics once; the guide's search narrows the topics.
@@ -79,17 +82,20 @@ namespace RepoRPG.Tests
         }
 
         // 29. With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button. The
-        // first element coating it gives in a level is Fire.
+        // first element coating it gives in a level is Fire; the element module and weapon buttons give the next elements'.
         [Fact]
         public void DebugTabActionsRun()
         {
             string output = HostRun.RunIn(DebugFolder(), "frames 5", "key K", "key Alpha4", "click DEBUG", "click +100 Research Data", "frames 40", "screen",
-                "key K", "level", "frames 60", "key K", "key Alpha4", "click DEBUG", "click Element coating", "key K", "frames 80");
+                "key K", "level", "frames 60", "key K", "key Alpha4", "click DEBUG", "click Element coating", "click Element module", "click Element Weapon",
+                "key K", "frames 80", "screen");
             Assert.Contains("HOST DEBUG TOOLS", output);
             Assert.Contains("[research] +100 Data (debug); 100 now.", output);
             Assert.Contains("Data 100", output);
             Assert.DoesNotContain("[layout]", output);
             Assert.Contains("[elements] weapon elements: Player Fire (coating)", output);
+            Assert.Contains("Module: Shock Module (debug)", output);   // the element buttons give gear.json's own module and weapon
+            Assert.Contains("Frost Weapon Module given", output);
         }
 
         // 30. The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it for good; the host
