@@ -178,13 +178,17 @@ namespace RepoRPG.Tests
         }
 
         // 13. Passives around the player: a Medic's aura heals a revived teammate over time; a Lookout senses a monster nearby.
+        // The Medic's Duration rank makes Patch Up's heal over time (F) more than its own 20% of max health, never less.
         [Fact]
         public void MedicAuraHealsTeammateAndLookoutSensesMonsters()
         {
-            string medic = Run(Pick("MEDIC"), new[] { "join Bob", "level", "frames 60", "die Bob", "revive Bob", "frames 120", "screen",
-                "frames 1200", "screen" });
+            string medic = Run(Pick("MEDIC"), new[] { "join Bob" }, LevelUp, new[] { "die Bob", "revive Bob", "frames 120", "screen",
+                "frames 1200", "screen", "key K", "frames 2", "key Alpha1", "frames 2", "click DURATION", "frames 2", "click CONFIRM",
+                "frames 10", "key K", "frames 30", "die", "frames 30", "revive", "frames 5", "key F", "frames 900", "me" });
             var bob = Regex.Matches(medic, @"Bob  (\d+)/100").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
             Assert.True(bob.Length >= 2 && bob[^1] > bob[0], medic);
+            Assert.Contains("Player is alive with 1 health", medic);
+            Assert.True(int.Parse(Regex.Match(medic, @"health (\d+)/100, move").Groups[1].Value) > 21, medic);
 
             string lookout = Run(Pick("LOOKOUT"), new[] { "level", "frames 60", "enemy 6", "frames 60", "screen" });
             Assert.Contains("! 1 ENEMY NEARBY - CLOSEST 6M", lookout);
