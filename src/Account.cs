@@ -376,7 +376,7 @@ namespace RepoRPG
         public static string Summary()
         {
             var sb = new StringBuilder();
-            sb.Append(Data.title.Replace("|", "")).Append('|');
+            sb.Append((Data.title ?? "").Replace("|", "")).Append('|');
             foreach (var c in Data.classes) if (c.masteredAt != "") sb.Append(c.id).Append(',');
             // Flare only travels when it is unlocked and switched on.
             sb.Append('|').Append(Has("flare_callout") && Data.flareCallout ? "1" : "0");

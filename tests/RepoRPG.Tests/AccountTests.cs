@@ -27,12 +27,14 @@ namespace RepoRPG.Tests
 
             string second = HostRun.RunIn(folder, "frames 5", "key K", "key Alpha4", "click SETTINGS", "click Lobby", "click ›", "frames 2", "screen",
                 "key Alpha4", "click DEBUG", "click Features", "click ASCENSION WIN", "frames 3", "key Q", "key Q", "frames 2", "click STYLE", "frames 2",
-                "click Title:", "frames 2", "screen", "click Title:", "frames 2", "screen");
+                "click Title:", "frames 2", "screen", "click Title:", "frames 2", "screen", "join Bob", "frames 150");
             Assert.Contains("[ascension] host picked A1.", second);
             Assert.Contains("ASCENSION 1  up to A1", second);
             Assert.Contains("your best win: A0", second);
             Assert.Contains("TITLE: ASCENDED", second);
             Assert.StartsWith("TITLE: NONE", second.Substring(second.LastIndexOf("TITLE:")));   // the cycler comes back to none
+            Assert.Contains(", 56, |", second);   // a joined player gets the summary with no title, and no error
+            Assert.DoesNotContain("[player runtime] error", second);
         }
 
         // Mastering a class (level 30) earns the unlocks counted on mastery and level, and its title can be worn and is saved.
