@@ -71,8 +71,8 @@ namespace Host
                     for (int i = args.Length > 1 && int.TryParse(args[1], out var hn) ? hn : 1; i > 0; i--) Engine.Frame();
                     Engine.HoldKey(held, false); Engine.Frame();
                     break;
-                case "click":
-                    if (!Engine.Click(rest) && !Menus.Click(rest)) Console.WriteLine("[host] nothing drawn holds '" + rest + "'");
+                case "click": // a control before plain text, a whole match before a part: IMGUI's, then MenuLib's
+                    if (!Engine.Click(rest, 12) && !Menus.Click(rest, true) && !Engine.Click(rest, 8) && !Menus.Click(rest) && !Engine.Click(rest)) Console.WriteLine("[host] nothing drawn holds '" + rest + "'");
                     Engine.Frame();
                     break;
                 case "scroll": // scroll N [TEXT]: the wheel turns N steps (down when N > 0), over the drawn TEXT if given

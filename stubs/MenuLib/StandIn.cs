@@ -57,14 +57,14 @@ namespace MenuLib.StandIn
             return lines;
         }
 
-        /// <summary>Presses the enabled button, topmost first, whose text holds text; the game's UI takes the click only while an EventSystem is enabled.</summary>
-        public static bool Click(string text)
+        /// <summary>Presses the enabled button, topmost first, whose text holds text (is text, if whole); the game's UI takes the click only while an EventSystem is enabled.</summary>
+        public static bool Click(string text, bool whole = false)
         {
             var containers = REPOPopupPage.OpenPages.Where(p => p != null).Select(p => p.gameObject).Reverse()
                 .Concat(Open.Values.Where(m => m != null));
             foreach (var container in containers)
                 foreach (var button in container.GetComponentsInChildren<REPOButton>())
-                    if (Usable(button) && Plain(button.labelTMP?.text).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (Usable(button) && (whole ? Plain(button.labelTMP?.text).Equals(text, StringComparison.OrdinalIgnoreCase) : Plain(button.labelTMP?.text).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         if (UnityEngine.Object.FindObjectsByType<EventSystem>(FindObjectsSortMode.None).Any(e => e.enabled)) button.onClick();
                         else Console.WriteLine("[host] '" + Plain(button.labelTMP?.text) + "' takes no click: no EventSystem is enabled");

@@ -183,16 +183,19 @@ namespace UnityEngine.StandIn
         static Event KeyEvent(EventType type, KeyCode key) => new Event { type = type, screenMouse = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y), keyCode = key, character = type == EventType.KeyDown ? Input.CharOf(key, held.Contains(KeyCode.LeftShift) || held.Contains(KeyCode.RightShift)) : '\0' };
         public static void HoldKey(KeyCode key, bool down) { if (down) held.Add(key); else if (held.Remove(key) && key < KeyCode.Mouse0) queued.Enqueue(KeyEvent(EventType.KeyUp, key)); }
 
-        public static bool Click(string text)
+        public static bool Click(string text, int least = 0)
         {
             if (string.IsNullOrEmpty(text)) return false;
-            // a control drawn with the text wins; else a label lying on a clickable area (text drawn over an
-            // invisible button); else any drawn text. Among equals the last drawn (topmost) wins.
+            // a control (a button, or a label lying on a clickable area: text drawn over an invisible button) wins over
+            // plain text; then a whole match over a part; then a button over such a label; then the same case. Among
+            // equals the last drawn (topmost) wins. Nothing is clicked when the best scores under least (the Host asks
+            // for a whole control, 12, then a control, 8, MenuLib's buttons between).
             bool Holds(GUI.Drawn d) => d.text != null && (d.text.Contains(text) || d.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
-            int Score(GUI.Drawn d) => (d.clickable ? 4 : lastDrawn.Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center)) ? 2 : 0) + (d.text.Contains(text) ? 1 : 0);
+            int Score(GUI.Drawn d) => (d.clickable || lastDrawn.Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center)) ? 8 : 0)
+                + (d.text.Equals(text, StringComparison.OrdinalIgnoreCase) ? 4 : 0) + (d.clickable ? 2 : 0) + (d.text.Contains(text) ? 1 : 0);
             GUI.Drawn hit = null; int best = -1;
             foreach (var d in lastDrawn) if (Holds(d)) { var sc = Score(d); if (sc >= best) { best = sc; hit = d; } }
-            if (hit == null) return false;
+            if (hit == null || best < least) return false;
             var p = hit.screenRect.center;
             Input.mousePosition = new Vector3(p.x, UnityEngine.Screen.height - p.y, 0);
             pressed.Add(KeyCode.Mouse0);

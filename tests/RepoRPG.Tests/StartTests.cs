@@ -78,9 +78,10 @@ namespace RepoRPG.Tests
             File.WriteAllText(Path.Combine(Config(f), "rpgmod.semibotrpg.cfg"), "[Debug]\nDebugTools = true\n"); // its tab grants a perk pick
             string o = HostRun.RunIn(f, "frames 60", "lobby", "frames 30", "key K", "key Alpha4", "key Q", "click Grant perk pick", "key K", "frames 5",
                 "menu lobby", "screen", "click RPG", "click Choose perk", "screen", "click Back", "key K", "click Choose class", "key K",
-                "click Choose class", "click Brute", "frames 10", "screen", "click Skill tree", "frames 10", "screen");
+                "click Choose class", "click Brute", "frames 10", "screen", "click Skill tree", "frames 10", "screen", "key K", "click RPG", "screen");
             InOrder(o, "[menu lobby]", "[button] RPG", "[page] RepoRPG", "Perk picks ready: 1", "[button] Choose perk (1 ready)", "[page] Choose a perk", "[button] Back",
-                "'Choose class' takes no click", "CLASS: BRUTE", "Brute  -  Level 1", "[button] Skill tree, gear & more", "REPORPG", "CHARACTER");   // no click under the mod menu (K)
+                "'Choose class' takes no click", "CLASS: BRUTE", "Brute  -  Level 1", "[button] Skill tree, gear & more", "REPORPG", "CHARACTER",   // no click under the mod menu (K)
+                "REPORPG MENU", "[page] RepoRPG");   // the button, not the HUD's hint
         }
 
         // ---- 4. Settings tab ----
