@@ -293,8 +293,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             ShadowLabel(new Rect(x, y, inner, LineH(_bodyB)), name.ToUpperInvariant(), _bodyB, e.sold ? TextMuted : col, 1);
             y += LineH(_bodyB) + 4;
             // The description is stripped of rich text and cut to fit one line. The cache key
-            // carries the entry key and rounded width, so resizing refits it.
-            Label(new Rect(x, y, inner, LineH(_smallLine) + 2f), FitWidth("sl|" + e.key + inner.ToString("0"), StripRich(desc), _smallLine, inner), _smallLine);
+            // carries the description and rounded width, so each card keeps its own line and resizing refits it.
+            Label(new Rect(x, y, inner, LineH(_smallLine) + 2f), FitWidth("sl|" + desc + inner.ToString("0"), StripRich(desc), _smallLine, inner), _smallLine);
             // The price line is pinned to the card's bottom edge rather than following the
             // description.
             y = cr.yMax - PadIn - LineH(_smallLine);

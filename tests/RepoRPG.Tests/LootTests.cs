@@ -17,16 +17,20 @@ namespace RepoRPG.Tests
         static int[] All(string output, string pattern) => Regex.Matches(output, pattern, RegexOptions.Multiline).Select(m => int.Parse(m.Groups[1].Value.Replace(",", ""))).ToArray();
 
         // Job 15: a crate bought in the shop costs its price (the market may move it) in Scrap and its gear lands in the inventory.
+        // Its reputation (5 a Scrap) opens the next shop's Modules, where each module card shows its own description.
         [Fact]
         public void ShopCrateIsPaidInScrapAndItsGearArrives()
         {
-            var output = HostRun.Run(EarnThenShop.Concat(new[] { "screen", "key Alpha5", "frames 2", "screen", "key Alpha6", "frames 2", "click CRATES", "frames 2", "click BUY", "frames 2", "screen" }).Concat(BuyCrate.Skip(4)).ToArray());
+            var output = HostRun.RunIn(RunTests.WithConfig(RunTests.NewFolder(), "[Shop]\nReputationSpeed = 5\n"), EarnThenShop.Concat(new[] { "screen", "key Alpha5", "frames 2", "screen", "key Alpha6", "frames 2", "click CRATES", "frames 2", "click BUY", "frames 2", "screen" }).Concat(BuyCrate.Skip(4))
+                .Concat(new[] { "key K", "level", "frames 60", "shop", "frames 120", "key K", "key Alpha6", "click MODULES", "screen" }).ToArray());
             var scrap = All(output, @"^Scrap ([\d,]+)$");
             var inventory = All(output, @"^INVENTORY  (\d+)/");
             int price = All(output, @"Buy a Premium Mystery Crate for (\d+) Scrap\?$")[0];
             Assert.Equal(scrap[0] - price, scrap[^1]);
             Assert.Equal(inventory[0] + 1, inventory[^1]);
             Assert.Contains("◆ NEW", output);
+            var modules = Regex.Matches(output, @"^\w+ MODULE\n(.+)$", RegexOptions.Multiline);
+            Assert.NotEqual(modules[^2].Groups[1].Value, modules[^1].Groups[1].Value);
         }
 
         // Job 15, the cart: what is put in it is bought together for the total it shows, and the cart empties.

@@ -13,7 +13,7 @@ namespace RepoRPG.Tests
         internal static string NewFolder() => Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
 
         // The settings file as a player would have edited it before the start.
-        static string WithConfig(string folder, string cfg)
+        internal static string WithConfig(string folder, string cfg)
         {
             Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "rpgmod.semibotrpg.cfg"), cfg);
