@@ -312,6 +312,9 @@ namespace RepoRPG
             // The old stock is kept before Generate replaces it so the research restock can
             // compare against it.
             var prevStock = sd.shopStock;
+            // On the host the market catches up first, so the prices, the shortage cut and the
+            // charge all read the same market.
+            Market.HostEnsureCurrent();
             // The wishlist is passed only from tier 1 up; below that Generate receives an empty
             // wishlist.
             sd.shopStock = Generate(rng, tier, luck, sd.shopStock, tier >= 1 ? sd.wishlist : "", out bool wishlistIn);

@@ -33,11 +33,12 @@ namespace RepoRPG.Tests
             Assert.NotEqual(modules[^2].Groups[1].Value, modules[^1].Groups[1].Value);
         }
 
-        // Job 15, the cart: what is put in it is bought together for the total it shows, and the cart empties.
+        // Job 15, the cart: what is put in it is bought together for the total it shows, and the cart empties; with the
+        // market's event (save d's: a clearance on consumables) announced as the shop opens, that total is what is charged.
         [Fact]
         public void CartIsBoughtForItsTotal()
         {
-            var output = HostRun.Run(EarnThenShop.Concat(new[] { "click CONSUMABLES", "frames 2", "click INCENDIARY COATING", "frames 2", "click ADD TO CART", "frames 2",
+            var output = HostRun.RunIn(RunTests.WithConfig(RunTests.NewFolder(), "[Market]\nEventChance = 100\n"), new[] { "frames 5", "load d" }.Concat(EarnThenShop).Concat(new[] { "click CONSUMABLES", "frames 2", "click INCENDIARY COATING", "frames 2", "click ADD TO CART", "frames 2",
                 "screen", "click BUY CART", "frames 2", "click BUY", "frames 5", "screen" }).ToArray());
             int total = All(output, @"^BUY CART: 1  \((\d+) SCRAP\)$")[0];
             var scrap = All(output, @"^Scrap ([\d,]+)$");
