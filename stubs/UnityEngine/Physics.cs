@@ -92,7 +92,8 @@ namespace UnityEngine
             switch (mode) { case ForceMode.Force: return f / m * Time.fixedDeltaTime; case ForceMode.Acceleration: return f * Time.fixedDeltaTime; case ForceMode.Impulse: return f / m; default: return f; }
         }
         // One step of motion: velocities move the body, damped by drag. A body at rest stays where it was put (there are no
-        // shapes to stand on but the level's floor); a moving one falls and comes to rest on the collider it lands on.
+        // shapes to stand on but the level's floor); a moving one falls onto the collider it lands on and slides there, its
+        // horizontal speed dying away by friction (0.6) until it comes to rest.
         internal void Step(float dt)
         {
             if (isKinematic || sleeping || !gameObject.activeInHierarchy) return;
@@ -105,7 +106,7 @@ namespace UnityEngine
             var from = transform.position + Vector3.up * 0.01f;
             if (v.sqrMagnitude > 0) transform.position += v * dt;
             if (v.y < 0 && Physics.Raycast(from, Vector3.down, out var ground, from.y - transform.position.y, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
-            { transform.position = new Vector3(transform.position.x, ground.point.y, transform.position.z); v = w = Vector3.zero; }
+            { transform.position = new Vector3(transform.position.x, ground.point.y, transform.position.z); v.y = 0; v = Vector3.MoveTowards(v, Vector3.zero, 0.6f * 9.81f * dt); }
             if (w.sqrMagnitude > 0) transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * transform.rotation;
             v *= 1f / (1f + linearDamping * dt); w *= 1f / (1f + angularDamping * dt);
         }

@@ -264,6 +264,15 @@ namespace RepoRPG.Tests
             Assert.Matches(@"enemy 21: health \d+/\d+, investigating \(1\.50, 0\.50, -2\.00\)", o);   // it went to look where the gun went off
         }
 
+        // Cartwright's Overdrive: the cart, let go of, drives itself over the floor to the extraction.
+        [Fact]
+        public void OverdriveCartArrives()
+        {
+            string o = HostRun.RunIn(WithConfig(NewFolder(), "[Debug]\nCartSpeedLog = true\n"), CharacterTests.Pick("CARTWRIGHT")
+                .Concat(new[] { "level", "frames 120", "grab 4", "frames 60", "grab 6", "frames 10", "key F", "frames 200" }).ToArray());
+            Assert.Contains("(Overdrive ended: arrived)", o);
+        }
+
         // Monster fights: the Instigator provokes the monster 9 m ahead and the one beside it goes after it; each hit's shove leaves
         // it on the floor within reach, so the fight lands more than one hit.
         [Fact]
