@@ -141,6 +141,7 @@ namespace UnityEngine.StandIn
             Starts();
             Each("Update");
             Coroutines(0);
+            AI.NavMeshAgent.Walk(Time.deltaTime);
             Each("LateUpdate");
             Gui();
             // a pressed key is released after its frame: its KeyUp event comes with the next frame's GUI events

@@ -234,6 +234,8 @@ namespace UnityEngine.AI
         }
     }
 
+    // An agent with a path walks its object along it (straight) at its speed each frame, after the scripts' Update, and
+    // stops at its end; ResetPath stops it.
     public class NavMeshAgent : Behaviour
     {
         public float speed { get; set; } = 3.5f;
@@ -243,5 +245,11 @@ namespace UnityEngine.AI
         public NavMeshPath path { get; set; } = new NavMeshPath();
         public bool SetDestination(Vector3 target) { hasPath = NavMesh.CalculatePath(transform.position, target, areaMask, path); return hasPath; }
         public void ResetPath() { hasPath = false; path.ClearCorners(); }
+        internal static void Walk(float dt)
+        {
+            foreach (var o in Object.live.ToArray())
+                if (o is NavMeshAgent a && !a.destroyed && a.enabled && a.hasPath && a.gameObject.activeInHierarchy)
+                    a.transform.position = Vector3.MoveTowards(a.transform.position, a.path.m_corners[a.path.m_corners.Length - 1], a.speed * dt);
+        }
     }
 }

@@ -273,14 +273,14 @@ namespace RepoRPG.Tests
             Assert.Contains("(Overdrive ended: arrived)", o);
         }
 
-        // Monster fights: the Instigator provokes the monster 9 m ahead and the one beside it goes after it; each hit's shove leaves
-        // it on the floor within reach, so the fight lands more than one hit.
+        // Monster fights: the Instigator provokes the monster 9 m ahead and the one beside it goes after it; after each hit's shove
+        // it walks up to it again, so the fight lands more than two hits.
         [Fact]
         public void ProvokedMonsterIsHitMoreThanOnce()
         {
             string o = HostRun.Run(CharacterTests.Pick("INSTIGATOR").Concat(new[] { "level", "frames 60", "enemy 8", "enemy 9", "frames 40", "key F", "frames 900" }).ToArray());
             Assert.Contains("[provoke] host: Enemy 1 (?, 1 m away) goes after Enemy 2 (?).", o);
-            Assert.Matches(@"\[provoke\] host: fight over - time's up \([2-9] hits", o);
+            Assert.Matches(@"\[provoke\] host: fight over - [^(]*\(([3-9]|\d\d) hits", o);
         }
 
         [Fact]
