@@ -160,8 +160,8 @@ namespace RepoRPG.Tests
         [Fact]
         public void BoughtCoatingBurnsAMonsterHitWithTheHeldGun()
         {
-            // The first level's boss pays the 30 Scrap an Incendiary Coating costs in the mod's shop.
-            string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\n[Bosses]\nFirstBossLevel = 1\n");
+            // The first level's boss pays the 30 Scrap an Incendiary Coating costs in the mod's shop; no elite in the second level.
+            string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\nEliteChancePerLevel = 0\n[Bosses]\nFirstBossLevel = 1\n");
             string o = HostRun.RunIn(folder, new[] { "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000", "frames 10" }
                 .Concat(BuyGunAndHoldIt("key K", "key Alpha2", "key E", "frames 2", "click CONSUMABLES", "frames 2", "click Incendiary",
                 "frames 2", "click BUY 30 SCRAP", "frames 2", "click BUY", "frames 5", "key K")).Concat(new[] { "enemy 3", "frames 60", "hit 21 10", "frames 120", "hurt 21 0" }).ToArray());
