@@ -993,11 +993,11 @@ namespace RepoRPG
         private bool NoticeMouseDismiss(Event e)
         {
             // Only a left-button MouseDown is handled, only while the cursor is visible, and only
-            // against the X rectangles from the last drawn list.
+            // against the last drawn list's X rectangles, in GUI units: the pointer over the UI scale.
             if (e.type != EventType.MouseDown || e.button != 0 || _nlXRects.Count == 0 || !Cursor.visible) return false;
             foreach ((Rect xr, string id) in _nlXRects)
             {
-                if (!xr.Contains(e.mousePosition)) continue;
+                if (!xr.Contains(e.mousePosition / Mathf.Max(0.01f, _lastUiScale))) continue;
                 DismissNotice(id);
                 // The event is used so the click does not reach other GUI handlers.
                 e.Use();

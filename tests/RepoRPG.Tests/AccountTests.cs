@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace RepoRPG.Tests
@@ -170,13 +171,14 @@ namespace RepoRPG.Tests
         }
 
         // 32. In a level the HUD shows the class card with its ability, the team panel while L is held, the reminders that O steps
-        // through and X dismisses, and a toast for the XP of a kill.
+        // through and X dismisses, and a toast for the XP of a kill. At the Host's UI scale (1.2 on 1920x1080) a click beside a
+        // reminder's ✖ leaves it and a click on the ✖ dismisses it.
         [Fact]
         public void HudShowsClassTeamNoticesAndToasts()
         {
-            string output = HostRun.Run("frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE", "frames 2",
-                "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key K", "level", "frames 60", "key O", "key L L", "screen",
-                "key X", "enemy", "hurt 11 1000", "frames 30", "screen");
+            string[] inLevel = { "frames 5", "lobby", "frames 5", "key K", "frames 2", "click SKIP", "frames 2", "click BRUTE", "frames 2",
+                "click PLAY AS BRUTE", "frames 2", "click CONFIRM", "frames 3", "key K", "level", "frames 60" };
+            string output = HostRun.Run(inLevel.Concat(new[] { "key O", "key L L", "screen", "key X", "enemy", "hurt 11 1000", "frames 30", "screen" }).ToArray());
             int kill = output.IndexOf("enemy 11: health 0/");
             Assert.True(kill > 0);
             string before = output.Substring(0, kill), after = output.Substring(kill);
@@ -190,6 +192,9 @@ namespace RepoRPG.Tests
             Assert.DoesNotContain("REMINDERS", after);
             Assert.DoesNotContain("TEAM   1 player", after);
             Assert.Matches(@"\+\d+ XP – Monster killed", after);   // 15, more on a level whose map modifier gives more XP
+            string clicked = HostRun.Run(inLevel.Concat(new[] { "click UNSPENT", "screen", "click ✖", "screen" }).ToArray());
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(clicked, "^· UNSPENT: VOTE ON THE TEAM CONTRACT", System.Text.RegularExpressions.RegexOptions.Multiline));
+            Assert.Contains("[notices] dismissed the reminders", clicked.Substring(clicked.IndexOf("· UNSPENT")));
         }
 
         // The level's highlights are kept when the level settles and shown as a card in the next shop; I hides it. The player's three
