@@ -329,14 +329,14 @@ internal static class ShopX
             list.Add(new ShopEntry { kind = "cons", id = def.id, key = "cons:" + def.id, price = BasePrice("cons:" + def.id) });
         }
 
-        // Scarcity: a page the market marks as short keeps roughly the first half of its
-        // non-featured entries.
+        // Scarcity: a page the market marks as short keeps roughly the first half of its own
+        // non-featured entries; the Black Market's and Contraband's (with a section) are left.
         for (int page = 0; page < 3; page++)
         {
             if (!Market.Short(page)) continue;
             string kind = page == 0 ? "gear" : page == 1 ? "module" : "cons";
-            int n3 = 0, keep = Mathf.Max(1, list.FindAll(e => e.kind == kind && !e.featured).Count / 2);
-            list.RemoveAll(e => e.kind == kind && !e.featured && ++n3 > keep);
+            int n3 = 0, keep = Mathf.Max(1, list.FindAll(e => e.kind == kind && !e.featured && e.section == "").Count / 2);
+            list.RemoveAll(e => e.kind == kind && !e.featured && e.section == "" && ++n3 > keep);
         }
         return list;
     }

@@ -136,20 +136,23 @@ namespace RepoRPG.Tests
             Assert.Equal(15, All(output, @"^Scrap ([\d,]+)$")[^1]);
         }
 
-        // Job 17: the market moves after each level, and the black market stays locked until its depth, then stocks.
+        // Job 17: the market moves after each level, and the black market stays locked until its depth, then stocks. Save f's market
+        // has a gear shortage as it opens: the Gear page keeps 1 of its 3 pieces, and the Black Market all 3 of its entries.
         [Fact]
         public void MarketMovesAndBlackMarketOpensAtItsDepth()
         {
             string[] blackMarket = { "key K", "frames 2", "key Alpha6", "frames 2", "click CRATES", "click ›", "click ›", "click ›", "click ›", "click ›", "click BLACK MARKET", "frames 2", "screen", "key K", "frames 2" };
             string[] nextShop = { "level", "frames 30", "shop", "frames 30" };
-            var output = HostRun.Run(new[] { "frames 30", "level", "frames 30", "shop", "frames 30" }.Concat(blackMarket)
-                .Concat(nextShop).Concat(nextShop).Concat(nextShop).Concat(blackMarket).ToArray());
+            var output = HostRun.RunIn(RunTests.WithConfig(RunTests.NewFolder(), "[Market]\nEventChance = 100\n"), new[] { "frames 5", "load f", "frames 30", "level", "frames 30", "shop", "frames 30" }.Concat(blackMarket)
+                .Concat(nextShop).Concat(nextShop).Concat(nextShop).Concat(blackMarket)
+                .Concat(new[] { "key K", "frames 2", "key Alpha6", "frames 2", "click CRATES", "click ‹", "click ‹", "click ‹", "click ‹", "click GEAR", "frames 2", "screen" }).ToArray());
             Assert.Contains("[market] after level 1:", output);
-            int late = output.LastIndexOf("[market] after level 4:");
+            int late = output.LastIndexOf("[market] after level 4:"), gear = output.LastIndexOf("> GEAR");
             Assert.True(late > 0, output);
             Assert.Contains("BLACK MARKET IS LOCKED", output.Substring(0, late));
             Assert.DoesNotContain("IS LOCKED", output.Substring(late));
-            Assert.Matches(@"Need \d+ more Scrap", output.Substring(late));
+            Assert.Equal(3, Regex.Matches(output.Substring(late, gear - late), @"^Need [\d,]+ more Scrap$", RegexOptions.Multiline).Count);
+            Assert.Single(Regex.Matches(output.Substring(gear), @"^Need [\d,]+ more Scrap$", RegexOptions.Multiline));
         }
     }
 }
