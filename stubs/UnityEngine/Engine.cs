@@ -197,7 +197,8 @@ namespace UnityEngine.StandIn
             GUI.Drawn hit = null; int best = -1;
             foreach (var d in lastDrawn) if (Holds(d)) { var sc = Score(d); if (sc >= best) { best = sc; hit = d; } }
             if (hit == null || best < least) return false;
-            var p = hit.screenRect.center;
+            var (r, v) = (hit.screenRect, hit.clip); // the click lands on the middle of its part inside the visible area it is drawn in
+            var p = Rect.MinMaxRect(Math.Max(r.xMin, v.xMin), Math.Max(r.yMin, v.yMin), Math.Min(r.xMax, v.xMax), Math.Min(r.yMax, v.yMax)).center;
             Input.mousePosition = new Vector3(p.x, UnityEngine.Screen.height - p.y, 0);
             pressed.Add(KeyCode.Mouse0);
             queued.Enqueue(new Event { type = EventType.MouseDown, button = 0, screenMouse = p });

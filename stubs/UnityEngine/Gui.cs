@@ -148,7 +148,7 @@ namespace UnityEngine
     // Draws nothing: records each label's and button's text and screen rect during Repaint for Engine.Screen/Click.
     public class GUI
     {
-        internal sealed class Drawn { public string kind, text; public Rect screenRect; public bool clickable; }
+        internal sealed class Drawn { public string kind, text; public Rect screenRect, clip; public bool clickable; }
         static List<Drawn> drawn = new List<Drawn>();
         static bool repaint;
         static readonly Stack<(Vector2, Rect)> clips = new Stack<(Vector2, Rect)>();
@@ -181,7 +181,7 @@ namespace UnityEngine
         {
             if (!repaint || color.a <= 0 || !clickable && text != null && style != null && style.normal.textColor.a <= 0) return;
             if (style != null && text != null) text = style.Plain(text);
-            var d = new Drawn { kind = kind, text = text, screenRect = ScreenRect(r), clickable = clickable && enabled };
+            var d = new Drawn { kind = kind, text = text, screenRect = ScreenRect(r), clip = visible, clickable = clickable && enabled };
             if (!d.screenRect.Overlaps(visible) && d.screenRect.width > 0) return;
             // text drawn twice a few pixels apart (a drop shadow) reads as one line
             var last = drawn.Count > 0 ? drawn[drawn.Count - 1] : null;
@@ -193,12 +193,12 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("label", position, content?.text, false, style);
 
-        // true for a left-button MouseDown inside the rect (the click Engine.Click queues)
+        // true for a left-button MouseDown inside the rect and inside the visible area of the clip it lies in (the click Engine.Click queues)
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             Record("button", position, content?.text, true, style);
             var e = Event.current;
-            if (!enabled || e.type != EventType.MouseDown || e.button != 0 || !position.Contains(e.mousePosition)) return false;
+            if (!enabled || e.type != EventType.MouseDown || e.button != 0 || !position.Contains(e.mousePosition) || !visible.Contains(e.screenMouse)) return false;
             e.Use(); return true;
         }
 

@@ -95,8 +95,9 @@ namespace RepoRPG.Tests
             string folder = RunTests.WithOverride(RunTests.NewFolder(), "rpg", d => d["rarities"][4]["weight"] = 0);
             var output = HostRun.RunIn(folder, new[] { "frames 30", "level", "frames 60", "valuable 90000" }.Concat(EarnThenShop.Skip(3)).Concat(BuyCrate).Concat(new[]
                 { "click NEW", "frames 300", "scroll 10 DOES NOW", "frames 2", "click Upgrade +1", "click Upgrade", "screen",
-                  "click RARITY UP", "frames 2", "click RARITY UP", "frames 5", "screen" }).ToArray());
+                  "click RARITY UP", "frames 2", "screen", "click RARITY UP", "frames 5", "screen" }).ToArray());
             Assert.Contains("UPGRADE ■□□□□ +1/5", output.Substring(0, output.LastIndexOf("[gear] upgraded")));
+            Assert.Matches(@"\nRARITY UP: .+\?\n", output.Substring(0, output.LastIndexOf("[gear] upgraded")));   // the first click opened its dialog
             var scrap = All(output, @"^Scrap ([\d,]+)$");
             Assert.Equal(scrap[^2] - All(output, @"^RARITY UP (\d+) SCRAP$")[0], scrap[^1]);
         }
