@@ -93,11 +93,11 @@ namespace RepoRPG.Tests
             Directory.CreateDirectory(Config(f));
             File.WriteAllText(Path.Combine(Config(f), "rpgmod.semibotrpg.cfg"), "[Interface]\nHudCompact = true\n");
             HostRun.RunIn(f, "frames 60", "key K", "key Alpha4", "click HUD", "click CLEAN", "click SAVE", "click Compact mode", "click UNDO",
-                "click KEYBOARD", "click REBIND", "frames 30", "key J", "click SAVE", "click PERFORMANCE", "click LOW", "click SAVE");
+                "click KEYBOARD", "click REBIND", "frames 30", "key H", "click REBIND", "frames 30", "key J", "click SAVE", "click PERFORMANCE", "click LOW", "click SAVE");
             string cfg = Cfg(f);
             Assert.Contains("HudContracts = TruckAndShop", cfg);   // the Clean HUD preset
             Assert.Contains("HudCompact = true", cfg);             // undone
-            Assert.Contains("MenuTabRight = J", cfg);              // rebound
+            Assert.Contains("MenuTabRight = J", cfg);              // rebound, twice: the second REBIND under the pointer, hovered, is the same row
             Assert.Contains("Preset = Low", cfg);                  // the performance preset
             Assert.Contains("NameplateRange = 10", cfg);
             HostRun.RunIn(f, "frames 60", "key K", "key Alpha4", "click RESET ALL", "click Reset all");
