@@ -187,7 +187,7 @@ namespace UnityEngine.StandIn
         public static bool Click(string text, int least = 0)
         {
             if (string.IsNullOrEmpty(text)) return false;
-            // a control (a button, or a label lying on a clickable area: text drawn over an invisible button) wins over
+            // a control (a button, or its caption: a label an invisible button drawn after it lies over) wins over
             // plain text; then a whole match over a part; then a button over such a label; then the same case. Among
             // equals the last drawn (topmost) wins. Nothing is clicked when the best scores under least (the Host asks
             // for a whole control, 12, then a control, 8, MenuLib's buttons between).
@@ -195,7 +195,7 @@ namespace UnityEngine.StandIn
             var at = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             string Plain(GUI.Drawn d) => d.text.StartsWith("> ") && lastDrawn.Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center) && c.screenRect.Contains(at)) ? d.text.Substring(2) : d.text;
             bool Holds(GUI.Drawn d) => d.text != null && (d.text.Contains(text) || d.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
-            int Score(GUI.Drawn d) => (d.clickable || lastDrawn.Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center)) ? 8 : 0)
+            int Score(GUI.Drawn d) => (d.clickable || lastDrawn.Skip(lastDrawn.IndexOf(d)).Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center)) ? 8 : 0)
                 + (Plain(d).Equals(text, StringComparison.OrdinalIgnoreCase) ? 4 : 0) + (d.clickable ? 2 : 0) + (d.text.Contains(text) ? 1 : 0);
             GUI.Drawn hit = null; int best = -1;
             foreach (var d in lastDrawn) if (Holds(d)) { var sc = Score(d); if (sc >= best) { best = sc; hit = d; } }
