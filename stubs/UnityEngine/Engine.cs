@@ -200,20 +200,26 @@ namespace UnityEngine.StandIn
             GUI.Drawn hit = null; int best = -1;
             foreach (var d in lastDrawn) if (Holds(d)) { var sc = Score(d); if (sc >= best) { best = sc; hit = d; } }
             if (hit == null || best < least) return false;
-            var (r, v) = (hit.screenRect, hit.clip); // the click lands on the middle of its part inside the visible area it is drawn in
-            var p = Rect.MinMaxRect(Math.Max(r.xMin, v.xMin), Math.Max(r.yMin, v.yMin), Math.Min(r.xMax, v.xMax), Math.Min(r.yMax, v.yMax)).center;
-            Input.mousePosition = new Vector3(p.x, UnityEngine.Screen.height - p.y, 0);
+            var p = PointAt(hit);
             pressed.Add(KeyCode.Mouse0);
             queued.Enqueue(new Event { type = EventType.MouseDown, button = 0, screenMouse = p });
             queued.Enqueue(new Event { type = EventType.MouseUp, button = 0, screenMouse = p });
             return true;
+        }
+        // puts the pointer on the middle of the drawn text's part inside the visible area it is drawn in
+        static Vector2 PointAt(GUI.Drawn d)
+        {
+            var (r, v) = (d.screenRect, d.clip);
+            var p = Rect.MinMaxRect(Math.Max(r.xMin, v.xMin), Math.Max(r.yMin, v.yMin), Math.Min(r.xMax, v.xMax), Math.Min(r.yMax, v.yMax)).center;
+            Input.mousePosition = new Vector3(p.x, UnityEngine.Screen.height - p.y, 0);
+            return p;
         }
         // turns the wheel N steps (down when N > 0) for the next frame, the pointer over the drawn text `over` if given
         public static bool Scroll(float steps, string over = null)
         {
             var hit = string.IsNullOrEmpty(over) ? null : lastDrawn.LastOrDefault(d => d.text != null && d.text.IndexOf(over, StringComparison.OrdinalIgnoreCase) >= 0);
             if (hit == null && !string.IsNullOrEmpty(over)) return false;
-            if (hit != null) Input.mousePosition = new Vector3(hit.screenRect.center.x, UnityEngine.Screen.height - hit.screenRect.center.y, 0);
+            if (hit != null) PointAt(hit);
             Input.wheel = new Vector2(0, -steps);
             queued.Enqueue(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, 3 * steps), screenMouse = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y) });
             return true;

@@ -100,10 +100,12 @@ namespace RepoRPG.Tests
             Assert.Contains("MenuTabRight = J", cfg);              // rebound, twice: the second REBIND under the pointer, hovered, is the same row
             Assert.Contains("Preset = Low", cfg);                  // the performance preset
             Assert.Contains("NameplateRange = 10", cfg);
-            HostRun.RunIn(f, "frames 60", "key K", "key Alpha4", "click RESET ALL", "click Reset all");
+            HostRun.RunIn(f, "frames 60", "key K", "key Alpha4", "click RESET ALL", "click Reset all", "click KEYBOARD", "scroll 1 USE CLASS",
+                "scroll 5 REBIND", "click REBIND", "frames 30", "key L", "click SAVE");
             cfg = Cfg(f);
             Assert.Contains("HudCompact = false", cfg);            // RESET ALL
             Assert.Contains("NameplateRange = 20", cfg);
+            Assert.Contains("HumKey = L", cfg);                    // the wheel over the last REBIND, half shown, scrolls the list to Hum's row
         }
 
         // ---- 5. Host tab ----
