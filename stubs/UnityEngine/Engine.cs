@@ -187,7 +187,7 @@ namespace UnityEngine.StandIn
         public static bool Click(string text, int least = 0)
         {
             if (string.IsNullOrEmpty(text)) return false;
-            // a control (a button, or a label lying on a clickable area: text drawn over an invisible button) wins over
+            // a control (a button, or its caption: a label an invisible button drawn after it lies over) wins over
             // plain text; then a whole match over a part; then a button over such a label; then the same case. Among
             // equals the last drawn (topmost) wins. Nothing is clicked when the best scores under least (the Host asks
             // for a whole control, 12, then a control, 8, MenuLib's buttons between).
@@ -195,25 +195,31 @@ namespace UnityEngine.StandIn
             var at = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             string Plain(GUI.Drawn d) => d.text.StartsWith("> ") && lastDrawn.Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center) && c.screenRect.Contains(at)) ? d.text.Substring(2) : d.text;
             bool Holds(GUI.Drawn d) => d.text != null && (d.text.Contains(text) || d.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
-            int Score(GUI.Drawn d) => (d.clickable || lastDrawn.Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center)) ? 8 : 0)
+            int Score(GUI.Drawn d) => (d.clickable || lastDrawn.Skip(lastDrawn.IndexOf(d)).Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center)) ? 8 : 0)
                 + (Plain(d).Equals(text, StringComparison.OrdinalIgnoreCase) ? 4 : 0) + (d.clickable ? 2 : 0) + (d.text.Contains(text) ? 1 : 0);
             GUI.Drawn hit = null; int best = -1;
             foreach (var d in lastDrawn) if (Holds(d)) { var sc = Score(d); if (sc >= best) { best = sc; hit = d; } }
             if (hit == null || best < least) return false;
-            var (r, v) = (hit.screenRect, hit.clip); // the click lands on the middle of its part inside the visible area it is drawn in
-            var p = Rect.MinMaxRect(Math.Max(r.xMin, v.xMin), Math.Max(r.yMin, v.yMin), Math.Min(r.xMax, v.xMax), Math.Min(r.yMax, v.yMax)).center;
-            Input.mousePosition = new Vector3(p.x, UnityEngine.Screen.height - p.y, 0);
+            var p = PointAt(hit);
             pressed.Add(KeyCode.Mouse0);
             queued.Enqueue(new Event { type = EventType.MouseDown, button = 0, screenMouse = p });
             queued.Enqueue(new Event { type = EventType.MouseUp, button = 0, screenMouse = p });
             return true;
+        }
+        // puts the pointer on the middle of the drawn text's part inside the visible area it is drawn in
+        static Vector2 PointAt(GUI.Drawn d)
+        {
+            var (r, v) = (d.screenRect, d.clip);
+            var p = Rect.MinMaxRect(Math.Max(r.xMin, v.xMin), Math.Max(r.yMin, v.yMin), Math.Min(r.xMax, v.xMax), Math.Min(r.yMax, v.yMax)).center;
+            Input.mousePosition = new Vector3(p.x, UnityEngine.Screen.height - p.y, 0);
+            return p;
         }
         // turns the wheel N steps (down when N > 0) for the next frame, the pointer over the drawn text `over` if given
         public static bool Scroll(float steps, string over = null)
         {
             var hit = string.IsNullOrEmpty(over) ? null : lastDrawn.LastOrDefault(d => d.text != null && d.text.IndexOf(over, StringComparison.OrdinalIgnoreCase) >= 0);
             if (hit == null && !string.IsNullOrEmpty(over)) return false;
-            if (hit != null) Input.mousePosition = new Vector3(hit.screenRect.center.x, UnityEngine.Screen.height - hit.screenRect.center.y, 0);
+            if (hit != null) PointAt(hit);
             Input.wheel = new Vector2(0, -steps);
             queued.Enqueue(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, 3 * steps), screenMouse = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y) });
             return true;
