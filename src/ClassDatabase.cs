@@ -113,7 +113,7 @@ namespace RepoRPG
 
             foreach (var c in classes)
             {
-                if (c.branches.Length != 3)
+                if (c.branches.Length < 3 || c.branches.Length > 4)
                     problems.Add(c.id + " has " + c.branches.Length + " trees (needs 3)");
                 foreach (var b in c.branches)
                     foreach (var n in b.nodes)

@@ -85,16 +85,19 @@ namespace RepoRPG.Tests
         }
 
         // 29. With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button. The
-        // first element coating it gives in a level is Fire; the element module and weapon buttons give the next elements'.
+        // first element coating it gives in a level is Fire; the element module and weapon buttons give the next elements'. Its
+        // skill tree check finds nothing: the prestige trees that Account adds as each class's fourth are not counted.
         [Fact]
         public void DebugTabActionsRun()
         {
-            string output = HostRun.RunIn(DebugFolder(), "frames 5", "key K", "key Alpha4", "click DEBUG", "click +100 Research Data", "frames 40", "screen",
+            string output = HostRun.RunIn(DebugFolder(), "frames 5", "key K", "key Alpha4", "click DEBUG", "click +100 Research Data", "click Check skill trees", "frames 40", "screen",
                 "key K", "level", "frames 60", "key K", "key Alpha4", "click DEBUG", "click Element coating", "click Element module", "click Element Weapon",
                 "key K", "frames 80", "screen");
             Assert.Contains("HOST DEBUG TOOLS", output);
             Assert.Contains("[research] +100 Data (debug); 100 now.", output);
             Assert.Contains("Data 100", output);
+            Assert.Contains("[skill trees] check: all effects are class-exclusive", output);
+            Assert.DoesNotContain("trees (needs 3)", output);
             Assert.DoesNotContain("[layout]", output);
             Assert.Contains("[elements] weapon elements: Player Fire (coating)", output);
             Assert.Contains("Module: Shock Module (debug)", output);   // the element buttons give gear.json's own module and weapon
