@@ -310,12 +310,13 @@ namespace RepoRPG
                 d.NextNote = (c.Deadline == "countdown" ? "The vote closes when its timer runs out." : c.Deadline + ".")
                     + " " + c.Rules + (c.Personal ? "" : " You can change your vote until it closes.");
                 if (!c.Personal) { d.NeedsHead = "WHO VOTED FOR IT"; d.Needs = WhoText(c, b); }
-                // These per-call copies give the button's lambda its own card and option.
-                int oi = b; VCard cc = c;
+                // The button's lambda keeps the option and the card's id, not the pooled card, so it
+                // casts only while that vote is still listed.
+                int oi = b; string cid = c.Id;
                 // Personal polls say "Take it"; if another option is already ours the label offers
                 // a change. The button is disabled when the option is disabled or already ours.
                 d.Act(o.Mine ? "Your vote" : (c.Personal ? "Take it" : (c.Opts.Exists(x => x.Mine) ? "Change vote to this" : "Vote for this")),
-                    BtnKind.Primary, o.Enabled && !o.Mine, () => { CastVote(cc, oi); }, o.Mine ? "You voted for this." : o.Why);
+                    BtnKind.Primary, o.Enabled && !o.Mine, () => { var cc = _vCards.Find(x => x.Id == cid); if (cc != null) CastVote(cc, oi); }, o.Mine ? "You voted for this." : o.Why);
             }
             else                                                // the whole card
             {
@@ -339,9 +340,9 @@ namespace RepoRPG
                 for (int oL = 0; oL < c.Opts.Count; oL++)
                 {
                     VOpt o = c.Opts[oL];
-                    int oi = oL; VCard cc = c;
+                    int oi = oL; string cid = c.Id;
                     d.Act(o.Mine ? o.Name + " (your vote)" : o.Name, o.Mine ? BtnKind.Primary : BtnKind.Default,
-                        o.Enabled && !o.Mine, () => { CastVote(cc, oi); }, o.Mine ? "Your vote." : o.Why);
+                        o.Enabled && !o.Mine, () => { var cc = _vCards.Find(x => x.Id == cid); if (cc != null) CastVote(cc, oi); }, o.Mine ? "Your vote." : o.Why);
                 }
             }
         }

@@ -104,11 +104,15 @@ namespace RepoRPG.Tests
             string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\nEliteChancePerLevel = 0\nEliteMaxChance = 0\n[Milestones]\nEvery = 2\n[Season]\nLength = Custom\nChapters = 3\n");
             var cmds = new System.Collections.Generic.List<string> { "frames 5" };
             for (int i = 0; i < 5; i++) cmds.AddRange(new[] { "level", i == 1 ? "frames 1300" : "frames 60", "extract", "frames 60", "shop", "frames 60" });
+            // In the shop after level 2 the pinned route card's SAFE ROUTE is clicked twice: the second click, after the vote closed, casts nothing.
+            cmds.InsertRange(13, new[] { "key K", "key Alpha3", "frames 2", "click VOTES", "frames 2", "click ROUTE VOTE", "frames 2", "click SAFE ROUTE", "frames 3", "click SAFE ROUTE", "frames 3", "key Q", "key K" });
             cmds.AddRange(new[] { "level", "frames 60", "enemy", "frames 1300", "extract", "hurt 70 100000", "frames 5", "extract", "frames 300", "shop", "frames 60",
                 "join Bob", "frames 5", "key K", "key Alpha3", "key E", "frames 2", "click END THE RUN", "frames 2", "click END THE RUN", "key K", "lobby", "frames 960" });
             string o = HostRun.RunIn(folder, cmds.ToArray());
             Assert.Contains("[run] milestone 1 reached (level 2): 1 reward(s) owed", o);
             Assert.Contains("[routes] level 3: route vote open", o);
+            Assert.Contains("[routes] level 3: Safe Route (1 of 1 vote(s), everyone voted).", o);
+            Assert.DoesNotContain("everyone voted): heat", o);
             Assert.Contains("[boss] no eligible monster this level.", o);
             Assert.Contains("[boss] milestone boss The Liquidator (", o);
             Assert.Contains("extraction point Idle", o);
