@@ -11,8 +11,8 @@ namespace RepoRPG
         RefundPart, Courier, CartState, Chain, DispatchStart, DispatchLanded
     }
 
-    /// <summary>How much an action notice wants the player, in rising order (Important = Urgent and up).</summary>
-    public enum NoticeKind { Minor, Choice, Vote, Urgent }
+    /// <summary>How much an action notice wants the player, in rising order (Important = Urgent and up: votes and choices).</summary>
+    public enum NoticeKind { Minor, Choice, Vote, Urgent = Choice }
 
     /// <summary>A timed buff the host gives a player (Net.SendAllyBuff): % speed, grip and guard for Duration seconds,
     /// plus one-off health / stamina restores (% of max).</summary>

@@ -170,9 +170,10 @@ namespace RepoRPG.Tests
             Assert.Contains("'Bob' left the room", output);
         }
 
-        // 32. In a level the HUD shows the class card with its ability, the team panel while L is held, the reminders that O steps
-        // through and X dismisses, and a toast for the XP of a kill. At the Host's UI scale (1.2 on 1920x1080) a click beside a
-        // reminder's ✖ leaves it and a click on the ✖ dismisses it.
+        // 32. In a level the HUD shows the class card with its ability, the team panel while L is held, the notices that O steps
+        // through and X dismisses, and a toast for the XP of a kill. The team vote is important: its own row, which
+        // [Notices] HideReminders leaves listed. At the Host's UI scale (1.2 on 1920x1080) a click beside its ✖ leaves it and a
+        // click on the ✖ dismisses it.
         [Fact]
         public void HudShowsClassTeamNoticesAndToasts()
         {
@@ -189,12 +190,13 @@ namespace RepoRPG.Tests
             Assert.Contains("Brute  Lv 1", before);
             Assert.Contains("[K] open   [O] next   [X] dismiss", before);
             Assert.Contains("VOTE ON THE TEAM CONTRACT → RUN › VOTES  ([K] TO OPEN)", before);
+            Assert.Contains("! Vote on the team contract  → Run › Votes", before);
             Assert.DoesNotContain("REMINDERS", after);
             Assert.DoesNotContain("TEAM   1 player", after);
             Assert.Matches(@"\+\d+ XP – Monster killed", after);   // 15, more on a level whose map modifier gives more XP
-            string clicked = HostRun.Run(inLevel.Concat(new[] { "click UNSPENT", "screen", "click ✖", "screen" }).ToArray());
-            Assert.Single(System.Text.RegularExpressions.Regex.Matches(clicked, "^· UNSPENT: VOTE ON THE TEAM CONTRACT", System.Text.RegularExpressions.RegexOptions.Multiline));
-            Assert.Contains("[notices] dismissed the reminders", clicked.Substring(clicked.IndexOf("· UNSPENT")));
+            string clicked = HostRun.RunIn(RunTests.WithConfig(RunTests.NewFolder(), "[Notices]\nHideReminders = true\n"), inLevel.Concat(new[] { "click ! Vote on the team contract", "screen", "click ✖", "screen" }).ToArray());
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(clicked, "^! Vote on the team contract", System.Text.RegularExpressions.RegexOptions.Multiline));
+            Assert.Contains("[notices] dismissed vote.team.", clicked.Substring(clicked.IndexOf("! Vote on the team contract")));
         }
 
         // The level's highlights are kept when the level settles and shown as a card in the next shop; I hides it. The player's three

@@ -40,9 +40,9 @@ namespace RepoRPG.Tests
         [Fact]
         public void ContractTakenAtTheShopBoardIsCompletedByExtracting()
         {
-            var cmds = new System.Collections.Generic.List<string> { "frames 5", "join Bob", "shop", "frames 120", "key K", "key Alpha3", "frames 2",
+            var cmds = new System.Collections.Generic.List<string> { "frames 5", "join Bob", "shop", "frames 120", "key K", "key Alpha8", "frames 2",
                 "click PERSONAL ·", "screen", "click ACCEPT", "click BUY", "frames 10", "screen", "key K",
-                "level", "frames 120", "extract", "frames 300", "shop", "frames 120", "key K", "key Alpha3", "frames 2" };
+                "level", "frames 120", "extract", "frames 300", "shop", "frames 120", "key K", "key Alpha8", "frames 2" };
             // On the second level the host races Bob (his accept as his machine sends it) on a rival contract; a board
             // offers one half the time, so it is rerolled until it does.
             for (int i = 0; i < 20; i++) cmds.AddRange(new[] { "click RIVAL CARRY", "click ACCEPT", "click BUY", "click REROLL", "click BUY" });
@@ -58,7 +58,7 @@ namespace RepoRPG.Tests
         [Fact]
         public void DroppingATakenContractFreesItsSlot()
         {
-            string o = HostRun.RunIn(OnlyExtractContract(), "frames 5", "shop", "frames 120", "key K", "key Alpha3", "frames 2", "click PERSONAL ·", "click ACCEPT",
+            string o = HostRun.RunIn(OnlyExtractContract(), "frames 5", "shop", "frames 120", "key K", "key Alpha8", "frames 2", "click PERSONAL ·", "click ACCEPT",
                 "click BUY", "frames 10", "screen", "click Next level", "frames 2", "click DROP", "frames 2", "click BUY", "frames 10", "screen");
             Assert.Contains("Open · slots 1/2", o);
             Assert.StartsWith("Open · slots 0/2", o.Substring(o.LastIndexOf("Open · slots")));
@@ -72,7 +72,7 @@ namespace RepoRPG.Tests
             string folder = NewFolder(), dir = Path.Combine(folder, "BepInEx", "config", "RepoRPG");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "account.json"), "{ \"research\": { \"done\": [ \"crew_drills\", \"sponsors\" ] } }");
-            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "extract", "frames 300", "shop", "frames 120", "key K", "key Alpha3", "key E", "frames 2",
+            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "extract", "frames 300", "shop", "frames 120", "key K", "key Alpha7", "frames 2",
                 "click ACCEPT", "click SAFE ROUTE", "frames 10", "key K", "level", "frames 60");
             Assert.Matches(@"\[team contract\] [\w ]+: accepted \(1 accept, 0 decline, 1 players, majority\)\.", o);
             Assert.Matches(@"\[research\] sponsor vote: \w+, \w+, \w+\.", o);
@@ -86,7 +86,7 @@ namespace RepoRPG.Tests
             // A boss on the first level pays 60 Data; at half cost the Recall Beacon takes 40.
             string folder = WithConfig(NewFolder(), "[RPG]\nEliteBaseChance = 0\n[Bosses]\nFirstBossLevel = 1\n[Research]\nCostScale = 50\n");
             var cmds = new System.Collections.Generic.List<string> { "frames 5", "level", "frames 60", "enemy", "frames 1300", "hurt 10 2000",
-                "frames 10", "shop", "frames 120", "key K", "key Alpha3", "key E", "key E", "frames 2", "click Recall", "frames 2",
+                "frames 10", "shop", "frames 120", "key K", "key Alpha7", "key E", "frames 2", "click Recall", "frames 2",
                 "click START RESEARCH", "frames 2", "click START", "frames 10", "key K" };
             for (int i = 0; i < 3; i++) cmds.AddRange(new[] { "level", "frames 150", "extract", "frames 150", "shop", "frames 150" });
             string o = HostRun.RunIn(folder, cmds.ToArray());
@@ -105,7 +105,7 @@ namespace RepoRPG.Tests
             var cmds = new System.Collections.Generic.List<string> { "frames 5" };
             for (int i = 0; i < 5; i++) cmds.AddRange(new[] { "level", i == 1 ? "frames 1300" : "frames 60", "extract", "frames 60", "shop", "frames 60" });
             cmds.AddRange(new[] { "level", "frames 60", "enemy", "frames 1300", "extract", "hurt 70 100000", "frames 5", "extract", "frames 300", "shop", "frames 60",
-                "join Bob", "frames 5", "key K", "key Alpha3", "key E", "frames 2", "click END THE RUN", "frames 2", "click END THE RUN", "key K", "lobby", "frames 960" });
+                "join Bob", "frames 5", "key K", "key Alpha7", "frames 2", "click END THE RUN", "frames 2", "click END THE RUN", "key K", "lobby", "frames 960" });
             string o = HostRun.RunIn(folder, cmds.ToArray());
             Assert.Contains("[run] milestone 1 reached (level 2): 1 reward(s) owed", o);
             Assert.Contains("[routes] level 3: route vote open", o);
