@@ -193,9 +193,11 @@ namespace UnityEngine.StandIn
             // for a whole control, 12, then a control, 8, MenuLib's buttons between).
             // a control under the pointer is drawn hovered, "> " before its text: its whole match reads the text without that
             var at = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
-            string Plain(GUI.Drawn d) => d.text.StartsWith("> ") && lastDrawn.Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center) && c.screenRect.Contains(at)) ? d.text.Substring(2) : d.text;
+            // the controls a drawn text is the caption of: those drawn after it over its middle
+            IEnumerable<GUI.Drawn> Under(GUI.Drawn d) => lastDrawn.Skip(lastDrawn.IndexOf(d)).Where(c => c.clickable && c.screenRect.Contains(d.screenRect.center));
+            string Plain(GUI.Drawn d) => d.text.StartsWith("> ") && Under(d).Any(c => c.screenRect.Contains(at)) ? d.text.Substring(2) : d.text;
             bool Holds(GUI.Drawn d) => d.text != null && (d.text.Contains(text) || d.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
-            int Score(GUI.Drawn d) => (d.clickable || lastDrawn.Skip(lastDrawn.IndexOf(d)).Any(c => c.clickable && c.screenRect.Contains(d.screenRect.center)) ? 8 : 0)
+            int Score(GUI.Drawn d) => (d.clickable || Under(d).Any() ? 8 : 0)
                 + (Plain(d).Equals(text, StringComparison.OrdinalIgnoreCase) ? 4 : 0) + (d.clickable ? 2 : 0) + (d.text.Contains(text) ? 1 : 0);
             GUI.Drawn hit = null; int best = -1;
             foreach (var d in lastDrawn) if (Holds(d)) { var sc = Score(d); if (sc >= best) { best = sc; hit = d; } }
