@@ -294,6 +294,8 @@ namespace RepoRPG
             }
             if (a < 0 || a >= _vCards.Count) return;
             VCard c = _vCards[a];
+            // A pane button casts on the card listed under its vote's id, so nothing once that vote has closed.
+            void CastListed(string cid, int oi) { var cc = _vCards.Find(x => x.Id == cid); if (cc != null) CastVote(cc, oi); }
             d.NameColor = c.Col;
             // Kind 1 with an out-of-range option index falls through to the whole-card view.
             if (kind == 1 && b >= 0 && b < c.Opts.Count)        // a vote option
@@ -310,13 +312,12 @@ namespace RepoRPG
                 d.NextNote = (c.Deadline == "countdown" ? "The vote closes when its timer runs out." : c.Deadline + ".")
                     + " " + c.Rules + (c.Personal ? "" : " You can change your vote until it closes.");
                 if (!c.Personal) { d.NeedsHead = "WHO VOTED FOR IT"; d.Needs = WhoText(c, b); }
-                // The button's lambda keeps the option and the card's id, not the pooled card, so it
-                // casts only while that vote is still listed.
+                // These per-call copies give the button's lambda its own option and card id (the cards are pooled).
                 int oi = b; string cid = c.Id;
                 // Personal polls say "Take it"; if another option is already ours the label offers
                 // a change. The button is disabled when the option is disabled or already ours.
                 d.Act(o.Mine ? "Your vote" : (c.Personal ? "Take it" : (c.Opts.Exists(x => x.Mine) ? "Change vote to this" : "Vote for this")),
-                    BtnKind.Primary, o.Enabled && !o.Mine, () => { var cc = _vCards.Find(x => x.Id == cid); if (cc != null) CastVote(cc, oi); }, o.Mine ? "You voted for this." : o.Why);
+                    BtnKind.Primary, o.Enabled && !o.Mine, () => CastListed(cid, oi), o.Mine ? "You voted for this." : o.Why);
             }
             else                                                // the whole card
             {
@@ -342,7 +343,7 @@ namespace RepoRPG
                     VOpt o = c.Opts[oL];
                     int oi = oL; string cid = c.Id;
                     d.Act(o.Mine ? o.Name + " (your vote)" : o.Name, o.Mine ? BtnKind.Primary : BtnKind.Default,
-                        o.Enabled && !o.Mine, () => { var cc = _vCards.Find(x => x.Id == cid); if (cc != null) CastVote(cc, oi); }, o.Mine ? "Your vote." : o.Why);
+                        o.Enabled && !o.Mine, () => CastListed(cid, oi), o.Mine ? "Your vote." : o.Why);
                 }
             }
         }
