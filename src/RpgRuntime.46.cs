@@ -294,8 +294,8 @@ namespace RepoRPG
             }
             if (a < 0 || a >= _vCards.Count) return;
             VCard c = _vCards[a];
-            // A pane button casts on the card listed under its vote's id, so nothing once that vote has closed.
-            void CastListed(string cid, int oi) { var cc = _vCards.Find(x => x.Id == cid); if (cc != null) CastVote(cc, oi); }
+            // A pane button casts on the card listed under its vote's id while its title and option name are the ones drawn, so nothing once that vote has closed.
+            void CastListed(string cid, string ct, int oi, string on) { var cc = _vCards.Find(x => x.Id == cid); if (cc != null && cc.Title == ct && oi < cc.Opts.Count && cc.Opts[oi].Name == on) CastVote(cc, oi); }
             d.NameColor = c.Col;
             // Kind 1 with an out-of-range option index falls through to the whole-card view.
             if (kind == 1 && b >= 0 && b < c.Opts.Count)        // a vote option
@@ -312,12 +312,12 @@ namespace RepoRPG
                 d.NextNote = (c.Deadline == "countdown" ? "The vote closes when its timer runs out." : c.Deadline + ".")
                     + " " + c.Rules + (c.Personal ? "" : " You can change your vote until it closes.");
                 if (!c.Personal) { d.NeedsHead = "WHO VOTED FOR IT"; d.Needs = WhoText(c, b); }
-                // These per-call copies give the button's lambda its own option and card id (the cards are pooled).
-                int oi = b; string cid = c.Id;
+                // These per-call copies give the button's lambda its own option, card id, title and option name (the cards are pooled).
+                int oi = b; string cid = c.Id, ct = c.Title, on = o.Name;
                 // Personal polls say "Take it"; if another option is already ours the label offers
                 // a change. The button is disabled when the option is disabled or already ours.
                 d.Act(o.Mine ? "Your vote" : (c.Personal ? "Take it" : (c.Opts.Exists(x => x.Mine) ? "Change vote to this" : "Vote for this")),
-                    BtnKind.Primary, o.Enabled && !o.Mine, () => CastListed(cid, oi), o.Mine ? "You voted for this." : o.Why);
+                    BtnKind.Primary, o.Enabled && !o.Mine, () => CastListed(cid, ct, oi, on), o.Mine ? "You voted for this." : o.Why);
             }
             else                                                // the whole card
             {
@@ -341,9 +341,9 @@ namespace RepoRPG
                 for (int oL = 0; oL < c.Opts.Count; oL++)
                 {
                     VOpt o = c.Opts[oL];
-                    int oi = oL; string cid = c.Id;
+                    int oi = oL; string cid = c.Id, ct = c.Title, on = o.Name;
                     d.Act(o.Mine ? o.Name + " (your vote)" : o.Name, o.Mine ? BtnKind.Primary : BtnKind.Default,
-                        o.Enabled && !o.Mine, () => CastListed(cid, oi), o.Mine ? "Your vote." : o.Why);
+                        o.Enabled && !o.Mine, () => CastListed(cid, ct, oi, on), o.Mine ? "Your vote." : o.Why);
                 }
             }
         }

@@ -69,12 +69,15 @@ namespace RepoRPG.Tests
         [Fact]
         public void TeamContractVoteCastInTheVotesTabDecidesIt()
         {
-            string folder = NewFolder(), dir = Path.Combine(folder, "BepInEx", "config", "RepoRPG");
+            string folder = WithConfig(NewFolder(), "[Notices]\nOpenToNotice = false\n"), dir = Path.Combine(folder, "BepInEx", "config", "RepoRPG");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "account.json"), "{ \"research\": { \"done\": [ \"crew_drills\", \"sponsors\" ] } }");
-            string o = HostRun.RunIn(folder, "frames 5", "level", "frames 60", "extract", "frames 300", "shop", "frames 120", "key K", "key Alpha7", "frames 2",
-                "click ACCEPT", "click SAFE ROUTE", "frames 10", "key K", "level", "frames 60");
-            Assert.Matches(@"\[team contract\] [\w ]+: accepted \(1 accept, 0 decline, 1 players, majority\)\.", o);
+            // The contract is accepted from the pane, which still shows it at the next shop: its VOTE FOR THIS casts nothing on the next
+            // contract (save "a" draws Big haul, then Deathless).
+            string o = HostRun.RunIn(folder, "frames 5", "load a", "level", "frames 60", "extract", "frames 300", "shop", "frames 120", "key K", "key Alpha7", "frames 2",
+                "click SAFE ROUTE", "scroll 0 ACCEPT", "click VOTE FOR THIS", "frames 10", "key K", "level", "frames 60",
+                "extract", "frames 300", "shop", "frames 120", "key K", "click SKIP", "key Alpha7", "frames 2", "click VOTE FOR THIS", "frames 3");
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(o, @"\[team contract\] [\w ]+: accepted \(1 accept, 0 decline, 1 players, majority\)\."));
             Assert.Matches(@"\[research\] sponsor vote: \w+, \w+, \w+\.", o);
             Assert.Contains("[routes] level 2: Safe Route (1 of 1 vote(s), everyone voted).", o);
         }
