@@ -187,14 +187,15 @@ namespace UnityEngine.StandIn
         public static bool Click(string text, int least = 0)
         {
             if (string.IsNullOrEmpty(text)) return false;
-            // a control (a button, or its caption: a label an invisible button drawn after it lies over) wins over
+            // a control (a button, or its caption: a label an invisible button lies under) wins over
             // plain text; then a whole match over a part; then a button over such a label; then the same case. Among
             // equals the last drawn (topmost) wins. Nothing is clicked when the best scores under least (the Host asks
             // for a whole control, 12, then a control, 8, MenuLib's buttons between).
             // a control under the pointer is drawn hovered, "> " before its text: its whole match reads the text without that
             var at = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
-            // the controls a drawn text is the caption of: those drawn after it over its middle
-            IEnumerable<GUI.Drawn> Under(GUI.Drawn d) => lastDrawn.Skip(lastDrawn.IndexOf(d)).Where(c => c.clickable && c.screenRect.Contains(d.screenRect.center));
+            // the controls a drawn text is the caption of: those drawn after it over its middle, and those drawn before it that hold it whole
+            IEnumerable<GUI.Drawn> Under(GUI.Drawn d) => lastDrawn.Where((c, i) => c.clickable && (i >= lastDrawn.IndexOf(d) ? c.screenRect.Contains(d.screenRect.center)
+                : c.screenRect.xMin <= d.screenRect.xMin && c.screenRect.yMin <= d.screenRect.yMin && c.screenRect.xMax >= d.screenRect.xMax && c.screenRect.yMax >= d.screenRect.yMax));
             string Plain(GUI.Drawn d) => d.text.StartsWith("> ") && Under(d).Any(c => c.screenRect.Contains(at)) ? d.text.Substring(2) : d.text;
             bool Holds(GUI.Drawn d) => d.text != null && (d.text.Contains(text) || d.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
             int Score(GUI.Drawn d) => (d.clickable || Under(d).Any() ? 8 : 0)
