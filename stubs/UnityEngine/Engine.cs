@@ -194,8 +194,8 @@ namespace UnityEngine.StandIn
             // a control under the pointer is drawn hovered, "> " before its text: its whole match reads the text without that
             var at = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             // the controls a drawn text is the caption of: those drawn after it over its middle, and those drawn before it that hold it whole
-            IEnumerable<GUI.Drawn> Under(GUI.Drawn d) => lastDrawn.Where((c, i) => c.clickable && (i >= lastDrawn.IndexOf(d) ? c.screenRect.Contains(d.screenRect.center)
-                : c.screenRect.xMin <= d.screenRect.xMin && c.screenRect.yMin <= d.screenRect.yMin && c.screenRect.xMax >= d.screenRect.xMax && c.screenRect.yMax >= d.screenRect.yMax));
+            IEnumerable<GUI.Drawn> Under(GUI.Drawn d) { int k = lastDrawn.IndexOf(d); return lastDrawn.Where((c, i) => c.clickable && (i >= k ? c.screenRect.Contains(d.screenRect.center)
+                : c.screenRect.xMin <= d.screenRect.xMin && c.screenRect.yMin <= d.screenRect.yMin && c.screenRect.xMax >= d.screenRect.xMax && c.screenRect.yMax >= d.screenRect.yMax)); }
             string Plain(GUI.Drawn d) => d.text.StartsWith("> ") && Under(d).Any(c => c.screenRect.Contains(at)) ? d.text.Substring(2) : d.text;
             bool Holds(GUI.Drawn d) => d.text != null && (d.text.Contains(text) || d.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
             int Score(GUI.Drawn d) => (d.clickable || Under(d).Any() ? 8 : 0)
