@@ -12,7 +12,7 @@ namespace RepoRPG.Tests
         // A level with two rich valuables extracted, then the shop between levels with the mod menu on its Shop tab.
         static readonly string[] EarnThenShop =
             { "frames 30", "level", "frames 60", "valuable 90000", "valuable 90000", "extract", "frames 300", "shop", "frames 30", "key K", "frames 2", "key Alpha6", "frames 2" };
-        static readonly string[] BuyCrate = { "click CRATES", "frames 2", "click BUY", "frames 2", "click BUY", "frames 10", "key Alpha5", "frames 2", "screen" }; // the premium crate: Rare or better
+        static readonly string[] BuyCrate = { "click CRATES", "frames 2", "click BUY", "frames 2", "click BUY", "frames 10", "key Alpha5", "frames 2", "click SORT", "click SORT", "screen" }; // the premium crate: Rare or better; SORT: NEWEST puts its piece first in the grid
 
         static int[] All(string output, string pattern) => Regex.Matches(output, pattern, RegexOptions.Multiline).Select(m => int.Parse(m.Groups[1].Value.Replace(",", ""))).ToArray();
 
