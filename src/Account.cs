@@ -210,7 +210,7 @@ namespace RepoRPG
                 if (File.Exists(PathFile)) { File.Copy(PathFile, PathFile + ".bak", true); File.Delete(PathFile); }
                 File.Move(tmp, PathFile);
             }
-            catch (Exception ex) { Plugin.Log.LogWarning($"[account] couldn't save: {ex.Message}"); }
+            catch (Exception ex) { _dirty = true; Plugin.Log.LogWarning($"[account] couldn't save: {ex.Message}"); }
         }
 
         /// <summary>Cheap to call many times: writes at most every 10 s while dirty.</summary>
