@@ -245,6 +245,13 @@ namespace RepoRPG
             if (A(19) && _markLevel != lvl)
             {
                 _markLevel = lvl;
+                if (_scrapLevel != lvl)
+                {
+                    ScrapLastLevel.Clear();
+                    foreach (var s in ScrapThisLevel) ScrapLastLevel[s.Key] = s.Value;
+                    ScrapThisLevel.Clear();
+                    _scrapLevel = lvl;
+                }
                 MarkedActor = 0;
                 double top = 0;
                 foreach (var kv in ScrapLastLevel)
