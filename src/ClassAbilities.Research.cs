@@ -418,6 +418,7 @@ namespace RepoRPG
                 if (gone)
                 {
                     _hitches.RemoveAt(i);
+                    if (h.J != null) Destroy(h.J);
                     FieldResearch.HostRemove(h.A, 7);
                     FieldResearch.HostRemove(h.B, 7);
                     // A 4 s cooldown on this pair stops the pushing cart from re-hitching at once.
