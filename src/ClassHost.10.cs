@@ -414,8 +414,9 @@ namespace RepoRPG
                 try { _chuteEps = UnityEngine.Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None); }
                 catch { _chuteEps = Array.Empty<ExtractionPoint>(); }
             }
-            if (!OpenExtraction(out var target) || target == null) return;
+            if (!OpenExtraction(out var target) || target == null) { _chuteSeen.Clear(); return; }
 
+            var inArea = new HashSet<int>();
             foreach (var ep in _chuteEps)
             {
                 if (ep == null || ep == target || _chutesUsed.Contains(ep.GetInstanceID())) continue;
@@ -426,6 +427,7 @@ namespace RepoRPG
                     Vector3 d = v.transform.position - spot;
                     if (d.y < -0.6f || d.y > 2f || d.x * d.x + d.z * d.z > 1.3f * 1.3f) continue;
                     int id = v.GetInstanceID();
+                    inArea.Add(id);
                     var pgo = v.GetComponent<PhysGrabObject>();
                     if (pgo == null || (pgo.playerGrabbing != null && pgo.playerGrabbing.Count > 0))
                     {
@@ -459,6 +461,9 @@ namespace RepoRPG
                     break; // one item per chute
                 }
             }
+            var left = new List<int>();
+            foreach (var k in _chuteSeen.Keys) if (!inArea.Contains(k)) left.Add(k);
+            foreach (var k in left) _chuteSeen.Remove(k);
         }
     }
 }
