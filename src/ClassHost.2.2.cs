@@ -149,7 +149,7 @@ namespace RepoRPG
                 if (target == null) { if (failed == "") failed = "No extraction point found"; continue; }
                 ClassHost.Pilot pl = this._pilots.TryGetValue(c, out ClassHost.Pilot existing) ? existing : this.NewPilot(c, from);
                 if (pl == null) continue;
-                PlayerAvatar prevOwner = pl.Owner; Vector3 prevTarget = pl.Target;
+                PlayerAvatar prevOwner = pl.Owner; Vector3 prevTarget = pl.Target; Vector3[] prevPath = pl.Path;
                 pl.Owner = from;
                 this.ComputeLoad(pl); // measure the cart and its load before planning
                 string err = this.Plan(pl, target.Value);
@@ -157,7 +157,7 @@ namespace RepoRPG
                 {
                     DiagLog("host: cart route failed - " + err);
                     if (failed == "") failed = err;
-                    if (existing != null) { pl.Owner = prevOwner; pl.Target = prevTarget; pl.Path = Array.Empty<Vector3>(); } // an existing pilot gets its owner and target back
+                    if (existing != null) { pl.Owner = prevOwner; pl.Target = prevTarget; pl.Path = prevPath; } // an existing pilot gets its owner and target back
                     continue;
                 }
                 Vector3[] driven = pl.Path;
