@@ -140,7 +140,7 @@ namespace RepoRPG {
                 _rebootHealth[actor] = healthPct;
                 _rebootBy[actor] = Game.ActorNumber(from);
                 try { p.Revive(false); }
-                catch (System.Exception e) { _rebootHealth.Remove(actor); Game.WarnOnce("Reboot failed: " + e.GetBaseException().Message); }
+                catch (System.Exception e) { _rebootHealth.Remove(actor); _rebootBy.Remove(actor); Game.WarnOnce("Reboot failed: " + e.GetBaseException().Message); }
             }
         }
 
