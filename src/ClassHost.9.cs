@@ -186,8 +186,8 @@ namespace RepoRPG
                     int key = Game.ActorNumber(t);
                     if (_taxAt.TryGetValue(key, out float at) && Time.time - at < 10f) continue;
                     _taxAt[key] = Time.time;
-                    double bal = Scrap.HostBalance(Game.SteamId(t));
-                    if (bal >= 1) Scrap.HostTake(t, bal * 0.01, "Taxman's Ledger");
+                    double bal = Scrap.HostBalance(Game.SteamId(victim));
+                    if (bal >= 1) Scrap.HostTake(victim, bal * 0.01, "Taxman's Ledger");
                 }
             }
             return f;
