@@ -219,10 +219,10 @@ internal sealed partial class ClassHost
             int nb = Game.ActorNumber(p);
             _rebootHealth[nb] = healthPct;
             _rebootBy[nb] = Game.ActorNumber(from);
-            // On a failed revive the stored health is dropped, so a later revive of that actor
-            // does not reuse it.
+            // On a failed revive the stored health and reviver are dropped, so a later revive of
+            // that actor does not reuse them.
             try { p.Revive(false); }
-            catch (Exception e) { _rebootHealth.Remove(nb); Game.WarnOnce("Reboot failed: " + e.GetBaseException().Message); }
+            catch (Exception e) { _rebootHealth.Remove(nb); _rebootBy.Remove(nb); Game.WarnOnce("Reboot failed: " + e.GetBaseException().Message); }
         }
     }
 
