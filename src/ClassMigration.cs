@@ -56,7 +56,7 @@ internal static class ClassMigration
             }
 
             if (run.selectedClass == from) { run.selectedClass = to; changed = true; }
-            if (run.altClasses.Remove(from) && !run.altClasses.Contains(to)) { run.altClasses.Add(to); changed = true; }
+            if (run.altClasses.Remove(from)) { if (!run.altClasses.Contains(to)) run.altClasses.Add(to); changed = true; }
             if (run.contracts.RemoveAll(c => c.cls == from || c.obj == "cls." + from) > 0) changed = true; // pinned to the old identity
         }
 
