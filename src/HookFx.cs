@@ -29,9 +29,17 @@ namespace RepoRPG
             foreach (Line x in Lines) if (x.Actor == actor) l = x;
             if (l == null)
             {
-                if (Lines.Count >= 20) return;
-                l = new Line { Actor = actor };
-                Lines.Add(l);
+                if (Lines.Count >= 20)
+                {
+                    l = Lines.Find(x => x.End <= Time.time);
+                    if (l == null) return;
+                    l.Actor = actor;
+                }
+                else
+                {
+                    l = new Line { Actor = actor };
+                    Lines.Add(l);
+                }
             }
             l.Anchor = anchor;
             l.End = Time.time + Mathf.Clamp(seconds, 0f, 8f);
