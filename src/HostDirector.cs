@@ -250,7 +250,7 @@ namespace RepoRPG
         /// <summary>Burn damage over time, status expiry, and the status snapshot broadcast.</summary>
         private void TickElements()
         {
-            if (_elem.Count == 0 || Time.time < _elemNext) return;
+            if ((_elem.Count == 0 && _elemSent == "") || Time.time < _elemNext) return;
             float now = Time.time;
             _elemNext = now + 0.25f;
             _elemGone.Clear();
