@@ -464,7 +464,7 @@ internal static class Perf
 
         // Average FPS is frames divided by real elapsed seconds. The 0.001 floor avoids dividing
         // by zero.
-        float avgFps = (float)(n / Math.Max(0.001, _gameFrameSum));
+        float avgFps = (float)(_frames / Math.Max(0.001, _gameFrameSum));
         float[] copy = new float[n];
         Array.Copy(Frames, copy, n);
         Array.Sort(copy);
@@ -473,7 +473,7 @@ internal static class Perf
         // reciprocal is the 1% low FPS.
         int p99 = Mathf.Max(0, n - 1 - n / 100);
         float low1 = copy[p99] > 0 ? 1f / copy[p99] : 0f;
-        double frameMs = _gameFrameSum * 1000.0 / n;
+        double frameMs = _gameFrameSum * 1000.0 / _frames;
         // Mean top-level mod time per frame in ms. The next line gives the window's heaviest
         // frame.
         double modMs = Ms((long)(_frameSum / Math.Max(1, _modFrames)));
