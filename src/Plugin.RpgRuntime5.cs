@@ -420,8 +420,9 @@ namespace RepoRPG
                 if (ok && _lateBuys.TryGetValue(id, out p))
                 {
                     _lateBuys.Remove(id);
-                    _lastCharged = charged;
+                    _lastCharged = charged > 0 ? charged : p.Cost;
                     p.OnPaid();
+                    if (!p.Item.StartsWith("buyback:")) AddReputation(_lastCharged);
                     Notify(PopupKind.Other, "Bought after all: " + p.Label + (charged > 0 ? " (-" + Scrap.Price(charged) + ")" : ""), new Color(1f, 0.7f, 0.12f));
                     _store.SaveNow();
                 }
