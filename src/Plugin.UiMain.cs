@@ -50,6 +50,7 @@ namespace RepoRPG
                         // nothing when it is false.
                         string no = colon >= 0 ? rest.Substring(colon + 1) : "";
                         CfgValue(key, out bool known);
+                        if (!known) return m.Value;
                         // The branch is picked by CfgBool on the same key.
                         return CfgBool(key) ? yes : no;
                     }
