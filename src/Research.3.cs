@@ -237,23 +237,25 @@ namespace RepoRPG
     // key returns the same price, and on any other key returns 0.
     internal static class Haggle
     {
-        private static readonly Dictionary<int, (string Key, float Mult, int Level)> Done = new Dictionary<int, (string, float, int)>();
+        private static readonly Dictionary<int, (string Key, float Mult, int Level, int Gen)> Done = new Dictionary<int, (string, float, int, int)>();
+
+        private static int Gen() => (RunInfo.Key + "/" + RunInfo.RunId).GetHashCode();
 
         public static float HostRoll(int actor, string key)
         {
-            if (Done.TryGetValue(actor, out var d) && d.Level == RunInfo.LevelIndex)
+            if (Done.TryGetValue(actor, out var d) && d.Level == RunInfo.LevelIndex && d.Gen == Gen())
             {
                 return d.Key == key ? d.Mult : 0f;
             }
             float mult = UnityEngine.Random.value < 0.5f ? 0.75f : 1.1f;
-            Done[actor] = (key, mult, RunInfo.LevelIndex);
+            Done[actor] = (key, mult, RunInfo.LevelIndex, Gen());
             Plugin.Log.LogInfo($"[research] haggle by actor {actor} on {key}: x{mult:0.00}.");
             return mult;
         }
 
         public static float HostMult(int actor, string key)
         {
-            return Done.TryGetValue(actor, out var d) && d.Level == RunInfo.LevelIndex && d.Key == key ? d.Mult : 1f;
+            return Done.TryGetValue(actor, out var d) && d.Level == RunInfo.LevelIndex && d.Gen == Gen() && d.Key == key ? d.Mult : 1f;
         }
     }
 }
