@@ -124,7 +124,7 @@ internal sealed partial class RpgRuntime
     {
         if (!Game.InLevel() || counts == null || counts.Length < 4) return;
         // The table is capped by clearing it whenever it reaches 60 entries.
-        if (_partDrops.Count >= 60) _partDrops.Clear();
+        if (_partDrops.Count >= 60) ClearPartDrops();
         _partDrops[id] = new PartDrop { Pos = pos, Counts = counts, Until = UnityEngine.Time.time + Mathf.Clamp(seconds, 5f, 600f) };
         int biggest = 0;
         // This picks the highest index with a non-zero count. For counts {2,0,1,0}, index 2 is
