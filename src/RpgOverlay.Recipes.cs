@@ -323,8 +323,8 @@ internal sealed partial class RpgRuntime
         // and cur 0, prev picks lines[2] and next picks lines[1].
         int cur = lines.IndexOf(_craftLine);
         string lineText = lines.Count == 0 ? "No stat lines" : "Line: " + StatInfo.Describe((Stat)g.effects[_craftLine].StatIndex, g.effects[_craftLine].value);
-        System.Action prev = () => { _craftLine = lines[(cur - 1 + lines.Count) % lines.Count]; MenuSound(UiSound.Tick); };
-        System.Action next = () => { _craftLine = lines[(cur + 1) % lines.Count]; MenuSound(UiSound.Tick); };
+        System.Action prev = () => { if (lines.Count == 0) return; _craftLine = lines[(cur - 1 + lines.Count) % lines.Count]; MenuSound(UiSound.Tick); };
+        System.Action next = () => { if (lines.Count == 0) return; _craftLine = lines[(cur + 1) % lines.Count]; MenuSound(UiSound.Tick); };
         if (!_dialogFocusSet && Event.current.type == EventType.Repaint) { _focusKey = KeyFor(lineBtn); _dialogFocusSet = true; }
         // Cycling is enabled only with two or more lines, which keeps the modulo away from an
         // empty list.
