@@ -513,9 +513,11 @@ sealed partial class RpgRuntime : MonoBehaviour
         _store.Data.runId = RunInfo.RunId;
         _store.MarkDirty();
         ClassDef? was = Current;
+        RestoreGameValues();
         // Current is cleared directly, so UpdateMain skips the class ticks until a class is picked
         // again.
         Current = null;
+        CurrentProgress = null;
         if (was != null) RaiseClassChanged(was, null, "a new run started");
         RunShape.Reset();
         Market.Reset();
