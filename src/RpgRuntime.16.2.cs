@@ -217,7 +217,7 @@ namespace RepoRPG
             else detail = lines.Count > 0 ? "Pick a stat line (left / right), then a recipe." : "This item has no stat lines a recipe can change.";
 
             float headH = LineH(_title), headTextH = TextH(head, _body, innerW), detailH = TextH(detail, _body, innerW);
-            int rows = _craftPick.HasValue ? 1 : 3;
+            int rows = 2;
             float boxH = 2 * pad + headH + 8f + headTextH + 8f + detailH + 16f + rows * (BtnH + 8f);
             Rect box = new Rect(win.x + (win.width - w) / 2f, win.y + (win.height - boxH) / 2f, w, boxH);
             Fill(win, new Color(0f, 0f, 0f, 0.55f)); Fill(box, ClassTheme.Cur.Panel); Fill(new Rect(box.x, box.y, box.width, 3f), Accent); Border(box, ClassTheme.Cur.Line, 1f);
@@ -228,7 +228,7 @@ namespace RepoRPG
             y += headTextH + 8f;
             Label(new Rect(box.x + pad, y, innerW, detailH + 2f), detail, _body);
             y += detailH + 16f;
-            float bw = (innerW - 8f) / 2f;
+            float bw = _craftPick.HasValue ? (innerW - 8f) / 2f : (innerW - 16f) / 3f;
             Rect Cell(int col, int row) { return new Rect(box.x + pad + col * (bw + 8f), y + row * (BtnH + 8f), bw, BtnH); }
 
             if (_craftPick.HasValue)
