@@ -399,10 +399,10 @@ namespace RepoRPG
             }
 
             var bw = PresetBtnW;
-            float acts = 5f * bw + 16f;
+            float acts = 5f * bw + 32f;
             var vw = area.width - ScrollbarW - 6f;
             bool twoLine = vw - S4 - acts < Mathf.Max(220f, vw * 0.25f);
-            if (twoLine) bw = Mathf.Min(bw, (vw - S4 - 16f) / 5f);
+            if (twoLine) bw = Mathf.Min(bw, (vw - S4 - 32f) / 5f);
             var rowH = PresetRowH(twoLine);
             var total = presets.Count * (rowH + 4f);
             var maxH = Mathf.Min(total, Mathf.Max(rowH + 4f, (area.yMax - y) * 0.42f));
@@ -451,7 +451,7 @@ namespace RepoRPG
         private void LoadDeleteRow(Rect rr, float rowH, float bw, bool twoLine, bool locked, string name, bool isDef, bool valid)
         {
             float by = twoLine ? rr.y + LineH(_body) + LineH(_small) + 6f : rr.y + (rowH - BtnH) / 2f;
-            float bxCur = twoLine ? rr.x + PadIn : rr.xMax - PadIn - (5f * bw + 16f);
+            float bxCur = twoLine ? rr.x + PadIn : rr.xMax - PadIn - (5f * bw + 32f);
             if (valid && Btn(new Rect(bxCur, by, bw, BtnH), "Load")) LoadPreset(name);
             bxCur += bw + 8;
             if (valid && Btn(new Rect(bxCur, by, bw, BtnH), "Overwrite"))
