@@ -240,7 +240,7 @@ namespace RepoRPG
                 ShadowLabel(new Rect(tx + whoW, y + 2f + LineH(_bodyB), tw - whoW, LineH(_smallLine)), e.Detail, _smallRight, ClassTheme.Readable(TextSecondary, panel), 2f);
                 y += rowH;
                 // Stops once the next row would reach into the timer bar area.
-                if (y > rect.yMax - barH) break;
+                if (y + rowH > rect.yMax - barH) break;
             }
             // The sweep is the card's own lifetime, not a calendar: it used to carry a 15-second
             // stamp from build time and drained out behind an open menu (b15).
