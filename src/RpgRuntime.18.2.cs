@@ -376,7 +376,7 @@ namespace RepoRPG
             {
                 HostSet(e, (float)set);
             }
-            if (Math.Abs(set - d) > 1e-06)
+            if (Math.Abs(set - (spec.Whole ? Math.Round(d) : Math.Round(d, 4))) > 1e-06)
             {
                 PresetNote(Spaced(e.Definition.Key) + ": " + d.ToString("0.####", CultureInfo.InvariantCulture)
                     + " is outside " + lo.ToString("0.####", CultureInfo.InvariantCulture)
