@@ -698,7 +698,7 @@ namespace RepoRPG
             float now = Time.unscaledTime;
             ScanBosses(now);
             if (_bossMarks.Count == 0) return;
-            bool redrawHp = now >= _bossHpAt;
+            bool redrawHp = now >= _bossHpAt && Event.current.type == EventType.Repaint;
             bool redrawRing = now >= _bossRingAt;
             // Health is re-read five times a second and the ground ring is re-shown once a second,
             // rather than on every repaint.
