@@ -310,12 +310,13 @@ namespace RepoRPG
             var e = Econ(run);
             if (e.futures.Count > 0 && RunShape.Cur.Seq > 0 && !Game.IsLoading())
             {
+                var rng = new System.Random();
                 for (int i = e.futures.Count - 1; i >= 0; i--)
                 {
                     var order = e.futures[i];
                     if (RunShape.Cur.Milestones <= order.at) continue;                  // stay pending until one more level ends
                     e.futures.RemoveAt(i);
-                    GearItem item = Gear.RollExact(new System.Random(), Mathf.Clamp(order.rarity, 0, Gear.MaxRarity), null, false);
+                    GearItem item = Gear.RollExact(rng, Mathf.Clamp(order.rarity, 0, Gear.MaxRarity), null, false);
                     item.freeValue = 0;                                                 // paid for: inventory caps apply
                     item.scrapIn = Mathf.Max(0, order.paid);
                     GiveGear(item, "Futures crate");
