@@ -140,7 +140,7 @@ namespace RepoRPG
             _menuOpenedAt = Time.unscaledTime;
             if (!open) _menuClosedFrame = Time.frameCount;
             else EndVanillaHovers();
-            MenuSound(open ? UiSound.Back : UiSound.Toggle);
+            MenuSound(open ? UiSound.Toggle : UiSound.Back);
             _rebind = Rebind.None;
             if (!open) CancelPending();
             _navRepeatAt = 0f;
