@@ -94,7 +94,7 @@ namespace RepoRPG
                     e.Detail, _smallRight,
                     ClassTheme.Readable(TextSecondary, panelCol, 4.5f), 2f);
                 ty += rowH;
-                if (ty > card.yMax - hintH)
+                if (ty + rowH > card.yMax - hintH)
                     break;   // never let a lobby this big run off the card
             }
             // Remaining-time bar under the rows.
