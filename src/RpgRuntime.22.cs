@@ -443,7 +443,7 @@ namespace RepoRPG
             string head = (prestige ? "PRESTIGE: " : "") + b.name.ToUpperInvariant()
                           + $"  <size={Mathf.RoundToInt(MinTextPx * _fontMul)}>{pts} PTS{cap}</size>";
             ShadowLabel(new Rect(r.x, r.y, r.width, LineH(_bodyB) + 2f),
-                        FitWidth("hd|" + b.name + pts + left + r.width.ToString("0"), head, _bodyB, r.width),
+                        FitWidth("hd|" + head + "|" + r.width.ToString("0"), head, _bodyB, r.width),
                         _bodyB, Accent, 2f);
             Fill(new Rect(r.x, r.y + LineH(_bodyB) + 1f, r.width, 2f), new Color(Accent.r, Accent.g, Accent.b, 0.5f));
             // The branch description tip is set only on Repaint with the mouse over the header,
