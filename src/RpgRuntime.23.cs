@@ -156,6 +156,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         bool pinned = _ctPin == id;
         // Detail text is filled only on repaint and not while probing, so layout and input passes
         // do not rebuild it.
+        if (Event.current.type == EventType.Repaint && pinned) _ctPinSeen = true;
         if (Event.current.type == EventType.Repaint && !_probeOn)
         {
             if (pinned)
