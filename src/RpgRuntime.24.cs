@@ -194,8 +194,8 @@ namespace RepoRPG
             }//if Host settings
             // ----- NOTIFICATIONS -------------------------------------------------------------
             if (CtlCat("Notifications")) {
-            // HealSounds is drawn in this category but is not in this reset list.
-            SectionWithReset(area, ref y, "NOTIFICATIONS", null, () => { Reset(cfg.PopupsEnabled); Reset(cfg.PopupXp); Reset(cfg.PopupLevel); Reset(cfg.PopupLoot); Reset(cfg.PopupContracts); Reset(cfg.PopupPerks); Reset(cfg.PopupOther); Reset(cfg.PopupCurrency); Reset(cfg.PopupResearch); Reset(cfg.PopupDuration); Reset(cfg.PopupMaxStack); Reset(cfg.HealFeedback); Reset(cfg.LargeHealThreshold); });
+            // HealSounds is drawn in this category and is in this reset list.
+            SectionWithReset(area, ref y, "NOTIFICATIONS", null, () => { Reset(cfg.PopupsEnabled); Reset(cfg.PopupXp); Reset(cfg.PopupLevel); Reset(cfg.PopupLoot); Reset(cfg.PopupContracts); Reset(cfg.PopupPerks); Reset(cfg.PopupOther); Reset(cfg.PopupCurrency); Reset(cfg.PopupResearch); Reset(cfg.PopupDuration); Reset(cfg.PopupMaxStack); Reset(cfg.HealFeedback); Reset(cfg.LargeHealThreshold); Reset(cfg.HealSounds); });
             // The closures below capture these values, so each click computes from the value read
             // this frame.
             float pDur = cfg.PopupDuration.Value; int pStk = cfg.PopupMaxStack.Value;
