@@ -564,7 +564,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         ScanBosses(now);
         if (_bossMarks.Count == 0) return;
         // Health refreshes at ~5 Hz, the ring pulse fires once a second.
-        bool hpTick = now >= _bossHpAt;
+        bool hpTick = Event.current.type == EventType.Repaint && now >= _bossHpAt;
         bool ringPulse = now >= _bossRingAt;
         if (hpTick) _bossHpAt = now + 0.2f;
         if (ringPulse) _bossRingAt = now + 1f;
