@@ -27,7 +27,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         string title = (prestige ? "PRESTIGE: " : "") + b.name.ToUpperInvariant()
                        + $"  <size={Mathf.RoundToInt(MinTextPx * _fontMul)}>{pts} PTS{cap}</size>";
         var row = new Rect(r.x, r.y, r.width, LineH(_bodyB) + 2f);
-        ShadowLabel(row, FitWidth("hd|" + b.name + pts + have + r.width.ToString("0"), title, _bodyB, r.width), _bodyB, Accent, 2f);
+        ShadowLabel(row, FitWidth("hd|" + title + "|" + r.width.ToString("0"), title, _bodyB, r.width), _bodyB, Accent, 2f);
         Fill(new Rect(r.x, r.y + LineH(_bodyB) + 1f, r.width, 2f), new Color(Accent.r, Accent.g, Accent.b, 0.5f));
         if (b.desc != "" && !_padMode && r.Contains(Event.current.mousePosition) && Event.current.type == EventType.Repaint)
             SetTip(r, b.name.ToUpperInvariant(), b.desc, "");
