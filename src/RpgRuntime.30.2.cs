@@ -157,7 +157,7 @@ namespace RepoRPG
             if (CtlCat("Host settings")) DrawHostSettings(area, ref y);
             if (CtlCat("Notifications"))
             {
-                SectionWithReset(area, ref y, "NOTIFICATIONS", null, delegate { Reset(context.PopupsEnabled); Reset(context.PopupXp); Reset(context.PopupLevel); Reset(context.PopupLoot); Reset(context.PopupContracts); Reset(context.PopupPerks); Reset(context.PopupOther); Reset(context.PopupCurrency); Reset(context.PopupDuration); Reset(context.PopupMaxStack); Reset(context.HealFeedback); Reset(context.LargeHealThreshold); });
+                SectionWithReset(area, ref y, "NOTIFICATIONS", null, delegate { Reset(context.PopupsEnabled); Reset(context.PopupXp); Reset(context.PopupLevel); Reset(context.PopupLoot); Reset(context.PopupContracts); Reset(context.PopupPerks); Reset(context.PopupOther); Reset(context.PopupCurrency); Reset(context.PopupDuration); Reset(context.PopupMaxStack); Reset(context.HealFeedback); Reset(context.HealSounds); Reset(context.LargeHealThreshold); });
                 bool fxOn = context.PopupsEnabled.Value;
                 float dur = context.PopupDuration.Value;
                 int stack = context.PopupMaxStack.Value;
