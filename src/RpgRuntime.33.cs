@@ -71,7 +71,7 @@ namespace RepoRPG
                     // characters, e.g. "taken by X" becomes "Taken by X".
                     Toast((reason.StartsWith("taken by") ? "Taken by " + reason.Substring(9)
                               : "Couldn't take that class: " + (d == null ? "unknown class" : reason))
-                          + " - you're still on No class", Bad, 4f);
+                          + " - you're still on " + (Current?.name ?? "No class"), Bad, 4f);
                     return;
                 }
                 TakeClass(d);
