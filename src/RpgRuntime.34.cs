@@ -62,7 +62,7 @@ namespace RepoRPG
                     float hh = LineH(_smallLine) + 4 + TextH(d0.name.ToUpperInvariant(), _h2, w0) + 4 + TextH(d0.desc, _body, w0) + 4;
                     string fx = PerkFx(d0);
                     if (fx != "") hh += TextH(fx, _small, w0) + 4;
-                    foreach (string q in Perks.PickPreview(run, d0)) hh += TextH(q, _small, w0) + 2;
+                    foreach (string q in Perks.PickPreview(run, d0)) hh += TextH(q.StartsWith("Completes") ? $"<color=#ffd75a><b>{q}</b></color>" : $"<color=#ffb21e>{q}</color>", _small, w0) + 2;
                     // The row takes the tallest card's height, so every card in one pick lines up.
                     tip = Mathf.Max(tip, hh);
                 }
