@@ -270,12 +270,14 @@ namespace RepoRPG
             return shaped;
         }
 
+        private bool _hudHideLogged;
+
         private bool HudVisible(float now)
         {
-            if (Game.LocalPlayer() != null) { _noPlayerSince = -1f; return true; }
+            if (Game.LocalPlayer() != null) { _noPlayerSince = -1f; _hudHideLogged = false; return true; }
             if (_noPlayerSince < 0f) _noPlayerSince = now;
             bool keep = now - _noPlayerSince < 3f && _hudLeft.Count > 0;
-            if (!keep && now - _noPlayerSince < 3.05f) { _diagHides++; if (HudDiag) Plugin.Log.LogInfo("[hud] hidden: no local player"); }
+            if (!keep && !_hudHideLogged && now - _noPlayerSince < 3.05f) { _hudHideLogged = true; _diagHides++; if (HudDiag) Plugin.Log.LogInfo("[hud] hidden: no local player"); }
             return keep;
         }
 
