@@ -327,6 +327,7 @@ namespace RepoRPG
             // Clearing the cached text makes DrawRunsPage rebuild it with the new recap and its
             // record highlights.
             _recapText = "";
+            _historyFor = int.MinValue;
             // After a Victory the shape state is left as it is. Only a run that ended without one
             // starts again from zero.
             if (!r.victory)
