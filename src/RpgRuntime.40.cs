@@ -615,6 +615,7 @@ namespace RepoRPG
             HudVis.ResetAll();
             Reset(cfg.PopupResearch);
             Reset(cfg.PerfPreset); Reset(cfg.PerfBarRange); Reset(cfg.PerfFxRings); Reset(cfg.ElementVfx);
+            Reset(cfg.NoticeListPos); Reset(cfg.ClassTabStart); Reset(cfg.NoticeAutoHide); Reset(cfg.SalvageConfirm);
         }
         // Research unlocks, scrolling when taller than the area.
         private void DrawShopResearch(Rect area)
