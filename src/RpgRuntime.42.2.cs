@@ -371,7 +371,7 @@ namespace RepoRPG
             float synH = _rosterSyn.Count * (LineH(line) + 2) + (_rosterSyn.Count > 0 ? 6 : 0);
             int n = _rosterLines.Count;
             int cap = Mathf.Max(1, Mathf.FloorToInt((vh * 0.56f - head - synH - 2 * pad) / lh));   // rows per column that fit
-            int cols = n > cap && n > ScrollHost ? 2 : 1;
+            int cols = n > cap ? 2 : 1;
             int shown = Mathf.Min(n, cap * cols), rows = Mathf.CeilToInt(shown / (float)cols);
             float w = Mathf.Min(vw * 0.48f, cols * colW + 2 * pad);
             float ph = head + rows * lh + synH + 2 * pad;
