@@ -29,6 +29,9 @@ namespace RepoRPG;
 internal sealed partial class RpgRuntime : MonoBehaviour
 {
     // ---------- shop sections ----------
+    // Section the tab window was last brought into view for; -1 before the first draw.
+    int _shopSecSeen = -1;
+
     float DrawShopSectionTabs(Rect area, float y, RunSave run)
     {
         // Each width is measured with a "> " prefix and the lock mark added, so a tab is as wide
@@ -56,17 +59,19 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         }
 
         // The tabs don't fit: render a window of them between the two arrow buttons,
-        // so the selected tab is always visible.
+        // so a newly selected tab is brought into view.
         float arrowW = BtnH;
         // Room left between the two arrows, each BtnH wide with a 4-unit gap.
         float inner = area.width - 2f * (arrowW + 4f);
-        // The window start is clamped, then pulled left when the selected section lies before it.
+        // The window start is clamped, then pulled left when a newly selected section lies before it.
         _shopSecFirst = Mathf.Clamp(_shopSecFirst, 0, n - 1);
-        if (_shopSection < _shopSecFirst) _shopSecFirst = _shopSection;
+        bool selMoved = _shopSection != _shopSecSeen;
+        _shopSecSeen = _shopSection;
+        if (selMoved && _shopSection < _shopSecFirst) _shopSecFirst = _shopSection;
         int last = LastFitting(sw, _shopSecFirst, inner);
-        // While the selected section lies past the last fitting tab, the window moves right one
+        // While a newly selected section lies past the last fitting tab, the window moves right one
         // tab at a time and the fit is recomputed, stopping at the final section.
-        while (_shopSection > last && _shopSecFirst < n - 1)
+        while (selMoved && _shopSection > last && _shopSecFirst < n - 1)
         { _shopSecFirst++; last = LastFitting(sw, _shopSecFirst, inner); }
 
         // Each arrow is enabled only when some tabs are hidden on its side, and a click moves the
