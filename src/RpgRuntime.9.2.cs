@@ -504,6 +504,7 @@ internal sealed partial class RpgRuntime {
 
         Vector3 pos = local.transform.position;
         if (!_ljSawSpawn) {
+            if (now < _ljSpawnAskAt) return;
             _ljSawSpawn = true;
             RaycastHit hit;
             bool ground = Physics.Raycast(pos + Vector3.up * 0.5f, Vector3.down, out hit, 3f, -5, QueryTriggerInteraction.Ignore);
