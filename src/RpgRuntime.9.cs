@@ -238,8 +238,9 @@ namespace RepoRPG
             // s; for example, 5 becomes 10 and 300 becomes 120.
             if (where == 2 && Current == null && pickSeconds > 0f)
             {
-                Game.LateJoinPickUntil = Time.unscaledTime + Mathf.Clamp(pickSeconds, 10f, 120f);
-                Notify(PopupKind.Other, $"You joined {place}: pick a class in the next {pickSeconds:0} s ({MenuPrompt})", Accent, "chooseclass");
+                float pickWindow = Mathf.Clamp(pickSeconds, 10f, 120f);
+                Game.LateJoinPickUntil = Time.unscaledTime + pickWindow;
+                Notify(PopupKind.Other, $"You joined {place}: pick a class in the next {pickWindow:0} s ({MenuPrompt})", Accent, "chooseclass");
             }
             else if (Current == null)
                 Notify(PopupKind.Other, where == 2 ? "You joined mid-level: pick a class in the next lobby or shop" : "You joined " + place + ": choose your class (" + MenuPrompt + ")", Accent, "chooseclass");
