@@ -350,6 +350,7 @@ internal sealed partial class RpgRuntime
             "");
 
         _recapText = ""; // rebuild
+        _historyFor = -1;
         if (!r.victory)
         {
             RunShape.Reset();
