@@ -150,7 +150,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
         }
         _gTotalH = 0;
-        foreach (GItem it in _gItems) _gTotalH += it.H + 8;
+        foreach (GItem it in _gItems) _gTotalH += it.H + (it.Kind == GKind.Term || it.Kind == GKind.Bullet || it.Kind == GKind.Row ? 4 : 8);
         _gTotalH += 16;
     }
 
