@@ -337,12 +337,13 @@ namespace RepoRPG
                 }
             }
 
-            // Total scroll height: each row plus an 8px gap, and 16px of padding at the bottom.
+            // Total scroll height: each row plus the same gap DrawGuideItems uses, and 16px of
+            // padding at the bottom.
             _gTotalH = 0f;
 
             foreach (GItem it in _gItems)
             {
-                _gTotalH += it.H + 8f;
+                _gTotalH += it.H + (it.Kind == GKind.Bullet || it.Kind == GKind.Term || it.Kind == GKind.Row ? 4f : 8f);
             }
 
             _gTotalH += 16f;
