@@ -1,7 +1,8 @@
 /*
  * Draws the host's preset list, the preset naming panel and the host setting rows, and turns their
  * button presses into staged edits, value steps and preset storage calls. Host edits go into
- * _hostPending through HostSet, which drops an entry once it equals the live value. HostShown
+ * _hostPending through HostSet, which drops an entry once it equals the scheduled value, or the
+ * live value when none is scheduled. HostShown
  * reads values back in this order: pending value, then scheduled value, then live value. Load,
  * save, rename and delete call HostSettings and then keep _loadedPreset in step, matching names
  * case-insensitively. The naming panel takes a name by keyboard, using the shared _searching flag,
@@ -545,9 +546,10 @@ namespace RepoRPG
         // Stage a value; back at its current value means no change, so nothing queues.
         private void HostSet(ConfigEntryBase e, object v) {
             if (!CanEditHost) return;
-            // Compares boxed values, so stepping back to the live value (boxed 5 against boxed 5)
-            // removes the pending entry.
-            if (Equals(v, e.BoxedValue)) _hostPending.Remove(e); else _hostPending[e] = v;
+            // Compares boxed values, so stepping back to the scheduled value, or the live value when
+            // none is scheduled (boxed 5 against boxed 5), removes the pending entry.
+            object baseline = HostSettings.IsScheduled(e, out var sched) ? sched : e.BoxedValue;
+            if (Equals(v, baseline)) _hostPending.Remove(e); else _hostPending[e] = v;
         }
 
         // the acceptable values when there are any, otherwise the spec's range widened to hold the current value
