@@ -351,6 +351,7 @@ internal sealed partial class RpgRuntime
                     foreach (var n in Notices.Active)
                     {
                         if(!OnScreen(n)) continue;
+                        if (_nCtx == 1 && !n.IsVote) continue;
                         if (n.Important) _nDismissed.Add(n.Id);
                         else _nDismissed.Add(n.Id + "@" + RunInfo.LevelIndex);
                         count++;
