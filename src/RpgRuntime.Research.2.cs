@@ -141,14 +141,14 @@ namespace RepoRPG
             var pickRect = new Rect(area.x, y, area.width, BtnH);
             Action next = () =>
             {
-                var list = _store.Data.inventory.FindAll(g => !Starters.Is(g));
+                var list = _store.Data.inventory.FindAll(g => !Starters.Is(g) && !SalvagePending(g.uid));
                 if (list.Count == 0) return;
                 int i = list.FindIndex(g => g.uid == _resEPawnTarget);
                 _resEPawnTarget = list[(i + 1) % list.Count].uid;
             };
             Action prev = () =>
             {
-                var list = _store.Data.inventory.FindAll(g => !Starters.Is(g));
+                var list = _store.Data.inventory.FindAll(g => !Starters.Is(g) && !SalvagePending(g.uid));
                 if (list.Count == 0) return;
                 int i = list.FindIndex(g => g.uid == _resEPawnTarget);
                 _resEPawnTarget = list[(i - 1 + list.Count) % list.Count].uid;
