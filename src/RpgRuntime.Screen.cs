@@ -227,8 +227,9 @@ internal sealed partial class RpgRuntime {
             GUI.color = oldC;
             y += barH + 4f;
         }
-        // the rect runs from the configured Y to where drawing ended.
-        _triageRect = new Rect(x, Plugin.Cfg.TriageListY.Value, w, y - Plugin.Cfg.TriageListY.Value);
+        // the rect runs from the clamped Y to where drawing ended.
+        float top = Mathf.Clamp(Plugin.Cfg.TriageListY.Value, 60f, vh - 200f);
+        _triageRect = new Rect(x, top, w, y - top);
     }
 
     // ---- drawing -- color, text, boxes ------
