@@ -349,6 +349,7 @@ namespace RepoRPG
             Reset(c.PopupDuration); Reset(c.PopupMaxStack); Reset(c.HealFeedback); Reset(c.HealSounds); Reset(c.LargeHealThreshold);
             Reset(c.MenuUndoKey);
             Reset(c.HudScale); Reset(c.ColorblindMode); Reset(c.ReducedMotion); Reset(c.ShowHud); Reset(c.UiSounds);
+            Reset(c.NoticeListPos); Reset(c.ClassTabStart); Reset(c.RunLineMode); Reset(c.NoticeAutoHide); Reset(c.SalvageConfirm);
         }
 
         // ------------------------------------------------------------------ menu panes --
