@@ -75,7 +75,7 @@ namespace RepoRPG
                     prog = 1f - Mathf.Clamp01(LevelElapsed / Mathf.Max(1f, c.target * 60f));
                 else if (c.obj == "unscathed")
                     prog = 1f - Mathf.Clamp01((float)c.progress / Mathf.Max(1, c.target));
-                else prog = won ? 1f : (float)c.progress / Mathf.Max(1, c.target);
+                else prog = won ? 1f : Mathf.Clamp01((float)c.progress / Mathf.Max(1, c.target));
             }
             Color bar = lost ? new Color(0.5f, 0.5f, 0.5f) : won ? new Color(0.45f, 0.95f, 0.45f) : giverCol;
             // Two-line rows put the giver name at the right, capped at 35% of the width, and leave
