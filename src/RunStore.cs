@@ -231,7 +231,7 @@ namespace RepoRPG
                     SaveWriter.Queue(CachePath(OwnerId, RunKey), json);
                 }
             }
-            catch (Exception ex) { Plugin.Log.LogError($"Could not save run: {ex.Message}"); }
+            catch (Exception ex) { _dirty = true; Plugin.Log.LogError($"Could not save run: {ex.Message}"); }
         }
     }
 }
