@@ -98,11 +98,11 @@ namespace RepoRPG
         public static string StartNewRun(string saveId)
         {
             if (RunStore.IsTempKey(saveId)) return "";
-            Ended.Remove(saveId);
+            bool deleted = Ended.Remove(saveId);
             if (_saveId != saveId) WriteNow();
             _saveId = saveId;
             _book = new FileData { saveId = saveId, runId = NewRunId() };
-            _dirty = false;
+            _dirty = !deleted;     // a deleted save's file stays gone
             return _book.runId;
         }
 
