@@ -46,14 +46,17 @@ namespace RepoRPG
             while (true)
             {
                 string path; string json; long seq;
-                lock (Lock)
+                lock (WriteLock)
                 {
-                    if (Pending.Count == 0) { _busy = false; break; }
-                    var first = Pending.First();
-                    path = first.Key; (json, seq) = first.Value;
-                    Pending.Remove(path);
+                    lock (Lock)
+                    {
+                        if (Pending.Count == 0) { _busy = false; break; }
+                        var first = Pending.First();
+                        path = first.Key; (json, seq) = first.Value;
+                        Pending.Remove(path);
+                    }
+                    ApplyNewest(path, json, seq);
                 }
-                lock (WriteLock) ApplyNewest(path, json, seq);
             }
         }
 
