@@ -372,7 +372,7 @@ namespace RepoRPG
             {
                 to.sockets = from.sockets;
                 var m = new string[to.sockets];
-                for (int i = 0; i < m.Length; i++) m[i] = i < from.modules.Length ? from.modules[i] : "";
+                for (int i = 0; i < m.Length; i++) m[i] = i < to.modules.Length ? to.modules[i] : "";
                 to.modules = m;
             }
         }
