@@ -119,6 +119,7 @@ namespace RepoRPG
                        ? Game.Get<IDictionary>(StatsManager.instance, "itemDictionary")
                        : null;
             if (dict == null) return null;
+            key = key.ToLowerInvariant();
             UnityEngine.Object fallback = null;
             foreach (var v in dict.Values)
             {
