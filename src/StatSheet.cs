@@ -207,9 +207,14 @@ internal sealed class StatSheet
 
             if (prog != null)
             {
-                foreach (var b in cls.branches)
+                for (var b = 0; b < cls.branches.Length; b++)
                 {
-                    foreach (var n in b.nodes)
+                    if (b >= 3 && !Account.PrestigeUsable(cls.id))
+                    {
+                        continue;
+                    }
+
+                    foreach (var n in cls.branches[b].nodes)
                     {
                         var r = prog.RankOf(n.id);
                         if (r > 0)
@@ -256,6 +261,35 @@ internal sealed class StatSheet
             if (Math.Abs(gv) > 0.0001f)
             {
                 list.Add(("Gear: " + it.name, gv));
+            }
+        }
+
+        if (run.dieLevel == RunInfo.LevelIndex && run.dieLevel >= 0 && run.EquippedItems().Any(x => GearX.Has(x, "gear.die")))
+        {
+            foreach (var (dk, dm) in new[] { (run.dieUp, 1f), (run.dieDown, -0.5f) })
+            {
+                var h = dk.IndexOf('#');
+                if (h <= 0 || !int.TryParse(dk.Substring(h + 1), out var i))
+                {
+                    continue;
+                }
+
+                var di = run.FindItem(dk.Substring(0, h));
+                if (di == null || !run.IsEquipped(di) || i < 0 || i >= di.effects.Length || di.effects[i].StatIndex < 0)
+                {
+                    continue;
+                }
+
+                Sr("Die: " + di.name, new[] { di.effects[i] }, dm);
+            }
+        }
+
+        foreach (var ck in run.consActive)
+        {
+            var c = ShopX.Cons(ck);
+            if (c != null)
+            {
+                Sr("Consumable: " + c.name, c.effects, 1f);
             }
         }
 
