@@ -223,13 +223,6 @@ internal static class Pad
 		public static string Describe()
 		{
 			if (_dll >= 3) return "unavailable" + (_failure == "" ? "" : " (" + _failure + ")");
-			string dll = _dll switch
-			{
-				0 => "xinput1_4",
-				1 => "xinput1_3",
-				2 => "xinput9_1_0",
-				_ => "not tried",
-			};
 			var slots = new string[4];
 			for (int i = 0; i < 4; i++)
 			{
@@ -238,6 +231,14 @@ internal static class Pad
 					: LastCodes[i] == DeviceNotConnected ? "empty"
 					: $"code {LastCodes[i]}";
 			}
+			if (_dll >= 3) return "unavailable" + (_failure == "" ? "" : " (" + _failure + ")");
+			string dll = _dll switch
+			{
+				0 => "xinput1_4",
+				1 => "xinput1_3",
+				2 => "xinput9_1_0",
+				_ => "not tried",
+			};
 			return dll + ", slots [" + string.Join(", ", slots) + "]";
 		}
 
