@@ -152,8 +152,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             if (ok && _lateBuys.TryGetValue(id, out PendingBuy late))
             {
                 _lateBuys.Remove(id);
-                _lastCharged = charged;
+                _lastCharged = charged > 0 ? charged : late.Cost;
                 late.OnPaid();
+                if (!late.Item.StartsWith("buyback:")) AddReputation(_lastCharged);
                 Notify(PopupKind.Other, $"Bought after all: {late.Label}" + (charged > 0 ? $" (-{Scrap.Price(charged)})" : ""), new Color(1f, 0.7f, 0.12f));
                 _store.SaveNow();
             }
