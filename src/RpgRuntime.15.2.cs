@@ -649,7 +649,7 @@ namespace RepoRPG
             }
             if (_partDrops.Count >= 60)
             {
-                _partDrops.Clear();
+                ClearPartDrops();
             }
             _partDrops[id] = new PartDrop { Pos = pos, Counts = counts, Until = Time.time + Mathf.Clamp(seconds, 5f, 600f) };
             int first = 0;
