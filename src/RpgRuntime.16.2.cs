@@ -250,8 +250,8 @@ namespace RepoRPG
                 Rect picker = Cell(0, 0);
                 int li = lines.IndexOf(_craftLine);
                 string linePick = lines.Count == 0 ? "No stat lines" : "Line: " + StatInfo.Describe((Stat)g.effects[_craftLine].StatIndex, g.effects[_craftLine].value);
-                Action next = () => { _craftLine = lines[(li + 1) % lines.Count]; MenuSound(UiSound.Tick); };
-                Action prev = () => { _craftLine = lines[(li + lines.Count - 1) % lines.Count]; MenuSound(UiSound.Tick); };
+                Action next = () => { if (lines.Count == 0) return; _craftLine = lines[(li + 1) % lines.Count]; MenuSound(UiSound.Tick); };
+                Action prev = () => { if (lines.Count == 0) return; _craftLine = lines[(li + lines.Count - 1) % lines.Count]; MenuSound(UiSound.Tick); };
                 if (!_dialogFocusSet && Event.current.type == EventType.Repaint) { _focusKey = KeyFor(picker); _dialogFocusSet = true; }
                 if (Btn(picker, linePick, lines.Count > 1)) next();
                 AdjustHandlers(picker, prev, next, null);
