@@ -90,9 +90,8 @@ namespace RepoRPG
             // lines and padding, never fewer than one. Example: vh 1000, headH 30, synH 0, pad 10,
             // lh 26 gives floor((560 - 30 - 20) / 26) = 19.
             int maxRows = Mathf.Max(1, Mathf.FloorToInt((vh * 0.56f - headH - synH - 2 * pad) / lh));
-            // A second column appears only when the list overflows one column and is longer than
-            // ScrollHost; otherwise rows past maxRows are cut.
-            int cols = total > maxRows && total > ScrollHost ? 2 : 1;
+            // A second column appears when the list overflows one column.
+            int cols = total > maxRows ? 2 : 1;
             int showing = Mathf.Min(total, maxRows * cols);
             // rows counts rows per column: 25 shown in 2 columns gives 13.
             int rows = Mathf.CeilToInt(showing / (float)cols);
