@@ -329,17 +329,16 @@ namespace RepoRPG
             Rect row = new Rect(area.x, y, area.width, BtnH);
             Action next = () =>
             {
-                List<GearItem> list = _store.Data.inventory.FindAll(g => !Starters.Is(g));
+                List<GearItem> list = _store.Data.inventory.FindAll(g => !Starters.Is(g) && !SalvagePending(g.uid));
                 if (list.Count == 0) return;
                 int i = list.FindIndex(g => g.uid == _resEPawnTarget);
                 // The cycle wraps around. When the target is not in the list, i is -1 and next
-                // picks index 0. These lists leave out only starters, so a pick with a salvage
-                // pending falls back to the first pawnable item on the next draw.
+                // picks index 0. These lists leave out what the pawnable list leaves out.
                 _resEPawnTarget = list[(i + 1) % list.Count].uid;
             };
             Action previous = () =>
             {
-                List<GearItem> list = _store.Data.inventory.FindAll(g => !Starters.Is(g));
+                List<GearItem> list = _store.Data.inventory.FindAll(g => !Starters.Is(g) && !SalvagePending(g.uid));
                 if (list.Count == 0) return;
                 int i = list.FindIndex(g => g.uid == _resEPawnTarget);
                 // For example, i = 0 in a list of 5 moves the target to index 4.
