@@ -897,6 +897,7 @@ namespace RepoRPG
             // Futures orders mature at their milestone.
             if (e.futures.Count > 0 && RunShape.Cur.Seq > 0 && !Game.IsLoading())
             {
+                var rng = new System.Random();
                 // Loops backwards, so RemoveAt doesn't skip the next order.
                 for (int i = e.futures.Count - 1; i >= 0; i--)
                 {
@@ -907,7 +908,7 @@ namespace RepoRPG
                     if (RunShape.Cur.Milestones > o.at)
                     {
                         e.futures.RemoveAt(i);
-                        GearItem g = Gear.RollExact(new System.Random(),
+                        GearItem g = Gear.RollExact(rng,
                             Mathf.Clamp(o.rarity, 0, Gear.MaxRarity), null, false);
                         g.freeValue = 0;
                         g.scrapIn = Mathf.Max(0, o.paid);
