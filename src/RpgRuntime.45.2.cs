@@ -338,8 +338,10 @@ namespace RepoRPG
             _shopVote = anchor == "route" ? "route" : anchor == "heat" ? "heat" : (anchor == "boon" || anchor == "milestone") ? "run" : "";
         }
 
+        private int _shopSecSeen = -1;   // section last brought into view; -1 before the first draw
+
         // Section nav: every section gets its own tab. When the tabs don't fit, the row scrolls
-        // with arrow buttons and keeps the current section in view.
+        // with arrow buttons and brings a newly selected section into view.
         private float DrawShopSectionTabs(Rect area, float y, RunSave run)
         {
             int n = ShopSections.Length;
@@ -356,9 +358,11 @@ namespace RepoRPG
             }
             float arrow = BtnH, inner = area.width - 2f * (arrow + 4f);
             _shopSecFirst = Mathf.Clamp(_shopSecFirst, 0, n - 1);
-            if (_shopSection < _shopSecFirst) _shopSecFirst = _shopSection;
+            bool selMoved = _shopSection != _shopSecSeen;
+            _shopSecSeen = _shopSection;
+            if (selMoved && _shopSection < _shopSecFirst) _shopSecFirst = _shopSection;
             int last = LastFitting(tabW, _shopSecFirst, inner);
-            while (_shopSection > last && _shopSecFirst < n - 1) { _shopSecFirst++; last = LastFitting(tabW, _shopSecFirst, inner); }
+            while (selMoved && _shopSection > last && _shopSecFirst < n - 1) { _shopSecFirst++; last = LastFitting(tabW, _shopSecFirst, inner); }
             if (Btn(new Rect(area.x, y, arrow, BtnH), "‹", _shopSecFirst > 0)) _shopSecFirst--;
             if (Btn(new Rect(area.xMax - arrow, y, arrow, BtnH), "›", last < n - 1)) _shopSecFirst++;
             float raw = 0f;
