@@ -146,7 +146,7 @@ namespace RepoRPG.Tests
             string[] nextShop = { "level", "frames 30", "shop", "frames 30" };
             var output = HostRun.RunIn(RunTests.WithConfig(RunTests.NewFolder(), "[Market]\nEventChance = 100\n"), new[] { "frames 5", "load f", "frames 30", "level", "frames 30", "shop", "frames 30" }.Concat(blackMarket)
                 .Concat(nextShop).Concat(nextShop).Concat(nextShop).Concat(blackMarket)
-                .Concat(new[] { "key K", "frames 2", "key Alpha6", "frames 2", "click CRATES", "click ‹", "click ‹", "click ‹", "click ‹", "click GEAR", "frames 2", "screen" }).ToArray());
+                .Concat(new[] { "key K", "frames 2", "key Alpha6", "frames 2", "click ‹", "click ‹", "click ‹", "click CRATES", "click ‹", "click ‹", "click ‹", "click ‹", "click GEAR", "frames 2", "screen" }).ToArray());
             Assert.Contains("[market] after level 1:", output);
             int late = output.LastIndexOf("[market] after level 4:"), gear = output.LastIndexOf("> GEAR");
             Assert.True(late > 0, output);
