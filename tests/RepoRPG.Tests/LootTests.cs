@@ -59,6 +59,14 @@ namespace RepoRPG.Tests
             Assert.Contains("NOTHING TO BUY BACK", output.Substring(output.LastIndexOf("Exact price")));
         }
 
+        // Job 15, the section tabs: with Featured selected, the arrows scroll the tab row on to the hidden Black Market tab.
+        [Fact]
+        public void ShopSectionArrowsReachTheHiddenTabs()
+        {
+            var output = HostRun.Run("frames 30", "shop", "frames 30", "key K", "frames 2", "key Alpha6", "frames 2", "click ›", "click ›", "click ›", "click ›", "click ›", "click ›", "click BLACK MARKET", "frames 2", "screen");
+            Assert.Contains("BLACK MARKET IS LOCKED", output);
+        }
+
         // Job 14, loadouts: a saved loadout puts the gear back on after it was taken off.
         [Fact]
         public void LoadoutReequipsSavedGear()
