@@ -598,9 +598,9 @@ namespace RepoRPG
             // clamped. Example: range 0-50, typed 73.2 on a whole setting gives 73, then 50.
             double c = Math.Max(lo, Math.Min(hi, s.Whole ? Math.Round(d) : Math.Round(d, 4)));
             if (v is int) HostSet(e, (int)Math.Round(c)); else HostSet(e, (float)c);
-            // The note appears whenever the stored value differs from the typed one by more than
-            // 1e-6.
-            if (Math.Abs(c - d) > 1e-6)
+            // The note appears only when the clamp moved the rounded value by more than 1e-6, not
+            // for rounding alone.
+            if (Math.Abs(c - (s.Whole ? Math.Round(d) : Math.Round(d, 4))) > 1e-6)
                 PresetNote(Spaced(e.Definition.Key) + ": " + d.ToString("0.####", CultureInfo.InvariantCulture)
                     + " is outside " + lo.ToString("0.####", CultureInfo.InvariantCulture) + " - "
                     + hi.ToString("0.####", CultureInfo.InvariantCulture) + ", set to "
