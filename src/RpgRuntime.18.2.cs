@@ -315,7 +315,7 @@ namespace RepoRPG
             {
                 return;
             }
-            if (object.Equals(v, e.BoxedValue))
+            if (object.Equals(v, HostSettings.IsScheduled(e, out object scheduled) ? scheduled : e.BoxedValue))
             {
                 _hostPending.Remove(e);
                 return;
