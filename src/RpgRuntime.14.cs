@@ -380,12 +380,12 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     if (isOpen) _hostOpen.Remove(gName); else _hostOpen.Add(gName);
                 }
                 // Reset group stages defaults as pending instead of writing them: an entry already
-                // at its default drops any pending value, every other entry gets its default
-                // pending, and Apply still has to be pressed.
+                // at its default (its scheduled value, else its live one) drops any pending value,
+                // every other entry gets its default pending, and Apply still has to be pressed.
                 if (edit && Btn(new Rect(barW - rw, gy, rw, BtnH), "Reset group", true))
                 {
                     foreach (var b in entries)
-                        if (object.Equals(b.BoxedValue, b.DefaultValue)) _hostPending.Remove(b);
+                        if (object.Equals(HostSettings.IsScheduled(b, out var sv) ? sv : b.BoxedValue, b.DefaultValue)) _hostPending.Remove(b);
                         else _hostPending[b] = b.DefaultValue;
                 }
             }
