@@ -91,7 +91,7 @@ namespace RepoRPG
                     }
                     if (edit && Btn(new Rect(vw - resetW, gy, resetW, BtnH), "Reset group"))
                         foreach (var e in entries)
-                            if (Equals(e.BoxedValue, e.DefaultValue)) _hostPending.Remove(e);
+                            if (Equals(HostSettings.IsScheduled(e, out var sv) ? sv : e.BoxedValue, e.DefaultValue)) _hostPending.Remove(e);
                             else _hostPending[e] = e.DefaultValue;
                 }
                 gy += BtnH + 8f;
