@@ -29,6 +29,7 @@ namespace RepoRPG
                         string yes = colon < 0 ? rest : rest[..colon];
                         string no = colon < 0 ? "" : rest[(colon + 1)..];
                         CfgValue(key, out bool known);
+                        if (!known) return match.Value;
                         return CfgBool(key) ? yes : no;
                     case "key":
                         return KeyToken(arg);
