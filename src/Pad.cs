@@ -294,7 +294,6 @@ namespace RepoRPG
             public static string Describe()
             {
                 if (_dll >= 3) return "unavailable" + (_failure == "" ? "" : " (" + _failure + ")");
-                var dll = _dll == 0 ? "xinput1_4" : _dll == 1 ? "xinput1_3" : _dll == 2 ? "xinput9_1_0" : "not tried";
                 var slots = new string[4];
                 for (int i = 0; i < 4; i++)
                 {
@@ -302,6 +301,8 @@ namespace RepoRPG
                     slots[i] = LastCodes[i] == 0 ? "connected" : LastCodes[i] == 1167 ? "empty"
                         : "code " + LastCodes[i];
                 }
+                if (_dll >= 3) return "unavailable" + (_failure == "" ? "" : " (" + _failure + ")");
+                var dll = _dll == 0 ? "xinput1_4" : _dll == 1 ? "xinput1_3" : _dll == 2 ? "xinput9_1_0" : "not tried";
                 return dll + ", slots [" + string.Join(", ", slots) + "]";
             }
 
