@@ -91,7 +91,7 @@ namespace RepoRPG.Tests
         {
             string f = NewFolder();
             Directory.CreateDirectory(Config(f));
-            File.WriteAllText(Path.Combine(Config(f), "rpgmod.semibotrpg.cfg"), "[Interface]\nHudCompact = true\n");
+            File.WriteAllText(Path.Combine(Config(f), "rpgmod.semibotrpg.cfg"), "[Interface]\nHudCompact = true\n[Notices]\nListPosition = LeftMiddle\nAutoHideSeconds = 30\n");
             HostRun.RunIn(f, "frames 60", "key K", "key Alpha4", "click HUD", "click CLEAN", "click SAVE", "click Compact mode", "click UNDO",
                 "click KEYBOARD", "click REBIND", "frames 30", "key H", "click REBIND", "frames 30", "key J", "click SAVE", "click PERFORMANCE", "click LOW", "click SAVE");
             string cfg = Cfg(f);
@@ -105,6 +105,8 @@ namespace RepoRPG.Tests
             cfg = Cfg(f);
             Assert.Contains("HudCompact = false", cfg);            // RESET ALL
             Assert.Contains("NameplateRange = 20", cfg);
+            Assert.Contains("ListPosition = AboveHud", cfg);
+            Assert.Contains("AutoHideSeconds = 0", cfg);
             Assert.Contains("HumKey = L", cfg);                    // the wheel over the last REBIND, half shown, scrolls the list to Hum's row
         }
 
