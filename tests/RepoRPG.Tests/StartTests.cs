@@ -141,6 +141,18 @@ namespace RepoRPG.Tests
             Assert.Contains("\nXpMultiplier = 1", Cfg(f));   // the client's own file keeps its value
         }
 
+        // In a run a change waits for the next level; stepping back to the live value stages it, and Apply takes the wait back.
+        [Fact]
+        public void HostTabTakesBackAChangeThatWaitsForTheNextLevel()
+        {
+            string f = NewFolder();
+            string o = HostRun.RunIn(f, "frames 60", "level", "frames 60", "key K", "key Alpha4", "key E", "click MONSTER STRENGTH", "click ◂",
+                "click APPLY", "frames 5", "click APPLY", "frames 5", "click ◂", "click ◂", "click ◂", "click ◂", "screen",
+                "click APPLY", "frames 5", "click APPLY", "frames 5", "level", "frames 60");
+            InOrder(o, "1 waiting for the next level / run", "Tier  NEXT LEVEL  (pending)", "Standard");
+            Assert.Contains("Tier = Standard", Cfg(f));
+        }
+
         [Fact]
         public void HostTabPresetsSaveSetDefaultRenameAndDelete()
         {
