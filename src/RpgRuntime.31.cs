@@ -198,6 +198,8 @@ namespace RepoRPG
         }
 
         // --- Persistent HUD ----------------------------------------------------------------------------
+        private bool _hudHideLogged;
+
         // A level change wipes the local player, so the HUD does not come back at that instant. Keep it
         // up for a moment instead of blinking
         private bool HudVisible(float now)
@@ -209,6 +211,7 @@ namespace RepoRPG
                 // -1 marks "player present"; the absence timer starts on the first frame without a
                 // player.
                 _noPlayerSince = -1f;
+                _hudHideLogged = false;
                 return true;
             }
 
@@ -221,10 +224,11 @@ namespace RepoRPG
             // content in _hudLeft. Example: the player is gone at t=10; at t=11 the HUD stays, and
             // from t=13 it hides.
             bool hold = now - _noPlayerSince < 3f && _hudLeft.Count > 0;
-            // Hidden frames are counted only within the first 3.05 seconds of an absence, so a
-            // long wait without a player adds a bounded count instead of one per frame.
-            if (!hold && now - _noPlayerSince < 3.05f)
+            // An absence is counted and logged once, within its first 3.05 seconds, so a long wait
+            // without a player adds one count instead of one per frame.
+            if (!hold && !_hudHideLogged && now - _noPlayerSince < 3.05f)
             {
+                _hudHideLogged = true;
                 _diagHides++;
                 if (HudDiag)
                 {
