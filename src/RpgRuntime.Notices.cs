@@ -932,11 +932,12 @@ namespace RepoRPG
         private void DismissAll()
         {
             int n = 0;
-            // Every notice on screen is dismissed, with the same key forms as DismissNotice.
-            // Recalls, the selection and the banner are all cleared.
+            // Every notice on screen is dismissed, skipping non-votes while spectating, with the
+            // same key forms as DismissNotice. Recalls, the selection and the banner are all cleared.
             foreach (ActionNotice a in Notices.Active)
             {
                 if (!OnScreen(a)) continue;
+                if (_nCtx == 1 && !a.IsVote) continue;
                 if (a.Important) _nDismissed.Add(a.Id);
                 else _nDismissed.Add(a.Id + "@" + RunInfo.LevelIndex);
                 n++;
