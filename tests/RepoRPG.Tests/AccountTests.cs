@@ -69,6 +69,26 @@ namespace RepoRPG.Tests
             Assert.Contains("PRESTIGE: COLOSSUS", output);
         }
 
+        // The Account tab's Runs page, already drawn, shows a run that ends with the history full (20) and every record key there.
+        [Fact]
+        public void RunsPageShowsTheEndedRunWithAFullHistory()
+        {
+            string folder = RunTests.NewFolder();
+            HostRun.RunIn(folder, "frames 5", "level", "frames 30", "valuable 6000", "extract", "frames 300", "shop", "frames 60");
+            string save = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(folder, "persistent", "saves"))[0]);
+            string account = Path.Combine(folder, "BepInEx", "config", "RepoRPG", "account.json");
+            string old = "{ \"endedUtc\": \"2020-01-01 00:00\", \"levels\": 3, \"chapter\": 1, \"difficulty\": \"Easy\" }";
+            File.WriteAllText(account, File.ReadAllText(account).Replace("\"history\": []", "\"history\": [" + string.Join(",", Enumerable.Repeat(old, 20)) + "]")
+                .Replace("\"records\": []", "\"records\": [" + string.Join(",", new[] { "levels", "levels.Normal", "streak", "chapter", "bosses", "scrap", "haul" }
+                    .Select(k => "{ \"id\": \"" + k + "\", \"rank\": 0 }")) + "]"));
+            string[] runsPage = { "key K", "frames 2", "key Alpha4", "frames 2", "click ACCOUNT", "frames 2", "click Runs", "frames 3" };
+            string output = HostRun.RunIn(folder, new[] { "frames 5", "load " + save, "frames 30" }.Concat(runsPage)
+                .Concat(new[] { "key K", "frames 2", "delete " + save, "frames 5" }).Concat(runsPage).Concat(new[] { "screen" }).ToArray());
+            Assert.Contains("[run] run ended: 1 level(s) cleared", output);
+            Assert.Matches(@"(?m)^Most levels cleared: 1$", output);
+            Assert.Contains("Normal  ·  1 level, chapter 1", output);
+        }
+
         // 28. The first open walks through the basics once; the guide's search narrows the topics.
         [Fact]
         public void GuideWalksThroughOnceAndSearchFindsTopics()
