@@ -22,7 +22,9 @@ namespace RepoRPG
             _store.Data.runId = RunInfo.RunId;
             _store.MarkDirty();
             ClassDef previous = Current;
+            RestoreGameValues();
             Current = null;
+            CurrentProgress = null;
             if (previous != null) RaiseClassChanged(previous, null, "a new run started");
             RunShape.Reset();
             Market.Reset();
