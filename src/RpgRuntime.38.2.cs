@@ -677,7 +677,7 @@ namespace RepoRPG
                     Toast((reason.StartsWith("taken by")
                               ? "Taken by " + reason.Substring(9)
                               : "Couldn't take that class: " + (def == null ? "unknown class" : reason))
-                          + " - you're still on No class", Bad, 4f);
+                          + " - you're still on " + (Current?.name ?? "No class"), Bad, 4f);
                     return;
                 }
                 TakeClass(def);
