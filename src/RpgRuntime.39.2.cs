@@ -309,7 +309,7 @@ namespace RepoRPG
                         + TextH(def.desc, _body, inner) + 4f;                 // description
                     string cfx = PerkFx(def);
                     if (cfx != "") c += TextH(cfx, _small, inner) + 4f;       // stat changes
-                    foreach (var pv in Perks.PickPreview(run, def)) c += TextH(pv, _small, inner) + 2f;  // rounds / evolve
+                    foreach (var pv in Perks.PickPreview(run, def)) c += TextH(pv.StartsWith("Completes") ? "<color=#ffd75a><b>" + pv + "</b></color>" : "<color=#ffb21e>" + pv + "</color>", _small, inner) + 2f;  // rounds / evolve
                     content = Mathf.Max(content, c);
                 }
                 heights[p] = S4 + content + 8f + GlyphRowH;   // + the Select row of glyphs and buttons below it
