@@ -440,7 +440,7 @@ namespace RepoRPG
             if (where == 2 && Current == null && pickSeconds > 0f)
             {
                 Game.LateJoinPickUntil = Time.unscaledTime + Mathf.Clamp(pickSeconds, 10f, 120f);
-                Notify(PopupKind.Other, string.Format("You joined {0}: pick a class in the next {1:0} s ({2})", place, pickSeconds, MenuPrompt),
+                Notify(PopupKind.Other, string.Format("You joined {0}: pick a class in the next {1:0} s ({2})", place, Mathf.Clamp(pickSeconds, 10f, 120f), MenuPrompt),
                     Accent, "chooseclass");
             }
             else if (Current == null)
