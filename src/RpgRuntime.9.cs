@@ -151,6 +151,7 @@ namespace RepoRPG
             // Step 2: the avatar just got a position. Check it is somewhere it can stand.
             if (!_ljSawSpawn)
             {
+                if (now < _ljSpawnAskAt) return;
                 _ljSawSpawn = true;
                 bool onGround = Physics.Raycast(pos + Vector3.up * 0.5f, Vector3.down, out RaycastHit ghit, 3f,
                     Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
