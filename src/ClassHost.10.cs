@@ -317,6 +317,7 @@ namespace RepoRPG
                 { UnityEngine.Object.Destroy(h.J); gone = true; } // yanked apart
                 if (!gone) continue;
                 _hitches.RemoveAt(i);
+                if (h.J != null) UnityEngine.Object.Destroy(h.J);
                 FieldResearch.HostRemove(h.A, 7);
                 FieldResearch.HostRemove(h.B, 7);
                 if (h.A != null && h.B != null) _hitchCool[PairKey(h.A, h.B)] = now + 4f;
