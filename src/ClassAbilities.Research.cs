@@ -530,8 +530,9 @@ namespace RepoRPG
             }
             // Nothing ships without an open extraction point, and that point is never used as a
             // source.
-            if (!OpenExtraction(out ExtractionPoint open) || open == null) return;
+            if (!OpenExtraction(out ExtractionPoint open) || open == null) { _chuteSeen.Clear(); return; }
 
+            HashSet<int> inArea = new HashSet<int>();
             foreach (ExtractionPoint ep in _chuteEps)
             {
                 // Each closed point ships at most one item per level, since it is marked used
@@ -547,6 +548,7 @@ namespace RepoRPG
                     if (d.y < -0.6f || d.y > 2f) continue;
                     if (d.x * d.x + d.z * d.z > 1.3f * 1.3f) continue;
                     int key = v.GetInstanceID();
+                    inArea.Add(key);
                     PhysGrabObject pgo = v.GetComponent<PhysGrabObject>();
                     // A carried item loses its rest timer, so it must settle again after being
                     // dropped.
@@ -580,6 +582,8 @@ namespace RepoRPG
                     break; // one item per pad
                 }
             }
+            // An item that left the pads loses its rest timer, so it must settle again if it comes back.
+            foreach (int k in new List<int>(_chuteSeen.Keys)) if (!inArea.Contains(k)) _chuteSeen.Remove(k);
         }
     }
 }
