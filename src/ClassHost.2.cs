@@ -303,9 +303,9 @@ namespace RepoRPG
                 Pilot pl;
                 if (!_pilots.TryGetValue(cart, out pl)) pl = NewPilot(cart, from); // an existing follow pilot is reused
                 if (pl == null) continue;
-                // The previous owner and goal are saved so that a failed plan on an existing pilot
-                // can be undone.
-                var prevOwner = pl.Owner; var prevGoal = pl.Target;
+                // The previous owner, goal and path are saved so that a failed plan on an existing
+                // pilot can be undone.
+                var prevOwner = pl.Owner; var prevGoal = pl.Target; var prevPath = pl.Path;
                 pl.Owner = from;
                 // The load is measured again before planning, since Plan is given the pilot with
                 // these fresh measures.
@@ -317,8 +317,8 @@ namespace RepoRPG
                     if (why == "") why = fail;
                     if (!_pilots.ContainsKey(cart)) // a fresh pilot is simply dropped
                         continue;
-                    // an existing pilot keeps the owner and goal it had, without a path
-                    pl.Owner = prevOwner; pl.Target = prevGoal; pl.Path = System.Array.Empty<Vector3>();
+                    // an existing pilot keeps the owner, goal and path it had
+                    pl.Owner = prevOwner; pl.Target = prevGoal; pl.Path = prevPath;
                     continue;
                 }
 
