@@ -208,16 +208,16 @@ internal sealed partial class ClassHost : MonoBehaviour
             }
             if (bonded != null)
             {
-                // Every other player with the tax stat, checked at most once per 10 s each, has 1%
-                // of their own balance taken, and only when that balance is at least 1.
+                // Every other player with the tax stat, checked at most once per 10 s each, takes 1%
+                // of the bonded player's balance, and only when that balance is at least 1.
                 foreach (var treasurer in Game.Players())
                 {
                     if (treasurer == null || treasurer == bonded || ClassStats.Get(treasurer, "gear.tax") <= 0f) continue;
                     int k = Game.ActorNumber(treasurer);
                     if (_taxAt.TryGetValue(k, out float at) && Time.time - at < 10f) continue;   // at most once every 10s
                     _taxAt[k] = Time.time;
-                    double balT = Scrap.HostBalance(Game.SteamId(treasurer));
-                    if (balT >= 1) Scrap.HostTake(treasurer, balT * 0.01, "Taxman's Ledger");
+                    double balT = Scrap.HostBalance(Game.SteamId(bonded));
+                    if (balT >= 1) Scrap.HostTake(bonded, balT * 0.01, "Taxman's Ledger");
                 }
             }
             return factor;
