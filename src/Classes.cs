@@ -151,11 +151,19 @@ internal static class HookFx
         }
         if (line == null)
         {
-            // Caps the list at 20 players. Once it is full, hooks from new actors are ignored,
-            // while actors already listed still update.
-            if (Lines.Count >= 20) return;
-            line = new Line { Actor = actor };
-            Lines.Add(line);
+            // Caps the list at 20 players. Once it is full, a new actor takes over an ended
+            // entry; with none ended, its hook is ignored.
+            if (Lines.Count >= 20)
+            {
+                line = Lines.Find(l => l.End <= Time.time);
+                if (line == null) return;
+                line.Actor = actor;
+            }
+            else
+            {
+                line = new Line { Actor = actor };
+                Lines.Add(line);
+            }
         }
         line.Anchor = anchor;
         // The duration is clamped to between 0 and 8 seconds. A zero or negative value makes the
