@@ -41,6 +41,16 @@ namespace RepoRPG.Tests
             Assert.Contains("grab 1.1 range 4", o);
         }
 
+        // 6. The picked class's starter tool is the game's item named in its data, written with capitals as item names are.
+        [Fact]
+        public void StarterToolNamedWithCapitalsIsHandedOver()
+        {
+            string folder = RunTests.WithOverride(RunTests.NewFolder(), "gear", d =>
+                { foreach (var s in d["starters"].AsArray()) if ((string)s["cls"] == "medic") { s["tool"] = "Handgun"; s["toolName"] = "Handgun"; } });
+            string o = HostRun.RunIn(folder, Pick("MEDIC").Concat(new[] { "level", "frames 300" }).ToArray());
+            Assert.Contains("[starters] Player (medic): 1x Handgun spawned.", o);
+        }
+
         // 7. Kills, an extraction, the level cleared, an upgrade pack and a teammate's revive give XP; enough is a level-up with points.
         // The pack, bought in the shop and used in the next level, is used up: it is not by the truck in the level after.
         [Fact]
