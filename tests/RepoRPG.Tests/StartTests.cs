@@ -91,7 +91,7 @@ namespace RepoRPG.Tests
         {
             string f = NewFolder();
             Directory.CreateDirectory(Config(f));
-            File.WriteAllText(Path.Combine(Config(f), "rpgmod.semibotrpg.cfg"), "[Interface]\nHudCompact = true\n");
+            File.WriteAllText(Path.Combine(Config(f), "rpgmod.semibotrpg.cfg"), "[Interface]\nHudCompact = true\n[Notices]\nListPosition = LeftMiddle\nAutoHideSeconds = 30\n");
             HostRun.RunIn(f, "frames 60", "key K", "key Alpha4", "click HUD", "click CLEAN", "click SAVE", "click Compact mode", "click UNDO",
                 "click KEYBOARD", "click REBIND", "frames 30", "key H", "click REBIND", "frames 30", "key J", "click SAVE", "click PERFORMANCE", "click LOW", "click SAVE");
             string cfg = Cfg(f);
@@ -105,6 +105,8 @@ namespace RepoRPG.Tests
             cfg = Cfg(f);
             Assert.Contains("HudCompact = false", cfg);            // RESET ALL
             Assert.Contains("NameplateRange = 20", cfg);
+            Assert.Contains("ListPosition = AboveHud", cfg);
+            Assert.Contains("AutoHideSeconds = 0", cfg);
             Assert.Contains("HumKey = L", cfg);                    // the wheel over the last REBIND, half shown, scrolls the list to Hum's row
         }
 
@@ -137,6 +139,18 @@ namespace RepoRPG.Tests
             InOrder(o, "actor 2 is the host", "Using the host's balance settings (1 values, version 7).", "Host updated settings (1 change)",
                 "[LOCKED] Set by host - read only.", "Last change from the host: Leveling/XpMultiplier: 2.5 -> 3");
             Assert.Contains("\nXpMultiplier = 1", Cfg(f));   // the client's own file keeps its value
+        }
+
+        // In a run a change waits for the next level; stepping back to the live value stages it, and Apply takes the wait back.
+        [Fact]
+        public void HostTabTakesBackAChangeThatWaitsForTheNextLevel()
+        {
+            string f = NewFolder();
+            string o = HostRun.RunIn(f, "frames 60", "level", "frames 60", "key K", "key Alpha4", "key E", "click MONSTER STRENGTH", "click ◂",
+                "click APPLY", "frames 5", "click APPLY", "frames 5", "click ◂", "click ◂", "click ◂", "click ◂", "screen",
+                "click APPLY", "frames 5", "click APPLY", "frames 5", "level", "frames 60");
+            InOrder(o, "1 waiting for the next level / run", "Tier  NEXT LEVEL  (pending)", "Standard");
+            Assert.Contains("Tier = Standard", Cfg(f));
         }
 
         [Fact]
