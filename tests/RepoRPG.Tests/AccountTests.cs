@@ -17,7 +17,7 @@ namespace RepoRPG.Tests
             return folder;
         }
 
-        // 27. An ascension win is written to account.json; the next start reads it and the host may pick the level it opened;
+        // An ascension win is written to account.json; the next start reads it and the host may pick the level it opened;
         // a win there earns the Ascended title.
         [Fact]
         public void AccountIsKeptBetweenRunsAndOpensTheNextAscension()
@@ -89,7 +89,7 @@ namespace RepoRPG.Tests
             Assert.Contains("Normal  ·  1 level, chapter 1", output);
         }
 
-        // 28. The first open walks through the basics once; the guide's search narrows the topics.
+        // The first open walks through the basics once; the guide's search narrows the topics.
         [Fact]
         public void GuideWalksThroughOnceAndSearchFindsTopics()
         {
@@ -104,7 +104,7 @@ namespace RepoRPG.Tests
             Assert.DoesNotContain("This is the RPG menu.", again);
         }
 
-        // 29. With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button. The
+        // With DebugTools on, the host's Debug tab is there and its buttons act; its layout check waits for its button. The
         // first element coating it gives in a level is Fire; the element module and weapon buttons give the next elements'. Its
         // skill tree check finds nothing: the prestige trees that Account adds as each class's fourth are not counted.
         [Fact]
@@ -124,7 +124,7 @@ namespace RepoRPG.Tests
             Assert.Contains("Frost Weapon Module given", output);
         }
 
-        // 30. The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it for good; the host
+        // The RPG run rides on the game's save: saved at a level change, restored with the save, removed with it for good; the host
         // keeps a joining player's pushed run in that save and hands it back when they ask.
         [Fact]
         public void RunSaveFollowsTheGameSaveAndIsHandedToItsPlayer()
@@ -151,7 +151,7 @@ namespace RepoRPG.Tests
         // The plug-in's messages as another player's machine sends them: [key, protocol, type, payload] on event 150.
         const int Key = 1397903431;
 
-        // 31. A joining player asks for the host's settings and gets them; an older mod is paused (version and protocol);
+        // A joining player asks for the host's settings and gets them; an older mod is paused (version and protocol);
         // a repeated request is answered again but decided once; a client waiting for its progress asks, not floods, and takes the answer.
         // When Bob hosts with another version, the Host tab says we are paused.
         [Fact]
@@ -193,7 +193,7 @@ namespace RepoRPG.Tests
             Assert.Contains("'Bob' left the room", output);
         }
 
-        // 32. In a level the HUD shows the class card with its ability, the team panel while L is held, the notices that O steps
+        // In a level the HUD shows the class card with its ability, the team panel while L is held, the notices that O steps
         // through and X dismisses, and a toast for the XP of a kill. The team vote is important: its own row, which
         // [Notices] HideReminders leaves listed. At the Host's UI scale (1.2 on 1920x1080) a click beside its ✖ leaves it and a
         // click on the ✖ dismisses it.

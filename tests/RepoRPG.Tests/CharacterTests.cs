@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RepoRPG.Tests
 {
-    // The character jobs (6-13): class pick, XP and levels, skill trees, attributes, perks, the ability, class keys and
+    // The character: class pick, XP and levels, skill trees, attributes, perks, the ability, class keys and
     // passives, each run through the Host as a player would.
     public class CharacterTests
     {
@@ -32,7 +32,7 @@ namespace RepoRPG.Tests
             return folder;
         }
 
-        // 6. The picked class is set and its stats reach the player: Brute's +10% grab strength.
+        // The picked class is set and its stats reach the player: Brute's +10% grab strength.
         [Fact]
         public void PlayingAsAClassSetsItAndItsStatsReachThePlayer()
         {
@@ -41,7 +41,7 @@ namespace RepoRPG.Tests
             Assert.Contains("grab 1.1 range 4", o);
         }
 
-        // 6. The picked class's starter tool is the game's item named in its data, written with capitals as item names are.
+        // The picked class's starter tool is the game's item named in its data, written with capitals as item names are.
         [Fact]
         public void StarterToolNamedWithCapitalsIsHandedOver()
         {
@@ -51,7 +51,7 @@ namespace RepoRPG.Tests
             Assert.Contains("[starters] Player (medic): 1x Handgun spawned.", o);
         }
 
-        // 7. Kills, an extraction, the level cleared, an upgrade pack and a teammate's revive give XP; enough is a level-up with points.
+        // Kills, an extraction, the level cleared, an upgrade pack and a teammate's revive give XP; enough is a level-up with points.
         // The pack, bought in the shop and used in the next level, is used up: it is not by the truck in the level after.
         [Fact]
         public void KillsExtractionLevelClearUpgradesAndRevivesGiveXpAndLevelUps()
@@ -68,7 +68,7 @@ namespace RepoRPG.Tests
             Assert.DoesNotContain("Item Upgrade Player Health", o.Substring(o.LastIndexOf("objects:")));
         }
 
-        // 8. A rank is added and confirmed (the point is spent), then bought back with a respec in the shop.
+        // A rank is added and confirmed (the point is spent), then bought back with a respec in the shop.
         [Fact]
         public void SkillPointIsSpentOnATalentThenRespecRefundsIt()
         {
@@ -82,7 +82,7 @@ namespace RepoRPG.Tests
             Assert.Contains("Skill points: 1", o);   // only after the refund: the screens before show it pending or spent
         }
 
-        // 8. The rank rules in their order (max rank, points, unlock level, the node before), on classes.json as
+        // The rank rules in their order (max rank, points, unlock level, the node before), on classes.json as
         // ClassDatabase.Load reads it.
         [Fact]
         public void RankUpNeedsRoomPointsLevelAndTheNodeBefore()
@@ -105,7 +105,7 @@ namespace RepoRPG.Tests
             Assert.Equal(ClassDatabase.RankBlock.None, ClassDatabase.CanRankUp(cls, branch, second, p));
         }
 
-        // 9. Attribute points: two added, one taken back, confirmed (Vitality raises max health), refunded by a respec.
+        // Attribute points: two added, one taken back, confirmed (Vitality raises max health), refunded by a respec.
         [Fact]
         public void AttributePointsAreSpentAndRespecced()
         {
@@ -120,7 +120,7 @@ namespace RepoRPG.Tests
             Assert.Contains("ATTRIBUTE POINTS REFUNDED", o);
         }
 
-        // 10. A granted pick: a perk is selected and owned; the next offer has one perk banished and is rerolled for Scrap.
+        // A granted pick: a perk is selected and owned; the next offer has one perk banished and is rerolled for Scrap.
         [Fact]
         public void PerkIsPickedThenOffersAreBanishedAndRerolled()
         {
@@ -137,7 +137,7 @@ namespace RepoRPG.Tests
             Assert.Contains("1/27 OWNED", o);
         }
 
-        // 11. F: the Demolitionist's Breach Charge goes to the host, whose charge hurts the monster nearby; then the cooldown holds.
+        // F: the Demolitionist's Breach Charge goes to the host, whose charge hurts the monster nearby; then the cooldown holds.
         [Fact]
         public void AbilityRunsOnTheHostThenWaitsForItsCooldown()
         {
@@ -148,7 +148,7 @@ namespace RepoRPG.Tests
             Assert.Matches(@"BREACH CHARGE: \d+S", o);
         }
 
-        // 12. N: a Cartwright with Loyal Cart has the host make the cart follow; Y: a death head calls for help; C held: a Herald
+        // N: a Cartwright with Loyal Cart has the host make the cart follow; Y: a death head calls for help; C held: a Herald
         // humming near a teammate builds Inspire; J: a Quartermaster hands the held item to a teammate.
         [Fact]
         public void CartFollowCallOutHumAndHandOffKeys()
@@ -175,7 +175,7 @@ namespace RepoRPG.Tests
             Assert.Matches(@"12 Valuable Small\(Clone\) \(\$\d+\) at \(1\.50, 1\.20, 0\.80\)", qm);
         }
 
-        // 13. Passives on incoming hits: the Survivor's death save holds a killing hit at 1; the Demolitionist takes 5% less.
+        // Passives on incoming hits: the Survivor's death save holds a killing hit at 1; the Demolitionist takes 5% less.
         [Fact]
         public void DeathSaveAndDamageReductionChangeIncomingHits()
         {
@@ -187,7 +187,7 @@ namespace RepoRPG.Tests
             Assert.Matches(@"Player has [2-9] health", demolitionist);
         }
 
-        // 13. Passives around the player: a Medic's aura heals a revived teammate over time; a Lookout senses a monster nearby.
+        // Passives around the player: a Medic's aura heals a revived teammate over time; a Lookout senses a monster nearby.
         // The Medic's Duration rank makes Patch Up's heal over time (F) more than its own 20% of max health, never less.
         [Fact]
         public void MedicAuraHealsTeammateAndLookoutSensesMonsters()

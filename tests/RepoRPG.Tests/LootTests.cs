@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RepoRPG.Tests
 {
-    // Loot and money (jobs 14-17): gear, the shop, Scrap and the market, driven through the Host as a player would.
+    // Loot and money: gear, the shop, Scrap and the market, driven through the Host as a player would.
     public class LootTests
     {
         // A level with two rich valuables extracted, then the shop between levels with the mod menu on its Shop tab.
@@ -16,7 +16,7 @@ namespace RepoRPG.Tests
 
         static int[] All(string output, string pattern) => Regex.Matches(output, pattern, RegexOptions.Multiline).Select(m => int.Parse(m.Groups[1].Value.Replace(",", ""))).ToArray();
 
-        // Job 15: a crate bought in the shop costs its price (the market may move it) in Scrap and its gear lands in the inventory.
+        // Shop: a crate bought in the shop costs its price (the market may move it) in Scrap and its gear lands in the inventory.
         // Its reputation (5 a Scrap) opens the next shop's Modules, where each module card shows its own description.
         [Fact]
         public void ShopCrateIsPaidInScrapAndItsGearArrives()
@@ -33,7 +33,7 @@ namespace RepoRPG.Tests
             Assert.NotEqual(modules[^2].Groups[1].Value, modules[^1].Groups[1].Value);
         }
 
-        // Job 15, the cart: what is put in it is bought together for the total it shows, and the cart empties; with the
+        // Shop, the cart: what is put in it is bought together for the total it shows, and the cart empties; with the
         // market's event (save d's: a clearance on consumables) announced as the shop opens, that total is what is charged.
         [Fact]
         public void CartIsBoughtForItsTotal()
@@ -46,7 +46,7 @@ namespace RepoRPG.Tests
             Assert.Contains("CART: EMPTY", output.Substring(output.LastIndexOf("BUY CART: 1")));
         }
 
-        // Job 15, buyback: gear salvaged in the shop is offered back for exactly what salvaging paid.
+        // Shop, buyback: gear salvaged in the shop is offered back for exactly what salvaging paid.
         [Fact]
         public void SalvagedGearIsBoughtBackForWhatItPaid()
         {
@@ -59,7 +59,7 @@ namespace RepoRPG.Tests
             Assert.Contains("NOTHING TO BUY BACK", output.Substring(output.LastIndexOf("Exact price")));
         }
 
-        // Job 15, the section tabs: with Featured selected, the arrows scroll the tab row on to the hidden Black Market tab.
+        // Shop, the section tabs: with Featured selected, the arrows scroll the tab row on to the hidden Black Market tab.
         [Fact]
         public void ShopSectionArrowsReachTheHiddenTabs()
         {
@@ -67,7 +67,7 @@ namespace RepoRPG.Tests
             Assert.Contains("BLACK MARKET IS LOCKED", output);
         }
 
-        // Job 14, loadouts: a saved loadout puts the gear back on after it was taken off.
+        // Gear, loadouts: a saved loadout puts the gear back on after it was taken off.
         [Fact]
         public void LoadoutReequipsSavedGear()
         {
@@ -79,7 +79,7 @@ namespace RepoRPG.Tests
             Assert.Contains("Equipped", output.Substring(on));
         }
 
-        // Job 14: the new piece is equipped (its lines reach the gear totals), then salvaged for the Scrap its card shows.
+        // Gear: the new piece is equipped (its lines reach the gear totals), then salvaged for the Scrap its card shows.
         [Fact]
         public void GearIsEquippedThenSalvagedForScrap()
         {
@@ -94,7 +94,7 @@ namespace RepoRPG.Tests
             Assert.Equal(inventory[^2] - 1, inventory[^1]);
         }
 
-        // Job 14, upgrade: with a third valuable's Scrap to spare, UPGRADE +1 on the new crate item (the extraction's Sinew; its row is scrolled to once
+        // Gear, upgrade: with a third valuable's Scrap to spare, UPGRADE +1 on the new crate item (the extraction's Sinew; its row is scrolled to once
         // the first open's layout check is over) shows at once on its card; then RARITY UP, confirmed, costs its price in Scrap and upgrades the gear.
         // Legendary, which has no rarity above it, is taken out of the crate's roll.
         [Fact]
@@ -110,7 +110,7 @@ namespace RepoRPG.Tests
             Assert.Equal(scrap[^2] - All(output, @"^RARITY UP (\d+) SCRAP$")[0], scrap[^1]);
         }
 
-        // Job 16: the team's extracted money becomes Scrap, split evenly between the two players in the room.
+        // Scrap: the team's extracted money becomes Scrap, split evenly between the two players in the room.
         [Fact]
         public void ExtractedMoneyIsSplitAsScrapBetweenPlayers()
         {
@@ -121,7 +121,7 @@ namespace RepoRPG.Tests
             Assert.Equal(int.Parse(earned.Groups[1].Value) / 2, All(output, @"^Scrap ([\d,]+)$")[^1]);
         }
 
-        // Job 16, gifts: where the host allows gifting, "10 to Bob" (below the shop's services, scrolled to) gives 10 of the player's Scrap.
+        // Scrap, gifts: where the host allows gifting, "10 to Bob" (below the shop's services, scrolled to) gives 10 of the player's Scrap.
         [Fact]
         public void ScrapGiftToAJoinedPlayerCostsTheGiverTen()
         {
@@ -134,7 +134,7 @@ namespace RepoRPG.Tests
             Assert.Equal(scrap[^2] - 10, scrap[^1]);
         }
 
-        // Job 16, starter Scrap: an account with the Seed money unlock starts the run's first level with 15 Scrap.
+        // Scrap, starter Scrap: an account with the Seed money unlock starts the run's first level with 15 Scrap.
         [Fact]
         public void SeedMoneyUnlockGivesStarterScrap()
         {
@@ -145,7 +145,7 @@ namespace RepoRPG.Tests
             Assert.Equal(15, All(output, @"^Scrap ([\d,]+)$")[^1]);
         }
 
-        // Job 17: the market moves after each level, and the black market stays locked until its depth, then stocks. Save f's market
+        // Market: the market moves after each level, and the black market stays locked until its depth, then stocks. Save f's market
         // has a gear shortage as it opens: the Gear page keeps 1 of its 3 pieces, and the Black Market all 3 of its entries.
         [Fact]
         public void MarketMovesAndBlackMarketOpensAtItsDepth()

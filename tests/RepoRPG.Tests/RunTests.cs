@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RepoRPG.Tests
 {
-    // The run (jobs 18-26): contracts, votes, research, run shape, elites and bosses, elements, bigger lobbies,
+    // The run: contracts, votes, research, run shape, elites and bosses, elements, bigger lobbies,
     // late join and the game rules the mod changes, each driven through the Host as a player would.
     public class RunTests
     {
@@ -32,7 +32,7 @@ namespace RepoRPG.Tests
             return folder;
         }
 
-        // ---- 18. Contracts -------------------------------------------------------------------------------------
+        // ---- Contracts -------------------------------------------------------------------------------------
         // Only the "extract" and "rival carry" contracts exist, so the board's offers are known; rerolls are free.
         static string OnlyExtractContract() => WithOverride(WithConfig(NewFolder(), "[Contracts]\nRerollScrap = 0\nRerollStep = 0\n"), "contracts", d =>
             d["contracts"] = new JsonArray(d["contracts"].AsArray().Where(c => (string)c["obj"] is "extract" or "rival.carry").Select(c => c.DeepClone()).ToArray()));
@@ -64,7 +64,7 @@ namespace RepoRPG.Tests
             Assert.StartsWith("Open · slots 0/2", o.Substring(o.LastIndexOf("Open · slots")));
         }
 
-        // ---- 19. Votes ------------------------------------------------------------------------------------------
+        // ---- Votes ------------------------------------------------------------------------------------------
         // With the Sponsors research done (account.json) the run also opens a sponsor vote of three givers.
         [Fact]
         public void TeamContractVoteCastInTheVotesTabDecidesIt()
@@ -82,7 +82,7 @@ namespace RepoRPG.Tests
             Assert.Contains("[routes] level 2: Safe Route (1 of 1 vote(s), everyone voted).", o);
         }
 
-        // ---- 20. Research ---------------------------------------------------------------------------------------
+        // ---- Research ---------------------------------------------------------------------------------------
         [Fact]
         public void ResearchStartedWithBossDataFinishesAfterTwoLevels()
         {
@@ -97,7 +97,7 @@ namespace RepoRPG.Tests
             Assert.Contains("[research] finished Recall Beacon.", o);
         }
 
-        // ---- 21. Run shape --------------------------------------------------------------------------------------
+        // ---- Run shape --------------------------------------------------------------------------------------
         [Fact]
         public void SeasonReachesMilestonesAndSealsTheFinaleWhileItsBossLives()
         {
@@ -126,7 +126,7 @@ namespace RepoRPG.Tests
             Assert.Contains("[season] run complete: back to the main menu.", o);
         }
 
-        // ---- 22. Elites and bosses ------------------------------------------------------------------------------
+        // ---- Elites and bosses ------------------------------------------------------------------------------
         [Fact]
         public void BossLevelPromotesAMonsterAndItsKillPays()
         {
@@ -159,7 +159,7 @@ namespace RepoRPG.Tests
             Assert.Contains("Elite Champion (", o);
         }
 
-        // ---- 23. Elements ---------------------------------------------------------------------------------------
+        // ---- Elements ---------------------------------------------------------------------------------------
         // The first level's haul pays for the gun, hauled to the shop's extraction point (id 12), and it waits by the truck in the next level (id 15).
         static string[] BuyGunAndHoldIt(params string[] inShop) => new[] { "extract", "frames 300", "shop", "frames 120", "extract 12", "frames 90" }
             .Concat(inShop).Concat(new[] { "level", "frames 60", "grab 15" }).ToArray();
@@ -177,7 +177,7 @@ namespace RepoRPG.Tests
             Assert.Matches(@"enemy 21: health 90/100\r?\nenemy 21: health [1-8]\d/100", o);   // the burn ticks on after the hit
         }
 
-        // ---- 24. Bigger lobbies ---------------------------------------------------------------------------------
+        // ---- Bigger lobbies ---------------------------------------------------------------------------------
         [Fact]
         public void TwelvePlayersScaleTheLevelGetSpawnPointsMadeAndAreListedInColumns()
         {
@@ -204,7 +204,7 @@ namespace RepoRPG.Tests
             Assert.DoesNotContain("P7 joined", o);
         }
 
-        // ---- 25. Late join --------------------------------------------------------------------------------------
+        // ---- Late join --------------------------------------------------------------------------------------
         [Fact]
         public void PlayerJoiningMidLevelIsWelcomedGivenTheWorldAndSpawned()
         {
@@ -218,7 +218,7 @@ namespace RepoRPG.Tests
             Assert.Matches(@"Bob at \([-\d., ]+\): health [1-9]\d*/100", o.Substring(o.LastIndexOf("asks to be spawned")));
         }
 
-        // ---- 26. Game rules the mod changes ---------------------------------------------------------------------
+        // ---- Game rules the mod changes ---------------------------------------------------------------------
         [Fact]
         public void ValueMultiplierScalesTheLevelsValuables()
         {

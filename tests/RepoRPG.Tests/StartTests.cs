@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RepoRPG.Tests
 {
-    // The start and settings jobs: the plug-in's start, the mod menu, the MenuLib entry, the Settings tab and the Host tab.
+    // The start and settings: the plug-in's start, the mod menu, the MenuLib entry, the Settings tab and the Host tab.
     public class StartTests
     {
         static string NewFolder() => Path.Combine(Path.GetTempPath(), "RepoRPG-test-" + Guid.NewGuid().ToString("N"));
@@ -18,7 +18,7 @@ namespace RepoRPG.Tests
             foreach (var t in texts) { at = o.IndexOf(t, at, StringComparison.Ordinal); Assert.True(at >= 0, "not found in order: " + t); at += t.Length; }
         }
 
-        // ---- 1. Start ----
+        // ---- Start ----
 
         [Fact]
         public void StartLoadsEverythingAndRunsMenuLevelShopLobbyWithoutExceptions()
@@ -54,7 +54,7 @@ namespace RepoRPG.Tests
             Assert.True(File.Exists(Path.Combine(Config(f), "RepoRPG", "notes.txt")));
         }
 
-        // ---- 2. Menu ----
+        // ---- Menu ----
 
         [Fact]
         public void MenuKeysMoveBetweenGroupsAndTabsAskBeforeLeavingAndCloseOnASceneChange()
@@ -68,7 +68,7 @@ namespace RepoRPG.Tests
                 "APPLY CHANGES?", "Settings: 1 change not saved", "Mod menu closed: a level transition started");
         }
 
-        // ---- 3. MenuLib entry ----
+        // ---- MenuLib entry ----
 
         [Fact]
         public void TheGamesMenuGetsTheModsButtonWhosePagesShowPerksPickAClassAndOpenTheMenu()
@@ -84,7 +84,7 @@ namespace RepoRPG.Tests
                 "REPORPG MENU", "[page] RepoRPG");   // the button, not the HUD's hint
         }
 
-        // ---- 4. Settings tab ----
+        // ---- Settings tab ----
 
         [Fact]
         public void SettingsTabSavesAPresetAndARebindAndUndoesAChange()
@@ -110,7 +110,7 @@ namespace RepoRPG.Tests
             Assert.Contains("HumKey = L", cfg);                    // the wheel over the last REBIND, half shown, scrolls the list to Hum's row
         }
 
-        // ---- 5. Host tab ----
+        // ---- Host tab ----
 
         [Fact]
         public void HostTabAppliesADifficultyPresetToThePlayersAndIsReadOnlyForAClient()
