@@ -26,14 +26,14 @@ namespace RepoRPG
             pl.PathAt = Time.time;
             pl.PlannedFor = target;
             pl.Blocked = false;
-            NavMeshHit hit;
+            NavMeshHit cartHit;
             // Both ends are snapped onto the navmesh: the cart within 3 m, the target within 4 m.
-            if (!NavMesh.SamplePosition(pl.Cart.transform.position, out hit, 3f, -1))
+            if (!NavMesh.SamplePosition(pl.Cart.transform.position, out cartHit, 3f, -1))
             {
                 return "No safe route (the cart isn't on walkable ground)";
             }
-            NavMeshHit hit2;
-            if (!NavMesh.SamplePosition(target, out hit2, 4f, -1))
+            NavMeshHit targetHit;
+            if (!NavMesh.SamplePosition(target, out targetHit, 4f, -1))
             {
                 return "No safe route to that spot";
             }
@@ -43,75 +43,75 @@ namespace RepoRPG
             }
             // A partial path counts as no route, so the cart never settles for the nearest
             // reachable point instead of the asked-for spot.
-            if (!NavMesh.CalculatePath(hit.position, hit2.position, -1, _navPath) || _navPath.status != NavMeshPathStatus.PathComplete)
+            if (!NavMesh.CalculatePath(cartHit.position, targetHit.position, -1, _navPath) || _navPath.status != NavMeshPathStatus.PathComplete)
             {
                 return "No safe route";
             }
-            Vector3[] array = _navPath.corners;
+            Vector3[] corners = _navPath.corners;
             // corners[0] is the start point, so fewer than two corners leaves no segment to drive.
-            if (array.Length < 2)
+            if (corners.Length < 2)
             {
                 return "No safe route";
             }
             // Clearance each corner should keep from a navmesh edge. Example: HalfWidth 0.5 and a
             // FitMargin of 0.2 give 0.8, so a corner 0.3 from an edge is pushed 0.5 further out.
             // Corner 0 is skipped because it is the cart's own position.
-            float num = pl.HalfWidth + FitMargin + 0.1f;
-            for (int i = 1; i < array.Length; i++)
+            float edgeClearance = pl.HalfWidth + FitMargin + 0.1f;
+            for (int i = 1; i < corners.Length; i++)
             {
-                NavMeshHit hit3;
-                if (NavMesh.FindClosestEdge(array[i], out hit3, -1) && !(hit3.distance >= num))
+                NavMeshHit edgeHit;
+                if (NavMesh.FindClosestEdge(corners[i], out edgeHit, -1) && !(edgeHit.distance >= edgeClearance))
                 {
                     // Flat direction away from the edge; when the corner sits on the edge itself
                     // this is near zero, so the edge normal is used instead.
-                    Vector3 vector = array[i] - hit3.position;
-                    vector.y = 0f;
-                    if (vector.sqrMagnitude < 0.0001f)
+                    Vector3 awayFromEdge = corners[i] - edgeHit.position;
+                    awayFromEdge.y = 0f;
+                    if (awayFromEdge.sqrMagnitude < 0.0001f)
                     {
-                        vector = new Vector3(hit3.normal.x, 0f, hit3.normal.z);
+                        awayFromEdge = new Vector3(edgeHit.normal.x, 0f, edgeHit.normal.z);
                     }
-                    NavMeshHit hit4;
+                    NavMeshHit movedHit;
                     // The corner moves only when WallDist finds nothing toward the edge within its
                     // distance plus 0.6 and the moved point still lands on the navmesh within 0.6;
                     // otherwise it stays put.
-                    if (!(WallDist(pl, array[i], -vector.normalized, hit3.distance + 0.6f) < hit3.distance + 0.6f) && NavMesh.SamplePosition(array[i] + vector.normalized * (num - hit3.distance), out hit4, 0.6f, -1))
+                    if (!(WallDist(pl, corners[i], -awayFromEdge.normalized, edgeHit.distance + 0.6f) < edgeHit.distance + 0.6f) && NavMesh.SamplePosition(corners[i] + awayFromEdge.normalized * (edgeClearance - edgeHit.distance), out movedHit, 0.6f, -1))
                     {
-                        array[i] = hit4.position;
+                        corners[i] = movedHit.position;
                     }
                 }
             }
             // Order matters: corners are pushed off walls first, then CenterThroughOpenings
             // produces the final corner list and its per-corner gate flags, and only that final
             // list is checked for clearance and edges.
-            KeepOffWalls(pl, array);
-            Vector3[] outcorners;
-            bool[] outgate;
+            KeepOffWalls(pl, corners);
+            Vector3[] path;
+            bool[] gate;
             // A non-empty result is a refusal, reported to the probe together with _planGap.
-            string text = CenterThroughOpenings(pl, array, out outcorners, out outgate);
-            if (text != "")
+            string fitRefusal = CenterThroughOpenings(pl, corners, out path, out gate);
+            if (fitRefusal != "")
             {
-                ProbePlanRefused(pl, text, _planGap);
-                return text;
+                ProbePlanRefused(pl, fitRefusal, _planGap);
+                return fitRefusal;
             }
             // Checks the loaded size first; on failure the same route is retried at the empty cart
             // size, so the message tells an oversized load apart from a passage too tight for the
             // cart itself. Widths are trimmed by 0.15 with a floor of 0.2.
-            if (!RouteClear(pl, outcorners, Mathf.Max(0.2f, pl.HalfWidth - 0.15f), pl.Height))
+            if (!RouteClear(pl, path, Mathf.Max(0.2f, pl.HalfWidth - 0.15f), pl.Height))
             {
-                string text2 = (RouteClear(pl, outcorners, Mathf.Max(0.2f, pl.EmptyHalfWidth - 0.15f), pl.EmptyHeight) ? "Load too big for this route" : "No safe route (too tight for the cart)");
-                ProbePlanRefused(pl, text2, -1f);
-                return text2;
+                string sizeRefusal = (RouteClear(pl, path, Mathf.Max(0.2f, pl.EmptyHalfWidth - 0.15f), pl.EmptyHeight) ? "Load too big for this route" : "No safe route (too tight for the cart)");
+                ProbePlanRefused(pl, sizeRefusal, -1f);
+                return sizeRefusal;
             }
             // A non-empty result from EdgeSpotOn rejects the route; this is the last check before
             // the route is kept.
-            string text3 = EdgeSpotOn(pl, outcorners);
-            if (text3 != "")
+            string edgeRefusal = EdgeSpotOn(pl, path);
+            if (edgeRefusal != "")
             {
-                ProbePlanRefused(pl, text3, -1f);
-                return text3;
+                ProbePlanRefused(pl, edgeRefusal, -1f);
+                return edgeRefusal;
             }
-            pl.Path = outcorners;
-            pl.Gate = outgate;
+            pl.Path = path;
+            pl.Gate = gate;
             // Driving starts at index 1 because corner 0 is where the cart already stands.
             pl.Index = 1;
             return "";
