@@ -128,22 +128,22 @@ namespace RepoRPG
             Vector3 halfExtents = new Vector3(Mathf.Max(0.2f, halfWidth), Mathf.Max(0.2f, height / 2f - 0.15f), 0.1f);
             for (int i = 0; i < corners.Length - 1; i++)
             {
-                Vector3 vector = corners[i] + Vector3.up * (height / 2f + 0.15f);
-                Vector3 vector2 = corners[i + 1] + Vector3.up * (height / 2f + 0.15f) - vector;
-                float magnitude = vector2.magnitude;
+                Vector3 segStart = corners[i] + Vector3.up * (height / 2f + 0.15f);
+                Vector3 seg = corners[i + 1] + Vector3.up * (height / 2f + 0.15f) - segStart;
+                float segLength = seg.magnitude;
                 // Segments shorter than 0.05 are skipped, avoiding a division by a near-zero
                 // length.
-                if (!(magnitude < 0.05f))
+                if (!(segLength < 0.05f))
                 {
-                    vector2 /= magnitude;
+                    seg /= segLength;
                     // The box turns only about the vertical axis to follow the segment's flat
                     // heading; a purely vertical segment falls back to world forward.
-                    Quaternion orientation = Quaternion.LookRotation((new Vector3(vector2.x, 0f, vector2.z).sqrMagnitude > 0.0001f) ? new Vector3(vector2.x, 0f, vector2.z) : Vector3.forward);
-                    int num;
+                    Quaternion orientation = Quaternion.LookRotation((new Vector3(seg.x, 0f, seg.z).sqrMagnitude > 0.0001f) ? new Vector3(seg.x, 0f, seg.z) : Vector3.forward);
+                    int hitCount;
                     {
-                        num = Physics.BoxCastNonAlloc(vector, halfExtents, vector2, _rayHits, orientation, magnitude, -5, QueryTriggerInteraction.Ignore);
+                        hitCount = Physics.BoxCastNonAlloc(segStart, halfExtents, seg, _rayHits, orientation, segLength, -5, QueryTriggerInteraction.Ignore);
                         int j = 0;
-                        for (; j < num; j++)
+                        for (; j < hitCount; j++)
                         {
                             Collider collider = _rayHits[j].collider;
                             // A distance of zero or less means the box already overlapped the
