@@ -185,35 +185,35 @@ namespace RepoRPG
         private void TickPilots(float now)
         {
             _pilotGone.Clear();
-            foreach (KeyValuePair<PhysGrabCart, Pilot> pilot in _pilots)
+            foreach (KeyValuePair<PhysGrabCart, Pilot> entry in _pilots)
             {
-                Pilot value = pilot.Value;
+                Pilot pl = entry.Value;
                 // Unity's overloaded equality makes a destroyed cart or rigidbody compare equal to
                 // null, so such entries are dropped without ticking.
-                if (pilot.Key == null || value.Rb == null)
+                if (entry.Key == null || pl.Rb == null)
                 {
-                    _pilotGone.Add(pilot.Key);
+                    _pilotGone.Add(entry.Key);
                     continue;
                 }
-                TickPilot(value, now);
-                if (value.Remove)
+                TickPilot(pl, now);
+                if (pl.Remove)
                 {
-                    _pilotGone.Add(pilot.Key);
+                    _pilotGone.Add(entry.Key);
                 }
             }
-            foreach (PhysGrabCart item in _pilotGone)
+            foreach (PhysGrabCart cart in _pilotGone)
             {
                 // A destroyed cart isn't passed to StopPilot; the whole dictionary is swept for
                 // dead keys instead.
-                if (item == null)
+                if (cart == null)
                 {
                     RemoveNullPilots();
                     continue;
                 }
-                Pilot value2;
+                Pilot pilot;
                 // StopPilot receives the state last sent for the cart, or an empty string if the
                 // entry is already gone.
-                StopPilot(item, _pilots.TryGetValue(item, out value2) ? value2.SentState : "");
+                StopPilot(cart, _pilots.TryGetValue(cart, out pilot) ? pilot.SentState : "");
             }
         }
 
@@ -224,17 +224,17 @@ namespace RepoRPG
         /// </summary>
         private void RemoveNullPilots()
         {
-            List<PhysGrabCart> list = new List<PhysGrabCart>();
+            List<PhysGrabCart> deadKeys = new List<PhysGrabCart>();
             foreach (PhysGrabCart key in _pilots.Keys)
             {
                 if (key == null)
                 {
-                    list.Add(key);
+                    deadKeys.Add(key);
                 }
             }
-            foreach (PhysGrabCart item in list)
+            foreach (PhysGrabCart deadKey in deadKeys)
             {
-                _pilots.Remove(item);
+                _pilots.Remove(deadKey);
             }
         }
         /// <summary>
