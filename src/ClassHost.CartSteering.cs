@@ -319,12 +319,12 @@ namespace RepoRPG
                 // later as scratch.
                 target = pl.Target - position;
                 target.y = 0f;
-                Vector3 vector = ((pl.Path.Length != 0) ? (pl.Path[pl.Path.Length - 1] - position) : target);
-                vector.y = 0f;
+                Vector3 toPathEnd = ((pl.Path.Length != 0) ? (pl.Path[pl.Path.Length - 1] - position) : target);
+                toPathEnd.y = 0f;
                 // Arrival is either being within ArriveDist plus half the cart length of the
                 // target on the flat, or driving the last segment with the path end under 1 m
                 // away, so arrival still counts when the planned end sits off the target.
-                if (target.magnitude <= ArriveDist + pl.HalfLength || (pl.Path.Length != 0 && pl.Index >= pl.Path.Length - 1 && vector.magnitude <= 1f))
+                if (target.magnitude <= ArriveDist + pl.HalfLength || (pl.Path.Length != 0 && pl.Index >= pl.Path.Length - 1 && toPathEnd.magnitude <= 1f))
                 {
                     EndOverdrive(pl, "arrived");
                     return;
@@ -340,28 +340,28 @@ namespace RepoRPG
                 }
                 // Follow range comes from the owner's stat, clamped to 0–20 m. A stat of 0 makes
                 // any nonzero gap exceed it, so the cart waits as too far.
-                float num = Mathf.Clamp(ClassStats.Get(owner, "cartwright.follow"), 0f, 20f);
+                float followRange = Mathf.Clamp(ClassStats.Get(owner, "cartwright.follow"), 0f, 20f);
                 target = owner.transform.position - position;
                 target.y = 0f;
-                float magnitude = target.magnitude;
+                float ownerDist = target.magnitude;
                 // Distance is measured to the cart's centre, so half the cart length is added to
                 // keep the configured gap from its end.
-                float num2 = Plugin.Cfg.CartFollowDistance.Value + pl.HalfLength;
-                pl.OwnerDist = magnitude;
+                float followDist = Plugin.Cfg.CartFollowDistance.Value + pl.HalfLength;
+                pl.OwnerDist = ownerDist;
                 if (pl.FollowOff)
                 {
                     // With follow off, the cart keeps moving only while FollowOffSpot gives it a
                     // spot to clear to, at 1.5 capped by CartMaxSpeed. Once there is none, it goes
                     // idle and is removed.
-                    Vector3? vector2 = FollowOffSpot(pl, position, now);
-                    if (!vector2.HasValue)
+                    Vector3? clearSpot = FollowOffSpot(pl, position, now);
+                    if (!clearSpot.HasValue)
                     {
                         SetState(pl, CartSt.Idle, "follow off", "follow off");
                         pl.Remove = true;
                         return;
                     }
                     pl.GoalHud = "follow off - clearing the way";
-                    pl.Target = vector2.Value;
+                    pl.Target = clearSpot.Value;
                     pl.BaseSpeed = Mathf.Clamp(1.5f, 0f, Plugin.Cfg.CartMaxSpeed.Value);
                     pl.Top = 2f;
                 }
@@ -371,7 +371,7 @@ namespace RepoRPG
                     {
                         // A parked cart wakes only when the owner comes within the follow distance
                         // plus 2 m.
-                        if (magnitude > num2 + 2f)
+                        if (ownerDist > followDist + 2f)
                         {
                             SetState(pl, CartSt.Idle, "parked", "parked - push it or walk up to it");
                             return;
@@ -379,7 +379,7 @@ namespace RepoRPG
                         pl.AwaitOwner = false;
                         CartLog(pl, "its Cartwright walked up: following again");
                     }
-                    if (magnitude > num)
+                    if (ownerDist > followRange)
                     {
                         SetState(pl, CartSt.Idle, "too far", "waiting (too far)");
                         // Clearing the path and trail means a return to range starts with a fresh
@@ -396,7 +396,7 @@ namespace RepoRPG
                         }
                         SetState(pl, CartSt.Idle, "trying again", "");
                     }
-                    FollowTarget followTarget = FollowGoal(pl, owner, position, now, num2);
+                    FollowTarget followTarget = FollowGoal(pl, owner, position, now, followDist);
                     pl.GoalHud = followTarget.Hud;
                     // A hold from FollowGoal stops the cart; if it was moving or following, it
                     // drops to Idle with the hold reason.
@@ -409,29 +409,29 @@ namespace RepoRPG
                         Halt(pl, followTarget.Hud);
                         return;
                     }
-                    Vector3 vector3 = followTarget.Goal - position;
-                    vector3.y = 0f;
+                    Vector3 toGoal = followTarget.Goal - position;
+                    toGoal.y = 0f;
                     // Gap beyond the goal's own stop distance; it drives both the speed below and
                     // the start/stop decision.
-                    float num3 = vector3.magnitude - followTarget.StopDist;
-                    float num4 = CartTalentMult(owner, true);
+                    float gap = toGoal.magnitude - followTarget.StopDist;
+                    float talentMult = CartTalentMult(owner, true);
                     // Top speed is the follow maximum scaled by the owner's sprint reference and
                     // talent multiplier, never above CartMaxSpeed.
-                    float num5 = Mathf.Min(Plugin.Cfg.CartFollowMaxSpeed.Value * SprintRef(owner) * num4, Plugin.Cfg.CartMaxSpeed.Value);
-                    float num6 = PlayerSpeed(owner);
-                    float num7 = Plugin.Cfg.CartFollowCatchUp.Value * num4;
+                    float topSpeed = Mathf.Min(Plugin.Cfg.CartFollowMaxSpeed.Value * SprintRef(owner) * talentMult, Plugin.Cfg.CartMaxSpeed.Value);
+                    float ownerSpeed = PlayerSpeed(owner);
+                    float catchUp = Plugin.Cfg.CartFollowCatchUp.Value * talentMult;
                     // When heading for a spot, speed grows with the gap (at least 1.2 while more
                     // than 1 m remains) and is capped at 80% of top speed, or 70% while making
                     // way. Otherwise it matches the owner's speed plus a catch-up term: owner
                     // speed 2, catch-up 0.5 and a 4 m gap give 4, before the cap.
-                    pl.BaseSpeed = (followTarget.Spot ? Mathf.Clamp(Mathf.Max(((num3 > 1f) ? 1.2f : 0f), num7 * num3 * 1.5f), 0f, num5 * ((followTarget.Hud == "making way") ? 0.7f : 0.8f)) : Mathf.Clamp(num6 + num7 * num3, 0f, num5));
-                    pl.Top = num5;
-                    bool flag = followTarget.Spot || num6 < 0.3f;
+                    pl.BaseSpeed = (followTarget.Spot ? Mathf.Clamp(Mathf.Max(((gap > 1f) ? 1.2f : 0f), catchUp * gap * 1.5f), 0f, topSpeed * ((followTarget.Hud == "making way") ? 0.7f : 0.8f)) : Mathf.Clamp(ownerSpeed + catchUp * gap, 0f, topSpeed));
+                    pl.Top = topSpeed;
+                    bool mayStop = followTarget.Spot || ownerSpeed < 0.3f;
                     // Hysteresis stops twitching. A stopped cart stays put until the gap reaches
                     // 0.4 (spot) or 0.6. A moving cart stops only when the gap is at most 0.15,
                     // its speed is below 0.3, and it is heading for a spot or the owner is nearly
                     // still.
-                    if (!pl.Moving ? (num3 < (followTarget.Spot ? 0.4f : 0.6f)) : (num3 <= 0.15f && pl.CurSpeed < 0.3f && flag))
+                    if (!pl.Moving ? (gap < (followTarget.Spot ? 0.4f : 0.6f)) : (gap <= 0.15f && pl.CurSpeed < 0.3f && mayStop))
                     {
                         Halt(pl, (pl.St == CartSt.Following) ? ((followTarget.Hud != "") ? followTarget.Hud : "following") : HudText(pl));
                         return;
@@ -456,28 +456,28 @@ namespace RepoRPG
             // from where the path was planned to.
             if (pl.Path.Length == 0 || (pl.Blocked && !((double)(now - pl.PathAt) <= 0.5)) || (pl.St != CartSt.Overdrive && !((pl.PlannedFor - pl.Target).sqrMagnitude <= 1f)))
             {
-                string text = Plan(pl, pl.Target);
-                if (text != "")
+                string refusal = Plan(pl, pl.Target);
+                if (refusal != "")
                 {
                     pl.Path = Array.Empty<Vector3>();
                     if (pl.St == CartSt.Overdrive)
                     {
                         if (pl.Owner != null)
                         {
-                            Net.SendNotice(pl.Owner, Notice.Popup, 0f, text);
+                            Net.SendNotice(pl.Owner, Notice.Popup, 0f, refusal);
                         }
                         EndOverdrive(pl, "no route");
                         return;
                     }
                     // The load popup goes out only when the state last sent differs, so the owner
                     // isn't told again on every 3 s retry.
-                    bool flag2 = text.StartsWith("Load too big");
-                    if (flag2 && pl.SentState != "load too big for this route" && pl.Owner != null)
+                    bool loadTooBig = refusal.StartsWith("Load too big");
+                    if (loadTooBig && pl.SentState != "load too big for this route" && pl.Owner != null)
                     {
                         Net.SendNotice(pl.Owner, Notice.Popup, 0f, "Load too big for this route");
                     }
-                    SetState(pl, CartSt.Stuck, "no route: " + text, flag2 ? "load too big for this route" : "no route");
-                    StopWhy(pl, text);
+                    SetState(pl, CartSt.Stuck, "no route: " + refusal, loadTooBig ? "load too big for this route" : "no route");
+                    StopWhy(pl, refusal);
                     pl.StuckUntil = now + 3f;
                     return;
                 }
