@@ -580,13 +580,13 @@ namespace RepoRPG
             {
                 return pl.Cart.transform.forward;
             }
-            Vector3 vector = pl.Path[Mathf.Min(pl.Index, pl.Path.Length - 1)] - pos;
-            vector.y = 0f;
-            if (!(vector.sqrMagnitude > 0.0001f))
+            Vector3 toPoint = pl.Path[Mathf.Min(pl.Index, pl.Path.Length - 1)] - pos;
+            toPoint.y = 0f;
+            if (!(toPoint.sqrMagnitude > 0.0001f))
             {
                 return pl.Cart.transform.forward;
             }
-            return vector.normalized;
+            return toPoint.normalized;
         }
 
         /// <summary>
