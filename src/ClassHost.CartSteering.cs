@@ -597,81 +597,81 @@ namespace RepoRPG
         /// </summary>
         private void ScanAhead(Pilot pl, Vector3 pos, float now)
         {
-            Vector3 vector = SteerDir(pl, pos);
-            Vector3 vector2 = Vector3.Cross(Vector3.up, vector);
+            Vector3 dir = SteerDir(pl, pos);
+            Vector3 right = Vector3.Cross(Vector3.up, dir);
             VizBegin(pl, pos);
             // Look-ahead grows with speed. Example: HalfLength 0.8 at 2 m/s gives 0.8+0.5+1.0 =
             // 2.3 m, capped by CartProbeMax clamped to 1–6.
-            float num = Mathf.Min(pl.HalfLength + 0.5f + pl.CurSpeed * 0.5f, Mathf.Clamp(Plugin.Cfg.CartProbeMax.Value, 1f, 6f));
-            AlongPath(pl, pos, num, out var p, out var step);
+            float lookAhead = Mathf.Min(pl.HalfLength + 0.5f + pl.CurSpeed * 0.5f, Mathf.Clamp(Plugin.Cfg.CartProbeMax.Value, 1f, 6f));
+            AlongPath(pl, pos, lookAhead, out var p, out var step);
             // Side probes are offset across the path's direction at the probe point, not the
             // cart's heading, so they follow a bend.
-            Vector3 vector3 = Vector3.Cross(Vector3.up, step);
-            float num2 = pl.HalfWidth + 0.1f;
+            Vector3 pathRight = Vector3.Cross(Vector3.up, step);
+            float sideOffset = pl.HalfWidth + 0.1f;
             float limit = 1f;
-            float? num3 = GroundY(pl, pos + Vector3.up * 0.5f, out var normal);
-            bool flag = false;
+            float? groundHere = GroundY(pl, pos + Vector3.up * 0.5f, out var normalHere);
+            bool edgeAhead = false;
             string why = "";
             // Probes the centre, then left and right at HalfWidth+0.1 off the line; the loop stops
             // at the first problem it finds.
             _sides[0] = 0f;
-            _sides[1] = 0f - num2;
-            _sides[2] = num2;
+            _sides[1] = 0f - sideOffset;
+            _sides[2] = sideOffset;
             float[] sides = _sides;
-            foreach (float num4 in sides)
+            foreach (float offset in sides)
             {
-                Vector3 vector4 = new Vector3(p.x, pos.y, p.z) + vector3 * num4 + Vector3.up * 1.2f;
-                float? num5 = GroundY(pl, vector4, out var normal2);
-                if (!num5.HasValue)
+                Vector3 probe = new Vector3(p.x, pos.y, p.z) + pathRight * offset + Vector3.up * 1.2f;
+                float? groundThere = GroundY(pl, probe, out var normalThere);
+                if (!groundThere.HasValue)
                 {
                     // With no floor under a probe, a wall between the cart and that point means
                     // the gap lies behind the wall rather than being a drop, so the probe is
                     // skipped. The centre probe checks from the cart itself, and side probes from
                     // the path point.
-                    Vector3 from = ((num4 != 0f) ? (new Vector3(p.x, pos.y, p.z) + Vector3.up * 0.4f) : (pos + Vector3.up * 0.4f));
-                    if (WallAt(pl, from, vector4 + Vector3.down * 0.8f))
+                    Vector3 from = ((offset != 0f) ? (new Vector3(p.x, pos.y, p.z) + Vector3.up * 0.4f) : (pos + Vector3.up * 0.4f));
+                    if (WallAt(pl, from, probe + Vector3.down * 0.8f))
                     {
-                        VizMark(pl, vector4, vector4 + Vector3.down * 1.2f, Color.blue);
+                        VizMark(pl, probe, probe + Vector3.down * 1.2f, Color.blue);
                         continue;
                     }
-                    flag = true;
-                    why = $"no floor {((num4 == 0f) ? "ahead" : ((num4 < 0f) ? "ahead-left" : "ahead-right"))} ({num:0.0}m)";
-                    VizMark(pl, vector4, vector4 + Vector3.down * 2.8f, Color.red);
+                    edgeAhead = true;
+                    why = $"no floor {((offset == 0f) ? "ahead" : ((offset < 0f) ? "ahead-left" : "ahead-right"))} ({lookAhead:0.0}m)";
+                    VizMark(pl, probe, probe + Vector3.down * 2.8f, Color.red);
                     break;
                 }
-                VizMark(pl, vector4, new Vector3(vector4.x, num5.Value, vector4.z), Color.green);
+                VizMark(pl, probe, new Vector3(probe.x, groundThere.Value, probe.z), Color.green);
                 // Height of the floor at the probe relative to the floor under the cart; 0 when
                 // the cart has no floor beneath it.
-                float num6 = ((num3.HasValue && num5.HasValue) ? (num5.Value - num3.Value) : 0f);
-                if (num4 == 0f)
+                float rise = ((groundHere.HasValue && groundThere.HasValue) ? (groundThere.Value - groundHere.Value) : 0f);
+                if (offset == 0f)
                 {
                     // The centre probe rejects a slope over 28° only when the height also changes
                     // by more than 0.12, and it rejects any rise or fall over 0.3 as a step.
-                    if (Vector3.Angle(normal2, Vector3.up) > 28f && Mathf.Abs(num6) > 0.12f)
+                    if (Vector3.Angle(normalThere, Vector3.up) > 28f && Mathf.Abs(rise) > 0.12f)
                     {
-                        flag = true;
-                        why = $"too steep ahead ({Vector3.Angle(normal2, Vector3.up):0}deg, {num6:+0.00;-0.00}m)";
+                        edgeAhead = true;
+                        why = $"too steep ahead ({Vector3.Angle(normalThere, Vector3.up):0}deg, {rise:+0.00;-0.00}m)";
                         break;
                     }
-                    if (!(Mathf.Abs(num6) > 0.3f))
+                    if (!(Mathf.Abs(rise) > 0.3f))
                     {
                         continue;
                     }
-                    flag = true;
-                    why = $"step / stairs ahead ({num6:+0.00;-0.00}m)";
+                    edgeAhead = true;
+                    why = $"step / stairs ahead ({rise:+0.00;-0.00}m)";
                     break;
                 }
                 // Side probes only reject drops, where the floor is more than 0.3 below the
                 // cart's; a rise beside the path is allowed.
-                if (0f - num6 > 0.3f)
+                if (0f - rise > 0.3f)
                 {
-                    flag = true;
-                    why = $"drop {((num4 < 0f) ? "left" : "right")} of the path ({0f - num6:0.00}m)";
+                    edgeAhead = true;
+                    why = $"drop {((offset < 0f) ? "left" : "right")} of the path ({0f - rise:0.00}m)";
                     break;
                 }
             }
             pl.Slow = "";
-            if (flag)
+            if (edgeAhead)
             {
                 limit = 0f;
                 pl.Slow = "edge ahead";
@@ -683,7 +683,7 @@ namespace RepoRPG
             }
             else
             {
-                if (num3.HasValue && Vector3.Angle(normal, Vector3.up) > 15f)
+                if (groundHere.HasValue && Vector3.Angle(normalHere, Vector3.up) > 15f)
                 {
                     Limit(pl, ref limit, 0.75f, "slope");
                 }
@@ -724,56 +724,56 @@ namespace RepoRPG
                 }
                 if (pl.Index < pl.Path.Length - 1 && pl.BaseSpeed > 0.1f)
                 {
-                    Vector3 from2 = pl.Path[pl.Index] - pos;
-                    from2.y = 0f;
-                    Vector3 to = pl.Path[pl.Index + 1] - pl.Path[pl.Index];
-                    to.y = 0f;
+                    Vector3 toCorner = pl.Path[pl.Index] - pos;
+                    toCorner.y = 0f;
+                    Vector3 nextLeg = pl.Path[pl.Index + 1] - pl.Path[pl.Index];
+                    nextLeg.y = 0f;
                     // Turn angle at the next corner, between the approach and the following
                     // segment; very short segments count as straight.
-                    float num7 = ((to.sqrMagnitude > 0.01f && from2.sqrMagnitude > 0.0001f) ? Vector3.Angle(from2, to) : 0f);
-                    float value = Plugin.Cfg.CartCornerAngle.Value;
-                    if (num7 > value)
+                    float turnAngle = ((nextLeg.sqrMagnitude > 0.01f && toCorner.sqrMagnitude > 0.0001f) ? Vector3.Angle(toCorner, nextLeg) : 0f);
+                    float cornerAngle = Plugin.Cfg.CartCornerAngle.Value;
+                    if (turnAngle > cornerAngle)
                     {
                         // Corner speed falls linearly from full speed at CartCornerAngle to
                         // CartCornerMinSpeed percent at 150° and beyond.
-                        float num8 = Mathf.Lerp(1f, Mathf.Clamp(Plugin.Cfg.CartCornerMinSpeed.Value, 15f, 100f) / 100f, Mathf.InverseLerp(value, 150f, num7));
-                        float num9 = pl.BaseSpeed * num8;
+                        float cornerFactor = Mathf.Lerp(1f, Mathf.Clamp(Plugin.Cfg.CartCornerMinSpeed.Value, 15f, 100f) / 100f, Mathf.InverseLerp(cornerAngle, 150f, turnAngle));
+                        float cornerSpeed = pl.BaseSpeed * cornerFactor;
                         // Speed from which the cart can still brake to the corner speed over the
                         // distance left minus 0.5 m. Example: base 3, factor 0.5, Decel 6 and 1.5
                         // m to go give sqrt(1.5² + 2·6·1) ≈ 3.77. That ratio is above 1, so Limit
                         // ignores it and braking waits until it is needed.
-                        float num10 = Mathf.Sqrt(num9 * num9 + 2f * Decel(pl) * Mathf.Max(0f, from2.magnitude - 0.5f));
-                        Limit(pl, ref limit, num10 / pl.BaseSpeed, $"corner {num7:0}deg");
+                        float brakeSpeed = Mathf.Sqrt(cornerSpeed * cornerSpeed + 2f * Decel(pl) * Mathf.Max(0f, toCorner.magnitude - 0.5f));
+                        Limit(pl, ref limit, brakeSpeed / pl.BaseSpeed, $"corner {turnAngle:0}deg");
                     }
                 }
             }
             pl.Door = false;
             // Cast length is the braking distance plus 0.6. Example: 3 m/s with Decel 9 gives
             // 9/18+0.6 = 1.1 m.
-            float num11 = pl.CurSpeed * pl.CurSpeed / (2f * Decel(pl)) + 0.6f;
+            float castLength = pl.CurSpeed * pl.CurSpeed / (2f * Decel(pl)) + 0.6f;
             Vector3 halfExtents = new Vector3(pl.HalfWidth + 0.03f, Mathf.Max(0.2f, pl.Height / 2f - 0.2f), 0.1f);
             // The box starts at the cart's front face, lifted by half the height plus 0.1, with
             // its half height trimmed by 0.2.
-            int num12 = Physics.BoxCastNonAlloc(pos + Vector3.up * (pl.Height / 2f + 0.1f) + vector * pl.HalfLength, halfExtents, vector, _rayHits, Quaternion.LookRotation(vector), num11, -5, QueryTriggerInteraction.Ignore);
-            bool flag2 = false;
-            bool flag3 = false;
-            float num13 = float.MaxValue;
-            for (int l = 0; l < num12; l++)
+            int hitCount = Physics.BoxCastNonAlloc(pos + Vector3.up * (pl.Height / 2f + 0.1f) + dir * pl.HalfLength, halfExtents, dir, _rayHits, Quaternion.LookRotation(dir), castLength, -5, QueryTriggerInteraction.Ignore);
+            bool someoneAhead = false;
+            bool frameBeside = false;
+            float nearest = float.MaxValue;
+            for (int l = 0; l < hitCount; l++)
             {
                 Collider collider = _rayHits[l].collider;
                 // Skips hits present at the start, hits on the cart or its cargo, and surfaces
                 // facing nearly straight up.
                 if (!(collider == null) && !IsSelfOrCargo(pl, collider) && !(_rayHits[l].distance <= 0f) && !(Vector3.Dot(_rayHits[l].normal, Vector3.up) > Mathf.Cos(0.4886922f)))
                 {
-                    PlayerAvatar component = collider.GetComponentInParent<PlayerAvatar>();
+                    PlayerAvatar player = collider.GetComponentInParent<PlayerAvatar>();
                     // In Aggressive mode the owner is ignored, so the cart does not wait for them.
-                    if (!(component != null) || pl.Mode != PilotMode.Follow || !(component == pl.Owner))
+                    if (!(player != null) || pl.Mode != PilotMode.Follow || !(player == pl.Owner))
                     {
                         // People and enemies are never steered around; they stop the cart and run
                         // the waiting timer.
-                        if (component != null || collider.GetComponentInParent<EnemyRigidbody>() != null || collider.GetComponentInParent<Enemy>() != null)
+                        if (player != null || collider.GetComponentInParent<EnemyRigidbody>() != null || collider.GetComponentInParent<Enemy>() != null)
                         {
-                            flag2 = true;
+                            someoneAhead = true;
                             continue;
                         }
                         if (collider.GetComponentInParent<PhysGrabHinge>() != null)
@@ -781,16 +781,16 @@ namespace RepoRPG
                             pl.Door = true;
                             continue;
                         }
-                        float num14 = Vector3.Dot(_rayHits[l].point - pos, vector2);
+                        float sideDist = Vector3.Dot(_rayHits[l].point - pos, right);
                         // A fixed collider hit well off to one side (more than 55% of HalfWidth
                         // from the centre) counts as a frame beside the cart. Nudge shifts away
                         // from that side by the CartNudge step, staying within two steps either
                         // way, and speed drops to 60%.
-                        if (!IsMovable(collider) && Mathf.Abs(num14) > pl.HalfWidth * 0.55f)
+                        if (!IsMovable(collider) && Mathf.Abs(sideDist) > pl.HalfWidth * 0.55f)
                         {
-                            float num15 = Mathf.Clamp(Plugin.Cfg.CartNudge.Value, 0.05f, 1f);
-                            pl.Nudge = Mathf.Clamp(pl.Nudge - Mathf.Sign(num14) * num15, -2f * num15, 2f * num15);
-                            flag3 = true;
+                            float nudgeStep = Mathf.Clamp(Plugin.Cfg.CartNudge.Value, 0.05f, 1f);
+                            pl.Nudge = Mathf.Clamp(pl.Nudge - Mathf.Sign(sideDist) * nudgeStep, -2f * nudgeStep, 2f * nudgeStep);
+                            frameBeside = true;
                             Limit(pl, ref limit, 0.6f, "lining up (frame beside)");
                             VizMark(pl, _rayHits[l].point, _rayHits[l].point + Vector3.up * 0.5f, new Color(1f, 0.6f, 0f));
                             continue;
@@ -798,15 +798,15 @@ namespace RepoRPG
                         VizMark(pl, _rayHits[l].point, _rayHits[l].point + Vector3.up * 0.8f, Color.red);
                         // The nearest remaining hit is kept, with its name for the HUD and the
                         // stop reason.
-                        if (_rayHits[l].distance < num13)
+                        if (_rayHits[l].distance < nearest)
                         {
-                            num13 = _rayHits[l].distance;
+                            nearest = _rayHits[l].distance;
                             pl.BlockName = collider.name;
                         }
                     }
                 }
             }
-            if (flag2)
+            if (someoneAhead)
             {
                 limit = 0f;
                 pl.Slow = "waiting for someone in the way";
@@ -830,41 +830,41 @@ namespace RepoRPG
             {
                 Limit(pl, ref limit, 0.45f, "pushing a door");
             }
-            if (num13 < float.MaxValue)
+            if (nearest < float.MaxValue)
             {
                 // An obstacle closer than 0.3 stops the cart. Beyond that, speed scales with the
                 // room left over the braking distance and never drops below 15%. Example: 0.8 m
                 // away with a 1.1 m cast gives 0.5/1.1 ≈ 0.45.
-                Limit(pl, ref limit, (!(num13 < 0.3f)) ? Mathf.Max(0.15f, Mathf.Clamp01((num13 - 0.3f) / Mathf.Max(0.5f, num11))) : 0f, $"obstacle {num13:0.0}m ({pl.BlockName})");
-                if (num13 < 0.3f)
+                Limit(pl, ref limit, (!(nearest < 0.3f)) ? Mathf.Max(0.15f, Mathf.Clamp01((nearest - 0.3f) / Mathf.Max(0.5f, castLength))) : 0f, $"obstacle {nearest:0.0}m ({pl.BlockName})");
+                if (nearest < 0.3f)
                 {
-                    StopWhy(pl, $"blocked by {pl.BlockName} {num13:0.00}m ahead");
+                    StopWhy(pl, $"blocked by {pl.BlockName} {nearest:0.00}m ahead");
                 }
                 // A close obstacle triggers a replan only when the current plan is over 1 s old,
                 // so the same obstacle doesn't force a replan every tick.
-                if (num13 < 0.5f && now - pl.PathAt > 1f)
+                if (nearest < 0.5f && now - pl.PathAt > 1f)
                 {
                     pl.Blocked = true;
                 }
             }
-            if (flag2)
+            if (someoneAhead)
             {
                 StopWhy(pl, "waiting for someone in the way");
             }
             // The stop reason is cleared only when no edge, person or close obstacle set it this
             // tick.
-            if (!flag && !flag2 && !(num13 < 0.3f))
+            if (!edgeAhead && !someoneAhead && !(nearest < 0.3f))
             {
                 StopWhy(pl, "");
             }
             pl.SpeedLimit = limit;
             // ProbeContact fires once when grazing begins, not on every tick of it.
-            if (flag3 && !pl.Grazing)
+            if (frameBeside && !pl.Grazing)
             {
                 ProbeContact(pl);
             }
-            pl.Grazing = flag3;
-            ProbeTick(pl, pos, vector, now);
+            pl.Grazing = frameBeside;
+            ProbeTick(pl, pos, dir, now);
             VizEnd(pl);
         }
 
