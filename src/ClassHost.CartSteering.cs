@@ -876,20 +876,20 @@ namespace RepoRPG
         private float? GroundY(Pilot pl, Vector3 from, out Vector3 normal)
         {
             normal = Vector3.up;
-            int num = Physics.RaycastNonAlloc(from, Vector3.down, _rayHits, 2.8f, -5, QueryTriggerInteraction.Ignore);
-            float num2 = float.MaxValue;
-            float? result = null;
-            for (int i = 0; i < num; i++)
+            int hitCount = Physics.RaycastNonAlloc(from, Vector3.down, _rayHits, 2.8f, -5, QueryTriggerInteraction.Ignore);
+            float nearest = float.MaxValue;
+            float? height = null;
+            for (int i = 0; i < hitCount; i++)
             {
                 Collider collider = _rayHits[i].collider;
-                if (!(collider == null) && !IsSelfOrCargo(pl, collider) && !IsMovable(collider) && !(_rayHits[i].distance >= num2))
+                if (!(collider == null) && !IsSelfOrCargo(pl, collider) && !IsMovable(collider) && !(_rayHits[i].distance >= nearest))
                 {
-                    num2 = _rayHits[i].distance;
-                    result = _rayHits[i].point.y;
+                    nearest = _rayHits[i].distance;
+                    height = _rayHits[i].point.y;
                     normal = _rayHits[i].normal;
                 }
             }
-            return result;
+            return height;
         }
         /// <summary>
         /// Only ever lowers the limit; an equal value keeps the earlier reason, so Slow names the
@@ -937,12 +937,12 @@ namespace RepoRPG
             {
                 return 1f;
             }
-            float num = Mathf.Clamp(ClassStats.Get(p, "cartwright.cart_speed"), 0f, 200f) + Mathf.Clamp(ClassStats.Get(p, "cartwright.follow_speed"), 0f, 200f);
+            float bonus = Mathf.Clamp(ClassStats.Get(p, "cartwright.cart_speed"), 0f, 200f) + Mathf.Clamp(ClassStats.Get(p, "cartwright.follow_speed"), 0f, 200f);
             if (follow)
             {
-                num += Mathf.Clamp(ClassStats.Get(p, "cartwright.drive_power"), 0f, 200f);
+                bonus += Mathf.Clamp(ClassStats.Get(p, "cartwright.drive_power"), 0f, 200f);
             }
-            return 1f + Mathf.Clamp(num, 0f, Plugin.Cfg.CartSpeedBonusCap.Value) / 100f;
+            return 1f + Mathf.Clamp(bonus, 0f, Plugin.Cfg.CartSpeedBonusCap.Value) / 100f;
         }
     }
 }
