@@ -690,13 +690,13 @@ namespace RepoRPG
                 pl.NearWall = false;
                 // Within HalfWidth+0.15 of a navmesh edge the cart slows; NearWall uses the wider
                 // band of HalfWidth+0.5.
-                if (NavMesh.FindClosestEdge(pos, out var hit, -1))
+                if (NavMesh.FindClosestEdge(pos, out var edgeHit, -1))
                 {
-                    if (hit.distance < pl.HalfWidth + 0.15f)
+                    if (edgeHit.distance < pl.HalfWidth + 0.15f)
                     {
                         Limit(pl, ref limit, 0.75f, "tight spot");
                     }
-                    pl.NearWall = hit.distance < pl.HalfWidth + 0.5f;
+                    pl.NearWall = edgeHit.distance < pl.HalfWidth + 0.5f;
                 }
                 pl.LineUp = false;
                 // Searches from the previous path point onward for a gate flag within 3 m (9
