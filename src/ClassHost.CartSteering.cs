@@ -617,8 +617,7 @@ namespace RepoRPG
             _sides[0] = 0f;
             _sides[1] = 0f - sideOffset;
             _sides[2] = sideOffset;
-            float[] sides = _sides;
-            foreach (float offset in sides)
+            foreach (float offset in _sides)
             {
                 Vector3 probe = new Vector3(p.x, pos.y, p.z) + pathRight * offset + Vector3.up * 1.2f;
                 float? groundThere = GroundY(pl, probe, out var normalThere);
