@@ -122,18 +122,18 @@ namespace RepoRPG {
                         Halt(pl, ft.Hud);
                         return;
                     }
-                    Vector3 to2 = ft.Goal - pos;
-                    to2.y = 0f;
-                    float remaining = to2.magnitude - ft.StopDist;
+                    Vector3 toGoal = ft.Goal - pos;
+                    toGoal.y = 0f;
+                    float remaining = toGoal.magnitude - ft.StopDist;
                     float talent = CartTalentMult(owner, true);
                     float fTop = Mathf.Min(Plugin.Cfg.CartFollowMaxSpeed.Value * SprintRef(owner) * talent, Plugin.Cfg.CartMaxSpeed.Value);
-                    float owner2 = PlayerSpeed(owner);
+                    float ownerSpeed = PlayerSpeed(owner);
                     float catchUp = Plugin.Cfg.CartFollowCatchUp.Value * talent;
                     pl.BaseSpeed = ft.Spot
                         ? Mathf.Clamp(Mathf.Max(remaining > 1f ? 1.2f : 0f, catchUp * remaining * 1.5f), 0f, fTop * ((ft.Hud == "making way") ? 0.7f : 0.8f))
-                        : Mathf.Clamp(owner2 + catchUp * remaining, 0f, fTop);
+                        : Mathf.Clamp(ownerSpeed + catchUp * remaining, 0f, fTop);
                     pl.Top = fTop;
-                    bool matchSpeed = ft.Spot || owner2 < 0.3f;
+                    bool matchSpeed = ft.Spot || ownerSpeed < 0.3f;
                     if (!pl.Moving ? (remaining < (ft.Spot ? 0.4f : 0.6f)) : (remaining <= 0.15f && pl.CurSpeed < 0.3f && matchSpeed)) {
                         Halt(pl, (pl.St == CartSt.Following) ? ((ft.Hud != "") ? ft.Hud : "following") : HudText(pl));
                         return;
