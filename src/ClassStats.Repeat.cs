@@ -33,8 +33,8 @@ internal static class ClassStats
 		{
 			return RpgRuntime.Instance?.CurrentId ?? "";
 		}
-		Entry value;
-		return Remote.TryGetValue(Game.ActorNumber(p), out value) ? value.ClassId : "";
+		Entry e;
+		return Remote.TryGetValue(Game.ActorNumber(p), out e) ? e.ClassId : "";
 	}
 
 	public static float Get(PlayerAvatar p, string stat)
@@ -47,33 +47,33 @@ internal static class ClassStats
 		{
 			return RpgRuntime.Instance?.ClassStat(stat) ?? 0f;
 		}
-		if (Remote.TryGetValue(Game.ActorNumber(p), out var value) && value.Stats.TryGetValue(stat, out var value2))
+		if (Remote.TryGetValue(Game.ActorNumber(p), out var e) && e.Stats.TryGetValue(stat, out var v))
 		{
-			return value2;
+			return v;
 		}
 		return 0f;
 	}
 
 	public static Entry Of(int actor)
 	{
-		return Remote.TryGetValue(actor, out var value) ? value : null;
+		return Remote.TryGetValue(actor, out var e) ? e : null;
 	}
 
 	public static string Encode(string classId, Dictionary<string, float> stats)
 	{
-		StringBuilder stringBuilder = new StringBuilder(classId);
-		stringBuilder.Append('|');
-		bool flag = true;
-		foreach (KeyValuePair<string, float> stat in stats)
+		StringBuilder sb = new StringBuilder(classId);
+		sb.Append('|');
+		bool first = true;
+		foreach (KeyValuePair<string, float> kv in stats)
 		{
-			if (!flag)
+			if (!first)
 			{
-				stringBuilder.Append(';');
+				sb.Append(';');
 			}
-			flag = false;
-			stringBuilder.Append(stat.Key).Append('=').Append(stat.Value.ToString("0.###", CultureInfo.InvariantCulture));
+			first = false;
+			sb.Append(kv.Key).Append('=').Append(kv.Value.ToString("0.###", CultureInfo.InvariantCulture));
 		}
-		return stringBuilder.ToString();
+		return sb.ToString();
 	}
 
 	public static void OnRemote(int actor, string payload, float grab, float thr)
@@ -82,33 +82,33 @@ internal static class ClassStats
 		{
 			return;
 		}
-		if (!Remote.TryGetValue(actor, out var value))
+		if (!Remote.TryGetValue(actor, out var e))
 		{
-			Remote[actor] = value = new Entry();
+			Remote[actor] = e = new Entry();
 		}
-		value.Stats.Clear();
-		int num = payload.IndexOf('|');
-		value.ClassId = ((num > 0) ? payload.Substring(0, num) : "");
-		if (num >= 0)
+		e.Stats.Clear();
+		int cut = payload.IndexOf('|');
+		e.ClassId = ((cut > 0) ? payload.Substring(0, cut) : "");
+		if (cut >= 0)
 		{
-			string[] array = payload.Substring(num + 1).Split(';');
-			foreach (string text in array)
+			string[] pairs = payload.Substring(cut + 1).Split(';');
+			foreach (string kv in pairs)
 			{
-				int num2 = text.IndexOf('=');
-				if (num2 <= 0)
+				int eq = kv.IndexOf('=');
+				if (eq <= 0)
 				{
 					continue;
 				}
-				string text2 = text.Substring(0, num2);
-				if ((text2.StartsWith(value.ClassId + ".", StringComparison.Ordinal) || text2.StartsWith("set.", StringComparison.Ordinal) || text2.StartsWith("perk.", StringComparison.Ordinal) || text2.StartsWith("attr.", StringComparison.Ordinal) || text2.StartsWith("gear.", StringComparison.Ordinal) || text2.StartsWith("shop.", StringComparison.Ordinal)) && float.TryParse(text.Substring(num2 + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var result) && !float.IsNaN(result))
+				string k = kv.Substring(0, eq);
+				if ((k.StartsWith(e.ClassId + ".", StringComparison.Ordinal) || k.StartsWith("set.", StringComparison.Ordinal) || k.StartsWith("perk.", StringComparison.Ordinal) || k.StartsWith("attr.", StringComparison.Ordinal) || k.StartsWith("gear.", StringComparison.Ordinal) || k.StartsWith("shop.", StringComparison.Ordinal)) && float.TryParse(kv.Substring(eq + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && !float.IsNaN(v))
 				{
-					value.Stats[text2] = Mathf.Clamp(result, -1000f, 1000f);
+					e.Stats[k] = Mathf.Clamp(v, -1000f, 1000f);
 				}
 			}
 		}
-		value.Grab = ((grab < 0f || float.IsNaN(grab)) ? (-1f) : Mathf.Clamp(grab, 0f, 20f));
-		value.Throw = ((float.IsNaN(thr) || thr <= -9f) ? float.NaN : Mathf.Clamp(thr, -0.5f, 20f));
-		value.At = Time.unscaledTime;
+		e.Grab = ((grab < 0f || float.IsNaN(grab)) ? (-1f) : Mathf.Clamp(grab, 0f, 20f));
+		e.Throw = ((float.IsNaN(thr) || thr <= -9f) ? float.NaN : Mathf.Clamp(thr, -0.5f, 20f));
+		e.At = Time.unscaledTime;
 	}
 
 	public static void Forget(int actor)
