@@ -31,10 +31,10 @@ internal static class RunInfo
 		string saveName = "";
 		try
 		{
-			FieldInfo fieldInfo = Game.Field(typeof(StatsManager), "saveFileCurrent");
-			if (fieldInfo != null && (UnityEngine.Object)StatsManager.instance != (UnityEngine.Object)null)
+			FieldInfo saveFileField = Game.Field(typeof(StatsManager), "saveFileCurrent");
+			if (saveFileField != null && (UnityEngine.Object)StatsManager.instance != (UnityEngine.Object)null)
 			{
-				saveName = fieldInfo.GetValue(StatsManager.instance) as string ?? "";
+				saveName = saveFileField.GetValue(StatsManager.instance) as string ?? "";
 			}
 		}
 		catch
