@@ -32,7 +32,7 @@ internal static class RunInfo
 		try
 		{
 			FieldInfo saveFileField = Game.Field(typeof(StatsManager), "saveFileCurrent");
-			if (saveFileField != null && (UnityEngine.Object)StatsManager.instance != (UnityEngine.Object)null)
+			if (saveFileField != null && StatsManager.instance != null)
 			{
 				saveName = saveFileField.GetValue(StatsManager.instance) as string ?? "";
 			}
@@ -79,7 +79,7 @@ internal static class RunInfo
 
 		if (!(id == RunId))
 		{
-			Plugin.Log.LogInfo((object)("[run] run id '" + RunId + "' -> '" + id + "' (save '" + Key + "')."));
+			Plugin.Log.LogInfo("[run] run id '" + RunId + "' -> '" + id + "' (save '" + Key + "').");
 			RunId = id;
 			RunInfo.Changed?.Invoke();
 		}
@@ -184,7 +184,7 @@ internal static class RunInfo
 	{
 		try
 		{
-			return ((UnityEngine.Object)RunManager.instance != (UnityEngine.Object)null) ? RunManager.instance.levelsCompleted : 0;
+			return (RunManager.instance != null) ? RunManager.instance.levelsCompleted : 0;
 		}
 		catch
 		{

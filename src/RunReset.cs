@@ -18,13 +18,13 @@ internal static class RunReset
 				if (!(runId == ""))
 				{
 					RunInfo.NoteNewRun(saveId);
-					Plugin.Log.LogInfo((object)("[run] NEW RUN in save '" + saveId + "' (" + why + "): run id '" + runId + "'. Every player's run progress and Scrap reset; account progress kept."));
+					Plugin.Log.LogInfo("[run] NEW RUN in save '" + saveId + "' (" + why + "): run id '" + runId + "'. Every player's run progress and Scrap reset; account progress kept.");
 					RunInfo.SetRunId(runId);
 					PatchGuard.Run("new run (run info)", Net.BroadcastRunInfo);
 					var players = Game.Players();
 					foreach (PlayerAvatar player in players)
 					{
-						if (!((UnityEngine.Object)player == (UnityEngine.Object)null))
+						if (!(player == null))
 						{
 							string steamId = Game.SteamId(player);
 							if (steamId != "")
