@@ -197,10 +197,9 @@ internal static class RunInfo
 		unchecked
 		{
 			uint hash = 2166136261u;
-			string str = s;
-			for (int i = 0; i < str.Length; i++)
+			for (int i = 0; i < s.Length; i++)
 			{
-				char ch = str[i];
+				char ch = s[i];
 				hash ^= ch;
 				hash *= 16777619u;
 			}
