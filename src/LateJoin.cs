@@ -105,7 +105,7 @@ internal static class LateJoinDestroyPatch
     private static void Prefix(Component __instance)
     {
         if (!Guard.On("LateJoinDestroyPatch")) return;
-        try { LateJoinHost.NoteDestroyed(__instance, (object)__instance is PhysGrabHinge); } catch (Exception e) { Guard.Fail("LateJoinDestroyPatch", e); }
+        try { LateJoinHost.NoteDestroyed(__instance, __instance is PhysGrabHinge); } catch (Exception e) { Guard.Fail("LateJoinDestroyPatch", e); }
     }
 }
 
