@@ -81,7 +81,7 @@ namespace RepoRPG
             AttributeDef hovered = null;
 
             string progId = Current?.id;                       // favored-by-class flags on the rows
-            _attrScroll = BeginScroll(7, listArea, _attrScroll, new Rect(0, 0, ScrollW(listArea), contentH));
+            _attrScroll = BeginScroll(ScrollAttributes, listArea, _attrScroll, new Rect(0, 0, ScrollW(listArea), contentH));
             float y = 0f;
             float rowW = ScrollW(listArea);
             _attrHeads.Clear();                                // recorded in draw order, which runs top to bottom; the loop below relies on that

@@ -89,7 +89,7 @@ internal sealed partial class RpgRuntime
         var confirmAttrs = AttrHasPending && !busy ? new Action(ConfirmAttributes) : null;
         AttributeDef attrHover = null;
         string classId = Current?.id;
-        _attrScroll = BeginScroll(7, left, _attrScroll, new Rect(0f, 0f, ScrollW(left), contentH));
+        _attrScroll = BeginScroll(ScrollAttributes, left, _attrScroll, new Rect(0f, 0f, ScrollW(left), contentH));
         {
             float y = 0f;
             float inner = ScrollW(left);

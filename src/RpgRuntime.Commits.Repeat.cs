@@ -317,7 +317,7 @@ namespace RepoRPG
             }
             float note = BtnH + LineH(_small) * 2f + 16f;
             need += note;
-            _perkScroll = BeginScroll(4, area, _perkScroll, new Rect(0f, 0f, ScrollW(area), need));
+            _perkScroll = BeginScroll(ScrollPerks, area, _perkScroll, new Rect(0f, 0f, ScrollW(area), need));
             float py = 0f, w = ScrollW(area);
             float now = Time.unscaledTime;
             int left = Perks.BanishesLeft(run);

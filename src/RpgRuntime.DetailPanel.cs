@@ -188,7 +188,7 @@ namespace RepoRPG
                 // Height is measured again at the narrower scroll width, since tighter wrapping
                 // can make the content taller.
                 float ch = DetailBody(d, 0, 0, sw, false);
-                _detailScroll = BeginScroll(40, body, _detailScroll, new Rect(0, 0, sw, ch + 4));
+                _detailScroll = BeginScroll(ScrollDetail, body, _detailScroll, new Rect(0, 0, sw, ch + 4));
                 DetailBody(d, 0, 0, sw, true);
                 EndScroll();
             }

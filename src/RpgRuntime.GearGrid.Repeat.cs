@@ -35,7 +35,7 @@ namespace RepoRPG
             float row = S4 + LineH(_bodyB) + 4f + LineH(_smallLine) + 4f + PromptGapTight;
             int rows = (_gearItems.Count + cols - 1) / cols;
             bool hover = !_padMode && r.Contains(Event.current.mousePosition);
-            _gearScroll = BeginScroll(3, r, _gearScroll,
+            _gearScroll = BeginScroll(ScrollGear, r, _gearScroll,
                 new Rect(0, 0, ScrollW(r), rows * (row + 8f)));
             float now = Time.unscaledTime;
             GearItem clicked = null;
@@ -452,7 +452,7 @@ namespace RepoRPG
             float rowH = BtnH;
             Rect listView = new Rect(list.x, top, list.width, list.yMax - top);
             float contentH = Mathf.Max(listView.height, visible.Count * (rowH + 4f));
-            _guideCatScroll = BeginScroll(9, listView, _guideCatScroll,
+            _guideCatScroll = BeginScroll(ScrollGuideCats, listView, _guideCatScroll,
                 new Rect(0, 0, ScrollW(listView), contentH));
             float ly = 0f;
             if (visible.Count == 0)
@@ -504,7 +504,7 @@ namespace RepoRPG
             Rect items = new Rect(text.x, iy, text.width, text.yMax - iy);
             // The page is a flat block sized to its own entries, and grows a
             // scrollbar only for the rare topic still taller than the space.
-            _helpScroll = BeginScroll(8, items, _helpScroll,
+            _helpScroll = BeginScroll(ScrollHelp, items, _helpScroll,
                 new Rect(0, 0, ScrollW(items), Mathf.Max(_gTotalH, items.height - 2f)));
             DrawGuideItems(ScrollW(items));
             EndScroll();

@@ -55,7 +55,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour {
         // Mouse hover only counts outside pad mode and while the pointer is over the grid.
         bool hover = !_padMode && r.Contains(Event.current.mousePosition);
         // Content height is every row plus its 8 px gap, so the scroll range covers the last row.
-        _gearScroll = BeginScroll(3, r, _gearScroll, new Rect(0f, 0f, ScrollW(r), rows * (rowH + 8f)));
+        _gearScroll = BeginScroll(ScrollGear, r, _gearScroll, new Rect(0f, 0f, ScrollW(r), rows * (rowH + 8f)));
         float now = Time.unscaledTime;
         GearItem picked = null;
         for (int i = 0; i < _gearItems.Count; i++) {
@@ -499,7 +499,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour {
         Rect catArea = new Rect(cat.x, top, cat.width, cat.yMax - top);
         // The content is at least as tall as the visible area.
         float catTotalH = Mathf.Max(catArea.height, vis.Count * (cRowH + 4f));
-        _guideCatScroll = BeginScroll(9, catArea, _guideCatScroll, new Rect(0f, 0f, ScrollW(catArea), catTotalH));
+        _guideCatScroll = BeginScroll(ScrollGuideCats, catArea, _guideCatScroll, new Rect(0f, 0f, ScrollW(catArea), catTotalH));
         float cy = 0f;
         if (vis.Count == 0) Label(new Rect(4f, 4f, ScrollW(catArea) - 8f, LineH(_small) * 2f), "Nothing matches. Try another word.", _small);
         foreach (var t in vis) {
@@ -537,7 +537,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour {
 
         Rect sub = new Rect(main.x, topC, main.width, main.yMax - topC);
         // The scroll content is at least the view height minus 2, even when _gTotalH is smaller.
-        _helpScroll = BeginScroll(8, sub, _helpScroll, new Rect(0f, 0f, ScrollW(sub), Mathf.Max(_gTotalH, sub.height - 2f)));
+        _helpScroll = BeginScroll(ScrollHelp, sub, _helpScroll, new Rect(0f, 0f, ScrollW(sub), Mathf.Max(_gTotalH, sub.height - 2f)));
         DrawGuideItems(ScrollW(sub));
         EndScroll();
     }

@@ -734,7 +734,7 @@ namespace RepoRPG
             {
                 float innerW = ScrollW(body);
                 float innerH = DetailBody(info, 0f, 0f, innerW, false);
-                _detailScroll = BeginScroll(40, body, _detailScroll, new Rect(0f, 0f, innerW, innerH + 4f));
+                _detailScroll = BeginScroll(ScrollDetail, body, _detailScroll, new Rect(0f, 0f, innerW, innerH + 4f));
                 DetailBody(info, 0f, 0f, innerW, true);
                 EndScroll();
             }

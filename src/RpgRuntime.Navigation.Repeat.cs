@@ -646,42 +646,42 @@ namespace RepoRPG
 
         private ref Vector2 ScrollRef(int id)
         {
-            if (id == 1)
+            if (id == ScrollClasses)
             {
                 return ref _classScroll;
             }
 
-            if (id == 3)
+            if (id == ScrollGear)
             {
                 return ref _gearScroll;
             }
 
-            if (id == 4)
+            if (id == ScrollPerks)
             {
                 return ref _perkScroll;
             }
 
-            if (id == 5)
+            if (id == ScrollControls)
             {
                 return ref _controlsScroll;
             }
 
-            if (id == 6)
+            if (id == ScrollShop)
             {
                 return ref _shopScroll;
             }
 
-            if (id == 7)
+            if (id == ScrollAttributes)
             {
                 return ref _attrScroll;
             }
 
-            if (id == 8)
+            if (id == ScrollHelp)
             {
                 return ref _helpScroll;
             }
 
-            if (id == 9)
+            if (id == ScrollGuideCats)
             {
                 return ref _guideCatScroll;
             }
@@ -741,7 +741,7 @@ namespace RepoRPG
                 return ref _shopResScroll;
             }
 
-            if (id == 40)
+            if (id == ScrollDetail)
             {
                 return ref _detailScroll;
             }

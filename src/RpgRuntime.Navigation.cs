@@ -1034,14 +1034,14 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         // The position field is returned by ref so callers write it in place; any id not listed
         // falls through to _treeScroll.
-        if (id == 1) return ref _classScroll;
-        if (id == 3) return ref _gearScroll;
-        if (id == 4) return ref _perkScroll;
-        if (id == 5) return ref _controlsScroll;
-        if (id == 6) return ref _shopScroll;
-        if (id == 7) return ref _attrScroll;
-        if (id == 8) return ref _helpScroll;
-        if (id == 9) return ref _guideCatScroll;
+        if (id == ScrollClasses) return ref _classScroll;
+        if (id == ScrollGear) return ref _gearScroll;
+        if (id == ScrollPerks) return ref _perkScroll;
+        if (id == ScrollControls) return ref _controlsScroll;
+        if (id == ScrollShop) return ref _shopScroll;
+        if (id == ScrollAttributes) return ref _attrScroll;
+        if (id == ScrollHelp) return ref _helpScroll;
+        if (id == ScrollGuideCats) return ref _guideCatScroll;
         if (id == ScrollHost) return ref _hostScroll;
         if (id == ScrollPresets) return ref _presetScroll;
         if (id == ScrollAccount) return ref _accountScroll;
@@ -1053,7 +1053,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (id == ScrollShopInspect) return ref _shopInspectScroll;
         if (id == ScrollResearch) return ref _resScroll;
         if (id == ScrollShopResearch) return ref _shopResScroll;
-        if (id == 40) return ref _detailScroll;
+        if (id == ScrollDetail) return ref _detailScroll;
         if (id == ScrollVotes) return ref _voteScroll;
         return ref _treeScroll;
     }

@@ -170,7 +170,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var smallH = LineH(_smallLine);
         var rowH = Mathf.Max(BtnH - 4f, LineH(_bodyB) + 16f) + 4f;
         var w = ScrollW(view);
-        _perkScroll = BeginScroll(4, view, _perkScroll, new Rect(0f, 0f, w, Mathf.Max(view.height - 2f, list.Count * (rowH + 4f))));
+        _perkScroll = BeginScroll(ScrollPerks, view, _perkScroll, new Rect(0f, 0f, w, Mathf.Max(view.height - 2f, list.Count * (rowH + 4f))));
         var icon = Mathf.Round(smallH * 1.1f);
         var iconsW = 3f * (icon + 2f);
         var nameW = Mathf.Clamp(w * 0.3f, 150f, 300f);

@@ -76,7 +76,7 @@ namespace RepoRPG
             // The footer holds the reroll button and up to two lines of small meta text.
             float foot = BtnH + LineH(_small) * 2 + 16;
             content += foot;
-            _perkScroll = BeginScroll(4, area, _perkScroll, new Rect(0, 0, ScrollW(area), content));
+            _perkScroll = BeginScroll(ScrollPerks, area, _perkScroll, new Rect(0, 0, ScrollW(area), content));
 
             float py = 0f;
             float w = ScrollW(area);
@@ -463,7 +463,7 @@ namespace RepoRPG
             float rowH = Mathf.Max(BtnH - 4, LineH(_bodyB) + 16) + 4;
             float inner = ScrollW(view);
             // The content is never shorter than the view less 2 px, even for short lists.
-            _perkScroll = BeginScroll(4, view, _perkScroll, new Rect(0, 0, inner, Mathf.Max(view.height - 2, list.Count * (rowH + 4))));
+            _perkScroll = BeginScroll(ScrollPerks, view, _perkScroll, new Rect(0, 0, inner, Mathf.Max(view.height - 2, list.Count * (rowH + 4))));
             float tag = Mathf.Round(lh * 1.1f);
             // Tags at one size, status chip at its own — the chip is a different
             // element, not one that overflowed into the next line.

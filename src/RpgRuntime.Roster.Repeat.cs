@@ -320,7 +320,7 @@ internal sealed partial class RpgRuntime
 		bool scroll = area.height < content;
 		if (scroll)
 		{
-			_shopScroll = BeginScroll(6, area, _shopScroll, new Rect(0, 0, ScrollW(area), content));
+			_shopScroll = BeginScroll(ScrollShop, area, _shopScroll, new Rect(0, 0, ScrollW(area), content));
 			area = new Rect(0, 0, ScrollW(area), content);
 		}
 		float h = DrawShopContent(area);

@@ -569,7 +569,7 @@ namespace RepoRPG
             float h = _shopContentH;
             // Scrolls only when the last measured content height exceeds the area.
             bool scrolled = area.height < h;
-            if (scrolled) { _shopScroll = BeginScroll(6, area, _shopScroll, new Rect(0, 0, ScrollW(area), h)); area = new Rect(0, 0, ScrollW(area), h); }
+            if (scrolled) { _shopScroll = BeginScroll(ScrollShop, area, _shopScroll, new Rect(0, 0, ScrollW(area), h)); area = new Rect(0, 0, ScrollW(area), h); }
             float used = DrawShopContent(area);
             if (scrolled) EndScroll();
             // The height is measured on Repaint and used on the next frame, so the scroll decision

@@ -21,7 +21,7 @@ namespace RepoRPG
             if (_ctlCatsShown.Count > 0 && _ctlCat >= _ctlCatsShown.Count) _ctlCat = 0;
             float _csavc = _controlsContentH;
             bool _cscroll = area.height < _csavc;
-            if (_cscroll) { _controlsScroll = BeginScroll(5, area, _controlsScroll, new Rect(0f, 0f, ScrollW(area), _csavc)); area = new Rect(0f, 0f, ScrollW(area), _csavc); }
+            if (_cscroll) { _controlsScroll = BeginScroll(ScrollControls, area, _controlsScroll, new Rect(0f, 0f, ScrollW(area), _csavc)); area = new Rect(0f, 0f, ScrollW(area), _csavc); }
             float y = area.y;
             if (CtlCat("Lobby"))
             {

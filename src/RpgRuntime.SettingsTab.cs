@@ -55,7 +55,7 @@ namespace RepoRPG
             {
                 // The view rect is the full measured height, so the scroll position can reach the
                 // bottom of the content.
-                _controlsScroll = BeginScroll(5, area, _controlsScroll, new Rect(0f, 0f, ScrollW(area), contentH));
+                _controlsScroll = BeginScroll(ScrollControls, area, _controlsScroll, new Rect(0f, 0f, ScrollW(area), contentH));
                 // Inside the scroll view, coordinates restart at the origin. From here on, area
                 // describes the scrolled content, not the screen.
                 area = new Rect(0f, 0f, ScrollW(area), contentH);

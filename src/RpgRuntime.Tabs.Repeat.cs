@@ -155,7 +155,7 @@ internal sealed partial class RpgRuntime
         var inner = Inset(area, PadIn);
         float w = ScrollW(inner);
         float th = TextH(_ascText, _body, w);
-        _ascScroll = BeginScroll(28, inner, _ascScroll, new Rect(0, 0, w, Mathf.Max(th + 4, inner.height - 2)));
+        _ascScroll = BeginScroll(ScrollAscension, inner, _ascScroll, new Rect(0, 0, w, Mathf.Max(th + 4, inner.height - 2)));
         Label(new Rect(0, 0, w, th + 2), _ascText, _body);
         RegisterFocus(new Rect(0, 0, w, Mathf.Min(th, 40)));
         EndScroll();

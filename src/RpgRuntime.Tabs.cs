@@ -256,7 +256,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         Rect inner = Inset(area, PadIn);
         float cw = ScrollW(inner);
         float th = TextH(_ascText, _body, cw);
-        _ascScroll = BeginScroll(28, inner, _ascScroll, new Rect(0f, 0f, cw, Mathf.Max(th + Gap / 2, inner.height - 2f)));
+        _ascScroll = BeginScroll(ScrollAscension, inner, _ascScroll, new Rect(0f, 0f, cw, Mathf.Max(th + Gap / 2, inner.height - 2f)));
         Label(new Rect(0f, 0f, cw, th + 2f), _ascText, _body);
         // The focus area covers at most the first 40 px of text.
         RegisterFocus(new Rect(0f, 0f, cw, Mathf.Min(th, 40f)));

@@ -60,7 +60,7 @@ namespace RepoRPG
             float h2g = 8f;
             foreach (var g in groups) h2g += (g.Item1 != "" ? headH : 0f) + g.Item2.Count * (rowH + 6f);
             if (groups.Count == 0) h2g += LineH(_body) * 2f;
-            _classScroll = BeginScroll(1, list, _classScroll, new Rect(0, 0, 230f, h2g));
+            _classScroll = BeginScroll(ScrollClasses, list, _classScroll, new Rect(0, 0, 230f, h2g));
             float yRow = 6f;
             if (groups.Count == 0)
                 Label(new Rect(4f, yRow, 220f, LineH(_body) * 2f),

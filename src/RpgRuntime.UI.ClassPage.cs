@@ -138,7 +138,7 @@ namespace RepoRPG
                 contentH += LineH(_body) * 2f;
             }
 
-            _classScroll = BeginScroll(1, listRect, _classScroll, new Rect(0f, 0f, 230f, contentH));
+            _classScroll = BeginScroll(ScrollClasses, listRect, _classScroll, new Rect(0f, 0f, 230f, contentH));
             float y = 6f;
             if (groups.Count == 0)
             {

@@ -81,7 +81,7 @@ namespace RepoRPG
             {
                 // When scrolling, the content is 20px narrower than the area and as tall as the
                 // layout's ContentH. Column widths are recomputed for that narrower width.
-                _treeScroll = BeginScroll(2, area, _treeScroll, new Rect(0, 0, area.width - 20, _tl.ContentH));
+                _treeScroll = BeginScroll(ScrollTree, area, _treeScroll, new Rect(0, 0, area.width - 20, _tl.ContentH));
                 colW = colWidth(area.width - 20);
                 originX = (area.width - 20 - (_cols.Count * colW + (_cols.Count - 1) * colGap)) / 2f;
                 // Inside the scroll view coordinates are relative to the content, so drawing

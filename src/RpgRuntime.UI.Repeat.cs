@@ -555,7 +555,7 @@ namespace RepoRPG
             // A page that does not fit scrolls, with 20 px off the width for the bar.
             if (_tl.Scroll)
             {
-                _treeScroll = BeginScroll(2, area, _treeScroll,
+                _treeScroll = BeginScroll(ScrollTree, area, _treeScroll,
                     new Rect(0f, 0f, area.width - 20f, _tl.ContentH));
                 bw = (area.width - 20f - (_cols.Count - 1) * gap) / _cols.Count;
                 if (_cols.Count == 1) bw = Mathf.Min(bw, 520f * _fontMul);
