@@ -850,15 +850,15 @@ namespace RepoRPG
                             string key = d[2] as string ?? "";
                             string payload = d[3] as string ?? "";
                             if (payload.Length > 2000) break;
-                            if (type == 3) RpgRuntime.ClassTrace($"3 host received claim #{reqId} for '{payload}' from {ClassClaims.NameOf(sender)} (actor {sender})");
+                            if (type == Commit.Claim) RpgRuntime.ClassTrace($"3 host received claim #{reqId} for '{payload}' from {ClassClaims.NameOf(sender)} (actor {sender})");
                             if (NetReliability.Replay(sender, MsgCommit, reqId, (v, p, x) => SendTo(v, p, x)))
                             {
-                                if (type == 3) RpgRuntime.ClassTrace($"4 host: #{reqId} is a retry - same answer sent again");
+                                if (type == Commit.Claim) RpgRuntime.ClassTrace($"4 host: #{reqId} is a retry - same answer sent again");
                                 break;
                             }
                             string steamId = SenderSteamId(sender, "");
                             string fail = Commit.HostHandle(type, key, steamId, sender, PlayerName(sender), payload, out string note);
-                            if (type == 3) RpgRuntime.ClassTrace($"4 host decided #{reqId}: {(fail == "" ? "ok - reserved for " + ClassClaims.NameOf(sender) : "refused - " + fail)}; answer sent back");
+                            if (type == Commit.Claim) RpgRuntime.ClassTrace($"4 host decided #{reqId}: {(fail == "" ? "ok - reserved for " + ClassClaims.NameOf(sender) : "refused - " + fail)}; answer sent back");
                             if (fail != "") Plugin.Log.LogInfo($"Confirm ({type}) refused for {ClassClaims.NameOf(sender)}: {fail}.");
                             var reply = new object[] { reqId, type, fail == "", fail, note };
                             SendTo(MsgCommitResult, reply, sender);

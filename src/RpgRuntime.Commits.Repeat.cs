@@ -15,7 +15,7 @@ namespace RepoRPG
             foreach (var kv in _commits)
             {
                 var c = kv.Value;
-                var wait = kv.Key == 3 ? 3f : 5f;          // silence to wait before retrying: 3 s for a class claim, else 5 s
+                var wait = kv.Key == Commit.Claim ? 3f : 5f;          // silence to wait before retrying: 3 s for a class claim, else 5 s
                 if (now - c.SentAt < wait) continue;
                 if (!c.Retried) { c.Retried = true; c.SentAt = now; Net.SendCommit(c.Id, kv.Key, RunInfo.Key, c.Payload); }
                 else (exhausted ?? (exhausted = new List<byte>())).Add(kv.Key);   // the host stayed silent: give up.
@@ -60,8 +60,8 @@ namespace RepoRPG
             if (_attrInFlight != null) { _attrInFlight = null; _attrLateOk = true; cancelled = true; }   // an answer may still arrive
             if (_commits.Count > 0)
             {
-                if (_commits.ContainsKey(1)) _talentPending.Clear();    // back to an allocation screen:
-                if (_commits.ContainsKey(2)) _perkPending.Clear();       // spendable again
+                if (_commits.ContainsKey(Commit.Talents)) _talentPending.Clear();    // back to an allocation screen:
+                if (_commits.ContainsKey(Commit.Perks)) _perkPending.Clear();       // spendable again
                 // The answer may still arrive (the host can have sent it last, just as the popup opened): keep the
                 // ids and adopt a true answer.
                 foreach (var c in _commits) _lateCommits[c.Value.Id] = (c.Key, c.Value);

@@ -34,7 +34,7 @@ namespace RepoRPG
             // requests; `DropAllPending` resets this to `Unknown`.
             _hostChecks = HostChecks.Yes;
             // A confirm that arrives after we gave up on it still counts, as long as it's for the same kind of change.
-            if (!_commits.TryGetValue(type, out InFlight f) && ok && type != 3
+            if (!_commits.TryGetValue(type, out InFlight f) && ok && type != Commit.Claim
                 && _lateCommits.TryGetValue(id, out var late) && late.Item1 == type)
             {
                 // Putting the parked request back into `_commits` lets the id check below pass, so
@@ -42,24 +42,24 @@ namespace RepoRPG
                 _lateCommits.Remove(id);
                 _commits[type] = late.Item2;
                 f = late.Item2;
-                Plugin.Log.LogInfo($"[net] a late confirm from the host was applied ({(type == 1 ? "talents" : "perks")}).");
+                Plugin.Log.LogInfo($"[net] a late confirm from the host was applied ({(type == Commit.Talents ? "talents" : "perks")}).");
             }
-            if (type == 3)
+            if (type == Commit.Claim)
                 ClassTrace($"5 answer from host for #{id}: {(ok ? "ok" : "refused - " + reason)} (waiting for #{(_commits.TryGetValue(type, out InFlight waiting) ? waiting.Id.ToString() : "none")})");
             // Only the newest request of a type counts. For example, if #7 was replaced by #8, an
             // answer for #7 ends here and changes nothing.
             if (!_commits.TryGetValue(type, out f) || f.Id != id)
             {
-                if (type == 3) ClassTrace("5 ignored: an old or given-up request");
+                if (type == Commit.Claim) ClassTrace("5 ignored: an old or given-up request");
                 // An ok answer to an abandoned class claim re-announces the class actually held,
                 // which may be none, rather than switching to the claimed one.
-                if (type == 3 && ok) ClassClaims.AnnounceLocal(Current?.id);
+                if (type == Commit.Claim && ok) ClassClaims.AnnounceLocal(Current?.id);
                 return;
             }
             // The slot is freed before the answer is acted on, so a refusal leaves the player able
             // to send a new request straight away.
             _commits.Remove(type);
-            if (type == 3)
+            if (type == Commit.Claim)
             {
                 ClassDef d = Db.Get(f.ClassId);
                 if (!ok || d == null)
@@ -81,11 +81,11 @@ namespace RepoRPG
             // type 1 is treated as perks.
             if (!ok)
             {
-                if (type == 1) TalentsRejected(reason);
+                if (type == Commit.Talents) TalentsRejected(reason);
                 else PerksRejected(reason);
                 return;
             }
-            if (type == 1)
+            if (type == Commit.Talents)
             {
                 ApplyTalentResult(result);
                 return;
@@ -144,7 +144,7 @@ namespace RepoRPG
             foreach (KeyValuePair<byte, InFlight> kv in _commits)
             {
                 InFlight f = kv.Value;
-                float wait = kv.Key == 3 ? 3f : 5f;
+                float wait = kv.Key == Commit.Claim ? 3f : 5f;
                 if (now - f.SentAt < wait) continue;
                 if (!f.Retried)
                 {
@@ -165,10 +165,10 @@ namespace RepoRPG
                 _commits.Remove(type);
                 // The queued choices of that type are dropped, so the player starts from what is
                 // actually saved.
-                if (type == 1) _talentPending.Clear();
-                if (type == 2) _perkPending.Clear();
+                if (type == Commit.Talents) _talentPending.Clear();
+                if (type == Commit.Perks) _perkPending.Clear();
                 MenuSound(UiSound.Error);
-                if (type == 3)
+                if (type == Commit.Claim)
                 {
                     ClassTrace($"5 timed out: no answer to claim #{f.Id} ({f.ClassId}) after a retry - still {Current?.id ?? "no class"}");
                     ClassDef d = Db.Get(f.ClassId);
@@ -180,7 +180,7 @@ namespace RepoRPG
                 string noun = "Changes not saved";
                 Toast($"Couldn't reach the host - {noun.ToLowerInvariant()}", Bad, 4f);
                 Plugin.Log.LogWarning(
-                    $"[net] the host never answered a confirm ({(type == 1 ? "talents" : "perks")}): {noun}.");
+                    $"[net] the host never answered a confirm ({(type == Commit.Talents ? "talents" : "perks")}): {noun}.");
             }
         }
 
@@ -210,8 +210,8 @@ namespace RepoRPG
             }
             if (_commits.Count > 0)
             {
-                if (_commits.ContainsKey(1)) _talentPending.Clear();
-                if (_commits.ContainsKey(2)) _perkPending.Clear();
+                if (_commits.ContainsKey(Commit.Talents)) _talentPending.Clear();
+                if (_commits.ContainsKey(Commit.Perks)) _perkPending.Clear();
                 foreach (KeyValuePair<byte, InFlight> kv in _commits)
                     _lateCommits[kv.Value.Id] = (kv.Key, kv.Value);
                 // The parked map is capped by clearing it entirely once it holds more than 20

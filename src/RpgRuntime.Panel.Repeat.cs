@@ -14,9 +14,9 @@ namespace RepoRPG
         private bool TalentsHavePending => _talentPending.Count > 0;
         private bool PerksHavePending => _perkPending.Count > 0;
 
-        private bool TalentsBusy => _commits.ContainsKey(1);
-        private bool PerksBusy => _commits.ContainsKey(2);
-        private bool ClaimBusy => _commits.ContainsKey(3);
+        private bool TalentsBusy => _commits.ContainsKey(Commit.Talents);
+        private bool PerksBusy => _commits.ContainsKey(Commit.Perks);
+        private bool ClaimBusy => _commits.ContainsKey(Commit.Claim);
 
         /// <summary>Build the bottom strip: every action this tab responds
         /// to, as label-above-button chips. <paramref name="maximal"/>
@@ -427,7 +427,7 @@ namespace RepoRPG
                 return;
             }
             _store.SaveNow();
-            Send(1, Current.id + "|" + AttributeAlloc.Encode(applied), Current.id);
+            Send(Commit.Talents, Current.id + "|" + AttributeAlloc.Encode(applied), Current.id);
             _talentPending.Clear();
         }
 
@@ -504,7 +504,7 @@ namespace RepoRPG
                 return;
             }
             _store.SaveNow();
-            Send(2, PerkAlloc.Encode(picks), "");
+            Send(Commit.Perks, PerkAlloc.Encode(picks), "");
             _perkPending.Clear();
         }
 
@@ -613,7 +613,7 @@ namespace RepoRPG
                 TakeClass(def);
                 return;
             }
-            int id = Send(3, def.id, def.id);
+            int id = Send(Commit.Claim, def.id, def.id);
             ClassTrace(string.Format("2 sent to host: request #{0}, Photon event {1} (message {2}), class {3}",
                 id, 150, 27, def.id));
         }
@@ -645,29 +645,29 @@ namespace RepoRPG
         {
             _hostChecks = HostChecks.Yes;
             // A confirm that arrived after we gave up waiting still counts.
-            if ((!_commits.TryGetValue(type, out InFlight sent) && ok) && type != 3 &&
+            if ((!_commits.TryGetValue(type, out InFlight sent) && ok) && type != Commit.Claim &&
                 _lateCommits.TryGetValue(id, out var late) && late.Item1 == type)
             {
                 _lateCommits.Remove(id);
                 _commits[type] = late.Item2;
                 Plugin.Log.LogInfo("[net] a late confirm from the host was applied (" +
-                                   (type == 1 ? "talents" : "perks") + ").");
+                                   (type == Commit.Talents ? "talents" : "perks") + ").");
             }
-            if (type == 3)
+            if (type == Commit.Claim)
                 ClassTrace(string.Format("5 answer from host for #{0}: {1} (waiting for #{2})",
                     id,
                     ok ? "ok" : "refused - " + reason,
                     _commits.TryGetValue(type, out InFlight waiting) ? waiting.Id.ToString() : "none"));
             if (!_commits.TryGetValue(type, out sent) || sent.Id != id)
             {
-                if (type == 3)
+                if (type == Commit.Claim)
                     ClassTrace("5 ignored: an old or given-up request");
-                if (type == 3 && ok)
+                if (type == Commit.Claim && ok)
                     ClassClaims.AnnounceLocal(Current?.id);
                 return;
             }
             _commits.Remove(type);
-            if (type == 3)
+            if (type == Commit.Claim)
             {
                 ClassDef def = Plugin.Db.Get(sent.ClassId);
                 if (!ok || def == null)
@@ -685,11 +685,11 @@ namespace RepoRPG
             }
             if (!ok)
             {
-                if (type == 1) TalentsRejected(reason);
+                if (type == Commit.Talents) TalentsRejected(reason);
                 else PerksRejected(reason);
                 return;
             }
-            if (type == 1)
+            if (type == Commit.Talents)
             {
                 ApplyTalentResult(result);
                 return;

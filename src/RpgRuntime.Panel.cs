@@ -430,13 +430,13 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     //  Asking the host (multiplayer)
     // ---------------------------------------------------------------------
 
-    private bool TalentsBusy => _commits.ContainsKey(1);
+    private bool TalentsBusy => _commits.ContainsKey(Commit.Talents);
     /// <summary>
     /// Commit types as used by Send: 1 for talents, 2 for perks, 3 for class claims. A key is
     /// present while that request is in flight, and it blocks edits of that kind.
     /// </summary>
-    private bool PerksBusy => _commits.ContainsKey(2);
-    private bool ClaimBusy => _commits.ContainsKey(3);
+    private bool PerksBusy => _commits.ContainsKey(Commit.Perks);
+    private bool ClaimBusy => _commits.ContainsKey(Commit.Claim);
 
     /// <summary>
     /// Adds up the pending points over all nodes, so {n1: 2, n2: 1} gives 3.
@@ -647,7 +647,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _store.SaveNow();
         // The payload is the class id, "|" and the encoded picks; the class id is also kept on the
         // in-flight record. Pending picks are cleared as soon as the request is sent.
-        Send(1,
+        Send(Commit.Talents,
             Current.id + "|" + AttributeAlloc.Encode(applied), Current.id);
         _talentPending.Clear();
     }
@@ -737,7 +737,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         }
         _store.SaveNow();
         // Perk commits carry no class id.
-        Send(2, PerkAlloc.Encode(pending));
+        Send(Commit.Perks, PerkAlloc.Encode(pending));
         _perkPending.Clear();
     }
 
@@ -864,7 +864,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         }
         // A client only sends the request with the class id as payload; nothing changes locally on
         // this path, and TakeClass is not called.
-        var req = Send(3, def.id, def.id);
+        var req = Send(Commit.Claim, def.id, def.id);
         ClassTrace(
             $"2 sent to host: request #{req}, Photon event {(byte)150} (message {(byte)27}), class {def.id}");
     }

@@ -118,7 +118,7 @@ namespace RepoRPG
         {
             if (CurrentProgress == null || !Plugin.Cfg.AllowRespec.Value) return;
             _talentPending.Clear();
-            _commits.Remove(1);
+            _commits.Remove(Commit.Talents);
             CurrentProgress.ranks.Clear();
             _store.MarkDirty();
             _statsDirty = true;

@@ -638,7 +638,7 @@ sealed partial class RpgRuntime : MonoBehaviour
         // Respec needs the AllowRespec config option; with no class progress it does nothing.
         if (CurrentProgress == null || !Plugin.Cfg.AllowRespec.Value) return;
         _talentPending.Clear();
-        _commits.Remove((byte)1); // withdraw the committed talent queue: its ranks are being refunded
+        _commits.Remove(Commit.Talents); // withdraw the committed talent queue: its ranks are being refunded
         CurrentProgress.ranks.Clear();
         _store.MarkDirty();
         _statsDirty = true;
