@@ -287,16 +287,16 @@ namespace RepoRPG
             // as declined.
             switch (_tcState)
             {
-                case 0:
+                case TeamContracts.Voting:
                     d.Status.Add(_tcVoted ? (UiStatus.Selected, "You've voted") : (UiStatus.Pending, "Waiting for your vote"));
                     break;
-                case 1:
+                case TeamContracts.Accepted:
                     d.Status.Add((UiStatus.Available, IsTeamParticipant() ? "Accepted - you're in" : "Accepted - not in it"));
                     break;
-                case 2:
+                case TeamContracts.Success:
                     d.Status.Add((UiStatus.Maxed, "Complete"));
                     break;
-                case 3:
+                case TeamContracts.Failed:
                     d.Status.Add((UiStatus.Locked, "Failed"));
                     break;
                 default:
@@ -312,14 +312,14 @@ namespace RepoRPG
             // The vote line appears only while voting: a board vote closes when the level starts,
             // otherwise the seconds left are shown, floored at 0 and rounded by {0:0}, so 11.6 s
             // reads "12s left".
-            string voteLine = _tcState == 0
+            string voteLine = _tcState == TeamContracts.Voting
                 ? "\n" + TeamVoteCount() + " · " + VoteRuleText()
                   + (_tcBoardVote ? " · closes when the level starts"
                       : string.Format(" · {0:0}s left", Mathf.Max(0f, _tcVoteEnd - Time.time))) : "";
             d.Needs = TeamContracts.LossText(td, _tcScale) + voteLine
                 + (TeamVoters() != "" ? "\n" + TeamVoters() : "")
                 + "\n<color=#9a9ca0>In a level you can also hold the call-out key to accept.</color>";
-            if (_tcState == 0)
+            if (_tcState == TeamContracts.Voting)
             {
                 // Once the vote window closes the buttons become inert.
                 bool voting = TeamVoting && !_tcVoted;

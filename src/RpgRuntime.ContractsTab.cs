@@ -604,14 +604,14 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // 1+14+61+4*4099 = 16472.
         bool hovered = CtItem(r, "team", _tcState * 1000 + (_tcVoted ? 1 : 0) + _tcYesBy.Length * 7 + _tcNoBy.Length * 61 + Mathf.RoundToInt(_tcHaul / 100f) * 4099, 3, null, out bool _hAct);
         // The card is dimmed only in state 3.
-        Card(r, _ctPin == "team", hovered && _ctPin != "team", _tcState == 3, gi);
+        Card(r, _ctPin == "team", hovered && _ctPin != "team", _tcState == TeamContracts.Failed, gi);
         if (offer) NoticeHighlight("team", r, r);
         float hh = LineH(_bodyB), hs = LineH(_smallLine);
         float nx = r.x + 8f + 3f, rx = r.xMax - 8f;
         // States: 0 open vote, 1 accepted, 2 complete, 3 failed, and any other value declined. The
         // status chip shows the failed icon for both failed and declined.
-        string stateTxt = _tcState switch { 0 => _tcVoted ? "Voted" : "Vote", 1 => "Accepted", 2 => "Complete", 3 => "Failed", _ => "Declined" };
-        UiStatus chipSt = _tcState == 0 ? (_tcVoted ? UiStatus.Voted : UiStatus.Pending) : _tcState == 2 ? UiStatus.Done : _tcState == 1 ? UiStatus.Accepted : UiStatus.Failed;
+        string stateTxt = _tcState switch { TeamContracts.Voting => _tcVoted ? "Voted" : "Vote", TeamContracts.Accepted => "Accepted", TeamContracts.Success => "Complete", TeamContracts.Failed => "Failed", _ => "Declined" };
+        UiStatus chipSt = _tcState == TeamContracts.Voting ? (_tcVoted ? UiStatus.Voted : UiStatus.Pending) : _tcState == TeamContracts.Success ? UiStatus.Done : _tcState == TeamContracts.Accepted ? UiStatus.Accepted : UiStatus.Failed;
         float chipW = ChipW(stateTxt, true);
         Chip(rx - chipW, r.y + 8f + (hh - ChipH) / 2f, chipSt, stateTxt);
         float nw = rx - chipW - 8f - nx;
@@ -623,7 +623,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // During a vote the line shows the vote count and either the level-start note or the
             // seconds left, floored at 0. After the vote it shows the haul line when there is one,
             // or else the goal.
-            string goal = _tcState == 0
+            string goal = _tcState == TeamContracts.Voting
                 ? $"{c.name}: {voted}/{players} voted" + (_tcBoardVote ? " · closes when the level starts" : $" · {Mathf.Max(0f, _tcVoteEnd - Time.time):0}s left")
                 : TeamHaulLine() != "" ? TeamHaulLine() : TeamContracts.Goal(c, _tcTarget);
             Label(new Rect(nx, r.y + 8f + hh + 4f, rx - nx, hs + 2f), Fit(StripRich(goal), _smallLine, rx - nx), _smallLine);

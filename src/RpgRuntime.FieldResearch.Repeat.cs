@@ -327,7 +327,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _tcBoardVote = vs < 0f;
         _tcVoteEnd = Time.time + Mathf.Clamp(vs, 0f, 180f);
         _tcScale = Mathf.Clamp(Convert.ToSingle(d[4]), 0.1f, 10f);
-        if (_tcState < 0) _tcState = 0;
+        if (_tcState < 0) _tcState = TeamContracts.Voting;
         Notices.Poke();
     }
 
@@ -347,7 +347,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _tcYes = d[2] is int yy ? yy : 0;
         _tcVotes = d[3] is int vv ? vv : 0;
         float vs = Convert.ToSingle(d[4]);
-        _tcBoardVote = vs < 0f && st == 0;
+        _tcBoardVote = vs < 0f && st == TeamContracts.Voting;
         _tcVoteEnd = Time.time + Mathf.Clamp(vs, 0f, 180f);
         _tcParticipants = d[5] as int[] ?? Array.Empty<int>();
         _tcYesBy = d.Length > 8 ? (d[8] as int[] ?? Array.Empty<int>()) : Array.Empty<int>();
@@ -417,14 +417,14 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     }
 
     // ---------------- Voting ----------------
-    private bool TeamVoting => _tcDef != null && _tcState == 0 && _tcLevel == RunInfo.LevelIndex
+    private bool TeamVoting => _tcDef != null && _tcState == TeamContracts.Voting && _tcLevel == RunInfo.LevelIndex
         && (Game.InLevel() || Game.ClassSelectionOpen());
 
     private string TeamVoters()
     {
         string Names(int[] ids) { var n = new List<string>(); foreach (int id in ids) n.Add(ClassClaims.NameOf(id)); return string.Join(", ", n); }
         var waiting = new List<string>();
-        if (_tcState == 0) foreach (var p in Game.Players())
+        if (_tcState == TeamContracts.Voting) foreach (var p in Game.Players())
         {
             if (p == null) continue;
             int actor = Game.ActorNumber(p);

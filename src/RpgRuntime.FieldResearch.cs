@@ -785,7 +785,7 @@ internal sealed partial class RpgRuntime
         // The scale is clamped to 0.1-10.
         _tcScale = Mathf.Clamp(Convert.ToSingle(d[4]), 0.1f, 10f);
         // The offer state is raised to at least 0, and a later state is left as it is.
-        if (_tcState < 0) _tcState = 0;
+        if (_tcState < 0) _tcState = TeamContracts.Voting;
         Notices.Poke();
     }
 

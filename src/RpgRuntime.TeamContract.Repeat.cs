@@ -14,23 +14,23 @@ namespace RepoRPG
             string curse = TeamContracts.CurseNow;
             if (curse != "")
                 lines.Add(("CURSED: " + curse.ToUpperInvariant() + " - " + TeamContracts.CurseDesc(curse).ToUpperInvariant(), new Color(1f, 0.45f, 0.4f)));
-            if (_tcDef == null || _tcLevel != RunInfo.LevelIndex || _tcState == 4) return;
+            if (_tcDef == null || _tcLevel != RunInfo.LevelIndex || _tcState == TeamContracts.Declined) return;
             Color rule = new Color(1f, 0.8f, 0.35f);
             string head;
             switch (_tcState)
             {
-                case 0: head = "TEAM: " + _tcDef.name.ToUpperInvariant() + "  (" + TeamVoteCount().ToUpperInvariant() + ")"; break;
-                case 1: head = "TEAM: " + _tcDef.name.ToUpperInvariant() + (IsTeamParticipant() ? "" : "  (NOT IN IT)"); break;
-                case 2: head = "[done] TEAM: " + _tcDef.name.ToUpperInvariant(); break;
+                case TeamContracts.Voting: head = "TEAM: " + _tcDef.name.ToUpperInvariant() + "  (" + TeamVoteCount().ToUpperInvariant() + ")"; break;
+                case TeamContracts.Accepted: head = "TEAM: " + _tcDef.name.ToUpperInvariant() + (IsTeamParticipant() ? "" : "  (NOT IN IT)"); break;
+                case TeamContracts.Success: head = "[done] TEAM: " + _tcDef.name.ToUpperInvariant(); break;
                 default: head = "[failed] TEAM: " + _tcDef.name.ToUpperInvariant(); break;
             }
-            lines.Add((head, _tcState == 3 ? new Color(0.6f, 0.6f, 0.6f) : _tcState == 2 ? new Color(0.6f, 1f, 0.6f) : rule));
-            if (_tcState == 0 || _tcState == 1)
+            lines.Add((head, _tcState == TeamContracts.Failed ? new Color(0.6f, 0.6f, 0.6f) : _tcState == TeamContracts.Success ? new Color(0.6f, 1f, 0.6f) : rule));
+            if (_tcState == TeamContracts.Voting || _tcState == TeamContracts.Accepted)
                 lines.Add((TeamContracts.Goal(_tcDef, _tcTarget).ToUpperInvariant(), new Color(0.95f, 0.85f, 0.6f)));
             string haul = TeamHaulLine();
-            if (haul != "" && _tcState != 0)
+            if (haul != "" && _tcState != TeamContracts.Voting)
                 lines.Add((_tcDef.name.ToUpperInvariant() + ": " + haul.ToUpperInvariant(), rule));
-            if (_tcState == 0)
+            if (_tcState == TeamContracts.Voting)
                 lines.Add((_tcVoted ? "VOTE SENT" : "HOLD [" + KeyLabel(Plugin.Cfg.CallOutKey.Value) + "] TO ACCEPT, OR CONTRACTS TAB", rule));
         }
 
@@ -40,21 +40,21 @@ namespace RepoRPG
             string status;
             switch (_tcState)
             {
-                case 0: status = "VOTING: " + TeamVoteCount() + "  ·  " + (_tcBoardVote ? "closes when the level starts" : $"{Mathf.Max(0f, _tcVoteEnd - Time.time):0}s left") + "  ·  " + VoteRuleText(); break;
-                case 1: status = IsTeamParticipant() ? "ACCEPTED - you're in" : "ACCEPTED - you joined after the vote: no reward, no loss"; break;
-                case 2: status = "<color=#73ff66>COMPLETE</color>"; break;
-                case 3: status = "<color=#ff6152>FAILED</color>"; break;
+                case TeamContracts.Voting: status = "VOTING: " + TeamVoteCount() + "  ·  " + (_tcBoardVote ? "closes when the level starts" : $"{Mathf.Max(0f, _tcVoteEnd - Time.time):0}s left") + "  ·  " + VoteRuleText(); break;
+                case TeamContracts.Accepted: status = IsTeamParticipant() ? "ACCEPTED - you're in" : "ACCEPTED - you joined after the vote: no reward, no loss"; break;
+                case TeamContracts.Success: status = "<color=#73ff66>COMPLETE</color>"; break;
+                case TeamContracts.Failed: status = "<color=#ff6152>FAILED</color>"; break;
                 default: status = "<color=#9a9ca0>DECLINED - discarded: no reward, no stakes</color>"; break;
             }
             string haul = TeamHaulLine();
-            if (haul != "" && (_tcState == 1 || _tcState == 0 || _tcState == 2 || _tcState == 3))
+            if (haul != "" && (_tcState == TeamContracts.Accepted || _tcState == TeamContracts.Voting || _tcState == TeamContracts.Success || _tcState == TeamContracts.Failed))
                 status = $"<color=#ffd75a>{haul}</color>\n{status}";
             string giver = ContractBoard.Giver(ContractBoard.TeamGiver(def.id))?.name ?? "";
             return $"<b>{TeamContracts.Goal(def, _tcTarget)}</b>{(giver != "" ? $"  <color=#9a9ca0>({giver})</color>" : "")}\n" +
                    $"<color=#ffb21e>REWARD</color>  {TeamContracts.RewardText(def, _tcScale)} (everyone in it)\n" +
                    $"<color=#ff7a6b>STAKES</color>  {TeamContracts.LossText(def, _tcScale)}\n" +
                    status + (TeamVoters() != "" ? $"\n{TeamVoters()}" : "") +
-                   (_tcState == 0 ? WaitingFor("team", _tcVotes, TeamContracts.Voted) is string hang && hang != "" ? $"\n{hang}" : "" : "");
+                   (_tcState == TeamContracts.Voting ? WaitingFor("team", _tcVotes, TeamContracts.Voted) is string hang && hang != "" ? $"\n{hang}" : "" : "");
         }
 
         private float TeamBoxH(float w)

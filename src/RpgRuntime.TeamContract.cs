@@ -53,7 +53,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // For example, 45 gives Time.time + 45 and -1 gives Time.time, while anything above 180 is
         // capped at 180 seconds.
         float until = Convert.ToSingle(d[4]);
-        _tcBoardVote = until < 0f && s0 == 0;
+        _tcBoardVote = until < 0f && s0 == TeamContracts.Voting;
         _tcVoteEnd = Time.time + Mathf.Clamp(until, 0f, 180f);
         // Missing arrays become empty, so later IndexOf calls never get null.
         _tcParticipants = d[5] as int[] ?? Array.Empty<int>();
@@ -73,10 +73,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // in red for failure.
         if (msg != "" && old != s0)
             Notify(PopupKind.Contract, msg.Length > 80 ? msg.Substring(0, 80) : msg,
-                s0 == 3 ? new Color(1f, 0.45f, 0.4f) : new Color(1f, 0.8f, 0.35f), "teamcontract");
+                s0 == TeamContracts.Failed ? new Color(1f, 0.45f, 0.4f) : new Color(1f, 0.8f, 0.35f), "teamcontract");
         // Paying only on the transition into 2 or 3 keeps repeated snapshots from paying again,
         // and ApplyTeamResult guards a second time with _tcRewarded.
-        if ((s0 == 2 || s0 == 3) && old != s0) ApplyTeamResult(s0 == 2);
+        if ((s0 == TeamContracts.Success || s0 == TeamContracts.Failed) && old != s0) ApplyTeamResult(s0 == TeamContracts.Success);
         _contractSig = "";
         Notices.Poke();
     }
@@ -168,7 +168,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     /// Voting is open only in state 0, for the current level, while in a level or on class
     /// selection.
     /// </summary>
-    private bool TeamVoting => _tcDef != null && _tcState == 0 && _tcLevel == RunInfo.LevelIndex
+    private bool TeamVoting => _tcDef != null && _tcState == TeamContracts.Voting && _tcLevel == RunInfo.LevelIndex
                                && (Game.InLevel() || Game.ClassSelectionOpen());
 
     // Accept / decline / waiting roster, one name per player.
@@ -177,7 +177,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Maps actor numbers to display names and joins them with commas.
         string Names(int[] f) { var l = new List<string>(); foreach (int a in f) l.Add(ClassClaims.NameOf(a)); return string.Join(", ", l); }
         var weg = new List<string>();
-        if (_tcState == 0)      // accept/decline both count - "waiting" must mean no answer at all
+        if (_tcState == TeamContracts.Voting)      // accept/decline both count - "waiting" must mean no answer at all
         {
             // Only players who have neither accepted nor declined count as waiting; null entries
             // are skipped. The waiting list is built only while voting.
@@ -258,23 +258,23 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (curse != "")
             lines.Add(("CURSED: " + curse.ToUpperInvariant() + " - " + TeamContracts.CurseDesc(curse).ToUpperInvariant(), new Color(1f, 0.45f, 0.4f)));
         // A declined contract (state 4) or one from another level adds no team lines.
-        if (_tcDef == null || _tcLevel != RunInfo.LevelIndex || _tcState == 4) return;
+        if (_tcDef == null || _tcLevel != RunInfo.LevelIndex || _tcState == TeamContracts.Declined) return;
         var c = new Color(1f, 0.8f, 0.35f);
         string st = _tcState switch
         {
-            0 => "TEAM: " + _tcDef.name.ToUpperInvariant() + "  (" + TeamVoteCount().ToUpperInvariant() + ")",
-            1 => "TEAM: " + _tcDef.name.ToUpperInvariant() + (IsTeamParticipant() ? "" : "  (NOT IN IT)"),
-            2 => "[done] TEAM: " + _tcDef.name.ToUpperInvariant(),
+            TeamContracts.Voting => "TEAM: " + _tcDef.name.ToUpperInvariant() + "  (" + TeamVoteCount().ToUpperInvariant() + ")",
+            TeamContracts.Accepted => "TEAM: " + _tcDef.name.ToUpperInvariant() + (IsTeamParticipant() ? "" : "  (NOT IN IT)"),
+            TeamContracts.Success => "[done] TEAM: " + _tcDef.name.ToUpperInvariant(),
             _ => "[failed] TEAM: " + _tcDef.name.ToUpperInvariant(),
         };
         // Grey for failed, green for complete, and gold for voting or accepted.
-        lines.Add((st, _tcState == 3 ? new Color(0.6f, 0.6f, 0.6f) : _tcState == 2 ? new Color(0.6f, 1f, 0.6f) : c));
-        if (_tcState == 0 || _tcState == 1)
+        lines.Add((st, _tcState == TeamContracts.Failed ? new Color(0.6f, 0.6f, 0.6f) : _tcState == TeamContracts.Success ? new Color(0.6f, 1f, 0.6f) : c));
+        if (_tcState == TeamContracts.Voting || _tcState == TeamContracts.Accepted)
             lines.Add((TeamContracts.Goal(_tcDef, _tcTarget).ToUpperInvariant(), new Color(0.95f, 0.85f, 0.6f)));
         string haul = TeamHaulLine();
         // While voting, the HUD leaves out the haul line; the card still shows it.
-        if (haul != "" && _tcState != 0) lines.Add((_tcDef.name.ToUpperInvariant() + ": " + haul.ToUpperInvariant(), c));
-        if (_tcState == 0) lines.Add((_tcVoted ? "VOTE SENT" : "HOLD [" + KeyLabel(Plugin.Cfg.CallOutKey.Value) + "] TO ACCEPT, OR CONTRACTS TAB", c));
+        if (haul != "" && _tcState != TeamContracts.Voting) lines.Add((_tcDef.name.ToUpperInvariant() + ": " + haul.ToUpperInvariant(), c));
+        if (_tcState == TeamContracts.Voting) lines.Add((_tcVoted ? "VOTE SENT" : "HOLD [" + KeyLabel(Plugin.Cfg.CallOutKey.Value) + "] TO ACCEPT, OR CONTRACTS TAB", c));
     }
 
     // Full card body.
@@ -284,17 +284,17 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var c = _tcDef;
         string status = _tcState switch
         {
-            0 => "VOTING: " + TeamVoteCount() + "  ·  "
+            TeamContracts.Voting => "VOTING: " + TeamVoteCount() + "  ·  "
                + (_tcBoardVote ? "closes when the level starts"
                   : $"{Mathf.Max(0f, _tcVoteEnd - Time.time):0}s left") + "  ·  " + VoteRuleText(),
-            1 => IsTeamParticipant() ? "ACCEPTED - you're in" : "ACCEPTED - you joined after the vote: no reward, no loss",
-            2 => "<color=#73ff66>COMPLETE</color>",
-            3 => "<color=#ff6152>FAILED</color>",
+            TeamContracts.Accepted => IsTeamParticipant() ? "ACCEPTED - you're in" : "ACCEPTED - you joined after the vote: no reward, no loss",
+            TeamContracts.Success => "<color=#73ff66>COMPLETE</color>",
+            TeamContracts.Failed => "<color=#ff6152>FAILED</color>",
             _ => "<color=#9a9ca0>DECLINED - discarded: no reward, no stakes</color>",
         };
         string haul = TeamHaulLine();
         // The haul line goes above the status in every state except declined.
-        if (haul != "" && (_tcState == 1 || _tcState == 0 || _tcState == 2 || _tcState == 3))
+        if (haul != "" && (_tcState == TeamContracts.Accepted || _tcState == TeamContracts.Voting || _tcState == TeamContracts.Success || _tcState == TeamContracts.Failed))
             status = "<color=#ffd75a>" + haul + "</color>\n" + status;
         string giver = ContractBoard.Giver(ContractBoard.TeamGiver(c.id))?.name ?? "";
         // The waiting-for line is added only while voting and only when WaitingFor returns text.
@@ -303,7 +303,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
              + "\n<color=#ff7a6b>STAKES</color>  " + TeamContracts.LossText(c, _tcScale)
              + "\n" + status
              + (TeamVoters() != "" ? "\n" + TeamVoters() : "")
-             + (_tcState == 0 ? WaitingFor("team", _tcVotes, TeamContracts.Voted) is { Length: > 0 } teamWg ? "\n" + teamWg : "" : "");
+             + (_tcState == TeamContracts.Voting ? WaitingFor("team", _tcVotes, TeamContracts.Voted) is { Length: > 0 } teamWg ? "\n" + teamWg : "" : "");
     }
 
     // HUD/menu layout height; 0 = no card, so HUD stacking skips it.

@@ -321,9 +321,9 @@ namespace RepoRPG
         {
             // Only the first change away from 0 (undecided) is recorded, so a later change of
             // state can't log a second result.
-            if (before != 0 || state == 0 || _tcDef == null) return;
+            if (before != TeamContracts.Voting || state == TeamContracts.Voting || _tcDef == null) return;
             // States 1 and 2 both count as accepted; any other nonzero state is shown as declined.
-            bool accepted = state == 1 || state == 2;
+            bool accepted = state == TeamContracts.Accepted || state == TeamContracts.Success;
             NoteVoteResult("Team contract: " + _tcDef.name + " " + (accepted ? "accepted" : "declined"),
                 TeamContracts.Goal(_tcDef, _tcTarget) + "\n" + (TeamVoters() != "" ? TeamVoters() : ""));
         }
