@@ -53,13 +53,13 @@ namespace RepoRPG
 
         private void FailContract(ContractState c, string why)
         {
-            if (c.status != 0)
+            if (c.status != Contracts.Active)
             {
                 return;
             }
 
             RunSave run = CtRun;
-            c.status = 2;
+            c.status = Contracts.Failed;
             _ctFlash[c.uid] = Time.unscaledTime;
             ChangeRep(c.giver, -1, ContractBoard.Name(c));
             if (c.giver == "auditor" && c.rewardScrap > 0)
@@ -99,7 +99,7 @@ namespace RepoRPG
 
         public void OnRivalResult(string id, int result, int scrap, string standing)
         {
-            ContractState contract = CtRun.contracts.Find(x => x.type == "Board" && x.kind == 2 && x.id == id && x.status == 0);
+            ContractState contract = CtRun.contracts.Find(x => x.type == "Board" && x.kind == 2 && x.id == id && x.status == Contracts.Active);
             if (contract == null)
             {
                 return;
@@ -112,7 +112,7 @@ namespace RepoRPG
 
             if (result == 0)
             {
-                contract.status = 2;
+                contract.status = Contracts.Failed;
                 AddHistory(contract, "Void", "no rivals");
                 _store.MarkDirty();
                 return;
@@ -124,7 +124,7 @@ namespace RepoRPG
                 return;
             }
 
-            contract.status = 1;
+            contract.status = Contracts.Done;
             contract.claimed = true;
             contract.doneAt = LevelElapsed;
             _ctFlash[contract.uid] = Time.unscaledTime;

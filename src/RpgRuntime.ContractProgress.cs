@@ -49,7 +49,7 @@ namespace RepoRPG
             // cannot disturb the loop.
             foreach (ContractState c in r.contracts.ToArray())
             {
-                if (c.type != "Board" || c.status != 0)
+                if (c.type != "Board" || c.status != Contracts.Active)
                     continue;
                 // These snapshots let the check after the switch tell whether anything changed and
                 // the run needs saving.
@@ -128,7 +128,7 @@ namespace RepoRPG
                 if (c.progress != preP || c.bonusState != preB) dirty = true;
                 // EndType objectives never complete here. All others complete once progress
                 // reaches Goal: with target 5 and the double bonus, that means 10.
-                if (c.status == 0 && !EndType(c.obj) && c.progress >= Goal(c))
+                if (c.status == Contracts.Active && !EndType(c.obj) && c.progress >= Goal(c))
                     CompleteContract(c);
             }
             if (dirty)
@@ -171,7 +171,7 @@ namespace RepoRPG
         {
             // A contract that is already done or failed returns here, so repeated completion calls
             // do nothing.
-            if (c.status != 0)
+            if (c.status != Contracts.Active)
                 return;
             // A throw in the pop-up code must never silently kill the completion flow (status saved, reward lost).
             try { CompleteContractCore(c); }
@@ -180,7 +180,7 @@ namespace RepoRPG
         private void CompleteContractCore(ContractState c)
         {
             CtTrace("complete " + c.id + " (" + c.uid + "): start");
-            c.status = 1;
+            c.status = Contracts.Done;
             // doneAt must be set before BonusMet runs, because the within bonus compares against
             // it.
             c.doneAt = LevelElapsed;
@@ -281,10 +281,10 @@ namespace RepoRPG
         {
             // Only open contracts can fail, so events arriving after completion or a prior failure
             // return here.
-            if (c.status != 0)
+            if (c.status != Contracts.Active)
                 return;
             RunSave r = CtRun;
-            c.status = 2;
+            c.status = Contracts.Failed;
             _ctFlash[c.uid] = Time.unscaledTime;
             ChangeRep(c.giver, -1, ContractBoard.Name(c));
             // fine: 15 % of reward, rounded
@@ -328,7 +328,7 @@ namespace RepoRPG
         {
             // Only an open rival contract with this id matches. Unknown ids and contracts already
             // settled are ignored, so repeated results do nothing.
-            ContractState c = CtRun.contracts.Find(delegate(ContractState x) { return x.type == "Board" && x.kind == 2 && x.id == id && x.status == 0; });
+            ContractState c = CtRun.contracts.Find(delegate(ContractState x) { return x.type == "Board" && x.kind == 2 && x.id == id && x.status == Contracts.Active; });
             if (c == null)
                 return;
             if (standing != "")
@@ -337,7 +337,7 @@ namespace RepoRPG
             {
                 // A void result sets status 2 directly and skips FailContract, so there is no
                 // reputation loss, fine or failure notice.
-                c.status = 2;
+                c.status = Contracts.Failed;
                 AddHistory(c, "Void", "no rivals");
                 _store.MarkDirty();
                 return;
@@ -351,7 +351,7 @@ namespace RepoRPG
             }
             // The contract is marked done and claimed before Paid, whose _ctPaid check still
             // prevents a second payout.
-            c.status = 1;
+            c.status = Contracts.Done;
             c.claimed = true;
             c.doneAt = LevelElapsed;
             _ctFlash[c.uid] = Time.unscaledTime;

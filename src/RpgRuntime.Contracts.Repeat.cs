@@ -140,8 +140,8 @@ namespace RepoRPG
                 if (c.type != "Board") continue;
 
                 // A completion whose pay has not come through yet: keep asking.
-                if (c.status == 1 && !c.claimed && c.kind != 2) RetryClaim(c);
-                if (c.status != 0) continue;
+                if (c.status == Contracts.Done && !c.claimed && c.kind != 2) RetryClaim(c);
+                if (c.status != Contracts.Active) continue;
 
                 if (c.obj == "speed" || c.obj == "speedall")
                 {
@@ -220,7 +220,7 @@ namespace RepoRPG
         private bool HasActive(string obj)
         {
             foreach (ContractState c in CtRun.contracts)
-                if (c.type == "Board" && c.status == 0 && c.obj == obj) return true;
+                if (c.type == "Board" && c.status == Contracts.Active && c.obj == obj) return true;
 
             return false;
         }
@@ -474,7 +474,7 @@ namespace RepoRPG
                     }
 
                     run.board.Remove(got);
-                    got.status = 0;
+                    got.status = Contracts.Active;
                     got.progress = 0;
                     got.level = RunInfo.LevelIndex;
                     run.accepted.Add(got);
@@ -555,9 +555,9 @@ namespace RepoRPG
         {
             foreach (ContractState c in run.contracts)
             {
-                if (c.type != "Board" || c.status != 0) continue;
+                if (c.type != "Board" || c.status != Contracts.Active) continue;
 
-                if (c.kind == 2) { c.status = 2; AddHistory(c, "Void", "no result"); }
+                if (c.kind == 2) { c.status = Contracts.Failed; AddHistory(c, "Void", "no result"); }
                 else FailContract(c, "the level ended");
             }
 
@@ -579,7 +579,7 @@ namespace RepoRPG
                     continue;
                 }
 
-                c.status = 0;
+                c.status = Contracts.Active;
                 c.progress = 0;
                 c.bonusState = 0;
                 c.claimed = false;
@@ -644,7 +644,7 @@ namespace RepoRPG
 
             foreach (ContractState c in run.contracts.ToArray())
             {
-                if (c.type != "Board" || c.status != 0) continue;
+                if (c.type != "Board" || c.status != Contracts.Active) continue;
 
                 switch (c.obj)
                 {
@@ -775,7 +775,7 @@ namespace RepoRPG
 
             foreach (ContractState c in run.contracts.ToArray())
             {
-                if (c.type != "Board" || c.status != 0) continue;
+                if (c.type != "Board" || c.status != Contracts.Active) continue;
 
                 int oldProgress = c.progress;
                 int oldBonus = c.bonusState;
@@ -851,7 +851,7 @@ namespace RepoRPG
                 if (c.progress != oldProgress || c.bonusState != oldBonus)
                     changed = true;
 
-                if (c.status == 0 && !EndType(c.obj) && c.progress >= Goal(c)) CompleteContract(c);
+                if (c.status == Contracts.Active && !EndType(c.obj) && c.progress >= Goal(c)) CompleteContract(c);
             }
 
             if (changed) _store.MarkDirty();
@@ -883,7 +883,7 @@ namespace RepoRPG
 
         private void CompleteContract(ContractState c)
         {
-            if (c.status != 0) return;
+            if (c.status != Contracts.Active) return;
 
             try
             {
@@ -898,7 +898,7 @@ namespace RepoRPG
         private void CompleteContractCore(ContractState c)
         {
             CtTrace("complete " + c.id + " (" + c.uid + "): start");
-            c.status = 1;
+            c.status = Contracts.Done;
             c.doneAt = LevelElapsed;
 
             if (c.bonus != "")

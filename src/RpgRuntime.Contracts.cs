@@ -352,8 +352,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             var c = run.contracts[i];
             if (c.type != "Board") continue;
             // Ask the host again for a finished contract it hasn't paid yet; fail a timed objective whose time ran out.
-            if (c.status == 1 && !c.claimed && c.kind != 2) RetryClaim(c);
-            if (c.status != 0) continue;
+            if (c.status == Contracts.Done && !c.claimed && c.kind != 2) RetryClaim(c);
+            if (c.status != Contracts.Active) continue;
             // The target is counted in TradeSeconds, so a target of 3 fails once the level has run
             // longer than three of them.
             if ((c.obj == "speed" || c.obj == "speedall") && elapsed > c.target * TradeSeconds)
@@ -425,7 +425,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         // True if any active board contract has this objective.
         foreach (var c in CtRun.contracts)
-            if (c.type == "Board" && c.status == 0 && c.obj == obj) return true;
+            if (c.type == "Board" && c.status == Contracts.Active && c.obj == obj) return true;
         return false;
     }
 
@@ -598,7 +598,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // reroll or class refresh, so a drop is sent to free the host's slot.
                 if (c == null) { Net.SendContractDrop(r.Uid); return; } // taken elsewhere; free the slot again
                 run.board.Remove(c);
-                c.status = 0; c.progress = 0; c.level = RunInfo.LevelIndex;
+                c.status = Contracts.Active; c.progress = 0; c.level = RunInfo.LevelIndex;
                 run.accepted.Add(c);
                 // A kind 3 contract starts its chain only when no chain is running, resetting the
                 // step, retry flag and story.
@@ -648,11 +648,11 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     private void ContractsLevelStart(RunSave run)
     {
         foreach (var c in run.contracts)
-            if (c.type == "Board" && c.status == 0)
+            if (c.type == "Board" && c.status == Contracts.Active)
             {
                 // Kind 2 contracts still active end as status 2 without counting as completed or
                 // failed; all others fail.
-                if (c.kind == 2) { c.status = 2; AddHistory(c, "Void", "no result", 0); } // simply ends - nothing completes or fails
+                if (c.kind == 2) { c.status = Contracts.Failed; AddHistory(c, "Void", "no result", 0); } // simply ends - nothing completes or fails
                 else FailContract(c, "the level ended");
             }
         var keep = new List<ContractState>();
@@ -664,7 +664,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             if (c.level != RunInfo.LevelIndex) { expired++; continue; } // rolled over without resolving
             if (c.kind == 1 && c.cls != CurrentId) { expired++; continue; }
             // Survivors start clean: no progress, no bonus state, unclaimed, doneAt −1.
-            c.status = 0; c.progress = 0; c.bonusState = 0; c.claimed = false; c.doneAt = -1f;
+            c.status = Contracts.Active; c.progress = 0; c.bonusState = 0; c.claimed = false; c.doneAt = -1f;
             keep.Add(c);
         }
         run.accepted.Clear();
@@ -699,7 +699,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Iterates a copy, so changes to run.contracts during settling don't affect the loop.
         foreach (var c in run.contracts.ToArray())
         {
-            if (c.type != "Board" || c.status != 0) continue;
+            if (c.type != "Board" || c.status != Contracts.Active) continue;
             switch (c.obj)
             {
                 case "speed":

@@ -139,8 +139,8 @@ namespace RepoRPG
             d.Type = StripRich(TierTag(c)) + (g != null ? " · " + g.name : "");
             d.Name = ContractBoard.Name(c);
             d.NameColor = ContractBoard.GiverColor(c.giver);
-            if (c.status == 1) d.Status.Add((UiStatus.Maxed, "Done"));
-            else if (c.status == 2) d.Status.Add((UiStatus.Locked, "Failed"));
+            if (c.status == Contracts.Done) d.Status.Add((UiStatus.Maxed, "Done"));
+            else if (c.status == Contracts.Failed) d.Status.Add((UiStatus.Locked, "Failed"));
             else if (c.progress > 0) d.Status.Add((UiStatus.Pending, c.progress + "/" + c.target));
             if (c.bonusState == 1) d.Status.Add((UiStatus.Available, "Bonus met"));
             else if (c.bonusState == 2) d.Status.Add((UiStatus.Locked, "Bonus missed"));
@@ -403,7 +403,7 @@ namespace RepoRPG
         private void DrawActiveRow(Rect r, ContractState c)
         {
             Color col = c.type == "Board" ? ContractBoard.GiverColor(c.giver) : Accent;
-            bool done = c.status == 1, failed = c.status == 2;
+            bool done = c.status == Contracts.Done, failed = c.status == Contracts.Failed;
             Box(r, done, false, failed);
             Fill(new Rect(r.x, r.y, 5, r.height), col);
             if (CtFlashing(c.uid, out float k)) Border(r, done ? new Color(0.55f, 1, 0.55f, k) : new Color(1, WallStandoff, 0.4f, k), 4);

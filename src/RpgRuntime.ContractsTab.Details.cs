@@ -28,8 +28,8 @@ namespace RepoRPG
             // Kind 1 marks an active row; every other kind is drawn with the "Next level" tag and,
             // on two-line rows, the objective text instead of a bar.
             bool act = kind == 1;
-            bool won = c.status == 1;
-            bool lost = c.status == 2;
+            bool won = c.status == Contracts.Done;
+            bool lost = c.status == Contracts.Failed;
             Color giverCol = c.type == "Board" ? ContractBoard.GiverColor(c.giver) : Accent;
             // The version is CtVer(c), plus 3 for non-active rows, plus whole elapsed seconds
             // times 4096 for active timed objectives so the number changes every second; e.g.
@@ -214,8 +214,8 @@ namespace RepoRPG
                 d.Status.Add((UiStatus.Selected, "Taken"));
             // Done or Failed wins over the active progress chip, so a resolved contract shows no
             // progress status.
-            if (c.status == 1) d.Status.Add((UiStatus.Maxed, "Done"));
-            else if (c.status == 2) d.Status.Add((UiStatus.Locked, "Failed"));
+            if (c.status == Contracts.Done) d.Status.Add((UiStatus.Maxed, "Done"));
+            else if (c.status == Contracts.Failed) d.Status.Add((UiStatus.Locked, "Failed"));
             else if (kind == 1)
                 d.Status.Add((UiStatus.Pending, StripRich(ProgressText(c))));
             if (c.bonusState == 1)
@@ -226,7 +226,7 @@ namespace RepoRPG
             d.NowHead = "OBJECTIVE";
             d.Now = CardBody(c, false, true);
             // The progress line is added only to active contracts that are not yet resolved.
-            if (kind == 1 && c.status == 0)
+            if (kind == 1 && c.status == Contracts.Active)
                 d.Now += "\n<color=#9a9ca0>Progress:</color> " + ProgressText(c);
             d.NextHead = "REWARD";
             // The reward-pick note is left off for kinds 2 and 3.

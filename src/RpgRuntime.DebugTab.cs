@@ -192,7 +192,7 @@ namespace RepoRPG
                 // once for all of them.
                 foreach (ContractState c in _store.Data.contracts.ToArray())
                 {
-                    if (c.status != 0 || c.kind == 2) continue;
+                    if (c.status != Contracts.Active || c.kind == 2) continue;
                     if (c.type == "Board")
                     {
                         c.progress = c.target;
@@ -201,7 +201,7 @@ namespace RepoRPG
                     else
                     {
                         c.progress = c.target;
-                        c.status = 1;
+                        c.status = Contracts.Done;
                         done.Add(c);
                     }
                 }

@@ -276,24 +276,24 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         bool dense = run.contracts.Count > 4;
         foreach (ContractState x in run.contracts)
         {
-            string mark = x.status == 1 ? "[done] " : x.status == 2 ? "[failed] " : "";
+            string mark = x.status == Contracts.Done ? "[done] " : x.status == Contracts.Failed ? "[failed] " : "";
             string text;
             if (x.type == "Board")
             {
                 // The running count is appended to the name, only while the contract is active.
-                string n = x.status == 0 ? HudCount(x) : "";
+                string n = x.status == Contracts.Active ? HudCount(x) : "";
                 string b = x.bonus == "" ? "" : x.bonusState == 1 ? " +BONUS" : x.bonusState == 2 ? "" : " (+bonus)";
-                text = dense || x.status != 0
+                text = dense || x.status != Contracts.Active
                     ? mark + ContractBoard.Name(x) + n + b
                     : mark + ContractBoard.Name(x) + ": " + ContractBoard.Objective(x) + n + b;
             }
             else
             {
-                string tally = x.status == 0 && x.target > 1 && x.type != "Speedrun" ? $" ({x.progress}/{x.target})" : "";
+                string tally = x.status == Contracts.Active && x.target > 1 && x.type != "Speedrun" ? $" ({x.progress}/{x.target})" : "";
                 text = mark + Contracts.Title(x) + tally;
             }
             lines.Add((text.ToUpperInvariant(),
-                x.status == 1 ? new Color(0.6f, 1f, 0.6f) : x.status == 2 ? new Color(0.6f, 0.6f, 0.6f) : new Color(0.95f, 0.85f, 0.6f)));
+                x.status == Contracts.Done ? new Color(0.6f, 1f, 0.6f) : x.status == Contracts.Failed ? new Color(0.6f, 0.6f, 0.6f) : new Color(0.95f, 0.85f, 0.6f)));
         }
     }
 

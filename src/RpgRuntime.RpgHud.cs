@@ -118,7 +118,7 @@ namespace RepoRPG
             foreach (ContractState c in run.contracts)
             {
                 // Status is read as 0 active, 1 done and 2 failed throughout this method.
-                string done = c.status == 1 ? "[done] " : c.status == 2 ? "[failed] " : "";
+                string done = c.status == Contracts.Done ? "[done] " : c.status == Contracts.Failed ? "[failed] " : "";
                 // Board lines are made of the name, the objective (only when active and not
                 // compact), a live count (only when active) and a bonus marker. The marker is "
                 // +BONUS" when bonusState is 1, nothing when it is 2, and " (+bonus)" otherwise,
@@ -126,13 +126,13 @@ namespace RepoRPG
                 // > 1 and when not Speedrun: progress 2 of target 5 gives " (2/5)".
                 string text = c.type == "Board"
                     ? done + ContractBoard.Name(c)
-                      + (compact || c.status != 0 ? "" : ": " + ContractBoard.Objective(c))
-                      + (c.status != 0 ? "" : HudCount(c))
+                      + (compact || c.status != Contracts.Active ? "" : ": " + ContractBoard.Objective(c))
+                      + (c.status != Contracts.Active ? "" : HudCount(c))
                       + (c.bonus == "" ? "" : c.bonusState == 1 ? " +BONUS" : c.bonusState == 2 ? "" : " (+bonus)")
-                    : done + Contracts.Title(c) + (c.status == 0 && c.target > 1 && c.type != "Speedrun" ? $" ({c.progress}/{c.target})" : "");
+                    : done + Contracts.Title(c) + (c.status == Contracts.Active && c.target > 1 && c.type != "Speedrun" ? $" ({c.progress}/{c.target})" : "");
                 // Green for done, grey for failed, a warm tone for active contracts.
-                var col = c.status == 1 ? new Color(0.6f, 1f, 0.6f)
-                        : c.status == 2 ? new Color(0.6f, 0.6f, 0.6f)
+                var col = c.status == Contracts.Done ? new Color(0.6f, 1f, 0.6f)
+                        : c.status == Contracts.Failed ? new Color(0.6f, 0.6f, 0.6f)
                         : new Color(0.95f, 0.85f, 0.6f);
                 lines.Add((text.ToUpperInvariant(), col));
             }
