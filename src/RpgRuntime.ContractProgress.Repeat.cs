@@ -76,7 +76,7 @@ namespace RepoRPG
                 CtBad, "");
             MenuSound(UiSound.Error);
             AddHistory(c, "Failed", why);
-            if (c.kind == 3 && run.chain == c.chain)
+            if (c.kind == ContractKind.Chain && run.chain == c.chain)
             {
                 if (!run.chainRetried)
                 {
@@ -99,7 +99,7 @@ namespace RepoRPG
 
         public void OnRivalResult(string id, int result, int scrap, string standing)
         {
-            ContractState contract = CtRun.contracts.Find(x => x.type == "Board" && x.kind == 2 && x.id == id && x.status == Contracts.Active);
+            ContractState contract = CtRun.contracts.Find(x => x.type == "Board" && x.kind == ContractKind.Rival && x.id == id && x.status == Contracts.Active);
             if (contract == null)
             {
                 return;
@@ -274,7 +274,7 @@ namespace RepoRPG
 
         public static int RewardTier(ContractState c)
         {
-            if (c.kind != 2)
+            if (c.kind != ContractKind.Rival)
             {
                 return Mathf.Clamp(c.tier, 0, 2);
             }

@@ -224,12 +224,12 @@ namespace RepoRPG
             CtTrace("paid " + c.id + ": XP given");
             // Chain (kind 3) and rival (kind 2) contracts use reputation index 1; other kinds use
             // tier clamped to 0..2, so tier 5 reads index 2.
-            ChangeRep(c.giver, ContractBoard.TierRep[c.kind == 3 || c.kind == 2 ? 1 : Mathf.Clamp(c.tier, 0, 2)], ContractBoard.Name(c));
+            ChangeRep(c.giver, ContractBoard.TierRep[c.kind == ContractKind.Chain || c.kind == ContractKind.Rival ? 1 : Mathf.Clamp(c.tier, 0, 2)], ContractBoard.Name(c));
             CtTrace("paid " + c.id + ": reputation done");
             // With scrap 0 and 120 XP, the text is just "120 XP"; the price part appears only when
             // scrap is positive.
             string rewardText = (scrap > 0 ? Scrap.Price(scrap) + " + " : "") + c.rewardXp + " XP";
-            if (c.kind == 3)            // a chain advance is the payout
+            if (c.kind == ContractKind.Chain)            // a chain advance is the payout
             {
                 AddHistory(c, "Complete", rewardText, scrap);
                 AdvanceChain(c);
@@ -302,7 +302,7 @@ namespace RepoRPG
             MenuSound(UiSound.Error);
             AddHistory(c, "Failed", why);
             // chain: one retry per chain; after that the chain ends
-            if (c.kind == 3 && r.chain == c.chain)
+            if (c.kind == ContractKind.Chain && r.chain == c.chain)
             {
                 if (!r.chainRetried)
                 {
@@ -328,7 +328,7 @@ namespace RepoRPG
         {
             // Only an open rival contract with this id matches. Unknown ids and contracts already
             // settled are ignored, so repeated results do nothing.
-            ContractState c = CtRun.contracts.Find(delegate(ContractState x) { return x.type == "Board" && x.kind == 2 && x.id == id && x.status == Contracts.Active; });
+            ContractState c = CtRun.contracts.Find(delegate(ContractState x) { return x.type == "Board" && x.kind == ContractKind.Rival && x.id == id && x.status == Contracts.Active; });
             if (c == null)
                 return;
             if (standing != "")
@@ -471,7 +471,7 @@ namespace RepoRPG
         }
         public static int RewardTier(ContractState c)
         {
-            return c.kind == 2 ? 1 : Mathf.Clamp(c.tier, 0, 2);     // rivals pay like NORMAL
+            return c.kind == ContractKind.Rival ? 1 : Mathf.Clamp(c.tier, 0, 2);     // rivals pay like NORMAL
         }
         public void TakeReward(ContractState c, string opt, string moduleId)
         {

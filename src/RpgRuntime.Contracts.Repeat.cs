@@ -140,7 +140,7 @@ namespace RepoRPG
                 if (c.type != "Board") continue;
 
                 // A completion whose pay has not come through yet: keep asking.
-                if (c.status == Contracts.Done && !c.claimed && c.kind != 2) RetryClaim(c);
+                if (c.status == Contracts.Done && !c.claimed && c.kind != ContractKind.Rival) RetryClaim(c);
                 if (c.status != Contracts.Active) continue;
 
                 if (c.obj == "speed" || c.obj == "speedall")
@@ -256,7 +256,7 @@ namespace RepoRPG
             RunSave run = CtRun;
 
             run.boardClass = CurrentId;
-            run.board.RemoveAll(c => c.kind == 1);
+            run.board.RemoveAll(c => c.kind == ContractKind.Class);
 
             if (CurrentId != "")
             {
@@ -349,13 +349,13 @@ namespace RepoRPG
                 return false;
             }
 
-            if (c.kind == 1 && c.cls != CurrentId)
+            if (c.kind == ContractKind.Class && c.cls != CurrentId)
             {
                 why = "For another class";
                 return false;
             }
 
-            if (c.kind == 2 && Game.Players().Count < 2)
+            if (c.kind == ContractKind.Rival && Game.Players().Count < 2)
             {
                 why = "Needs 2+ players";
                 return false;
@@ -479,7 +479,7 @@ namespace RepoRPG
                     got.level = RunInfo.LevelIndex;
                     run.accepted.Add(got);
 
-                    if (got.kind == 3 && run.chain == "")
+                    if (got.kind == ContractKind.Chain && run.chain == "")
                     {
                         run.chain = got.chain;
                         run.chainStep = 0;
@@ -557,7 +557,7 @@ namespace RepoRPG
             {
                 if (c.type != "Board" || c.status != Contracts.Active) continue;
 
-                if (c.kind == 2) { c.status = Contracts.Failed; AddHistory(c, "Void", "no result"); }
+                if (c.kind == ContractKind.Rival) { c.status = Contracts.Failed; AddHistory(c, "Void", "no result"); }
                 else FailContract(c, "the level ended");
             }
 
@@ -573,7 +573,7 @@ namespace RepoRPG
                 }
 
                 // Accepted for another class.
-                if (c.kind == 1 && c.cls != CurrentId)
+                if (c.kind == ContractKind.Class && c.cls != CurrentId)
                 {
                     expired++;
                     continue;
@@ -669,7 +669,7 @@ namespace RepoRPG
                         break;
 
                     default:
-                        if (c.kind == 2) break;
+                        if (c.kind == ContractKind.Rival) break;
 
                         if (c.bonus == "double" && c.progress >= c.target) CompleteContract(c);
                         else FailContract(c, "not finished");
@@ -948,13 +948,13 @@ namespace RepoRPG
             Account.Count("contracts", 1);
             CtTrace("paid " + c.id + ": XP given");
 
-            ChangeRep(c.giver, ContractBoard.TierRep[c.kind == 3 || c.kind == 2 ? 1 : Mathf.Clamp(c.tier, 0, 2)],
+            ChangeRep(c.giver, ContractBoard.TierRep[c.kind == ContractKind.Chain || c.kind == ContractKind.Rival ? 1 : Mathf.Clamp(c.tier, 0, 2)],
                 ContractBoard.Name(c));
             CtTrace("paid " + c.id + ": reputation done");
 
             string pay = (scrap > 0 ? Scrap.Price(scrap) + " + " : "") + c.rewardXp + " XP";
 
-            if (c.kind == 3)
+            if (c.kind == ContractKind.Chain)
             {
                 AddHistory(c, "Complete", pay);
                 AdvanceChain(c);

@@ -352,7 +352,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             var c = run.contracts[i];
             if (c.type != "Board") continue;
             // Ask the host again for a finished contract it hasn't paid yet; fail a timed objective whose time ran out.
-            if (c.status == Contracts.Done && !c.claimed && c.kind != 2) RetryClaim(c);
+            if (c.status == Contracts.Done && !c.claimed && c.kind != ContractKind.Rival) RetryClaim(c);
             if (c.status != Contracts.Active) continue;
             // The target is counted in TradeSeconds, so a target of 3 fails once the level has run
             // longer than three of them.
@@ -461,7 +461,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         run.boardClass = CurrentId;
         // Kind 1 cards are class offers. An empty CurrentId means classless, so no card is added
         // back.
-        run.board.RemoveAll(c => c.kind == 1);
+        run.board.RemoveAll(c => c.kind == ContractKind.Class);
         if (CurrentId != "")
             foreach (var def in ContractBoard.All)
                 if (def.kind == "class" && def.cls == CurrentId)
@@ -521,8 +521,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (!ContractBoardOpen) { why = "The board is open in the lobby and shop"; return false; }
         if (CtRun.accepted.Exists(acc => acc.uid == c.uid)) { why = "Accepted"; return false; }
         if (CtUsedSlots >= ContractBoard.Slots) { why = $"All {ContractBoard.Slots} slots used"; return false; }
-        if (c.kind == 1 && c.cls != CurrentId) { why = "For another class"; return false; }
-        if (c.kind == 2 && Game.Players().Count < 2) { why = "Needs 2+ players"; return false; }
+        if (c.kind == ContractKind.Class && c.cls != CurrentId) { why = "For another class"; return false; }
+        if (c.kind == ContractKind.Rival && Game.Players().Count < 2) { why = "Needs 2+ players"; return false; }
         // Blocks a second accept while the host hasn't answered the first.
         foreach (var p in _ctRequests.Values) if (p.Uid == c.uid) { why = "Waiting for the host"; return false; }
         return true;
@@ -602,7 +602,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 run.accepted.Add(c);
                 // A kind 3 contract starts its chain only when no chain is running, resetting the
                 // step, retry flag and story.
-                if (c.kind == 3 && run.chain == "") { run.chain = c.chain; run.chainStep = 0; run.chainRetried = false; run.chainStory.Clear(); }
+                if (c.kind == ContractKind.Chain && run.chain == "") { run.chain = c.chain; run.chainStep = 0; run.chainRetried = false; run.chainStory.Clear(); }
                 _ctFlash[c.uid] = Time.unscaledTime;
                 var giver = ContractBoard.Giver(c.giver);
                 Notify(PopupKind.Contract, "Accepted: " + ContractBoard.Name(c)
@@ -652,7 +652,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             {
                 // Kind 2 contracts still active end as status 2 without counting as completed or
                 // failed; all others fail.
-                if (c.kind == 2) { c.status = Contracts.Failed; AddHistory(c, "Void", "no result", 0); } // simply ends - nothing completes or fails
+                if (c.kind == ContractKind.Rival) { c.status = Contracts.Failed; AddHistory(c, "Void", "no result", 0); } // simply ends - nothing completes or fails
                 else FailContract(c, "the level ended");
             }
         var keep = new List<ContractState>();
@@ -662,7 +662,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // Taken contracts whose stamped level differs from the current index expire, as do
             // class contracts for another class.
             if (c.level != RunInfo.LevelIndex) { expired++; continue; } // rolled over without resolving
-            if (c.kind == 1 && c.cls != CurrentId) { expired++; continue; }
+            if (c.kind == ContractKind.Class && c.cls != CurrentId) { expired++; continue; }
             // Survivors start clean: no progress, no bonus state, unclaimed, doneAt −1.
             c.status = Contracts.Active; c.progress = 0; c.bonusState = 0; c.claimed = false; c.doneAt = -1f;
             keep.Add(c);
@@ -721,7 +721,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 default:
                     // Kind 2 is left active. A double-bonus contract that already met its target
                     // completes; anything else still active fails.
-                    if (c.kind == 2) break; // settles from the host's mirror via Paid, not from here
+                    if (c.kind == ContractKind.Rival) break; // settles from the host's mirror via Paid, not from here
                     if (c.bonus == "double" && c.progress >= c.target) CompleteContract(c); // already met
                     else FailContract(c, "not finished");
                     break;

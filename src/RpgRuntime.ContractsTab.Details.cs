@@ -231,13 +231,13 @@ namespace RepoRPG
             d.NextHead = "REWARD";
             // The reward-pick note is left off for kinds 2 and 3.
             d.NextNote = ContractBoard.RewardText(c)
-                + (c.kind != 3 && c.kind != 2
+                + (c.kind != ContractKind.Chain && c.kind != ContractKind.Rival
                     ? "\n<color=#9a9ca0>A reward pick: gear, crafting parts, a module or shop reputation - you choose once it's paid.</color>" : "");
             d.NeedsHead = "STAKES";
             var sb = new StringBuilder();
-            if (c.kind == 3)
+            if (c.kind == ContractKind.Chain)
                 sb.Append("Failing a step once is allowed; a second failure ends the chain.");
-            else if (c.kind == 2)
+            else if (c.kind == ContractKind.Rival)
                 sb.Append("Only the best score is paid. Needs 2 entrants; with fewer it's void (no loss).");
             else
                 sb.Append("Failing costs only reputation with "
@@ -247,7 +247,7 @@ namespace RepoRPG
             // "Accepted".
             if (kind == 0 && !ok && why != "" && why != "Accepted")
                 sb.Append("\n<color=#ffb53d>Can't take it now:</color> " + why + ".");
-            if (c.kind == 1 && c.cls != "")
+            if (c.kind == ContractKind.Class && c.cls != "")
                 sb.Append("\nFor the " + (Plugin.Db.Get(c.cls)?.name ?? c.cls) + " only.");
             // The quote comes from the giver's offer lines on the offered view and the accept
             // lines otherwise, keyed by the hash of c.uid.
@@ -465,7 +465,7 @@ namespace RepoRPG
                     : "<color=#9a9ca0>" + h.result + "</color>";
                 // Kinds 2 and 3 show just the kind name; others add the tier name, with the tier
                 // clamped to 0..2.
-                string kind = h.kind == 2 || h.kind == 3
+                string kind = h.kind == ContractKind.Rival || h.kind == ContractKind.Chain
                     ? ContractKind.Name(h.kind) : ContractKind.Name(h.kind) + ", " + ContractBoard.TierNames[Mathf.Clamp(h.tier, 0, 2)];
                 if (sb.Length > 0) sb.Append("\n\n");
                 // The level is shown as h.level plus one, and an unknown giver shows "?".
@@ -502,7 +502,7 @@ namespace RepoRPG
         private static string TierTag(ContractState c)
         {
             string kind = ContractKind.Name(c.kind).ToUpperInvariant();
-            if (c.kind == 2 || c.kind == 3) return kind;
+            if (c.kind == ContractKind.Rival || c.kind == ContractKind.Chain) return kind;
             Color tc = ContractBoard.TierColors[Mathf.Clamp(c.tier, 0, 2)];
             return kind + "  ·  <color=#" + ColorUtility.ToHtmlStringRGB(tc) + ">"
                 + ContractBoard.TierNames[Mathf.Clamp(c.tier, 0, 2)].ToUpperInvariant() + "</color>";
@@ -523,12 +523,12 @@ namespace RepoRPG
             }
             // The full form adds the chain line for kind 3 and the competition rules for kind 2;
             // withReward appends the reward line last.
-            if (full && c.kind == 3)
+            if (full && c.kind == ContractKind.Chain)
             {
                 string ln = ContractBoard.ChainLine(c);
                 if (ln != "") body += "\n<i><color=#c8c8c8>\"" + ln + "\"</color></i>";
             }
-            if (full && c.kind == 2)
+            if (full && c.kind == ContractKind.Rival)
                 body += "\n<color=#9a9ca0>Everyone who takes it competes; best score wins (ties split, top 2 paid with 5+). Needs 2 entrants.</color>";
             if (withReward) body += "\n<color=#ffb21e>REWARD</color> " + ContractBoard.RewardText(c);
             return body;
@@ -569,7 +569,7 @@ namespace RepoRPG
             }
             // For objectives not matched above, kind 2 is judged at the end, and a "double" bonus
             // shows the doubled target beside progress.
-            if (c.kind == 2) return "judged at the end";
+            if (c.kind == ContractKind.Rival) return "judged at the end";
             return c.bonus == "double" ? string.Format("{0}/{1} (bonus {2})", c.progress, c.target, c.target * 2)
                                        : c.progress + "/" + c.target;
         }

@@ -412,7 +412,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         float nx = badge.xMax + 8f;
         float rx = r.xMax - 8f;
         // Scrap, right-aligned on the header line.
-        string scrapTxt = c.kind == 2 ? c.rewardScrap + "+" : c.rewardScrap.ToString("N0");
+        string scrapTxt = c.kind == ContractKind.Rival ? c.rewardScrap + "+" : c.rewardScrap.ToString("N0");
         float scIconSz = Mathf.Round(hs * 0.85f), scW = TextW(scrapTxt, _metaB);
         float scX = rx - scW; float headY = r.y + 8f;
         DrawIcon(new Rect(scX - scIconSz - 4f, headY + (hh - scIconSz) / 2, scIconSz, scIconSz), "loot", Scrap.Color);
@@ -455,7 +455,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         string kindName = ContractKind.Name(c.kind).ToUpperInvariant();
         // Kinds 2 and 3 have a single rank, so they get a neutral grey and no tier suffix.
-        if (c.kind == 2 || c.kind == 3)
+        if (c.kind == ContractKind.Rival || c.kind == ContractKind.Chain)
         {
             col = new Color(0.80f, 0.82f, 0.86f); return kindName;                // single-rank kinds
         }

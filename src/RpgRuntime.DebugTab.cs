@@ -192,7 +192,7 @@ namespace RepoRPG
                 // once for all of them.
                 foreach (ContractState c in _store.Data.contracts.ToArray())
                 {
-                    if (c.status != Contracts.Active || c.kind == 2) continue;
+                    if (c.status != Contracts.Active || c.kind == ContractKind.Rival) continue;
                     if (c.type == "Board")
                     {
                         c.progress = c.target;

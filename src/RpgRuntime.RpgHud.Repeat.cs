@@ -314,7 +314,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             case "cls.restorer":
                 return $" (${x.progress:N0}/${x.target:N0})";
         }
-        return x.kind == 2 || (x.target <= 1 && x.bonus != "double") ? "" : $" ({x.progress}/{x.target})";
+        return x.kind == ContractKind.Rival || (x.target <= 1 && x.bonus != "double") ? "" : $" ({x.progress}/{x.target})";
     }
 
     private GUIStyle BlockStyle(HudBlock b, GUIStyle baseStyle, float width, float lineH)

@@ -154,7 +154,7 @@ namespace RepoRPG
                 default:
                     // Any other objective shows a plain count when kind is not 2 and the target is
                     // above 1 or the bonus is "double".
-                    return (c.kind != 2 && (c.target > 1 || c.bonus == "double"))
+                    return (c.kind != ContractKind.Rival && (c.target > 1 || c.bonus == "double"))
                         ? $" ({c.progress}/{c.target})" : "";
             }
         }
