@@ -262,19 +262,19 @@ namespace RepoRPG {
                 VizMark(pl, probe, new UnityEngine.Vector3(probe.x, floor.Value, probe.z), UnityEngine.Color.green);
                 float drop = eyeFloor.HasValue ? floor.Value - eyeFloor.Value : 0f;
                 if (side == 0f) {
-                    if (UnityEngine.Vector3.Angle(normal, UnityEngine.Vector3.up) > 28f && UnityEngine.Mathf.Abs(drop) > 0.12f) {
+                    if (UnityEngine.Vector3.Angle(normal, UnityEngine.Vector3.up) > MaxSlope && UnityEngine.Mathf.Abs(drop) > 0.12f) {
                         trap = true;
                         trapWhy = string.Format("too steep ahead ({0:0}deg, {1:+0.00;-0.00}m)", UnityEngine.Vector3.Angle(normal, UnityEngine.Vector3.up), drop);
                         break;
                     }
-                    if (UnityEngine.Mathf.Abs(drop) > 0.3f) {
+                    if (UnityEngine.Mathf.Abs(drop) > MaxStep) {
                         trap = true;
                         trapWhy = string.Format("step / stairs ahead ({0:+0.00;-0.00}m)", drop);
                         break;
                     }
                     continue;
                 }
-                if (-drop > 0.3f) {
+                if (-drop > MaxStep) {
                     trap = true;
                     trapWhy = string.Format("drop {0} of the path ({1:0.00}m)", side < 0f ? "left" : "right", -drop);
                     break;

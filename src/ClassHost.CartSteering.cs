@@ -646,13 +646,13 @@ namespace RepoRPG
                 {
                     // The centre probe rejects a slope over 28° only when the height also changes
                     // by more than 0.12, and it rejects any rise or fall over 0.3 as a step.
-                    if (Vector3.Angle(normalThere, Vector3.up) > 28f && Mathf.Abs(rise) > 0.12f)
+                    if (Vector3.Angle(normalThere, Vector3.up) > MaxSlope && Mathf.Abs(rise) > 0.12f)
                     {
                         edgeAhead = true;
                         why = $"too steep ahead ({Vector3.Angle(normalThere, Vector3.up):0}deg, {rise:+0.00;-0.00}m)";
                         break;
                     }
-                    if (!(Mathf.Abs(rise) > 0.3f))
+                    if (!(Mathf.Abs(rise) > MaxStep))
                     {
                         continue;
                     }
@@ -662,7 +662,7 @@ namespace RepoRPG
                 }
                 // Side probes only reject drops, where the floor is more than 0.3 below the
                 // cart's; a rise beside the path is allowed.
-                if (0f - rise > 0.3f)
+                if (0f - rise > MaxStep)
                 {
                     edgeAhead = true;
                     why = $"drop {((offset < 0f) ? "left" : "right")} of the path ({0f - rise:0.00}m)";
@@ -762,7 +762,7 @@ namespace RepoRPG
                 Collider collider = _rayHits[l].collider;
                 // Skips hits present at the start, hits on the cart or its cargo, and surfaces
                 // facing nearly straight up.
-                if (!(collider == null) && !IsSelfOrCargo(pl, collider) && !(_rayHits[l].distance <= 0f) && !(Vector3.Dot(_rayHits[l].normal, Vector3.up) > Mathf.Cos(0.4886922f)))
+                if (!(collider == null) && !IsSelfOrCargo(pl, collider) && !(_rayHits[l].distance <= 0f) && !(Vector3.Dot(_rayHits[l].normal, Vector3.up) > Mathf.Cos(MaxSlope * Mathf.Deg2Rad)))
                 {
                     PlayerAvatar player = collider.GetComponentInParent<PlayerAvatar>();
                     // In Aggressive mode the owner is ignored, so the cart does not wait for them.
