@@ -391,7 +391,7 @@ namespace RepoRPG
             if (p.Length > 1)
                 foreach (var id in p[1].Split(','))
                     if (id != "" && Plugin.Db.Get(id) != null) peer.Mastered.Add(id);
-            if (p.Length > 3 && int.TryParse(p[3], out var a)) peer.Asc = Mathf.Clamp(a, -1, 20);
+            if (p.Length > 3 && int.TryParse(p[3], out var a)) peer.Asc = Mathf.Clamp(a, -1, Ascension.Max);
             Peers[actor] = peer;
         }
         public static Peer PeerOf(int actor) => Peers.TryGetValue(actor, out var p) ? p : null;

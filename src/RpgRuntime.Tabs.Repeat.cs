@@ -110,7 +110,7 @@ internal sealed partial class RpgRuntime
     public void OnAscensionWin(int lvl, bool newHigh)
     {
         _ascTextFor = int.MinValue;
-        string next = lvl < 20 ? $" Ascension {lvl + 1} is open." : " That's the top: Ascension 20.";
+        string next = lvl < Ascension.Max ? $" Ascension {lvl + 1} is open." : " That's the top: Ascension 20.";
         Banner(lvl > 0 ? $"ASCENSION {lvl} CONQUERED" : "RUN WON", AscColor, 6f);
         Notify(PopupKind.Other, (newHigh ? $"New record: Ascension {lvl} won!" : $"Ascension {lvl} won again.") + next, AscColor, "ascension");
     }

@@ -198,7 +198,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         _ascTextFor = int.MinValue;
         // Every level below 20 names the one above it: a win at level 7 says Ascension 8 is open.
-        string next = lvl < 20 ? $" Ascension {lvl + 1} is open." : " That's the top: Ascension 20.";
+        string next = lvl < Ascension.Max ? $" Ascension {lvl + 1} is open." : " That's the top: Ascension 20.";
         // Level 0 is a plain run, so its banner reads "RUN WON" instead of naming an Ascension
         // level.
         Banner(lvl > 0 ? $"ASCENSION {lvl} CONQUERED" : "RUN WON", AscColor, 6f);

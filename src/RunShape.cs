@@ -350,7 +350,7 @@ namespace RepoRPG
             t.voteOptions.Clear();
             t.voteOptions.Add("season:end");
             t.voteOptions.Add("season:endless");
-            if (Ascension.On && Ascension.Level < 20)
+            if (Ascension.On && Ascension.Level < Ascension.Max)
                 t.voteOptions.Add("season:ascend");
             PatchGuard.Run("ascension win", Ascension.HostCreditWin);
             t.voteFrom = "Victory";
@@ -533,7 +533,7 @@ namespace RepoRPG
                 var ascend = t.voteOptions[pick] == "season:ascend" && tally[pick] > 0 && ties.Count == 1 && !Game.InLevel();
                 if (ascend)
                 {
-                    Ascension.Mine.nextPick = Mathf.Min(20, Ascension.Level + 1);
+                    Ascension.Mine.nextPick = Mathf.Min(Ascension.Max, Ascension.Level + 1);
                     Account.MarkDirty();
                     Account.SaveNow();
                 }
