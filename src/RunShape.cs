@@ -354,7 +354,7 @@ namespace RepoRPG
                 t.voteOptions.Add("season:ascend");
             PatchGuard.Run("ascension win", Ascension.HostCreditWin);
             t.voteFrom = "Victory";
-            t.voteFor = 9000;
+            t.voteFor = Season.VoteId;
             Votes.Clear();
             _voteFor = t.voteFor;
             Plugin.Log.LogInfo("[season] VICTORY: the finale (level " + (RunInfo.LevelIndex + 1) + ", chapter "
