@@ -45,7 +45,7 @@ internal static class BigLobby
         }
     }
 
-    static int _own = 6;
+    static int _own = VanillaMax;
     public static int Desired
     {
         get

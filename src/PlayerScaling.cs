@@ -429,7 +429,7 @@ internal static class PlayerScaling
         int rp = RoomPlayers();
         string scaling = Describe(For(rp));
         string threat = RunThreat.BannerText();
-        bool bigLobby = BigLobby.GameMax() > 6 || rp > 4;
+        bool bigLobby = BigLobby.GameMax() > BigLobby.VanillaMax || rp > 4;
         string story = DifficultyPresets.BannerText;
         string danger = RpgRuntime.RunShapeBanner();
         if (danger != "") story += "  ·  " + danger;

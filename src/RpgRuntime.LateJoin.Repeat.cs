@@ -387,7 +387,7 @@ namespace RepoRPG
         public void ResendState()
         {
             // On a big lobby: stagger each peer's reply by its actor number.
-            float jitter = PlayerScaling.RoomPlayers() > 6 ? Game.ActorNumber(Game.LocalPlayer()) % 20 * 0.1f : 0f;
+            float jitter = PlayerScaling.RoomPlayers() > BigLobby.VanillaMax ? Game.ActorNumber(Game.LocalPlayer()) % 20 * 0.1f : 0f;
             // ...and sooner than the 30 s tick would deliver: the joiner is waiting for these.
             _nextCombatSend = jitter > 0f ? Time.time + jitter : 0f;
             _nextPerkReport = jitter > 0f ? Time.unscaledTime + jitter : 0f;

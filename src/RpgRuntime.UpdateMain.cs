@@ -448,7 +448,7 @@ sealed partial class RpgRuntime : MonoBehaviour
     {
         // Jitter is the actor number mod 20, times 0.1, which gives 0 to 1.9 seconds. Actor 27
         // waits 0.7 s; actor 20 gets 0 and, like rooms of six or fewer, sends at once.
-        float jitter = PlayerScaling.RoomPlayers() > 6 ? ((Game.ActorNumber(Game.LocalPlayer())) % 20) * 0.1f : 0f;
+        float jitter = PlayerScaling.RoomPlayers() > BigLobby.VanillaMax ? ((Game.ActorNumber(Game.LocalPlayer())) % 20) * 0.1f : 0f;
         _nextCombatSend = jitter > 0f ? Time.time + jitter : 0f;
         _nextPerkReport = jitter > 0f ? Time.unscaledTime + jitter : 0f;
     }
