@@ -236,7 +236,7 @@ namespace RepoRPG
                     Toast("Second Wind", new Color(0.6f, 0.9f, 1f), 3f);
                 }
                 if (GearStat("shop.smoke") > 0f && !_resESmoke && health < maxHealth * 0.5f)
-                { _resESmoke = true; Net.SendClassAction(ClassHost.Act.ResE2, pos, new[] { 1f }, 0); Toast("Smoke Canister!", new Color(0.8f, 0.8f, 0.85f), 3f); }
+                { _resESmoke = true; Net.SendClassAction(ClassHost.Act.ResE2, pos, new float[] { Research.EKindSmoke }, 0); Toast("Smoke Canister!", new Color(0.8f, 0.8f, 0.85f), 3f); }
 
                 float procBulwark = Mathf.Clamp(GearStat("gear.proto_bulwark"), 0f, 40f);
                 if (procBulwark > 0f && health < maxHealth * 0.3f) AddSelfDyn(Stat.DamageTaken, -procBulwark, 0.5f);
@@ -264,13 +264,13 @@ namespace RepoRPG
                     var fwd = cam != null ? cam.transform.forward : local.transform.forward;
                     fwd.y = 0f;                              // flat in front
                     if (fwd.sqrMagnitude < 0.01f) fwd = local.transform.forward;
-                    Net.SendClassAction(ClassHost.Act.ResE2, pos + fwd.normalized * 10f, new[] { 2f }, 0);
+                    Net.SendClassAction(ClassHost.Act.ResE2, pos + fwd.normalized * 10f, new float[] { Research.EKindPing }, 0);
                     Toast("Decoy Whistle thrown", new Color(0.8f, 0.85f, 1f), 3f);
                 }
                 if (wantFlash && nearSqr <= 9f)             // 3m
                 {
                     _resEFlash = true;
-                    Net.SendClassAction(ClassHost.Act.ResE2, pos, new[] { 3f }, 0);
+                    Net.SendClassAction(ClassHost.Act.ResE2, pos, new float[] { Research.EKindFlash }, 0);
                     Toast("Flash Charge!", new Color(1f, 1f, 0.8f), 3f);
                 }
                 if (wantStatic && nearSqr <= 16f)           // 4m, on a cooldown

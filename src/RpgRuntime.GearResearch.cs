@@ -785,7 +785,7 @@ namespace RepoRPG
                     _resESmoke = true;
                     // The float payload picks the effect for ResE2: 1 goes with the smoke toast
                     // here, 2 with the decoy and 3 with the flash.
-                    Net.SendClassAction(ClassHost.Act.ResE2, pos, new[] { 1f }, 0);
+                    Net.SendClassAction(ClassHost.Act.ResE2, pos, new float[] { Research.EKindSmoke }, 0);
                     Toast("Smoke Canister!", new Color(0.8f, 0.8f, 0.85f));
                 }
                 // --- Bulwark (under 30% HP) -----------------------------
@@ -835,13 +835,13 @@ namespace RepoRPG
                     {
                         fwd = local.transform.forward;
                     }
-                    Net.SendClassAction(ClassHost.Act.ResE2, pos + fwd.normalized * 10f, new[] { 2f }, 0);
+                    Net.SendClassAction(ClassHost.Act.ResE2, pos + fwd.normalized * 10f, new float[] { Research.EKindPing }, 0);
                     Toast("Decoy Whistle thrown", new Color(0.8f, 0.85f, 1f));
                 }
                 if (flash && nearest <= 9f)
                 {
                     _resEFlash = true;
-                    Net.SendClassAction(ClassHost.Act.ResE2, pos, new[] { 3f }, 0);
+                    Net.SendClassAction(ClassHost.Act.ResE2, pos, new float[] { Research.EKindFlash }, 0);
                     Toast("Flash Charge!", new Color(1f, 1f, 0.8f));
                 }
                 if (staticOn && nearest <= 16f)
