@@ -615,7 +615,7 @@ namespace RepoRPG
             }
             int id = Send(Commit.Claim, def.id, def.id);
             ClassTrace(string.Format("2 sent to host: request #{0}, Photon event {1} (message {2}), class {3}",
-                id, 150, 27, def.id));
+                id, NetCodes.Event, NetCodes.Commit, def.id));
         }
 
         private void TakeClass(ClassDef def)

@@ -866,7 +866,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // this path, and TakeClass is not called.
         var req = Send(Commit.Claim, def.id, def.id);
         ClassTrace(
-            $"2 sent to host: request #{req}, Photon event {(byte)150} (message {(byte)27}), class {def.id}");
+            $"2 sent to host: request #{req}, Photon event {NetCodes.Event} (message {NetCodes.Commit}), class {def.id}");
     }
 
     /// Switches to the class, applying a milestone switch when one is due.
