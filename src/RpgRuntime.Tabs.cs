@@ -125,9 +125,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 if (DetailHit(cell, c.id, (mastered ? 1 : 0) + (ac?.bestLevel ?? 0) * 2)) {
                     DetailInfo d = _tabDetail;
                     d.Type = "Class mastery"; d.Name = c.name; d.NameColor = ParseColor(c.color);
-                    d.Status.Add(mastered ? (UiStatus.Maxed, "Mastered") : (UiStatus.Pending, "Best level " + (ac?.bestLevel ?? 0) + "/" + ScrollShopResearch));
+                    d.Status.Add(mastered ? (UiStatus.Maxed, "Mastered") : (UiStatus.Pending, "Best level " + (ac?.bestLevel ?? 0) + "/" + Account.MasteryLevel));
                     AltPassiveDef a = Account.AltDef(c.id);
-                    d.Now = mastered ? "Mastered " + ac.masteredAt + "." : $"Reach level {ScrollShopResearch} with {c.name} to master it.";
+                    d.Now = mastered ? "Mastered " + ac.masteredAt + "." : $"Reach level {Account.MasteryLevel} with {c.name} to master it.";
                     if (a != null) d.NextNote = "Mastery unlocks the alternate passive " + a.name + " (replaces " + a.replaces + "): " + a.desc;
                     d.Needs = "Mastery XP " + (ac?.masteryXp ?? 0).ToString("N0") + ".";
                     ClassDef dc = c;
@@ -138,7 +138,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
                 Box(cell, mastered, hover, !mastered);
                 ShadowLabel(new Rect(cell.x + PadIn, cell.y + PadIn - 2f, cell.width - S4, LineH(_bodyB) + 2f), (mastered ? "★ " : "") + c.name.ToUpperInvariant(), _bodyB, mastered ? ParseColor(c.color) : TextMuted, 2f);
-                string status = mastered ? "<color=#8cf2bf>Mastered " + ac.masteredAt + "</color>" : "Best level " + (ac?.bestLevel ?? 0) + "/" + ScrollShopResearch;
+                string status = mastered ? "<color=#8cf2bf>Mastered " + ac.masteredAt + "</color>" : "Best level " + (ac?.bestLevel ?? 0) + "/" + Account.MasteryLevel;
                 Label(new Rect(cell.x + PadIn, cell.y + PadIn + LineH(_bodyB), cell.width - S4, LineH(_small) + 2f), status, _small);
                 Label(new Rect(cell.x + PadIn, cell.y + PadIn + LineH(_bodyB) + LineH(_small), cell.width - S4, LineH(_small) + 2f), $"<color=#9a9ca0>Mastery XP {(ac?.masteryXp ?? 0):N0}</color>", _small);
                 // Clicking the card itself does the same as the detail button: it selects the
