@@ -832,7 +832,7 @@ internal sealed partial class RpgRuntime
 
         float range = Mathf.Clamp(ClassStat("quartermaster.handoff"), 1f, 12f);
         Camera cam = Camera.main;
-        Vector3 eye = cam != null ? cam.transform.position : local.transform.position + Vector3.up * MantleReach;
+        Vector3 eye = cam != null ? cam.transform.position : local.transform.position + Vector3.up * 1.5f;
         Vector3 dir = cam != null ? cam.transform.forward : local.transform.forward;
         PlayerAvatar pick = null;
         float bestDot = 0.9f;

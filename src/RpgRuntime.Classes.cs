@@ -835,7 +835,7 @@ namespace RepoRPG
                     {
                         Game.Set(ctrl, "EnergyCurrent", max * secondWind / 100f);
                         _windReadyAt = now + 30f;
-                        Toast("Second Wind", ParseColor((Current?.color ?? "#FFFFFF")), MantleReach);
+                        Toast("Second Wind", ParseColor((Current?.color ?? "#FFFFFF")), 1.5f);
                     }
                     break;
             }
@@ -925,9 +925,9 @@ namespace RepoRPG
 
             float range = Mathf.Clamp(ClassStat("quartermaster.handoff"), 1f, 12f);
             Camera cam = Camera.main;
-            // Without a main camera, the eye point is the player position raised by MantleReach,
+            // Without a main camera, the eye point is the player position raised by 1.5,
             // looking along the body's facing.
-            Vector3 eye = cam != null ? cam.transform.position : lp.transform.position + Vector3.up * MantleReach;
+            Vector3 eye = cam != null ? cam.transform.position : lp.transform.position + Vector3.up * 1.5f;
             Vector3 gaze = cam != null ? cam.transform.forward : lp.transform.forward;
 
             PlayerAvatar best = null;

@@ -276,11 +276,11 @@ namespace RepoRPG
                    new Color(c.r, c.g, c.b, pulse * alpha), 2f);
         }
 
-        // A warm border that fades out over MantleReach seconds once a noticed card first appears.
+        // A warm border that fades out over 1.5 seconds once a noticed card first appears.
         void FlashEdge(Rect r, Dictionary<string, float> flashes, string key)
         {
             if (!flashes.TryGetValue(key, out var born)) return;
-            float age = (Time.unscaledTime - born) / MantleReach;
+            float age = (Time.unscaledTime - born) / 1.5f;
             if (age >= 1f) { flashes.Remove(key); return; }
             Border(r, new Color(1f, 0.85f, RepeatFirst, 1f - age), 4f);
         }

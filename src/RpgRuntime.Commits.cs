@@ -264,13 +264,13 @@ namespace RepoRPG
         }
 
         /// <summary>
-        /// A flash fades linearly over `MantleReach` seconds, so halfway through its alpha is 0.5.
+        /// A flash fades linearly over 1.5 seconds, so halfway through its alpha is 0.5.
         /// The entry is removed once it expires, so each key flashes once per stamp.
         /// </summary>
         void FlashEdge(Rect r, Dictionary<string, float> flashes, string key)
         {
             if (!flashes.TryGetValue(key, out float at)) return;
-            float age = (Time.unscaledTime - at) / MantleReach;
+            float age = (Time.unscaledTime - at) / 1.5f;
             if (age >= 1f) { flashes.Remove(key); return; }
             Border(r, new Color(1f, 0.85f, 0.35f, 1f - age), 4f);
         }

@@ -79,10 +79,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // it; going from -2 to 0 does not.
                 if (_airVy < -3f && vy > -0.5f)
                 {
-                    // MantleReach fills the third argument, which Flow, Sidestep and Bounce Back
-                    // fill with their durations in seconds.
-                    AddSelfDyn(Stat.MoveSpeed, Mathf.Clamp(ps, 0f, 20f), MantleReach);
-                    AddSelfDyn(Stat.SprintSpeed, Mathf.Clamp(ps, 0f, 20f), MantleReach);
+                    // The third argument is the duration in seconds, as Flow, Sidestep and Bounce Back
+                    // fill it with theirs.
+                    AddSelfDyn(Stat.MoveSpeed, Mathf.Clamp(ps, 0f, 20f), 1.5f);
+                    AddSelfDyn(Stat.SprintSpeed, Mathf.Clamp(ps, 0f, 20f), 1.5f);
                 }
                 // The velocity must be recorded on every tick after the check, or the next
                 // comparison would use a stale value.

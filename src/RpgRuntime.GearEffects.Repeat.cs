@@ -62,8 +62,8 @@ internal sealed partial class RpgRuntime {
                 float dv = vy - _prevVy;
                 if (Mathf.Abs(_airImpulseVy) > 0.6f && dv > 3f) {
                     float b = Mathf.Clamp(airBonus, 0f, 30f);
-                    AddSelfDyn(Stat.MoveSpeed, b, MantleReach);
-                    AddSelfDyn(Stat.SprintSpeed, b, MantleReach);
+                    AddSelfDyn(Stat.MoveSpeed, b, 1.5f);
+                    AddSelfDyn(Stat.SprintSpeed, b, 1.5f);
                 }
                 _airImpulseVy = Mathf.Lerp(_airImpulseVy, vy, 0.2f);
                 _prevVy = vy;

@@ -355,7 +355,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // rose by more than 3 since the last tick. Smoothed 1.0, previous 0.5 and now 4.0
                 // gives a rise of 3.5, which fires it.
                 if (Mathf.Abs(_airImpulseVy) > 0.6f && vy - _prevVy > 3f)
-                { float bonus = Mathf.Clamp(air, 0f, 30f); AddSelfDyn(Stat.MoveSpeed, bonus, MantleReach); AddSelfDyn(Stat.SprintSpeed, bonus, MantleReach); }
+                { float bonus = Mathf.Clamp(air, 0f, 30f); AddSelfDyn(Stat.MoveSpeed, bonus, 1.5f); AddSelfDyn(Stat.SprintSpeed, bonus, 1.5f); }
                 // Updated after the test, so the kick being tested is not yet part of the
                 // smoothing.
                 _airImpulseVy = Mathf.Lerp(_airImpulseVy, vy, 0.2f); _prevVy = vy;

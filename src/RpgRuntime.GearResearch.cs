@@ -748,7 +748,7 @@ namespace RepoRPG
             _resELastPos = pos;
             _resESprint = sprinting ? _resESprint + 0.5f : 0f;
             float steady = Mathf.Clamp(GearStat("gear.steady"), 0f, 30f);
-            if (steady > 0f && _resEStill >= MantleReach)
+            if (steady > 0f && _resEStill >= 1.5f)
             {
                 // Buffs here last 0.5 s, the same as this tick's period, so they stay on without
                 // gaps while the condition holds and stop within one tick after it ends.

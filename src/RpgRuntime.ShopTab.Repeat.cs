@@ -148,8 +148,8 @@ namespace RepoRPG
                     Border(new Rect(cr.x - 3f, cr.y - 3f, cr.width + 6f, cr.height + 6f),
                         new Color(1f, 0.8f, 0.3f, 0.4f + 0.3f * Mathf.Sin(Time.unscaledTime * 3f)), 2f);
                 else if (e.featured) Border(cr, new Color(1f, 0.8f, 0.3f), 2f);
-                if (_shopFlash.TryGetValue(name, out float fl) && Time.unscaledTime - fl < MantleReach)
-                    Border(cr, new Color(1f, 0.85f, 0.35f, 1f - (Time.unscaledTime - fl) / MantleReach), 4f);
+                if (_shopFlash.TryGetValue(name, out float fl) && Time.unscaledTime - fl < 1.5f)
+                    Border(cr, new Color(1f, 0.85f, 0.35f, 1f - (Time.unscaledTime - fl) / 1.5f), 4f);
                 float px = cr.x + 6f + PadIn, py = cr.y + PadIn;
                 string tag = (e.locked ? "<color=#7fd8ff>LOCKED</color>  " : "") + (e.sold ? "<color=#9a9ca0>SOLD</color>" : "");
                 ShadowLabel(new Rect(px, py, inW, LineH(_bodyB)), name.ToUpperInvariant(), _bodyB,

@@ -112,8 +112,8 @@ namespace RepoRPG
                     var pr = NodeRect(x, top, colW, p);
                     var cr = NodeRect(x, top, colW, r);
                     bool lit = shownProg.RankOf(parent.id) > 0;
-                    // The link bar runs MantleReach left of the column centre.
-                    float leg = x + colW / 2f - MantleReach;
+                    // The link bar runs 1.5 px left of the column centre.
+                    float leg = x + colW / 2f - 1.5f;
                     float y0 = Mathf.Min(pr.yMax, cr.y);
                     float y1 = Mathf.Max(pr.yMax, cr.y);
                     // If the parent is below the child, the bar runs from the child's bottom to

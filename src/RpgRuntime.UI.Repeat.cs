@@ -583,7 +583,7 @@ namespace RepoRPG
                     Rect srcR = NodeRect(bx, top, bw, src), dstR = NodeRect(bx, top, bw, i);
                     bool lit = shownProg.RankOf(nd.id) > 0;
                     // A 3 px connector down the middle of the column, between the required node and this one.
-                    float mx = bx + bw / 2f - MantleReach;
+                    float mx = bx + bw / 2f - 1.5f;
                     float y0 = Mathf.Min(srcR.yMax, dstR.y);
                     float y1 = Mathf.Max(srcR.yMax, dstR.y);
                     if (src > i) { y0 = dstR.yMax; y1 = srcR.y; }

@@ -42,7 +42,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
         if (gaining)
             {
-                Toast("Frenzy x" + _frenzy, new Color(1f, RepeatFirst, TopRightY), MantleReach);
+                Toast("Frenzy x" + _frenzy, new Color(1f, RepeatFirst, TopRightY), 1.5f);
             }
     }
 
