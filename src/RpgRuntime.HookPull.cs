@@ -602,7 +602,7 @@ namespace RepoRPG
             plan.Face = away;
             plan.Kind = ceiling ? HookAim.Ceiling : HookAim.Wall;
             // A wall whose top is within reach above can be climbed from the cling.
-            if (!ceiling && LedgeTop(h.point, away, 1.5f, local, out var top, out _)
+            if (!ceiling && LedgeTop(h.point, away, MantleReach, local, out var top, out _)
                 && CanStand(top, local, out _))
             {
                 plan.CanMantle = true;
