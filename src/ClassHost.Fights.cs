@@ -543,7 +543,7 @@ internal sealed partial class ClassHost : MonoBehaviour
     float FightNoise(Fight f)
     {
         var owner = PlayerOf(f.Owner);
-        float n = owner != null ? Mathf.Clamp(ClassStats.Get(owner, "instigator.noise"), 0, MendExtraPct) : 12f;
+        float n = owner != null ? Mathf.Clamp(ClassStats.Get(owner, "instigator.noise"), 0, 25f) : 12f;
         if (n <= 0) n = 12f;
         if (owner != null) n *= 1f - Mathf.Clamp(ClassStats.Get(owner, "instigator.muffle"), 0, 70) / 100f;
         return Mathf.Max(4f, n);

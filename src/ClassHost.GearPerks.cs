@@ -202,7 +202,7 @@ internal sealed partial class ClassHost : MonoBehaviour
                     Net.SendNotice(pa, Notice.Text, 0f, $"Padding Kit: no value lost ({shield - used - 1} left)");
                     return 0f;
                 }
-                float midas = Mathf.Clamp(ClassStats.Get(pa, "gear.midas"), 0f, MendExtraPct);
+                float midas = Mathf.Clamp(ClassStats.Get(pa, "gear.midas"), 0f, 25f);
                 // Each grabber's midas multiplies the factor. For example, midas 20 gives ×1.2.
                 if (midas > 0f) factor *= 1f + midas / 100f;
             }
