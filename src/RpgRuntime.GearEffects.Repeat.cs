@@ -248,7 +248,7 @@ internal sealed partial class RpgRuntime {
         GearModuleDef def = GearX.Module(id);
         if (def == null) return;
         List<string> bag = _store.Data.moduleBag;
-        if (bag.Count >= 10) {
+        if (bag.Count >= GearX.BagSize) {
             Notify(PopupKind.Loot, "Module bag full: " + def.name + " was lost", Bad, "");
             return;
         }
@@ -270,7 +270,7 @@ internal sealed partial class RpgRuntime {
     private void ModulesBackToBag(GearItem g) {
         for (int i = 0; i < g.modules.Length; i++) {
             if (string.IsNullOrEmpty(g.modules[i])) continue;
-            if (_store.Data.moduleBag.Count < 10)
+            if (_store.Data.moduleBag.Count < GearX.BagSize)
                 _store.Data.moduleBag.Add(g.modules[i]);
             else
                 Notify(PopupKind.Loot, "Module bag full: " + (GearX.Module(g.modules[i])?.name ?? "a module") + " was lost", Bad, "");
@@ -297,7 +297,7 @@ internal sealed partial class RpgRuntime {
 
     public void RemoveModule(GearItem g, int socket) {
         if (socket < 0 || socket >= g.modules.Length || g.modules[socket] == "") return;
-        if (_store.Data.moduleBag.Count >= 10) {
+        if (_store.Data.moduleBag.Count >= GearX.BagSize) {
             Toast("Your module bag is full", Bad, 3f);
             MenuSound(UiSound.Error);
             return;
@@ -322,7 +322,7 @@ internal sealed partial class RpgRuntime {
             MenuSound(UiSound.Error);
             return;
         }
-        if (_store.Data.moduleBag.Count >= 10) {
+        if (_store.Data.moduleBag.Count >= GearX.BagSize) {
             Toast("Your module bag is full", Bad, 3f);
             MenuSound(UiSound.Error);
             return;

@@ -562,8 +562,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (m == null) return;
         var bag = _store.Data.moduleBag;
         // When the bag is full the module is lost with a notice, and the bag never grows past
-        // ScrollHost.
-        if (bag.Count >= ScrollHost) { Notify(PopupKind.Loot, $"Module bag full: {m.name} was lost", Bad); return; }
+        // GearX.BagSize.
+        if (bag.Count >= GearX.BagSize) { Notify(PopupKind.Loot, $"Module bag full: {m.name} was lost", Bad); return; }
         bag.Add(id); _store.MarkDirty();
         Notify(PopupKind.Loot, $"Module: {m.name} ({source})", new Color(0.55f, 0.85f, 1f));
     }
@@ -590,7 +590,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // dirty here.
         for (int i = 0; i < g.modules.Length; i++) if (!string.IsNullOrEmpty(g.modules[i]))
         {
-            if (_store.Data.moduleBag.Count < ScrollHost) _store.Data.moduleBag.Add(g.modules[i]);
+            if (_store.Data.moduleBag.Count < GearX.BagSize) _store.Data.moduleBag.Add(g.modules[i]);
             else Notify(PopupKind.Loot, $"Module bag full: {GearX.Module(g.modules[i])?.name ?? "a module"} was lost", Bad);
             g.modules[i] = "";
         }
@@ -615,7 +615,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // An empty or out-of-range socket does nothing and costs nothing.
         if (socket < 0 || socket >= g.modules.Length || g.modules[socket] == "") return;
         // The bag is checked before buying, so no fee is asked when the module could not go back.
-        if (_store.Data.moduleBag.Count >= ScrollHost) { Toast("Your module bag is full", Bad, 3f); MenuSound(UiSound.Error); return; }
+        if (_store.Data.moduleBag.Count >= GearX.BagSize) { Toast("Your module bag is full", Bad, 3f); MenuSound(UiSound.Error); return; }
         // Only the uid is captured. The action passed to Buy finds the item again and re-checks
         // the socket before moving the module.
         string uid = g.uid;
@@ -634,7 +634,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var cost = chosen == null ? ModuleRandomCost : ModuleChosenCost;
         // Crafting needs the crafting parts setting on and enough of every part.
         if (!Plugin.Cfg.CraftingParts.Value || !CanAfford(cost)) { Toast("Not enough parts", Color.gray, 3f); MenuSound(UiSound.Error); return; }
-        if (_store.Data.moduleBag.Count >= ScrollHost) { Toast("Your module bag is full", Bad, 3f); MenuSound(UiSound.Error); return; }
+        if (_store.Data.moduleBag.Count >= GearX.BagSize) { Toast("Your module bag is full", Bad, 3f); MenuSound(UiSound.Error); return; }
         string id = chosen ?? "";
         // A null choice picks uniformly from all modules; if none are defined, nothing is spent.
         if (id == "") { var all = new List<GearModuleDef>(GearX.AllModules); if (all.Count == 0) return; id = all[UnityEngine.Random.Range(0, all.Count)].id; }

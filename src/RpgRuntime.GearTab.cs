@@ -578,7 +578,7 @@ namespace RepoRPG
             // module.
             string crLbl = mods.Count > 0 ? mods[Mathf.Clamp(_craftModChoice, 0, mods.Count - 1)].name : "-";
             Label(new Rect(actions.x, actions.y + BtnH + 4f, actions.width, LineH(_smallLine) + 2f),
-                $"<color=#7fd8ff>MODULE BAG {bag.Count}/{ScrollHost}</color>  " + (canLoad ? "" : "<color=#9a9ca0>(loadouts swap in the truck / shop)</color>"), _smallLine);
+                $"<color=#7fd8ff>MODULE BAG {bag.Count}/{GearX.BagSize}</color>  " + (canLoad ? "" : "<color=#9a9ca0>(loadouts swap in the truck / shop)</color>"), _smallLine);
             float ey = actions.y + BtnH + 8f + LineH(_smallLine), hw = (actions.width - 4f) / 2f;
             bool priced = Plugin.Cfg.CraftingParts.Value;
             // Both craft buttons need the CraftingParts setting and enough parts for their own

@@ -89,7 +89,7 @@ namespace RepoRPG
                 if (data.consBought.Count >= Plugin.Cfg.ShopConsumablesPerLevel.Value)
                 { Toast("Consumable limit reached (" + Plugin.Cfg.ShopConsumablesPerLevel.Value + " per visit)", Bad, 3f); return; }
             }
-            if (e.kind == "module" && data.moduleBag.Count >= 10)
+            if (e.kind == "module" && data.moduleBag.Count >= GearX.BagSize)
             { Toast("Your module bag is full", Bad, 3f); MenuSound(UiSound.Error); return; }
             string label = e.kind == "gear" ? e.item.name : (e.kind == "module" ? (GearX.Module(e.id)?.name ?? "module") : (ShopX.Cons(e.id)?.name ?? "item"));
             Buy(e.key, label + (e.featured ? " (featured)" : ""), e.price, () =>

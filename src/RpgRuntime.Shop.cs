@@ -419,8 +419,8 @@ namespace RepoRPG
                 if (sd.consBought.Count >= Plugin.Cfg.ShopConsumablesPerLevel.Value)
                 { Toast("Consumable limit reached (" + Plugin.Cfg.ShopConsumablesPerLevel.Value + " per visit)", Bad); return; }
             }
-            // The bag holds at most ScrollHost modules.
-            if (e.kind == "module" && sd.moduleBag.Count >= ScrollHost)
+            // The bag holds at most GearX.BagSize modules.
+            if (e.kind == "module" && sd.moduleBag.Count >= GearX.BagSize)
             { Toast("Your module bag is full", Bad); MenuSound(UiSound.Error); return; }
             // Only the displayed item may enter the ledger label.
             string label = e.kind == "gear" ? e.item.name : e.kind == "module" ? GearX.Module(e.id)?.name ?? "module" : ShopX.Cons(e.id)?.name ?? "item";
