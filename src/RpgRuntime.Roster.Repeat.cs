@@ -148,7 +148,7 @@ internal sealed partial class RpgRuntime
 		catch { return ""; }
 	}
 
-	// Team list: two columns once there are more than ScrollHost players, rows capped to the room on screen.
+	// Team list: two columns once there are more than 10 players, rows capped to the room on screen.
 	private void DrawTeamPanel(float vw, float vh)
 	{
 		if (Event.current.type != EventType.Repaint || !TeamPanelHeld() || Roster.Rows.Count == 0) return;
@@ -162,7 +162,7 @@ internal sealed partial class RpgRuntime
 		string watching = SpectatedLine();
 		float headerH = LineH(_hud) + 6f + (watching != "" ? LineH(name) + 4f : 0f);
 		int total = _teamPanelLines.Count;
-		int maxCols = total > ScrollHost ? 2 : 1;
+		int maxCols = total > 10 ? 2 : 1;
 		string foot = RunDetailsText();
 		float colsW = Mathf.Min(vw * 0.6f, maxCols * colW + 2f * pad);  // width that holds the maximum columns
 		float panelY = SafeTop((vw - colsW) / 2f, (vw + colsW) / 2f, vw, vh, vh * 0.08f);

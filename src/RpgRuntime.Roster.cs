@@ -409,9 +409,9 @@ namespace RepoRPG
             string subTitle = SpectatedLine();
             float headH = LineH(_hud) + 6 + (subTitle != "" ? LineH(f) + 4 : 0);
             int total = _teamPanelLines.Count;
-            // A second column is used once the team is longer than ScrollHost, regardless of
+            // A second column is used once the team is longer than 10, regardless of
             // whether one column would fit.
-            int cols = total > ScrollHost ? 2 : 1;
+            int cols = total > 10 ? 2 : 1;
             string detail = RunDetailsText();
             float wantW = Mathf.Min(vw * TopRightX, cols * colW + 2 * pad);
             // The top is searched for the panel's centered span and is at least 8% down the

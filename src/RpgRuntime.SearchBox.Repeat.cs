@@ -383,7 +383,7 @@ namespace RepoRPG
             if (s == 9 && !RunDepth.Unlocked("blackmarket")) { why = RunDepth.Enabled ? string.Format("Unlocks at level {0}", RunDepth.LevelOf("blackmarket")) : "Deep-run content is off in this lobby"; return true; }
             if (s == ScrollAccount && !Market.On) { why = "The market is turned off in this lobby"; return true; }
             if (s == ScrollPerkSide && !ShopResearchAnyE() && !ShopResearchAnyC()) { why = Research.On ? "Research unlocks (Pawn Counter, Futures, Gun Bench, Gear Exchange) show here" : "Research is turned off in this lobby"; return true; }
-            if (s == ScrollHost && !RunDepth.Unlocked("contraband")) { why = RunDepth.Enabled ? string.Format("Unlocks at level {0}", RunDepth.LevelOf("contraband")) : "Deep-run content is off in this lobby"; return true; }
+            if (s == 10 && !RunDepth.Unlocked("contraband")) { why = RunDepth.Enabled ? string.Format("Unlocks at level {0}", RunDepth.LevelOf("contraband")) : "Deep-run content is off in this lobby"; return true; }
             return false;
         }
 
@@ -395,7 +395,7 @@ namespace RepoRPG
             foreach (var ent in run.shopStock)
             {
                 if (s == 0) { if (ent.featured) list.Add(ent); }
-                else if (s == 9 || s == ScrollHost) { if (ent.section == (s == 9 ? "black" : "contra")) list.Add(ent); }
+                else if (s == 9 || s == 10) { if (ent.section == (s == 9 ? "black" : "contra")) list.Add(ent); }
                 else if (ent.section == "") { if (s == 1 && ent.kind == "gear" && !ent.featured) list.Add(ent); else if (s == 2 && ent.kind == "module") list.Add(ent); else if (s == 3 && ent.kind == "cons") list.Add(ent); }
             }
             return list;

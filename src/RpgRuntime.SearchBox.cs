@@ -667,7 +667,7 @@ namespace RepoRPG
                 why = Research.On ? "Research unlocks (Pawn Counter, Futures, Gun Bench, Gear Exchange) show here"
                     : "Research is turned off in this lobby"; return true;
             }
-            if (s == ScrollHost && !RunDepth.Unlocked("contraband"))
+            if (s == 10 && !RunDepth.Unlocked("contraband"))
             {
                 why = RunDepth.Enabled ? $"Unlocks at level {RunDepth.LevelOf("contraband")}"
                     : "Deep-run content is off in this lobby"; return true;

@@ -19,7 +19,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 {
     /// <summary>
     /// Filters stock for section s. Section 0 takes featured entries whatever their section field
-    /// says. Section 9 takes entries marked "black" and ScrollHost takes those marked "contra".
+    /// says. Section 9 takes entries marked "black" and 10 takes those marked "contra".
     /// Every other section skips entries with any section set, then picks by kind: 1 takes
     /// non-featured gear, 2 takes modules and 3 takes consumables. A featured gear entry with no
     /// section shows only in 0, but a featured module shows in both 0 and 2. Any other s returns an
@@ -30,7 +30,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var list = new List<ShopEntry>();
         foreach (var e in run.shopStock)
             if (s == 0) { if (e.featured) list.Add(e); }
-            else if (s == 9 || s == ScrollHost) { if (e.section == (s == 9 ? "black" : "contra")) list.Add(e); }
+            else if (s == 9 || s == 10) { if (e.section == (s == 9 ? "black" : "contra")) list.Add(e); }
             else if (e.section != "") continue;
             else if (s == 1 && e.kind == "gear" && !e.featured) list.Add(e);
             else if (s == 2 && e.kind == "module") list.Add(e);
@@ -101,7 +101,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var rr = new Rect(area.x, rowY, area.width, area.yMax - rowY);
         // A locked section shows its gate text instead of content, and none of its drawers run.
         if (SectionLocked(_shopSection, out var gate)) { EmptyState(rr, "crate", ShopSections[_shopSection] + " is locked", gate, ""); return; }
-        // These sections have their own drawers. Sections 0–3, 9 and ScrollHost fall through to
+        // These sections have their own drawers. Sections 0–3, 9 and 10 fall through to
         // the stock grid.
         switch (_shopSection)
         {

@@ -244,7 +244,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         // The cache key mixes the highest win, the current level and the number of class records,
         // so the text rebuilds when any of them changes.
-        int key = Ascension.HighestWon * CtEvBurstLimit + Ascension.Level + (Ascension.Mine.classBest.Count << ScrollHost);
+        int key = Ascension.HighestWon * CtEvBurstLimit + Ascension.Level + (Ascension.Mine.classBest.Count << 10);
         // An empty cached text also forces a rebuild.
         if (key != _ascTextFor || _ascText == "")
         {
@@ -281,7 +281,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         }
         s.Append("\n<b>REWARDS</b>\n");
         s.Append("Titles: Ascended (A1), Ascendant (A5), Exalted (A10), Transcendent (A15), Apex (A20). Your rank (\"A7\") shows by your name.\n");
-        s.Append(m.highest >= ScrollHost ? "<color=#ffa62b>Crown of Ascent</color> (a Unique: your heat vote counts twice) can drop for you.\n" : "<color=#9a9ca0>Win A10: the Unique Crown of Ascent joins your drops.</color>\n");
+        s.Append(m.highest >= 10 ? "<color=#ffa62b>Crown of Ascent</color> (a Unique: your heat vote counts twice) can drop for you.\n" : "<color=#9a9ca0>Win A10: the Unique Crown of Ascent joins your drops.</color>\n");
         s.Append(m.highest >= 20 ? "<color=#E0344B>Apex Brand</color> (cursed) can drop for you from bosses.\n" : "<color=#9a9ca0>Win A20: the cursed Apex Brand joins your boss drops.</color>\n");
         s.Append("\n<b>CLASS RECORDS</b>  <color=#9a9ca0>(highest Ascension won with each class)</color>\n");
         if (m.classBest.Count == 0)

@@ -251,8 +251,8 @@ namespace RepoRPG
         void NoteVoteResult(string text, string detail)
         {
             _voteResults.Add(new VResult { Text = text, Detail = detail, Phase = VotePhase });
-            // The history is capped at ScrollHost entries by dropping the oldest entry.
-            if (_voteResults.Count > ScrollHost) _voteResults.RemoveAt(0);
+            // The history is capped at 10 entries by dropping the oldest entry.
+            if (_voteResults.Count > 10) _voteResults.RemoveAt(0);
             _vSig = int.MinValue;
         }
         // A run vote just decided: record what won, and who picked it.

@@ -400,8 +400,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Points alternate between radius 0.47 (even i, the tips) and 0.2 (odd i, the notches).
         // Each point is π/5 further round than the last, starting at −π/2, about a centre at (0.5,
         // 0.53).
-        var p = new Vector2[ScrollHost];
-        for (int i = 0; i < ScrollHost; i++)
+        var p = new Vector2[10];
+        for (int i = 0; i < 10; i++)
         {
             float ang = -Mathf.PI / 2f + i * Mathf.PI / 5f;
             float r = i % 2 == 0 ? 0.47f : 0.2f;
