@@ -32,11 +32,11 @@ internal sealed partial class RpgRuntime
 		int shown = 0;
 		foreach (KeyValuePair<ConfigEntryBase, object> p in _hostPending)
 		{
-			// Lists at most ScrollCtBoard entries, then adds one "more" line; when the count
-			// equals ScrollCtBoard exactly, the loop ends first and no note is added.
-			if (shown++ >= ScrollCtBoard)
+			// Lists at most 18 entries, then adds one "more" line; when the count
+			// equals 18 exactly, the loop ends first and no note is added.
+			if (shown++ >= 18)
 			{
-				list.Append($"  ...and {_hostPending.Count - ScrollCtBoard} more\n");
+				list.Append($"  ...and {_hostPending.Count - 18} more\n");
 				break;
 			}
 			// Each row shows the entry's current serialized value, then the pending value as TOML,

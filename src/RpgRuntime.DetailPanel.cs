@@ -558,9 +558,9 @@ namespace RepoRPG
             {
                 if (_numEditFresh) _numEditText = ""; // The first key replaces the shown number rather than appending to it.
                 _numEditFresh = false;
-                // Typed text is capped at ScrollPerkSide characters; further characters are
+                // Typed text is capped at 12 characters; further characters are
                 // ignored but still consumed.
-                if (_numEditText.Length < ScrollPerkSide) _numEditText += e.character;
+                if (_numEditText.Length < 12) _numEditText += e.character;
             }
             else if (e.keyCode == KeyCode.None && e.character == 0)
                 return false;

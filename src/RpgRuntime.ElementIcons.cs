@@ -277,9 +277,9 @@ namespace RepoRPG
                 // Marks more than 35 units from the camera are skipped, compared as squared
                 // distances.
                 if ((w - cam.transform.position).sqrMagnitude > 35f * 35f) continue;
-                // ScrollEffects caps the bursts per puff, so a crowded scene spawns a bounded
+                // 24 caps the bursts per puff, so a crowded scene spawns a bounded
                 // number.
-                if (puff && spawned < ScrollEffects)
+                if (puff && spawned < 24)
                 {
                     // Picks the lowest set element bit: bits 0b10100 give order 3, so each mark
                     // bursts one element even when several are set.

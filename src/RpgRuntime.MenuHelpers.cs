@@ -96,10 +96,10 @@ namespace RepoRPG
             {
                 if (!_presetTyping)
                 {
-                    return TabHasSearch ? 40 : ScrollEffects;
+                    return TabHasSearch ? 40 : 24;
                 }
 
-                return ScrollEffects;
+                return 24;
             }
         }
 

@@ -384,7 +384,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
         // While a pad button is being rebound, a keyboard back press cancels the capture and
         // discards the rest of this tick's keys.
-        if (IsPadRebind(_rebind) && KbPressed(Plugin.Cfg.MenuBackKey.Value, (KeyCode)ScrollMarket, KeyCode.Backspace))
+        if (IsPadRebind(_rebind) && KbPressed(Plugin.Cfg.MenuBackKey.Value, KeyCode.Escape, KeyCode.Backspace))
         {
             _rebind = Rebind.None;
             _padCapture.Clear();

@@ -381,8 +381,8 @@ namespace RepoRPG
             if (s == 7 && tier < 1) { why = "Unlocks at Customer reputation"; return true; }
             if (s == 5 && !Plugin.Cfg.ShopCrates.Value) { why = "Crates are turned off in this lobby"; return true; }
             if (s == 9 && !RunDepth.Unlocked("blackmarket")) { why = RunDepth.Enabled ? string.Format("Unlocks at level {0}", RunDepth.LevelOf("blackmarket")) : "Deep-run content is off in this lobby"; return true; }
-            if (s == ScrollAccount && !Market.On) { why = "The market is turned off in this lobby"; return true; }
-            if (s == ScrollPerkSide && !ShopResearchAnyE() && !ShopResearchAnyC()) { why = Research.On ? "Research unlocks (Pawn Counter, Futures, Gun Bench, Gear Exchange) show here" : "Research is turned off in this lobby"; return true; }
+            if (s == 11 && !Market.On) { why = "The market is turned off in this lobby"; return true; }
+            if (s == 12 && !ShopResearchAnyE() && !ShopResearchAnyC()) { why = Research.On ? "Research unlocks (Pawn Counter, Futures, Gun Bench, Gear Exchange) show here" : "Research is turned off in this lobby"; return true; }
             if (s == 10 && !RunDepth.Unlocked("contraband")) { why = RunDepth.Enabled ? string.Format("Unlocks at level {0}", RunDepth.LevelOf("contraband")) : "Deep-run content is off in this lobby"; return true; }
             return false;
         }

@@ -132,8 +132,8 @@ namespace RepoRPG
             float colW = Mathf.Max(BtnH * 1.1f, TextW("> W", _btn) + S4);
             // The extra gap on each side allows for the last column having no trailing gap. For
             // example, inner 400, gap 4 and colW 50 give floor(404/54) = 7 columns, and the result
-            // is clamped to 4..ScrollCtBoard.
-            int per = Mathf.Clamp(Mathf.FloorToInt((inner + gap) / (colW + gap)), 4, ScrollCtBoard);
+            // is clamped to 4..18.
+            int per = Mathf.Clamp(Mathf.FloorToInt((inner + gap) / (colW + gap)), 4, 18);
             // When the minimum of 4 columns would overflow, the columns shrink so that exactly per
             // of them fill the inner width.
             if (per * (colW + gap) - gap > inner) colW = (inner - (per - 1) * gap) / per;
@@ -403,8 +403,8 @@ namespace RepoRPG
             string d = e.Description?.Description ?? "";
             int lead = d.IndexOf(": ", StringComparison.Ordinal);
             // A leading "Name: " prefix is dropped only when its colon falls within the first
-            // ScrollEffects characters.
-            if (lead > 0 && lead < ScrollEffects) d = d.Substring(lead + 2);
+            // 24 characters.
+            if (lead > 0 && lead < 24) d = d.Substring(lead + 2);
             // Text is cut at the first ". ", then trailing dots are trimmed and the first letter
             // capitalized. "shows xp. Also more." becomes "Shows xp".
             int dot = d.IndexOf(". ", StringComparison.Ordinal);
@@ -660,9 +660,9 @@ namespace RepoRPG
                 why = RunDepth.Enabled ? $"Unlocks at level {RunDepth.LevelOf("blackmarket")}"
                     : "Deep-run content is off in this lobby"; return true;
             }
-            if (s == ScrollAccount && !Market.On)
+            if (s == 11 && !Market.On)
             { why = "The market is turned off in this lobby"; return true; }
-            if (s == ScrollPerkSide && !ShopResearchAnyE() && !ShopResearchAnyC())
+            if (s == 12 && !ShopResearchAnyE() && !ShopResearchAnyC())
             {
                 why = Research.On ? "Research unlocks (Pawn Counter, Futures, Gun Bench, Gear Exchange) show here"
                     : "Research is turned off in this lobby"; return true;

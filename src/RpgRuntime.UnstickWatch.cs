@@ -128,7 +128,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         // Sets momentum straight to its full cap instead of building it up, and stamps the sprint
         // time.
-        _momentum = Mathf.Clamp(Mathf.RoundToInt(_stats[Stat.MomentumMax]), 0, ScrollPerkSide);
+        _momentum = Mathf.Clamp(Mathf.RoundToInt(_stats[Stat.MomentumMax]), 0, 12);
         _lastSprint = Time.time;
     }
 

@@ -357,7 +357,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     // ---- status icons ---------------------------------------------------
     // One tinted flat shape per UiStatus, overlaid on every chip so the colour never
     // carries the state alone. Sampled 48x48 at 4x4 sub-pixels; fill is white so the
-    // draw colour tints it. ScrollShopGrid is the partial-coverage divisor.
+    // draw colour tints it. 16, the sub-sample count, is the partial-coverage divisor.
     static Texture2D StatusTex(UiStatus s)
     {
         // Lazily allocated nine-slot cache indexed by the status's integer value, so every
@@ -385,7 +385,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                         float v = 1f - (y + (sy + 0.5f) / 4f) / 48f;
                         if (InShape(s, u, v)) hits++;
                     }
-                px[y * ShapeN + x] = new Color32(255, 255, 255, (byte)(255 * hits / ScrollShopGrid));
+                px[y * ShapeN + x] = new Color32(255, 255, 255, (byte)(255 * hits / 16));
             }
         tex.SetPixels32(px);
         tex.Apply(false, true);
