@@ -454,7 +454,7 @@ namespace RepoRPG
             // Replans when there is no path, when the route was flagged blocked and the last plan
             // is over 0.5 s old, or, outside overdrive, when the target has drifted more than 1 m
             // from where the path was planned to.
-            if (pl.Path.Length == 0 || (pl.Blocked && !((double)(now - pl.PathAt) <= 0.5)) || (pl.St != CartSt.Overdrive && !((pl.PlannedFor - pl.Target).sqrMagnitude <= 1f)))
+            if (pl.Path.Length == 0 || (pl.Blocked && !(now - pl.PathAt <= 0.5)) || (pl.St != CartSt.Overdrive && !((pl.PlannedFor - pl.Target).sqrMagnitude <= 1f)))
             {
                 string refusal = Plan(pl, pl.Target);
                 if (refusal != "")

@@ -425,7 +425,7 @@ namespace RepoRPG
                             var wire = Research.Done(alt) ? ResTeal : new Color(1f, 1f, 1f, 0.22f);
                             // The lane is the parent row modulo 3, so parents in neighbouring rows
                             // use different lanes; a parent on row 4 uses lane 1, at x + 7.
-                            var vx = (float)(x + 2f + pj % 3 * bd);
+                            var vx = x + 2f + pj % 3 * bd;
                             var ay = ra.center.y;
                             var by = rb.center.y;
                             // Three segments: from the lane to the parent's left edge, down the

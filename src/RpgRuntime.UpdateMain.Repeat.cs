@@ -159,7 +159,7 @@ namespace RepoRPG
                 _sprint.Apply(controller, Math.Max(0.2, 1d + Math.Min(_stats[Stat.SprintSpeed] + lowHealthBonus, speedCap) / 100d), 0d);
                 _crouch.Apply(controller, Math.Max(0.2, 1d + _stats[Stat.CrouchSpeed] / 100d), 0d);
                 _jumpForce.Apply(controller, Math.Max(0.2, 1d + _stats[Stat.JumpForce] / 100d), 0d);
-                _jumpExtra.Apply(controller, 1d, Math.Round((double)_stats[Stat.ExtraJumps]));
+                _jumpExtra.Apply(controller, 1d, Math.Round(_stats[Stat.ExtraJumps]));
                 float stamina = UnityEngine.Mathf.Min(_stats[Stat.MaxStamina], Plugin.Cfg.MaxStaminaBonus.Value);
                 _energyMax.Apply(controller, Math.Max(0.2, 1d + stamina / 100d), 0d);
                 float drain = _stats[Stat.StaminaDrain];

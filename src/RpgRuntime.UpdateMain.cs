@@ -694,13 +694,13 @@ sealed partial class RpgRuntime : MonoBehaviour
             // The move and hurt bonuses are summed, capped by MaxSpeedBonus, and floored at a 0.2
             // factor. For example, 30 + 20 with a cap of 40 gives 1.4, and -90 gives 0.1, which is
             // raised to 0.2. Crouch and jump are floored but not capped.
-            _move.Apply(ctrl, System.Math.Max(0.2, 1.0 + System.Math.Min((double)(_stats[Stat.MoveSpeed] + hurtMul), maxBonus) / 100.0), 0);
-            _sprint.Apply(ctrl, System.Math.Max(0.2, 1.0 + System.Math.Min((double)(_stats[Stat.SprintSpeed] + hurtMul), maxBonus) / 100.0), 0);
+            _move.Apply(ctrl, System.Math.Max(0.2, 1.0 + System.Math.Min(_stats[Stat.MoveSpeed] + hurtMul, maxBonus) / 100.0), 0);
+            _sprint.Apply(ctrl, System.Math.Max(0.2, 1.0 + System.Math.Min(_stats[Stat.SprintSpeed] + hurtMul, maxBonus) / 100.0), 0);
             _crouch.Apply(ctrl, System.Math.Max(0.2, 1.0 + _stats[Stat.CrouchSpeed] / 100.0), 0);
             _jumpForce.Apply(ctrl, System.Math.Max(0.2, 1.0 + _stats[Stat.JumpForce] / 100.0), 0);
             // Extra jumps go in the second argument, rounded to a whole number, with a factor of
             // 1.
-            _jumpExtra.Apply(ctrl, 1.0, System.Math.Round((double)_stats[Stat.ExtraJumps]));
+            _jumpExtra.Apply(ctrl, 1.0, System.Math.Round(_stats[Stat.ExtraJumps]));
             float stamBonus = Mathf.Min(_stats[Stat.MaxStamina], Plugin.Cfg.MaxStaminaBonus.Value);
             _energyMax.Apply(ctrl, System.Math.Max(0.2, 1.0 + stamBonus / 100.0), 0);
             float drain = _stats[Stat.StaminaDrain]; // negative = drains slower, positive = faster
