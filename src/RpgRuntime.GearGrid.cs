@@ -457,10 +457,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour {
         d.Type = "Guide"; d.Name = g.title;
         d.Now = ResolveGuide(g.summary);
         // A tab whose name equals the topic's title or id, ignoring case, gets an open button, but
-        // never the Guide tab itself; target is copied for the lambda.
+        // never the Guide tab itself.
         int tgi = Array.FindIndex(TabNames, n => string.Equals(n, g.title, StringComparison.OrdinalIgnoreCase)
             || string.Equals(n, g.id, StringComparison.OrdinalIgnoreCase));
-        if (tgi >= 0 && TabNames[tgi] != "Guide") { int target = tgi; d.Act("Open the " + TabNames[tgi] + " tab", BtnKind.Secondary, true, () => SwitchTabTo(target), ""); }
+        if (tgi >= 0 && TabNames[tgi] != "Guide") { d.Act("Open the " + TabNames[tgi] + " tab", BtnKind.Secondary, true, () => SwitchTabTo(tgi), ""); }
         return d;
     }
 

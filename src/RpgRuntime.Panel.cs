@@ -882,11 +882,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // the rest of the switch.
         if (milestone && Current == def)
         {
-            var appliedLevel = msLevel;
-            var appliedNum = msNum;
-            var appliedFrom = fromName;
             PatchGuard.Run("milestone class switch", () =>
-                ApplyMilestoneSwitch(appliedLevel, appliedNum, appliedFrom));
+                ApplyMilestoneSwitch(msLevel, msNum, fromName));
         }
         _viewClass = def;
         // If SelectClass did not make def current, the failure is traced and no confirm sound

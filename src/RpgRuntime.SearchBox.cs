@@ -320,7 +320,7 @@ namespace RepoRPG
             // Floats and doubles keep at most two decimals in invariant culture: 1.5 becomes "1.5"
             // and 0.333 becomes "0.33". Null and empty strings show "-", and KeyCode.None shows
             // "Unbound".
-            string s = v switch
+            return v switch
             {
                 null => "-",
                 bool b => b ? "On" : "Off",
@@ -330,7 +330,6 @@ namespace RepoRPG
                 string t => t == "" ? "-" : t,
                 _ => v.ToString() ?? "-",
             };
-            return s;
         }
         private void DrawSettingsSide(Rect side)
         {

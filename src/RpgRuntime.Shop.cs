@@ -470,13 +470,12 @@ namespace RepoRPG
             if (e.locked) { e.locked = false; _store.MarkDirty(); return; }
             int cap = ShopMaxLocksE;
             if (locks >= cap) { Toast("You can lock " + cap + " items at most", Bad); MenuSound(UiSound.Error); return; }
-            var x = e;
             // Whether the lock is free is read once here. UseFreeLockE runs only inside the
             // callback, so the free lock is spent only if the purchase completes.
             bool free = FreeLockReadyE;
             Buy("lock", "lock " + (e.item?.name ?? e.id), free ? 0 : Plugin.Cfg.ShopLockFee.Value, () =>
             {
-                x.locked = true;
+                e.locked = true;
                 if (free) UseFreeLockE();
                 _store.MarkDirty();
             });

@@ -130,10 +130,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     d.Now = mastered ? "Mastered " + ac.masteredAt + "." : $"Reach level {Account.MasteryLevel} with {c.name} to master it.";
                     if (a != null) d.NextNote = "Mastery unlocks the alternate passive " + a.name + " (replaces " + a.replaces + "): " + a.desc;
                     d.Needs = "Mastery XP " + (ac?.masteryXp ?? 0).ToString("N0") + ".";
-                    ClassDef dc = c;
                     // The button switches to the Class tab only if a tab named "Class" exists;
                     // otherwise it just sets `_viewClass`.
-                    d.Act("Open on the Class tab", BtnKind.Secondary, true, delegate { _viewClass = dc; int tt = Array.IndexOf(TabNames, "Class"); if (tt >= 0) SwitchTabTo(tt); });
+                    d.Act("Open on the Class tab", BtnKind.Secondary, true, delegate { _viewClass = c; int tt = Array.IndexOf(TabNames, "Class"); if (tt >= 0) SwitchTabTo(tt); });
                 }
 
                 Box(cell, mastered, hover, !mastered);

@@ -44,8 +44,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     var names = Enum.GetNames(q.ParameterType);
                     foreach (var w in words)
                     {
-                        string want = w;
-                        var hit = Array.Find(names, n => n.IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0);
+                        var hit = Array.Find(names, n => n.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
                         // Enum.Parse on the matched name yields a boxed value of the parameter's
                         // own enum type, which is what Invoke needs.
                         if (hit != null) { pick = Enum.Parse(q.ParameterType, hit); break; }
