@@ -118,7 +118,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         }
     }
 
-    private bool local_HealPct(float pct)
+    private bool TryHealPercent(float pct)
     {
         var local = Game.LocalPlayer();
         // Returns false without healing when there is no health component or Iron Bodies is on;
@@ -203,7 +203,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (wind) { } else { s.deathSavesUsed += Difficulty.SaveCost; }
         // Survivor's cap_never heal fires once a level. The level is only marked when
         // local_HealPct actually started a heal.
-        if (_neverDieLevel != RunInfo.LevelIndex && ClassStat("survivor.cap_never") > 0f && local_HealPct(ClassStat("survivor.cap_never")))
+        if (_neverDieLevel != RunInfo.LevelIndex && ClassStat("survivor.cap_never") > 0f && TryHealPercent(ClassStat("survivor.cap_never")))
             _neverDieLevel = RunInfo.LevelIndex;
         // The window is 2.5 s plus save_window clamped to 0..5, so 2.5 to 7.5 s; ResolveFall
         // checks it.
