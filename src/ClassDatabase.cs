@@ -162,7 +162,7 @@ namespace RepoRPG
         /// <summary>For the tooltips and the Class tab.</summary>
         public enum RankBlock { None, Maxed, NoPoints, LevelTooLow, NeedsPrevious }
 
-        public static ClassDatabase.RankBlock CanRankUp(ClassDef c, BranchDef b, NodeDef n, ClassProgress p)
+        public static ClassDatabase.RankBlock RankUpBlock(ClassDef c, BranchDef b, NodeDef n, ClassProgress p)
         {
             if (p.RankOf(n.id) >= n.maxRank) return ClassDatabase.RankBlock.Maxed;
             if (Leveling.AvailablePoints(p) <= 0) return ClassDatabase.RankBlock.NoPoints;

@@ -366,7 +366,7 @@ namespace RepoRPG
                 return;
             }
             ClassProgress preview = TalentPreview(out _);
-            if (preview == null || ClassDatabase.CanRankUp(Current, b, n, preview) != default)
+            if (preview == null || ClassDatabase.RankUpBlock(Current, b, n, preview) != default)
             {
                 MenuSound(UiSound.Error);
                 return;

@@ -571,7 +571,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // can still be added.
         var scratch = TalentPreview(out _);
         if (scratch == null ||
-            ClassDatabase.CanRankUp(Current, b, n, scratch) != ClassDatabase.RankBlock.None)
+            ClassDatabase.RankUpBlock(Current, b, n, scratch) != ClassDatabase.RankBlock.None)
         {
             MenuSound(UiSound.Error);
             return;

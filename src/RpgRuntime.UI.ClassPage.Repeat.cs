@@ -183,7 +183,7 @@ namespace RepoRPG
             int rank = p.RankOf(n.id);              // confirmed
             int now = shown.RankOf(n.id);           // as shown
             int pending = interactive ? Mathf.Max(0, now - rank) : 0;
-            var block = ClassDatabase.CanRankUp(c, b, n, shown);
+            var block = ClassDatabase.RankUpBlock(c, b, n, shown);
             bool sealed_ = now == 0 && (block == ClassDatabase.RankBlock.LevelTooLow
                                         || block == ClassDatabase.RankBlock.NeedsPrevious);
             bool busy = TalentsBusy;

@@ -347,7 +347,7 @@ namespace RepoRPG
             // Pending points count only on the interactive page; a previewed class never shows any
             // as pending.
             int pending = interactive ? Mathf.Max(0, now - rank) : 0;
-            ClassDatabase.RankBlock block = ClassDatabase.CanRankUp(c, b, n, shown);
+            ClassDatabase.RankBlock block = ClassDatabase.RankUpBlock(c, b, n, shown);
             // A node is drawn as locked only when it has no shown rank and is blocked by level or
             // by a required node. A node that is maxed or out of points is not dimmed.
             bool locked = now == 0 && (block == ClassDatabase.RankBlock.LevelTooLow || block == ClassDatabase.RankBlock.NeedsPrevious);

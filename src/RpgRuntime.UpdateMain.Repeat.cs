@@ -107,7 +107,7 @@ namespace RepoRPG
         public bool TryRankUp(BranchDef b, NodeDef n)
         {
             if (Current == null || CurrentProgress == null) return false;
-            if (ClassDatabase.CanRankUp(Current, b, n, CurrentProgress) != 0) return false;
+            if (ClassDatabase.RankUpBlock(Current, b, n, CurrentProgress) != 0) return false;
             CurrentProgress.SetRank(n.id, CurrentProgress.RankOf(n.id) + 1);
             _store.MarkDirty();
             _statsDirty = true;

@@ -623,9 +623,9 @@ sealed partial class RpgRuntime : MonoBehaviour
     public bool TryRankUp(BranchDef branch, NodeDef node)
     {
         if (Current == null || CurrentProgress == null) return false;
-        // All rules (cost, prerequisites, max rank) are left to CanRankUp; only Ok lets the rank
+        // All rules (cost, prerequisites, max rank) are left to RankUpBlock; only Ok lets the rank
         // rise by exactly one.
-        if (ClassDatabase.CanRankUp(Current, branch, node, CurrentProgress) != ClassDatabase.RankBlock.None) return false;
+        if (ClassDatabase.RankUpBlock(Current, branch, node, CurrentProgress) != ClassDatabase.RankBlock.None) return false;
         CurrentProgress.SetRank(node.id, CurrentProgress.RankOf(node.id) + 1);
         _store.MarkDirty();
         _statsDirty = true;

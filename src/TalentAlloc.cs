@@ -39,7 +39,7 @@ namespace RepoRPG
                 progress = false;
                 foreach (BranchDef br in c.branches)
                     foreach (NodeDef n in br.nodes)
-                        if (want.TryGetValue(n.id, out int left) && ClassDatabase.CanRankUp(c, br, n, sim) == ClassDatabase.RankBlock.None)
+                        if (want.TryGetValue(n.id, out int left) && ClassDatabase.RankUpBlock(c, br, n, sim) == ClassDatabase.RankBlock.None)
                         {
                             sim.SetRank(n.id, sim.RankOf(n.id) + 1);
                             applied[n.id] = (applied.TryGetValue(n.id, out int a) ? a : 0) + 1;
@@ -51,7 +51,7 @@ namespace RepoRPG
             {
                 (BranchDef br, NodeDef n) = Find(c, kv.Key);
                 if (n == null || br == null) { error = "unknown talent"; break; }
-                error = ClassDatabase.CanRankUp(c, br, n, sim) switch
+                error = ClassDatabase.RankUpBlock(c, br, n, sim) switch
                 {
                     ClassDatabase.RankBlock.Maxed => n.name + " is already maxed",
                     ClassDatabase.RankBlock.NoPoints => "not enough skill points",

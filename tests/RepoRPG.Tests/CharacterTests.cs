@@ -94,15 +94,15 @@ namespace RepoRPG.Tests
             var branch = cls.branches[0];
             NodeDef first = branch.nodes[0], second = branch.nodes[1];
             var p = new ClassProgress { level = 1 };
-            Assert.Equal(ClassDatabase.RankBlock.NoPoints, ClassDatabase.CanRankUp(cls, branch, first, p));
+            Assert.Equal(ClassDatabase.RankBlock.NoPoints, ClassDatabase.RankUpBlock(cls, branch, first, p));
             p.level = ClassDatabase.UnlockLevel(second) - 1;
-            Assert.Equal(ClassDatabase.RankBlock.None, ClassDatabase.CanRankUp(cls, branch, first, p));
-            Assert.Equal(ClassDatabase.RankBlock.LevelTooLow, ClassDatabase.CanRankUp(cls, branch, second, p));
+            Assert.Equal(ClassDatabase.RankBlock.None, ClassDatabase.RankUpBlock(cls, branch, first, p));
+            Assert.Equal(ClassDatabase.RankBlock.LevelTooLow, ClassDatabase.RankUpBlock(cls, branch, second, p));
             p.level++;
-            Assert.Equal(ClassDatabase.RankBlock.NeedsPrevious, ClassDatabase.CanRankUp(cls, branch, second, p));
+            Assert.Equal(ClassDatabase.RankBlock.NeedsPrevious, ClassDatabase.RankUpBlock(cls, branch, second, p));
             p.SetRank(first.id, first.maxRank);
-            Assert.Equal(ClassDatabase.RankBlock.Maxed, ClassDatabase.CanRankUp(cls, branch, first, p));
-            Assert.Equal(ClassDatabase.RankBlock.None, ClassDatabase.CanRankUp(cls, branch, second, p));
+            Assert.Equal(ClassDatabase.RankBlock.Maxed, ClassDatabase.RankUpBlock(cls, branch, first, p));
+            Assert.Equal(ClassDatabase.RankBlock.None, ClassDatabase.RankUpBlock(cls, branch, second, p));
         }
 
         // Attribute points: two added, one taken back, confirmed (Vitality raises max health), refunded by a respec.
