@@ -325,10 +325,10 @@ namespace RepoRPG
         static readonly HashSet<string> StarterPaid = new HashSet<string>();
         public static void SendStarterScrap(int amount)
         {
-            if (!Online || PhotonNetwork.IsMasterClient) { var me = Game.LocalPlayer(); if (me != null) Account_HostStarter(Game.ActorNumber(me), me, amount); return; }
+            if (!Online || PhotonNetwork.IsMasterClient) { var me = Game.LocalPlayer(); if (me != null) HostGrantStarterScrap(Game.ActorNumber(me), me, amount); return; }
             Send(MsgStarterRequest, amount, ReceiverGroup.MasterClient);
         }
-        static void Account_HostStarter(int actor, PlayerAvatar p, int amount)
+        static void HostGrantStarterScrap(int actor, PlayerAvatar p, int amount)
         {
             if (p == null || !Plugin.Cfg.StartingUnlocks.Value || !Plugin.Cfg.AccountProgress.Value) return;
             if (!StarterPaid.Add($"{RunInfo.Key}#{Game.SteamId(p)}")) return;
@@ -1002,7 +1002,7 @@ namespace RepoRPG
                             PlayerAvatar who = null;
                             foreach (var p in Game.Players())
                                 if (p != null && Game.ActorNumber(p) == sender) { who = p; break; }
-                            if (data is int amount) Account_HostStarter(sender, who, amount);
+                            if (data is int amount) HostGrantStarterScrap(sender, who, amount);
                             break;
                         }
                     case MsgPartDrop:
