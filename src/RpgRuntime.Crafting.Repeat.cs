@@ -374,11 +374,11 @@ namespace RepoRPG
                     _store.SaveNow();
                     MenuSound(UiSound.Confirm);
                     Notify(PopupKind.Loot, "Upgraded: " + GearUp.Title(item), RarityCol(item));
-                    Plugin.Log.LogInfo("[gear] upgraded " + item.name + " to +" + item.up + " (" + (pick != null && item.upFx.Length > 0 ? "new line " + item.upFx[item.upFx.Length - 1].stat : "lines +" + GearUp_Step() + "%") + ", " + _lastCharged + " Scrap, " + Crafting.Describe(parts) + ").");
+                    Plugin.Log.LogInfo("[gear] upgraded " + item.name + " to +" + item.up + " (" + (pick != null && item.upFx.Length > 0 ? "new line " + item.upFx[item.upFx.Length - 1].stat : "lines +" + GearUpStepPct() + "%") + ", " + _lastCharged + " Scrap, " + Crafting.Describe(parts) + ").");
                 }), false);
         }
 
-        private static float GearUp_Step() { return (GearX.Pack.upgrades ?? new GearUpgradeDef()).step; }
+        private static float GearUpStepPct() { return (GearX.Pack.upgrades ?? new GearUpgradeDef()).step; }
 
         // ----- Host settings console ( the Host tab ) -------------------------
 

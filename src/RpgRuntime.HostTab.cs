@@ -134,7 +134,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // exists, otherwise the percentage step every line gained.
                 var what = line != null && item.upFx.Length != 0
                     ? "new line " + item.upFx[item.upFx.Length - 1].stat
-                    : "lines +" + GearUp_Step() + "%";
+                    : "lines +" + GearUpStepPct() + "%";
                 Plugin.Log.LogInfo($"[gear] upgraded {item.name} to +{item.up} ({what}, {_lastCharged} Scrap, {Crafting.Describe(parts)}).");
             });
         }, false);
@@ -144,7 +144,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     /// Falls back to a default GearUpgradeDef when the pack defines no upgrades, so the step is
     /// always read from an object.
     /// </summary>
-    private static float GearUp_Step() => (GearX.Pack.upgrades ?? new GearUpgradeDef()).step;
+    private static float GearUpStepPct() => (GearX.Pack.upgrades ?? new GearUpgradeDef()).step;
 
     // ---- Host settings sync ----------------------------------------------------
     private bool CanEditHost => !Game.IsMultiplayer() || Game.IsMaster();
