@@ -451,10 +451,10 @@ namespace RepoRPG
             return Mathf.Clamp(f, 0f, 3f);
         }
 
-        private void RefreshScene3()
+        private void RefreshHinges()
         {
-            if (Time.time < _nextScene3) return;
-            _nextScene3 = Time.time + 3f;
+            if (Time.time < _nextHingeScan) return;
+            _nextHingeScan = Time.time + 3f;
             try { _hinges = UnityEngine.Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None); }
             catch { _hinges = Array.Empty<PhysGrabHinge>(); }
         }

@@ -515,10 +515,10 @@ internal sealed partial class ClassHost : MonoBehaviour
                         /// Refreshes the cached hinge list at most every 3 s and falls back to an
                         /// empty array if the search throws.
                         /// </summary>
-                        void RefreshScene3()
+                        void RefreshHinges()
         {
-            if (Time.time < _nextScene3) return;
-            _nextScene3 = Time.time + 3f;
+            if (Time.time < _nextHingeScan) return;
+            _nextHingeScan = Time.time + 3f;
             try { _hinges = UnityEngine.Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None); }
             catch { _hinges = Array.Empty<PhysGrabHinge>(); }
         }

@@ -222,7 +222,7 @@ namespace RepoRPG
             _carts = Array.Empty<PhysGrabCart>(); _batteries = Array.Empty<ItemBattery>(); _extractions = Array.Empty<Transform>();
             _hinges = Array.Empty<PhysGrabHinge>();
             ChargeRates.Clear();
-            _nextScene = _nextScene3 = 0f;
+            _nextScene = _nextHingeScan = 0f;
             _haulCredit = 0f;
         }
 

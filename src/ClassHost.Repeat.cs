@@ -42,7 +42,7 @@ internal sealed partial class ClassHost : MonoBehaviour
     private static BrawlFile _brawl;
     private float _nextGearTick;
     private float _nextMagnet;
-    private float _nextScene3;
+    private float _nextHingeScan;
     private float _nextRoomCheck;
     private float _nextWagon;
     private float _nextCartScan;

@@ -273,7 +273,7 @@ namespace RepoRPG
         // ---- per tick ----
         private void TickThirdWave(List<PlayerAvatar> players, float now)
         {
-            RefreshScene3();
+            RefreshHinges();
             TickCourier(players, now);
             TickFights(players, now);
             TickEnteredRooms(players, now);
@@ -380,7 +380,7 @@ namespace RepoRPG
             CourierLevelStart();
             _finds.Clear(); _books.Clear(); _scavenged.Clear(); _entered.Clear(); _enteredAt.Clear();
             _haulCredit = 0f;
-            _nextThirdTick = _nextVoiceTick = _nextScene3 = 0f;
+            _nextThirdTick = _nextVoiceTick = _nextHingeScan = 0f;
         }
 
         private void ThirdWaveClear()

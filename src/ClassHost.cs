@@ -70,7 +70,7 @@ namespace RepoRPG
         private float _nextGearTick;
         private float _nextMagnet;
         public const float MendExtraPct = 25f;
-        private float _nextScene3;
+        private float _nextHingeScan;
         private const float FreshRoomSeconds = 45f;
         private float _nextRoomCheck;
         private float _nextWagon;
