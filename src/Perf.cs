@@ -36,7 +36,7 @@ internal static class Perf
     /// match Names entry by entry, and the first six members must stay the entry points. Count is
     /// not a section; it is the array length.
     /// </summary>
-    public enum S
+    public enum Section
     {
         ClientUpdate,
         Gui,
@@ -124,10 +124,10 @@ internal static class Perf
     /// Per-section totals for the current window: summed ticks, the longest single call, bytes
     /// allocated and call count. ResetWindow zeroes all four.
     /// </summary>
-    private static readonly long[] Ticks = new long[(int)S.Count];
-    private static readonly long[] MaxTicks = new long[(int)S.Count];
-    private static readonly long[] Bytes = new long[(int)S.Count];
-    private static readonly int[] Calls = new int[(int)S.Count];
+    private static readonly long[] Ticks = new long[(int)Section.Count];
+    private static readonly long[] MaxTicks = new long[(int)Section.Count];
+    private static readonly long[] Bytes = new long[(int)Section.Count];
+    private static readonly int[] Calls = new int[(int)Section.Count];
     /// <summary>
     /// _frameTicks collects top-level time within the current frame, and Tick moves it into
     /// _frameSum. _frameMaxTicks keeps the heaviest frame. _frameBytes sums top-level allocations
@@ -227,7 +227,7 @@ internal static class Perf
         return new Mark { T = System.Diagnostics.Stopwatch.GetTimestamp(), B = Allocated() };
     }
 
-    public static void Stop(S s, Mark m)
+    public static void Stop(Section s, Mark m)
     {
         // A default mark came from Start while measuring was off. Skipping it also keeps a section
         // that straddles the moment of turning on out of the totals.
@@ -531,7 +531,7 @@ internal static class Perf
         // Only sections called in the window are ranked, heaviest total time first. Dividing the
         // totals by frames gives the per-frame columns.
         var order = new List<int>();
-        for (int i = 0; i < (int)S.Count; i++)
+        for (int i = 0; i < (int)Section.Count; i++)
         {
             if (Calls[i] > 0)
             {

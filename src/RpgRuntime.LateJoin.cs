@@ -672,7 +672,7 @@ namespace RepoRPG
             Perf.Mark perfMark = Perf.Start();
             try { UpdateMain(); }
             catch (Exception ex) { Guard.Fail("player runtime", ex); }
-            Perf.Stop(Perf.S.ClientUpdate, perfMark);
+            Perf.Stop(Perf.Section.ClientUpdate, perfMark);
             NetMeter.EndMod(netMark);
         }
     }

@@ -210,7 +210,7 @@ namespace RepoRPG
                 if (_menuOpen && !_transitioning) ForceCursor();
             }
             catch (Exception e) { Guard.Fail("menu cursor", e); }
-            Perf.Stop(Perf.S.LateUpdate, p);
+            Perf.Stop(Perf.Section.LateUpdate, p);
         }
 
         // ---- software cursor ----
@@ -363,7 +363,7 @@ namespace RepoRPG
             var mark0 = Perf.Start();
             HudTrace.Section = "nameplates";
             try { DrawNameplates(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
-            Perf.Stop(Perf.S.GuiNameplates, mark0);
+            Perf.Stop(Perf.Section.GuiNameplates, mark0);
 
             // Text is rebuilt at most every 0.15 seconds, or every 0.3 with ReducedEffects, and
             // not while HudHold holds it; _hudForce overrides both the timer and the hold.
@@ -415,22 +415,22 @@ namespace RepoRPG
                 ClassBlockDiag(lines.Count == 0 ? "not drawn: no lines yet" : $"drawn ({lines.Count} lines)");
             }
             catch (Exception e) { UiDiag.Error(e); ClassBlockDiag("not drawn: error (see above)"); }
-            Perf.Stop(Perf.S.GuiCard, markC);
+            Perf.Stop(Perf.Section.GuiCard, markC);
 
             var markS = Perf.Start();
             HudTrace.Section = "scan markers";
             try { DrawScanMarkers(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
-            Perf.Stop(Perf.S.GuiScan, markS);
+            Perf.Stop(Perf.Section.GuiScan, markS);
 
             var markH = Perf.Start();
             HudTrace.Section = "team health";
             try { DrawTeamHealth(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
-            Perf.Stop(Perf.S.GuiTeamHealth, markH);
+            Perf.Stop(Perf.Section.GuiTeamHealth, markH);
 
             var markW = Perf.Start();
             HudTrace.Section = "third wave";
             try { DrawThirdWaveHud(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
-            Perf.Stop(Perf.S.GuiThirdWave, markW);
+            Perf.Stop(Perf.Section.GuiThirdWave, markW);
             HudTrace.Section = "cart charger";
             try { DrawCartCharger(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
             HudTrace.Section = "research prompts";
@@ -447,7 +447,7 @@ namespace RepoRPG
             // DrawElementHeld is skipped for the frame if DrawElementIcons throws.
             try { DrawElementIcons(vw, vh); DrawElementHeld(vw, vh); }
             catch (Exception e) { UiDiag.Error(e); }
-            Perf.Stop(Perf.S.GuiElements, markE);
+            Perf.Stop(Perf.Section.GuiElements, markE);
 
             HudTrace.Section = "rpg hud";
             try { DrawRpgHud(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
@@ -465,7 +465,7 @@ namespace RepoRPG
                     DrawBanner(vw, vh);
                 }
                 catch (Exception e) { Guard.Fail("team hud", e); }
-            Perf.Stop(Perf.S.GuiWorld, markWd);
+            Perf.Stop(Perf.Section.GuiWorld, markWd);
             HudTrace.Section = "bet marks";
             try { DrawBetMarks(); } catch (Exception e) { UiDiag.Error(e); }
             HudTrace.Section = "team panel";

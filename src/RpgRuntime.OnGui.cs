@@ -222,7 +222,7 @@ namespace RepoRPG
                 }
             }
             // Stopped outside the try, so the timing is recorded even after an exception.
-            Perf.Stop(Perf.S.Gui, _gp);
+            Perf.Stop(Perf.Section.Gui, _gp);
         }
 
         private void DrawGui()
@@ -276,7 +276,7 @@ namespace RepoRPG
             {
                 Perf.Mark _gh = Perf.Start();
                 DrawHud(vw, vh);
-                Perf.Stop(Perf.S.GuiHud, _gh);
+                Perf.Stop(Perf.Section.GuiHud, _gh);
             }
             // Each widget in its own guard, so one failing can't take the others down.
             HudTrace.Section = "menu hint"; try { DrawMenuHint(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
@@ -289,7 +289,7 @@ namespace RepoRPG
             float _noticeTop = -1f;
             Perf.Mark _gn = Perf.Start();
             HudTrace.Section = "notices"; try { _noticeTop = DrawNotices(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
-            Perf.Stop(Perf.S.GuiNotices, _gn);
+            Perf.Stop(Perf.Section.GuiNotices, _gn);
             HudTrace.Section = "run summary"; try { if (drawHud) DrawRunSummaryCard(vw, vh); } catch (Exception e) { UiDiag.Error(e); }
             // Popups keep clear of our notices, or else of the top of the HUD.
             HudTrace.Section = "popups";
@@ -325,7 +325,7 @@ namespace RepoRPG
                 }
                 Perf.Mark _gm = Perf.Start();
                 DrawMenu(vw, vh);
-                Perf.Stop(Perf.S.GuiMenu, _gm);
+                Perf.Stop(Perf.Section.GuiMenu, _gm);
                 GUI.enabled = true; // restore before the exit dialog so its buttons aren't left disabled
                 DrawLeaveDialog(_menuWin);
                 DrawPadHints(_menuWin);

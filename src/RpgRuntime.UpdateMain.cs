@@ -134,7 +134,7 @@ sealed partial class RpgRuntime : MonoBehaviour
         Perf.Mark fShop = Perf.Start();
         if (Guard.On("mod shop")) { try { TickShop(local); } catch (Exception e) { Guard.Fail("mod shop", e); } }
         if (Guard.On("contracts")) { try { TickContracts(local); } catch (Exception e) { Guard.Fail("contracts", e); } }
-        Perf.Stop(Perf.S.ClientShopContracts, fShop);
+        Perf.Stop(Perf.Section.ClientShopContracts, fShop);
         if (Guard.On("part pickups")) { try { TickParts(local); TickTeamVoteHold(local); }
             catch (Exception e) { Guard.Fail("part pickups", e); } }
         ClassClaims.Tick(Current?.id);
@@ -180,7 +180,7 @@ sealed partial class RpgRuntime : MonoBehaviour
         Perf.Mark fResearch = Perf.Start();
         if (Guard.On("research")) { try { TickResearch(Game.LocalPlayer()); }
             catch (Exception e) { Guard.Fail("research", e); } }
-        Perf.Stop(Perf.S.ClientResearch, fResearch);
+        Perf.Stop(Perf.Section.ClientResearch, fResearch);
 
         // The mod's settings from the Settings menu are pushed to the room after a quiet moment (not on every change).
         if (_settingsDirtyAt > 0f && Time.unscaledTime - _settingsDirtyAt > 0.5f)
@@ -215,16 +215,16 @@ sealed partial class RpgRuntime : MonoBehaviour
         TickSignature(local);
         Perf.Mark fAbil = Perf.Start();
         if (Guard.On("class abilities")) { try { TickNewClasses(local); } catch (Exception e) { Guard.Fail("class abilities", e); } }
-        Perf.Stop(Perf.S.ClientClassAbilities, fAbil);
+        Perf.Stop(Perf.Section.ClientClassAbilities, fAbil);
         Perf.Mark fPerk = Perf.Start();
         if (Guard.On("perks")) { try { TickPerks(local); TickAttrs(local); TickGear(local); }
             catch (Exception e) { Guard.Fail("perks", e); } }
-        Perf.Stop(Perf.S.ClientPerksGear, fPerk);
+        Perf.Stop(Perf.Section.ClientPerksGear, fPerk);
         Perf.Mark fStat = Perf.Start();
         // Stats are applied even when the player is dead; only regen, aura, heal-over-time and
         // sensing wait for a living player.
         ApplyStats(local);
-        Perf.Stop(Perf.S.ClientStats, fStat);
+        Perf.Stop(Perf.Section.ClientStats, fStat);
 
         if (!Game.IsAlive(local)) return;
 
@@ -232,11 +232,11 @@ sealed partial class RpgRuntime : MonoBehaviour
         TickRegen(local);
         TickAura(local);
         TickHealOverTime(local);
-        Perf.Stop(Perf.S.ClientRegenAura, fReg);
+        Perf.Stop(Perf.Section.ClientRegenAura, fReg);
         Perf.Mark fSense = Perf.Start();
         TickSense(local);
         TickScan(local);
-        Perf.Stop(Perf.S.ClientScanSense, fSense);
+        Perf.Stop(Perf.Section.ClientScanSense, fSense);
 
     }
 
