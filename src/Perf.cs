@@ -148,10 +148,10 @@ internal static class Perf
     private const float Window = 60f;
 
     /// <summary>
-    /// _gc0 is the generation-0 collection count at window start, so the report can show the
+    /// _gcAtWindowStart is the generation-0 collection count at window start, so the report can show the
     /// collections taken in the window.
     /// </summary>
-    private static int _frames, _gc0;
+    private static int _frames, _gcAtWindowStart;
     /// <summary>
     /// _frameSum adds mod ticks per frame, while _gameFrameSum adds real frame durations in
     /// seconds.
@@ -167,7 +167,7 @@ internal static class Perf
     /// minute column keeps counting.
     /// </summary>
     private static float _sessionStart = -1f;
-    private static long _sessionHeap0 = -1L;
+    private static long _heapAtSessionStart = -1L;
     /// <summary>
     /// Summary lines kept across windows for the report's session section.
     /// </summary>
@@ -176,7 +176,7 @@ internal static class Perf
     /// NetMeter totals at window start. The difference divided by the window length gives messages
     /// per second.
     /// </summary>
-    private static long _netOut0, _netIn0;
+    private static long _netOutAtWindowStart, _netInAtWindowStart;
     private static int _modFrames;
     /// <summary>
     /// Collection fields to watch. The first Growth call builds the list; until then it is null.
@@ -197,20 +197,20 @@ internal static class Perf
     {
         public string Name = "";
         public object Owner;
-        public FieldInfo F;
+        public FieldInfo Field;
         public PropertyInfo Count;
         public int First = -1;
         public int Last;
     }
 
     /// <summary>
-    /// Start stamp returned by Start. A zero T means measuring was off, and Stop ignores such a
+    /// Start stamp returned by Start. A zero StartTicks means measuring was off, and Stop ignores such a
     /// mark.
     /// </summary>
     public struct Mark
     {
-        public long T;
-        public long B;
+        public long StartTicks;
+        public long StartBytes;
     }
 
     /// <summary>
@@ -224,19 +224,19 @@ internal static class Perf
             return default;
         }
 
-        return new Mark { T = System.Diagnostics.Stopwatch.GetTimestamp(), B = Allocated() };
+        return new Mark { StartTicks = System.Diagnostics.Stopwatch.GetTimestamp(), StartBytes = Allocated() };
     }
 
     public static void Stop(Section s, Mark m)
     {
         // A default mark came from Start while measuring was off. Skipping it also keeps a section
         // that straddles the moment of turning on out of the totals.
-        if (m.T == 0)
+        if (m.StartTicks == 0)
         {
             return;
         }
 
-        long dt = System.Diagnostics.Stopwatch.GetTimestamp() - m.T;
+        long dt = System.Diagnostics.Stopwatch.GetTimestamp() - m.StartTicks;
         int i = (int)s;
         Ticks[i] += dt;
         Calls[i]++;
@@ -247,7 +247,7 @@ internal static class Perf
 
         // The bounds drop zero or negative readings, which the heap-size fallback gives when a
         // garbage collection shrinks the heap mid-section. They also drop implausibly large jumps.
-        long b = Allocated() - m.B;
+        long b = Allocated() - m.StartBytes;
         if (b > 0 && b < 64 * 1024 * 1024)
         {
             Bytes[i] += b;
@@ -337,7 +337,7 @@ internal static class Perf
             if (_sessionStart < 0f)
             {
                 _sessionStart = now;
-                _sessionHeap0 = Profiler.GetMonoUsedSizeLong();
+                _heapAtSessionStart = Profiler.GetMonoUsedSizeLong();
             }
 
             return;
@@ -397,9 +397,9 @@ internal static class Perf
         _frameTicks = 0;
         _frameMaxTicks = 0;
         _frameBytes = 0;
-        _gc0 = GC.CollectionCount(0);
-        _netOut0 = NetMeter.TotalOut;
-        _netIn0 = NetMeter.TotalIn;
+        _gcAtWindowStart = GC.CollectionCount(0);
+        _netOutAtWindowStart = NetMeter.TotalOut;
+        _netInAtWindowStart = NetMeter.TotalIn;
         _start = now;
     }
 
@@ -481,11 +481,11 @@ internal static class Perf
         // Window allocation per frame in KB. For example, 2,048,000 bytes over 1000 frames is 2.0
         // KB.
         double kb = _frameBytes / 1024.0 / Math.Max(1, _modFrames);
-        int gc = GC.CollectionCount(0) - _gc0;
+        int gc = GC.CollectionCount(0) - _gcAtWindowStart;
         long heap = Profiler.GetMonoUsedSizeLong();
         long total = Profiler.GetTotalAllocatedMemoryLong();
-        float netOut = (NetMeter.TotalOut - _netOut0) / secs;
-        float netIn = (NetMeter.TotalIn - _netIn0) / secs;
+        float netOut = (NetMeter.TotalOut - _netOutAtWindowStart) / secs;
+        float netIn = (NetMeter.TotalIn - _netInAtWindowStart) / secs;
         var players = Game.Players();
         int mon = 0;
         foreach (EnemyHealth e in Game.LivingEnemies())
@@ -582,7 +582,7 @@ internal static class Perf
 
             // The name drops auto-property markers: a backing field '<Items>k__BackingField' on
             // Foo becomes 'Foo.Items'.
-            _colls.Add(new Coll { Name = (t.Name + "." + f.Name).Replace("<", "").Replace(">k__BackingField", ""), Owner = owner, F = f, Count = c });
+            _colls.Add(new Coll { Name = (t.Name + "." + f.Name).Replace("<", "").Replace(">k__BackingField", ""), Owner = owner, Field = f, Count = c });
         }
     }
 
@@ -669,27 +669,27 @@ internal static class Perf
                 // Instance fields of the three singletons are read from the current Instance, not
                 // the registered one, so a replaced singleton is still followed. Static fields
                 // ignore o.
-                if (c.F.DeclaringType == typeof(RpgRuntime))
+                if (c.Field.DeclaringType == typeof(RpgRuntime))
                 {
                     o = RpgRuntime.Instance;
                 }
-                else if (c.F.DeclaringType == typeof(ClassHost))
+                else if (c.Field.DeclaringType == typeof(ClassHost))
                 {
                     o = ClassHost.Instance;
                 }
-                else if (c.F.DeclaringType == typeof(HostDirector))
+                else if (c.Field.DeclaringType == typeof(HostDirector))
                 {
                     o = HostDirector.Instance;
                 }
 
                 // An instance field whose owner is gone is skipped this time but kept for later
                 // reports.
-                if (!c.F.IsStatic && o == null)
+                if (!c.Field.IsStatic && o == null)
                 {
                     continue;
                 }
 
-                object v = c.F.GetValue(o);
+                object v = c.Field.GetValue(o);
                 if (v == null)
                 {
                     continue;
