@@ -24,8 +24,8 @@ namespace RepoRPG {
 		private static double _hostMax;
 		private static object _stats;
 		private static bool _statsTried;
-		private static long _photonOut0 = -1L;
-		private static long _photonIn0 = -1L;
+		private static long _photonOutAtStart = -1L;
+		private static long _photonInAtStart = -1L;
 		/// <summary>Messages sent / received since start, never reset (Perf takes its own differences).</summary>
 		public static long TotalOut, TotalIn;
 
@@ -88,8 +88,8 @@ namespace RepoRPG {
 				Reset();
 				_start = now;
 				EnablePhotonStats();
-				_photonOut0 = PhotonCount("TotalOutgoingMessageCount");
-				_photonIn0 = PhotonCount("TotalIncomingMessageCount");
+				_photonOutAtStart = PhotonCount("TotalOutgoingMessageCount");
+				_photonInAtStart = PhotonCount("TotalIncomingMessageCount");
 				return;
 			}
 			float dt = Time.unscaledDeltaTime;
@@ -102,8 +102,8 @@ namespace RepoRPG {
 			_statsTried = false;
 			EnablePhotonStats();
 			_start = now;
-			_photonOut0 = PhotonCount("TotalOutgoingMessageCount");
-			_photonIn0 = PhotonCount("TotalIncomingMessageCount");
+			_photonOutAtStart = PhotonCount("TotalOutgoingMessageCount");
+			_photonInAtStart = PhotonCount("TotalIncomingMessageCount");
 		}
 
 		private static void Reset() {
@@ -121,8 +121,8 @@ namespace RepoRPG {
 			string inTop = Top(In, out float inMsgs, out float inBytes);
 			long photonOut = PhotonCount("TotalOutgoingMessageCount");
 			long photonIn = PhotonCount("TotalIncomingMessageCount");
-			string photon = photonOut >= 0L && _photonOut0 >= 0L
-				? string.Format("Photon (all of the game): {0:0} out/s, {1:0} in/s (room limit about 500 msg/s)", (photonOut - _photonOut0) / secs, (photonIn - _photonIn0) / secs)
+			string photon = photonOut >= 0L && _photonOutAtStart >= 0L
+				? string.Format("Photon (all of the game): {0:0} out/s, {1:0} in/s (room limit about 500 msg/s)", (photonOut - _photonOutAtStart) / secs, (photonIn - _photonInAtStart) / secs)
 				: "Photon totals unavailable";
 			Plugin.Log.LogInfo(
 				string.Format("[netmeter] {0}, {1} players, {2:0}s: FPS {3:0} (worst frame {4:0} ms) | ", role, players, secs, fps, _frameMax * 1000f)
