@@ -129,20 +129,20 @@ namespace RepoRPG
 
         static bool Close(string t, string w, int from, int len, int k)
         {
-            if (Math.Abs(len - t.Length) <= k && Lev(t, w, from, len, k) <= k) return true;
+            if (Math.Abs(len - t.Length) <= k && EditDistance(t, w, from, len, k) <= k) return true;
             for (int l = Math.Max(1, t.Length - 1); l <= t.Length + 1 && l < len; l++)
-                if (Lev(t, w, from, l, k) <= k) return true;
+                if (EditDistance(t, w, from, l, k) <= k) return true;
             return false;
         }
         /// <summary>Damerau-Levenshtein distance against a slice of <paramref name="b"/>,
         /// stopping early once a whole row exceeds <paramref name="k"/>; the row buffers are
         /// reused across calls.</summary>
-        static int[] _r0 = new int[64], _r1 = new int[64], _r2 = new int[64];
-        static int Lev(string a, string b, int from, int len, int k)
+        static int[] _rowPrev = new int[64], _rowCur = new int[64], _rowPrev2 = new int[64];
+        static int EditDistance(string a, string b, int from, int len, int k)
         {
             int n = a.Length, m = len;
-            if (m + 1 > _r0.Length) { _r0 = new int[m + 16]; _r1 = new int[m + 16]; _r2 = new int[m + 16]; }
-            int[] r2 = _r2, prev = _r0, cur = _r1;
+            if (m + 1 > _rowPrev.Length) { _rowPrev = new int[m + 16]; _rowCur = new int[m + 16]; _rowPrev2 = new int[m + 16]; }
+            int[] r2 = _rowPrev2, prev = _rowPrev, cur = _rowCur;
             for (int j = 0; j <= m; j++) prev[j] = j;
             for (int i = 1; i <= n; i++)
             {
