@@ -28,7 +28,7 @@ internal static partial class Research
     private static float _hostSetAt = -9f;
     private static string _sentLobby = "\u0001";
 
-    public enum St { Locked, Available, Active, Done, InDev }
+    public enum Status { Locked, Available, Active, Done, InDev }
 
     public static void Load()
     {
@@ -128,13 +128,13 @@ internal static partial class Research
         return true;
     }
 
-    public static St StateOf(ResearchDef d)
+    public static Status StateOf(ResearchDef d)
     {
-        if (Done(d.id)) return St.Done;
-        if (InProgress(d.id)) return St.Active;
-        if (!d.built) return St.InDev;
-        if (!Unlocked(d, out _)) return St.Locked;
-        return St.Available;
+        if (Done(d.id)) return Status.Done;
+        if (InProgress(d.id)) return Status.Active;
+        if (!d.built) return Status.InDev;
+        if (!Unlocked(d, out _)) return Status.Locked;
+        return Status.Available;
     }
 
     public static bool CanStart(ResearchDef d, out string why)
@@ -142,9 +142,9 @@ internal static partial class Research
         why = "";
         if (!On) { why = "Research is turned off in this lobby"; return false; }
         var st = StateOf(d);
-        if (st == St.Done) { why = "Done"; return false; }
-        if (st == St.Active) { why = "In progress"; return false; }
-        if (st == St.InDev) { why = "Coming in a later update"; return false; }
+        if (st == Status.Done) { why = "Done"; return false; }
+        if (st == Status.Active) { why = "In progress"; return false; }
+        if (st == Status.InDev) { why = "Coming in a later update"; return false; }
         if (!Unlocked(d, out var needs)) { why = "Requires " + needs; return false; }
         if (Mine.active.Count >= Slots)
         {

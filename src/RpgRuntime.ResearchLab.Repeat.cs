@@ -126,23 +126,23 @@ namespace RepoRPG
         {
             var st2 = Research.StateOf(d);
             bool sel = _resSel == d.id;
-            bool inDev = st2 == Research.St.InDev;
+            bool inDev = st2 == Research.Status.InDev;
             bool hov = Hover(r);
             bool afford = Research.Mine.data + 0.001f >= Research.Cost(d);
 
             // tints
-            var accent = st2 == Research.St.Done ? ResTeal
-                : st2 == Research.St.Active ? ResActive
-                : st2 == Research.St.Available ? Accent
+            var accent = st2 == Research.Status.Done ? ResTeal
+                : st2 == Research.Status.Active ? ResActive
+                : st2 == Research.Status.Available ? Accent
                 : ResLocked;
 
             var savedColor = GUI.color;
             if (inDev) GUI.color = new Color(savedColor.r, savedColor.g, savedColor.b, savedColor.a * 0.55f);
             try
             {
-                Box(r, sel, hov && !inDev, st2 == Research.St.Locked | inDev);
+                Box(r, sel, hov && !inDev, st2 == Research.Status.Locked | inDev);
                 if (!inDev) Fill(new Rect(r.x, r.y, 3, r.height), accent);
-                if (st2 == Research.St.Done)
+                if (st2 == Research.Status.Done)
                     Fill(new Rect(r.x + 3, r.y, r.width - 3, r.height),
                         new Color(accent.r, accent.g, accent.b, DetailFadeTime));
                 if (sel) Border(r, Accent, 2f);
@@ -150,13 +150,13 @@ namespace RepoRPG
                 string tag;
                 switch (st2)
                 {
-                    case Research.St.Done: tag = "DONE"; break;
-                    case Research.St.Active: tag = "IN PROGRESS"; break;
-                    case Research.St.InDev: tag = "SOON"; break;
-                    case Research.St.Available: tag = $"{Research.Cost(d)} · {Research.Levels(d)} LV"; break;
+                    case Research.Status.Done: tag = "DONE"; break;
+                    case Research.Status.Active: tag = "IN PROGRESS"; break;
+                    case Research.Status.InDev: tag = "SOON"; break;
+                    case Research.Status.Available: tag = $"{Research.Cost(d)} · {Research.Levels(d)} LV"; break;
                     default: tag = "LOCKED"; break;
                 }
-                var tagColor = st2 == Research.St.Available
+                var tagColor = st2 == Research.Status.Available
                     ? (afford ? ResTeal : new Color(1f, 0.6f, 0.55f)) : accent;
                 float lh = LineH(_smallLine);
                 float tagW = TextW(tag, _smallLine) + 12;
@@ -196,9 +196,9 @@ namespace RepoRPG
             // click + keyboard focus
             if (Clicked(r)) { _resSel = d.id; MenuSound(UiSound.Tick); }
             if (_padMode && IsFocused(r)) _resSel = d.id;
-            if (_resSel == "" && st2 == Research.St.Available) _resSel = d.id;
+            if (_resSel == "" && st2 == Research.Status.Available) _resSel = d.id;
 
-            if (st2 == Research.St.Available || st2 == Research.St.Done)
+            if (st2 == Research.Status.Available || st2 == Research.Status.Done)
                 NoticeHighlight("research", r, r);
         }
 
@@ -241,28 +241,28 @@ namespace RepoRPG
             d.Name = def.name;
             switch (st)
             {
-                case Research.St.Done: d.Status.Add((UiStatus.Maxed, "Done")); break;
-                case Research.St.Active:
+                case Research.Status.Done: d.Status.Add((UiStatus.Maxed, "Done")); break;
+                case Research.Status.Active:
                     string prog = ""; foreach (var a in node.active) if (a.id == def.id) prog = $" {a.progress}/{a.need}";
                     d.Status.Add((UiStatus.Pending, $"In progress{prog}")); break;
-                case Research.St.InDev: d.Status.Add((UiStatus.InDev, "")); break;
-                case Research.St.Locked: d.Status.Add((UiStatus.Locked, "")); break;
+                case Research.Status.InDev: d.Status.Add((UiStatus.InDev, "")); break;
+                case Research.Status.Locked: d.Status.Add((UiStatus.Locked, "")); break;
                 default: d.Status.Add(can ? (UiStatus.Available, "") : (UiStatus.Locked, "Can't start yet")); break;
             }
             d.Status.Add((UiStatus.Selected, lob ? "Lobby-wide" : "Personal"));
-            if (st == Research.St.Done)
+            if (st == Research.Status.Done)
             {
                 d.Now = def.unlock + (lob && Research.Lobby(def.id) ? "\n<color=#9a9ca0>Active in this lobby.</color>" : "");
             }
             else { d.Now = "Not researched yet."; d.NextNote = def.unlock; }
             Research.Unlocked(def, out var reqs);
-            string needs = st == Research.St.Locked && reqs != "" ? "Requires " + reqs + ".\n" : "";
+            string needs = st == Research.Status.Locked && reqs != "" ? "Requires " + reqs + ".\n" : "";
             string cost = $"{Research.Cost(def)} Data (you have {Mathf.FloorToInt(node.data)}) · takes {Research.Levels(def)} levels cleared, in any run";
-            string note = st == Research.St.InDev ? "\n<color=#ffd75a>Coming in a later update.</color>"
-                : st == Research.St.Available && !can && why != "" ? "\n<color=#ff9a8a>" + why + "</color>" : "";
-            d.Needs = st == Research.St.Done ? "" : needs + cost + note;
-            if (st == Research.St.Active) d.Act("Cancel (half back)", BtnKind.Danger, true, () => AskCancelResearch(def), "");
-            else if (st != Research.St.Done && st != Research.St.InDev)
+            string note = st == Research.Status.InDev ? "\n<color=#ffd75a>Coming in a later update.</color>"
+                : st == Research.Status.Available && !can && why != "" ? "\n<color=#ff9a8a>" + why + "</color>" : "";
+            d.Needs = st == Research.Status.Done ? "" : needs + cost + note;
+            if (st == Research.Status.Active) d.Act("Cancel (half back)", BtnKind.Danger, true, () => AskCancelResearch(def), "");
+            else if (st != Research.Status.Done && st != Research.Status.InDev)
                 d.Act("Start research", BtnKind.Primary, can, () => AskStartResearch(def), why);
             return d;
         }
@@ -762,12 +762,12 @@ namespace RepoRPG
             ResearchDef sel = Research.Def(_resSel);
             if (sel != null)
             {
-                Research.St st = Research.StateOf(sel);
-                if (st == Research.St.Active)
+                Research.Status st = Research.StateOf(sel);
+                if (st == Research.Status.Active)
                 {
                     BarAct("Cancel (half back)", BtnKind.Danger, true, () => AskCancelResearch(sel));
                 }
-                else if (st != Research.St.Done && st != Research.St.InDev)
+                else if (st != Research.Status.Done && st != Research.Status.InDev)
                 {
                     bool ok = Research.CanStart(sel, out string why);
                     BarAct("Start research", BtnKind.Primary, ok, () => AskStartResearch(sel), false, why);

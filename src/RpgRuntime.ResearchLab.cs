@@ -286,9 +286,9 @@ namespace RepoRPG
                 var st = Research.StateOf(sel);
                 // An active project offers Cancel. Locked and available ones offer Start, enabled
                 // only when CanStart passes, with why as the reason.
-                if (st == Research.St.Active)
+                if (st == Research.Status.Active)
                     BarAct("Cancel (half back)", BtnKind.Danger, true, () => AskCancelResearch(sel));
-                else if (st != Research.St.Done && st != Research.St.InDev)
+                else if (st != Research.Status.Done && st != Research.Status.InDev)
                     BarAct("Start research", BtnKind.Primary, Research.CanStart(sel, out var why), () => AskStartResearch(sel), false, why);
             }
             BarNote(Research.Slots + " lab slot" + (Research.Slots == 1 ? "" : "s") +
@@ -445,12 +445,12 @@ namespace RepoRPG
         {
             var st = Research.StateOf(d);
             var sel = _resSel == d.id;
-            var indev = st == Research.St.InDev;
+            var indev = st == Research.Status.InDev;
             var hover = Hover(r);
             // The 0.001 tolerance keeps float rounding from blocking an exact payment.
             var canPay = Research.Mine.data + 0.001f >= Research.Cost(d);
-            var frame = st == Research.St.Done ? ResTeal : st == Research.St.Active ? ResActive :
-                        st == Research.St.Available ? Accent : ResLocked;
+            var frame = st == Research.Status.Done ? ResTeal : st == Research.Status.Active ? ResActive :
+                        st == Research.Status.Available ? Accent : ResLocked;
             // In-development rows draw faded.
             var rowA = GUI.color;
             // Fades by scaling the current alpha; the finally block restores GUI.color even if
@@ -458,14 +458,14 @@ namespace RepoRPG
             if (indev) GUI.color = new Color(rowA.r, rowA.g, rowA.b, rowA.a * 0.55f);
             try
             {
-                Box(r, sel, hover && !indev, st == Research.St.Locked || indev); if (!indev) Fill(new Rect(r.x, r.y, 3f, r.height), frame);
-                if (st == Research.St.Done) Fill(new Rect(r.x + 3f, r.y, r.width - 3f, r.height), new Color(frame.r, frame.g, frame.b, 0.12f));
+                Box(r, sel, hover && !indev, st == Research.Status.Locked || indev); if (!indev) Fill(new Rect(r.x, r.y, 3f, r.height), frame);
+                if (st == Research.Status.Done) Fill(new Rect(r.x + 3f, r.y, r.width - 3f, r.height), new Color(frame.r, frame.g, frame.b, 0.12f));
                 if (sel) Border(r, Accent, 2f);
-                var right = st == Research.St.Done ? "DONE" : st == Research.St.Active ? "IN PROGRESS" :
-                            indev ? "SOON" : st == Research.St.Available ? Research.Cost(d) + " · " + Research.Levels(d) + " LV" : "LOCKED";
+                var right = st == Research.Status.Done ? "DONE" : st == Research.Status.Active ? "IN PROGRESS" :
+                            indev ? "SOON" : st == Research.Status.Available ? Research.Cost(d) + " · " + Research.Levels(d) + " LV" : "LOCKED";
                 // An available project's badge turns reddish when the Data on hand can't cover its
                 // cost.
-                var rc = st == Research.St.Available ? (canPay ? ResTeal : new Color(1f, 0.6f, 0.55f)) : frame;
+                var rc = st == Research.Status.Available ? (canPay ? ResTeal : new Color(1f, 0.6f, 0.55f)) : frame;
                 var rs = LineH(_smallLine);
                 var rw = TextW(right, _smallLine) + 12f;
                 // The badge is right-aligned inside the row padding and centred vertically.
@@ -503,8 +503,8 @@ namespace RepoRPG
             // available node drawn claims the selection.
             if (Clicked(r)) { _resSel = d.id; MenuSound(UiSound.Tick); }
             if (_padMode && IsFocused(r)) _resSel = d.id;
-            if (_resSel == "" && st == Research.St.Available) _resSel = d.id;
-            if (st == Research.St.Available || st == Research.St.Done) NoticeHighlight("research", r, r);
+            if (_resSel == "" && st == Research.Status.Available) _resSel = d.id;
+            if (st == Research.Status.Available || st == Research.Status.Done) NoticeHighlight("research", r, r);
         }
 
         private static string LobbyWord()
@@ -558,32 +558,32 @@ namespace RepoRPG
             info.Name = d.name;
             switch (st)
             {
-                case Research.St.Done: info.Status.Add((UiStatus.Maxed, "Done")); break;
-                case Research.St.Active:
+                case Research.Status.Done: info.Status.Add((UiStatus.Maxed, "Done")); break;
+                case Research.Status.Active:
                 {
                     var prog = "";
                     foreach (var a in cache.active) if (a.id == d.id) prog = " " + a.progress + "/" + a.need;
                     info.Status.Add((UiStatus.Pending, "In progress" + prog)); break;
                 }
-                case Research.St.InDev: info.Status.Add((UiStatus.InDev, "")); break;
-                case Research.St.Locked: info.Status.Add((UiStatus.Locked, "")); break;
+                case Research.Status.InDev: info.Status.Add((UiStatus.InDev, "")); break;
+                case Research.Status.Locked: info.Status.Add((UiStatus.Locked, "")); break;
                 // The remaining state is Available, shown as locked with a reason when CanStart
                 // fails.
                 default: info.Status.Add(can ? (UiStatus.Available, "") : (UiStatus.Locked, "Can't start yet")); break;
             }
             info.Status.Add((UiStatus.Selected, lobby ? "Lobby-wide" : "Personal"));
-            if (st == Research.St.Done) info.Now = d.unlock + (lobby && Research.Lobby(d.id) ? "\n<color=#9a9ca0>Active in this lobby.</color>" : "");
+            if (st == Research.Status.Done) info.Now = d.unlock + (lobby && Research.Lobby(d.id) ? "\n<color=#9a9ca0>Active in this lobby.</color>" : "");
             else { info.Now = "Not researched yet."; info.NextNote = d.unlock; }
             // Called only for its reason text, which is shown only while the project is locked.
             Research.Unlocked(d, out var shy);
-            var prereq = st == Research.St.Locked && shy != "" ? "Requires " + shy + ".\n" : "";
+            var prereq = st == Research.Status.Locked && shy != "" ? "Requires " + shy + ".\n" : "";
             var cost = prereq + (Research.Cost(d) + " Data (you have " + Mathf.FloorToInt(cache.data) + ")") +
                        " · takes " + Research.Levels(d) + " levels cleared, in any run";
-            var gate = st == Research.St.Available && !can && why != "" ? "\n<color=#ff9a8a>" + why + "</color>" :
-                       st == Research.St.InDev ? "\n<color=#ffd75a>Coming in a later update.</color>" : "";
-            info.Needs = st == Research.St.Done ? "" : cost + gate;
-            if (st == Research.St.Active) info.Act("Cancel (half back)", BtnKind.Danger, true, () => AskCancelResearch(d));
-            else if (st != Research.St.Done && st != Research.St.InDev) info.Act("Start research", BtnKind.Primary, can, () => AskStartResearch(d), why);
+            var gate = st == Research.Status.Available && !can && why != "" ? "\n<color=#ff9a8a>" + why + "</color>" :
+                       st == Research.Status.InDev ? "\n<color=#ffd75a>Coming in a later update.</color>" : "";
+            info.Needs = st == Research.Status.Done ? "" : cost + gate;
+            if (st == Research.Status.Active) info.Act("Cancel (half back)", BtnKind.Danger, true, () => AskCancelResearch(d));
+            else if (st != Research.Status.Done && st != Research.Status.InDev) info.Act("Start research", BtnKind.Primary, can, () => AskStartResearch(d), why);
             return info;
         }
 
