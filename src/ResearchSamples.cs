@@ -17,7 +17,7 @@ namespace RepoRPG
         private static readonly List<ValuableObject> Objs = new List<ValuableObject>();
         public static IReadOnlyList<ValuableObject> Live => Objs;
 
-        private static int Pv(Component c)
+        private static int ViewIdOf(Component c)
         {
             PhotonView v = c.GetComponent<PhotonView>();
             return v != null ? v.ViewID : 0;
@@ -93,7 +93,7 @@ namespace RepoRPG
                     team /= n;
                 }
                 List<ValuableObject> valuables = new List<ValuableObject>(UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None));
-                valuables.RemoveAll(v => v == null || Pv(v) == 0 || Game.Get<int>(v, "dollarValueOverride", 0) != 0);
+                valuables.RemoveAll(v => v == null || ViewIdOf(v) == 0 || Game.Get<int>(v, "dollarValueOverride", 0) != 0);
                 // Farthest from the team first; pick at random among the farthest
                 // fifth (at least as many as wanted).
                 valuables.Sort((a, b) =>
@@ -102,7 +102,7 @@ namespace RepoRPG
                 for (int k = 0; k < wanted && take > 0; k++, take--)
                 {
                     int at = rng.Next(take);
-                    pick.Add(Pv(valuables[at]));
+                    pick.Add(ViewIdOf(valuables[at]));
                     valuables.RemoveAt(at);
                 }
             }
@@ -179,7 +179,7 @@ namespace RepoRPG
         // Extracting a sample grants research to the whole team, once per sample.
         public static void HostExtracted(ValuableObject v)
         {
-            int id = v != null ? Pv(v) : 0;
+            int id = v != null ? ViewIdOf(v) : 0;
             if (id == 0 || !Ids.Contains(id) || !Credited.Add(id))
             {
                 return; // not a sample, or already counted this run
@@ -203,12 +203,12 @@ namespace RepoRPG
             float bestD = float.MaxValue;
             foreach (var v in UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
             {
-                if (v == null || Pv(v) == 0 || Ids.Contains(Pv(v))) continue;
+                if (v == null || ViewIdOf(v) == 0 || Ids.Contains(ViewIdOf(v))) continue;
                 float d = (v.transform.position - at).sqrMagnitude;
                 if (d < bestD) { bestD = d; best = v; }
             }
             if (best == null) return "No valuable left to mark";
-            Net.SendSamples(RunInfo.LevelIndex, new[] { Pv(best) }, -1);
+            Net.SendSamples(RunInfo.LevelIndex, new[] { ViewIdOf(best) }, -1);
             return best.name + " is now a research sample";
         }
 
@@ -219,7 +219,7 @@ namespace RepoRPG
             {
                 return;
             }
-            int id = Pv(go.transform);
+            int id = ViewIdOf(go.transform);
             if (id == 0 || Ids.Contains(id))
             {
                 return;
