@@ -237,25 +237,25 @@ namespace RepoRPG
     // key returns the same price, and on any other key returns 0.
     internal static class Haggle
     {
-        private static readonly Dictionary<int, (string Key, float Mult, int Level, int Gen)> Done = new Dictionary<int, (string, float, int, int)>();
+        private static readonly Dictionary<int, (string Key, float Mult, int Level, int RunHash)> Done = new Dictionary<int, (string, float, int, int)>();
 
-        private static int Gen() => (RunInfo.Key + "/" + RunInfo.RunId).GetHashCode();
+        private static int RunHash() => (RunInfo.Key + "/" + RunInfo.RunId).GetHashCode();
 
         public static float HostRoll(int actor, string key)
         {
-            if (Done.TryGetValue(actor, out var d) && d.Level == RunInfo.LevelIndex && d.Gen == Gen())
+            if (Done.TryGetValue(actor, out var d) && d.Level == RunInfo.LevelIndex && d.RunHash == RunHash())
             {
                 return d.Key == key ? d.Mult : 0f;
             }
             float mult = UnityEngine.Random.value < 0.5f ? 0.75f : 1.1f;
-            Done[actor] = (key, mult, RunInfo.LevelIndex, Gen());
+            Done[actor] = (key, mult, RunInfo.LevelIndex, RunHash());
             Plugin.Log.LogInfo($"[research] haggle by actor {actor} on {key}: x{mult:0.00}.");
             return mult;
         }
 
         public static float HostMult(int actor, string key)
         {
-            return Done.TryGetValue(actor, out var d) && d.Level == RunInfo.LevelIndex && d.Gen == Gen() && d.Key == key ? d.Mult : 1f;
+            return Done.TryGetValue(actor, out var d) && d.Level == RunInfo.LevelIndex && d.RunHash == RunHash() && d.Key == key ? d.Mult : 1f;
         }
     }
 }
