@@ -85,7 +85,7 @@ namespace RepoRPG
             KVamp = 7, KFine = 8, KMarket = 20;
 
         // Research sub-kinds (message 62).
-        const byte KMine = 21, KLobby = 22, KData = 23, KSamples = 24, KHaggle = 25, KHaggle2 = 26, KAsc = 27, KAscWin = 28,
+        const byte KMine = 21, KLobby = 22, KData = 23, KSamples = 24, KHaggle = 25, KHaggleRoll = 26, KAsc = 27, KAscWin = 28,
             KTraits = 29, KTraitWord = 30, KPawnReq = 31, KPawnRes = 32, KTracer = 33, KFieldState = 39, KCrew = 47,
             KCrewVote = 48, KUplink = 49, KTradeReq = 50, KTradeState = 51, KBorrowAsk = 52, KBorrowList = 53, KPlayerTraits = 55;
 
@@ -1508,9 +1508,9 @@ namespace RepoRPG
                     if (IsFromHost(sender)) { if (d.Length > 2 && d[1] is int lv && d[2] is int[] sid && sid.Length <= 8) ResearchSamples.Apply(lv, sid); return true; }
                     break;
                 case KHaggle:
-                    if (master) { if (!(d.Length >= 2 && d[1] is string key && key.Length <= 120)) return true; float roll = Haggle.HostRoll(sender, key); SendTo(MsgModule, new object[] { KHaggle2, key, roll }, sender); return true; }
+                    if (master) { if (!(d.Length >= 2 && d[1] is string key && key.Length <= 120)) return true; float roll = Haggle.HostRoll(sender, key); SendTo(MsgModule, new object[] { KHaggleRoll, key, roll }, sender); return true; }
                     break;
-                case KHaggle2:
+                case KHaggleRoll:
                     if (IsFromHost(sender)) { if (d.Length > 2 && d[1] is string key && d[2] is float v) RpgRuntime.Instance?.OnHaggled(key, v); return true; }
                     break;
             }
