@@ -1396,7 +1396,7 @@ namespace RepoRPG
                     PlayerScaling.FromHost(new PlayerScaling.Values
                     {
                         Players = Mathf.Clamp(p, 1, 20),
-                        Monsters = Cl(f[0], 4f), Health = Cl(f[1], 4f), Damage = Cl(f[2], 4f), Valuables = Cl(f[3], 4f), Haul = Cl(f[4], 4f), Elites = Cl(f[5], 4f), Economy = Cl(f[6], 6f),
+                        Monsters = ClampMult(f[0], 4f), Health = ClampMult(f[1], 4f), Damage = ClampMult(f[2], 4f), Valuables = ClampMult(f[3], 4f), Haul = ClampMult(f[4], 4f), Elites = ClampMult(f[5], 4f), Economy = ClampMult(f[6], 6f),
                         BossExtra = boss,
                         // Without an eighth value the shared threat rating stays.
                         Threat = f.Length >= 8 && !float.IsNaN(f[7]) ? Mathf.Clamp(f[7], 0f, 20f) : RunThreat.Rating,
@@ -1404,7 +1404,7 @@ namespace RepoRPG
                     break;
             }
         }
-        static float Cl(float x, float hi) { return float.IsNaN(x) ? 1f : Mathf.Clamp(x, 0.25f, hi); }
+        static float ClampMult(float x, float hi) { return float.IsNaN(x) ? 1f : Mathf.Clamp(x, 0.25f, hi); }
 
         // Research: point totals flow to the master, grants and shared state come from it.
         public static void SendResearchMine(string csv)
@@ -1578,7 +1578,7 @@ namespace RepoRPG
             if (Game.IsMaster()) { RunShape.HostClaimSecondWind(level); return; }
             if (Online) Send(MsgModule, new object[] { KClaim, level }, ReceiverGroup.MasterClient);
         }
-        static string[] Strs(object o, int max, int len)
+        static string[] ReadStrings(object o, int max, int len)
         {
             if (!(o is string[] a)) return Array.Empty<string>();
             int n = Mathf.Min(a.Length, max);
@@ -1598,7 +1598,7 @@ namespace RepoRPG
             switch (k)
             {
                 case KSync:
-                    if (IsFromHost(sender)) { if (d.Length < 6 || !(d[1] is int[] i)) return; if (i.Length < 8) return; RunShape.Apply(new RunShape.State { Streak = Mathf.Clamp(i[0], 0, 10000), BestStreak = Mathf.Clamp(i[1], 0, 10000), Milestones = Mathf.Clamp(i[2], 0, 1000), VoteFor = Mathf.Clamp(i[3], 0, 100000), Votes = Mathf.Clamp(i[4], 0, 64), Voters = Mathf.Clamp(i[5], 1, 64), SecondWindLevel = i[6], Seq = i[7], Boons = Strs(d[2], 40, 40), VoteOptions = Strs(d[3], 3, 40), Owed = Strs(d[4], 400, 80), Note = Cut(d[5], 300), CrewXp = i.Length > 8 ? Mathf.Clamp(i[8], 0, 1000000) : 0, TeamLevel10 = i.Length > 9 ? Mathf.Clamp(i[9], 0, 10000) : 0, BoonFrom = d.Length > 6 ? Strs(d[6], 40, 60) : Array.Empty<string>(), VoteFrom = d.Length > 7 ? Cut(d[7], 60) : "", SeasonWon = i.Length > 10 && (i[10] & 1) != 0, Endless = i.Length > 10 && (i[10] & 2) != 0, Complete = i.Length > 10 && (i[10] & 4) != 0, RouteFor = i.Length > 11 ? Mathf.Clamp(i[11], -1, 100000) : -1, RouteChosen = i.Length > 12 ? Mathf.Clamp(i[12], -1, 8) : -1, RouteVotes = i.Length > 13 ? Mathf.Clamp(i[13], 0, 64) : 0, RouteOptions = d.Length > 8 ? Strs(d[8], 4, 60) : Array.Empty<string>(), Heat = i.Length > 14 ? Mathf.Clamp(i[14], 0, 1000) : 0, HeatFor = i.Length > 15 ? Mathf.Clamp(i[15], 0, 100000) : 0, HeatVotes = i.Length > 16 ? Mathf.Clamp(i[16], 0, 64) : 0, HeatCards = d.Length > 9 ? Strs(d[9], 40, 40) : Array.Empty<string>(), HeatOffer = d.Length > 10 ? Strs(d[10], 6, 40) : Array.Empty<string>(), BoonBy = d.Length > 11 && d[11] is int[] bb ? bb : Array.Empty<int>(), RouteBy = d.Length > 12 && d[12] is int[] rb ? rb : Array.Empty<int>(), HeatBy = d.Length > 13 && d[13] is int[] hb ? hb : Array.Empty<int>() }); }
+                    if (IsFromHost(sender)) { if (d.Length < 6 || !(d[1] is int[] i)) return; if (i.Length < 8) return; RunShape.Apply(new RunShape.State { Streak = Mathf.Clamp(i[0], 0, 10000), BestStreak = Mathf.Clamp(i[1], 0, 10000), Milestones = Mathf.Clamp(i[2], 0, 1000), VoteFor = Mathf.Clamp(i[3], 0, 100000), Votes = Mathf.Clamp(i[4], 0, 64), Voters = Mathf.Clamp(i[5], 1, 64), SecondWindLevel = i[6], Seq = i[7], Boons = ReadStrings(d[2], 40, 40), VoteOptions = ReadStrings(d[3], 3, 40), Owed = ReadStrings(d[4], 400, 80), Note = Cut(d[5], 300), CrewXp = i.Length > 8 ? Mathf.Clamp(i[8], 0, 1000000) : 0, TeamLevel10 = i.Length > 9 ? Mathf.Clamp(i[9], 0, 10000) : 0, BoonFrom = d.Length > 6 ? ReadStrings(d[6], 40, 60) : Array.Empty<string>(), VoteFrom = d.Length > 7 ? Cut(d[7], 60) : "", SeasonWon = i.Length > 10 && (i[10] & 1) != 0, Endless = i.Length > 10 && (i[10] & 2) != 0, Complete = i.Length > 10 && (i[10] & 4) != 0, RouteFor = i.Length > 11 ? Mathf.Clamp(i[11], -1, 100000) : -1, RouteChosen = i.Length > 12 ? Mathf.Clamp(i[12], -1, 8) : -1, RouteVotes = i.Length > 13 ? Mathf.Clamp(i[13], 0, 64) : 0, RouteOptions = d.Length > 8 ? ReadStrings(d[8], 4, 60) : Array.Empty<string>(), Heat = i.Length > 14 ? Mathf.Clamp(i[14], 0, 1000) : 0, HeatFor = i.Length > 15 ? Mathf.Clamp(i[15], 0, 100000) : 0, HeatVotes = i.Length > 16 ? Mathf.Clamp(i[16], 0, 64) : 0, HeatCards = d.Length > 9 ? ReadStrings(d[9], 40, 40) : Array.Empty<string>(), HeatOffer = d.Length > 10 ? ReadStrings(d[10], 6, 40) : Array.Empty<string>(), BoonBy = d.Length > 11 && d[11] is int[] bb ? bb : Array.Empty<int>(), RouteBy = d.Length > 12 && d[12] is int[] rb ? rb : Array.Empty<int>(), HeatBy = d.Length > 13 && d[13] is int[] hb ? hb : Array.Empty<int>() }); }
                     return;
                 case KVote:
                     if (master) { if (d.Length < 3 || !(d[1] is int m) || !(d[2] is int opt)) return; RunShape.HostVote(sender, m, opt); } return;
@@ -1624,7 +1624,7 @@ namespace RepoRPG
                 default: if (k == KMarket && IsFromHost(sender))
                     {
                         if (d.Length < 9 || !(d[1] is float[] mu) || !(d[2] is float[] pr) || !(d[5] is int[] mi) || mi.Length < 10) return;
-                        var dk = Strs(d[7], 64, 40); var dm = d[8] as float[] ?? Array.Empty<float>();
+                        var dk = ReadStrings(d[7], 64, 40); var dm = d[8] as float[] ?? Array.Empty<float>();
                         Market.Apply(new Market.State { Mult = mu, Prev = pr, Event = Cut(d[3], 40), EventItem = Cut(d[4], 80),
                             EventCat = mi[0], EventSec = mi[1], EventFrom = mi[2], EventUntil = mi[3], ReqCat = mi[4], ReqNeed = Mathf.Clamp(mi[5], 0, 20), ReqHave = Mathf.Clamp(mi[6], 0, 99), ReqReward = Mathf.Clamp(mi[7], 0, 10000), ReqLevel = mi[8], Seq = mi[9], ReqGiver = Cut(d[6], 60),
                             DemandKeys = dk, DemandMult = dm.Length == dk.Length ? dm : new float[dk.Length] });
