@@ -23,7 +23,7 @@ namespace RepoRPG
             public string Name = "", Saved = "", Detail = "";
             public bool Valid;
             // The Host tab's row texts, built by it and kept here while the preset is unchanged.
-            public string UiTitle, UiLine2;
+            public string UiTitle, UiSubtitle;
             public bool UiDef, UiLoaded;
             internal string Path = "";
             internal DateTime Stamp;

@@ -74,7 +74,7 @@ namespace RepoRPG
                 // plus a 36 px margin.
                 float tw = stacked ? rowW - S4 : rowW - btnsW - 36f;
                 Label(new Rect(row.x + PadIn, row.y + 2f, tw, LineH(_body) + 2f), p.UiTitle, _body);
-                Label(new Rect(row.x + PadIn, row.y + 2f + LineH(_body), tw, LineH(_small) + 2f), p.UiLine2, _small);
+                Label(new Rect(row.x + PadIn, row.y + 2f + LineH(_body), tw, LineH(_small) + 2f), p.UiSubtitle, _small);
                 // Stacked rows put the buttons under the two text lines; otherwise the buttons are
                 // centred vertically in the row.
                 float by = stacked ? row.y + LineH(_body) + LineH(_small) + 6f : row.y + (rowH - BtnH) / 2f;
@@ -123,7 +123,7 @@ namespace RepoRPG
             p.UiTitle = !p.Valid
                 ? "<b>" + nm + "</b>  <color=#ff9999>INVALID</color>"
                 : "<b>" + nm + "</b>" + (isDef ? "  <color=#ffcc66>DEFAULT</color>" : "") + (isLoaded ? "  <color=#8cf2bf>LOADED</color>" : "");
-            p.UiLine2 = p.Valid
+            p.UiSubtitle = p.Valid
                 ? "<color=#9a9ca0>Saved " + p.Saved + "  ·  " + p.Detail + "</color>"
                 : "<color=#ff9999>" + p.Detail.Replace("<", "‹") + "</color><color=#9a9ca0>  ·  saved " + p.Saved + "  ·  only Delete is possible</color>";
         }

@@ -425,7 +425,7 @@ namespace RepoRPG
                 Box(rr, isLoaded, false, !p.Valid);   // highlighted when loaded, marked when invalid
                 var textW = twoLine ? vw - S4 : vw - acts - 36f;
                 Label(new Rect(rr.x + PadIn, rr.y + 2f, textW, LineH(_body) + 2f), p.UiTitle, _body);
-                Label(new Rect(rr.x + PadIn, rr.y + 2f + LineH(_body), textW, LineH(_small) + 2f), p.UiLine2, _small);
+                Label(new Rect(rr.x + PadIn, rr.y + 2f + LineH(_body), textW, LineH(_small) + 2f), p.UiSubtitle, _small);
 
                 LoadDeleteRow(rr, rowH, bw, twoLine, locked, p.Name, isDef, p.Valid);
                 ry += rowH + 4f;
@@ -443,7 +443,7 @@ namespace RepoRPG
             p.UiTitle = !p.Valid ? $"<b>{name}</b>  <color=#ff9999>INVALID</color>"
                 : $"<b>{name}</b>" + (isDef ? "  <color=#ffcc66>DEFAULT</color>" : "") + (isLoaded ? "  <color=#8cf2bf>LOADED</color>" : "");
             // Escape rich text in the error detail before display.
-            p.UiLine2 = p.Valid
+            p.UiSubtitle = p.Valid
                 ? $"<color=#9a9ca0>Saved {p.Saved}  ·  {p.Detail}</color>"
                 : $"<color=#ff9999>{p.Detail.Replace("<", "‹")}</color><color=#9a9ca0>  ·  saved {p.Saved}  ·  only Delete is possible</color>";
         }
