@@ -660,7 +660,7 @@ namespace RepoRPG
             int i = _vCards.Count;
             while (_vPool.Count <= i) _vPool.Add(new VCard());
             var c = _vPool[i];
-            c.Id = c.Kind = c.Title = c.Icon = c.Deadline = c.Rules = c.Anchor = c.Anchor2 = "";
+            c.Id = c.Kind = c.Title = c.Icon = c.Deadline = c.Rules = c.Anchor = "";
             c.Opts.Clear();
             c.Votes = 0;
             c.Voters = 1;

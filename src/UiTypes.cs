@@ -72,7 +72,7 @@ namespace RepoRPG
     /// <summary>One vote card on the Votes tab. By holds (actor, option) pairs.</summary>
     internal sealed class VCard
     {
-        public string Id = "", Kind = "", Title = "", Icon = "", Deadline = "", Rules = "", Anchor = "", Anchor2 = "";
+        public string Id = "", Kind = "", Title = "", Icon = "", Deadline = "", Rules = "", Anchor = "";
         public Color Col = Color.white;
         public readonly List<VOpt> Opts = new List<VOpt>();
         public int Votes, Voters = 1;
