@@ -45,13 +45,13 @@ internal static class BigLobby
         }
     }
 
-    static int _own = VanillaMax;
+    static int _configuredMax = VanillaMax;
     public static int Desired
     {
         get
         {
-            if (!SettingsSync.Overridden) _own = Plugin.Cfg.MaxPlayers.Value;
-            return Mathf.Clamp(_own, 1, HardMax);
+            if (!SettingsSync.Overridden) _configuredMax = Plugin.Cfg.MaxPlayers.Value;
+            return Mathf.Clamp(_configuredMax, 1, HardMax);
         }
     }
 
@@ -60,7 +60,7 @@ internal static class BigLobby
     static System.Reflection.FieldInfo _gmInst;
     static System.Reflection.MethodInfo _setMax;
 
-    static object Gm()
+    static object GameManagerInstance()
     {
         try
         {
@@ -75,13 +75,13 @@ internal static class BigLobby
     // The lobby size the game currently has (6 without a game manager).
     public static int GameMax()
     {
-        var gm = Gm();
+        var gm = GameManagerInstance();
         return gm != null ? Game.Get<int>(gm, "maxPlayers", VanillaMax) : VanillaMax;
     }
 
     public static int PhotonMax()
     {
-        var gm = Gm();
+        var gm = GameManagerInstance();
         return gm != null ? Mathf.Clamp(Game.Get<int>(gm, "maxPlayersPhoton", HardMax), 1, HardMax) : HardMax;
     }
 
@@ -95,7 +95,7 @@ internal static class BigLobby
         _next = now + 1f;
         try { CheckJoiners(); } catch (System.Exception ex) { Game.WarnOnce("[players] joiner check: " + ex.Message); }
         if (StandDown) return;
-        var gm = Gm();
+        var gm = GameManagerInstance();
         if (gm == null) return;
         bool inRoom = PhotonNetwork.InRoom;
         if (inRoom && !PhotonNetwork.IsMasterClient) return;
@@ -185,7 +185,7 @@ internal static class BigLobby
     public static void BeforeMatchmaking()
     {
         if (StandDown) return;
-        var gm = Gm();
+        var gm = GameManagerInstance();
         if (gm == null) return;
         Game.Set<bool>(gm, "matchmakingMaxPlayers", Desired <= VanillaMax);
     }
