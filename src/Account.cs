@@ -391,7 +391,7 @@ namespace RepoRPG
             if (p.Length > 1)
                 foreach (var id in p[1].Split(','))
                     if (id != "" && Plugin.Db.Get(id) != null) peer.Mastered.Add(id);
-            if (p.Length > 3 && int.TryParse(p[3], out var a)) peer.Asc = Mathf.Clamp(a, -1, Ascension.Max);
+            if (p.Length > 3 && int.TryParse(p[3], out var a)) peer.HighestAscensionWon = Mathf.Clamp(a, -1, Ascension.Max);
             Peers[actor] = peer;
         }
         public static Peer PeerOf(int actor) => Peers.TryGetValue(actor, out var p) ? p : null;
@@ -413,7 +413,7 @@ namespace RepoRPG
             bool mine = me != null && Game.ActorNumber(me) == actor;
             string title = mine ? (Has(TitleUnlock(Data.title)) ? Data.title : "") : (PeerOf(actor)?.Title ?? "");
             int mastered = mine ? MasteredCount : (PeerOf(actor)?.Mastered.Count ?? 0);
-            int asc = mine ? Ascension.HighestWon : (PeerOf(actor)?.Asc ?? -1);
+            int asc = mine ? Ascension.HighestWon : (PeerOf(actor)?.HighestAscensionWon ?? -1);
             // Highest ascension won, plain text ("A3"). Display only.
             return (asc >= 1 ? $"A{asc} " : "") + (mastered > 0 ? "★" : "") + name + (title != "" ? $" [{title}]" : "");
         }
@@ -436,7 +436,7 @@ namespace RepoRPG
             public readonly HashSet<string> Mastered = new HashSet<string>();
             public string Title = "";
             public bool Flare;
-            public int Asc = -1;   // highest ascension they've won; -1 if never. Display only.
+            public int HighestAscensionWon = -1;   // highest ascension they've won; -1 if never. Display only.
         }
     }
 }

@@ -102,7 +102,7 @@ namespace RepoRPG
                 {
                     if (p == null) continue;
                     var a = Account.PeerOf(Game.ActorNumber(p));
-                    if (a != null) best = Mathf.Max(best, a.Asc);
+                    if (a != null) best = Mathf.Max(best, a.HighestAscensionWon);
                 }
             return Mathf.Clamp(best + 1, 0, Max);
         }
