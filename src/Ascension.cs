@@ -15,7 +15,7 @@ namespace RepoRPG
         private static int HostLevel => RpgRuntime.Instance?.HostRun?.team.ascension ?? 0;
         private static int _synced;               // from the host's ascension message
         public static bool On => C.AscensionOn.Value && Season.On;
-        public static bool A(int n) => Level >= n;   // active at ascension >= n
+        public static bool AtLeast(int n) => Level >= n;   // active at ascension >= n
         private static ModConfig C => Plugin.Cfg;
 
         // Reward multipliers
@@ -28,21 +28,21 @@ namespace RepoRPG
             => lvl > 0 ? $"+{lvl * C.AscXpPerLevel.Value:0}% XP, +{lvl * C.AscScrapPerLevel.Value:0}% Scrap, +{lvl * C.AscDataPerLevel.Value:0}% Data" + (lvl >= 4 ? $", +{lvl / 4} gear luck" : "") : "normal rewards";
 
         // --- Per-modifier values ---
-        public static float EliteChanceMult => A(1) ? 1.25f : 1f;
-        public static float ShopMult => A(2) ? 1.1f : 1f;
-        public static int BossLevelSaves => A(3) ? 1 : 0;
-        public static float ValuableDamageMult => A(4) ? 1.15f : 1f;
-        public static int BossExtraMods => A(5) ? 1 : 0;
-        public static int BoonOptions => A(6) ? 2 : 3;
-        public static float MonsterDamage => A(7) ? 1.1f : 1f;
-        public static float StartScrapMult => A(8) ? 0.5f : 1f;
-        public static float HearMult => A(10) ? 1.15f : 1f;
-        public static int ShopFewer => A(11) ? 1 : 0;
-        public static float MonsterHealth => A(12) ? 1.15f : 1f;
-        public static float ContractTargetMult => A(15) ? 1.15f : 1f;
-        public static float HaulMult => A(16) ? 1.1f : 1f;
-        public static float PartsMult => A(17) ? 0.7f : 1f;
-        public static int EliteExtraMods => A(18) ? 1 : 0;
+        public static float EliteChanceMult => AtLeast(1) ? 1.25f : 1f;
+        public static float ShopMult => AtLeast(2) ? 1.1f : 1f;
+        public static int BossLevelSaves => AtLeast(3) ? 1 : 0;
+        public static float ValuableDamageMult => AtLeast(4) ? 1.15f : 1f;
+        public static int BossExtraMods => AtLeast(5) ? 1 : 0;
+        public static int BoonOptions => AtLeast(6) ? 2 : 3;
+        public static float MonsterDamage => AtLeast(7) ? 1.1f : 1f;
+        public static float StartScrapMult => AtLeast(8) ? 0.5f : 1f;
+        public static float HearMult => AtLeast(10) ? 1.15f : 1f;
+        public static int ShopFewer => AtLeast(11) ? 1 : 0;
+        public static float MonsterHealth => AtLeast(12) ? 1.15f : 1f;
+        public static float ContractTargetMult => AtLeast(15) ? 1.15f : 1f;
+        public static float HaulMult => AtLeast(16) ? 1.1f : 1f;
+        public static float PartsMult => AtLeast(17) ? 0.7f : 1f;
+        public static int EliteExtraMods => AtLeast(18) ? 1 : 0;
 
         // --- The modifiers. Each ascension level N unlocks one. ---
         public sealed class Mod { public int N; public string Name = ""; public string Desc = ""; }
@@ -210,7 +210,7 @@ namespace RepoRPG
         /// reveal reads last level's top earner.</summary>
         public static void NoteScrap(PlayerAvatar p, double amount)
         {
-            if (!A(19) || p == null || amount <= 0) return;
+            if (!AtLeast(19) || p == null || amount <= 0) return;
             int lvl = RunInfo.LevelIndex;
             if (_scrapLevel != lvl)
             {
@@ -242,7 +242,7 @@ namespace RepoRPG
             int lvl = RunInfo.LevelIndex;
 
             // Marked Earner: reveal last level's top earner once per level.
-            if (A(19) && _markLevel != lvl)
+            if (AtLeast(19) && _markLevel != lvl)
             {
                 _markLevel = lvl;
                 if (_scrapLevel != lvl)
@@ -267,14 +267,14 @@ namespace RepoRPG
             if (boss2 == null) return;
 
             bool finale = Season.IsFinaleLevel(lvl);
-            if (A(14) && _escortLevel != lvl && Time.time - Bosses.SpawnedAt > 3f) // let the boss settle
+            if (AtLeast(14) && _escortLevel != lvl && Time.time - Bosses.SpawnedAt > 3f) // let the boss settle
             {
                 _escortLevel = lvl;
                 Escort(boss2, finale ? 2 : 1);
             }
 
             // Final Form: at 25% health the finale boss gets one more modifier and another escort.
-            if (A(Max) && finale && _thirdLevel != lvl)
+            if (AtLeast(Max) && finale && _thirdLevel != lvl)
             {
                 int hp = Game.Get<int>(boss2, "health", 0), cur = Game.Get<int>(boss2, "healthCurrent", 0);
                 if (hp > 0 && cur <= hp * 0.25f)

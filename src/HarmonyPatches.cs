@@ -404,7 +404,7 @@ namespace RepoRPG
                 float mult = HostDirector.Instance.NoiseMultiplier(__0);
                 mult *= Ascension.HearMult;
                 // Bounty: a marked player's own noise reads 25% louder (host-owned state).
-                if (Ascension.A(19) && Ascension.MarkedActor != 0)
+                if (Ascension.AtLeast(19) && Ascension.MarkedActor != 0)
                     foreach (var pp in Game.Players())
                         if (pp != null && Game.ActorNumber(pp) == Ascension.MarkedActor
                             && (pp.transform.position - __0).sqrMagnitude <= 3f * 3f) { mult *= 1.25f; break; }   // within 3 m

@@ -153,7 +153,7 @@ namespace RepoRPG
                 if (tally[i] > tally[best]) best = i;
             // Ascension 9: a Skip that won with no more than half the
             // ballots gives way to the best card.
-            if (Ascension.A(9) && best == 0 && tally.Length > 1 && tally[0] * 2 <= Votes.Count)
+            if (Ascension.AtLeast(9) && best == 0 && tally.Length > 1 && tally[0] * 2 <= Votes.Count)
             {
                 best = 1;
                 for (int i = 2; i < tally.Length; i++)

@@ -317,7 +317,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             NoteHeal(0, HealKind.Revive);
             NotTodayOnRevived(local);
         }
-        if (revived == local && Ascension.A(ScrollAttrSide)) _ascReviveAt = Time.time + TopRightX;
+        if (revived == local && Ascension.AtLeast(ScrollAttrSide)) _ascReviveAt = Time.time + TopRightX;
         if (revived == local && RunShape.Has("rapid_response"))
         {
             _invulnUntil = UnityEngine.Mathf.Max(_invulnUntil, Time.time + 5f);

@@ -614,7 +614,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             NoteHeal(0, HealKind.Revive);
             NotTodayOnRevived(local);   // Not Today: we came back
         }
-        if (revived == local && Ascension.A(13)) _ascReviveAt = Time.time + 0.6f;   // Ascension: damage bonus after WE are revived
+        if (revived == local && Ascension.AtLeast(13)) _ascReviveAt = Time.time + 0.6f;   // Ascension: damage bonus after WE are revived
         if (revived == local && RunShape.Has("rapid_response")) { _invulnUntil = Mathf.Max(_invulnUntil, Time.time + 5f); Toast("Rapid Response: 5 s of safety", new Color(1f, 0.56f, 0.82f), 3f); }
         // The down time is read before TeamPlay.OnRevived runs, so the value used below is the one
         // from before that call.
