@@ -31,14 +31,14 @@ internal static class RunThreat
     /// <summary>The rating the next level will read, for the summary screen that's still up.</summary>
     public static float Ahead => Rating;
 
-    private static float M(float perPoint, float pct, float rating)
+    private static float Mult(float perPoint, float pct, float rating)
         => 1f + perPoint / 100f * rating * Mathf.Clamp(pct, 0f, 200f) / 100f;
 
-    public static float Monsters(float r) => M(4f, C.ThreatMonsters.Value, r);
-    public static float Health(float r)   => M(5f, C.ThreatHealth.Value, r);
-    public static float Damage(float r)   => M(3f, C.ThreatDamage.Value, r);
-    public static float Elites(float r)   => M(6f, C.ThreatElites.Value, r);
-    public static float Loot(float r)     => M(3f, C.ThreatLoot.Value, r);
+    public static float Monsters(float r) => Mult(4f, C.ThreatMonsters.Value, r);
+    public static float Health(float r)   => Mult(5f, C.ThreatHealth.Value, r);
+    public static float Damage(float r)   => Mult(3f, C.ThreatDamage.Value, r);
+    public static float Elites(float r)   => Mult(6f, C.ThreatElites.Value, r);
+    public static float Loot(float r)     => Mult(3f, C.ThreatLoot.Value, r);
 
     /// <summary>Bosses carry extra modifiers once the run is deep enough: +1 past threat 5, +2 past 8.</summary>
     public static int ExtraBossModifiers(float r)
@@ -47,7 +47,7 @@ internal static class RunThreat
     /// <summary>Rating 7+ with boss threat on: 1, else 0.</summary>
     public static int BossEveryCut(float r)
         => C.ThreatBosses.Value && r >= 7f ? 1 : 0;
-    public static float RewardMult(float r) => M(4f, C.ThreatRewards.Value, r);
+    public static float RewardMult(float r) => Mult(4f, C.ThreatRewards.Value, r);
     /// <summary>The haul-price threat factor: the reward multiplier over the loot multiplier (the levels already carry more loot), never below 1.</summary>
     public static float HaulRewardMult(float r) => Mathf.Max(1f, RewardMult(r) / Mathf.Max(1f, Loot(r)));
     public static float LuckBonus(float r) => r * Mathf.Clamp(C.ThreatRewards.Value, 0f, 200f) / 100f;
