@@ -132,8 +132,8 @@ namespace RepoRPG
     // Equipment layer only.
     internal static class GearUp
     {
-        private static GearUpgradeDef D { get { return GearX.Pack.upgrades ?? new GearUpgradeDef(); } }
-        public static int Max { get { return Mathf.Clamp(D.max, 1, 10); } }
+        private static GearUpgradeDef Rules { get { return GearX.Pack.upgrades ?? new GearUpgradeDef(); } }
+        public static int Max { get { return Mathf.Clamp(Rules.max, 1, 10); } }
 
         public static string Title(GearItem g)
         {
@@ -161,7 +161,7 @@ namespace RepoRPG
             return true;
         }
 
-        private static int Rar(GearItem g) { return Mathf.Clamp(g.rarity, 0, Gear.MaxRarity); }
+        private static int RarityOf(GearItem g) { return Mathf.Clamp(g.rarity, 0, Gear.MaxRarity); }
 
         private static int At(int[] a, int i, int fallback)
         { return a == null || i < 0 || i >= a.Length ? fallback : a[i]; }
@@ -170,30 +170,30 @@ namespace RepoRPG
         { return a == null || i < 0 || i >= a.Length ? fallback : a[i]; }
 
         public static int LineRoom(GearItem g)
-        { return Mathf.Max(0, At(D.extraLines, Rar(g), 1) - g.upFx.Length); }
+        { return Mathf.Max(0, At(Rules.extraLines, RarityOf(g), 1) - g.upFx.Length); }
 
         public static bool IsLineLevel(int level)
-        { return Array.IndexOf(D.lineLevels ?? Array.Empty<int>(), level) >= 0; }
+        { return Array.IndexOf(Rules.lineLevels ?? Array.Empty<int>(), level) >= 0; }
 
         public static bool AddsLine(GearItem g)
         { return IsLineLevel(g.up + 1) && LineRoom(g) > 0; }
 
         public static bool AddsSocket(GearItem g)
-        { return g.up + 1 == D.socketAt && g.sockets < Mathf.Clamp(At(D.socketMax, Rar(g), 1), 0, 2); }
+        { return g.up + 1 == Rules.socketAt && g.sockets < Mathf.Clamp(At(Rules.socketMax, RarityOf(g), 1), 0, 2); }
 
         public static string NextText(GearItem g)
         {
             if (g.up >= Max) return "fully upgraded";
             int to = g.up + 1;
             var s = AddsLine(g) ? "a new line (pick 1 of 3)"
-                : IsLineLevel(to) ? $"all lines +{D.step:0}% (no room for a new line)"
-                : $"all lines +{D.step:0}%";
+                : IsLineLevel(to) ? $"all lines +{Rules.step:0}% (no room for a new line)"
+                : $"all lines +{Rules.step:0}%";
             if (AddsSocket(g)) s += " and a socket";
             return $"+{to}: {s}";
         }
 
         // The key is the rarity and the target level.
-        public static string PriceKey(GearItem g) { return $"upg:{Rar(g)}:{g.up + 1}"; }
+        public static string PriceKey(GearItem g) { return $"upg:{RarityOf(g)}:{g.up + 1}"; }
 
         // Scrap cost for an upgrade price key; -1 when the key isn't one.
         public static float ScrapFor(string key)
@@ -202,19 +202,19 @@ namespace RepoRPG
             int rarity, level;
             if (p.Length < 3 || !int.TryParse(p[1], out rarity) || !int.TryParse(p[2], out level)
                 || level < 1 || level > Max) return -1f;
-            return At(D.scrap, level - 1, 0) * At(D.rarityFactor, Mathf.Clamp(rarity, 0, Gear.MaxRarity), 1f);
+            return At(Rules.scrap, level - 1, 0) * At(Rules.rarityFactor, Mathf.Clamp(rarity, 0, Gear.MaxRarity), 1f);
         }
 
         public static int[] PartsFor(GearItem g)
         {
             int to = g.up + 1;
             var p = new int[4];
-            if (to == Max && Rar(g) >= Gear.MaxRarity && D.legendaryLastParts != null && D.legendaryLastParts.Length >= 4)
+            if (to == Max && RarityOf(g) >= Gear.MaxRarity && Rules.legendaryLastParts != null && Rules.legendaryLastParts.Length >= 4)
             {
-                for (int n = 0; n < 4; n++) p[n] = Mathf.Max(0, D.legendaryLastParts[n]);
+                for (int n = 0; n < 4; n++) p[n] = Mathf.Max(0, Rules.legendaryLastParts[n]);
                 return p;
             }
-            for (int n = 0; n < 4; n++) p[n] = Mathf.Max(0, At(D.parts, (to - 1) * 4 + n, 0));
+            for (int n = 0; n < 4; n++) p[n] = Mathf.Max(0, At(Rules.parts, (to - 1) * 4 + n, 0));
             return p;
         }
 
@@ -255,7 +255,7 @@ namespace RepoRPG
             var rng = new System.Random();
             var offer = new List<EffectDef>();
             float mult = Gear.Rarity(g.rarity).mult;
-            for (int i = 0; i < Mathf.Clamp(D.choices, 1, 5) && pool.Count > 0; i++)
+            for (int i = 0; i < Mathf.Clamp(Rules.choices, 1, 5) && pool.Count > 0; i++)
             {
                 int k = rng.Next(pool.Count);
                 offer.Add(new EffectDef { stat = pool[k].stat, value = Roll(pool[k], mult, rng) });
@@ -321,7 +321,7 @@ namespace RepoRPG
         {
             var af = Affix(g, e.stat);
             if (af == null || Mathf.Abs(e.value) < 0.0001f) return 1f;
-            float m = 1f + Mathf.Clamp(D.step, 0f, 100f) / 100f * g.upSteps;
+            float m = 1f + Mathf.Clamp(Rules.step, 0f, 100f) / 100f * g.upSteps;
             float full = Math.Abs(Mathf.Max(Math.Abs(af.max), Math.Abs(af.min)) * Gear.Rarity(g.rarity).mult);
             if (full > 0 && Mathf.Abs(e.value) * m > full)
                 m = Mathf.Max(1f, full / Mathf.Abs(e.value));
@@ -380,7 +380,7 @@ namespace RepoRPG
         // Breaking a piece hands a slice of its upgrade money back as scrap.
         public static int SalvageBonus(GearItem g)
         {
-            return Mathf.FloorToInt(Mathf.Max(0, g.upScrap) * Mathf.Clamp(D.salvageBack, 0f, 90f) / 100f);
+            return Mathf.FloorToInt(Mathf.Max(0, g.upScrap) * Mathf.Clamp(Rules.salvageBack, 0f, 90f) / 100f);
         }
 
         // Bad data shows up where gear is already checked and sold.
