@@ -40,7 +40,7 @@ namespace RepoRPG {
                     if ((stun > 0f || dmg > 0f) && t.Obj.rb.linearVelocity.magnitude > 3f) {
                         foreach (var e in Game.LivingEnemies()) {
                             if ((e.transform.position - pos).sqrMagnitude < 2.25f) {
-                                if (stun > 0f) { Game.StunEnemy(e, Mathf.Min(stun, 3f)); ContractHost.ClsEv(t.By, "physicist", 1f); }
+                                if (stun > 0f) { Game.StunEnemy(e, Mathf.Min(stun, 3f)); ContractHost.NoteClassEvent(t.By, "physicist", 1f); }
                                 if (dmg > 0f) Game.HurtEnemy(e, Mathf.RoundToInt(Mathf.Min(dmg, 30f)), t.Obj.rb.linearVelocity.normalized);
                                 t.End = now; // once
                                 break;
@@ -151,7 +151,7 @@ namespace RepoRPG {
             _rebootHealth.Remove(actor);
             int rebooter = _rebootBy.TryGetValue(actor, out var by) ? by : -1;
             _rebootBy.Remove(actor);
-            if (rebooter >= 0) ContractHost.ClsEv(rebooter, "undertaker", 1f);
+            if (rebooter >= 0) ContractHost.NoteClassEvent(rebooter, "undertaker", 1f);
             float guard = 0f, speed = 0f, time = 0f;
             foreach (var p in Game.Players()) {
                 if (p == null || p == revived || !Game.IsAlive(p) || ClassStats.ClassOf(p) != "undertaker") continue;
@@ -313,7 +313,7 @@ namespace RepoRPG {
                     if ((e.transform.position - b.Pos).sqrMagnitude >= 6.25f) continue;
                     if (!b.Reached.Add(e.GetInstanceID())) continue;
                     TeamPlay.HostAdd(b.Owner, TeamPlay.Ev.Lures, 1f); // at reach, not at planting
-                    ContractHost.ClsEv(b.Owner, "trickster", 1f);
+                    ContractHost.NoteClassEvent(b.Owner, "trickster", 1f);
                     if (b.Sheep) MarkSheep(e, Synergies.V2("lost_sheep"));
                 }
                 if (now >= b.NextPing) { b.NextPing = now + 1.5f; Investigate(b.Pos, b.Radius); }
@@ -335,7 +335,7 @@ namespace RepoRPG {
                     if (c.Damage > 0) Game.HurtEnemy(e, c.Damage, d.sqrMagnitude > 0.01f ? d.normalized : Vector3.up);
                 }
                 Net.SendFx(Fx.Boom, c.Pos, c.Radius, 0.5f);
-                if (hit >= 3) ContractHost.ClsEv(c.Owner, "demolitionist", 1f);
+                if (hit >= 3) ContractHost.NoteClassEvent(c.Owner, "demolitionist", 1f);
             }
         }
 

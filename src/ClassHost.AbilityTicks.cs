@@ -81,7 +81,7 @@ internal sealed partial class ClassHost
                     foreach (EnemyHealth e in Game.LivingEnemies())
                         if ((e.transform.position - pos).sqrMagnitude < 2.25f)
                         {
-                            if (stun > 0f) { Game.StunEnemy(e, Mathf.Min(stun, 3f)); ContractHost.ClsEv(t.By, "physicist", 1); }
+                            if (stun > 0f) { Game.StunEnemy(e, Mathf.Min(stun, 3f)); ContractHost.NoteClassEvent(t.By, "physicist", 1); }
                             if (dmg > 0f) Game.HurtEnemy(e, Mathf.RoundToInt(Mathf.Min(dmg, 30f)), t.Obj.rb.linearVelocity.normalized);
                             // Only the first enemy hit is affected; setting End to now makes the
                             // expiry check below close the entry on this same pass.
@@ -235,7 +235,7 @@ internal sealed partial class ClassHost
         _rebootHealth.Remove(n);
         int rebootActor = _rebootBy.TryGetValue(n, out var ra) ? ra : -1;
         _rebootBy.Remove(n);
-        if (rebootActor >= 0) ContractHost.ClsEv(rebootActor, "undertaker");
+        if (rebootActor >= 0) ContractHost.NoteClassEvent(rebootActor, "undertaker");
 
         float guard = 0f, speed = 0f, time = 0f;
         foreach (PlayerAvatar p in Game.Players())
@@ -472,7 +472,7 @@ internal sealed partial class ClassHost
                 // once per beacon.
                 if (!b.Reached.Add(e.GetInstanceID())) continue;
                 TeamPlay.HostAdd(b.Owner, TeamPlay.Ev.Lures);
-                ContractHost.ClsEv(b.Owner, "trickster");
+                ContractHost.NoteClassEvent(b.Owner, "trickster");
                 if (b.Sheep) MarkSheep(e, Synergies.V2("lost_sheep"));
             }
             if (now >= b.NextPing)
@@ -507,7 +507,7 @@ internal sealed partial class ClassHost
             }
             Net.SendFx(Fx.Boom, c.Pos, c.Radius, 0.5f);
             // The demolitionist contract event needs at least three enemies caught in one blast.
-            if (hit >= 3) ContractHost.ClsEv(c.Owner, "demolitionist");
+            if (hit >= 3) ContractHost.NoteClassEvent(c.Owner, "demolitionist");
         }
     }
 

@@ -267,7 +267,7 @@ namespace RepoRPG
             if (pl.St != ClassHost.CartSt.Overdrive) return;
             PlayerAvatar pilot = pl.Owner;
             bool arrived = why == "arrived";
-            if (arrived && pl.Cargo.Count > 0) ContractHost.ClsEv(pilot, "cartwright", 1f);
+            if (arrived && pl.Cargo.Count > 0) ContractHost.NoteClassEvent(pilot, "cartwright", 1f);
             this.SetState(pl, ClassHost.CartSt.Idle, "Overdrive ended: " + why, arrived ? "parked at extraction" : "overdrive ended (" + why + ")");
             PlayerAvatar follow = this.FollowOwnerOf(pl.Cart);
             if (follow == null) { pl.Remove = true; return; }

@@ -435,7 +435,7 @@ namespace RepoRPG
             bool arrived = why == "arrived";
             // The Cartwright event is credited only for an arrival with cargo as last measured by
             // ComputeLoad.
-            if (arrived && pl.Cargo.Count > 0) ContractHost.ClsEv(who, "cartwright", 1f);
+            if (arrived && pl.Cargo.Count > 0) ContractHost.NoteClassEvent(who, "cartwright", 1f);
             SetState(pl, CartSt.Idle, "Overdrive ended: " + why, arrived ? "parked at extraction" : "overdrive ended (" + why + ")");
             var owner = FollowOwnerOf(pl.Cart);
             // With no follower for the cart, Remove is set and the pilot stays Idle with its

@@ -290,7 +290,7 @@ namespace RepoRPG
             Net.SendFx(Fx.DispatchEnd, from, 1f, 1.2f);
             Net.SendFx(Fx.DispatchEnd, landing, 2f, 2f);
             TeamPlay.HostAdd(d.Owner, TeamPlay.Ev.Dispatched, 1f);
-            ContractHost.ClsEv(d.Owner, "courier", 1f);
+            ContractHost.NoteClassEvent(d.Owner, "courier", 1f);
             // Rush Fee: the courier's own dispatch pays every player a bit of scrap.
             float rush = owner != null && !d.Copied ? Mathf.Clamp(ClassStats.Get(owner, "courier.rush_scrap"), 0f, 5f) : 0f;
             if (rush > 0f)

@@ -269,7 +269,7 @@ namespace RepoRPG
             Net.SendFx(Fx.DispatchEnd, from, 1f, 1.2f);
             Net.SendFx(Fx.DispatchEnd, to, 2f, 2f);
             TeamPlay.HostAdd(d.Owner, TeamPlay.Ev.Dispatched, 1f);
-            ContractHost.ClsEv(d.Owner, "courier", 1f);
+            ContractHost.NoteClassEvent(d.Owner, "courier", 1f);
             float rush = owner != null && !d.Copied ? Mathf.Clamp(ClassStats.Get(owner, "courier.rush_scrap"), 0f, 5f) : 0f;
             // The rush fee, 0..5, goes to every player in the game, not only the owner.
             if (rush > 0f) foreach (PlayerAvatar m in Game.Players()) if (m != null) Scrap.HostGrant(m, rush, "Rush Fee");

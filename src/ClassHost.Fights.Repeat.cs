@@ -295,7 +295,7 @@ internal sealed partial class ClassHost : MonoBehaviour
         _fights.Add(f);
         Net.SendFx(Fx.Fight, target.transform.position, ArriveDist, seconds);
         Net.SendFx(Fx.FightLink, attacker.transform.position, 0f, seconds);
-        if (owner > 0) ContractHost.ClsEv(owner, "instigator", 1f);
+        if (owner > 0) ContractHost.NoteClassEvent(owner, "instigator", 1f);
         DiagLog($"host: fight {(badBlood ? "(Bad Blood) " : "")}{EnemyName(attacker)} -> {EnemyName(target)} for {seconds:0.#}s");
     }
 

@@ -288,7 +288,7 @@ internal sealed partial class ClassHost : MonoBehaviour
         Net.SendFx(Fx.Fight, target.transform.position, ArriveDist, seconds);
         Net.SendFx(Fx.FightLink, attacker.transform.position, 0, seconds);
         // Credits the provoking player only when the owner actor number is positive.
-        if (owner > 0) ContractHost.ClsEv(owner, "instigator", 1);
+        if (owner > 0) ContractHost.NoteClassEvent(owner, "instigator", 1);
         DiagLog($"host: fight {(badBlood ? "(Bad Blood) " : "")}{EnemyName(attacker)} -> {EnemyName(target)} for {seconds:0.#}s");
     }
 

@@ -413,7 +413,7 @@ namespace RepoRPG
             if (add < 1f) return 0f;
             book.Restored += add;
             TeamPlay.HostAdd(by, TeamPlay.Ev.Restored, add);
-            ContractHost.ClsEv(by, "restorer", add);
+            ContractHost.NoteClassEvent(by, "restorer", add);
             Game.SetValuableValue(v, cur + add);
             return add;
         }

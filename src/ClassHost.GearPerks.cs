@@ -472,7 +472,7 @@ internal sealed partial class ClassHost : MonoBehaviour
             if (pay < 1f) return 0f;
             b.Restored += pay;
             TeamPlay.HostAdd(by, TeamPlay.Ev.Restored, pay);
-            ContractHost.ClsEv(by, "restorer", pay);
+            ContractHost.NoteClassEvent(by, "restorer", pay);
             Game.SetValuableValue(v, cur + pay);
             return pay;
         }

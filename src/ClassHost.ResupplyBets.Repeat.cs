@@ -190,7 +190,7 @@ namespace RepoRPG
             // Quartermaster contracts: one tick per living ally reached.
             int allies = 0;
             foreach (PlayerAvatar p in within) if (p != from) allies++;
-            if (allies > 0) ContractHost.ClsEv(from, "quartermaster", allies);
+            if (allies > 0) ContractHost.NoteClassEvent(from, "quartermaster", allies);
             string price = buyPrice > 0 ? " (" + Scrap.Price(buyPrice) + ")" : "";
             Net.SendNotice(from, Notice.Popup, 0f, "Resupplied" + price + ": " + string.Join(", ", names));
             SendAbilityState(from, l);
@@ -352,7 +352,7 @@ namespace RepoRPG
                 if (b.ScrapPct > 0 && b.By != null) Scrap.HostGrant(b.By, Scrap.FromDollars(b.Value * b.ScrapPct / 100f), "Side Bet");
                 Net.SendBetState(b.ViewId, b.Actor, b.Applied, 0f, 1f, $"{b.Name} won the bet! x{b.Applied:0.0} - ${dollars:N0}");
                 TeamPlay.HostBest(b.Actor, TeamPlay.Ev.BetWon, dollars);
-                ContractHost.ClsEv(b.Actor, "gambler", 1f);
+                ContractHost.NoteClassEvent(b.Actor, "gambler", 1f);
             }
         }
 

@@ -175,7 +175,7 @@ namespace RepoRPG
             // nothing.
             var others = 0; foreach (var p in recruits) if (p != from) others++;
             if (others > 0)
-                ContractHost.ClsEv(from, "quartermaster", others); // quête : 1 unité par équipier servi
+                ContractHost.NoteClassEvent(from, "quartermaster", others); // quête : 1 unité par équipier servi
             // The price appears in the popup only when Scrap was actually spent.
             Net.SendNotice(from, Notice.Popup, 0, "Resupplied" + (price > 0 ? " (" + Scrap.Price(price) + ")" : "") + ": " + string.Join(", ", lines));
             SendAbilityState(from, led);
@@ -389,7 +389,7 @@ namespace RepoRPG
                 if (b.ScrapPct > 0f && b.By != null) Scrap.HostGrant(b.By, Scrap.FromDollars(b.Value * b.ScrapPct / 100f), "Side Bet");
                 Net.SendBetState(b.ViewId, b.Actor, b.Applied, 0, 1, string.Format("{0} won the bet! x{1:0.0} - ${2:N0}", b.Name, b.Applied, amount));
                 TeamPlay.HostBest(b.Actor, TeamPlay.Ev.BetWon, amount);
-                ContractHost.ClsEv(b.Actor, "gambler", 1f);
+                ContractHost.NoteClassEvent(b.Actor, "gambler", 1f);
             }
         }
 

@@ -112,22 +112,22 @@ namespace RepoRPG
 
         // ---- Host-observed gameplay events (sanctioned client reports + local) -
 
-        public static void Ev(int actor, string key, float amount = 1f)
+        public static void NoteEvent(int actor, string key, float amount = 1f)
         {
             if (!Game.IsMaster() || (actor < 0 && Game.IsMultiplayer())
                 || amount <= 0f || !Game.InLevel()) return;
             Net.SendContractEvent(actor, key, amount);
         }
-        public static void Ev(PlayerAvatar p, string key, float amount = 1f)
-        { if (p != null) Ev(Game.ActorNumber(p), key, amount); }
-        public static void ClsEv(int actor, string cls, float amount = 1f)
+        public static void NoteEvent(PlayerAvatar p, string key, float amount = 1f)
+        { if (p != null) NoteEvent(Game.ActorNumber(p), key, amount); }
+        public static void NoteClassEvent(int actor, string cls, float amount = 1f)
         {
             if (!Game.IsMaster() || !Game.InLevel()) return;
             if (ClassClaims.ClassOf(actor) != cls) return;
-            Ev(actor, "cls." + cls, amount);
+            NoteEvent(actor, "cls." + cls, amount);
         }
-        public static void ClsEv(PlayerAvatar p, string cls, float amount = 1f)
-        { if (p != null) ClsEv(Game.ActorNumber(p), cls, amount); }
+        public static void NoteClassEvent(PlayerAvatar p, string cls, float amount = 1f)
+        { if (p != null) NoteClassEvent(Game.ActorNumber(p), cls, amount); }
 
         public static void HostCarried(int actor, float value, ValuableObject v)
         {

@@ -1025,7 +1025,7 @@ namespace RepoRPG
                 ClassHost.Instance?.OnMonsterHitMonster(st.MonsterHost, st.Target);
             if (!hit || st.Attacker == null || st.Damage <= 0) return;
             if (st.Target != null) _lastHitBy[st.Target.GetInstanceID()] = (Game.ActorNumber(st.Attacker), Time.time);
-            ContractHost.ClsEv(st.Attacker, "gunsmith", 1f);
+            ContractHost.NoteClassEvent(st.Attacker, "gunsmith", 1f);
             ClassHost.Instance?.CurseOnWeaponHit(st.Attacker, st.Target, dealt, st.HpBefore);
             if (st.Target != null) ElementOnHit(st.Attacker, st.Target, col, dealt);
             float mark = ClassStats.Get(st.Attacker, "perk.mark");

@@ -216,7 +216,7 @@ internal static class ResearchCrew
         }
 
         if (!SamplesOut.Add(objId)) return;
-        if (actor != int.MinValue && Research.Lobby(ArchivistId)) ContractHost.Ev(actor, "res.sample", 1f);
+        if (actor != int.MinValue && Research.Lobby(ArchivistId)) ContractHost.NoteEvent(actor, "res.sample", 1f);
     }
 
     public static void HostLevelDone()
@@ -227,7 +227,7 @@ internal static class ResearchCrew
         if (out0 < total) return;
         foreach (var p in Game.Players())
         {
-            if (p != null) ContractHost.Ev(p, "res.allsamples", 1f);
+            if (p != null) ContractHost.NoteEvent(p, "res.allsamples", 1f);
         }
     }
 
