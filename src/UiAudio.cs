@@ -109,10 +109,10 @@ namespace RepoRPG
                     e = new Entry
                     {
                         Clips = AccessTools.Field(st, "Sounds")?.GetValue(src) as AudioClip[] ?? Array.Empty<AudioClip>(),
-                        Volume = F(st, src, "Volume", 0.5f),
-                        VolumeRandom = F(st, src, "VolumeRandom", 0f),
-                        Pitch = F(st, src, "Pitch", 1f),
-                        PitchRandom = F(st, src, "PitchRandom", 0f),
+                        Volume = ReadFloat(st, src, "Volume", 0.5f),
+                        VolumeRandom = ReadFloat(st, src, "VolumeRandom", 0f),
+                        Pitch = ReadFloat(st, src, "Pitch", 1f),
+                        PitchRandom = ReadFloat(st, src, "PitchRandom", 0f),
                     };
                     e.Group = GroupFor(AccessTools.Field(st, "Type")?.GetValue(src)?.ToString() ?? "");
                     if (e.Clips.Length == 0) e = null;
@@ -126,7 +126,7 @@ namespace RepoRPG
             Cache[kind] = e;
             return e;
         }
-        static float F(Type t, object o, string name, float fallback)
+        static float ReadFloat(Type t, object o, string name, float fallback)
         {
             try { return AccessTools.Field(t, name)?.GetValue(o) is float f ? f : fallback; }
             catch { return fallback; }
