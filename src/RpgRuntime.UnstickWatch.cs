@@ -379,7 +379,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     /// A null type gives a null field, so a type that is not found leaves every field read from it
     /// null.
     /// </summary>
-    private static FieldInfo F(Type t, string n) => t == null ? null : AccessTools.Field(t, n);
+    private static FieldInfo FieldOf(Type t, string n) => t == null ? null : AccessTools.Field(t, n);
 
     private static object UnstickVal(FieldInfo f, object o)
     {
@@ -423,23 +423,23 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _tMm = AccessTools.TypeByName("MenuManager");
         _tIm = AccessTools.TypeByName("InputManager");
         _tChat = AccessTools.TypeByName("ChatManager");
-        _mmInst = F(_tMm, "instance");
-        _mmState = F(_tMm, "currentMenuState");
-        _mmPage = F(_tMm, "currentMenuPage");
-        _mmText = F(_tMm, "textInputActive");
-        _pageIndex = F(AccessTools.TypeByName("MenuPage"), "menuPageIndex");
-        _imInst = F(_tIm, "instance");
-        _imActions = F(_tIm, "inputSystemActions");
-        _imMove = F(_tIm, "disableMovementTimer");
-        _imExcept = F(_tIm, "disableControlsExceptTimer");
-        _imInclude = F(_tIm, "disableControlsIncludeTimer");
-        _chatInst = F(_tChat, "instance");
-        _chatActive = F(_tChat, "chatActive");
-        _chatState = F(_tChat, "chatState");
-        _gdEsc = F(typeof(GameDirector), "disableEscMenuTimer");
-        _gdDisable = F(typeof(GameDirector), "DisableInput");
-        _gdDisableTimer = F(typeof(GameDirector), "DisableInputTimer");
-        _pcInput = F(typeof(PlayerController), "InputDisableTimer");
+        _mmInst = FieldOf(_tMm, "instance");
+        _mmState = FieldOf(_tMm, "currentMenuState");
+        _mmPage = FieldOf(_tMm, "currentMenuPage");
+        _mmText = FieldOf(_tMm, "textInputActive");
+        _pageIndex = FieldOf(AccessTools.TypeByName("MenuPage"), "menuPageIndex");
+        _imInst = FieldOf(_tIm, "instance");
+        _imActions = FieldOf(_tIm, "inputSystemActions");
+        _imMove = FieldOf(_tIm, "disableMovementTimer");
+        _imExcept = FieldOf(_tIm, "disableControlsExceptTimer");
+        _imInclude = FieldOf(_tIm, "disableControlsIncludeTimer");
+        _chatInst = FieldOf(_tChat, "instance");
+        _chatActive = FieldOf(_tChat, "chatActive");
+        _chatState = FieldOf(_tChat, "chatState");
+        _gdEsc = FieldOf(typeof(GameDirector), "disableEscMenuTimer");
+        _gdDisable = FieldOf(typeof(GameDirector), "DisableInput");
+        _gdDisableTimer = FieldOf(typeof(GameDirector), "DisableInputTimer");
+        _pcInput = FieldOf(typeof(PlayerController), "InputDisableTimer");
         _closeAll = _tMm == null ? null : AccessTools.Method(_tMm, "PageCloseAll");
         _toPlayer = _tIm == null ? null : AccessTools.Method(_tIm, "SwitchToPlayerInputs");
         if (_imActions != null)
