@@ -415,7 +415,7 @@ namespace RepoRPG
         }
 
         // Whole numbers print bare, anything else with up to two decimals.
-        private static string F(float v)
+        private static string FormatNumber(float v)
         {
             return Mathf.Abs(v - Mathf.Round(v)) < 0.005f
                 ? Mathf.Round(v).ToString("0", CultureInfo.InvariantCulture)

@@ -115,9 +115,9 @@ namespace RepoRPG
             bool pend = hasPending && Mathf.Abs(pending - now) > 0.004f;
             if (!changed && !pend) return "";
             string c = changed
-                ? "<color=#a4a6aa>" + F(without) + unit + "</color> → <color=#ffffff>" + F(now) + unit + "</color>"
-                : "<color=#ffffff>" + F(now) + unit + "</color>";
-            if (pend) c += " <color=" + col + ">→ " + F(pending) + unit + "</color>";
+                ? "<color=#a4a6aa>" + FormatNumber(without) + unit + "</color> → <color=#ffffff>" + FormatNumber(now) + unit + "</color>"
+                : "<color=#ffffff>" + FormatNumber(now) + unit + "</color>";
+            if (pend) c += " <color=" + col + ">→ " + FormatNumber(pending) + unit + "</color>";
             return c;
         }
 
@@ -157,7 +157,7 @@ namespace RepoRPG
             {
                 if (!float.TryParse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) return m.Value;
                 foreach (EffectDef e in n.effects)
-                    if (Mathf.Abs(Mathf.Abs(e.value) - v) < 0.001f) return F(v * rank);
+                    if (Mathf.Abs(Mathf.Abs(e.value) - v) < 0.001f) return FormatNumber(v * rank);
                 return m.Value;
             });
         }
@@ -214,9 +214,9 @@ namespace RepoRPG
                 if (mimicCopy != null)
                     L("<b>" + vc.active.name + "</b>: copying <color=" + mimicCopy.color + ">"
                         + mimicCopy.name + "</color>'s " + mimicCopy.active.name
-                        + " at <b>" + F(cp) + "%</b> strength", _small);
+                        + " at <b>" + FormatNumber(cp) + "%</b> strength", _small);
                 else
-                    L("<b>" + vc.active.name + "</b>: copy strength <b>" + F(cp)
+                    L("<b>" + vc.active.name + "</b>: copy strength <b>" + FormatNumber(cp)
                         + "%</b> (no ability copied yet)", _small);
             }
             ActiveDef rowAct = mimicCopy != null ? mimicCopy.active : vc.active;

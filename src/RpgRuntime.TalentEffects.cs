@@ -144,7 +144,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     /// decimals, always in invariant culture. So 2.999 gives "3", 2.5 gives "2.5" and 1.234 gives
     /// "1.23".
     /// </summary>
-    static string F(float v)
+    static string FormatNumber(float v)
         => Mathf.Abs(v - Mathf.Round(v)) < 0.005f ? Mathf.Round(v).ToString("0", CultureInfo.InvariantCulture) : v.ToString("0.##", CultureInfo.InvariantCulture);
 
     /// <summary>One ability, computed from a stat sheet by the shared building block. A copied
@@ -270,8 +270,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (!moved && !upTo) return "";           // untouched ability: no line
         // Example: without 30, now 22.5, pending 18 with unit " s" reads a dim "30 s", then a
         // white "22.5 s", then a tinted "→ 18 s".
-        string s = moved ? $"<color=#a4a6aa>{F(without)}{unit}</color> → <color=#ffffff>{F(now)}{unit}</color>" : $"<color=#ffffff>{F(now)}{unit}</color>";
-        return upTo ? s + $" <color={col}>→ {F(pending)}{unit}</color>" : s;
+        string s = moved ? $"<color=#a4a6aa>{FormatNumber(without)}{unit}</color> → <color=#ffffff>{FormatNumber(now)}{unit}</color>" : $"<color=#ffffff>{FormatNumber(now)}{unit}</color>";
+        return upTo ? s + $" <color={col}>→ {FormatNumber(pending)}{unit}</color>" : s;
     }
 
     static float CapOf(Stat s)
@@ -319,7 +319,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         {
             if (!float.TryParse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) return m.Value;
             foreach (var ef in n.effects)
-                if (Mathf.Abs(Mathf.Abs(ef.value) - v) < 0.001f) return F(v * rank);
+                if (Mathf.Abs(Mathf.Abs(ef.value) - v) < 0.001f) return FormatNumber(v * rank);
             return m.Value;
         });
     }
@@ -369,8 +369,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         {
             copy = MimicCopy();
             float strength = Mathf.Clamp(with.Custom("mimic.copy_power"), 10f, 100f);
-            if (copy != null) tn($"<b>{vc.active.name}</b>: copying <color={copy.color}>{copy.name}</color>'s {copy.active.name} at <b>{F(strength)}%</b> strength", _small);
-            else tn($"<b>{vc.active.name}</b>: copy strength <b>{F(strength)}%</b> (no ability copied yet)", _small);
+            if (copy != null) tn($"<b>{vc.active.name}</b>: copying <color={copy.color}>{copy.name}</color>'s {copy.active.name} at <b>{FormatNumber(strength)}%</b> strength", _small);
+            else tn($"<b>{vc.active.name}</b>: copy strength <b>{FormatNumber(strength)}%</b> (no ability copied yet)", _small);
         }
         ActiveDef active = copy != null ? copy.active : vc.active;
         // The three results share the same copy and cdMult and differ only in their sheet.
