@@ -118,7 +118,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         sb.AppendLine(); sb.AppendLine("SECTION AREAS");
         foreach (KeyValuePair<string, Rect> kv in HudTrace.Areas)
         {
-            sb.AppendLine($"  {kv.Key,-14} {R(kv.Value)}");
+            sb.AppendLine($"  {kv.Key,-14} {RectText(kv.Value)}");
         }
         // Floaters are collected before anything is written so their count can head the FLOATING
         // section. The same list also feeds the log, the summary and the layout report.
@@ -220,7 +220,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         Toast(_hpSummary + " - numbers on screen match the report", floaters.Count == 0 ? Good : Bad, 3f);
     }
 
-    private static string R(Rect r) => $"{r.x:0}, {r.y:0}, {r.width:0}x{r.height:0}";
+    private static string RectText(Rect r) => $"{r.x:0}, {r.y:0}, {r.width:0}x{r.height:0}";
 
     /// <summary>
     /// Text longer than 40 characters is cut to 40 plus "...". Newlines become spaces so each item
@@ -231,7 +231,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         string txt = it.Text.Length <= 40 ? it.Text : it.Text.Substring(0, 40) + "...";
         // The fields are padded to fixed widths (number 4, section 14, kind 5, rectangle 22) so
         // that the report lines up in columns.
-        return $"#{it.N,-4} {it.Section,-14} {it.Kind,-5} {R(it.R),-22} #{ColorUtility.ToHtmlStringRGBA(it.C)}  {it.Creator}"
+        return $"#{it.N,-4} {it.Section,-14} {it.Kind,-5} {RectText(it.R),-22} #{ColorUtility.ToHtmlStringRGBA(it.C)}  {it.Creator}"
             + (txt != "" ? "  \"" + txt.Replace("\n", " ") + "\"" : "");
     }
 
