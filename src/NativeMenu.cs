@@ -68,12 +68,12 @@ internal static class NativeMenu
 	// ---------------------------------------------------------------
 	//  The native pages, opened from the corner button.
 	// ---------------------------------------------------------------
-	private static RpgRuntime Rt => RpgRuntime.Instance;
+	private static RpgRuntime Runtime => RpgRuntime.Instance;
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private static void OpenMain()
 	{
-		RpgRuntime rt = Rt;
+		RpgRuntime rt = Runtime;
 		if (rt == null) return;
 		var page = NewPage("RepoRPG");
 		if (!rt.RunReady)
@@ -156,7 +156,7 @@ internal static class NativeMenu
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private static void OpenClassPage(MenuLib.MonoBehaviors.REPOPopupPage parentPage)
 	{
-		RpgRuntime rt = Rt;
+		RpgRuntime rt = Runtime;
 		if (rt == null) return;
 		var page = NewPage("Choose class");
 		bool canSwitch = rt.CanSwitchClass(out string reason);
@@ -194,7 +194,7 @@ internal static class NativeMenu
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private static void OpenPerkPage(MenuLib.MonoBehaviors.REPOPopupPage parentPage)
 	{
-		RpgRuntime rt = Rt;
+		RpgRuntime rt = Runtime;
 		if (rt == null) return;
 		var page = NewPage("Choose a perk");
 		foreach (string choice in rt.Run.perkChoices.ToArray())
