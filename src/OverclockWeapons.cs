@@ -103,7 +103,7 @@ namespace RepoRPG
                         int id = b.GetInstanceID();
                         Seen.Add(id);
                         if (Active.ContainsKey(id)) continue;
-                        var t = new Tuned { C = b };
+                        var t = new Tuned { Weapon = b };
                         foreach (var (f, slower) in a.Fields)
                         {
                             try
@@ -169,10 +169,10 @@ namespace RepoRPG
 
         static void Restore(Tuned t)
         {
-            if (t.C == null) return;
+            if (t.Weapon == null) return;
             foreach (var (f, v) in t.Orig)
             {
-                try { f.SetValue(t.C, v); } catch { }
+                try { f.SetValue(t.Weapon, v); } catch { }
             }
         }
 
@@ -202,7 +202,7 @@ namespace RepoRPG
 
         sealed class Tuned
         {
-            public Component C;
+            public Component Weapon;
             public readonly List<(FieldInfo f, float orig)> Orig = new List<(FieldInfo, float)>();
         }
     }
