@@ -65,7 +65,7 @@ namespace RepoRPG
         // --- incoming requests (host side) ---------------------------------------
         public void Handle(PlayerAvatar from, Act act, Vector3 pos, float[] a, int viewId)
         {
-            float A(int aa, float lo, float hi) => aa < a.Length ? Mathf.Clamp(a[aa], lo, hi) : lo;
+            float ArgAt(int index, float lo, float hi) => index < a.Length ? Mathf.Clamp(a[index], lo, hi) : lo;
 
             if (act == Act.CartFollow)
             {
@@ -157,12 +157,12 @@ namespace RepoRPG
                              && (pos - from.transform.position).sqrMagnitude
                                 <= (Synergies.V("chorus") + 3f) * (Synergies.V("chorus") + 3f)
                         ? pos : from.transform.position;
-                    Investigate(at, Mathf.Min(A(0, 1f, 30f), Mathf.Max(1f, ClassStats.Get(from, "herald.voice_draw"))));
+                    Investigate(at, Mathf.Min(ArgAt(0, 1f, 30f), Mathf.Max(1f, ClassStats.Get(from, "herald.voice_draw"))));
                     break;
                 }
                 case Act.Rally:
-                    var rr = A(0, 1f, 25f); var rBuff = A(1, 0f, 60f); var rGrip = A(2, 0f, 80f); var rGuard = A(3, 0f, 40f);
-                    var rDur = A(4, 0f, 20f); var rStun = A(5, 0f, 4f); var rLure = A(6, 0f, 25f);
+                    var rr = ArgAt(0, 1f, 25f); var rBuff = ArgAt(1, 0f, 60f); var rGrip = ArgAt(2, 0f, 80f); var rGuard = ArgAt(3, 0f, 40f);
+                    var rDur = ArgAt(4, 0f, 20f); var rStun = ArgAt(5, 0f, 4f); var rLure = ArgAt(6, 0f, 25f);
                     foreach (var eh in Game.LivingEnemies())
                         if ((eh.transform.position - pos).sqrMagnitude <= rr * rr && rStun > 0f) Game.StunEnemy(eh, rStun);
                     if (rLure > 0f) Investigate(pos, rr + rLure);
@@ -171,20 +171,20 @@ namespace RepoRPG
                             Net.SendAllyBuff(p, new AllyBuff { Speed = rBuff, Grip = rGrip, Guard = rGuard, Duration = rDur, Source = "Rally Cry" });
                     break;
                 case Act.Reboot:
-                    Reboot(from, pos, A(0, 1f, 40f), A(1, 0f, 100f), A(2, 0f, 1f) > 0.5f);
+                    Reboot(from, pos, ArgAt(0, 1f, 40f), ArgAt(1, 0f, 100f), ArgAt(2, 0f, 1f) > 0.5f);
                     break;
                 case Act.CartDrive:
                     DiagLog("host: got CartDrive from " + Game.Get<string>(from, "playerName", "?"));
-                    StartDrive(from, pos, A(0, 1f, 20f), A(1, 1f, 120f), A(2, 0.5f, 3f), A(3, 0f, 1f) > 0.5f);
+                    StartDrive(from, pos, ArgAt(0, 1f, 20f), ArgAt(1, 1f, 120f), ArgAt(2, 0.5f, 3f), ArgAt(3, 0f, 1f) > 0.5f);
                     break;
                 case Act.ZeroG:
-                    var f = new Field { Pos = pos, Radius = A(0, 1f, 15f), End = Time.time + A(1, 0.5f, 20f), Vuln = A(2, 0f, 50f), Pull = A(3, 0f, 1f) > 0.5f };
+                    var f = new Field { Pos = pos, Radius = ArgAt(0, 1f, 15f), End = Time.time + ArgAt(1, 0.5f, 20f), Vuln = ArgAt(2, 0f, 50f), Pull = ArgAt(3, 0f, 1f) > 0.5f };
                     _fields.Add(f);
                     Net.SendFx(Fx.ZeroG, pos, f.Radius, f.End - Time.time);
                     break;
                 case Act.Beacon:
                 {
-                    var b = new Beacon { Pos = pos, Radius = A(0, 1f, 40f), End = Time.time + A(1, 0.5f, 30f), Bang = A(2, 0f, 4f) };
+                    var b = new Beacon { Pos = pos, Radius = ArgAt(0, 1f, 40f), End = Time.time + ArgAt(1, 0.5f, 30f), Bang = ArgAt(2, 0f, 4f) };
                     if (Synergies.Has(from, "double_act")) { b.End += Synergies.V("double_act"); b.Radius += Synergies.V2("double_act"); }
                     b.Sheep = Synergies.Has(from, "lost_sheep");
                     b.Owner = Game.ActorNumber(from);
@@ -205,20 +205,20 @@ namespace RepoRPG
                 }
                 case Act.Breach:
                 {
-                    var c = new Charge { Pos = pos, Radius = A(0, 1f, 12f), Damage = Mathf.RoundToInt(A(1, 0f, 200f)), Stun = A(2, 0f, 10f),
-                        At = Time.time + A(3, 0.5f, 3f), Owner = Game.ActorNumber(from) };
+                    var c = new Charge { Pos = pos, Radius = ArgAt(0, 1f, 12f), Damage = Mathf.RoundToInt(ArgAt(1, 0f, 200f)), Stun = ArgAt(2, 0f, 10f),
+                        At = Time.time + ArgAt(3, 0.5f, 3f), Owner = Game.ActorNumber(from) };
                     _charges.Add(c);
                     Net.SendFx(Fx.Breach, pos, c.Radius, c.At - Time.time);
                     break;
                 }
                 case Act.Resupply:
-                    Resupply(from, pos, A(0, 1f, 25f), A(1, 0f, 100f));
+                    Resupply(from, pos, ArgAt(0, 1f, 25f), ArgAt(1, 0f, 100f));
                     break;
                 case Act.Bet:
                     PlaceBet(from, viewId);
                     break;
                 case Act.HandOff:
-                    HandOff(from, viewId, Mathf.RoundToInt(A(0, -1f, 999f)), A(1, 1f, 12f));
+                    HandOff(from, viewId, Mathf.RoundToInt(ArgAt(0, -1f, 999f)), ArgAt(1, 1f, 12f));
                     break;
             }
         }

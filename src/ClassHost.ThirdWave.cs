@@ -22,20 +22,20 @@ namespace RepoRPG
         // True when the act is a third-wave one (handled here), false to let Handle go on.
         private bool HandleThirdWave(PlayerAvatar from, Act act, Vector3 pos, float[] a, int viewId)
         {
-            float A(int i, float lo, float hi) => i < a.Length ? Mathf.Clamp(a[i], lo, hi) : lo;
+            float ArgAt(int i, float lo, float hi) => i < a.Length ? Mathf.Clamp(a[i], lo, hi) : lo;
             bool mimic = ClassStats.ClassOf(from) == "mimic";
             switch (act)
             {
-                case Act.Echo: StartEcho(from, pos, A(0, 1f, 30f), A(1, 0f, 30f), A(2, 0f, 4f), A(3, 0f, 1f) > 0.5f); return true;
+                case Act.Echo: StartEcho(from, pos, ArgAt(0, 1f, 30f), ArgAt(1, 0f, 30f), ArgAt(2, 0f, 4f), ArgAt(3, 0f, 1f) > 0.5f); return true;
                 case Act.Throw: ThrowVoice(from, pos); return true;
-                case Act.Mend: Mend(from, pos, A(0, 1f, 20f), A(1, 1f, 100f)); return true;
-                case Act.Rummage: Rummage(from, pos, Mathf.RoundToInt(A(0, 1f, 5f))); return true;
-                case Act.Policy: PlacePolicy(from, pos, viewId, A(0, 1f, 20f), Mathf.RoundToInt(A(1, 1f, 8f)), A(2, 0f, 100f), A(3, 0f, 100f)); return true;
-                case Act.Watchpost: PlaceWatchpost(from, pos, A(0, 1f, 40f), A(1, 0f, 120f), Mathf.RoundToInt(A(2, 1f, 5f)), A(3, 0f, 3f)); return true;
-                case Act.Pacify: Pacify(from, viewId, A(0, 1f, 40f), A(1, 0f, 30f), A(2, 0f, 10f), A(3, 0f, 5f)); return true;
-                case Act.Yank: Yank(from, viewId, A(0, 1f, 60f), A(1, 0f, 200f), A(2, 0f, 6f), A(3, 0f, 50f)); return true;
-                case Act.Dispatch: Dispatch(from, viewId, A(0, 1f, 40f), mimic || (a.Length > 1 && a[1] < 0.999f)); return true;
-                case Act.Provoke: Provoke(from, viewId, A(0, 1f, 40f), A(1, 1f, 30f), A(2, 0.1f, 5f), mimic || A(3, 0f, 1f) > 0.5f); return true;
+                case Act.Mend: Mend(from, pos, ArgAt(0, 1f, 20f), ArgAt(1, 1f, 100f)); return true;
+                case Act.Rummage: Rummage(from, pos, Mathf.RoundToInt(ArgAt(0, 1f, 5f))); return true;
+                case Act.Policy: PlacePolicy(from, pos, viewId, ArgAt(0, 1f, 20f), Mathf.RoundToInt(ArgAt(1, 1f, 8f)), ArgAt(2, 0f, 100f), ArgAt(3, 0f, 100f)); return true;
+                case Act.Watchpost: PlaceWatchpost(from, pos, ArgAt(0, 1f, 40f), ArgAt(1, 0f, 120f), Mathf.RoundToInt(ArgAt(2, 1f, 5f)), ArgAt(3, 0f, 3f)); return true;
+                case Act.Pacify: Pacify(from, viewId, ArgAt(0, 1f, 40f), ArgAt(1, 0f, 30f), ArgAt(2, 0f, 10f), ArgAt(3, 0f, 5f)); return true;
+                case Act.Yank: Yank(from, viewId, ArgAt(0, 1f, 60f), ArgAt(1, 0f, 200f), ArgAt(2, 0f, 6f), ArgAt(3, 0f, 50f)); return true;
+                case Act.Dispatch: Dispatch(from, viewId, ArgAt(0, 1f, 40f), mimic || (a.Length > 1 && a[1] < 0.999f)); return true;
+                case Act.Provoke: Provoke(from, viewId, ArgAt(0, 1f, 40f), ArgAt(1, 1f, 30f), ArgAt(2, 0.1f, 5f), mimic || ArgAt(3, 0f, 1f) > 0.5f); return true;
             }
             return false;
         }
