@@ -166,7 +166,7 @@ namespace RepoRPG
                 pl.AwaitOwner = false;
                 pl.Target = target.Value;
                 pl.BaseSpeed = Mathf.Min(Plugin.Cfg.CartOverdriveSpeed.Value * SprintRef(from) * Mathf.Clamp(speedMult, 0.5f, 3f) * CartTalentMult(from, false), Plugin.Cfg.CartMaxSpeed.Value);
-                pl.Top = pl.BaseSpeed;
+                pl.TopSpeed = pl.BaseSpeed;
                 pl.End = Time.time + Mathf.Clamp(seconds, 5f, 120f);
                 pl.Reroutes = 0;
                 pl.StuckUntil = 0f;
@@ -570,7 +570,7 @@ namespace RepoRPG
                 ? $"; Cartwright {pl.OwnerDist:0.0}m away at {PlayerSpeed(pl.Owner):0.0} m/s, sprint {SprintRef(pl.Owner):0.0}"
                 : $"; sprint ref {SprintRef(pl.Owner):0.0}";
             Plugin.Log.LogInfo(
-                $"[cart speed] {pl.Mode} {pl.Cart.name}: target {pl.BaseSpeed:0.00} (top {pl.Top:0.00}) x load {LoadFactor(pl):0.00} x limit {pl.SpeedLimit:0.00}"
+                $"[cart speed] {pl.Mode} {pl.Cart.name}: target {pl.BaseSpeed:0.00} (top {pl.TopSpeed:0.00}) x load {LoadFactor(pl):0.00} x limit {pl.SpeedLimit:0.00}"
                 + $"{slow} = want {want:0.00}; ramped {pl.CurSpeed:0.00} + boost {pl.Boost:0.00} = sent {commanded:0.00}; "
                 + $"actual {pl.Actual:0.00} m/s; dv {pl.LastDv:0.0} m/s2 (force ~{mass * pl.LastDv:0} N); accel {Accel(pl):0.0}/decel {Decel(pl):0.0}; "
                 + $"cart mass {mass:0.#} + load {pl.LoadMass:0.#} ({pl.Cargo.Count} items); drag {Drag(pl.Rb):0.##}; wheels {wheels}; brakes off {pl.BrakesOff}"

@@ -333,7 +333,7 @@ namespace RepoRPG
                 // CartMaxSpeed. With SprintRef and the talent multiplier both at 1, a configured 4
                 // and a requested x5 give 4 × 3 = 12 before the cap.
                 pl.BaseSpeed = Mathf.Min(Plugin.Cfg.CartOverdriveSpeed.Value * SprintRef(from) * Mathf.Clamp(speedMult, 0.5f, 3f) * CartTalentMult(from, false), Plugin.Cfg.CartMaxSpeed.Value);
-                pl.Top = pl.BaseSpeed;
+                pl.TopSpeed = pl.BaseSpeed;
                 // The drive lasts 5 to 120 seconds.
                 pl.End = Time.time + Mathf.Clamp(seconds, 5f, 120f);
                 pl.Reroutes = 0; pl.StuckUntil = 0f;

@@ -91,7 +91,7 @@ namespace RepoRPG {
                     pl.GoalHud = "follow off - clearing the way";
                     pl.Target = parkAt.Value;
                     pl.BaseSpeed = Mathf.Clamp(1.5f, 0f, Plugin.Cfg.CartMaxSpeed.Value);
-                    pl.Top = 2f;
+                    pl.TopSpeed = 2f;
                 } else {
                     if (pl.AwaitOwner) {
                         if (ownerDist > keep + 2f) {
@@ -132,7 +132,7 @@ namespace RepoRPG {
                     pl.BaseSpeed = ft.Spot
                         ? Mathf.Clamp(Mathf.Max(remaining > 1f ? 1.2f : 0f, catchUp * remaining * 1.5f), 0f, fTop * ((ft.Hud == "making way") ? 0.7f : 0.8f))
                         : Mathf.Clamp(ownerSpeed + catchUp * remaining, 0f, fTop);
-                    pl.Top = fTop;
+                    pl.TopSpeed = fTop;
                     bool matchSpeed = ft.Spot || ownerSpeed < 0.3f;
                     if (!pl.Moving ? (remaining < (ft.Spot ? 0.4f : 0.6f)) : (remaining <= 0.15f && pl.CurSpeed < 0.3f && matchSpeed)) {
                         Halt(pl, (pl.St == CartSt.Following) ? ((ft.Hud != "") ? ft.Hud : "following") : HudText(pl));
@@ -416,7 +416,7 @@ namespace RepoRPG {
             pl.Slow = why;
         }
         private static float Accel(Pilot pl) {
-            return Mathf.Clamp(Mathf.Max(pl.Top, 1.5f) / Mathf.Max(0.2f, Plugin.Cfg.CartAccelTime.Value), 1.5f, 9f);
+            return Mathf.Clamp(Mathf.Max(pl.TopSpeed, 1.5f) / Mathf.Max(0.2f, Plugin.Cfg.CartAccelTime.Value), 1.5f, 9f);
         }
         private static float Decel(Pilot pl) {
             return Mathf.Min(Accel(pl) * 1.5f, 10f);

@@ -363,7 +363,7 @@ namespace RepoRPG
                     pl.GoalHud = "follow off - clearing the way";
                     pl.Target = clearSpot.Value;
                     pl.BaseSpeed = Mathf.Clamp(1.5f, 0f, Plugin.Cfg.CartMaxSpeed.Value);
-                    pl.Top = 2f;
+                    pl.TopSpeed = 2f;
                 }
                 else
                 {
@@ -425,7 +425,7 @@ namespace RepoRPG
                     // way. Otherwise it matches the owner's speed plus a catch-up term: owner
                     // speed 2, catch-up 0.5 and a 4 m gap give 4, before the cap.
                     pl.BaseSpeed = (followTarget.Spot ? Mathf.Clamp(Mathf.Max(((gap > 1f) ? 1.2f : 0f), catchUp * gap * 1.5f), 0f, topSpeed * ((followTarget.Hud == "making way") ? 0.7f : 0.8f)) : Mathf.Clamp(ownerSpeed + catchUp * gap, 0f, topSpeed));
-                    pl.Top = topSpeed;
+                    pl.TopSpeed = topSpeed;
                     bool mayStop = followTarget.Spot || ownerSpeed < 0.3f;
                     // Hysteresis stops twitching. A stopped cart stays put until the gap reaches
                     // 0.4 (spot) or 0.6. A moving cart stops only when the gap is at most 0.15,
@@ -908,7 +908,7 @@ namespace RepoRPG
         /// </summary>
         private static float Accel(Pilot pl)
         {
-            return Mathf.Clamp(Mathf.Max(pl.Top, 1.5f) / Mathf.Max(0.2f, Plugin.Cfg.CartAccelTime.Value), 1.5f, 9f);
+            return Mathf.Clamp(Mathf.Max(pl.TopSpeed, 1.5f) / Mathf.Max(0.2f, Plugin.Cfg.CartAccelTime.Value), 1.5f, 9f);
         }
         /// <summary>
         /// Braking is 1.5 times acceleration, at most 10; ScanAhead uses it for braking distances.

@@ -334,7 +334,7 @@ namespace RepoRPG
             string sprint = pl.Mode == PilotMode.Follow && pl.Owner != null
                 ? $"; Cartwright {pl.OwnerDist:0.0}m away at {PlayerSpeed(pl.Owner):0.0} m/s, sprint {SprintRef(pl.Owner):0.0}"
                 : $"; sprint ref {SprintRef(pl.Owner):0.0}";
-            Plugin.Log.LogInfo($"[cart speed] {pl.Mode} {pl.Cart.name}: target {pl.BaseSpeed:0.00} (top {pl.Top:0.00}) x load {LoadFactor(pl):0.00} x limit {pl.SpeedLimit:0.00}"
+            Plugin.Log.LogInfo($"[cart speed] {pl.Mode} {pl.Cart.name}: target {pl.BaseSpeed:0.00} (top {pl.TopSpeed:0.00}) x load {LoadFactor(pl):0.00} x limit {pl.SpeedLimit:0.00}"
                 + (pl.Slow != "" ? $" [{pl.Slow}]" : "")
                 + $" = want {want:0.00}; ramped {pl.CurSpeed:0.00} + boost {pl.Boost:0.00} = sent {commanded:0.00}; "
                 + $"actual {pl.Actual:0.00} m/s; dv {pl.LastDv:0.0} m/s2 (force ~{totalMass * pl.LastDv:0} N); "

@@ -138,7 +138,7 @@ internal sealed partial class ClassHost : MonoBehaviour
 
 		public float Height = 1f;
 
-		public float Top = 3f;
+		public float TopSpeed = 3f;
 
 		public string Slow = "";
 

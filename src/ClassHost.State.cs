@@ -318,7 +318,7 @@ namespace RepoRPG
             public float HalfWidth = 0.6f;
             public float HalfLength = 0.8f;
             public float Height = 1f;
-            public float Top = 3f;
+            public float TopSpeed = 3f;
             public string Slow = "";
             public readonly List<Vector3> Trail = new List<Vector3>();
             public float DangerSince = -1f;
