@@ -99,7 +99,7 @@ namespace RepoRPG
                 if (this._followOff.Contains(Game.ActorNumber(pl))) continue;
                 if (!this._lastCart.TryGetValue(Game.ActorNumber(pl), out PhysGrabCart cart) || cart == null) continue;
                 // The owner of a driven cart stays the Cartwright even after his own hand lets go.
-                if (this._pilots.TryGetValue(cart, out ClassHost.Pilot existing)) { if (existing.St != ClassHost.CartSt.Overdrive && existing.Owner != pl) { existing.Owner = pl; existing.AwaitOwner = false; this.CartLog(existing, "follow owner now " + Game.Get<string>(pl, "playerName", "?")); } continue; }
+                if (this._pilots.TryGetValue(cart, out ClassHost.Pilot existing)) { if (existing.State != ClassHost.CartSt.Overdrive && existing.Owner != pl) { existing.Owner = pl; existing.AwaitOwner = false; this.CartLog(existing, "follow owner now " + Game.Get<string>(pl, "playerName", "?")); } continue; }
                 ClassHost.Pilot np = this.NewPilot(cart, pl);
                 if (np != null) { this._pilots[cart] = np; this.CartLog(np, "follow on for " + Game.Get<string>(pl, "playerName", "?") + " (Idle until it needs to move)"); }
             }
@@ -107,7 +107,7 @@ namespace RepoRPG
             foreach (KeyValuePair<PhysGrabCart, ClassHost.Pilot> kv in this._pilots)
             {
                 ClassHost.Pilot pl = kv.Value;
-                if (pl.St == ClassHost.CartSt.Overdrive) continue; // until it arrives, or dies on the way
+                if (pl.State == ClassHost.CartSt.Overdrive) continue; // until it arrives, or dies on the way
                 if (pl.Owner != null && this._followOff.Contains(Game.ActorNumber(pl.Owner))) { this.BeginFollowOff(pl); continue; }
                 if (pl.Owner == null || !players.Contains(pl.Owner) || ClassStats.ClassOf(pl.Owner) != "cartwright"
                     || ClassStats.Get(pl.Owner, "cartwright.follow") <= 0f || !this._lastCart.TryGetValue(Game.ActorNumber(pl.Owner), out PhysGrabCart last) || last != kv.Key)
@@ -205,7 +205,7 @@ namespace RepoRPG
             foreach (ClassHost.Pilot pl in this._pilots.Values)
             {
                 if (pl.Cart == null || pl.Rb == null) continue;
-                if (pl.St == ClassHost.CartSt.Overdrive) this.EndOverdrive(pl, "level changed");
+                if (pl.State == ClassHost.CartSt.Overdrive) this.EndOverdrive(pl, "level changed");
                 this.RestorePhysics(pl);
             }
             this._pilots.Clear();
@@ -218,7 +218,7 @@ namespace RepoRPG
         private void StopPilot(PhysGrabCart cart, string finalState)
         {
             if (!this._pilots.TryGetValue(cart, out ClassHost.Pilot pl)) return;
-            if (pl.St == ClassHost.CartSt.Overdrive) this.EndOverdrive(pl, "stopped");
+            if (pl.State == ClassHost.CartSt.Overdrive) this.EndOverdrive(pl, "stopped");
             this.SetState(pl, ClassHost.CartSt.Idle, "no longer driven", "");
             this.RestorePhysics(pl);
             this.SendCartState(pl, finalState);
@@ -231,12 +231,12 @@ namespace RepoRPG
 
         private void SetState(ClassHost.Pilot pl, ClassHost.CartSt to, string why, string hud = "")
         {
-            ClassHost.CartSt from = pl.St;
+            ClassHost.CartSt from = pl.State;
             if (from != to)
             {
                 if (from == ClassHost.CartSt.Overdrive) { pl.End = 0f; pl.Target = Vector3.zero; pl.PlannedFor = Vector3.zero; pl.Path = Array.Empty<Vector3>(); pl.Reroutes = 0; pl.StuckUntil = 0f; pl.BackUntil = 0f; pl.Blocked = false; pl.WaitSince = -1f; }
                 if (from == ClassHost.CartSt.Stuck) { pl.StuckUntil = 0f; pl.Reroutes = 0; }
-                pl.St = to;
+                pl.State = to;
             }
             switch (to)
             {
@@ -249,7 +249,7 @@ namespace RepoRPG
 
         private static string HudText(ClassHost.Pilot pl)
         {
-            switch (pl.St)
+            switch (pl.State)
             {
                 case ClassHost.CartSt.Idle: return pl.AwaitOwner ? "parked - push it or walk up to it" : pl.Owner != null ? "ready to follow" : "idle";
                 case ClassHost.CartSt.Following: return pl.GoalHud != "" ? pl.GoalHud : "following";
@@ -264,7 +264,7 @@ namespace RepoRPG
         // one; otherwise its pilot is removed.
         private void EndOverdrive(ClassHost.Pilot pl, string why)
         {
-            if (pl.St != ClassHost.CartSt.Overdrive) return;
+            if (pl.State != ClassHost.CartSt.Overdrive) return;
             PlayerAvatar pilot = pl.Owner;
             bool arrived = why == "arrived";
             if (arrived && pl.Cargo.Count > 0) ContractHost.NoteClassEvent(pilot, "cartwright", 1f);
@@ -307,7 +307,7 @@ namespace RepoRPG
                 foreach (Transform t in this._extractions) if (t != null) near = Mathf.Min(near, Vector3.Distance(t.position, pl.Cart.transform.position));
                 Plugin.Log.LogInfo(string.Format("[cart state] {0}: {1} | state {2}{3}, owner {4}, follow link from actor(s) [{5}], " +
                     "game state {6}, kinematic {7}, mass {8:0.#}, drag {9:0.##}, constraints {10}, wheels {11}, brakes off {12}, net owner {13}, held {14}, " +
-                    "route {15}/{16}, nearest extraction {17}", pl.Cart.name, what, pl.St, pl.AwaitOwner ? " (waiting for its Cartwright)" : "",
+                    "route {15}/{16}, nearest extraction {17}", pl.Cart.name, what, pl.State, pl.AwaitOwner ? " (waiting for its Cartwright)" : "",
                     pl.Owner != null ? Game.Get<string>(pl.Owner, "playerName", "?") : "none", who,
                     Game.Get<object>(pl.Cart, "currentState", null), rb != null && rb.isKinematic, rb != null ? rb.mass : 0f,
                     rb != null ? Drag(rb) : -1f, rb != null ? rb.constraints.ToString() : "?", floor, pl.BrakesOff,

@@ -114,7 +114,7 @@ namespace RepoRPG
             // Setting an empty reason clears it silently. Only a non-empty reason is logged, and
             // only when one of the three debug options is on.
             if (why != "" && (Diag || Plugin.Cfg.CartSpeedLog.Value || Plugin.Cfg.CartDebugDraw.Value))
-                Plugin.Log.LogInfo($"[cart stop] {pl.Cart.name} ({pl.St}): {why}");
+                Plugin.Log.LogInfo($"[cart stop] {pl.Cart.name} ({pl.State}): {why}");
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace RepoRPG
                 if (_pilots.TryGetValue(cart, out var existing))
                 {
                     // an overdrive keeps its driver until it ends
-                    if (existing.St != CartSt.Overdrive && existing.Owner != pl)  
+                    if (existing.State != CartSt.Overdrive && existing.Owner != pl)  
                     { existing.Owner = pl; existing.AwaitOwner = false; CartLog(existing, "follow owner now " + Game.Get<string>(pl, "playerName", "?")); }
                 }
                 else if (NewPilot(cart, pl) is var np && np != null)
@@ -242,7 +242,7 @@ namespace RepoRPG
                 var pl = kv.Value;
                 // An Overdrive pilot is never dropped here; EndOverdrive decides what happens to
                 // it.
-                if (pl.St == CartSt.Overdrive) continue;
+                if (pl.State == CartSt.Overdrive) continue;
                 // An owner who switched follow off gets BeginFollowOff instead of removal.
                 if (pl.Owner != null && _followOff.Contains(Game.ActorNumber(pl.Owner))) { BeginFollowOff(pl); continue; }
                 // A pilot is dropped when its owner is gone, has left the tick's players, is no
@@ -269,7 +269,7 @@ namespace RepoRPG
         private void ResetPilots()
         {
             foreach (var pl in _pilots.Values)
-                if (pl.Cart != null && pl.Rb != null) { if (pl.St == CartSt.Overdrive) EndOverdrive(pl, "level changed"); RestorePhysics(pl); }
+                if (pl.Cart != null && pl.Rb != null) { if (pl.State == CartSt.Overdrive) EndOverdrive(pl, "level changed"); RestorePhysics(pl); }
             _pilots.Clear();
             VizClearAll();
         }
@@ -376,7 +376,7 @@ namespace RepoRPG
             // The order matters: end Overdrive, halt through SetState Idle, restore physics, send
             // the final text, then drop the lines and the dictionary entry.
             if (!_pilots.TryGetValue(cart, out var pl)) return;
-            if (pl.St == CartSt.Overdrive) EndOverdrive(pl, "stopped");
+            if (pl.State == CartSt.Overdrive) EndOverdrive(pl, "stopped");
             SetState(pl, CartSt.Idle, "no longer driven");
             RestorePhysics(pl);
             SendCartState(pl, finalState);
@@ -387,7 +387,7 @@ namespace RepoRPG
 
         private void SetState(Pilot pl, CartSt to, string why, string hud = "")
         {
-            var from = pl.St;
+            var from = pl.State;
             // Fields are cleared only on a real change. A same-state call still runs the halt or
             // HUD step below.
             if (from != to)
@@ -399,7 +399,7 @@ namespace RepoRPG
                     pl.Blocked = false; pl.WaitSince = -1f;
                 }
                 if (from == CartSt.Stuck) { pl.StuckUntil = 0f; pl.Reroutes = 0; } // a new drive starts its reroutes at zero
-                pl.St = to;
+                pl.State = to;
             }
             // Any state other than Following or Overdrive halts the cart with the given text, or
             // with HudText if none is given. The moving states only send text when one is passed.
@@ -410,7 +410,7 @@ namespace RepoRPG
 
         private static string HudText(Pilot pl)
         {
-            switch (pl.St)
+            switch (pl.State)
             {
                 // An Idle cart waiting for its owner reads as parked, an owned one as ready, and
                 // an unowned one as idle.
@@ -428,7 +428,7 @@ namespace RepoRPG
         private void EndOverdrive(Pilot pl, string why)
         {
             // Nothing happens outside Overdrive.
-            if (pl.St != CartSt.Overdrive) return;
+            if (pl.State != CartSt.Overdrive) return;
             // closes the diagnostics trace for this drive
             ProbeAbort(pl, why == "arrived" || why == "grabbed" || why == "stopped" ? "interrupted" : "failed", "Overdrive ended: " + why);
             var who = pl.Owner;
@@ -481,7 +481,7 @@ namespace RepoRPG
                 float nearest = float.MaxValue;
                 foreach (var t in _extractions) if (t != null) nearest = Mathf.Min(nearest, Vector3.Distance(t.position, pl.Cart.transform.position));
                 Plugin.Log.LogInfo($"[cart state] {pl.Cart.name}: {what}" +
-                    $" | state {pl.St}{(pl.AwaitOwner ? " (waiting for its Cartwright)" : "")}" +
+                    $" | state {pl.State}{(pl.AwaitOwner ? " (waiting for its Cartwright)" : "")}" +
                     $", owner {(pl.Owner != null ? Game.Get<string>(pl.Owner, "playerName", "?") : "none")}" +
                     $", follow link from actor(s) [{links}]" +
                     $", game state {Game.Get<object>(pl.Cart, "currentState", null)}" +

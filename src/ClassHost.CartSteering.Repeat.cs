@@ -30,7 +30,7 @@ namespace RepoRPG {
                     NoteSafe(pl, pos);
                 }
                 pl.ResumeAt = now + 0.5f;
-                if (pl.St == CartSt.Overdrive) {
+                if (pl.State == CartSt.Overdrive) {
                     EndOverdrive(pl, "grabbed");
                     if (pl.Remove) {
                         return;
@@ -43,7 +43,7 @@ namespace RepoRPG {
                 pl.Reroutes = 0;
                 return;
             }
-            if (pl.St == CartSt.Paused) {
+            if (pl.State == CartSt.Paused) {
                 if (now < pl.ResumeAt) {
                     return;
                 }
@@ -52,7 +52,7 @@ namespace RepoRPG {
             if (now < pl.ResumeAt) {
                 return;
             }
-            if (pl.St == CartSt.Overdrive) {
+            if (pl.State == CartSt.Overdrive) {
                 if (now >= pl.End) {
                     EndOverdrive(pl, "time up");
                     return;
@@ -107,7 +107,7 @@ namespace RepoRPG {
                         pl.Trail.Clear();
                         return;
                     }
-                    if (pl.St == CartSt.Stuck) {
+                    if (pl.State == CartSt.Stuck) {
                         if (now < pl.StuckUntil) {
                             return;
                         }
@@ -116,7 +116,7 @@ namespace RepoRPG {
                     FollowTarget ft = FollowGoal(pl, owner, pos, now, keep);
                     pl.GoalHud = ft.Hud;
                     if (ft.Hold) {
-                        if (pl.Moving || pl.St == CartSt.Following) {
+                        if (pl.Moving || pl.State == CartSt.Following) {
                             SetState(pl, CartSt.Idle, ft.Hud, "");
                         }
                         Halt(pl, ft.Hud);
@@ -135,7 +135,7 @@ namespace RepoRPG {
                     pl.TopSpeed = fTop;
                     bool matchSpeed = ft.Spot || ownerSpeed < 0.3f;
                     if (!pl.Moving ? (remaining < (ft.Spot ? 0.4f : 0.6f)) : (remaining <= 0.15f && pl.CurSpeed < 0.3f && matchSpeed)) {
-                        Halt(pl, (pl.St == CartSt.Following) ? ((ft.Hud != "") ? ft.Hud : "following") : HudText(pl));
+                        Halt(pl, (pl.State == CartSt.Following) ? ((ft.Hud != "") ? ft.Hud : "following") : HudText(pl));
                         return;
                     }
                     if (pl.Path.Length == 0 || ((ft.Goal - pl.Target).sqrMagnitude > 1.44f && now - pl.PathAt > 0.5f)) {
@@ -146,11 +146,11 @@ namespace RepoRPG {
             if (now < pl.StuckUntil) {
                 return;
             }
-            if (pl.Path.Length == 0 || (pl.Blocked && now - pl.PathAt > 0.5f) || (pl.St != CartSt.Overdrive && (pl.PlannedFor - pl.Target).sqrMagnitude > 1f)) {
+            if (pl.Path.Length == 0 || (pl.Blocked && now - pl.PathAt > 0.5f) || (pl.State != CartSt.Overdrive && (pl.PlannedFor - pl.Target).sqrMagnitude > 1f)) {
                 string why = Plan(pl, pl.Target);
                 if (why != "") {
                     pl.Path = Array.Empty<Vector3>();
-                    if (pl.St == CartSt.Overdrive) {
+                    if (pl.State == CartSt.Overdrive) {
                         if (pl.Owner != null) {
                             Net.SendNotice(pl.Owner, Notice.Popup, 0f, why);
                         }
@@ -179,7 +179,7 @@ namespace RepoRPG {
                 pl.ProgressPos = pos;
                 pl.ProgressAt = now;
             }
-            if (pl.St != CartSt.Overdrive) {
+            if (pl.State != CartSt.Overdrive) {
                 SetState(pl, CartSt.Following, "moving", "");
             }
             pl.Moving = true;
@@ -203,7 +203,7 @@ namespace RepoRPG {
                         Net.SendNotice(pl.Owner, Notice.Popup, 0f, "Cart stuck");
                     }
                     Net.SendFx(Fx.Beacon, pos, 1.2f, 6f);
-                    if (pl.St == CartSt.Overdrive) {
+                    if (pl.State == CartSt.Overdrive) {
                         EndOverdrive(pl, "stuck");
                         return;
                     }

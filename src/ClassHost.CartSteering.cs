@@ -273,7 +273,7 @@ namespace RepoRPG
                 }
                 pl.ResumeAt = now + 0.5f;
                 ProbeAbort(pl, "interrupted", "grabbed");
-                if (pl.St == CartSt.Overdrive)
+                if (pl.State == CartSt.Overdrive)
                 {
                     EndOverdrive(pl, "grabbed");
                     // EndOverdrive may flag the pilot for removal, in which case nothing more is
@@ -290,7 +290,7 @@ namespace RepoRPG
                 pl.Reroutes = 0;
                 return;
             }
-            if (pl.St == CartSt.Paused)
+            if (pl.State == CartSt.Paused)
             {
                 if (now < pl.ResumeAt)
                 {
@@ -303,7 +303,7 @@ namespace RepoRPG
                 return;
             }
             Vector3 target;
-            if (pl.St == CartSt.Overdrive)
+            if (pl.State == CartSt.Overdrive)
             {
                 if (now >= pl.End)
                 {
@@ -388,7 +388,7 @@ namespace RepoRPG
                         pl.Trail.Clear();
                         return;
                     }
-                    if (pl.St == CartSt.Stuck)
+                    if (pl.State == CartSt.Stuck)
                     {
                         if (now < pl.StuckUntil)
                         {
@@ -402,7 +402,7 @@ namespace RepoRPG
                     // drops to Idle with the hold reason.
                     if (followTarget.Hold)
                     {
-                        if (pl.Moving || pl.St == CartSt.Following)
+                        if (pl.Moving || pl.State == CartSt.Following)
                         {
                             SetState(pl, CartSt.Idle, followTarget.Hud, "");
                         }
@@ -433,7 +433,7 @@ namespace RepoRPG
                     // still.
                     if (!pl.Moving ? (gap < (followTarget.Spot ? 0.4f : 0.6f)) : (gap <= 0.15f && pl.CurSpeed < 0.3f && mayStop))
                     {
-                        Halt(pl, (pl.St == CartSt.Following) ? ((followTarget.Hud != "") ? followTarget.Hud : "following") : HudText(pl));
+                        Halt(pl, (pl.State == CartSt.Following) ? ((followTarget.Hud != "") ? followTarget.Hud : "following") : HudText(pl));
                         return;
                     }
                     // The target moves only when the goal has shifted more than 1.2 m (1.44
@@ -454,13 +454,13 @@ namespace RepoRPG
             // Replans when there is no path, when the route was flagged blocked and the last plan
             // is over 0.5 s old, or, outside overdrive, when the target has drifted more than 1 m
             // from where the path was planned to.
-            if (pl.Path.Length == 0 || (pl.Blocked && !(now - pl.PathAt <= 0.5)) || (pl.St != CartSt.Overdrive && !((pl.PlannedFor - pl.Target).sqrMagnitude <= 1f)))
+            if (pl.Path.Length == 0 || (pl.Blocked && !(now - pl.PathAt <= 0.5)) || (pl.State != CartSt.Overdrive && !((pl.PlannedFor - pl.Target).sqrMagnitude <= 1f)))
             {
                 string refusal = Plan(pl, pl.Target);
                 if (refusal != "")
                 {
                     pl.Path = Array.Empty<Vector3>();
-                    if (pl.St == CartSt.Overdrive)
+                    if (pl.State == CartSt.Overdrive)
                     {
                         if (pl.Owner != null)
                         {
@@ -506,7 +506,7 @@ namespace RepoRPG
                 pl.ProgressPos = position;
                 pl.ProgressAt = now;
             }
-            if (pl.St != CartSt.Overdrive)
+            if (pl.State != CartSt.Overdrive)
             {
                 SetState(pl, CartSt.Following, "moving", "");
             }
@@ -547,7 +547,7 @@ namespace RepoRPG
                     Net.SendFx(Fx.Beacon, position, 1.2f, 6f);
                     ProbeStop(pl, "no progress (stuck)");
                     ProbeAbort(pl, "failed", "stuck");
-                    if (pl.St == CartSt.Overdrive)
+                    if (pl.State == CartSt.Overdrive)
                     {
                         EndOverdrive(pl, "stuck");
                         return;

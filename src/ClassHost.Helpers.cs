@@ -202,7 +202,7 @@ namespace RepoRPG
             pl.RefusedWhy = why;
             if (again || !ProbeOn) return;
             Plugin.Log.LogInfo($"[cart doorway] route refused: {why}" + (gap > 0f && gap < float.MaxValue ? $" (opening {gap:0.00}m vs cart {2f * pl.HalfWidth:0.00}m)" : "")
-                + $" | {(pl.St == CartSt.Overdrive ? "overdrive" : "follow")}, {LevelName()}");
+                + $" | {(pl.State == CartSt.Overdrive ? "overdrive" : "follow")}, {LevelName()}");
         }
 
         private void ProbeForget(Pilot pl)

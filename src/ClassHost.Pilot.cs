@@ -579,7 +579,7 @@ namespace RepoRPG
                     // opening.
                     _passing[pl] = ps = new Passage {
                         Level = LevelName(),
-                        Mode = pl.St == CartSt.Overdrive ? "overdrive" : "follow",
+                        Mode = pl.State == CartSt.Overdrive ? "overdrive" : "follow",
                         Loaded = pl.Cargo.Count > 0,
                         LoadMass = pl.LoadMass,
                         CartW = cartW,
@@ -620,7 +620,7 @@ namespace RepoRPG
             // timer.
             DebugLinesAt = Time.time;
             DebugLines.Clear();
-            DebugLines.Add($"CART {pl.Cart.name}  {pl.St}  {pl.CurSpeed:0.0} m/s (want {pl.BaseSpeed * pl.SpeedLimit:0.0})  route {pl.Index}/{pl.Path.Length}");
+            DebugLines.Add($"CART {pl.Cart.name}  {pl.State}  {pl.CurSpeed:0.0} m/s (want {pl.BaseSpeed * pl.SpeedLimit:0.0})  route {pl.Index}/{pl.Path.Length}");
             DebugLines.Add($"width {cartW:0.00}m (empty {2f * pl.EmptyHalfWidth:0.00})  height {pl.Height:0.00}  load {pl.LoadMass:0}  nudge {pl.Nudge:+0.00;-0.00}  line-up {pl.LineUp}");
             // Clearance is negative when the opening is narrower than the cart.
             DebugLines.Add(gap < float.MaxValue ? $"OPENING {gap:0.00}m  clearance {(gap - cartW):+0.00;-0.00}m" : "open ground");
@@ -648,7 +648,7 @@ namespace RepoRPG
                 ? $"opening {ps.MinGap:0.00}m vs cart {2f * pl.HalfWidth:0.00}m (clearance {(ps.MinGap - 2f * pl.HalfWidth):+0.00;-0.00}m)"
                 : $"open ground, cart {2f * pl.HalfWidth:0.00}m";
             Plugin.Log.LogInfo("[cart doorway] stop (" + cat + "): " + why + " | " + detail +
-                $" | {(pl.St == CartSt.Overdrive ? "overdrive" : "follow")}, {(pl.Cargo.Count > 0 ? $"loaded ({pl.LoadMass:0})" : "empty")}, {LevelName()}");
+                $" | {(pl.State == CartSt.Overdrive ? "overdrive" : "follow")}, {(pl.Cargo.Count > 0 ? $"loaded ({pl.LoadMass:0})" : "empty")}, {LevelName()}");
         }
 
         private void ProbeContact(Pilot pl)

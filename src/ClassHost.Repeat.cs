@@ -250,7 +250,7 @@ internal sealed partial class ClassHost : MonoBehaviour
         // All of their carts, except one in Overdrive.
         foreach (Pilot pl in _pilots.Values)
         {
-            if (pl.Owner != p || pl.St == CartSt.Overdrive) continue;
+            if (pl.Owner != p || pl.State == CartSt.Overdrive) continue;
             if (on) { pl.FollowOff = false; pl.HasOffSpot = false; }
             else BeginFollowOff(pl);
         }
@@ -624,7 +624,7 @@ internal sealed partial class ClassHost : MonoBehaviour
         if (why == pl.StopWhy) return;
         pl.StopWhy = why;
         if (why != "" && (Diag || Plugin.Cfg.CartSpeedLog.Value || Plugin.Cfg.CartDebugDraw.Value))
-            Plugin.Log.LogInfo($"[cart stop] {pl.Cart.name} ({pl.St}): {why}");
+            Plugin.Log.LogInfo($"[cart stop] {pl.Cart.name} ({pl.State}): {why}");
     }
 
     // -- On-floor debug lines ---------------------------------------------------------

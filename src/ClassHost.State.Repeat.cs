@@ -114,7 +114,7 @@ internal sealed partial class ClassHost : MonoBehaviour
 
 	private sealed class Pilot
 	{
-		public PilotMode Mode => (St != CartSt.Overdrive) ? PilotMode.Follow : PilotMode.Overdrive;
+		public PilotMode Mode => (State != CartSt.Overdrive) ? PilotMode.Follow : PilotMode.Overdrive;
 
 		public string SentState = "";
 
@@ -166,7 +166,7 @@ internal sealed partial class ClassHost : MonoBehaviour
 
 		public PlayerAvatar Owner;
 
-		public CartSt St;
+		public CartSt State;
 
 		public bool AwaitOwner;
 

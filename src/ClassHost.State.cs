@@ -239,7 +239,7 @@ namespace RepoRPG
             public Rigidbody Rb;
             public PhysGrabObject Pgo;
             public PlayerAvatar Owner;
-            public CartSt St;
+            public CartSt State;
             public bool AwaitOwner;
             public bool Remove;
             public int Index;
@@ -289,7 +289,7 @@ namespace RepoRPG
             /// Only CartSt.Overdrive maps to PilotMode.Overdrive; Idle, Following, Paused and Stuck
             /// all read as Follow, so Mode cannot tell those four apart.
             /// </summary>
-            public PilotMode Mode => St == CartSt.Overdrive ? PilotMode.Overdrive : PilotMode.Follow;
+            public PilotMode Mode => State == CartSt.Overdrive ? PilotMode.Overdrive : PilotMode.Follow;
 
             /// <summary>
             /// Empty strings and empty arrays rather than null, so string compares and Length
@@ -674,7 +674,7 @@ namespace RepoRPG
         }
 
         /// <summary>
-        /// Int-backed, with Idle at 0, so default(CartSt) and the St of a fresh Pilot are Idle.
+        /// Int-backed, with Idle at 0, so default(CartSt) and the State of a fresh Pilot are Idle.
         /// </summary>
         private enum CartSt
         {

@@ -348,7 +348,7 @@ namespace RepoRPG
             foreach (ClassHost.Pilot pl in _pilots.Values)
             {
                 // Only this player's carts are touched, matched by avatar reference.
-                if (pl.Owner != p || pl.St == ClassHost.CartSt.Overdrive) continue;
+                if (pl.Owner != p || pl.State == ClassHost.CartSt.Overdrive) continue;
                 // Turning follow back on also forgets any roll-out spot, so a later switch-off
                 // picks a new one.
                 if (on) { pl.FollowOff = false; pl.HasOffSpot = false; }
