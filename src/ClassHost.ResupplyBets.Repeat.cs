@@ -270,7 +270,7 @@ namespace RepoRPG
             stake = Math.Max(0, Math.Floor(stake));
             Bet b = new Bet { Obj = obj, Val = v, By = by, Id = lid, Actor = Game.ActorNumber(by), ViewId = viewId,
                 Name = Game.Get(by, "playerName", "The Gambler"), Value = dollars,
-                Start = Time.time, Timer = Mathf.Clamp(cfg.BetTimerSeconds.Value * (1f + Mathf.Clamp(ClsG("bet_timer"), -60f, 100f) / 100f), 20f, 900f), Arm = cfg.BetArmSeconds.Value,
+                Start = Time.time, Timer = Mathf.Clamp(cfg.BetTimerSeconds.Value * (1f + Mathf.Clamp(ClsG("bet_timer"), -60f, 100f) / 100f), 20f, 900f), ArmSeconds = cfg.BetArmSeconds.Value,
                 MinMult = mn, MaxMult = mx,
                 LureRadius = cfg.BetLureRadius.Value * (1f + Mathf.Clamp(ClsG("bet_lure"), -50f, 200f) / 100f), Insure = insure, ScrapPct = Mathf.Clamp(ClsG("bet_scrap"), 0f, 50f), Guard = Mathf.Clamp(ClsG("bet_guard"), 0f, 90f),
                 Stake = stake, LastHp = by.playerHealth != null ? Game.Health(by.playerHealth) : -1, RunKey = RunInfo.Key,
@@ -315,7 +315,7 @@ namespace RepoRPG
                 float rampPart = 0.5f * Mathf.Min(el, b.Timer) / b.Timer;
                 float dangerPart = b.Danger / Mathf.Max(1f, cfg.BetDangerForMax.Value);
                 b.Risk = Mathf.Clamp01(rampPart + dangerPart);
-                bool live = el >= b.Arm;
+                bool live = el >= b.ArmSeconds;
                 b.Live = b.InZone && live;
                 float want = b.Live ? b.Mult : 1f;
                 if (Mathf.Abs(want - b.Applied) > 0.01f)
@@ -327,7 +327,7 @@ namespace RepoRPG
                 if (now >= b.NextState)
                 {
                     b.NextState = now + 1f;
-                    Net.SendBetState(b.ViewId, b.Actor, b.Mult, Mathf.Max(0, b.Timer - el), live ? 1f : (el / Mathf.Max(0.1f, b.Arm)), "");
+                    Net.SendBetState(b.ViewId, b.Actor, b.Mult, Mathf.Max(0, b.Timer - el), live ? 1f : (el / Mathf.Max(0.1f, b.ArmSeconds)), "");
                     Plugin.Log.LogInfo($"[bet] {b.Name}: active, {Mathf.Max(0, b.Timer - el):0}s left of {b.Timer:0}, x" + b.Mult.ToString("0.00") + " (cap x" + b.MaxMult.ToString("0.00") + ", risk " + b.Risk.ToString("0.00") + "), " + (b.InZone ? "in an extraction zone" : "out of the zone") + (b.Live ? ", live on the haul" : "") + ".");
                 }
             }

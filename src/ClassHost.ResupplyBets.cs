@@ -282,7 +282,7 @@ namespace RepoRPG
             var bet = new Bet { Obj = obj, Val = val, By = by, Id = id, Actor = Game.ActorNumber(by),
                 ViewId = viewId, Name = Game.Get<string>(by, "playerName", "The Gambler"),
                 Value = baseVal, Start = Time.time, Timer = Mathf.Clamp(cfg.BetTimerSeconds.Value * (1f + Mathf.Clamp(Tg("bet_timer"), -60f, 100f) / 100f), 20f, 900f),
-                Arm = cfg.BetArmSeconds.Value, MinMult = uiMin, MaxMult = uiMax,
+                ArmSeconds = cfg.BetArmSeconds.Value, MinMult = uiMin, MaxMult = uiMax,
                 LureRadius = cfg.BetLureRadius.Value * (1f + Mathf.Clamp(Tg("bet_lure"), -50f, 200f) / 100f), Insure = insure,
                 ScrapPct = Mathf.Clamp(Tg("bet_scrap"), 0f, 50f), // bonus en scrap au gain
                 Guard = Mathf.Clamp(Tg("bet_guard"), 0f, 90f), // protection de valeur de l'objet parié
@@ -340,7 +340,7 @@ namespace RepoRPG
                 }
                 // score de risque sur [0,1] : 50% temps passé + dégâts/ennemis près
                 b.Risk = Mathf.Clamp01(0.5f * Mathf.Min(elapsed, b.Timer) / b.Timer + b.Danger / Mathf.Max(1f, cfg.BetDangerForMax.Value));
-                bool armed = elapsed >= b.Arm;
+                bool armed = elapsed >= b.ArmSeconds;
                 b.Live = b.InZone && armed; // le multiplicateur ne s'applique qu'en zone, après armement
                 // Applied is the factor currently baked into the valuable's value. A switch
                 // divides out the old factor and multiplies in the new one, so 1000 at x1 becomes
@@ -358,7 +358,7 @@ namespace RepoRPG
                 if (now >= b.NextState)
                 {
                     b.NextState = now + 1f;
-                    Net.SendBetState(b.ViewId, b.Actor, b.Mult, Mathf.Max(0, b.Timer - elapsed), armed ? 1f : elapsed / Mathf.Max(0.1f, b.Arm), "");
+                    Net.SendBetState(b.ViewId, b.Actor, b.Mult, Mathf.Max(0, b.Timer - elapsed), armed ? 1f : elapsed / Mathf.Max(0.1f, b.ArmSeconds), "");
                     Plugin.Log.LogInfo(string.Format("[bet] {0}: active, {1:0}s left of {2:0}, x{3:0.00} (cap x{4:0.00}, risk {5:0.00}), ",
                         b.Name, Mathf.Max(0, b.Timer - elapsed), b.Timer, b.Mult, b.MaxMult, b.Risk) + (b.InZone ? "in an extraction zone" : "out of the zone") + (b.Live ? ", live on the haul" : "") + ".");
                 }

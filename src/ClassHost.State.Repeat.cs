@@ -357,7 +357,7 @@ internal sealed partial class ClassHost : MonoBehaviour
 
 		public float Timer;
 
-		public float Arm;
+		public float ArmSeconds;
 
 		public float MinMult;
 

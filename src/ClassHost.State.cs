@@ -441,7 +441,7 @@ namespace RepoRPG
             public float Value;
             public float Start;
             public float Timer;
-            public float Arm;
+            public float ArmSeconds;
             public float MinMult;
             public float MaxMult;
             public float Danger;
