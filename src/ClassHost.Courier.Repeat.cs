@@ -173,7 +173,7 @@ namespace RepoRPG
                 Obj = grab, Val = val, Owner = actor, Start = grab.transform.position,
                 End = Time.time + wait, Copied = copied, ToPad = toPad,
                 StartValue = Game.Get<float>(val, "dollarValueCurrent", 0f),
-                Hum = Mathf.Max(3f, hum),
+                HumRadius = Mathf.Max(3f, hum),
                 Fragile = copied ? 0f : Mathf.Clamp(ClassStats.Get(from, "courier.fragile"), 0f, 20f),
                 Nudge = copied ? 0f : Mathf.Clamp(ClassStats.Get(from, "courier.nudge"), 0f, 1.5f),
                 Refund = 50f + (copied ? 0f : Mathf.Clamp(ClassStats.Get(from, "courier.refund"), 0f, 40f))
@@ -215,7 +215,7 @@ namespace RepoRPG
                 }
 
                 // Still waiting: it hums, drawing nearby enemies.
-                if (now >= d.NextHum) { d.NextHum = now + 2f; Investigate(pos, d.Hum); }
+                if (now >= d.NextHum) { d.NextHum = now + 2f; Investigate(pos, d.HumRadius); }
 
                 if (now >= d.End)
                 {

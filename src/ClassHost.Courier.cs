@@ -146,7 +146,7 @@ namespace RepoRPG
                 Obj = obj, Val = val, Owner = actor, Start = obj.transform.position,
                 End = Time.time + countdown, Copied = copied, ToPad = toPad,
                 StartValue = Game.Get<float>(val, "dollarValueCurrent", 0f),
-                Hum = Mathf.Max(3f, hum),
+                HumRadius = Mathf.Max(3f, hum),
                 Fragile = copied ? 0f : Mathf.Clamp(ClassStats.Get(from, "courier.fragile"), 0f, 20f),
                 Nudge = copied ? 0f : Mathf.Clamp(ClassStats.Get(from, "courier.nudge"), 0f, 1.5f),
                 // A copied Dispatch is paid what it cost and nothing extra.
@@ -188,7 +188,7 @@ namespace RepoRPG
                 }
                 // NextHum starts at 0, so the first tick pings at once and then every 2 s with the
                 // record's hum radius.
-                if (now >= d.NextHum) { d.NextHum = now + 2f; Investigate(pos, d.Hum); }
+                if (now >= d.NextHum) { d.NextHum = now + 2f; Investigate(pos, d.HumRadius); }
                 // The record is removed before Deliver, so a cancellation inside Deliver never
                 // leaves it listed.
                 if (now >= d.End) { _dispatches.RemoveAt(i); Deliver(d); }

@@ -428,7 +428,7 @@ internal sealed partial class ClassHost : MonoBehaviour
 
 		public float StartValue;
 
-		public float Hum;
+		public float HumRadius;
 
 		public float Fragile;
 

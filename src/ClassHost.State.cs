@@ -496,7 +496,7 @@ namespace RepoRPG
             public float End;
             public float NextHum;
             public float StartValue;
-            public float Hum;
+            public float HumRadius;
             public float Fragile;
             public float Nudge;
             public float Refund;
