@@ -289,7 +289,7 @@ namespace RepoRPG
 
         private bool Hitched(PhysGrabCart c)
         {
-            foreach (var h in _hitches) if (h.A == c || h.B == c) return true;
+            foreach (var h in _hitches) if (h.CartA == c || h.CartB == c) return true;
             return false;
         }
 
@@ -312,15 +312,15 @@ namespace RepoRPG
             for (int i = _hitches.Count - 1; i >= 0; i--)
             {
                 var h = _hitches[i];
-                bool gone = h.A == null || h.B == null || h.J == null;
-                if (!gone && (h.A.transform.position - h.B.transform.position).sqrMagnitude > 16f)
-                { UnityEngine.Object.Destroy(h.J); gone = true; } // yanked apart
+                bool gone = h.CartA == null || h.CartB == null || h.Joint == null;
+                if (!gone && (h.CartA.transform.position - h.CartB.transform.position).sqrMagnitude > 16f)
+                { UnityEngine.Object.Destroy(h.Joint); gone = true; } // yanked apart
                 if (!gone) continue;
                 _hitches.RemoveAt(i);
-                if (h.J != null) UnityEngine.Object.Destroy(h.J);
-                FieldResearch.HostRemove(h.A, 7);
-                FieldResearch.HostRemove(h.B, 7);
-                if (h.A != null && h.B != null) _hitchCool[PairKey(h.A, h.B)] = now + 4f;
+                if (h.Joint != null) UnityEngine.Object.Destroy(h.Joint);
+                FieldResearch.HostRemove(h.CartA, 7);
+                FieldResearch.HostRemove(h.CartB, 7);
+                if (h.CartA != null && h.CartB != null) _hitchCool[PairKey(h.CartA, h.CartB)] = now + 4f;
             }
 
             // 2) new hitches from grabbed carts
@@ -367,7 +367,7 @@ namespace RepoRPG
                 j.tolerance = 0.05f;
                 j.enableCollision = true;
                 j.breakForce = 150f * m;
-                _hitches.Add(new Hitch { A = a, B = b, J = j });
+                _hitches.Add(new Hitch { CartA = a, CartB = b, Joint = j });
             }
             catch (Exception ex)
             {

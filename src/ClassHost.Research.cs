@@ -387,7 +387,7 @@ namespace RepoRPG
         private bool Hitched(PhysGrabCart c)
         {
             foreach (Hitch h in _hitches)
-                if (h.A == c || h.B == c) return true;
+                if (h.CartA == c || h.CartB == c) return true;
             return false;
         }
 
@@ -411,19 +411,19 @@ namespace RepoRPG
                 Hitch h = _hitches[i];
                 // The joint reference turns null once Unity destroys it after its break force is
                 // exceeded.
-                bool gone = h.A == null || h.B == null || h.J == null;
+                bool gone = h.CartA == null || h.CartB == null || h.Joint == null;
                 // 16 is 4 squared, so carts more than 4 units apart are unhitched and their joint
                 // destroyed.
-                if (!gone && (h.A.transform.position - h.B.transform.position).sqrMagnitude > 16f) { Destroy(h.J); gone = true; }
+                if (!gone && (h.CartA.transform.position - h.CartB.transform.position).sqrMagnitude > 16f) { Destroy(h.Joint); gone = true; }
                 if (gone)
                 {
                     _hitches.RemoveAt(i);
-                    if (h.J != null) Destroy(h.J);
-                    FieldResearch.HostRemove(h.A, 7);
-                    FieldResearch.HostRemove(h.B, 7);
+                    if (h.Joint != null) Destroy(h.Joint);
+                    FieldResearch.HostRemove(h.CartA, 7);
+                    FieldResearch.HostRemove(h.CartB, 7);
                     // A 4 s cooldown on this pair stops the pushing cart from re-hitching at once.
                     // Entries are only cleared on a level change.
-                    if (h.A != null && h.B != null) _hitchCool[PairKey(h.A, h.B)] = now + 4f; // can't re-hitch sprung carts on the spot
+                    if (h.CartA != null && h.CartB != null) _hitchCool[PairKey(h.CartA, h.CartB)] = now + 4f; // can't re-hitch sprung carts on the spot
                 }
             }
 
@@ -486,7 +486,7 @@ namespace RepoRPG
                 j.breakForce = 150f * mass;
                 // The hitch is recorded inside the try, so an exception leaves it unlisted and
                 // returns false.
-                _hitches.Add(new Hitch { A = a, B = b, J = j });
+                _hitches.Add(new Hitch { CartA = a, CartB = b, Joint = j });
             }
             catch (Exception e)
             {

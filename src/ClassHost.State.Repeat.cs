@@ -616,11 +616,11 @@ internal sealed partial class ClassHost : MonoBehaviour
 
 	private sealed class Hitch
 	{
-		public PhysGrabCart A;
+		public PhysGrabCart CartA;
 
-		public PhysGrabCart B;
+		public PhysGrabCart CartB;
 
-		public SpringJoint J;
+		public SpringJoint Joint;
 	}
 
 	private readonly HashSet<int> _carefulUsed = new HashSet<int>();

@@ -629,9 +629,9 @@ namespace RepoRPG
         /// </summary>
         private sealed class Hitch
         {
-            public PhysGrabCart A;
-            public PhysGrabCart B;
-            public SpringJoint J;
+            public PhysGrabCart CartA;
+            public PhysGrabCart CartB;
+            public SpringJoint Joint;
         }
 
         /// <summary>
