@@ -14,11 +14,11 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         ClassTheme.Palette pal = ClassTheme.Cur;
         foreach (GItem it in _gItems)
         {
-            Rect r = new(0, y, w, it.H);
+            Rect r = new(0, y, w, it.Height);
             switch (it.Kind)
             {
                 case GKind.Head:
-                    ShadowLabel(new Rect(0, y + 4, w, it.H - 4), it.Text, _bodyB, AccentSoft, 2f);
+                    ShadowLabel(new Rect(0, y + 4, w, it.Height - 4), it.Text, _bodyB, AccentSoft, 2f);
                     break;
                 case GKind.Text:
                     FocusRing(r);
@@ -27,7 +27,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 case GKind.Bullet:
                     FocusRing(r);
                     ShadowLabel(new Rect(6, y, 18, LineH(_body)), "•", _body, Accent, 1f);
-                    Label(new Rect(26, y, w - 26, it.H), it.Text, _body);
+                    Label(new Rect(26, y, w - 26, it.Height), it.Text, _body);
                     break;
                 case GKind.Tip:
                 case GKind.Note:
@@ -44,7 +44,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     FocusRing(r);
                     float tw = Mathf.Min(220, w * 0.3f);
                     ShadowLabel(new Rect(0, y, tw, LineH(_bodyB) + 2), it.Text, _bodyB, it.Color, 2f);
-                    Label(new Rect(tw + 10, y, w - tw - 10, it.H), it.Text2, _body);
+                    Label(new Rect(tw + 10, y, w - tw - 10, it.Height), it.Meaning, _body);
                     break;
                 case GKind.Row:
                     FocusRing(r);
@@ -64,7 +64,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                         }
                         else
                         {
-                            int ti = Array.IndexOf(TabNames, it.Arg);
+                            int ti = Array.IndexOf(TabNames, it.Target);
                             if (ti >= 0) SwitchTabTo(ti);
                         }
                     }
@@ -91,7 +91,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     Label(new Rect(r.x + 12, r.y + 10, r.width - 24, r.height - 20), it.Text, _small);
                     if (Clicked(r))
                     {
-                        ClassDef pick = Plugin.Db.Get(it.Arg);
+                        ClassDef pick = Plugin.Db.Get(it.Target);
                         int ci = Array.IndexOf(TabNames, "Class");
                         if (pick != null && ci >= 0) { _viewClass = pick; SwitchTabTo(ci); }
                     }
@@ -99,7 +99,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 }
             }
             bool pairedTerm = it.Kind == GKind.Term || it.Kind == GKind.Bullet || it.Kind == GKind.Row;
-            y += it.H + (pairedTerm ? 4f : 8f);
+            y += it.Height + (pairedTerm ? 4f : 8f);
         }
     }
 
@@ -139,10 +139,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     Add(GKind.Space, "", w, 4);
                     break;
                 case "goto":
-                    _gItems.Add(new GItem { Kind = GKind.Goto, Text = b.label != "" ? b.label : "Go to " + b.tab, Arg = b.tab, H = BtnH + 8 });
+                    _gItems.Add(new GItem { Kind = GKind.Goto, Text = b.label != "" ? b.label : "Go to " + b.tab, Target = b.tab, Height = BtnH + 8 });
                     break;
                 case "walkthrough":
-                    _gItems.Add(new GItem { Kind = GKind.Walk, Text = b.label != "" ? b.label : "Show the walkthrough", H = BtnH + 8 });
+                    _gItems.Add(new GItem { Kind = GKind.Walk, Text = b.label != "" ? b.label : "Show the walkthrough", Height = BtnH + 8 });
                     break;
                 case "dynamic":
                     AddDynamic(b.name, w);
@@ -150,25 +150,25 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
         }
         _gTotalH = 0;
-        foreach (GItem it in _gItems) _gTotalH += it.H + (it.Kind == GKind.Term || it.Kind == GKind.Bullet || it.Kind == GKind.Row ? 4 : 8);
+        foreach (GItem it in _gItems) _gTotalH += it.Height + (it.Kind == GKind.Term || it.Kind == GKind.Bullet || it.Kind == GKind.Row ? 4 : 8);
         _gTotalH += 16;
     }
 
     private void Add(GKind k, string text, float w, float h = -1)
     {
         if (h < 0) h = k == GKind.Head ? LineH(_bodyB) + 8 : TextH(text, k == GKind.Row ? _small : _body, w);
-        _gItems.Add(new GItem { Kind = k, Text = text, H = h });
+        _gItems.Add(new GItem { Kind = k, Text = text, Height = h });
     }
     private void AddBox(GKind k, string text, float w)
     {
         float labelW = Mathf.Max(64, TextW("NOTE", _bodyB) + 16);
-        _gItems.Add(new GItem { Kind = k, Text = text, H = Mathf.Max(LineH(_bodyB), TextH(text, _body, w - 24 - labelW)) + 20 });
+        _gItems.Add(new GItem { Kind = k, Text = text, Height = Mathf.Max(LineH(_bodyB), TextH(text, _body, w - 24 - labelW)) + 20 });
     }
     private void AddTerm(string term, string meaning, float w, Color c)
     {
         float tw = Mathf.Min(220, w * 0.3f);
-        _gItems.Add(new GItem { Kind = GKind.Term, Text = term.ToUpperInvariant(), Text2 = meaning, Color = c,
-            H = Mathf.Max(LineH(_bodyB), TextH(meaning, _body, w - tw - 10)) });
+        _gItems.Add(new GItem { Kind = GKind.Term, Text = term.ToUpperInvariant(), Meaning = meaning, Color = c,
+            Height = Mathf.Max(LineH(_bodyB), TextH(meaning, _body, w - tw - 10)) });
     }
 
     private static string Hex(Color c) => "#" + ColorUtility.ToHtmlStringRGB(c);
@@ -186,7 +186,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     if (x > 0 && x + fw > w) { x = 0; y += BtnH + 4; }
                     x += fw + 6;
                 }
-                _gItems.Add(new GItem { Kind = GKind.Filter, H = y });
+                _gItems.Add(new GItem { Kind = GKind.Filter, Height = y });
                 if (_guideRole == 0)
                 {
                     List<string> tryIt = new();
@@ -212,7 +212,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                                    + (c.complexityTip != "" ? $"\n<b>Tip:</b> {c.complexityTip}" : "")
                                    + (partners.Count > 0 ? $"\n<b>Synergy partners:</b> {string.Join(", ", partners)}" : "");
                         float h = TextH(text, _small, w - 24) + 20;
-                        _gItems.Add(new GItem { Kind = GKind.ClassRow, Text = text, Arg = c.id, H = h });
+                        _gItems.Add(new GItem { Kind = GKind.ClassRow, Text = text, Target = c.id, Height = h });
                     }
                 }
                 break;

@@ -39,14 +39,14 @@ namespace RepoRPG
             {
                 // Full-width rect at the height the builder measured, shared by the focus ring,
                 // hover and click tests.
-                Rect r = new Rect(0f, y, w, it.H);
+                Rect r = new Rect(0f, y, w, it.Height);
 
                 switch (it.Kind)
                 {
                     case GKind.Head:
                         // Drawn 4px lower and 4px shorter, so the heading stays inside the LineH +
                         // 8 height that Add gives a Head row.
-                        ShadowLabel(new Rect(0f, y + 4f, w, it.H - 4f), it.Text, _bodyB, AccentSoft, 2f);
+                        ShadowLabel(new Rect(0f, y + 4f, w, it.Height - 4f), it.Text, _bodyB, AccentSoft, 2f);
                         break;
 
                     case GKind.Text:
@@ -62,7 +62,7 @@ namespace RepoRPG
                         // 26, which matches the w - 26 width the bullets are measured at in
                         // EnsureGuideView, so the wrapped lines fit the measured height.
                         ShadowLabel(new Rect(6f, y, 18f, LineH(_body)), "•", _body, Accent, 1f);
-                        Label(new Rect(26f, y, w - 26f, it.H), it.Text, _body);
+                        Label(new Rect(26f, y, w - 26f, it.Height), it.Text, _body);
                         break;
 
                     case GKind.Tip:
@@ -102,7 +102,7 @@ namespace RepoRPG
                         // Text holds the term, already uppercased by AddTerm, drawn in the row's
                         // own colour. Text2 holds the wrapped meaning to its right.
                         ShadowLabel(new Rect(0f, y, tw, LineH(_bodyB) + 2f), it.Text, _bodyB, it.Color, 2f);
-                        Label(new Rect(tw + 10f, y, w - tw - 10f, it.H), it.Text2, _body);
+                        Label(new Rect(tw + 10f, y, w - tw - 10f, it.Height), it.Meaning, _body);
                         break;
 
                     case GKind.Row:
@@ -129,7 +129,7 @@ namespace RepoRPG
                             {
                                 // A goto button looks its Arg up by exact name in TabNames. An
                                 // unknown tab name makes the button do nothing.
-                                int gi = Array.IndexOf(TabNames, it.Arg);
+                                int gi = Array.IndexOf(TabNames, it.Target);
 
                                 if (gi >= 0)
                                 {
@@ -184,7 +184,7 @@ namespace RepoRPG
 
                         if (Clicked(r))
                         {
-                            ClassDef cd = Plugin.Db.Get(it.Arg);
+                            ClassDef cd = Plugin.Db.Get(it.Target);
                             int ti = Array.IndexOf(TabNames, "Class");
 
                             // If the class id is not in the database or there is no "Class" tab,
@@ -205,7 +205,7 @@ namespace RepoRPG
 
                 // Bullets, terms and stat rows sit 4px apart so lists read as one block. Every
                 // other kind gets 8px.
-                y += it.H + (it.Kind == GKind.Bullet || it.Kind == GKind.Term || it.Kind == GKind.Row ? 4f : 8f);
+                y += it.Height + (it.Kind == GKind.Bullet || it.Kind == GKind.Term || it.Kind == GKind.Row ? 4f : 8f);
             }
         }
 
@@ -324,11 +324,11 @@ namespace RepoRPG
                     case "goto":
                         // A goto button with no label falls back to "Go to " plus the target tab
                         // name.
-                        _gItems.Add(new GItem { Kind = GKind.Goto, Text = b.label != "" ? b.label : "Go to " + b.tab, Arg = b.tab, H = BtnH + 8f });
+                        _gItems.Add(new GItem { Kind = GKind.Goto, Text = b.label != "" ? b.label : "Go to " + b.tab, Target = b.tab, Height = BtnH + 8f });
                         break;
 
                     case "walkthrough":
-                        _gItems.Add(new GItem { Kind = GKind.Walk, Text = b.label != "" ? b.label : "Show the walkthrough", H = BtnH + 8f });
+                        _gItems.Add(new GItem { Kind = GKind.Walk, Text = b.label != "" ? b.label : "Show the walkthrough", Height = BtnH + 8f });
                         break;
 
                     case "dynamic":
@@ -343,7 +343,7 @@ namespace RepoRPG
 
             foreach (GItem it in _gItems)
             {
-                _gTotalH += it.H + (it.Kind == GKind.Bullet || it.Kind == GKind.Term || it.Kind == GKind.Row ? 4f : 8f);
+                _gTotalH += it.Height + (it.Kind == GKind.Bullet || it.Kind == GKind.Term || it.Kind == GKind.Row ? 4f : 8f);
             }
 
             _gTotalH += 16f;
@@ -361,7 +361,7 @@ namespace RepoRPG
                 h = k == GKind.Head ? LineH(_bodyB) + 8f : TextH(text, k == GKind.Row ? _small : _body, w);
             }
 
-            _gItems.Add(new GItem { Kind = k, Text = text, H = h });
+            _gItems.Add(new GItem { Kind = k, Text = text, Height = h });
         }
 
         private void AddBox(GKind k, string text, float w)
@@ -372,7 +372,7 @@ namespace RepoRPG
             // above and below the text.
             float h = Mathf.Max(LineH(_bodyB), TextH(text, _body, w - 24f - lw)) + 20f;
 
-            _gItems.Add(new GItem { Kind = k, Text = text, H = h });
+            _gItems.Add(new GItem { Kind = k, Text = text, Height = h });
         }
 
         private void AddTerm(string term, string meaning, float w, Color c)
@@ -384,7 +384,7 @@ namespace RepoRPG
             float h = Mathf.Max(LineH(_bodyB), TextH(meaning, _body, w - tw - 10f));
 
             // The term is uppercased here, so the draw code uses it as is.
-            _gItems.Add(new GItem { Kind = GKind.Term, Text = term.ToUpperInvariant(), Text2 = meaning, Color = c, H = h });
+            _gItems.Add(new GItem { Kind = GKind.Term, Text = term.ToUpperInvariant(), Meaning = meaning, Color = c, Height = h });
         }
 
         // Runtime color (live palette field) -> rich text hex inside a guide string.
@@ -434,7 +434,7 @@ namespace RepoRPG
 
                     // The filter row carries no text; DrawGuideItems draws it straight from
                     // RoleFilters.
-                    _gItems.Add(new GItem { Kind = GKind.Filter, H = frows * rowH });
+                    _gItems.Add(new GItem { Kind = GKind.Filter, Height = frows * rowH });
 
                     // Recommended classes are suggested only under filter 0, and only when at
                     // least one class is marked recommended.
@@ -497,7 +497,7 @@ namespace RepoRPG
                             // matching the label rect in DrawGuideItems.
                             float ch = TextH(body, _small, w - 24f) + 20f;
 
-                            _gItems.Add(new GItem { Kind = GKind.ClassRow, Text = body, Arg = c.id, H = ch });
+                            _gItems.Add(new GItem { Kind = GKind.ClassRow, Text = body, Target = c.id, Height = ch });
                         }
                     }
                     break;

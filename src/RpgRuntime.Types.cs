@@ -16,10 +16,10 @@ namespace RepoRPG
         private sealed class GItem
         {
             public GKind Kind;
-            public float H;
+            public float Height;
             public string Text = "";
-            public string Text2 = "";
-            public string Arg = "";
+            public string Meaning = "";
+            public string Target = "";
             public Color Color = Color.white;
         }
 
