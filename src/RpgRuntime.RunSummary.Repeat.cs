@@ -778,7 +778,7 @@ internal sealed partial class RpgRuntime
             }
 
             PhysGrabObject pgo = v.GetComponent<PhysGrabObject>();
-            _scanPool.Add(new PoolItem { Obj = v, Pgo = pgo, Det = DetOf(pgo), Value = val });
+            _scanPool.Add(new PoolItem { Obj = v, Pgo = pgo, ImpactDetector = DetOf(pgo), Value = val });
         }
 
         _scanPool.Sort((a, b) => b.Value.CompareTo(a.Value));
@@ -794,7 +794,7 @@ internal sealed partial class RpgRuntime
         int inCart = 0;
         foreach (PoolItem it in _scanPool)
         {
-            if (InCart(it.Pgo, it.Det))
+            if (InCart(it.Pgo, it.ImpactDetector))
             {
                 inCart++;
             }

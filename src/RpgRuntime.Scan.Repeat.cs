@@ -20,12 +20,12 @@ bool FillFromPool(Vector3 me, out int added)
     {
         var p = _scanPool[i];
         bool have = p.Obj != null && p.Obj.gameObject.activeInHierarchy &&
-                    more < _scanWant && !InCart(p.Pgo, p.Det);
+                    more < _scanWant && !InCart(p.Pgo, p.ImpactDetector);
         if (have) more++;
         int ti = TrackedIndex(p.Obj);
         if (have && ti < 0 && p.Obj != null)
         {
-            AddTracked(p.Obj, Game.Get(p.Obj, "dollarValueCurrent", p.Value), _scanTill, true, p.Pgo, p.Det);
+            AddTracked(p.Obj, Game.Get(p.Obj, "dollarValueCurrent", p.Value), _scanTill, true, p.Pgo, p.ImpactDetector);
             added++; any = true;
             var vid = ClassHost.ViewId(p.Obj);
             var val = Game.Get(p.Obj, "dollarValueCurrent", p.Value);
@@ -35,12 +35,12 @@ bool FillFromPool(Vector3 me, out int added)
             // valuables without a valid viewId can't cross the wire; marked locally only
             if (vid != 0 && _scanSharing) _shareIds.Add(vid);
         }
-        else if (have && ti >= 0 && !_tracked[ti].Own)
+        else if (have && ti >= 0 && !_tracked[ti].OwnScan)
         {
-            _tracked[ti].Own = true;
+            _tracked[ti].OwnScan = true;
             _tracked[ti].Until = Mathf.Max(_tracked[ti].Until, _scanTill);
         }
-        else if (!have && ti >= 0 && _tracked[ti].Own)
+        else if (!have && ti >= 0 && _tracked[ti].OwnScan)
         {
             _tracked.RemoveAt(ti);
             any = true;
@@ -98,7 +98,7 @@ void AddTracked(ValuableObject obj, float value, float until, bool own = false,
     PhysGrabObject pgo = null, Component det = null)
 {
     foreach (var t in _tracked)
-        if (t.Obj == obj) { t.Until = Mathf.Max(t.Until, until); t.Own |= own; return; }
+        if (t.Obj == obj) { t.Until = Mathf.Max(t.Until, until); t.OwnScan |= own; return; }
     var all = obj.GetComponentsInChildren<Renderer>(false);
     var list = new List<Renderer>();
     foreach (var r in all)
@@ -110,15 +110,15 @@ void AddTracked(ValuableObject obj, float value, float until, bool own = false,
     if (pgo == null) pgo = obj.GetComponent<PhysGrabObject>();
     var t2 = new Tracked
     {
-        Obj = obj, Rends = list.ToArray(), Value = value, Until = until, Own = own,
-        Pgo = pgo, Det = det ?? DetOf(pgo),
+        Obj = obj, Rends = list.ToArray(), Value = value, Until = until, OwnScan = own,
+        Pgo = pgo, ImpactDetector = det ?? DetOf(pgo),
     };
     t2.Filters = new MeshFilter[t2.Rends.Length];
     for (int i = 0; i < t2.Rends.Length; i++)
         t2.Filters[i] = t2.Rends[i].GetComponent<MeshFilter>();
     t2.Col = ScanColor(obj, value);
     t2.Tag = ScanTag(obj, value);
-    t2.Mkt = ResearchSamples.IsSample(obj) ? "RESEARCH SAMPLE" : Market.Tag(ValueScale.CleanName(obj.gameObject.name));
+    t2.MarketTag = ResearchSamples.IsSample(obj) ? "RESEARCH SAMPLE" : Market.Tag(ValueScale.CleanName(obj.gameObject.name));
     _tracked.Add(t2);
 }
 
@@ -179,7 +179,7 @@ void TickScan(PlayerAvatar local)
         for (int i = _tracked.Count - 1; i >= 0; i--)
         {
             var t = _tracked[i];
-            if (t.Obj != null && InCart(t.Pgo, t.Det))
+            if (t.Obj != null && InCart(t.Pgo, t.ImpactDetector))
             {
                 _tracked.RemoveAt(i);
                 changed = true;
@@ -199,17 +199,17 @@ void TickScan(PlayerAvatar local)
         }
         // refresh bounds from own renderers; with none enabled, fall back to a
         // small box at the object's position.
-        t.HasB = false;
+        t.HasBounds = false;
         foreach (var r in t.Rends)
         {
             if (r == null || !r.enabled) continue;
-            if (!t.HasB) { t.B = r.bounds; t.HasB = true; }
-            else t.B.Encapsulate(r.bounds);
+            if (!t.HasBounds) { t.Bounds = r.bounds; t.HasBounds = true; }
+            else t.Bounds.Encapsulate(r.bounds);
         }
-        if (!t.HasB)
+        if (!t.HasBounds)
         {
-            t.B = new Bounds(t.Obj.transform.position, Vector3.one * TopRightY);
-            t.HasB = true;
+            t.Bounds = new Bounds(t.Obj.transform.position, Vector3.one * TopRightY);
+            t.HasBounds = true;
         }
     }
     if (_tracked.Count == 0)
@@ -224,7 +224,7 @@ void TickScan(PlayerAvatar local)
         foreach (var t in _tracked)
         {
             t.Value = Game.Get(t.Obj, "dollarValueCurrent", t.Value);
-            _scanHits.Add((t.B.center, t.Value, Vector3.Distance(t.B.center, local.transform.position)));
+            _scanHits.Add((t.Bounds.center, t.Value, Vector3.Distance(t.Bounds.center, local.transform.position)));
         }
     }
     if (Plugin.Cfg.ScanOutlines.Value && !Plugin.Cfg.ReducedEffects.Value) DrawScanHighlights(now);
@@ -254,7 +254,7 @@ void DrawScanHighlights(float now)
     foreach (var t in _tracked)
     {
         // close items fainter, so the tint doesn't swamp them
-        float dist = local != null ? Vector3.Distance(t.B.center, local.transform.position) : PromptGapTight;
+        float dist = local != null ? Vector3.Distance(t.Bounds.center, local.transform.position) : PromptGapTight;
         float alpha = breathe * Mathf.Lerp(RepeatFirst, 1f, Mathf.InverseLerp(1f, 3f, dist))
                     * FadeOut(t, now);
         _outlineMpb.SetColor("_Color", new Color(t.Col.r, t.Col.g, t.Col.b, alpha));

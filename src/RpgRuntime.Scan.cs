@@ -54,7 +54,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             Vector3 delta = valuable.transform.position - me;
             if (delta.sqrMagnitude > radius * radius) continue;
             var pgo = valuable.GetComponent<PhysGrabObject>();
-            _scanPool.Add(new PoolItem { Obj = valuable, Pgo = pgo, Det = DetOf(pgo), Value = value });
+            _scanPool.Add(new PoolItem { Obj = valuable, Pgo = pgo, ImpactDetector = DetOf(pgo), Value = value });
         }
         _scanPool.Sort((a, b) => b.Value.CompareTo(a.Value));
 
@@ -74,7 +74,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         int inCarts = 0;
         // This count only feeds the diagnostic message; carted items stay in the pool and
         // FillFromPool skips them.
-        foreach (var p in _scanPool) if (InCart(p.Pgo, p.Det)) inCarts++;
+        foreach (var p in _scanPool) if (InCart(p.Pgo, p.ImpactDetector)) inCarts++;
         FillFromPool(me, out _);
         AbilityDiag(
             $"scan: tracking {_tracked.Count} of {_scanPool.Count} valuables within {radius:0}m ({inCarts} in carts, skipped) for {till - Time.time:0.#}s");
@@ -97,12 +97,12 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             var p = _scanPool[i];
             // live counts eligible items so far. With _scanWant 3, a fourth active, uncarted item
             // is not eligible, and it is removed if this scan owns it.
-            bool eligible = p.Obj != null && p.Obj.gameObject.activeInHierarchy && live < _scanWant && !InCart(p.Pgo, p.Det);
+            bool eligible = p.Obj != null && p.Obj.gameObject.activeInHierarchy && live < _scanWant && !InCart(p.Pgo, p.ImpactDetector);
             if (eligible) live++;
             int idx = TrackedIndex(p.Obj);
             if (eligible && idx < 0 && p.Obj != null)
             {
-                AddTracked(p.Obj, Game.Get(p.Obj, "dollarValueCurrent", p.Value), _scanTill, own: true, p.Pgo, p.Det);
+                AddTracked(p.Obj, Game.Get(p.Obj, "dollarValueCurrent", p.Value), _scanTill, own: true, p.Pgo, p.ImpactDetector);
                 added++;
                 changed = true;
                 int vid = ClassHost.ViewId(p.Obj);
@@ -116,12 +116,12 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // Ids queue up during this pass and are sent together in one message below.
                 if (vid != 0 && _scanSharing) _shareIds.Add(vid);
             }
-            else if (eligible && idx >= 0 && !_tracked[idx].Own)
+            else if (eligible && idx >= 0 && !_tracked[idx].OwnScan)
             {
-                _tracked[idx].Own = true;
+                _tracked[idx].OwnScan = true;
                 _tracked[idx].Until = Mathf.Max(_tracked[idx].Until, _scanTill);
             }
-            else if (!eligible && idx >= 0 && _tracked[idx].Own)
+            else if (!eligible && idx >= 0 && _tracked[idx].OwnScan)
             {
                 _tracked.RemoveAt(idx);
                 changed = true;
@@ -202,7 +202,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             if (t.Obj == obj)
             {
                 t.Until = Mathf.Max(t.Until, until);
-                t.Own |= own;
+                t.OwnScan |= own;
                 return;
             }
         }
@@ -220,7 +220,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var track = new Tracked
         {
             Obj = obj, Rends = keep.ToArray(), Value = value, Until = until,
-            Own = own, Pgo = pgo, Det = det ?? DetOf(pgo)
+            OwnScan = own, Pgo = pgo, ImpactDetector = det ?? DetOf(pgo)
         };
         // Filters line up index for index with Rends, which DrawScanHighlights relies on.
         track.Filters = new MeshFilter[track.Rends.Length];
@@ -228,7 +228,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             track.Filters[i] = track.Rends[i].GetComponent<MeshFilter>();
         track.Col = ScanColor(obj, value);
         track.Tag = ScanTag(obj, value);
-        track.Mkt = ResearchSamples.IsSample(obj) ? "RESEARCH SAMPLE"
+        track.MarketTag = ResearchSamples.IsSample(obj) ? "RESEARCH SAMPLE"
             : Market.Tag(ValueScale.CleanName(obj.gameObject.name));
         _tracked.Add(track);
     }
@@ -315,7 +315,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             for (int i = _tracked.Count - 1; i >= 0; i--)
             {
                 var t = _tracked[i];
-                if (t.Obj != null && InCart(t.Pgo, t.Det))
+                if (t.Obj != null && InCart(t.Pgo, t.ImpactDetector))
                 {
                     _tracked.RemoveAt(i);
                     dropped = true;
@@ -331,16 +331,16 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         {
             var t = _tracked[i];
             if (t.Obj == null || !t.Obj.gameObject.activeInHierarchy || now >= t.Until) { _tracked.RemoveAt(i); continue; }
-            t.HasB = false;
+            t.HasBounds = false;
             foreach (var r in t.Rends)
             {
                 if (r == null || !r.enabled) continue;
-                if (!t.HasB) { t.B = r.bounds; t.HasB = true; }
-                else t.B.Encapsulate(r.bounds);
+                if (!t.HasBounds) { t.Bounds = r.bounds; t.HasBounds = true; }
+                else t.Bounds.Encapsulate(r.bounds);
             }
             // With no enabled renderer, a 0.3 m box around the object's position is used as its
             // bounds so the marker still draws.
-            if (!t.HasB) { t.B = new Bounds(t.Obj.transform.position, Vector3.one * 0.3f); t.HasB = true; }
+            if (!t.HasBounds) { t.Bounds = new Bounds(t.Obj.transform.position, Vector3.one * 0.3f); t.HasBounds = true; }
         }
         // The hit list is rebuilt at most every 0.25 s, or at once after _scanHudAt is zeroed, and
         // each entry's value is re-read at the same time.
@@ -352,7 +352,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             foreach (var t in _tracked)
             {
                 t.Value = Game.Get(t.Obj, "dollarValueCurrent", t.Value);
-                _scanHits.Add((t.B.center, t.Value, Vector3.Distance(t.B.center, local.transform.position)));
+                _scanHits.Add((t.Bounds.center, t.Value, Vector3.Distance(t.Bounds.center, local.transform.position)));
             }
         }
         if (Plugin.Cfg.ScanOutlines.Value && Plugin.Cfg.HudScanOutlines.Value && !Plugin.Cfg.ReducedEffects.Value)
@@ -385,7 +385,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         foreach (var t in _tracked)
         {
             // Without a local player the distance is taken as 10 m, which gives full strength.
-            float dist = me != null ? Vector3.Distance(t.B.center, me.transform.position) : 10f;
+            float dist = me != null ? Vector3.Distance(t.Bounds.center, me.transform.position) : 10f;
             float a = pulse * Mathf.Lerp(0.35f, 1f, Mathf.InverseLerp(1f, 3f, dist)) * FadeOut(t, now);
             _outlineMpb.SetColor("_Color", new Color(t.Col.r, t.Col.g, t.Col.b, a));
             for (int ri = 0; ri < t.Rends.Length; ri++)
@@ -463,7 +463,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
         foreach (var t in _tracked)
         {
-            Vector3 anchor = new Vector3(t.B.center.x, t.B.max.y + 0.15f, t.B.center.z);
+            Vector3 anchor = new Vector3(t.Bounds.center.x, t.Bounds.max.y + 0.15f, t.Bounds.center.z);
             Vector3 sp = Game.ToScreen(cam, anchor);
             // The screen position is divided by the UI scale and its y axis flipped to GUI
             // coordinates.
@@ -473,8 +473,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // the right way.
             if (behind) { ux = vw - ux; uy = vh - uy; }
             bool offscreen = behind || ux < edge || ux > vw - edge || uy < edge || uy > vh - edge;
-            float dist = Vector3.Distance(meP, t.B.center);
-            float rel = t.B.center.y - (meP.y + 1f);
+            float dist = Vector3.Distance(meP, t.Bounds.center);
+            float rel = t.Bounds.center.y - (meP.y + 1f);
             float fade = Mathf.Lerp(0.25f, 1f, Mathf.InverseLerp(1.2f, 3.5f, dist)) * FadeOut(t, now);
             var center = new Vector2(vw / 2f, vh / 2f);
             var marker = new Vector2(ux, uy);
@@ -502,7 +502,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
             else if (!Plugin.Cfg.ReducedEffects.Value && Plugin.Cfg.ScanOutlines.Value && Plugin.Cfg.HudScanOutlines.Value)
                 DrawBrackets(cam, t, scale, fade);
-            string line = $"${t.Value:N0}  {dist:0}m" + (t.Mkt != "" ? "  · " + t.Mkt : "");
+            string line = $"${t.Value:N0}  {dist:0}m" + (t.MarketTag != "" ? "  · " + t.MarketTag : "");
             if (Plugin.Cfg.ColorblindMode.Value && t.Tag != "") line = t.Tag + "  " + line;
             // Height difference is measured from 1 m above the player's position. Beyond 2.2 m it
             // is appended to the label and a triangle is drawn, flipped 180 degrees when the item
@@ -565,7 +565,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     /// </summary>
     private void DrawBrackets(Camera cam, Tracked t, float scale, float alpha)
     {
-        var b = t.B;
+        var b = t.Bounds;
         float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
         for (int i = 0; i < 8; i++)
         {

@@ -39,14 +39,14 @@ void DrawScanMarkers(float vw, float vh)
     var savedMat = GUI.matrix;
     foreach (var t in _tracked)
     {
-        var wp = new Vector3(t.B.center.x, t.B.max.y + 0.15f, t.B.center.z);
+        var wp = new Vector3(t.Bounds.center.x, t.Bounds.max.y + 0.15f, t.Bounds.center.z);
         var sp = Game.ToScreen(cam, wp);
         float x = sp.x / s, y = (Screen.height - sp.y) / s;
         bool behind = sp.z < 0f;
         if (behind) { x = vw - x; y = vh - y; } // w<0 inverts the screen mapping
         bool offscreen = behind || x < edge || x > vw - edge || y < edge || y > vh - edge;
-        float dist = Vector3.Distance(me, t.B.center);
-        float dy = t.B.center.y - (me.y + 1f);
+        float dist = Vector3.Distance(me, t.Bounds.center);
+        float dy = t.Bounds.center.y - (me.y + 1f);
         float fade = Mathf.Lerp(0.25f, 1f, Mathf.InverseLerp(1.2f, 3.5f, dist)) * FadeOut(t, now);
         var center = new Vector2(vw / 2f, vh / 2f);
         var a = new Vector2(x, y);
@@ -76,7 +76,7 @@ void DrawScanMarkers(float vw, float vh)
         {
             DrawBrackets(cam, t, s, fade); // corner brackets around the target
         }
-        string text = $"${t.Value:N0}  {dist:0}m" + (t.Mkt != "" ? "  · " + t.Mkt : "");
+        string text = $"${t.Value:N0}  {dist:0}m" + (t.MarketTag != "" ? "  · " + t.MarketTag : "");
         if (Plugin.Cfg.ColorblindMode.Value && t.Tag != "") text = t.Tag + "  " + text;
         bool vArt = Mathf.Abs(dy) > 2.2f; // clearly on another floor
         if (vArt) text += $"   {Mathf.Abs(dy):0}m";
@@ -131,7 +131,7 @@ Rect AvoidHud(Rect r, float vw, float vh)
 // pixels; arm length follows the box's shorter side, clamped.
 void DrawBrackets(Camera cam, Tracked t, float scale, float alpha)
 {
-    var b = t.B;
+    var b = t.Bounds;
     float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
     for (int i = 0; i < 8; i++)
     {

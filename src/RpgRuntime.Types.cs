@@ -134,18 +134,18 @@ namespace RepoRPG
             public Color Col;
             public float Value;
             public float Until;
-            public Bounds B;
-            public bool HasB;
-            public bool Own;
+            public Bounds Bounds;
+            public bool HasBounds;
+            public bool OwnScan;
             public PhysGrabObject Pgo;
-            public Component Det;
+            public Component ImpactDetector;
             public Renderer[] Rends = Array.Empty<Renderer>();
             public MeshFilter[] Filters = Array.Empty<MeshFilter>();
             public string Tag = "";
-            public string Mkt = "";
+            public string MarketTag = "";
         }
 
-        private sealed class PoolItem { public ValuableObject Obj; public PhysGrabObject Pgo; public Component Det; public float Value; }
+        private sealed class PoolItem { public ValuableObject Obj; public PhysGrabObject Pgo; public Component ImpactDetector; public float Value; }
 
         private sealed class AbilityNums
         {
