@@ -255,7 +255,7 @@ namespace RepoRPG
                 foreach (var sh in Elements.Live)
                 {
                     var pv = PhotonView.Find(sh.ViewId);
-                    if (pv != null) _elemMarks.Add(new ElemMark { T = pv.transform, S = sh });
+                    if (pv != null) _elemMarks.Add(new ElemMark { Target = pv.transform, State = sh });
                 }
             }
             var cam = Camera.main;
@@ -272,8 +272,8 @@ namespace RepoRPG
             int spawned = 0;
             foreach (var m in _elemMarks)
             {
-                if (m.T == null) continue;
-                var w = m.T.position + Vector3.up * 1.9f;
+                if (m.Target == null) continue;
+                var w = m.Target.position + Vector3.up * 1.9f;
                 // Marks more than 35 units from the camera are skipped, compared as squared
                 // distances.
                 if ((w - cam.transform.position).sqrMagnitude > 35f * 35f) continue;
@@ -283,13 +283,13 @@ namespace RepoRPG
                 {
                     // Picks the lowest set element bit: bits 0b10100 give order 3, so each mark
                     // bursts one element even when several are set.
-                    int order = (m.S.Bits & 1) != 0 ? 1 : (m.S.Bits & 2) != 0 ? 2 : (m.S.Bits & 4) != 0 ? 3 : (m.S.Bits & 8) != 0 ? 4 : (m.S.Bits & 16) != 0 ? 5 : 0;
+                    int order = (m.State.Bits & 1) != 0 ? 1 : (m.State.Bits & 2) != 0 ? 2 : (m.State.Bits & 4) != 0 ? 3 : (m.State.Bits & 8) != 0 ? 4 : (m.State.Bits & 16) != 0 ? 5 : 0;
                     if (order > 0)
                     {
                         // Frozen targets use the larger arguments, 12 and 0.7 instead of 7 and
                         // 0.45.
-                        ElementFx.Burst(m.T.position + Vector3.up * 0.9f, order,
-                            m.S.Frozen ? 12 : 7, m.S.Frozen ? 0.7f : 0.45f, false);
+                        ElementFx.Burst(m.Target.position + Vector3.up * 0.9f, order,
+                            m.State.Frozen ? 12 : 7, m.State.Frozen ? 0.7f : 0.45f, false);
                         spawned++;
                     }
                 }
@@ -303,23 +303,23 @@ namespace RepoRPG
                 // Element e uses bit 1 << (e - 1), and the count centres the row. With bits
                 // 0b10100 (elements 3 and 5) and sq 15, the row is 38 wide and starts 19 left of
                 // the mark.
-                int n = 0; for (int e = 1; e <= 5; e++) if ((m.S.Bits & (1 << (e - 1))) != 0) n++;
+                int n = 0; for (int e = 1; e <= 5; e++) if ((m.State.Bits & (1 << (e - 1))) != 0) n++;
                 float x = sx - (n * (sq + 4f)) / 2f;
                 for (int e = 1; e <= 5; e++)
                 {
-                    if ((m.S.Bits & (1 << (e - 1))) == 0) continue;
+                    if ((m.State.Bits & (1 << (e - 1))) == 0) continue;
                     var rr = new Rect(x, sy - sq, sq, sq);
                     DrawElementShape(rr, e);
                     // Only elements 1, 3, 4 and 5 have a counter, so element 2 never shows a
                     // number; counts of 1 are hidden.
-                    int turns = e == 1 ? m.S.Burn : e == 3 ? m.S.Chill : e == 4 ? m.S.Rot : e == 5 ? m.S.Weaken : 0;
+                    int turns = e == 1 ? m.State.Burn : e == 3 ? m.State.Chill : e == 4 ? m.State.Rot : e == 5 ? m.State.Weaken : 0;
                     if (turns > 1)
                         ShadowLabel(new Rect(rr.x, rr.yMax - lh * 0.4f, rr.width + 6f, lh), turns.ToString(),
                             _smallCenter, Color.white);
                     x += sq + 4f;
                 }
                 // The frozen border wraps the whole icon row with a 3-unit margin.
-                if (m.S.Frozen)
+                if (m.State.Frozen)
                     Border(new Rect(sx - (n * (sq + 4f)) / 2f - 3f, sy - sq - 3f, n * (sq + 4f) + 2f, sq + 6f),
                         new Color(0.90f, 0.97f, 1.00f, 0.9f), 2f);
             }

@@ -217,8 +217,8 @@ namespace RepoRPG
 
         private struct ElemMark
         {
-            public Transform T;
-            public Elements.Shown S;
+            public Transform Target;
+            public Elements.Shown State;
         }
 
         private struct FocusItem
