@@ -99,11 +99,11 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         ShadowLabel(new Rect(r.x + pad, r.y + pad, nw, nameH + 2f), FitWidth("n|" + n.id + "|" + nw.ToString("0"), nt, _bodyB, nw), _bodyB,
             n.capstone ? new Color(1f, 0.75f, 0.2f) : TextMain, 1f);
         float y = r.y + pad + nameH;
-        if (_tl.Eff > 0)
+        if (_tl.EffectLines > 0)
         {
             y += 4f;
-            float eh = _tl.Eff == 3 ? TextH("Ag\nAg\nAg", _small, inner) : _tl.Eff == 2 ? TextH("Ag\nAg", _small, inner) : TextH("Ag", _small, inner);
-            Label(new Rect(r.x + pad, y, inner, eh + 2f), FitLines("e|" + n.id, NodeText(n), _small, inner, _tl.Eff), _small);
+            float eh = _tl.EffectLines == 3 ? TextH("Ag\nAg\nAg", _small, inner) : _tl.EffectLines == 2 ? TextH("Ag\nAg", _small, inner) : TextH("Ag", _small, inner);
+            Label(new Rect(r.x + pad, y, inner, eh + 2f), FitLines("e|" + n.id, NodeText(n), _small, inner, _tl.EffectLines), _small);
             y += eh;
         }
         string status = NodeStatus(c, b, n, interactive, rank, now, block, out Color sc);

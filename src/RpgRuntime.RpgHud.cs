@@ -567,15 +567,15 @@ namespace RepoRPG
                         FitWidth("n|" + n.id + "|" + nameW.ToString("0"), name, _bodyB, nameW),
                         _bodyB, n.capstone ? new Color(1f, 0.75f, 0.2f) : TextMain, 1f);
             float y = r.y + pad + lh;
-            // _tl.Eff is the number of effect-text lines (1 to 3). The box height is measured from
+            // _tl.EffectLines is the number of effect-text lines (1 to 3). The box height is measured from
             // the same number of "Ag" probe lines.
-            if (_tl.Eff > 0)
+            if (_tl.EffectLines > 0)
             {
                 y += 4f;
-                float eh = _tl.Eff == 3 ? TextH("Ag\nAg\nAg", _small, cw)
-                         : _tl.Eff == 2 ? TextH("Ag\nAg", _small, cw)
+                float eh = _tl.EffectLines == 3 ? TextH("Ag\nAg\nAg", _small, cw)
+                         : _tl.EffectLines == 2 ? TextH("Ag\nAg", _small, cw)
                          : TextH("Ag", _small, cw);
-                Label(new Rect(r.x + pad, y, cw, eh + 2f), FitLines("e|" + n.id, NodeText(n), _small, cw, _tl.Eff), _small);
+                Label(new Rect(r.x + pad, y, cw, eh + 2f), FitLines("e|" + n.id, NodeText(n), _small, cw, _tl.EffectLines), _small);
             }
             string status = NodeStatus(c, b, n, interactive, rank, now, block, out Color col);
             // When the layout shows a status line, it gets a tier or capstone prefix and the

@@ -355,7 +355,7 @@ namespace RepoRPG
         private struct TreeLayout
         {
             public string Key;
-            public int Eff;
+            public int EffectLines;
             public bool Status;
             public float Pad;
             public float NodeH;

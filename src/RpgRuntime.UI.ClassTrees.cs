@@ -159,7 +159,7 @@ namespace RepoRPG
                 + (st ? 4 + stH : 0f);
             // Tiers run from roomiest to tightest, dropping effect lines, then padding and gap,
             // then the status line. The first tier that fits is used.
-            var tiers = new (int Eff, bool Status, float Pad, float Gap)[]
+            var tiers = new (int EffectLines, bool Status, float Pad, float Gap)[]
             {
                 (3, true, PadIn, MinTextPx),
                 (3, true, 8f, 8f), (2, true, 8f, 8f),
@@ -172,19 +172,19 @@ namespace RepoRPG
             float vis = height - headH;            // the band below the header
             foreach (var t in tiers)
             {
-                float nh = h(t.Eff, t.Status, t.Pad);
+                float nh = h(t.EffectLines, t.Status, t.Pad);
                 float need = rows * nh + (rows - 1) * t.Gap;
                 if (need <= vis)
                 {
                     // Grow the gap to use the spare height, up to a cap.
                     float gap = rows > 1 ? Mathf.Min(t.Gap + (vis - need) / (rows - 1), 36f) : t.Gap;
-                    return new TreeLayout { Key = key, Eff = t.Eff, Status = t.Status, Pad = t.Pad,
+                    return new TreeLayout { Key = key, EffectLines = t.EffectLines, Status = t.Status, Pad = t.Pad,
                         NodeH = nh, Gap = gap, HeadH = headH, ContentH = height, Scroll = false };
                 }
             }
             // Nothing fits: scroll with small cards.
             float minNh = h(1, true, 6f);
-            return new TreeLayout { Key = key, Eff = 1, Status = true, Pad = 6f, NodeH = minNh, Gap = 6f,
+            return new TreeLayout { Key = key, EffectLines = 1, Status = true, Pad = 6f, NodeH = minNh, Gap = 6f,
                 HeadH = headH, ContentH = headH + rows * minNh + (rows - 1) * 6f + PadIn, Scroll = true };
         }
 

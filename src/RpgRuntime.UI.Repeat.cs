@@ -633,13 +633,13 @@ namespace RepoRPG
                 if (need > usable) continue;
                 // The row's own gap opens while there is room, up to 36 px.
                 float fill = rows > 1 ? Mathf.Min(tier.Item4 + (usable - need) / (rows - 1), 36f) : tier.Item4;
-                return new TreeLayout { Key = key, Eff = tier.Item1, Status = tier.Item2, Pad = tier.Item3,
+                return new TreeLayout { Key = key, EffectLines = tier.Item1, Status = tier.Item2, Pad = tier.Item3,
                     NodeH = nh, Gap = fill, HeadH = headerH, ContentH = height,
                     Scroll = false };
             }
             // Floor reached: scroll.
             float floorH = H(1, true, 6f);
-            return new TreeLayout { Key = key, Eff = 1, Status = true, Pad = 6f,
+            return new TreeLayout { Key = key, EffectLines = 1, Status = true, Pad = 6f,
                 NodeH = floorH, Gap = 6f, HeadH = headerH,
                 ContentH = headerH + rows * floorH + (rows - 1) * 6f + PadIn, Scroll = true };
         }
