@@ -210,9 +210,9 @@ namespace RepoRPG
         private int _vuSceneSerial;
         private bool _vuSnap;
         private RunShape.Recap _recap;
-        private static System.Type _tMm;
-        private static System.Type _tIm;
-        private static System.Type _tChat;
+        private static System.Type _menuManagerType;
+        private static System.Type _inputManagerType;
+        private static System.Type _chatManagerType;
         private static FieldInfo _mmInst;
         private static FieldInfo _mmState;
         private static FieldInfo _mmPage;

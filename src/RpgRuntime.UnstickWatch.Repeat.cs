@@ -173,28 +173,28 @@ namespace RepoRPG
             return;
         }
         _vuResolved = true;
-        _tMm = AccessTools.TypeByName("MenuManager");
-        _tIm = AccessTools.TypeByName("InputManager");
-        _tChat = AccessTools.TypeByName("ChatManager");
-        _mmInst = FieldOf(_tMm, "instance");
-        _mmState = FieldOf(_tMm, "currentMenuState");
-        _mmPage = FieldOf(_tMm, "currentMenuPage");
-        _mmText = FieldOf(_tMm, "textInputActive");
+        _menuManagerType = AccessTools.TypeByName("MenuManager");
+        _inputManagerType = AccessTools.TypeByName("InputManager");
+        _chatManagerType = AccessTools.TypeByName("ChatManager");
+        _mmInst = FieldOf(_menuManagerType, "instance");
+        _mmState = FieldOf(_menuManagerType, "currentMenuState");
+        _mmPage = FieldOf(_menuManagerType, "currentMenuPage");
+        _mmText = FieldOf(_menuManagerType, "textInputActive");
         _pageIndex = FieldOf(AccessTools.TypeByName("MenuPage"), "menuPageIndex");
-        _imInst = FieldOf(_tIm, "instance");
-        _imActions = FieldOf(_tIm, "inputSystemActions");
-        _imMove = FieldOf(_tIm, "disableMovementTimer");
-        _imExcept = FieldOf(_tIm, "disableControlsExceptTimer");
-        _imInclude = FieldOf(_tIm, "disableControlsIncludeTimer");
-        _chatInst = FieldOf(_tChat, "instance");
-        _chatActive = FieldOf(_tChat, "chatActive");
-        _chatState = FieldOf(_tChat, "chatState");
+        _imInst = FieldOf(_inputManagerType, "instance");
+        _imActions = FieldOf(_inputManagerType, "inputSystemActions");
+        _imMove = FieldOf(_inputManagerType, "disableMovementTimer");
+        _imExcept = FieldOf(_inputManagerType, "disableControlsExceptTimer");
+        _imInclude = FieldOf(_inputManagerType, "disableControlsIncludeTimer");
+        _chatInst = FieldOf(_chatManagerType, "instance");
+        _chatActive = FieldOf(_chatManagerType, "chatActive");
+        _chatState = FieldOf(_chatManagerType, "chatState");
         _gdEsc = FieldOf(typeof(GameDirector), "disableEscMenuTimer");
         _gdDisable = FieldOf(typeof(GameDirector), "DisableInput");
         _gdDisableTimer = FieldOf(typeof(GameDirector), "DisableInputTimer");
         _pcInput = FieldOf(typeof(PlayerController), "InputDisableTimer");
-        _closeAll = _tMm == null ? null : AccessTools.Method(_tMm, "PageCloseAll");
-        _toPlayer = _tIm == null ? null : AccessTools.Method(_tIm, "SwitchToPlayerInputs");
+        _closeAll = _menuManagerType == null ? null : AccessTools.Method(_menuManagerType, "PageCloseAll");
+        _toPlayer = _inputManagerType == null ? null : AccessTools.Method(_inputManagerType, "SwitchToPlayerInputs");
         if (_imActions != null)
         {
             _actPlayer = AccessTools.Property(_imActions.FieldType, "Player");

@@ -439,11 +439,11 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     private bool _vuSnap;
 
-    private static Type _tMm;
+    private static Type _menuManagerType;
 
-    private static Type _tIm;
+    private static Type _inputManagerType;
 
-    private static Type _tChat;
+    private static Type _chatManagerType;
 
     private static FieldInfo _mmInst;
 
