@@ -416,13 +416,13 @@ namespace RepoRPG
         private bool _hudRebuild;
         private bool _contrastChecked;
         private float _contentBottom;
-        private RpgRuntime.LeftLayout _ll;
+        private RpgRuntime.LeftLayout _leftLayout;
         private RpgRuntime.ClassTip _stripTip;
         private const float TreeMinW = 180f;
         private bool _classViewSet;
         private bool _prestigeTab;
-        private RpgRuntime.TreeLayout _tl;
-        private bool _tlActive;
+        private RpgRuntime.TreeLayout _treeLayout;
+        private bool _treeLayoutActive;
         private RpgRuntime.ClassTip _tip;
         private int _cxFilter;
         private bool _cxSort;

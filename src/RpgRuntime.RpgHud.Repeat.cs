@@ -84,7 +84,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     private void DrawCompactNode(Rect r, ClassDef c, BranchDef b, NodeDef n, bool interactive, int rank, int now, ClassDatabase.RankBlock block)
     {
-        float pad = _tl.Pad, inner = r.width - 2f * pad;
+        float pad = _treeLayout.Pad, inner = r.width - 2f * pad;
         float px = Mathf.Round(9f * Mathf.Min(_fontMul, 1.5f)), slot = px + 4f;
         float nameH = LineH(_bodyB);
         for (int i = 0; i < n.maxRank; i++)
@@ -99,15 +99,15 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         ShadowLabel(new Rect(r.x + pad, r.y + pad, nw, nameH + 2f), FitWidth("n|" + n.id + "|" + nw.ToString("0"), nt, _bodyB, nw), _bodyB,
             n.capstone ? new Color(1f, 0.75f, 0.2f) : TextMain, 1f);
         float y = r.y + pad + nameH;
-        if (_tl.EffectLines > 0)
+        if (_treeLayout.EffectLines > 0)
         {
             y += 4f;
-            float eh = _tl.EffectLines == 3 ? TextH("Ag\nAg\nAg", _small, inner) : _tl.EffectLines == 2 ? TextH("Ag\nAg", _small, inner) : TextH("Ag", _small, inner);
-            Label(new Rect(r.x + pad, y, inner, eh + 2f), FitLines("e|" + n.id, NodeText(n), _small, inner, _tl.EffectLines), _small);
+            float eh = _treeLayout.EffectLines == 3 ? TextH("Ag\nAg\nAg", _small, inner) : _treeLayout.EffectLines == 2 ? TextH("Ag\nAg", _small, inner) : TextH("Ag", _small, inner);
+            Label(new Rect(r.x + pad, y, inner, eh + 2f), FitLines("e|" + n.id, NodeText(n), _small, inner, _treeLayout.EffectLines), _small);
             y += eh;
         }
         string status = NodeStatus(c, b, n, interactive, rank, now, block, out Color sc);
-        if (_tl.Status)
+        if (_treeLayout.Status)
             Label(new Rect(r.x + pad, r.yMax - pad - LineH(_smallLine), inner, LineH(_smallLine) + 2f),
                 (n.capstone ? "CAPSTONE  " : $"T{n.tier}  ") + status, _smallLine);
         else if (sc.a > 0f)

@@ -536,7 +536,7 @@ namespace RepoRPG
         private void DrawCompactNode(Rect r, ClassDef c, BranchDef b, NodeDef n, bool interactive,
                                      int rank, int now, ClassDatabase.RankBlock block)
         {
-            float pad = _tl.Pad;
+            float pad = _treeLayout.Pad;
             float cw = r.width - 2f * pad;
             float pip = Mathf.Round(9f * Mathf.Min(_fontMul, 1.5f));
             float step = pip + 4f;
@@ -567,21 +567,21 @@ namespace RepoRPG
                         FitWidth("n|" + n.id + "|" + nameW.ToString("0"), name, _bodyB, nameW),
                         _bodyB, n.capstone ? new Color(1f, 0.75f, 0.2f) : TextMain, 1f);
             float y = r.y + pad + lh;
-            // _tl.EffectLines is the number of effect-text lines (1 to 3). The box height is measured from
+            // _treeLayout.EffectLines is the number of effect-text lines (1 to 3). The box height is measured from
             // the same number of "Ag" probe lines.
-            if (_tl.EffectLines > 0)
+            if (_treeLayout.EffectLines > 0)
             {
                 y += 4f;
-                float eh = _tl.EffectLines == 3 ? TextH("Ag\nAg\nAg", _small, cw)
-                         : _tl.EffectLines == 2 ? TextH("Ag\nAg", _small, cw)
+                float eh = _treeLayout.EffectLines == 3 ? TextH("Ag\nAg\nAg", _small, cw)
+                         : _treeLayout.EffectLines == 2 ? TextH("Ag\nAg", _small, cw)
                          : TextH("Ag", _small, cw);
-                Label(new Rect(r.x + pad, y, cw, eh + 2f), FitLines("e|" + n.id, NodeText(n), _small, cw, _tl.EffectLines), _small);
+                Label(new Rect(r.x + pad, y, cw, eh + 2f), FitLines("e|" + n.id, NodeText(n), _small, cw, _treeLayout.EffectLines), _small);
             }
             string status = NodeStatus(c, b, n, interactive, rank, now, block, out Color col);
             // When the layout shows a status line, it gets a tier or capstone prefix and the
             // colour strip is skipped. Otherwise a 3-unit strip along the bottom carries the
             // status colour, unless it is clear.
-            if (_tl.Status)
+            if (_treeLayout.Status)
             {
                 Label(new Rect(r.x + pad, r.yMax - pad - LineH(_smallLine), cw, LineH(_smallLine) + 2f),
                       (n.capstone ? "CAPSTONE  " : $"T{n.tier}  ") + status, _smallLine);

@@ -205,12 +205,12 @@ namespace RepoRPG
             if (sealed_) GUI.color = new Color(prev.r, prev.g, prev.b, prev.a * 0.82f);
             try
             {
-                if (_tlActive) DrawCompactNode(r, c, b, n, interactive, rank, now, block);
+                if (_treeLayoutActive) DrawCompactNode(r, c, b, n, interactive, rank, now, block);
                 else DrawNodeContent(r, c, b, n, interactive, rank, now, block);
             }
             finally { GUI.color = prev; }
 
-            if (_tlActive && hover && Event.current.type == EventType.Repaint)
+            if (_treeLayoutActive && hover && Event.current.type == EventType.Repaint)
                 TipForNode(r, c, b, n, interactive, rank, now, block);
 
             if (!interactive || _dialogOpen) return;
@@ -424,14 +424,14 @@ namespace RepoRPG
             string key = string.Format("{0}|{1:0}|{2:0}|{3:0.00}|{4}|{5}|{6}|{7}|{8}|{9}",
                 vc.id, area.width, area.height, _fontMul, _builtStyle, alt, isCurrent,
                 Game.ClassPickOpen(), synergies, Account.PrestigeUsable(vc.id));
-            if (_ll.Key == key) return _ll;
+            if (_leftLayout.Key == key) return _leftLayout;
             var ll = new LeftLayout { Key = key };
             float colW = Mathf.Clamp(area.width * 0.28f, 260f, 400f);
             colW = Mathf.Max(colW, 250f * Mathf.Min(_fontMul, 1.4f));
             float treesW = area.width - colW - 16f;
             ll.Wide = treesW >= 540f * _fontMul + 32f;
             ll.W = colW;
-            if (!ll.Wide) { _ll = ll; return ll; }
+            if (!ll.Wide) { _leftLayout = ll; return ll; }
             float textW = colW - S4;
             ll.TopH = LineH(_h2) + 4f + LineH(_smallLine) + 8f + 3f * (LineH(_smallLine) + 4f) + 4f + 8f;
             int buttons = 2 + (alt ? 1 : 0) + (PrestigeTight(vc, treesW) ? 1 : 0);
@@ -453,16 +453,16 @@ namespace RepoRPG
                 if (cards + chipsFull <= room)
                 {
                     ll.DescLines = lines; ll.CardH = cardH; ll.ChipsH = chipsFull;
-                    _ll = ll; return ll;
+                    _leftLayout = ll; return ll;
                 }
                 if (lines == 1 && cards + chipsCompact <= room)
                 {
                     ll.DescLines = 1; ll.CardH = cardH; ll.ChipsH = chipsCompact; ll.ChipsCompact = true;
-                    _ll = ll; return ll;
+                    _leftLayout = ll; return ll;
                 }
             }
             ll.Wide = false;
-            _ll = ll;
+            _leftLayout = ll;
             return ll;
         }
 

@@ -381,7 +381,7 @@ namespace RepoRPG
             }
             try
             {
-                if (_tlActive)
+                if (_treeLayoutActive)
                 {
                     DrawCompactNode(r, c, b, n, interactive, rank, now, block);
                 }
@@ -394,7 +394,7 @@ namespace RepoRPG
             {
                 GUI.color = saved;
             }
-            if (_tlActive && hover && Event.current.type == EventType.Repaint)
+            if (_treeLayoutActive && hover && Event.current.type == EventType.Repaint)
             {
                 // The compact layout has no room for status text, so it shows details in a tooltip
                 // while hovered, drawn on Repaint only.
@@ -761,9 +761,9 @@ namespace RepoRPG
             int synergyCount = Synergies.For(vc.id).Count;
             string key = string.Format("{0}|{1:0}|{2:0}|{3:0.00}|{4}|{5}|{6}|{7}|{8}|{9}",
                 vc.id, area.width, area.height, _fontMul, _builtStyle, hasAlt, isCurrent, Game.ClassPickOpen(), synergyCount, Account.PrestigeUsable(vc.id));
-            if (_ll.Key == key)
+            if (_leftLayout.Key == key)
             {
-                return _ll;
+                return _leftLayout;
             }
             LeftLayout layout = new LeftLayout { Key = key };
             // Worked example: an area 1200 wide gives 336 (inside the 260–400 clamp), and the
@@ -777,7 +777,7 @@ namespace RepoRPG
             layout.W = leftW;
             if (!layout.Wide)
             {
-                _ll = layout;
+                _leftLayout = layout;
                 return layout;
             }
             float textW = leftW - S4;
@@ -817,7 +817,7 @@ namespace RepoRPG
                     layout.DescLines = lines;
                     layout.CardH = cardH;
                     layout.ChipsH = chipsFull;
-                    _ll = layout;
+                    _leftLayout = layout;
                     return layout;
                 }
                 if (lines == 1 && cardsH + chipsCompact <= room)
@@ -826,12 +826,12 @@ namespace RepoRPG
                     layout.CardH = cardH;
                     layout.ChipsH = chipsCompact;
                     layout.ChipsCompact = true;
-                    _ll = layout;
+                    _leftLayout = layout;
                     return layout;
                 }
             }
             layout.Wide = false;
-            _ll = layout;
+            _leftLayout = layout;
             return layout;
         }
 

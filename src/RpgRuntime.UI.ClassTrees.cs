@@ -2,9 +2,9 @@
  * Lays out and draws the talent-tree columns. DrawTalentTrees chooses the branches to show: the
  * three main branches, a fourth prestige column when it is usable, or the prestige branch alone on
  * its tab when PrestigeTight reports too little width. LayoutTrees fits the rows to the card
- * height by trying denser tiers and falls back to scrolling. The fitted layout is kept in _tl and
- * rebuilt only when its key changes. _tlActive is true only while nodes are drawn, and NodeRect
- * reads _tl's node height and gap.
+ * height by trying denser tiers and falls back to scrolling. The fitted layout is kept in _treeLayout and
+ * rebuilt only when its key changes. _treeLayoutActive is true only while nodes are drawn, and NodeRect
+ * reads _treeLayout's node height and gap.
  */
 using System;
 using UnityEngine;
@@ -72,23 +72,23 @@ namespace RepoRPG
                 vc.id, _cols.Count, rows, area.width, area.height, _fontMul, _builtStyle);
             // The key covers class, column count, rows, area size, font scale and _builtStyle. The
             // layout is refitted only when one of these changes.
-            if (_tl.Key != key)
-            { _tl = LayoutTrees(key, area.height, rows); }
+            if (_treeLayout.Key != key)
+            { _treeLayout = LayoutTrees(key, area.height, rows); }
 
             float originX = left;
             float originY = area.y;
-            if (_tl.Scroll)     // the rows no longer fit, so the trees scroll
+            if (_treeLayout.Scroll)     // the rows no longer fit, so the trees scroll
             {
                 // When scrolling, the content is 20px narrower than the area and as tall as the
                 // layout's ContentH. Column widths are recomputed for that narrower width.
-                _treeScroll = BeginScroll(ScrollTree, area, _treeScroll, new Rect(0, 0, area.width - 20, _tl.ContentH));
+                _treeScroll = BeginScroll(ScrollTree, area, _treeScroll, new Rect(0, 0, area.width - 20, _treeLayout.ContentH));
                 colW = colWidth(area.width - 20);
                 originX = (area.width - 20 - (_cols.Count * colW + (_cols.Count - 1) * colGap)) / 2f;
                 // Inside the scroll view coordinates are relative to the content, so drawing
                 // starts at y = 0.
                 originY = 0f;
             }
-            _tlActive = true;   // node drawing reads the fitted layout in here
+            _treeLayoutActive = true;   // node drawing reads the fitted layout in here
             try
             {
             for (int c = 0; c < _cols.Count; c++)
@@ -97,8 +97,8 @@ namespace RepoRPG
                 var branch = vc.branches[colIdx];
                 float x = originX + c * (colW + colGap);
 
-                DrawTreeHeader(new Rect(x, originY, colW, _tl.HeadH), vc, branch, vp, shownProg, colIdx == 3);
-                float top = originY + _tl.HeadH;
+                DrawTreeHeader(new Rect(x, originY, colW, _treeLayout.HeadH), vc, branch, vp, shownProg, colIdx == 3);
+                float top = originY + _treeLayout.HeadH;
 
                 // Links first: a vertical bar between each node and its required
                 // parent, lit once the parent has a rank.
@@ -130,8 +130,8 @@ namespace RepoRPG
                 }
             }
             }
-            finally { _tlActive = false; }
-            if (_tl.Scroll)
+            finally { _treeLayoutActive = false; }
+            if (_treeLayout.Scroll)
             { EndScroll(); }
         }
 
@@ -140,7 +140,7 @@ namespace RepoRPG
         {
             // Rows are spaced by NodeH plus Gap. For example, with NodeH 80 and Gap 10, row 2
             // starts 180px below top.
-            return new Rect(x, top + row * (_tl.NodeH + _tl.Gap), bw, _tl.NodeH);
+            return new Rect(x, top + row * (_treeLayout.NodeH + _treeLayout.Gap), bw, _treeLayout.NodeH);
         }
 
         private TreeLayout LayoutTrees(string key, float height, int rows)

@@ -551,19 +551,19 @@ namespace RepoRPG
 
             string key = vc.id + "|" + _cols.Count + "|" + deepest + "|" + area.width.ToString("0")
                        + "|" + area.height.ToString("0") + "|" + _fontMul.ToString("0.00") + "|" + _builtStyle;
-            if (_tl.Key != key) _tl = LayoutTrees(key, area.height, deepest);
+            if (_treeLayout.Key != key) _treeLayout = LayoutTrees(key, area.height, deepest);
             // A page that does not fit scrolls, with 20 px off the width for the bar.
-            if (_tl.Scroll)
+            if (_treeLayout.Scroll)
             {
                 _treeScroll = BeginScroll(ScrollTree, area, _treeScroll,
-                    new Rect(0f, 0f, area.width - 20f, _tl.ContentH));
+                    new Rect(0f, 0f, area.width - 20f, _treeLayout.ContentH));
                 bw = (area.width - 20f - (_cols.Count - 1) * gap) / _cols.Count;
                 if (_cols.Count == 1) bw = Mathf.Min(bw, 520f * _fontMul);
                 x = (area.width - 20f - (_cols.Count * bw + (_cols.Count - 1) * gap)) / 2f;
                 y = 0f;
             }
 
-            _tlActive = true;
+            _treeLayoutActive = true;
             try
             {
             for (int n = 0; n < _cols.Count; n++)
@@ -571,9 +571,9 @@ namespace RepoRPG
                 int bi = _cols[n];
                 BranchDef branch = vc.branches[bi];
                 float bx = x + n * (bw + gap);
-                DrawTreeHeader(new Rect(bx, y, bw, _tl.HeadH), vc, branch, vp, shownProg, bi == 3);
+                DrawTreeHeader(new Rect(bx, y, bw, _treeLayout.HeadH), vc, branch, vp, shownProg, bi == 3);
 
-                float top = y + _tl.HeadH;
+                float top = y + _treeLayout.HeadH;
                 for (int i = 0; i < branch.nodes.Length; i++)
                 {
                     NodeDef nd = ClassDatabase.RequiredNode(vc, branch, branch.nodes[i]);
@@ -594,13 +594,13 @@ namespace RepoRPG
                 for (int i = 0; i < branch.nodes.Length; i++)
                     DrawNode(NodeRect(bx, top, bw, i), vc, branch, branch.nodes[i], vp, shownProg, isCurrent);
             }
-            } finally { _tlActive = false; }
-            if (_tl.Scroll) EndScroll();
+            } finally { _treeLayoutActive = false; }
+            if (_treeLayout.Scroll) EndScroll();
         }
 
         private Rect NodeRect(float x, float top, float bw, int row)
         {
-            return new Rect(x, top + row * (_tl.NodeH + _tl.Gap), bw, _tl.NodeH);
+            return new Rect(x, top + row * (_treeLayout.NodeH + _treeLayout.Gap), bw, _treeLayout.NodeH);
         }
 
         // One layout for every tree on a page, cached by key, so the text is measured only when the window,

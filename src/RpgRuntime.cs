@@ -872,7 +872,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     private float _contentBottom;
 
-    private LeftLayout _ll;
+    private LeftLayout _leftLayout;
 
     private ClassTip _stripTip;
 
@@ -882,9 +882,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     private bool _prestigeTab;
 
-    private TreeLayout _tl;
+    private TreeLayout _treeLayout;
 
-    private bool _tlActive;
+    private bool _treeLayoutActive;
 
     private ClassTip _tip;
 
