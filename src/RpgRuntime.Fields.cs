@@ -450,7 +450,7 @@ namespace RepoRPG
         private readonly List<ActionNotice> _nbNow = new();
         private int _nlBuilt;
         private int _nlSecond;
-        private int _nlCtx;
+        private int _nlContext;
         private string _nlSelBuilt;
         private readonly List<(string, Color, bool)> _nlRows = new();
         private string _nlHead = "";

@@ -22,7 +22,7 @@ internal sealed partial class RpgRuntime
                     }
 
                 foreach (var id in _nbIds)
-                    if (NoticeById(id) is { } n && (_nCtx == 2 || n.IsVote) && !IsDismissed(n))
+                    if (NoticeById(id) is { } n && (_nContext == 2 || n.IsVote) && !IsDismissed(n))
                         _nbNow.Add(n);
                 if (_nbIds.Count == 0)
                 {
@@ -127,11 +127,11 @@ internal sealed partial class RpgRuntime
                         break;
                     }
 
-                if (_nlBuilt != Notices.Version || _nlCtx != _nCtx || _nlSelBuilt != _nSelId ||
+                if (_nlBuilt != Notices.Version || _nlContext != _nContext || _nlSelBuilt != _nSelId ||
                     (hasTimed && _nlSecond != second) || _nlRows.Count == 0)
                 {
                     _nlBuilt = Notices.Version;
-                    _nlCtx = _nCtx;
+                    _nlContext = _nContext;
                     _nlSelBuilt = _nSelId;
                     _nlSecond = second;
                     BuildNoticeRows();
@@ -147,7 +147,7 @@ internal sealed partial class RpgRuntime
                 var rowH = LineH(_small) + 3f;
                 var th = LineH(_small) + 4f;
                 var h = PadIn + th + _nlRows.Count * rowH + rowH;
-                var w = Mathf.Min(_nlW + S4 + PadIn + (Cursor.visible ? LineH(_small) + 6f : 0f), vw - 48f);
+                var w = Mathf.Min(_nlWidth + S4 + PadIn + (Cursor.visible ? LineH(_small) + 6f : 0f), vw - 48f);
                 var pos = Plugin.Cfg.NoticeListPos.Value;
                 var blockBottom = -1f;
                 float lx, ly;
@@ -217,7 +217,7 @@ internal sealed partial class RpgRuntime
                 var minor = new StringBuilder();
                 foreach (var n in Notices.Active)
                 {
-                    if(_nCtx == 1 && !n.IsVote) 
+                    if(_nContext == 1 && !n.IsVote) 
                         continue;
                     if (!OnScreen(n))
                         continue;
@@ -253,10 +253,10 @@ internal sealed partial class RpgRuntime
                     : "REMINDERS";
                 _nlFoot = "[" + MenuPrompt + "] open   [" + NoticeCyclePrompt + "] next   [" +
                           NoticeDismissPrompt + "] dismiss (hold: all)";
-                _nlW = TextW(_nlFoot, _small);
+                _nlWidth = TextW(_nlFoot, _small);
                 foreach (var (row, _, __) in _nlRows)
-                    _nlW = Mathf.Max(_nlW, TextW(row, _small));
-                _nlW = Mathf.Max(_nlW, TextW(_nlHead, _small));
+                    _nlWidth = Mathf.Max(_nlWidth, TextW(row, _small));
+                _nlWidth = Mathf.Max(_nlWidth, TextW(_nlHead, _small));
             }
 
             private string MinorTabs()
@@ -340,7 +340,7 @@ internal sealed partial class RpgRuntime
                     foreach (var n in Notices.Active)
                     {
                         if(!OnScreen(n)) continue;
-                        if (_nCtx == 1 && !n.IsVote) continue;
+                        if (_nContext == 1 && !n.IsVote) continue;
                         DismissNotice(n.Important ? n.Id : MinorRowId);
                         return;
                     }
@@ -351,7 +351,7 @@ internal sealed partial class RpgRuntime
                     foreach (var n in Notices.Active)
                     {
                         if(!OnScreen(n)) continue;
-                        if (_nCtx == 1 && !n.IsVote) continue;
+                        if (_nContext == 1 && !n.IsVote) continue;
                         if (n.Important) _nDismissed.Add(n.Id);
                         else _nDismissed.Add(n.Id + "@" + RunInfo.LevelIndex);
                         count++;

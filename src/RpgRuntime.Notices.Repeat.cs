@@ -492,8 +492,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             return _nlLastTop;
         }
 
-        _nCtx = NoticeContext();
-        if (_nCtx == 0 || Notices.Active.Count == 0)
+        _nContext = NoticeContext();
+        if (_nContext == 0 || Notices.Active.Count == 0)
         {
             _nlLastTop = -1f;
             _nlShown = false;

@@ -482,10 +482,10 @@ namespace RepoRPG
             // IMGUI calls the GUI pass for several event types. Only Repaint does any work; the
             // others get the last returned top, so every event in a frame sees the same value.
             if (Event.current.type != EventType.Repaint) return _nlLastTop;
-            _nCtx = NoticeContext();
+            _nContext = NoticeContext();
             // With nothing to show, resolved ids are still pruned from the banner, so a stale
             // banner does not appear later.
-            if (_nCtx == 0 || Notices.Active.Count == 0)
+            if (_nContext == 0 || Notices.Active.Count == 0)
             {
                 _nlLastTop = -1f;
                 _nlShown = false;
@@ -560,7 +560,7 @@ namespace RepoRPG
                 if (n == null) continue;
                 // Outside context 2 only votes are shown. Filtered and dismissed items are left
                 // out of _nbNow but stay in _nbIds.
-                if (_nCtx != 2 && !n.IsVote) continue;
+                if (_nContext != 2 && !n.IsVote) continue;
                 if (IsDismissed(n)) continue;
                 _nbNow.Add(n);
             }
@@ -681,10 +681,10 @@ namespace RepoRPG
             bool hasTimed = false;
             foreach (ActionNotice n in Notices.Active)
                 if (n.EndsAt > 0f) { hasTimed = true; break; }
-            if (_nlBuilt != Notices.Version || _nlCtx != _nCtx || _nlSelBuilt != _nSelId || (hasTimed && _nlSecond != sec) || _nlRows.Count == 0)
+            if (_nlBuilt != Notices.Version || _nlContext != _nContext || _nlSelBuilt != _nSelId || (hasTimed && _nlSecond != sec) || _nlRows.Count == 0)
             {
                 _nlBuilt = Notices.Version;
-                _nlCtx = _nCtx;
+                _nlContext = _nContext;
                 _nlSelBuilt = _nSelId;
                 _nlSecond = sec;
                 BuildNoticeRows();
@@ -703,7 +703,7 @@ namespace RepoRPG
             // X buttons appear only while the cursor is visible, and the width grows by one button
             // for them.
             bool ourCursor = Cursor.visible;
-            float w = Mathf.Min(_nlW + S4 + PadIn + (ourCursor ? LineH(_small) + 6f : 0f), vw - 48f);
+            float w = Mathf.Min(_nlWidth + S4 + PadIn + (ourCursor ? LineH(_small) + 6f : 0f), vw - 48f);
 
             NoticeListPosition pos = Plugin.Cfg.NoticeListPos.Value;
             float x, y;
@@ -786,7 +786,7 @@ namespace RepoRPG
             // Minor notices are merged into one string, using Short or else the upper-cased title.
             foreach (ActionNotice n in Notices.Active)
             {
-                if (_nCtx == 1 && !n.IsVote) continue;
+                if (_nContext == 1 && !n.IsVote) continue;
                 if (!OnScreen(n)) continue;
                 if (!n.Important)
                 {
@@ -820,9 +820,9 @@ namespace RepoRPG
             _nlFoot = "[" + MenuPrompt + "] open   [" + NoticeCyclePrompt + "] next   [" + NoticeDismissPrompt + "] dismiss (hold: all)";
 
             // The width is the widest of the footer, the rows and the header.
-            _nlW = TextW(_nlFoot, _small);
-            foreach ((string line, Color c, bool sel) in _nlRows) _nlW = Mathf.Max(_nlW, TextW(line, _small));
-            _nlW = Mathf.Max(_nlW, TextW(_nlHead, _small));
+            _nlWidth = TextW(_nlFoot, _small);
+            foreach ((string line, Color c, bool sel) in _nlRows) _nlWidth = Mathf.Max(_nlWidth, TextW(line, _small));
+            _nlWidth = Mathf.Max(_nlWidth, TextW(_nlHead, _small));
         }
 
         /// <summary>The tabs the minor reminders live on, once each.</summary>
@@ -919,7 +919,7 @@ namespace RepoRPG
             foreach (ActionNotice n in Notices.Active)
             {
                 if (!OnScreen(n)) continue;
-                if (_nCtx == 1 && !n.IsVote) continue;
+                if (_nContext == 1 && !n.IsVote) continue;
                 DismissNotice(n.Important ? n.Id : MinorRowId);
                 return;
             }
@@ -937,7 +937,7 @@ namespace RepoRPG
             foreach (ActionNotice a in Notices.Active)
             {
                 if (!OnScreen(a)) continue;
-                if (_nCtx == 1 && !a.IsVote) continue;
+                if (_nContext == 1 && !a.IsVote) continue;
                 if (a.Important) _nDismissed.Add(a.Id);
                 else _nDismissed.Add(a.Id + "@" + RunInfo.LevelIndex);
                 n++;

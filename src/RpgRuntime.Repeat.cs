@@ -544,10 +544,10 @@ namespace RepoRPG
         private bool _blockedNoticeShown;
         private float _nTickAt;
         private bool _nRegistered;
-        private int _nCtx;
+        private int _nContext;
         private bool _nbFinal;
         private bool _nlShown;
-        private float _nlW;
+        private float _nlWidth;
         private const string MinorRowId = "\u0001minor";
 
         bool _nDismissAllDone;

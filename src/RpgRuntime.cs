@@ -1154,13 +1154,13 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     private bool _nRegistered;
 
-    private int _nCtx;
+    private int _nContext;
 
     private bool _nbFinal;
 
     private bool _nlShown;
 
-    private float _nlW;
+    private float _nlWidth;
 
     /// <summary>
     /// The leading U+0001 is a non-printing character, which keeps this id apart from any readable
