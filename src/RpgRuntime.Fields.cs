@@ -30,7 +30,7 @@ namespace RepoRPG
         private float _ccSentAt;
         private float _ccHold;
         private PhysGrabCart[] _ccCarts = Array.Empty<PhysGrabCart>();
-        private readonly List<ItemBattery> _ccTmp = new();
+        private readonly List<ItemBattery> _ccBatteries = new();
         private readonly List<CartMark> _ccMarks = new();
         private string _ccKey;
 
@@ -199,7 +199,7 @@ namespace RepoRPG
         private readonly Dictionary<string, (string, string)> _hsGroupLabels = new();
         private readonly HashSet<string> _hsClosed = new();
         private readonly Dictionary<ConfigEntryBase, SearchDoc> _hsDocs = new();
-        private readonly Dictionary<ConfigEntryBase, (string, string, string)> _hsHL = new();
+        private readonly Dictionary<ConfigEntryBase, (string, string, string)> _hsHighlights = new();
         private readonly Dictionary<string, string> _chipUpper = new();
         private string _hostStatus = "";
         private string _applyLabel = "";
@@ -410,7 +410,7 @@ namespace RepoRPG
         private int _hcLastLevel;
         private string _hcLastClass;
         private float _hcLeftX;
-        private readonly List<CanvasRenderer> _hcCrs = new();
+        private readonly List<CanvasRenderer> _hcRenderers = new();
         private readonly List<(string, Color)> _runChips = new();
         private string _runChipsFor;
         private readonly HashSet<char> _hudExtra = new();
@@ -500,7 +500,7 @@ namespace RepoRPG
         private readonly Popup[] _popups = CreatePool();
         private readonly List<Popup> _drawOrder = new();
         private float _blockedTopPx;
-        private readonly List<CanvasRenderer> _crs = new();
+        private readonly List<CanvasRenderer> _canvasRenderers = new();
         private readonly Vector3[] _corners = new Vector3[4];
 
         private string _classQuery = "";
@@ -592,7 +592,7 @@ namespace RepoRPG
 
         private string _sbShown = "";
         private string _sbFor;
-        private string _sbPh;
+        private string _sbPlaceholder;
         private readonly List<string> _ctlCats = new();
         private readonly List<string> _ctlCatsShown = new();
         private string _ctlCurName;

@@ -169,7 +169,7 @@ namespace RepoRPG
 
         private string RowDesc(ConfigEntryBase e)
         {
-            if (!_hsActive || !_hsHL.TryGetValue(e, out (string, string, string) hl))
+            if (!_hsActive || !_hsHighlights.TryGetValue(e, out (string, string, string) hl))
             {
                 return HostDesc(e);
             }
@@ -450,7 +450,7 @@ namespace RepoRPG
             Box(r, pending, false, !edit);
             HostRowGeom(r.width, out float cw, out float lw);
             (string, string, string) hl = default;
-            bool highlighted = _hsActive && _hsHL.TryGetValue(e, out hl);
+            bool highlighted = _hsActive && _hsHighlights.TryGetValue(e, out hl);
             Rect titleRect = new Rect(r.x + PadIn, r.y + 2f, lw, BtnH);
             string title = highlighted ? (pending ? hl.Item2 : hl.Item1) : (pending ? acts.TitlePending : acts.Title);
             if (title == null)

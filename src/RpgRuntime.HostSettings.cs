@@ -442,7 +442,7 @@ namespace RepoRPG
         // the row's description, or its search-highlighted version while a search is active
         private string RowDesc(ConfigEntryBase e) {
             // Item3 holds the highlighted description; DrawHostRow uses Item1 and Item2 as titles.
-            return _hsActive && _hsHL.TryGetValue(e, out var m) ? m.Item3 : HostDesc(e);
+            return _hsActive && _hsHighlights.TryGetValue(e, out var m) ? m.Item3 : HostDesc(e);
         }
 
         // the control column and the label column of a host row
@@ -643,7 +643,7 @@ namespace RepoRPG
             Box(r, pending, false, !edit);
             HostRowGeom(r.width, out float cw, out float lw);
             ValueTuple<string, string, string> hl = default;
-            bool highlighted = _hsActive && _hsHL.TryGetValue(e, out hl);
+            bool highlighted = _hsActive && _hsHighlights.TryGetValue(e, out hl);
             Rect titleRect = new Rect(r.x + PadIn, r.y + 2f, lw, BtnH);
             string title = highlighted ? (pending ? hl.Item2 : hl.Item1) : (pending ? a.TitlePending : a.Title);
             Label(titleRect, title ?? "", _body);

@@ -163,7 +163,7 @@ namespace RepoRPG
             _hsVisible.Clear();
             _hsGroupCount.Clear();
             _hsGroupLabels.Clear();
-            _hsHL.Clear();
+            _hsHighlights.Clear();
             var chips = _hostChips & (int)(HostChip.Hot | HostChip.Level | HostChip.Host);
             foreach (var (group, groupDesc, entries) in groups)
             {
@@ -188,7 +188,7 @@ namespace RepoRPG
                         var ltxt = "<b>" + TextSearch.Highlight(Spaced(e.Definition.Key), toks, _hsHex) + "</b>  " + t.Tag;
                         var dtx = "<color=#9a9ca0>" + TextSearch.Highlight(e.Description?.Description ?? "", toks, _hsHex)
                                   + "  Default: " + HostSettings.TomlOf(e, e.DefaultValue) + "</color>";
-                        _hsHL[e] = (ltxt, ltxt + "  <color=#ffb21e>(pending)</color>", dtx);
+                        _hsHighlights[e] = (ltxt, ltxt + "  <color=#ffb21e>(pending)</color>", dtx);
                     }
                 }
                 if (n == 0) continue;

@@ -472,7 +472,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         _hsVisible.Clear();
         _hsGroupCount.Clear();
         _hsGroupLabels.Clear();
-        _hsHL.Clear();
+        _hsHighlights.Clear();
         // any "when" chip picked -> only settings of those timings (several stack)
         var when = _hostChips & (int)(HostChip.NextLevel | HostChip.NextRun | HostChip.Now);
         // Each entry must pass every active filter in turn: text match, modified, pending, then
@@ -509,7 +509,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                                + "  Default: " + HostSettings.TomlOf(e, e.DefaultValue) + "</color>";
                     // Three strings per entry: the title, the title with a pending tag, and the
                     // description with its default value.
-                    _hsHL[e] = (title, title + "  <color=#ffb21e>(pending)</color>", desc);
+                    _hsHighlights[e] = (title, title + "  <color=#ffb21e>(pending)</color>", desc);
                 }
             }
             // Groups without matches get no count and no label, which is how the draw loops skip

@@ -423,10 +423,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // Overlay canvases are passed a null camera; camera-space canvases use their world
                 // camera.
                 var cam = cv.renderMode == RenderMode.ScreenSpaceOverlay ? null : cv.worldCamera;
-                // Renderers are gathered into the reused _hcCrs list; inactive children are left
+                // Renderers are gathered into the reused _hcRenderers list; inactive children are left
                 // out.
-                cv.GetComponentsInChildren<CanvasRenderer>(false, _hcCrs);
-                foreach (var crd in _hcCrs)
+                cv.GetComponentsInChildren<CanvasRenderer>(false, _hcRenderers);
+                foreach (var crd in _hcRenderers)
                 {
                     // Culled or almost fully transparent elements do not push the card.
                     if (crd == null || crd.cull || crd.GetInheritedAlpha() < 0.05f) continue;

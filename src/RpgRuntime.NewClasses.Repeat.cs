@@ -90,8 +90,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             if (cart == null) continue;
             float d = (cart.transform.position - me).sqrMagnitude;
             if (d > 225f) continue;
-            float life = BatteryRule.CartBatteries(cart, _ccTmp);
-            if (_ccTmp.Count > 0) _ccMarks.Add(new CartMark { Cart = cart, Count = _ccTmp.Count, Total = life });
+            float life = BatteryRule.CartBatteries(cart, _ccBatteries);
+            if (_ccBatteries.Count > 0) _ccMarks.Add(new CartMark { Cart = cart, Count = _ccBatteries.Count, Total = life });
             if (d <= reach * reach) { inReach = true; if (life > 0.5f) liveInReach = true; }
         }
         if (!inReach) return;

@@ -198,10 +198,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             var dd = (cart.transform.position - p).sqrMagnitude;
             // Carts beyond 15 units are ignored. Squared distances avoid a square root.
             if (dd > 15f * 15f) continue;
-            var total = BatteryRule.CartBatteries(cart, _ccTmp);
+            var total = BatteryRule.CartBatteries(cart, _ccBatteries);
             // Any cart holding batteries gets a marker, even beyond reach. Only carts within reach
             // set near.
-            if (_ccTmp.Count > 0) _ccMarks.Add(new CartMark { Cart = cart, Count = _ccTmp.Count, Total = total });
+            if (_ccBatteries.Count > 0) _ccMarks.Add(new CartMark { Cart = cart, Count = _ccBatteries.Count, Total = total });
             if (dd > reach * reach) continue;
             near = true;
             // The state becomes Ready only if a cart in reach has a total above 0.5; otherwise it

@@ -804,8 +804,8 @@ namespace RepoRPG
                         if (canvas == null || !canvas.isActiveAndEnabled ||
                             canvas.renderMode == RenderMode.WorldSpace || !canvas.isRootCanvas) continue;
                         var cam = canvas.renderMode == RenderMode.ScreenSpaceCamera ? canvas.worldCamera : null;
-                        canvas.GetComponentsInChildren(false, _crs);
-                        foreach (var cr in _crs)
+                        canvas.GetComponentsInChildren(false, _canvasRenderers);
+                        foreach (var cr in _canvasRenderers)
                         {
                             // Only what is actually seen: a live renderer with real opacity. Many game canvases
                             // stay active while hidden by fading their graphics away.

@@ -258,11 +258,11 @@ SearchAct SearchBox(Rect r, string query, bool typing, string placeholder)
     GUI.DrawTexture(ir, SearchIcon(), ScaleMode.ScaleToFit, true);
     GUI.color = wasC;
     // rebuild the display string only when its inputs change.
-    if (query != _sbFor || typing != _sbTyping || placeholder != _sbPh)
+    if (query != _sbFor || typing != _sbTyping || placeholder != _sbPlaceholder)
     {
         _sbFor = query;
         _sbTyping = typing;
-        _sbPh = placeholder;
+        _sbPlaceholder = placeholder;
         _sbShown = clear
             ? (typing ? query + "_" : query)
             : (typing ? "_" : "<color=#9a9ca0>" + placeholder + "</color>");

@@ -90,9 +90,9 @@ namespace RepoRPG
             // The display string is rebuilt only when the query or placeholder reference, or the
             // typing flag, changes. A new string with the same text still triggers a rebuild, but
             // an unchanged one costs no allocation per frame.
-            if (!ReferenceEquals(query, _sbFor) || typing != _sbTyping || !ReferenceEquals(placeholder, _sbPh))
+            if (!ReferenceEquals(query, _sbFor) || typing != _sbTyping || !ReferenceEquals(placeholder, _sbPlaceholder))
             {
-                _sbFor = query; _sbTyping = typing; _sbPh = placeholder;
+                _sbFor = query; _sbTyping = typing; _sbPlaceholder = placeholder;
                 // A trailing underscore acts as a caret. An empty query shows just "_" while
                 // typing, and otherwise the placeholder in grey rich text.
                 _sbShown = hasQ ? (typing ? query + "_" : query)

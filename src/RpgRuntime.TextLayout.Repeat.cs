@@ -177,8 +177,8 @@ namespace RepoRPG
                 {
                     if (cv == null || !cv.isActiveAndEnabled || !cv.isRootCanvas || cv.renderMode == RenderMode.WorldSpace) continue;
                     Camera cam = cv.renderMode == RenderMode.ScreenSpaceOverlay ? null : cv.worldCamera;
-                    cv.GetComponentsInChildren(false, _hcCrs);
-                    foreach (var cr in _hcCrs)
+                    cv.GetComponentsInChildren(false, _hcRenderers);
+                    foreach (var cr in _hcRenderers)
                     {
                         if (cr == null || cr.cull || cr.GetInheritedAlpha() < 0.05f) continue;
                         if (cr.transform is not RectTransform rt || !ScreenRect(rt, cam, sw, sh, out Rect rr)) continue;
