@@ -59,12 +59,12 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     private static bool Disc(float x, float y, float cx, float cy, float r) =>
         (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r;
 
-    private static bool Box01(float x, float y, float x0, float y0, float x1, float y1) => x >= x0 && x <= x1 && y >= y0 && y <= y1;
+    private static bool InBox(float x, float y, float x0, float y0, float x1, float y1) => x >= x0 && x <= x1 && y >= y0 && y <= y1;
 
-    private static bool Frame01(float x, float y, float x0, float y0, float x1, float y1, float t) =>
-        Box01(x, y, x0, y0, x1, y1) && !Box01(x, y, x0 + t, y0 + t, x1 - t, y1 - t);
+    private static bool InFrame(float x, float y, float x0, float y0, float x1, float y1, float t) =>
+        InBox(x, y, x0, y0, x1, y1) && !InBox(x, y, x0 + t, y0 + t, x1 - t, y1 - t);
 
-    private static bool Line01(float x, float y, float ax, float ay, float bx, float by, float w) =>
+    private static bool InCapsule(float x, float y, float ax, float ay, float bx, float by, float w) =>
         SegDist(x, y, ax, ay, bx, by) <= w;
 
     private static bool InIcon(string key, float x, float y)
@@ -72,36 +72,36 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         switch (key.ToLowerInvariant())
         {
             case "carry": // box with flaps and tape
-                return Box01(x, y, 0.12f, 0.40f, 0.88f, 0.90f) && !Box01(x, y, 0.12f, 0.58f, 0.88f, 0.62f)
-                    || Frame01(x, y, 0.32f, 0.14f, 0.68f, 0.44f, 0.08f);
+                return InBox(x, y, 0.12f, 0.40f, 0.88f, 0.90f) && !InBox(x, y, 0.12f, 0.58f, 0.88f, 0.62f)
+                    || InFrame(x, y, 0.32f, 0.14f, 0.68f, 0.44f, 0.08f);
             case "throw": // arrow
-                return Line01(x, y, 0.16f, 0.84f, 0.70f, 0.30f, 0.07f)
+                return InCapsule(x, y, 0.16f, 0.84f, 0.70f, 0.30f, 0.07f)
                     || InPoly(new[] { new Vector2(0.86f, 0.14f), new Vector2(0.86f, 0.50f), new Vector2(0.50f, 0.14f) }, x, y);
             case "stealth": // eye with a slash
                 return (Ring(x, y, 0.50f, 0.50f, 0.12f, 0.20f) || Mathf.Abs(y - 0.50f) <= (0.30f - 0.75f * (x - 0.50f) * (x - 0.50f) * 2.2f) && Mathf.Abs(y - 0.50f) >= (0.22f - 0.75f * (x - 0.50f) * (x - 0.50f) * 2.2f) && x > 0.08f && x < 0.92f)
-                    && !Line01(x, y, 0.15f, 0.88f, 0.85f, 0.12f, 0.10f)
-                    || Line01(x, y, 0.15f, 0.88f, 0.85f, 0.12f, 0.05f);
+                    && !InCapsule(x, y, 0.15f, 0.88f, 0.85f, 0.12f, 0.10f)
+                    || InCapsule(x, y, 0.15f, 0.88f, 0.85f, 0.12f, 0.05f);
             case "support": // plus cross
-                return Box01(x, y, 0.38f, 0.10f, 0.62f, 0.90f) || Box01(x, y, 0.10f, 0.38f, 0.90f, 0.62f);
+                return InBox(x, y, 0.38f, 0.10f, 0.62f, 0.90f) || InBox(x, y, 0.10f, 0.38f, 0.90f, 0.62f);
             case "loot": // coin: ring with a bar
-                return Ring(x, y, 0.50f, 0.50f, 0.32f, 0.44f) || Box01(x, y, 0.44f, 0.28f, 0.56f, 0.72f);
+                return Ring(x, y, 0.50f, 0.50f, 0.32f, 0.44f) || InBox(x, y, 0.44f, 0.28f, 0.56f, 0.72f);
             case "monster": // warning triangle
                 return InPoly(WarnPts, x, y) && !InPoly(WarnIn, x, y) || Disc(x, y, 0.50f, 0.64f, 0.08f);
             case "risk": // ring with an exclamation mark
-                return Ring(x, y, 0.50f, 0.50f, 0.36f, 0.46f) || Box01(x, y, 0.44f, 0.24f, 0.56f, 0.58f) || Disc(x, y, 0.50f, 0.72f, 0.07f);
+                return Ring(x, y, 0.50f, 0.50f, 0.36f, 0.46f) || InBox(x, y, 0.44f, 0.24f, 0.56f, 0.58f) || Disc(x, y, 0.50f, 0.72f, 0.07f);
             case "ability": // bolt
                 return InPoly(BoltPts, x, y);
             case "mobility": // three bars
-                return Box01(x, y, 0.30f, 0.20f, 0.92f, 0.30f) || Box01(x, y, 0.08f, 0.45f, 0.80f, 0.55f) || Box01(x, y, 0.30f, 0.70f, 0.92f, 0.80f);
+                return InBox(x, y, 0.30f, 0.20f, 0.92f, 0.30f) || InBox(x, y, 0.08f, 0.45f, 0.80f, 0.55f) || InBox(x, y, 0.30f, 0.70f, 0.92f, 0.80f);
             case "lobby": // flag
-                return Box01(x, y, 0.16f, 0.08f, 0.26f, 0.94f) || InPoly(FlagPts, x, y);
+                return InBox(x, y, 0.16f, 0.08f, 0.26f, 0.94f) || InPoly(FlagPts, x, y);
             case "interface": // window with title bar
-                return Frame01(x, y, 0.08f, 0.14f, 0.92f, 0.86f, 0.08f) || Box01(x, y, 0.08f, 0.14f, 0.92f, 0.32f);
+                return InFrame(x, y, 0.08f, 0.14f, 0.92f, 0.86f, 0.08f) || InBox(x, y, 0.08f, 0.14f, 0.92f, 0.32f);
             case "hud": // corner brackets
-                return Box01(x, y, 0.08f, 0.10f, 0.36f, 0.18f) || Box01(x, y, 0.08f, 0.10f, 0.16f, 0.38f)
-                    || Box01(x, y, 0.64f, 0.10f, 0.92f, 0.18f) || Box01(x, y, 0.84f, 0.10f, 0.92f, 0.38f)
-                    || Box01(x, y, 0.08f, 0.82f, 0.36f, 0.90f) || Box01(x, y, 0.08f, 0.62f, 0.16f, 0.90f)
-                    || Box01(x, y, 0.64f, 0.82f, 0.92f, 0.90f) || Box01(x, y, 0.84f, 0.62f, 0.92f, 0.90f);
+                return InBox(x, y, 0.08f, 0.10f, 0.36f, 0.18f) || InBox(x, y, 0.08f, 0.10f, 0.16f, 0.38f)
+                    || InBox(x, y, 0.64f, 0.10f, 0.92f, 0.18f) || InBox(x, y, 0.84f, 0.10f, 0.92f, 0.38f)
+                    || InBox(x, y, 0.08f, 0.82f, 0.36f, 0.90f) || InBox(x, y, 0.08f, 0.62f, 0.16f, 0.90f)
+                    || InBox(x, y, 0.64f, 0.82f, 0.92f, 0.90f) || InBox(x, y, 0.84f, 0.62f, 0.92f, 0.90f);
             case "action needed":
                 return Disc(x, y, 0.50f, 0.86f, 0.08f)
                     || (y >= 0.20f && y <= 0.76f && Mathf.Abs(x - 0.50f) <= 0.14f + (y - 0.20f) * 0.42f && (y >= 0.30f || Mathf.Abs(x - 0.50f) <= 0.16f))
@@ -113,20 +113,20 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 return InPoly(SpeakerPts, x, y)
                     || (Ring(x, y, 0.55f, 0.50f, 0.24f, 0.32f) && x > 0.66f);
             case "gameplay": // sliders
-                return Box01(x, y, 0.10f, 0.30f, 0.90f, 0.90f) && !Box01(x, y, 0.10f, 0.44f, 0.90f, 0.50f)
-                    || Box01(x, y, 0.06f, 0.16f, 0.94f, 0.30f);
+                return InBox(x, y, 0.10f, 0.30f, 0.90f, 0.90f) && !InBox(x, y, 0.10f, 0.44f, 0.90f, 0.50f)
+                    || InBox(x, y, 0.06f, 0.16f, 0.94f, 0.30f);
             case "host settings": // crown
                 return InPoly(CrownPts, x, y);
             case "notifications": // speech bubble
-                return Frame01(x, y, 0.08f, 0.14f, 0.92f, 0.70f, 0.09f)
+                return InFrame(x, y, 0.08f, 0.14f, 0.92f, 0.70f, 0.09f)
                     || InPoly(new[] { new Vector2(0.24f, 0.66f), new Vector2(0.48f, 0.66f), new Vector2(0.22f, 0.90f) }, x, y);
             case "keyboard": // keycaps
-                return Frame01(x, y, 0.04f, 0.24f, 0.96f, 0.78f, 0.07f)
-                    || (Box01(x, y, 0.16f, 0.36f, 0.84f, 0.66f) && (Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f) && (Mathf.Repeat(y - 0.36f, 0.12f) < 0.07f))
-                    || Box01(x, y, 0.28f, 0.60f, 0.72f, 0.66f);
+                return InFrame(x, y, 0.04f, 0.24f, 0.96f, 0.78f, 0.07f)
+                    || (InBox(x, y, 0.16f, 0.36f, 0.84f, 0.66f) && (Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f) && (Mathf.Repeat(y - 0.36f, 0.12f) < 0.07f))
+                    || InBox(x, y, 0.28f, 0.60f, 0.72f, 0.66f);
             case "controller": // gamepad body with a cut-out d-pad and buttons
-                return (Box01(x, y, 0.20f, 0.30f, 0.80f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f) || Disc(x, y, 0.78f, 0.55f, 0.18f))
-                    && !Box01(x, y, 0.17f, 0.46f, 0.37f, 0.52f) && !Box01(x, y, 0.24f, 0.39f, 0.30f, 0.59f)
+                return (InBox(x, y, 0.20f, 0.30f, 0.80f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f) || Disc(x, y, 0.78f, 0.55f, 0.18f))
+                    && !InBox(x, y, 0.17f, 0.46f, 0.37f, 0.52f) && !InBox(x, y, 0.24f, 0.39f, 0.30f, 0.59f)
                     && !Disc(x, y, 0.70f, 0.45f, 0.045f) && !Disc(x, y, 0.80f, 0.55f, 0.045f);
             default:
                 return false;

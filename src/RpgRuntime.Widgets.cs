@@ -205,16 +205,16 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         return d >= r0 && d <= r1;
     }
     static bool Disc(float x, float y, float cx, float cy, float r) => (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r;
-    static bool Box01(float x, float y, float x0, float y0, float x1, float y1) => x >= x0 && x <= x1 && y >= y0 && y <= y1;
+    static bool InBox(float x, float y, float x0, float y0, float x1, float y1) => x >= x0 && x <= x1 && y >= y0 && y <= y1;
     /// <summary>
     /// A hollow rectangle: the box minus the same box inset by t on every side.
     /// </summary>
-    static bool Frame01(float x, float y, float x0, float y0, float x1, float y1, float t)
-        => Box01(x, y, x0, y0, x1, y1) && !Box01(x, y, x0 + t, y0 + t, x1 - t, y1 - t);
+    static bool InFrame(float x, float y, float x0, float y0, float x1, float y1, float t)
+        => InBox(x, y, x0, y0, x1, y1) && !InBox(x, y, x0 + t, y0 + t, x1 - t, y1 - t);
     /// <summary>
     /// A capsule: every point within w of the segment, so the ends come out rounded.
     /// </summary>
-    static bool Line01(float x, float y, float ax, float ay, float bx, float by, float w)
+    static bool InCapsule(float x, float y, float ax, float ay, float bx, float by, float w)
         => SegDist(x, y, ax, ay, bx, by) <= w;
 
     // Filled where the shape lives, in unit space (origin bottom-left, matching InShape's).
@@ -227,49 +227,49 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         switch (key.ToLowerInvariant())
         {
             // carrying: a box with a load lifted above it.
-            case "carry": return Box01(x, y, DetailFadeTime, 0.4f, 0.88f, 0.9f) && !Box01(x, y, DetailFadeTime, 0.58f, 0.88f, 0.62f)
-                || Frame01(x, y, 0.32f, 0.14f, 0.68f, 0.44f, 0.08f);
+            case "carry": return InBox(x, y, DetailFadeTime, 0.4f, 0.88f, 0.9f) && !InBox(x, y, DetailFadeTime, 0.58f, 0.88f, 0.62f)
+                || InFrame(x, y, 0.32f, 0.14f, 0.68f, 0.44f, 0.08f);
             // throwing: a path with an arrowhead.
-            case "throw": return Line01(x, y, 0.16f, 0.84f, ConfirmPopTime, TopRightY, 0.07f)
+            case "throw": return InCapsule(x, y, 0.16f, 0.84f, ConfirmPopTime, TopRightY, 0.07f)
                 || InPoly(new[] { new Vector2(0.86f, 0.14f), new Vector2(0.86f, 0.5f), new Vector2(0.5f, 0.14f) }, x, y);
             // stealth: a ring and band struck through.
             case "stealth": return (Ring(x, y, 0.5f, 0.5f, DetailFadeTime, 0.2f)
                 || Mathf.Abs(y - 0.5f) <= TopRightY - 0.75f * (x - 0.5f) * (x - 0.5f) * 2.2f
                     && Mathf.Abs(y - 0.5f) >= 0.22f - 0.75f * (x - 0.5f) * (x - 0.5f) * 2.2f && x > 0.08f && x < 0.92f)
-                && !Line01(x, y, 0.15f, 0.88f, 0.85f, DetailFadeTime, 0.1f)
-                || Line01(x, y, 0.15f, 0.88f, 0.85f, DetailFadeTime, 0.05f);
+                && !InCapsule(x, y, 0.15f, 0.88f, 0.85f, DetailFadeTime, 0.1f)
+                || InCapsule(x, y, 0.15f, 0.88f, 0.85f, DetailFadeTime, 0.05f);
             // aid: a cross.
-            case "support": return Box01(x, y, 0.38f, 0.1f, 0.62f, 0.9f) || Box01(x, y, 0.1f, 0.38f, 0.9f, 0.62f);
+            case "support": return InBox(x, y, 0.38f, 0.1f, 0.62f, 0.9f) || InBox(x, y, 0.1f, 0.38f, 0.9f, 0.62f);
             // gather: an open ring with a mark at its centre.
-            case "loot": return Ring(x, y, 0.5f, 0.5f, 0.32f, 0.44f) || Box01(x, y, 0.44f, 0.28f, 0.56f, 0.72f);
+            case "loot": return Ring(x, y, 0.5f, 0.5f, 0.32f, 0.44f) || InBox(x, y, 0.44f, 0.28f, 0.56f, 0.72f);
             // hostile: a warning triangle.
             case "monster": return InPoly(WarnPts, x, y) && !InPoly(WarnIn, x, y) || Disc(x, y, 0.5f, 0.64f, 0.08f);
             // exposure: a ring around a mark.
-            case "risk": return Ring(x, y, 0.5f, 0.5f, RingInner, 0.46f) || Box01(x, y, 0.44f, 0.24f, 0.56f, 0.58f) || Disc(x, y, 0.5f, 0.72f, 0.07f);
+            case "risk": return Ring(x, y, 0.5f, 0.5f, RingInner, 0.46f) || InBox(x, y, 0.44f, 0.24f, 0.56f, 0.58f) || Disc(x, y, 0.5f, 0.72f, 0.07f);
             // energy: a bolt.
             case "ability": return InPoly(BoltPts, x, y);
             // travel: bars.
-            case "mobility": return Box01(x, y, TopRightY, 0.2f, 0.92f, TopRightY) || Box01(x, y, 0.08f, WallStandoff, 0.8f, 0.55f)
-                || Box01(x, y, TopRightY, ConfirmPopTime, 0.92f, 0.8f);
+            case "mobility": return InBox(x, y, TopRightY, 0.2f, 0.92f, TopRightY) || InBox(x, y, 0.08f, WallStandoff, 0.8f, 0.55f)
+                || InBox(x, y, TopRightY, ConfirmPopTime, 0.92f, 0.8f);
             // assembly: a flag on a pole.
-            case "lobby": return Box01(x, y, 0.16f, 0.08f, 0.26f, 0.94f) || InPoly(FlagPts, x, y);
+            case "lobby": return InBox(x, y, 0.16f, 0.08f, 0.26f, 0.94f) || InPoly(FlagPts, x, y);
             // form: a panel with its top bar.
-            case "interface": return Frame01(x, y, 0.08f, 0.14f, 0.92f, 0.86f, 0.08f) || Box01(x, y, 0.08f, 0.14f, 0.92f, 0.32f);
+            case "interface": return InFrame(x, y, 0.08f, 0.14f, 0.92f, 0.86f, 0.08f) || InBox(x, y, 0.08f, 0.14f, 0.92f, 0.32f);
             // readout: corner brackets.
-            case "hud": return Box01(x, y, 0.08f, 0.1f, RingInner, 0.18f) || Box01(x, y, 0.08f, 0.1f, 0.16f, 0.38f)
-                || Box01(x, y, 0.64f, 0.1f, 0.92f, 0.18f) || Box01(x, y, 0.84f, 0.1f, 0.92f, 0.38f)
-                || Box01(x, y, 0.08f, 0.82f, RingInner, 0.9f) || Box01(x, y, 0.08f, 0.62f, 0.16f, 0.9f)
-                || Box01(x, y, 0.64f, 0.82f, 0.92f, 0.9f) || Box01(x, y, 0.84f, 0.62f, 0.92f, 0.9f);
+            case "hud": return InBox(x, y, 0.08f, 0.1f, RingInner, 0.18f) || InBox(x, y, 0.08f, 0.1f, 0.16f, 0.38f)
+                || InBox(x, y, 0.64f, 0.1f, 0.92f, 0.18f) || InBox(x, y, 0.84f, 0.1f, 0.92f, 0.38f)
+                || InBox(x, y, 0.08f, 0.82f, RingInner, 0.9f) || InBox(x, y, 0.08f, 0.62f, 0.16f, 0.9f)
+                || InBox(x, y, 0.64f, 0.82f, 0.92f, 0.9f) || InBox(x, y, 0.84f, 0.62f, 0.92f, 0.9f);
             // speed: an arc with a needle.
             case "performance": return (Ring(x, y, 0.5f, TopRightX, TopRightY, 0.4f) && y < 0.62f)
                 || (Mathf.Abs((x - 0.5f) * TopRightX + (y - TopRightX) * 0.8f) < 0.05f && y < 0.62f && y > 0.28f && x > 0.5f)
-                || Box01(x, y, 0.44f, 0.56f, 0.56f, 0.68f);
+                || InBox(x, y, 0.44f, 0.56f, 0.56f, 0.68f);
             // three-dimensional: a marker over a ring.
             case "in-world": return Ring(x, y, 0.5f, 0.38f, DetailFadeTime, 0.26f) || (y > 0.5f && y < 0.94f
                 && Mathf.Abs(x - 0.5f) <= (0.94f - y) * 0.5f && Mathf.Abs(x - 0.5f) <= 0.22f);
             // notice: a panel with text lines.
-            case "panels & notices": return Frame01(x, y, 0.08f, 0.1f, 0.92f, 0.44f, 0.08f)
-                || Box01(x, y, 0.08f, 0.56f, 0.92f, 0.66f) || Box01(x, y, 0.08f, 0.78f, ConfirmPopTime, 0.88f);
+            case "panels & notices": return InFrame(x, y, 0.08f, 0.1f, 0.92f, 0.44f, 0.08f)
+                || InBox(x, y, 0.08f, 0.56f, 0.92f, 0.66f) || InBox(x, y, 0.08f, 0.78f, ConfirmPopTime, 0.88f);
             // attention: an exclamation mark.
             case "action needed": return Disc(x, y, 0.5f, 0.86f, 0.08f)
                 || (y >= 0.2f && y <= 0.76f && Mathf.Abs(x - 0.5f) <= 0.14f + (y - 0.2f) * 0.42f
@@ -281,21 +281,21 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // sound: a speaker with waves.
             case "audio": return InPoly(SpeakerPts, x, y) || Ring(x, y, 0.55f, 0.5f, 0.24f, 0.32f) && x > 0.66f;
             // control: levers.
-            case "gameplay": return (Box01(x, y, 0.1f, TopRightY, 0.9f, 0.9f) && !Box01(x, y, 0.1f, 0.44f, 0.9f, 0.5f))
-                || Box01(x, y, 0.06f, 0.16f, 0.94f, TopRightY);
+            case "gameplay": return (InBox(x, y, 0.1f, TopRightY, 0.9f, 0.9f) && !InBox(x, y, 0.1f, 0.44f, 0.9f, 0.5f))
+                || InBox(x, y, 0.06f, 0.16f, 0.94f, TopRightY);
             // authority: a crown.
             case "host settings": return InPoly(CrownPts, x, y);
             // alert: a framed note.
-            case "notifications": return Frame01(x, y, 0.08f, 0.14f, 0.92f, ConfirmPopTime, 0.09f)
+            case "notifications": return InFrame(x, y, 0.08f, 0.14f, 0.92f, ConfirmPopTime, 0.09f)
                 || InPoly(new[] { new Vector2(0.24f, 0.66f), new Vector2(0.48f, 0.66f), new Vector2(0.22f, 0.9f) }, x, y);
             // keyboard: keys.
-            case "keyboard": return Frame01(x, y, 0.04f, 0.24f, 0.96f, 0.78f, 0.07f)
-                || (Box01(x, y, 0.16f, RingInner, 0.84f, 0.66f) && Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f && Mathf.Repeat(y - RingInner, DetailFadeTime) < 0.07f)
-                || Box01(x, y, 0.28f, TopRightX, 0.72f, 0.66f);
+            case "keyboard": return InFrame(x, y, 0.04f, 0.24f, 0.96f, 0.78f, 0.07f)
+                || (InBox(x, y, 0.16f, RingInner, 0.84f, 0.66f) && Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f && Mathf.Repeat(y - RingInner, DetailFadeTime) < 0.07f)
+                || InBox(x, y, 0.28f, TopRightX, 0.72f, 0.66f);
             // pad: a body with two grips.
-            case "controller": return (Box01(x, y, 0.2f, TopRightY, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
+            case "controller": return (InBox(x, y, 0.2f, TopRightY, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
                 || Disc(x, y, 0.78f, 0.55f, 0.18f))
-                && !Box01(x, y, 0.17f, 0.46f, 0.37f, 0.52f) && !Box01(x, y, 0.24f, 0.39f, TopRightY, 0.59f)
+                && !InBox(x, y, 0.17f, 0.46f, 0.37f, 0.52f) && !InBox(x, y, 0.24f, 0.39f, TopRightY, 0.59f)
                 && !Disc(x, y, ConfirmPopTime, WallStandoff, 0.045f) && !Disc(x, y, 0.8f, 0.55f, 0.045f);
             // A key listed in IconKeys but not handled here would build a fully transparent mask.
             default: return false;
