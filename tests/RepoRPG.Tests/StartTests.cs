@@ -131,9 +131,9 @@ namespace RepoRPG.Tests
         public void AClientUsesTheHostsSettingsAndTheHostTabShowsItsChange()
         {
             string f = NewFolder();
-            string v7 = "send 2 150 [ 1397903431 4 9b [ s[ Leveling/XpMultiplier ] s[ 2.5 ] 7 1.0.88 ] ]";
+            string settingsVersion7 = "send 2 150 [ 1397903431 4 9b [ s[ Leveling/XpMultiplier ] s[ 2.5 ] 7 1.0.88 ] ]";
             string o = HostRun.RunIn(f, "frames 30", "join Bob", "lobby", "frames 30", "master 2", "frames 30",
-                v7, "frames 5", v7, "frames 5",   // the first is dropped when the client sees the new host
+                settingsVersion7, "frames 5", settingsVersion7, "frames 5",   // the first is dropped when the client sees the new host
                 "send 2 150 [ 1397903431 4 9b [ s[ Leveling/XpMultiplier ] s[ 3 ] 8 1.0.88 ] ]", "frames 5", "screen", "frames 600",
                 "key K", "key Alpha4", "key E", "frames 5", "screen");
             InOrder(o, "actor 2 is the host", "Using the host's balance settings (1 values, version 7).", "Host updated settings (1 change)",
