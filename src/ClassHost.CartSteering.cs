@@ -903,8 +903,8 @@ namespace RepoRPG
             }
         }
         /// <summary>
-        /// Acceleration that reaches top speed in CartAccelTime. Example: Top 3 and 0.5 s give 6.
-        /// Results stay within 1.5–9, and a Top below 1.5 counts as 1.5.
+        /// Acceleration that reaches top speed in CartAccelTime. Example: TopSpeed 3 and 0.5 s give 6.
+        /// Results stay within 1.5–9, and a TopSpeed below 1.5 counts as 1.5.
         /// </summary>
         private static float Accel(Pilot pl)
         {

@@ -625,7 +625,7 @@ namespace RepoRPG
         }
 
         /// <summary>
-        /// Pairs two carts with the SpringJoint J; the fields start null.
+        /// Pairs two carts with the SpringJoint Joint; the fields start null.
         /// </summary>
         private sealed class Hitch
         {

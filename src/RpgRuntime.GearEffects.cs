@@ -202,7 +202,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Second Wind spends no charges, while a normal save spends a full SaveCost.
         if (wind) { } else { s.deathSavesUsed += Difficulty.SaveCost; }
         // Survivor's cap_never heal fires once a level. The level is only marked when
-        // local_HealPct actually started a heal.
+        // TryHealPercent actually started a heal.
         if (_neverDieLevel != RunInfo.LevelIndex && ClassStat("survivor.cap_never") > 0f && TryHealPercent(ClassStat("survivor.cap_never")))
             _neverDieLevel = RunInfo.LevelIndex;
         // The window is 2.5 s plus save_window clamped to 0..5, so 2.5 to 7.5 s; ResolveFall

@@ -100,7 +100,7 @@ namespace RepoRPG
                         float tw = Mathf.Min(220f, w * 0.3f);
 
                         // Text holds the term, already uppercased by AddTerm, drawn in the row's
-                        // own colour. Text2 holds the wrapped meaning to its right.
+                        // own colour. Meaning holds the wrapped meaning to its right.
                         ShadowLabel(new Rect(0f, y, tw, LineH(_bodyB) + 2f), it.Text, _bodyB, it.Color, 2f);
                         Label(new Rect(tw + 10f, y, w - tw - 10f, it.Height), it.Meaning, _body);
                         break;
@@ -127,7 +127,7 @@ namespace RepoRPG
                             }
                             else
                             {
-                                // A goto button looks its Arg up by exact name in TabNames. An
+                                // A goto button looks its Target up by exact name in TabNames. An
                                 // unknown tab name makes the button do nothing.
                                 int gi = Array.IndexOf(TabNames, it.Target);
 

@@ -191,7 +191,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     /// <summary>
     /// Adds a valuable to the tracked list. If it is already there, its end time is extended and
-    /// Own is set when asked, but Own is never cleared. A new entry keeps at most the first eight
+    /// OwnScan is set when asked, but OwnScan is never cleared. A new entry keeps at most the first eight
     /// mesh or skinned renderers and caches its color, tag and market label.
     /// </summary>
     private void AddTracked(ValuableObject obj, float value, float until, bool own = false,
