@@ -152,7 +152,7 @@ namespace RepoRPG
         {
             ContractGiverDef g = ContractBoard.Giver(giverId);
             Color col = ContractBoard.GiverColor(giverId);
-            Fill(r, Color.Lerp(new Color(0.05f, 0.05f, 0.06f, 0.95f), col, RepeatFirst));
+            Fill(r, Color.Lerp(new Color(0.05f, 0.05f, 0.06f, 0.95f), col, 0.35f));
             Border(r, col, 2);
             ShadowLabel(new Rect(r.x, r.y + (r.height - LineH(_bodyB)) / 2, r.width, LineH(_bodyB)), g?.mono ?? "?", _bodyCenterB, Color.white, 1);
         }
@@ -209,7 +209,7 @@ namespace RepoRPG
             Color col = ContractBoard.GiverColor(c.giver);
             Box(r, false, false, dim);
             Fill(new Rect(r.x, r.y, 5, r.height), col);
-            if (CtFlashing(c.uid, out float k)) Border(r, new Color(1, 0.85f, RepeatFirst, k), 4);
+            if (CtFlashing(c.uid, out float k)) Border(r, new Color(1, 0.85f, 0.35f, k), 4);
             float x = r.x + 6 + PadIn;
             float cw = r.width - S4 - 6;
             float y = r.y + PadIn;
@@ -440,8 +440,8 @@ namespace RepoRPG
             float bodyH = S4 + LineH(_h2) + 4 + LineH(_smallLine) + 4 + BtnH;
             Rect panel = new Rect(area.x, area.y, area.width, bodyH);
             Color gold = new Color(1f, 0.8f, TopRightY);
-            Fill(panel, Color.Lerp(ClassTheme.Cur.Panel, new Color(WallStandoff, RepeatFirst, 0.05f), 0.25f));
-            Border(panel, Reduced ? gold : new Color(1f, 0.8f, TopRightY, 0.65f + RepeatFirst * Mathf.Sin(Time.unscaledTime * 3)), 2);
+            Fill(panel, Color.Lerp(ClassTheme.Cur.Panel, new Color(WallStandoff, 0.35f, 0.05f), 0.25f));
+            Border(panel, Reduced ? gold : new Color(1f, 0.8f, TopRightY, 0.65f + 0.35f * Mathf.Sin(Time.unscaledTime * 3)), 2);
             ShadowLabel(new Rect(panel.x + PadIn, panel.y + PadIn, panel.width - S4, LineH(_h2)), title, _h2, gold, 2);
             Label(new Rect(panel.x + PadIn, panel.y + PadIn + LineH(_h2) + 4, panel.width - S4, LineH(_smallLine) + 1), "Choose one - the others are gone once you pick.", _smallLine);
             float by = panel.yMax - PadIn - BtnH;

@@ -511,7 +511,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // so skipping a tier still rolls it.
                 if (after >= 1 && g.hidden.Length == 0) RollHidden(g);
                 // TierNames starts at tier 1, hence after - 1.
-                Notify(PopupKind.Loot, $"{g.name} is {GearX.TierNames[after - 1]}! {GearMilestoneText(after)}", new Color(1f, 0.85f, RepeatFirst));
+                Notify(PopupKind.Loot, $"{g.name} is {GearX.TierNames[after - 1]}! {GearMilestoneText(after)}", new Color(1f, 0.85f, 0.35f));
                 _gearFlash[g.uid] = Time.unscaledTime;
                 MenuSound(UiSound.Confirm);
                 _statsDirty = true;

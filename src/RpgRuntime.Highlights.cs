@@ -131,10 +131,10 @@ namespace RepoRPG
             {
                 // Notes when the press began. It stays set until release.
                 if (_cardKeyDownAt < 0f) _cardKeyDownAt = now;
-                // Once the press lasts RepeatFirst, the bar shows full and the deadline is kept at
+                // Once the press lasts 0.35s, the bar shows full and the deadline is kept at
                 // least 1.5s ahead every frame. The card stays up while held and lingers about
                 // 1.5s after release.
-                if (now - _cardKeyDownAt >= RepeatFirst)
+                if (now - _cardKeyDownAt >= 0.35f)
                 {
                     // Past the first beat it's a promise, not a toggle (b23)
                     _cardPaused = true; _cardUntil = Mathf.Max(_cardUntil, now + 1.5f);
@@ -142,9 +142,9 @@ namespace RepoRPG
             }
             else if (_cardKeyDownAt >= 0f)
             {
-                // On release, a press shorter than RepeatFirst counts as a tap. Either way the
+                // On release, a press shorter than 0.35s counts as a tap. Either way the
                 // pause ends.
-                bool tapped = (now - _cardKeyDownAt) < RepeatFirst;
+                bool tapped = (now - _cardKeyDownAt) < 0.35f;
                 _cardKeyDownAt = -1f; _cardPaused = false;
                 // A tap within 0.3s of the card appearing is ignored. A longer tap hides it at
                 // once.

@@ -357,9 +357,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 float midL = abR.y + (abR.height - lvlH) / 2f;
                 float chipH = lvlH + 4f;
                 float srcX = cr.xMax + 6 * _fontMul; // key chip, after the ring, clamped to its column
-                // The key chip is at least one line height plus 6 wide and at most RepeatFirst of
+                // The key chip is at least one line height plus 6 wide and at most 0.35 of
                 // the row.
-                float chipW = Mathf.Min(Mathf.Max(lvlH + 6, TextW(d.Key, _smallCenter!) + PromptGapTight * _fontMul), abR.width * RepeatFirst);
+                float chipW = Mathf.Min(Mathf.Max(lvlH + 6, TextW(d.Key, _smallCenter!) + PromptGapTight * _fontMul), abR.width * 0.35f);
                 var chipR = new Rect(srcX, abR.y + (abR.height - chipH) / 2f, chipW, chipH);
                 Fill(chipR, new Color(0f, 0f, 0f, ReducedMotion ? 0.6f : 0.45f));
                 Border(chipR, d.Locked ? new Color(0.5f, 0.52f, 0.56f, 0.8f) : new Color(d.ColText.r, d.ColText.g, d.ColText.b, 0.85f));
@@ -445,8 +445,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
         }
         catch { return; }
-        // The lift is capped at RepeatFirst of the view height.
-        need = Mathf.Min(need, vh * RepeatFirst); // never shove it off screen
+        // The lift is capped at 0.35 of the view height.
+        need = Mathf.Min(need, vh * 0.35f); // never shove it off screen
         // Raising the lift applies at once. Lowering it waits until 2 s have passed since the last
         // high reading, which holds the card steady while corner UI blinks.
         if (need >= _hcLift) _hcLiftHighAt = now;

@@ -232,7 +232,7 @@ namespace RepoRPG
             {
                 float pulse = Plugin.Cfg.ReducedEffects.Value
                     ? 0.8f
-                    : 0.65f + RepeatFirst * Mathf.Sin(now * 4f);
+                    : 0.65f + 0.35f * Mathf.Sin(now * 4f);
                 float sheen = _healGlow * pulse;
                 for (int i = 0; i < 3; i++)   // 3 stacked translucent frames = soft glow without a texture
                 {

@@ -182,7 +182,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
         // With reduced motion the ring keeps full alpha; otherwise its alpha swings around 0.65
         // with a sine of four times the unscaled time.
-        var pulse = ReducedMotion ? 1f : 0.65f + RepeatFirst * Mathf.Sin(Time.unscaledTime * 4f);
+        var pulse = ReducedMotion ? 1f : 0.65f + 0.35f * Mathf.Sin(Time.unscaledTime * 4f);
         // The ring sits 3 px outside the panel on every side and is 2 px thick.
         Border(new Rect(panel.x - 3f, panel.y - 3f, panel.width + 6f, panel.height + 6f),
             new Color(NoticeVoteCol.r, NoticeVoteCol.g, NoticeVoteCol.b, pulse), 2f);

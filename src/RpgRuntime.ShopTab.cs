@@ -286,7 +286,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // A flash recorded under this card's display name fades its border from full to zero
             // over 1.5 seconds. Two entries with the same name flash together.
             if (_shopFlash.TryGetValue(name, out float ft) && Time.unscaledTime - ft < 1.5f)
-                Border(cr, new Color(1f, 0.85f, RepeatFirst, 1f - (Time.unscaledTime - ft) / 1.5f), 4f);
+                Border(cr, new Color(1f, 0.85f, 0.35f, 1f - (Time.unscaledTime - ft) / 1.5f), 4f);
             float x = cr.x + 6 + PadIn, y = cr.y + PadIn;
             // No item ever shows a picture of itself: name, one-line description, price
             string st = (e.locked ? "<color=#7fd8ff>LOCKED</color>" + "  " : "") + (e.sold ? "<color=#9a9ca0>SOLD</color>" : "");

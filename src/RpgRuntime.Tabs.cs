@@ -75,7 +75,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
 
             Box(cell, earned, hover, !earned);
-            Color nameCol = new(1f, 0.82f, RepeatFirst);
+            Color nameCol = new(1f, 0.82f, 0.35f);
             ShadowLabel(new Rect(cell.x + PadIn, cell.y + PadIn - 2f, cell.width - S4, LineH(_bodyB) + 2f), (earned ? "★ " : "") + u.name.ToUpperInvariant(), _bodyB, earned ? nameCol : TextMuted, 2f);
             Label(new Rect(cell.x + PadIn, cell.y + PadIn + LineH(_bodyB), cell.width - S4, LineH(_small) + 2f), u.gives, _small);
             int shownProg = Mathf.Min(Account.Value(u.counter), u.target);

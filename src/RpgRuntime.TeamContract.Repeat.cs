@@ -354,7 +354,7 @@ namespace RepoRPG
             if (held)
             {
                 if (_cardKeyDownAt < 0f) _cardKeyDownAt = now;
-                if (now - _cardKeyDownAt >= RepeatFirst)
+                if (now - _cardKeyDownAt >= 0.35f)
                 {
                     _cardPaused = true;
                     _cardUntil = Mathf.Max(_cardUntil, now + 1.5f); // keep it up for as long as its read

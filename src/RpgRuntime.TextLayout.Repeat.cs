@@ -134,7 +134,7 @@ namespace RepoRPG
                 string right = (d.State + (d.Extra != "" ? (d.State != "" ? "  " : "") + d.Extra : "")).Trim();
                 float statusW = right == "" ? 0f : Mathf.Min(ab.width * 0.5f, TextW(right, _smallRight) + 4f);
                 float textY = ab.y + (ab.height - lineH) / 2f;
-                float keyW = Mathf.Min(Mathf.Max(lineH + 6f, TextW(d.Key, _smallCenter) + PromptGapTight * _fontMul), ab.width * RepeatFirst);
+                float keyW = Mathf.Min(Mathf.Max(lineH + 6f, TextW(d.Key, _smallCenter) + PromptGapTight * _fontMul), ab.width * 0.35f);
                 var keyR = new Rect(ringR.xMax + 6f * _fontMul, ab.y + (ab.height - (lineH + 4f)) / 2f, keyW, lineH + 4f);
                 Fill(keyR, new Color(0f, 0f, 0f, TopRightX));
                 Border(keyR, d.Locked ? new Color(0.5f, 0.52f, 0.56f, 0.8f) : new Color(d.ColText.r, d.ColText.g, d.ColText.b, 0.85f), 1f);
@@ -189,7 +189,7 @@ namespace RepoRPG
                 }
             }
             catch { return; }
-            need = Mathf.Min(need, vh * RepeatFirst);
+            need = Mathf.Min(need, vh * 0.35f);
             if (need >= _hcLift) _hcLiftHighAt = now;
             else if (now - _hcLiftHighAt < 2f) need = _hcLift;
             if (MathF.Abs(need - _hcLift) > 0.5f && HudDiag) Plugin.Log.LogInfo($"[hud card] moved up {need:0} (other UI in the bottom-left corner)");

@@ -42,7 +42,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
         if (gaining)
             {
-                Toast("Frenzy x" + _frenzy, new Color(1f, RepeatFirst, TopRightY), 1.5f);
+                Toast("Frenzy x" + _frenzy, new Color(1f, 0.35f, TopRightY), 1.5f);
             }
     }
 
@@ -234,10 +234,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
         // The remaining frenzy time is floored at zero, so an expired window with stacks left
         // shows "0s".
-        if (_frenzy > 0) lines.Add(($"Frenzy x{_frenzy}  {Mathf.Max(0f, _frenzyEnd - Time.time):0}s", new Color(1f, 0.4f, RepeatFirst)));
+        if (_frenzy > 0) lines.Add(($"Frenzy x{_frenzy}  {Mathf.Max(0f, _frenzyEnd - Time.time):0}s", new Color(1f, 0.4f, 0.35f)));
         if (Time.time < _shadowstepEnd) lines.Add(($"Shadowstep  {_shadowstepEnd - Time.time:0.0}s", new Color(ConfirmPopTime, 0.75f, 0.95f)));
         if (_stats[Stat.ScarTissue] > 0f && _scar > 0f) lines.Add(($"Scar Tissue  -{_scar:0.#}% damage", new Color(0.65f, 0.8f, WallStandoff)));
-        if (_guardedBy > 0f) lines.Add(($"Shield Wall  -{_guardedBy:0}% damage", new Color(1f, 0.75f, RepeatFirst)));
+        if (_guardedBy > 0f) lines.Add(($"Shield Wall  -{_guardedBy:0}% damage", new Color(1f, 0.75f, 0.35f)));
         if (_linkRegen > 0f) lines.Add(($"Power Link  +{_linkRegen:0.#} stamina/s", new Color(ConfirmPopTime, TopRightX, 1f)));
         NewClassHudLines(lines);
     }
@@ -686,7 +686,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         RollModuleDrop(100f, "boss");
         Account.Count("bosses", 1);
         string name = Bosses.NameFor(Elites.ViewId(eh));
-        Color gold = new Color(1f, 0.85f, RepeatFirst);
+        Color gold = new Color(1f, 0.85f, 0.35f);
         Banner(name.ToUpperInvariant() + " IS DOWN!", gold, 5f);
         AddWorldMark("boss:" + Elites.ViewId(eh), eh.transform.position + Vector3.up, "BOSS DOWN", gold, 15f);
         ClassFx.Show(eh.transform.position, 2f, 15f, gold, 1f, false);

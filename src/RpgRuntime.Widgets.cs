@@ -75,9 +75,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // A _confirmAt later than the clock, or an age past ConfirmPopTime, draws nothing.
         if (age < 0f || age > ConfirmPopTime) return;
 
-        // Alpha holds at 1 until age reaches RepeatFirst, then falls linearly to 0 at twice
-        // RepeatFirst; at age 1.5×RepeatFirst it is 1 − 0.5 = 0.5.
-        float a = 1f - Mathf.Clamp01((age - RepeatFirst) / RepeatFirst);
+        // Alpha holds at 1 until age reaches 0.35, then falls linearly to 0 at twice
+        // 0.35; at age 1.5×0.35 it is 1 − 0.5 = 0.5.
+        float a = 1f - Mathf.Clamp01((age - 0.35f) / 0.35f);
         // Scale grows from TopRightX to 1 over DetailFadeTime. For the first 0.24s a half-sine
         // bounce is added on top, peaking at +0.08 at 0.12s. Reduced motion pins the scale at 1.
         float s = ReducedMotion ? 1f
@@ -105,8 +105,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             if (!ReducedMotion && _tplOn)
             {
                 // A 2px bar grows along the top of the action row and reaches full width exactly
-                // when age hits RepeatFirst, the moment the fade begins.
-                float fill = Mathf.Clamp01(age / RepeatFirst);
+                // when age hits 0.35, the moment the fade begins.
+                float fill = Mathf.Clamp01(age / 0.35f);
                 Fill(new Rect(_rActions.x, _rActions.y, _rActions.width * fill, 2f), StAvail);
             }
         }
