@@ -317,7 +317,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             NoteHeal(0, HealKind.Revive);
             NotTodayOnRevived(local);
         }
-        if (revived == local && Ascension.AtLeast(ScrollAttrSide)) _ascReviveAt = Time.time + TopRightX;
+        if (revived == local && Ascension.AtLeast(ScrollAttrSide)) _ascReviveAt = Time.time + 0.6f;
         if (revived == local && RunShape.Has("rapid_response"))
         {
             _invulnUntil = UnityEngine.Mathf.Max(_invulnUntil, Time.time + 5f);
@@ -514,7 +514,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (Starters.Is(g) && g.starter != CurrentId)
         {
             ClassDef owner = Plugin.Db.Get(g.starter);
-            Toast($"{g.name}: {owner?.name ?? g.starter} only", new Color(1f, TopRightX, 0.4f), 3f);
+            Toast($"{g.name}: {owner?.name ?? g.starter} only", new Color(1f, 0.6f, 0.4f), 3f);
             return;
         }
         if (Cursed.Is(g))

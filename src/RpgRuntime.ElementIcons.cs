@@ -437,7 +437,7 @@ namespace RepoRPG
             }
             if (_elemHeldText == "" || Event.current.type != EventType.Repaint) return;
             float lh = LineH(_smallCenter) + 2f;
-            ShadowLabel(new Rect(0f, vh * TopRightX + lh * 2.8f, vw, lh), _elemHeldText, _smallCenter, _elemHeldColor);
+            ShadowLabel(new Rect(0f, vh * 0.6f + lh * 2.8f, vw, lh), _elemHeldText, _smallCenter, _elemHeldColor);
         }
         /// <summary>
         /// Clamped so that an out-of-range index still names an element.

@@ -86,8 +86,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         {
             float h = Mathf.Max(LineH(_hud!), 22f * _fontMul);
             _hcIdR = new Rect(pad, y, inner, h); y += h;
-            // The identity row is followed by gap * TopRightX rather than the plain gap.
-            afterMul = gap * TopRightX; y += afterMul;
+            // The identity row is followed by gap * 0.6 rather than the plain gap.
+            afterMul = gap * 0.6f; y += afterMul;
         }
         else { _hcIdR = Rect.zero; }
         // The XP bar is at least 5 units tall however small the font multiplier is.
@@ -96,10 +96,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (cfg.HudAbility.Value) { float h = Mathf.Max(LineH(_smallLine!) + PromptGapTight, 30f * _fontMul); _hcAbR = new Rect(pad, y, inner, h); y += h; afterMul = 0; } else { _hcAbR = Rect.zero; }
         if (d.Keys.Count > 0)
         {
-            // The previous trailing gap is taken back, and gap * TopRightX is added only when an
+            // The previous trailing gap is taken back, and gap * 0.6 is added only when an
             // identity, XP or ability row sits above. A chip strip alone keeps its own gap.
             y -= afterMul;
-            if (_hcIdR.height > 0 || _hcXpR.height > 0 || _hcAbR.height > 0) y += gap * TopRightX;
+            if (_hcIdR.height > 0 || _hcXpR.height > 0 || _hcAbR.height > 0) y += gap * 0.6f;
             // LayoutHudKeys also sets _hcKeysR and _hcKeyRects, which DrawCardAt uses to decide
             // whether to draw keys.
             y += LayoutHudKeys(d.Keys, pad, y, inner);
@@ -108,7 +108,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (d.Lines.Count > 0)
         {
             y -= afterMul; afterMul = 0;
-            if (_hcIdR.height > 0 || _hcXpR.height > 0 || _hcAbR.height > 0 || _hcKeysR.height > 0) y += gap * TopRightX;
+            if (_hcIdR.height > 0 || _hcXpR.height > 0 || _hcAbR.height > 0 || _hcKeysR.height > 0) y += gap * 0.6f;
             float lh = LineH(_smallLine!);
             float top = y;
             foreach (var _ in d.Lines) { _hcLineRects.Add(new Rect(pad, y, inner, lh)); y += lh; }
@@ -328,8 +328,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             if (_hcXpR.height > 0)
             {
                 var xpR = _hcXpR;
-                // xpPulse falls from 1 to 0 as _xpPulseUntil approaches, divided by TopRightX.
-                float xpPulse = reduced ? 0f : Mathf.Clamp01((_xpPulseUntil - now) / TopRightX);
+                // xpPulse falls from 1 to 0 as _xpPulseUntil approaches, divided by 0.6.
+                float xpPulse = reduced ? 0f : Mathf.Clamp01((_xpPulseUntil - now) / 0.6f);
                 Fill(xpR, new Color(0f, 0f, 0f, 0.55f));
                 // The bar lightens by the larger of half the XP pulse and the level flash.
                 var fill = Color.Lerp(d.Col, Color.white, Mathf.Max(xpPulse * 0.5f, flash));
@@ -369,7 +369,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // than 20 units remain between the key chip and the state note.
                 if (!HcCompact && Plugin.Cfg.HudAbilityName.Value && (abR.xMax - noteW) - srcAfterKeyX - 6f > 20f)
                     ShadowLabel(new Rect(srcAfterKeyX, midL, (abR.xMax - noteW) - srcAfterKeyX - 6f, lvlH), d.Ability, _smallLine!, ready || meta ? TextMain : HcDim, 2f);
-                if (noteW > 0f) ShadowLabel(new Rect(abR.xMax - noteW, midL, noteW, lvlH), stTx, _smallRight!, d.Locked ? HcDim : meta ? new Color(0.55f, 0.95f, TopRightX) : TextMain, 2f);
+                if (noteW > 0f) ShadowLabel(new Rect(abR.xMax - noteW, midL, noteW, lvlH), stTx, _smallRight!, d.Locked ? HcDim : meta ? new Color(0.55f, 0.95f, 0.6f) : TextMain, 2f);
             }
 
             // Mod-key rows: each tool/ability the class actually grants, lit while live.
@@ -433,7 +433,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     if (crd.transform is not RectTransform rt) continue;
                     if (!ScreenRect(rt, cam, sw, sh, out var rr)) continue;
                     if (rr.width < 2f || rr.height < 2f) continue;
-                    if (rr.width > sw * TopRightX || rr.height > sh * 0.5f) continue; // full-screen showcases / darken overlays
+                    if (rr.width > sw * 0.6f || rr.height > sh * 0.5f) continue; // full-screen showcases / darken overlays
                     if (rr.xMax < left || rr.xMin > right || rr.yMin > sh * WallStandoff || rr.yMax < bottom) continue; // only the bottom-left corner
                     // Elements starting above the card's current lifted top are ignored, because
                     // they no longer overlap it.
@@ -624,14 +624,14 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 {
                     var pip = new Rect(tx, r.y + (r.height - (7f) * _fontMul) / 2f, 7f * _fontMul, 7f * _fontMul);
                     // The square's colour shows whether the key is on.
-                    Fill(pip, k.On ? new Color(0.55f, 0.95f, TopRightX, alpha) : new Color(0.55f, 0.56f, TopRightX, alpha));
+                    Fill(pip, k.On ? new Color(0.55f, 0.95f, 0.6f, alpha) : new Color(0.55f, 0.56f, 0.6f, alpha));
                 }
             }
             else if (r.xMax - tx >= PadIn)
             {
                 // The state colour checks in order: unusable is dim, on is lit, a stateful "OFF"
                 // is orange-toned, and anything else uses the main text colour.
-                var active = !k.Usable ? HcDim : k.HasState && k.On ? new Color(0.55f, 0.95f, TopRightX) : k.HasState && k.State == "OFF" ? new Color(1f, 0.65f, 0.4f) : TextMain;
+                var active = !k.Usable ? HcDim : k.HasState && k.On ? new Color(0.55f, 0.95f, 0.6f) : k.HasState && k.State == "OFF" ? new Color(1f, 0.65f, 0.4f) : TextMain;
                 active.a *= alpha;
                 // The tool's name next to the key chip, then its state note.
                 string name = k.Label.ToUpperInvariant() + (k.State != "" ? ":" : "");

@@ -205,7 +205,7 @@ namespace RepoRPG
                         if (ScreenRect(rt, cam, Screen.width, Screen.height, out Rect px))
                         {
                             Rect r = Rect.MinMaxRect(px.xMin / us, (Screen.height - px.yMax) / us, px.xMax / us, (Screen.height - px.yMin) / us);
-                            if (r.width > 4f && r.height > 4f && r.width < Screen.width / us * TopRightX && r.center.y < Screen.height / us * 0.5f && r.center.x < Screen.width / us * 0.5f)
+                            if (r.width > 4f && r.height > 4f && r.width < Screen.width / us * 0.6f && r.center.y < Screen.height / us * 0.5f && r.center.x < Screen.width / us * 0.5f)
                                 _healthUiRect = r;
                         }
                     }
@@ -223,7 +223,7 @@ namespace RepoRPG
             float now = Time.unscaledTime;
             float age = now - _healLastAt;
             // Glow edge: ease in fast, out slow; reduced effects keep it steady instead of pulsing.
-            float target = age < TopRightX ? 1f : 0f;
+            float target = age < 0.6f ? 1f : 0f;
             _healGlow = Mathf.MoveTowards(_healGlow, target, Time.unscaledDeltaTime * (target > _healGlow ? 5f : 2f));
             bool numbersOn = lvl >= HealFeedbackLevel.Numbers && _healCount > 0 && age < 2f;
             if (_healGlow <= 0.01f && !numbersOn) return;
@@ -414,14 +414,14 @@ namespace RepoRPG
             }
             else _hcChipsR = Rect.zero;
             float idH = Mathf.Max(LineH(_hud), 22f * _fontMul);
-            _hcIdR = new Rect(pad, y, cw, idH); y += idH + g * TopRightX;
+            _hcIdR = new Rect(pad, y, cw, idH); y += idH + g * 0.6f;
             float xpH = Mathf.Max(5f, 6f * _fontMul);
             _hcXpR = new Rect(pad, y, cw, xpH); y += xpH + g;
             float abH = Mathf.Max(LineH(_smallLine) + PromptGapTight, 30f * _fontMul);
             _hcAbR = new Rect(pad, y, cw, abH); y += abH;
             if (d.Lines.Count > 0)
             {
-                y += g * TopRightX; float lh = LineH(_smallLine); float ty = y;
+                y += g * 0.6f; float lh = LineH(_smallLine); float ty = y;
                 foreach ((string _, Color _) in d.Lines) { _hcLineRects.Add(new Rect(pad, y, cw, lh)); y += lh; }
                 _hcLinesR = new Rect(pad, ty, cw, y + (-ty));
             }

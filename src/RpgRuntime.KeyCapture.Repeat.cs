@@ -109,7 +109,7 @@ namespace RepoRPG
             var lab = label.ToUpperInvariant();
             var w = Mathf.Max(170f, Mathf.Max(TextW("> REBIND", _btn), TextW("> CANCEL", _btn)) + S4);
             var valW = area.width - S4 - w - 16f;
-            var labX = Mathf.Max(valW * WallStandoff, Mathf.Min(valW * TopRightX, TextW(lab, _bodyB) + 16f));
+            var labX = Mathf.Max(valW * WallStandoff, Mathf.Min(valW * 0.6f, TextW(lab, _bodyB) + 16f));
             // Two rows when the name or the longest value can't fit beside the button: the name on line one, the value under it
             var longestVal = Mathf.Max(TextW(current, _h2), Mathf.Max(TextW("PRESS A KEY...  (ESC OR WAIT TO CANCEL)", _h2),
                 TextW("PRESS BUTTON(S)...  (WAIT TO CANCEL)", _h2)));
@@ -234,7 +234,7 @@ namespace RepoRPG
             if (!IsKeyRebind(_rebind)) return false;
             var held = Time.unscaledTime - _rebindStarted;
             var confirmKey = key == Plugin.Cfg.MenuConfirmKey.Value || key == KeyCode.Space || key == KeyCode.KeypadEnter;
-            if (held < 0.2f || (confirmKey && held < TopRightX)) return true; // the key that opened the row, or the confirm that just pressed Rebind
+            if (held < 0.2f || (confirmKey && held < 0.6f)) return true; // the key that opened the row, or the confirm that just pressed Rebind
             if (key == KeyCode.Escape && _rebind != Rebind.KeyBack)
             {
                 _rebind = Rebind.None;

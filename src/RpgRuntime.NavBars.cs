@@ -421,7 +421,7 @@ namespace RepoRPG
 
                 case 2:
                     if (x >= 0.16f && x <= 0.26f && y >= 0.08f && y <= 0.94f) return true;  // a pole
-                    return x > 0.26f && y >= 0.12f && y <= 0.56f && x <= 0.86f - Mathf.Abs(y - 0.34f) * TopRightX;  // a flag
+                    return x > 0.26f && y >= 0.12f && y <= 0.56f && x <= 0.86f - Mathf.Abs(y - 0.34f) * 0.6f;  // a flag
 
                 default: // a toothed ring
                     float dx = x - 0.5f, dy = y - 0.5f, r = Mathf.Sqrt(dx * dx + dy * dy);

@@ -223,7 +223,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var w = Mathf.Max(d, TextW(text, _small) + 6f);
         // Since x is xMax minus three quarters of w, a quarter of the badge sticks out past the
         // tab's right edge.
-        var b = new Rect(tr.xMax - w * 0.75f, tr.y - d * TopRightX, w, d);
+        var b = new Rect(tr.xMax - w * 0.75f, tr.y - d * 0.6f, w, d);
         Fill(b, NoticeColor(pick));
         Border(b, Color.black, 1f);
         BadgeText(b, text);

@@ -55,7 +55,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 ? new Color(1f, 0.42f, 0.38f)
                 : mult <= 1.001f
                     ? new Color(ConfirmPopTime, ConfirmPopTime, 0.72f)
-                    : new Color(1f, 0.18f, TopRightX);
+                    : new Color(1f, 0.18f, 0.6f);
             Notify(PopupKind.Other, message, col);
             // Zeroing this makes the next HUD build due at once.
             _nextHudBuild = 0;
@@ -287,7 +287,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // The width fits the text plus padding. It is at least 260 times the font scale and at
         // most the view width minus 32.
         var w = Mathf.Min(vw - 32f, Mathf.Max(260f * _fontMul, TextW(text, _smallCenter) + S4));
-        var box = new Rect((vw - w) / 2f, vh * TopRightX, w, lh);
+        var box = new Rect((vw - w) / 2f, vh * 0.6f, w, lh);
         ShadowLabel(box, text, _smallCenter,
             _ccState == ChargeState.Ready ? TextMain : CcDim);
         if (_ccState == ChargeState.Ready)

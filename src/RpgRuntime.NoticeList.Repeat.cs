@@ -100,8 +100,8 @@ internal sealed partial class RpgRuntime
                 var r = new Rect((vw - w) / 2f, y + slide, w, h);
                 var prev = GUI.color;
                 GUI.color = new Color(1f, 1f, 1f, alpha);
-                Fill(r, new Color(ClassTheme.Cur.Panel.r * TopRightX, ClassTheme.Cur.Panel.g * TopRightX,
-                    ClassTheme.Cur.Panel.b * TopRightX, 0.92f));
+                Fill(r, new Color(ClassTheme.Cur.Panel.r * 0.6f, ClassTheme.Cur.Panel.g * 0.6f,
+                    ClassTheme.Cur.Panel.b * 0.6f, 0.92f));
                 Border(r, _nbColor, 2f);
                 Fill(new Rect(r.x, r.y, 6f, r.height), _nbColor);
                 ShadowLabel(new Rect(r.x + PadIn, r.y + PadIn, r.width - S4, LineH(_h2) + 4f), _nbTitle, _h2Center,
@@ -172,8 +172,8 @@ internal sealed partial class RpgRuntime
                 }
 
                 var r = new Rect(lx, ly, w, h);
-                Fill(r, new Color(ClassTheme.Cur.Panel.r * TopRightX, ClassTheme.Cur.Panel.g * TopRightX,
-                    ClassTheme.Cur.Panel.b * TopRightX,
+                Fill(r, new Color(ClassTheme.Cur.Panel.r * 0.6f, ClassTheme.Cur.Panel.g * 0.6f,
+                    ClassTheme.Cur.Panel.b * 0.6f,
                     Mathf.Clamp(Plugin.Cfg.HudBackgroundOpacity.Value + 0.2f, WallStandoff, 0.92f)));
                 Border(r, new Color(Accent.r, Accent.g, Accent.b, 0.8f), 1f);
                 var ty = r.y + 6f;
@@ -536,7 +536,7 @@ internal sealed partial class RpgRuntime
                 var label = n.ToString();
                 var bh = Mathf.Round(LineH(_small) * 0.9f);
                 var bw = Mathf.Max(bh, TextW(label, _small) + 6f);
-                var tag = new Rect(tr.xMax - bw * 0.75f, tr.y - bh * TopRightX, bw, bh);
+                var tag = new Rect(tr.xMax - bw * 0.75f, tr.y - bh * 0.6f, bw, bh);
                 Fill(tag, NoticeColor(first));
                 Border(tag, Color.black, 1f);
                 BadgeText(tag, label);

@@ -413,7 +413,7 @@ namespace RepoRPG
             // whether one column would fit.
             int cols = total > 10 ? 2 : 1;
             string detail = RunDetailsText();
-            float wantW = Mathf.Min(vw * TopRightX, cols * colW + 2 * pad);
+            float wantW = Mathf.Min(vw * 0.6f, cols * colW + 2 * pad);
             // The top is searched for the panel's centered span and is at least 8% down the
             // screen.
             float top = SafeTop((vw - wantW) / 2, (vw + wantW) / 2, vw, vh, vh * 0.08f);

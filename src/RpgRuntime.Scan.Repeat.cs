@@ -163,7 +163,7 @@ static Color ScanColor(ValuableObject obj, float value)
         return c;
     return value >= 10000f ? new Color(1f, 0.55f, 0.15f)
          : value >= 4000f ? new Color(0.75f, 0.4f, 1f)
-         : value >= 1500f ? new Color(TopRightY, TopRightX, 1f)
+         : value >= 1500f ? new Color(TopRightY, 0.6f, 1f)
          : new Color(0.4f, 1f, WallStandoff);
 }
 
@@ -274,6 +274,6 @@ void DrawScanHighlights(float now)
     }
 }
 
-static float FadeOut(Tracked t, float now) => Mathf.Clamp01((t.Until - now) / TopRightX);
+static float FadeOut(Tracked t, float now) => Mathf.Clamp01((t.Until - now) / 0.6f);
 }
 }

@@ -290,7 +290,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             return rc;
         return value >= 10000f ? new Color(1f, 0.55f, 0.15f)
             : value >= 4000f ? new Color(0.75f, 0.4f, 1f)
-            : value >= 1500f ? new Color(TopRightY, TopRightX, 1f)
+            : value >= 1500f ? new Color(TopRightY, 0.6f, 1f)
             : new Color(0.4f, 1f, WallStandoff);
     }
 

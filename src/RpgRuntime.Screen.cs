@@ -162,7 +162,7 @@ internal sealed partial class RpgRuntime {
                 // the pivot is passed as ep * s, in unscaled pixels, while the rect below is in
                 // scaled GUI units.
                 GUIUtility.RotateAroundPivot(Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg + 90f, ep * s);
-                GUI.DrawTexture(new Rect(ep.x - ptr * TopRightX, ep.y - ptr * TopRightX, ptr * 1.2f, ptr * 1.2f), _texTri);
+                GUI.DrawTexture(new Rect(ep.x - ptr * 0.6f, ep.y - ptr * 0.6f, ptr * 1.2f, ptr * 1.2f), _texTri);
                 // the matrix is restored before the label so the text is not rotated.
                 GUI.matrix = oldM;
                 GUI.color = Color.white;
@@ -222,8 +222,8 @@ internal sealed partial class RpgRuntime {
                                     : Mark(m) + m.Name + "  " + m.Hp + "/" + m.Max;
             ShadowLabel(new Rect(x, y, w, line), m.ListText, _smallLine, col, 2f);
             y += line;
-            GUI.color = new Color(0f, 0f, 0f, 0.5f); GUI.DrawTexture(new Rect(x, y, w * TopRightX, barH), Texture2D.whiteTexture);
-            GUI.color = col; GUI.DrawTexture(new Rect(x, y, w * TopRightX * Frac(m), barH), Texture2D.whiteTexture);
+            GUI.color = new Color(0f, 0f, 0f, 0.5f); GUI.DrawTexture(new Rect(x, y, w * 0.6f, barH), Texture2D.whiteTexture);
+            GUI.color = col; GUI.DrawTexture(new Rect(x, y, w * 0.6f * Frac(m), barH), Texture2D.whiteTexture);
             GUI.color = oldC;
             y += barH + 4f;
         }

@@ -242,7 +242,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             return (m?.name ?? e.id, m != null ? FxLine(m.effects) : "", new Color(0.5f, 0.85f, 1f));
         }
         var c = ShopX.Cons(e.id);
-        return (c?.name ?? e.id, c?.desc ?? "", new Color(0.75f, 1f, TopRightX));
+        return (c?.name ?? e.id, c?.desc ?? "", new Color(0.75f, 1f, 0.6f));
     }
 
     /// <summary>
@@ -407,7 +407,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // names otherwise.
             bool end = Season.IsSeasonVote(sh.VoteFor), mine = RunShape.MyVote < 0;
             string mv = RunShape.MyVote >= 0 && RunShape.MyVote < sh.VoteOptions.Length ? (end ? Season.OptionName(sh.VoteOptions[RunShape.MyVote]) : BoonName(sh.VoteOptions[RunShape.MyVote])) : "";
-            _voteRows.Add(new VoteRow { Id = "run", Col = new Color(TopRightX, 0.9f, 1f), Mine = mine, Btn = mine ? "Vote" : "Change",
+            _voteRows.Add(new VoteRow { Id = "run", Col = new Color(0.6f, 0.9f, 1f), Mine = mine, Btn = mine ? "Vote" : "Change",
                 Text = $"<b>{(end ? "END OR ENDLESS" : "BOON VOTE")}</b>  {sh.Votes}/{Mathf.Max(1, sh.Voters)} voted" + (mv != "" ? "  <color=#9a9ca0>· your vote: " + mv + "</color>" : "") });
         }
         // Route votes need at least two options. An open vote shows only outside a level. A

@@ -216,7 +216,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         int hi = can ? Ascension.HostMaxPick() : lvl;
         float arrow = BtnH;
         Rect row = new(area.x, y, area.width, BtnH);
-        Fill(row, new Color(AscColor.r * 0.2f, AscColor.g * 0.2f, AscColor.b * 0.25f, TopRightX));
+        Fill(row, new Color(AscColor.r * 0.2f, AscColor.g * 0.2f, AscColor.b * 0.25f, 0.6f));
         Fill(new Rect(row.x, row.y, 5f, row.height), AscColor);
         if (Btn(new Rect(row.x + 8f, row.y + 2f, arrow, BtnH - 4f), "‹", can && lvl > 0)) Ascension.HostPick(lvl - 1);
         if (Btn(new Rect(row.x + 8f + arrow + 4f, row.y + 2f, arrow, BtnH - 4f), "›", can && lvl < hi)) Ascension.HostPick(lvl + 1);

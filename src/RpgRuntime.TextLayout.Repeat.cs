@@ -63,7 +63,7 @@ namespace RepoRPG
             float op = Mathf.Clamp01(Plugin.Cfg.HudBackgroundOpacity.Value);
             if (op > 0.01f) Fill(frame, new Color(HcBg.r, HcBg.g, HcBg.b, op));
             Color edge = GoldFrame ? new Color(1f, 0.8f, TopRightY, 0.9f) : new Color(d.Col.r, d.Col.g, d.Col.b, d.Name != "" ? 0.85f : 0.4f);
-            if (d.Name == "") edge = new Color(Accent.r, Accent.g, Accent.b, TopRightX);
+            if (d.Name == "") edge = new Color(Accent.r, Accent.g, Accent.b, 0.6f);
             float flash = reduced ? 0f : Mathf.Clamp01((_hcLevelFlashUntil - now) / 0.9f);
             if (flash > 0f) edge = Color.Lerp(edge, Color.white, flash * 0.8f);
             Border(frame, edge, flash > 0f ? 2f + flash : 2f);
@@ -118,7 +118,7 @@ namespace RepoRPG
 
                 // Thin XP bar in the class color.
                 Rect xr = _hcXpR;
-                float pulse = reduced ? 0f : Mathf.Clamp01((_xpPulseUntil - now) / TopRightX);
+                float pulse = reduced ? 0f : Mathf.Clamp01((_xpPulseUntil - now) / 0.6f);
                 Fill(xr, new Color(0f, 0f, 0f, 0.55f));
                 Color fill = Color.Lerp(d.Col, Color.white, Mathf.Max(pulse * 0.5f, flash));
                 Fill(new Rect(xr.x, xr.y, xr.width * d.Xp, xr.height), fill);
@@ -136,14 +136,14 @@ namespace RepoRPG
                 float textY = ab.y + (ab.height - lineH) / 2f;
                 float keyW = Mathf.Min(Mathf.Max(lineH + 6f, TextW(d.Key, _smallCenter) + PromptGapTight * _fontMul), ab.width * 0.35f);
                 var keyR = new Rect(ringR.xMax + 6f * _fontMul, ab.y + (ab.height - (lineH + 4f)) / 2f, keyW, lineH + 4f);
-                Fill(keyR, new Color(0f, 0f, 0f, TopRightX));
+                Fill(keyR, new Color(0f, 0f, 0f, 0.6f));
                 Border(keyR, d.Locked ? new Color(0.5f, 0.52f, 0.56f, 0.8f) : new Color(d.ColText.r, d.ColText.g, d.ColText.b, 0.85f), 1f);
                 ShadowLabel(new Rect(keyR.x, keyR.y + 2f, keyR.width, lineH), d.Key, _smallCenter, d.Locked ? HcDim : TextMain, 1f);
                 float ncx = keyR.xMax + 6f * _fontMul;
                 if (!HcCompact && ab.xMax - statusW - ncx - 6f > 20f)
                     ShadowLabel(new Rect(ncx, textY, ab.xMax - statusW - ncx - 6f, lineH), d.Ability, _smallLine, ready || active ? TextMain : HcDim, 2f);
                 if (statusW > 0f)
-                    ShadowLabel(new Rect(ab.xMax - statusW, textY, statusW, lineH), right, _smallRight, d.Locked ? HcDim : active ? new Color(0.55f, 0.95f, TopRightX) : TextMain, 2f);
+                    ShadowLabel(new Rect(ab.xMax - statusW, textY, statusW, lineH), right, _smallRight, d.Locked ? HcDim : active ? new Color(0.55f, 0.95f, 0.6f) : TextMain, 2f);
 
                 // Optional extra lines.
                 if (_hcLineRects.Count > 0)
@@ -182,7 +182,7 @@ namespace RepoRPG
                     {
                         if (cr == null || cr.cull || cr.GetInheritedAlpha() < 0.05f) continue;
                         if (cr.transform is not RectTransform rt || !ScreenRect(rt, cam, sw, sh, out Rect rr)) continue;
-                        if (rr.width < 2f || rr.height < 2f || rr.width > sw * TopRightX || rr.height > sh * 0.5f) continue;
+                        if (rr.width < 2f || rr.height < 2f || rr.width > sw * 0.6f || rr.height > sh * 0.5f) continue;
                         if (rr.xMax < wallX || rr.xMin > reach || rr.yMin > sh * WallStandoff || rr.yMax < wallY || rr.yMin > band + need * toScreen) continue;
                         need = Mathf.Max(need, (rr.yMax - wallY) / toScreen + 6f);
                     }

@@ -688,7 +688,7 @@ namespace RepoRPG
                     Px(2.4f, 1.8f, 5.2f, 3.6f, c);
                     Px(3f, 5.4f, 4f, 1.3f, c);
                     Px(3.8f, 6.7f, 2.4f, 1f, c);
-                    Px(4.5f, 7.7f, 1f, TopRightX, c);
+                    Px(4.5f, 7.7f, 1f, 0.6f, c);
                     Px(4.6f, 2.6f, 0.8f, 4f, face);
                     break;
                 case "servos":
@@ -719,7 +719,7 @@ namespace RepoRPG
                 default:
                     Px(1.8f, 3f, 6.4f, 5f, c);
                     Px(1.8f, 2f, 6.4f, 1f, c);
-                    Px(1.8f, 4.8f, 6.4f, TopRightX, face);
+                    Px(1.8f, 4.8f, 6.4f, 0.6f, face);
                     Px(4.4f, 3f, 1.2f, 5f, face);
                     break;
             }
@@ -1032,7 +1032,7 @@ namespace RepoRPG
             HudTrace.Area("menu hint", new Rect(x - 16f, y - 16f, w + 32f, barH + 32f));
             Rect box = new Rect(x, y, w, barH);
             Fill(box, new Color(0f, 0f, 0f, WallStandoff));
-            Border(box, new Color(Accent.r, Accent.g, Accent.b, TopRightX), 1f);
+            Border(box, new Color(Accent.r, Accent.g, Accent.b, 0.6f), 1f);
             float gw = TextW(_hintGlyph, _tabStyle) + PadIn;
             Rect gr = new Rect(box.x + 6f, y + (barH - GlyphRowH) / 2f, gw, GlyphRowH);
             DrawGlyph(gr, gl, true);

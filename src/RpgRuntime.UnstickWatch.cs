@@ -230,7 +230,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         int cap = MomentumCap();
         if (cap > 0 && _stats[Stat.MomentumPower] > 0f)
             {
-                lines.Add(($"Momentum {_momentum}/{cap}  (+{_momentum * _stats[Stat.MomentumPower]:0}% sprint)", _momentum >= cap ? new Color(0.4f, 0.85f, 1f) : new Color(TopRightX, 0.75f, 0.85f)));
+                lines.Add(($"Momentum {_momentum}/{cap}  (+{_momentum * _stats[Stat.MomentumPower]:0}% sprint)", _momentum >= cap ? new Color(0.4f, 0.85f, 1f) : new Color(0.6f, 0.75f, 0.85f)));
             }
         // The remaining frenzy time is floored at zero, so an expired window with stacks left
         // shows "0s".
@@ -238,7 +238,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (Time.time < _shadowstepEnd) lines.Add(($"Shadowstep  {_shadowstepEnd - Time.time:0.0}s", new Color(ConfirmPopTime, 0.75f, 0.95f)));
         if (_stats[Stat.ScarTissue] > 0f && _scar > 0f) lines.Add(($"Scar Tissue  -{_scar:0.#}% damage", new Color(0.65f, 0.8f, WallStandoff)));
         if (_guardedBy > 0f) lines.Add(($"Shield Wall  -{_guardedBy:0}% damage", new Color(1f, 0.75f, 0.35f)));
-        if (_linkRegen > 0f) lines.Add(($"Power Link  +{_linkRegen:0.#} stamina/s", new Color(ConfirmPopTime, TopRightX, 1f)));
+        if (_linkRegen > 0f) lines.Add(($"Power Link  +{_linkRegen:0.#} stamina/s", new Color(ConfirmPopTime, 0.6f, 1f)));
         NewClassHudLines(lines);
     }
 
@@ -705,8 +705,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     private void DrawBanner(float vw, float vh)
     {
         if (_banner == "" || Time.unscaledTime >= _bannerUntil) return;
-        // Fades out over the last TopRightX seconds unless reduced effects is on.
-        float alpha = Plugin.Cfg.ReducedEffects.Value ? 1f : Mathf.Clamp01((_bannerUntil - Time.unscaledTime) / TopRightX);
+        // Fades out over the last 0.6 seconds unless reduced effects is on.
+        float alpha = Plugin.Cfg.ReducedEffects.Value ? 1f : Mathf.Clamp01((_bannerUntil - Time.unscaledTime) / 0.6f);
         Color textColor = new Color(_bannerColor.r, _bannerColor.g, _bannerColor.b, alpha);
         Rect r = BannerRect(vw, vh);
         Color old = GUI.color;

@@ -616,7 +616,7 @@ sealed partial class RpgRuntime : MonoBehaviour
         SelectClass(null, announce: false);
         // "press " is only added when no pad is connected.
         Toast(was + " is playing " + old + " - " + (Pad.Connected ? "" : "press ") + MenuPrompt + " to pick another class",
-            new Color(1f, TopRightX, 0.4f), 6f);
+            new Color(1f, 0.6f, 0.4f), 6f);
     }
 
     /// <summary>Try to rank up a node in a branch.</summary>
@@ -793,7 +793,7 @@ sealed partial class RpgRuntime : MonoBehaviour
         float dodge = Mathf.Min(_stats[Stat.DodgeChance], Plugin.Cfg.MaxDodgeChance.Value) * CurseDodgeMult;
         if (dodge > 0f && UnityEngine.Random.value * 100f < dodge)
         {
-            Toast("Dodged!", new Color(TopRightX, 0.9f, 1f));
+            Toast("Dodged!", new Color(0.6f, 0.9f, 1f));
             OnDodged();
             TeamPlay.Add(TeamPlay.Ev.Prevented, damage);
             if (CurrentId == "phantom") CEv("cls.phantom", 1f);

@@ -78,10 +78,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Alpha holds at 1 until age reaches 0.35, then falls linearly to 0 at twice
         // 0.35; at age 1.5×0.35 it is 1 − 0.5 = 0.5.
         float a = 1f - Mathf.Clamp01((age - 0.35f) / 0.35f);
-        // Scale grows from TopRightX to 1 over DetailFadeTime. For the first 0.24s a half-sine
+        // Scale grows from 0.6 to 1 over DetailFadeTime. For the first 0.24s a half-sine
         // bounce is added on top, peaking at +0.08 at 0.12s. Reduced motion pins the scale at 1.
         float s = ReducedMotion ? 1f
-            : Mathf.Lerp(TopRightX, 1f, Mathf.Clamp01(age / DetailFadeTime)) + (age < 0.24f ? 0.08f * Mathf.Sin(age / 0.24f * Mathf.PI) : 0f);
+            : Mathf.Lerp(0.6f, 1f, Mathf.Clamp01(age / DetailFadeTime)) + (age < 0.24f ? 0.08f * Mathf.Sin(age / 0.24f * Mathf.PI) : 0f);
         // The mark's bottom edge sits PromptGapTight above the action row when _tplOn, otherwise
         // above _contentBottom.
         float by = (_tplOn ? _rActions.y : _contentBottom) - PromptGapTight;
@@ -261,8 +261,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 || InBox(x, y, 0.08f, 0.82f, RingInner, 0.9f) || InBox(x, y, 0.08f, 0.62f, 0.16f, 0.9f)
                 || InBox(x, y, 0.64f, 0.82f, 0.92f, 0.9f) || InBox(x, y, 0.84f, 0.62f, 0.92f, 0.9f);
             // speed: an arc with a needle.
-            case "performance": return (Ring(x, y, 0.5f, TopRightX, TopRightY, 0.4f) && y < 0.62f)
-                || (Mathf.Abs((x - 0.5f) * TopRightX + (y - TopRightX) * 0.8f) < 0.05f && y < 0.62f && y > 0.28f && x > 0.5f)
+            case "performance": return (Ring(x, y, 0.5f, 0.6f, TopRightY, 0.4f) && y < 0.62f)
+                || (Mathf.Abs((x - 0.5f) * 0.6f + (y - 0.6f) * 0.8f) < 0.05f && y < 0.62f && y > 0.28f && x > 0.5f)
                 || InBox(x, y, 0.44f, 0.56f, 0.56f, 0.68f);
             // three-dimensional: a marker over a ring.
             case "in-world": return Ring(x, y, 0.5f, 0.38f, DetailFadeTime, 0.26f) || (y > 0.5f && y < 0.94f
@@ -291,7 +291,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // keyboard: keys.
             case "keyboard": return InFrame(x, y, 0.04f, 0.24f, 0.96f, 0.78f, 0.07f)
                 || (InBox(x, y, 0.16f, RingInner, 0.84f, 0.66f) && Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f && Mathf.Repeat(y - RingInner, DetailFadeTime) < 0.07f)
-                || InBox(x, y, 0.28f, TopRightX, 0.72f, 0.66f);
+                || InBox(x, y, 0.28f, 0.6f, 0.72f, 0.66f);
             // pad: a body with two grips.
             case "controller": return (InBox(x, y, 0.2f, TopRightY, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
                 || Disc(x, y, 0.78f, 0.55f, 0.18f))
