@@ -271,7 +271,7 @@ namespace RepoRPG
             var c = Perks.ColorOf(p);
             Border(r, new Color(c.r, c.g, c.b, alpha), p.rarity >= 2 || p.cursed ? 3f : 2f);
             if (p.rarity < 3 && !p.cursed) return;
-            float pulse = Reduced ? 0.5f : 0.35f + TopRightY * Mathf.Sin(Time.unscaledTime * (p.cursed ? 5f : 2.5f));
+            float pulse = Reduced ? 0.5f : 0.35f + 0.3f * Mathf.Sin(Time.unscaledTime * (p.cursed ? 5f : 2.5f));
             Border(new Rect(r.x - 3f, r.y - 3f, r.width + 6f, r.height + 6f),
                    new Color(c.r, c.g, c.b, pulse * alpha), 2f);
         }

@@ -439,9 +439,9 @@ namespace RepoRPG
             float bw = (area.width - S4 - (cols - 1) * 4f) / cols;
             float bodyH = S4 + LineH(_h2) + 4 + LineH(_smallLine) + 4 + BtnH;
             Rect panel = new Rect(area.x, area.y, area.width, bodyH);
-            Color gold = new Color(1f, 0.8f, TopRightY);
+            Color gold = new Color(1f, 0.8f, 0.3f);
             Fill(panel, Color.Lerp(ClassTheme.Cur.Panel, new Color(WallStandoff, 0.35f, 0.05f), 0.25f));
-            Border(panel, Reduced ? gold : new Color(1f, 0.8f, TopRightY, 0.65f + 0.35f * Mathf.Sin(Time.unscaledTime * 3)), 2);
+            Border(panel, Reduced ? gold : new Color(1f, 0.8f, 0.3f, 0.65f + 0.35f * Mathf.Sin(Time.unscaledTime * 3)), 2);
             ShadowLabel(new Rect(panel.x + PadIn, panel.y + PadIn, panel.width - S4, LineH(_h2)), title, _h2, gold, 2);
             Label(new Rect(panel.x + PadIn, panel.y + PadIn + LineH(_h2) + 4, panel.width - S4, LineH(_smallLine) + 1), "Choose one - the others are gone once you pick.", _smallLine);
             float by = panel.yMax - PadIn - BtnH;

@@ -62,7 +62,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour {
             GearItem gg = _gearItems[i];
             bool fresh = _newThisView.Contains(gg.uid);
             // Cascade: newly arrived tiles fade and rise in, 50 ms apart.
-            float rev = Reduced || !fresh ? 1f : Mathf.Clamp01((now - _gearRevealAt - i * 0.05f) / TopRightY);
+            float rev = Reduced || !fresh ? 1f : Mathf.Clamp01((now - _gearRevealAt - i * 0.05f) / 0.3f);
             // Column is i % cols and row i / cols; while a fresh tile reveals, it sits lower by (1
             // - rev) * PromptGapTight and reaches its slot when rev hits 1.
             Rect rr = new Rect((i % cols) * (cw + 8f), (i / cols) * (rowH + 8f) + (1f - rev) * PromptGapTight, cw, rowH);

@@ -351,9 +351,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 // State and extra are joined with two spaces only when both are non-empty. For
                 // example, "ready" and "x2" give "ready  x2", and an empty state leaves only "x2".
                 string stTx = (d.State + (d.Extra != "" ? (d.State != "" ? "  " : "") + d.Extra : "")).Trim();
-                // The note may take at most a TopRightY share of the row, and none when there is
+                // The note may take at most a 0.3 share of the row, and none when there is
                 // no text.
-                float noteW = stTx == "" ? 0f : Mathf.Min(abR.width * TopRightY, TextW(stTx, _smallRight!) + 4);
+                float noteW = stTx == "" ? 0f : Mathf.Min(abR.width * 0.3f, TextW(stTx, _smallRight!) + 4);
                 float midL = abR.y + (abR.height - lvlH) / 2f;
                 float chipH = lvlH + 4f;
                 float srcX = cr.xMax + 6 * _fontMul; // key chip, after the ring, clamped to its column

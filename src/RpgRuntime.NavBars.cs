@@ -406,7 +406,7 @@ namespace RepoRPG
             switch (g)
             {
                 case 0:
-                    float bx = x - 0.5f, by = y - TopRightY;
+                    float bx = x - 0.5f, by = y - 0.3f;
                     // 0.04 is the radius 0.2 squared.
                     if (bx * bx + by * by <= 0.04f) return true;                   // a disc below
                     // An ellipse of radius 0.4 centred at (0.5, 0.95); the y limits keep only the
@@ -428,7 +428,7 @@ namespace RepoRPG
                     // cos(8θ) has eight peaks around the circle, so the outer radius switches
                     // between 0.46 and RingInner to form eight teeth, with a hole of radius 0.15
                     // in the middle.
-                    float outer = Mathf.Cos(Mathf.Atan2(dy, dx) * 8f) > TopRightY ? 0.46f : RingInner;
+                    float outer = Mathf.Cos(Mathf.Atan2(dy, dx) * 8f) > 0.3f ? 0.46f : RingInner;
                     return r <= outer && r >= 0.15f;
             }
         }

@@ -599,7 +599,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var scroll = 0f;
         // Right-stick scrolling scales with deflection, VH and frame time, so its speed does not
         // depend on frame rate. Pushing up, a positive y, scrolls toward the top.
-        if (Pad.Connected && Mathf.Abs(Pad.RightStick.y) > TopRightY)
+        if (Pad.Connected && Mathf.Abs(Pad.RightStick.y) > 0.3f)
         {
             scroll = -Pad.RightStick.y * VH * Time.unscaledDeltaTime;
         }

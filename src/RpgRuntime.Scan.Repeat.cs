@@ -163,7 +163,7 @@ static Color ScanColor(ValuableObject obj, float value)
         return c;
     return value >= 10000f ? new Color(1f, 0.55f, 0.15f)
          : value >= 4000f ? new Color(0.75f, 0.4f, 1f)
-         : value >= 1500f ? new Color(TopRightY, 0.6f, 1f)
+         : value >= 1500f ? new Color(0.3f, 0.6f, 1f)
          : new Color(0.4f, 1f, WallStandoff);
 }
 
@@ -208,7 +208,7 @@ void TickScan(PlayerAvatar local)
         }
         if (!t.HasBounds)
         {
-            t.Bounds = new Bounds(t.Obj.transform.position, Vector3.one * TopRightY);
+            t.Bounds = new Bounds(t.Obj.transform.position, Vector3.one * 0.3f);
             t.HasBounds = true;
         }
     }

@@ -290,7 +290,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             return rc;
         return value >= 10000f ? new Color(1f, 0.55f, 0.15f)
             : value >= 4000f ? new Color(0.75f, 0.4f, 1f)
-            : value >= 1500f ? new Color(TopRightY, 0.6f, 1f)
+            : value >= 1500f ? new Color(0.3f, 0.6f, 1f)
             : new Color(0.4f, 1f, WallStandoff);
     }
 
@@ -620,7 +620,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                            Mathf.Abs(u - 0.5f) <= ((0.92f - v) / 0.84f) * 0.5f;
                 _texTri.SetPixel(x, y, tri ? Color.white : clear);
                 bool dia = Mathf.Abs(u - 0.5f) + Mathf.Abs(v - 0.5f) <= 0.42f;
-                bool hole = Mathf.Abs(u - 0.5f) + Mathf.Abs(v - 0.5f) > TopRightY;
+                bool hole = Mathf.Abs(u - 0.5f) + Mathf.Abs(v - 0.5f) > 0.3f;
                 _texDiamond.SetPixel(x, y, dia ? (hole ? Color.white : new Color(1f, 1f, 1f, 0.55f)) : clear);
             }
         }

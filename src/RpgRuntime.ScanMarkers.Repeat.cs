@@ -144,7 +144,7 @@ void DrawBrackets(Camera cam, Tracked t, float scale, float alpha)
         minY = Mathf.Min(minY, y); maxY = Mathf.Max(maxY, y);
     }
     float len = 4f;
-    float arm = Mathf.Clamp(Mathf.Min(maxX - minX, maxY - minY) * TopRightY, 4f, 22f);
+    float arm = Mathf.Clamp(Mathf.Min(maxX - minX, maxY - minY) * 0.3f, 4f, 22f);
     float t2 = Mathf.Max(MantleReach, 2f * _fontMul * 0.75f);
     minX -= len; minY -= len; maxX += len; maxY += len;
     GUI.color = new Color(t.Col.r, t.Col.g, t.Col.b, alpha * 0.9f);
@@ -177,7 +177,7 @@ void EnsureScanTextures()
             bool tri = v > 0.08f && v < 0.92f && Mathf.Abs(u - 0.5f) <= (0.92f - v) / 0.84f * 0.5f;
             _texTri.SetPixel(x, y, tri ? Color.white : clear);
             float d = Mathf.Abs(u - 0.5f) + Mathf.Abs(v - 0.5f);
-            bool rim = d <= 0.42f && d > TopRightY; // solid rim, translucent fill
+            bool rim = d <= 0.42f && d > 0.3f; // solid rim, translucent fill
             _texDiamond.SetPixel(x, y, d <= 0.42f
                 ? (rim ? Color.white : new Color(1f, 1f, 1f, 0.55f))
                 : clear);

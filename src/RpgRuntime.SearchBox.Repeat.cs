@@ -231,7 +231,7 @@ namespace RepoRPG
             object orig;
             bool unsaved = e != null && SettingsSync.Unsaved && (orig = SettingsSync.OriginalOf(e)) != null && !Equals(orig, e.BoxedValue);
             Card(row, false, hover);
-            float nameW = Mathf.Clamp(row.width * TopRightY, 150f, 260f);
+            float nameW = Mathf.Clamp(row.width * 0.3f, 150f, 260f);
             float bodyH = LineH(_bodyB), smallH = LineH(_smallLine);
             ShadowLabel(new Rect(left.x + PadIn, row.y + (row.height - bodyH) / 2f, nameW, bodyH + 2f), FitWidth("sn|" + name + nameW.ToString("0"), name.ToUpperInvariant(), _bodyB, nameW), _bodyB, TextMain);
             float sx = left.x + PadIn + nameW + 8f;

@@ -425,7 +425,7 @@ namespace RepoRPG
             Card(row, false, rowHov, false);
             // The name column scales with the row width, clamped between MaxGrabBonus and 260
             // pixels.
-            float nameW = Mathf.Clamp(row.width * TopRightY, MaxGrabBonus, 260f);
+            float nameW = Mathf.Clamp(row.width * 0.3f, MaxGrabBonus, 260f);
             float lh = LineH(_bodyB), sh = LineH(_smallLine);
             // The fit-cache key includes the rounded width, so text is refitted whenever the row
             // is resized.

@@ -280,9 +280,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             if (e.featured && !Reduced)
             {
                 float p = 0.4f + 0.3f * Mathf.Sin(Time.unscaledTime * 3f);
-                Border(new Rect(cr.x - 3, cr.y - 3, cr.width + 6, cr.height + 6), new Color(1f, 0.8f, TopRightY, p), 2f);
+                Border(new Rect(cr.x - 3, cr.y - 3, cr.width + 6, cr.height + 6), new Color(1f, 0.8f, 0.3f, p), 2f);
             }
-            else if (e.featured) Border(cr, new Color(1f, 0.8f, TopRightY), 2f);
+            else if (e.featured) Border(cr, new Color(1f, 0.8f, 0.3f), 2f);
             // A flash recorded under this card's display name fades its border from full to zero
             // over 1.5 seconds. Two entries with the same name flash together.
             if (_shopFlash.TryGetValue(name, out float ft) && Time.unscaledTime - ft < 1.5f)
@@ -398,7 +398,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Only the first owed milestone is named, with the rest counted. In a level the button
         // only views it.
         if (owed.Count > 0)
-            _voteRows.Add(new VoteRow { Id = "run", Col = new Color(1f, 0.82f, TopRightY), Mine = true, Btn = inLevel ? "View" : "Choose",
+            _voteRows.Add(new VoteRow { Id = "run", Col = new Color(1f, 0.82f, 0.3f), Mine = true, Btn = inLevel ? "View" : "Choose",
                 Text = $"<b>MILESTONE {owed[0]} REWARD</b>" + (owed.Count > 1 ? $" (+{owed.Count - 1})" : "") + (inLevel ? "  <color=#9a9ca0>pick it in the truck or shop</color>" : "  <color=#9a9ca0>a Unique or the payout</color>") });
         if (sh.VoteFor != 0 && sh.VoteOptions.Length > 0)
         {
@@ -430,7 +430,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         {
             bool mine = RunShape.MyHeatVote < 0;
             string mv = !mine && RunShape.MyHeatVote < sh.HeatOffer.Length ? Heat.Name(sh.HeatOffer[RunShape.MyHeatVote]) : "";
-            _voteRows.Add(new VoteRow { Id = "heat", Col = new Color(1f, 0.55f, TopRightY), Mine = mine, Btn = mine ? "Vote" : "Change",
+            _voteRows.Add(new VoteRow { Id = "heat", Col = new Color(1f, 0.55f, 0.3f), Mine = mine, Btn = mine ? "Vote" : "Change",
                 Text = $"<b>HEAT VOTE (HEAT {sh.Heat})</b>  {sh.HeatVotes}/{voters} voted" + (mv != "" ? "  <color=#9a9ca0>· your vote: " + mv + "</color>" : "") });
         }
         BuildVoteRowsC(inLevel, voters);

@@ -62,7 +62,7 @@ namespace RepoRPG
             var frame = new Rect(x0, y0, _hcW, _hcShownH);
             float op = Mathf.Clamp01(Plugin.Cfg.HudBackgroundOpacity.Value);
             if (op > 0.01f) Fill(frame, new Color(HcBg.r, HcBg.g, HcBg.b, op));
-            Color edge = GoldFrame ? new Color(1f, 0.8f, TopRightY, 0.9f) : new Color(d.Col.r, d.Col.g, d.Col.b, d.Name != "" ? 0.85f : 0.4f);
+            Color edge = GoldFrame ? new Color(1f, 0.8f, 0.3f, 0.9f) : new Color(d.Col.r, d.Col.g, d.Col.b, d.Name != "" ? 0.85f : 0.4f);
             if (d.Name == "") edge = new Color(Accent.r, Accent.g, Accent.b, 0.6f);
             float flash = reduced ? 0f : Mathf.Clamp01((_hcLevelFlashUntil - now) / 0.9f);
             if (flash > 0f) edge = Color.Lerp(edge, Color.white, flash * 0.8f);
@@ -447,7 +447,7 @@ namespace RepoRPG
             Rect ir = Inset(r, PadIn);
             float ew = Mathf.Min(ir.width, 620f * Mathf.Min(_fontMul, MantleReach));
             float dH = desc != "" ? TextH(desc, SmallCenterWrap, ew) : 0f;
-            float icn = Mathf.Min(48f * Mathf.Max(1f, _fontMul * 0.8f), ir.height * TopRightY);
+            float icn = Mathf.Min(48f * Mathf.Max(1f, _fontMul * 0.8f), ir.height * 0.3f);
             float bh = (actLabel != "" && act != null ? BtnH + 16f : 0f);
             float total = icn + 8f + LineH(_bodyB) + 4f + dH + bh;
             if (total > ir.height) { Placeholder(ir, icon, title.ToUpperInvariant(), desc); return; }

@@ -614,7 +614,7 @@ namespace RepoRPG
             float textW = Mathf.Min(c.width, 620f * Mathf.Min(_fontMul, 1.5f));
             // Measured wrapped at that width; an empty description takes no height.
             float descH = desc != "" ? TextH(desc, SmallCenterWrap, textW) : 0f;
-            float slot = Mathf.Min(48f * Mathf.Max(1f, _fontMul * 0.8f), c.height * TopRightY);
+            float slot = Mathf.Min(48f * Mathf.Max(1f, _fontMul * 0.8f), c.height * 0.3f);
             // The button row and its 16-pixel gap count only when both a label and an action are
             // given.
             float btn = actLabel != "" && act != null ? BtnH + 16f : 0f;

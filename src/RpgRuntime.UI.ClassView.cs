@@ -97,11 +97,11 @@ namespace RepoRPG
             float cW = claimLabel == null ? 0f : Mathf.Max(TreeMinW, Mathf.Max(TextW("> " + claimLabel.ToUpperInvariant(), _btn),
                 isCurrent ? 0f : Mathf.Max(TextW("> CHECKING...", _btn), TextW("> PLAY AS " + vc.name.ToUpperInvariant(), _btn))) + S4);
             // When the class cannot be chosen here, claimLabel is null and the slot holds the
-            // notice instead. Its width is capped at rw * TopRightY so it stays in the right-hand
+            // notice instead. Its width is capped at rw * 0.3 so it stays in the right-hand
             // part.
             bool note = !isCurrent && !canChoose;
             if (note) // "Class selection opens in the lobby or shop." - cap the width so it stays right-of-center.
-            { cW = Mathf.Min(rw * TopRightY, Mathf.Max(TreeMinW, TextW("Class selection opens in the lobby or shop.", _smallLine) + S4)); }
+            { cW = Mathf.Min(rw * 0.3f, Mathf.Max(TreeMinW, TextW("Class selection opens in the lobby or shop.", _smallLine) + S4)); }
             var claimR = new Rect(rightAnchor - cW, y, cW, BtnH);
             // The next button sits 8px left of the claim slot. With no slot the anchor stays at
             // the card's right edge.

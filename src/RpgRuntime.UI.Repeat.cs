@@ -391,7 +391,7 @@ namespace RepoRPG
             // picker: clicks and the hover tips both land on whichever control is drawn on top.
             bool lockNote = !isCurrent && !pick;
             if (lockNote)
-                claimW = Mathf.Min(rw * TopRightY, Mathf.Max(TreeMinW, TextW(
+                claimW = Mathf.Min(rw * 0.3f, Mathf.Max(TreeMinW, TextW(
                     "Class selection opens in the lobby or shop.", _smallLine) + S4));
             Rect claimR = new Rect(frameRight - claimW, y, claimW, BtnH);
             float pickRight = claimW > 0f ? claimR.x - 8f : frameRight;

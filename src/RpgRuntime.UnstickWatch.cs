@@ -42,7 +42,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             }
         if (gaining)
             {
-                Toast("Frenzy x" + _frenzy, new Color(1f, 0.35f, TopRightY), 1.5f);
+                Toast("Frenzy x" + _frenzy, new Color(1f, 0.35f, 0.3f), 1.5f);
             }
     }
 
@@ -84,9 +84,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 m *= 1f - Mathf.Clamp(_scar, 0f, Plugin.Cfg.MaxScarTissue.Value) / 100f;
             }
         int max = Game.MaxHealth(ph);
-        // Low means below TopRightY of max health; with a max of 0, low stays false, so stabilize
+        // Low means below 0.3 of max health; with a max of 0, low stays false, so stabilize
         // never applies.
-        bool low = max > 0 && Game.Health(ph) < max * TopRightY;
+        bool low = max > 0 && Game.Health(ph) < max * 0.3f;
         float guard = 0f, stab = 0f;
         // Reset on every call, so the value stays -1 when no guard aura is in range.
         _guardActor = -1;
@@ -135,12 +135,12 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     private void OnDeathSave()
     {
         // The heal is save_heal rounded and clamped to 0..TradeSeconds; it is stored with a time
-        // TopRightY seconds ahead, not applied here.
+        // 0.3 seconds ahead, not applied here.
         int heal = Mathf.RoundToInt(Mathf.Clamp(_stats.Custom("survivor.save_heal"), 0f, TradeSeconds));
         if (heal > 0)
             {
                 _saveHeal = heal;
-                _saveHealAt = Time.time + TopRightY;
+                _saveHealAt = Time.time + 0.3f;
             }
         if (_stats.Custom("survivor.save_speed") > 0f) _rallyEnd = Time.time + 5f;
     }

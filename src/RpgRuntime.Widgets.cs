@@ -230,11 +230,11 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             case "carry": return InBox(x, y, DetailFadeTime, 0.4f, 0.88f, 0.9f) && !InBox(x, y, DetailFadeTime, 0.58f, 0.88f, 0.62f)
                 || InFrame(x, y, 0.32f, 0.14f, 0.68f, 0.44f, 0.08f);
             // throwing: a path with an arrowhead.
-            case "throw": return InCapsule(x, y, 0.16f, 0.84f, ConfirmPopTime, TopRightY, 0.07f)
+            case "throw": return InCapsule(x, y, 0.16f, 0.84f, ConfirmPopTime, 0.3f, 0.07f)
                 || InPoly(new[] { new Vector2(0.86f, 0.14f), new Vector2(0.86f, 0.5f), new Vector2(0.5f, 0.14f) }, x, y);
             // stealth: a ring and band struck through.
             case "stealth": return (Ring(x, y, 0.5f, 0.5f, DetailFadeTime, 0.2f)
-                || Mathf.Abs(y - 0.5f) <= TopRightY - 0.75f * (x - 0.5f) * (x - 0.5f) * 2.2f
+                || Mathf.Abs(y - 0.5f) <= 0.3f - 0.75f * (x - 0.5f) * (x - 0.5f) * 2.2f
                     && Mathf.Abs(y - 0.5f) >= 0.22f - 0.75f * (x - 0.5f) * (x - 0.5f) * 2.2f && x > 0.08f && x < 0.92f)
                 && !InCapsule(x, y, 0.15f, 0.88f, 0.85f, DetailFadeTime, 0.1f)
                 || InCapsule(x, y, 0.15f, 0.88f, 0.85f, DetailFadeTime, 0.05f);
@@ -249,8 +249,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // energy: a bolt.
             case "ability": return InPoly(BoltPts, x, y);
             // travel: bars.
-            case "mobility": return InBox(x, y, TopRightY, 0.2f, 0.92f, TopRightY) || InBox(x, y, 0.08f, WallStandoff, 0.8f, 0.55f)
-                || InBox(x, y, TopRightY, ConfirmPopTime, 0.92f, 0.8f);
+            case "mobility": return InBox(x, y, 0.3f, 0.2f, 0.92f, 0.3f) || InBox(x, y, 0.08f, WallStandoff, 0.8f, 0.55f)
+                || InBox(x, y, 0.3f, ConfirmPopTime, 0.92f, 0.8f);
             // assembly: a flag on a pole.
             case "lobby": return InBox(x, y, 0.16f, 0.08f, 0.26f, 0.94f) || InPoly(FlagPts, x, y);
             // form: a panel with its top bar.
@@ -261,7 +261,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 || InBox(x, y, 0.08f, 0.82f, RingInner, 0.9f) || InBox(x, y, 0.08f, 0.62f, 0.16f, 0.9f)
                 || InBox(x, y, 0.64f, 0.82f, 0.92f, 0.9f) || InBox(x, y, 0.84f, 0.62f, 0.92f, 0.9f);
             // speed: an arc with a needle.
-            case "performance": return (Ring(x, y, 0.5f, 0.6f, TopRightY, 0.4f) && y < 0.62f)
+            case "performance": return (Ring(x, y, 0.5f, 0.6f, 0.3f, 0.4f) && y < 0.62f)
                 || (Mathf.Abs((x - 0.5f) * 0.6f + (y - 0.6f) * 0.8f) < 0.05f && y < 0.62f && y > 0.28f && x > 0.5f)
                 || InBox(x, y, 0.44f, 0.56f, 0.56f, 0.68f);
             // three-dimensional: a marker over a ring.
@@ -273,7 +273,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // attention: an exclamation mark.
             case "action needed": return Disc(x, y, 0.5f, 0.86f, 0.08f)
                 || (y >= 0.2f && y <= 0.76f && Mathf.Abs(x - 0.5f) <= 0.14f + (y - 0.2f) * 0.42f
-                    && (y >= TopRightY || Mathf.Abs(x - 0.5f) <= 0.16f)) || Disc(x, y, 0.5f, 0.16f, 0.07f);
+                    && (y >= 0.3f || Mathf.Abs(x - 0.5f) <= 0.16f)) || Disc(x, y, 0.5f, 0.16f, 0.07f);
             // accessibility: a figure with arms out.
             case "accessibility": return Disc(x, y, 0.5f, 0.5f, 0.13f)
                 || Mathf.Abs(y - 0.5f) <= 0.28f - (x - 0.5f) * (x - 0.5f) * 1.6f
@@ -281,8 +281,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // sound: a speaker with waves.
             case "audio": return InPoly(SpeakerPts, x, y) || Ring(x, y, 0.55f, 0.5f, 0.24f, 0.32f) && x > 0.66f;
             // control: levers.
-            case "gameplay": return (InBox(x, y, 0.1f, TopRightY, 0.9f, 0.9f) && !InBox(x, y, 0.1f, 0.44f, 0.9f, 0.5f))
-                || InBox(x, y, 0.06f, 0.16f, 0.94f, TopRightY);
+            case "gameplay": return (InBox(x, y, 0.1f, 0.3f, 0.9f, 0.9f) && !InBox(x, y, 0.1f, 0.44f, 0.9f, 0.5f))
+                || InBox(x, y, 0.06f, 0.16f, 0.94f, 0.3f);
             // authority: a crown.
             case "host settings": return InPoly(CrownPts, x, y);
             // alert: a framed note.
@@ -293,9 +293,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 || (InBox(x, y, 0.16f, RingInner, 0.84f, 0.66f) && Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f && Mathf.Repeat(y - RingInner, DetailFadeTime) < 0.07f)
                 || InBox(x, y, 0.28f, 0.6f, 0.72f, 0.66f);
             // pad: a body with two grips.
-            case "controller": return (InBox(x, y, 0.2f, TopRightY, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
+            case "controller": return (InBox(x, y, 0.2f, 0.3f, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
                 || Disc(x, y, 0.78f, 0.55f, 0.18f))
-                && !InBox(x, y, 0.17f, 0.46f, 0.37f, 0.52f) && !InBox(x, y, 0.24f, 0.39f, TopRightY, 0.59f)
+                && !InBox(x, y, 0.17f, 0.46f, 0.37f, 0.52f) && !InBox(x, y, 0.24f, 0.39f, 0.3f, 0.59f)
                 && !Disc(x, y, ConfirmPopTime, WallStandoff, 0.045f) && !Disc(x, y, 0.8f, 0.55f, 0.045f);
             // A key listed in IconKeys but not handled here would build a fully transparent mask.
             default: return false;
