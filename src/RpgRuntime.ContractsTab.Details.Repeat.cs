@@ -222,7 +222,7 @@ namespace RepoRPG
             string body = CardBody(c, withReward);
             float bh = TextH(body, _small, cw);
             Label(new Rect(x, y, cw, bh + 1), body, _small);
-            int det = c.progress * 8 + c.status * 2 + c.bonusState * CtEvBurstLimit;
+            int det = c.progress * 8 + c.status * 2 + c.bonusState * 64;
             if (DetailHit(r, c.uid, det)) FillContractDetail(_tabDetail, c);
             if (btn == "") return false;
             Rect b = new Rect(x, r.yMax - PadIn - BtnH, cw, BtnH);

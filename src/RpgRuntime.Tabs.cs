@@ -243,7 +243,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         // The cache key mixes the highest win, the current level and the number of class records,
         // so the text rebuilds when any of them changes.
-        int key = Ascension.HighestWon * CtEvBurstLimit + Ascension.Level + (Ascension.Mine.classBest.Count << 10);
+        int key = Ascension.HighestWon * 64 + Ascension.Level + (Ascension.Mine.classBest.Count << 10);
         // An empty cached text also forces a rebuild.
         if (key != _ascTextFor || _ascText == "")
         {
