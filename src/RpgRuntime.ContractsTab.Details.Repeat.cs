@@ -406,7 +406,7 @@ namespace RepoRPG
             bool done = c.status == Contracts.Done, failed = c.status == Contracts.Failed;
             Box(r, done, false, failed);
             Fill(new Rect(r.x, r.y, 5, r.height), col);
-            if (CtFlashing(c.uid, out float k)) Border(r, done ? new Color(0.55f, 1, 0.55f, k) : new Color(1, WallStandoff, 0.4f, k), 4);
+            if (CtFlashing(c.uid, out float k)) Border(r, done ? new Color(0.55f, 1, 0.55f, k) : new Color(1, 0.45f, 0.4f, k), 4);
             float x = r.x + 6 + PadIn, cw = r.width - S4 - 6;
             float y = r.y + PadIn;
             string head = done ? "<color=#73ff66>COMPLETE</color>" : failed ? "<color=#ff6152>FAILED</color>" : ProgressText(c);
@@ -424,7 +424,7 @@ namespace RepoRPG
             float frac = c.obj == "speed" || c.obj == "speedall" ? 1 - Mathf.Clamp01(LevelElapsed / Mathf.Max(1, c.target * TradeSeconds)) :
                          c.obj == "unscathed" ? 1 - Mathf.Clamp01((float)c.progress / Mathf.Max(1, c.target)) :
                          (done ? 1 : (float)c.progress / Mathf.Max(1, c.target));
-            Bar(new Rect(x, y, cw, 10), frac, failed ? new Color(0.5f, 0.5f, 0.5f) : done ? new Color(0.45f, 0.95f, WallStandoff) : col);
+            Bar(new Rect(x, y, cw, 10), frac, failed ? new Color(0.5f, 0.5f, 0.5f) : done ? new Color(0.45f, 0.95f, 0.45f) : col);
             y += MinTextPx;
             ContractGiverDef g = ContractBoard.Giver(c.giver);
             if (g != null) Label(new Rect(x, y, cw, LineH(_smallLine) + 1), "<color=#9a9ca0>" + g.name + "</color>", _smallLine);
@@ -440,7 +440,7 @@ namespace RepoRPG
             float bodyH = S4 + LineH(_h2) + 4 + LineH(_smallLine) + 4 + BtnH;
             Rect panel = new Rect(area.x, area.y, area.width, bodyH);
             Color gold = new Color(1f, 0.8f, 0.3f);
-            Fill(panel, Color.Lerp(ClassTheme.Cur.Panel, new Color(WallStandoff, 0.35f, 0.05f), 0.25f));
+            Fill(panel, Color.Lerp(ClassTheme.Cur.Panel, new Color(0.45f, 0.35f, 0.05f), 0.25f));
             Border(panel, Reduced ? gold : new Color(1f, 0.8f, 0.3f, 0.65f + 0.35f * Mathf.Sin(Time.unscaledTime * 3)), 2);
             ShadowLabel(new Rect(panel.x + PadIn, panel.y + PadIn, panel.width - S4, LineH(_h2)), title, _h2, gold, 2);
             Label(new Rect(panel.x + PadIn, panel.y + PadIn + LineH(_h2) + 4, panel.width - S4, LineH(_smallLine) + 1), "Choose one - the others are gone once you pick.", _smallLine);

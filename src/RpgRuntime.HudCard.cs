@@ -434,7 +434,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     if (!ScreenRect(rt, cam, sw, sh, out var rr)) continue;
                     if (rr.width < 2f || rr.height < 2f) continue;
                     if (rr.width > sw * 0.6f || rr.height > sh * 0.5f) continue; // full-screen showcases / darken overlays
-                    if (rr.xMax < left || rr.xMin > right || rr.yMin > sh * WallStandoff || rr.yMax < bottom) continue; // only the bottom-left corner
+                    if (rr.xMax < left || rr.xMin > right || rr.yMin > sh * 0.45f || rr.yMax < bottom) continue; // only the bottom-left corner
                     // Elements starting above the card's current lifted top are ignored, because
                     // they no longer overlap it.
                     if (rr.yMin > top + need * scale) continue; // already inside the lifted corner

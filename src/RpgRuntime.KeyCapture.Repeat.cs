@@ -109,7 +109,7 @@ namespace RepoRPG
             var lab = label.ToUpperInvariant();
             var w = Mathf.Max(170f, Mathf.Max(TextW("> REBIND", _btn), TextW("> CANCEL", _btn)) + S4);
             var valW = area.width - S4 - w - 16f;
-            var labX = Mathf.Max(valW * WallStandoff, Mathf.Min(valW * 0.6f, TextW(lab, _bodyB) + 16f));
+            var labX = Mathf.Max(valW * 0.45f, Mathf.Min(valW * 0.6f, TextW(lab, _bodyB) + 16f));
             // Two rows when the name or the longest value can't fit beside the button: the name on line one, the value under it
             var longestVal = Mathf.Max(TextW(current, _h2), Mathf.Max(TextW("PRESS A KEY...  (ESC OR WAIT TO CANCEL)", _h2),
                 TextW("PRESS BUTTON(S)...  (WAIT TO CANCEL)", _h2)));

@@ -417,7 +417,7 @@ namespace RepoRPG
                 case 1:
                     if (x < 0.1f || x > 0.9f || y < 0.2f || y > 0.88f) return false;  // the outline
                     if (y > 0.4f && y < 0.47f) return false;                           // a gap across
-                    return !(x > WallStandoff && x < 0.55f && y > 0.47f && y < 0.62f); // a notch cut out
+                    return !(x > 0.45f && x < 0.55f && y > 0.47f && y < 0.62f); // a notch cut out
 
                 case 2:
                     if (x >= 0.16f && x <= 0.26f && y >= 0.08f && y <= 0.94f) return true;  // a pole

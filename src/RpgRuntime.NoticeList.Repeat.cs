@@ -174,7 +174,7 @@ internal sealed partial class RpgRuntime
                 var r = new Rect(lx, ly, w, h);
                 Fill(r, new Color(ClassTheme.Cur.Panel.r * 0.6f, ClassTheme.Cur.Panel.g * 0.6f,
                     ClassTheme.Cur.Panel.b * 0.6f,
-                    Mathf.Clamp(Plugin.Cfg.HudBackgroundOpacity.Value + 0.2f, WallStandoff, 0.92f)));
+                    Mathf.Clamp(Plugin.Cfg.HudBackgroundOpacity.Value + 0.2f, 0.45f, 0.92f)));
                 Border(r, new Color(Accent.r, Accent.g, Accent.b, 0.8f), 1f);
                 var ty = r.y + 6f;
                 var tx = r.x + PadIn;
@@ -196,7 +196,7 @@ internal sealed partial class RpgRuntime
                     if (showX && i < _nlRowIds.Count && _nlRowIds[i] != "")
                     {
                         var xr = new Rect(r.xMax - rowH - 4f, ty + 1f, rowH - 2f, rowH - 2f);
-                        Fill(xr, new Color(0f, 0f, 0f, WallStandoff));
+                        Fill(xr, new Color(0f, 0f, 0f, 0.45f));
                         Border(xr, new Color(1f, 1f, 1f, 0.5f), 1f);
                         ShadowLabel(xr, "✖", _smallCenter, TextMain, 1f);
                         _nlXRects.Add((xr, _nlRowIds[i]));

@@ -672,9 +672,9 @@ namespace RepoRPG
             Vector2 mn = GUIUtility.ScreenToGUIPoint(_tip.Min);
             Vector2 mx = GUIUtility.ScreenToGUIPoint(_tip.Max);
             var node = new Rect(mn.x, mn.y, mx.x - mn.x, mx.y - mn.y);
-            // Tip width is 420 scaled by _fontMul up to 1.6, capped at a WallStandoff share of the
+            // Tip width is 420 scaled by _fontMul up to 1.6, capped at a 0.45 share of the
             // window. The content width subtracts two 12-unit pads.
-            float w = Mathf.Min(420f * Mathf.Min(_fontMul, 1.6f), win.width * WallStandoff), pad = 12f;
+            float w = Mathf.Min(420f * Mathf.Min(_fontMul, 1.6f), win.width * 0.45f), pad = 12f;
             float cw = w - 24f;
             float th = TextH(_tip.Title, _bodyB, cw);
             float bh = _tip.Body != "" ? TextH(_tip.Body, _small, cw) : 0f;

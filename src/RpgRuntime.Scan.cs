@@ -291,7 +291,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         return value >= 10000f ? new Color(1f, 0.55f, 0.15f)
             : value >= 4000f ? new Color(0.75f, 0.4f, 1f)
             : value >= 1500f ? new Color(0.3f, 0.6f, 1f)
-            : new Color(0.4f, 1f, WallStandoff);
+            : new Color(0.4f, 1f, 0.45f);
     }
 
     /// <summary>

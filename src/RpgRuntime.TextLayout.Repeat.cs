@@ -183,7 +183,7 @@ namespace RepoRPG
                         if (cr == null || cr.cull || cr.GetInheritedAlpha() < 0.05f) continue;
                         if (cr.transform is not RectTransform rt || !ScreenRect(rt, cam, sw, sh, out Rect rr)) continue;
                         if (rr.width < 2f || rr.height < 2f || rr.width > sw * 0.6f || rr.height > sh * 0.5f) continue;
-                        if (rr.xMax < wallX || rr.xMin > reach || rr.yMin > sh * WallStandoff || rr.yMax < wallY || rr.yMin > band + need * toScreen) continue;
+                        if (rr.xMax < wallX || rr.xMin > reach || rr.yMin > sh * 0.45f || rr.yMax < wallY || rr.yMin > band + need * toScreen) continue;
                         need = Mathf.Max(need, (rr.yMax - wallY) / toScreen + 6f);
                     }
                 }

@@ -754,7 +754,7 @@ namespace RepoRPG
             string req = Market.Cur.ReqCat >= 0 && Market.Cur.ReqCat < 8 ? "In demand: " + Market.Names[Market.Cur.ReqCat] : "";
             // The notice stacks the top three movers, the event and the request, each on its own
             // line when present, then a pointer to the full report.
-            Notify(PopupKind.Other, "MARKET REPORT: " + Market.Movers(3) + (evt != "" ? "\n" + evt : "") + (req != "" ? "\n" + req : "") + "\n<color=#9a9ca0>Shop tab > Market for every price</color>", new Color(0.95f, 0.85f, WallStandoff), "market");
+            Notify(PopupKind.Other, "MARKET REPORT: " + Market.Movers(3) + (evt != "" ? "\n" + evt : "") + (req != "" ? "\n" + req : "") + "\n<color=#9a9ca0>Shop tab > Market for every price</color>", new Color(0.95f, 0.85f, 0.45f), "market");
         }
 
         private void DrawShopMarket(Rect area)
@@ -1031,7 +1031,7 @@ namespace RepoRPG
             // The traced area reaches 16 pixels past the pill on each side.
             HudTrace.Area("menu hint", new Rect(x - 16f, y - 16f, w + 32f, barH + 32f));
             Rect box = new Rect(x, y, w, barH);
-            Fill(box, new Color(0f, 0f, 0f, WallStandoff));
+            Fill(box, new Color(0f, 0f, 0f, 0.45f));
             Border(box, new Color(Accent.r, Accent.g, Accent.b, 0.6f), 1f);
             float gw = TextW(_hintGlyph, _tabStyle) + PadIn;
             Rect gr = new Rect(box.x + 6f, y + (barH - GlyphRowH) / 2f, gw, GlyphRowH);

@@ -35,7 +35,7 @@ namespace RepoRPG
             // hover picks the brighter panel.
             Fill(r, o.Mine ? Color.Lerp(T.Panel, c.Col, 0.35f)
                  : hit ? T.PanelHi : T.PanelDim);
-            Border(r, o.Mine || pinned ? c.Col : new Color(c.Col.r, c.Col.g, c.Col.b, hit ? 0.9f : WallStandoff),
+            Border(r, o.Mine || pinned ? c.Col : new Color(c.Col.r, c.Col.g, c.Col.b, hit ? 0.9f : 0.45f),
                 o.Mine || pinned || hit ? 2f : 1f);
             if (_padMode && IsFocused(r))
                 Border(new Rect(r.x - 3, r.y - 3, r.width + 6, r.height + 6), Color.white, 2f);

@@ -249,7 +249,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // energy: a bolt.
             case "ability": return InPoly(BoltPts, x, y);
             // travel: bars.
-            case "mobility": return InBox(x, y, 0.3f, 0.2f, 0.92f, 0.3f) || InBox(x, y, 0.08f, WallStandoff, 0.8f, 0.55f)
+            case "mobility": return InBox(x, y, 0.3f, 0.2f, 0.92f, 0.3f) || InBox(x, y, 0.08f, 0.45f, 0.8f, 0.55f)
                 || InBox(x, y, 0.3f, ConfirmPopTime, 0.92f, 0.8f);
             // assembly: a flag on a pole.
             case "lobby": return InBox(x, y, 0.16f, 0.08f, 0.26f, 0.94f) || InPoly(FlagPts, x, y);
@@ -296,7 +296,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             case "controller": return (InBox(x, y, 0.2f, 0.3f, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
                 || Disc(x, y, 0.78f, 0.55f, 0.18f))
                 && !InBox(x, y, 0.17f, 0.46f, 0.37f, 0.52f) && !InBox(x, y, 0.24f, 0.39f, 0.3f, 0.59f)
-                && !Disc(x, y, ConfirmPopTime, WallStandoff, 0.045f) && !Disc(x, y, 0.8f, 0.55f, 0.045f);
+                && !Disc(x, y, ConfirmPopTime, 0.45f, 0.045f) && !Disc(x, y, 0.8f, 0.55f, 0.045f);
             // A key listed in IconKeys but not handled here would build a fully transparent mask.
             default: return false;
         }
@@ -455,7 +455,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             case UiStatus.Locked:
                 {
                     // The lock body is a rectangle with a small rectangular keyhole cut from it.
-                    if (x >= 0.18f && x <= 0.82f && y >= 0.44f && y <= 0.92f) return !(x >= WallStandoff && x <= 0.55f && y >= 0.58f && y <= 0.76f);
+                    if (x >= 0.18f && x <= 0.82f && y >= 0.44f && y <= 0.92f) return !(x >= 0.45f && x <= 0.55f && y >= 0.58f && y <= 0.76f);
                     // The shackle is the band between radii 0.15 and 0.26 around (0.5, 0.44), kept
                     // on the y ≤ 0.44 side of the body.
                     float ux = x - 0.5f, uy = y - 0.44f, sh = Mathf.Sqrt(ux * ux + uy * uy);
@@ -467,7 +467,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             case UiStatus.Equipped: return SegDist(x, y, 0.14f, 0.52f, 0.40f, 0.78f) <= 0.095f || SegDist(x, y, 0.40f, 0.78f, 0.88f, 0.24f) <= 0.095f;
             case UiStatus.New: return InPoly(SparklePts, x, y);
             // A triangle with a bar and a dot cut out of it; outside the triangle is always empty.
-            case UiStatus.Cursed: { if (!InPoly(TriPts, x, y)) return false; bool gt = x >= WallStandoff && x <= 0.55f && y >= 0.22f && y <= 0.5f, dt = x >= WallStandoff && x <= 0.55f && y >= 0.56f && y <= 0.66f; return !(gt || dt); }
+            case UiStatus.Cursed: { if (!InPoly(TriPts, x, y)) return false; bool gt = x >= 0.45f && x <= 0.55f && y >= 0.22f && y <= 0.5f, dt = x >= 0.45f && x <= 0.55f && y >= 0.56f && y <= 0.66f; return !(gt || dt); }
             default:
                 {   // in development: a frame with diagonal stripes
                     // A 0.08 margin stays empty on every side.
