@@ -441,7 +441,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         AttuneAdd(1);
         // Siphon restores a percent of EnergyStart, capped at EnergyStart: 10 with a maximum of
         // 100 adds 10 energy.
-        float siphon = Mathf.Clamp(GearStat("gear.siphon"), 0f, ActiveCapExtra);
+        float siphon = Mathf.Clamp(GearStat("gear.siphon"), 0f, 25f);
         var pc = PlayerController.instance;
         if (siphon > 0f && pc != null)
         {

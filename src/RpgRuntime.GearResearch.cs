@@ -660,7 +660,7 @@ namespace RepoRPG
                             Array.Empty<float>(), vid);
                     }
                 }
-                float hasty = Mathf.Clamp(GearStat("gear.hasty"), 0f, ActiveCapExtra);
+                float hasty = Mathf.Clamp(GearStat("gear.hasty"), 0f, 25f);
                 // Hasty only counts when the valuable is the thing held.
                 bool valuable = held != null && hasty > 0f && t >= _resEHastyAt
                     && (held.GetComponent<ValuableObject>() != null
@@ -754,7 +754,7 @@ namespace RepoRPG
                 // gaps while the condition holds and stop within one tick after it ends.
                 AddSelfDyn(Stat.DamageTaken, -steady, 0.5f);
             }
-            float momentum = Mathf.Clamp(GearStat("gear.momentum"), 0f, ActiveCapExtra);
+            float momentum = Mathf.Clamp(GearStat("gear.momentum"), 0f, 25f);
             // Momentum needs 3 s of unbroken sprinting, which means six half-second ticks in a
             // row.
             if (momentum > 0f && _resESprint >= 3f)

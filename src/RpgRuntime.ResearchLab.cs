@@ -89,7 +89,7 @@ namespace RepoRPG
                 _nextScannerPing = t + 1f;
                 // The distance test compares squared values, so no square root is needed. With the
                 // 10 m fallback, a sample passes when its squared distance is at most 100.
-                var range = Research.Has("sample_scanner") || CurrentId == "appraiser" ? ActiveCapExtra : 10f;
+                var range = Research.Has("sample_scanner") || CurrentId == "appraiser" ? 25f : 10f;
                 foreach (var v in ResearchSamples.Live)
                     if (v != null && (v.transform.position - local.transform.position).sqrMagnitude <= range * range)
                         AddWorldMark("sample:" + v.GetInstanceID(), v.transform.position + Vector3.up * 0.8f, "RESEARCH SAMPLE", ResTeal, 1.3f);

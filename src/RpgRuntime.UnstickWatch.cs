@@ -157,13 +157,13 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 Mathf.Clamp(_stats.Perm(Stat.GuardAura) + _stats.Dyn(Stat.GuardAura), 0f, Plugin.Cfg.MaxShieldWall.Value)
                     + Mathf.Max(0f, _stats.Temp(Stat.GuardAura)),
                 0f, ShieldWallCap),
-            GuardRadius = Mathf.Clamp(_stats[Stat.GuardRadius], 0f, ActiveCapExtra),
+            GuardRadius = Mathf.Clamp(_stats[Stat.GuardRadius], 0f, 25f),
             Stabilize = Mathf.Clamp(_stats[Stat.StabilizeAura], 0f, Plugin.Cfg.MaxStabilize.Value),
-            StabilizeRadius = Mathf.Clamp(_stats[Stat.AuraRadius], 0f, ActiveCapExtra),
+            StabilizeRadius = Mathf.Clamp(_stats[Stat.AuraRadius], 0f, 25f),
             Link = Mathf.Clamp(_stats[Stat.LinkStamina], 0f, PromptGapTight),
-            LinkRadius = Mathf.Clamp(_stats[Stat.LinkRadius], 0f, ActiveCapExtra),
+            LinkRadius = Mathf.Clamp(_stats[Stat.LinkRadius], 0f, 25f),
             Inspire = CurrentId == "herald" ? Mathf.Clamp(_inspire, 0f, 100f) : 0f,
-            InspireRadius = Mathf.Clamp(ClassStat("herald.inspire_radius"), 0f, ActiveCapExtra),
+            InspireRadius = Mathf.Clamp(ClassStat("herald.inspire_radius"), 0f, 25f),
             InspireSpeed = Mathf.Clamp(ClassStat("herald.inspire_speed"), 0f, 40f),
             InspireGrip = Mathf.Clamp(ClassStat("herald.inspire_grip"), 0f, TradeSeconds)
         };
