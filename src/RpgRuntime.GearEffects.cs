@@ -698,8 +698,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (!_ljJoining) return;
         float wait = Time.unscaledTime - _ljSince;
         // The wait gives up after 5 s when ForceWaitTimeouts is on, and otherwise after
-        // MaxGrabBonus seconds.
-        if (wait > (Plugin.Cfg.ForceWaitTimeouts.Value ? 5f : MaxGrabBonus))
+        // 150 seconds.
+        if (wait > (Plugin.Cfg.ForceWaitTimeouts.Value ? 5f : 150f))
         {
             // The scene never finished. Stop waiting: nothing of this mod's depends on it any more.
             _ljJoining = false;

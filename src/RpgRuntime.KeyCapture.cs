@@ -189,7 +189,7 @@ namespace RepoRPG
         }
 
         // Width of a toggle button showing its name and state.
-        private float ToggleW(string name) => Mathf.Max(MaxGrabBonus,
+        private float ToggleW(string name) => Mathf.Max(150f,
             TextW("> " + name.ToUpperInvariant() + ": OFF", _btn) + S4);
         // Width of a label with its value between two arrows, one flow cell.
         private float ValueGroupW(string label, string widest) => TextW(label, _bodyB) + 8f + ArrowW + 4f +

@@ -423,9 +423,9 @@ namespace RepoRPG
             bool changed = e != null && SettingsSync.Unsaved
                 && SettingsSync.OriginalOf(e) is { } og && !Equals(og, e.BoxedValue);
             Card(row, false, rowHov, false);
-            // The name column scales with the row width, clamped between MaxGrabBonus and 260
+            // The name column scales with the row width, clamped between 150 and 260
             // pixels.
-            float nameW = Mathf.Clamp(row.width * 0.3f, MaxGrabBonus, 260f);
+            float nameW = Mathf.Clamp(row.width * 0.3f, 150f, 260f);
             float lh = LineH(_bodyB), sh = LineH(_smallLine);
             // The fit-cache key includes the rounded width, so text is refitted whenever the row
             // is resized.

@@ -182,9 +182,9 @@ namespace RepoRPG
                 float statW = rw;
                 if (PrestigeTight(vc, rw))  // the prestige switch far right of the status row
                 {
-                    // The switch is at least MaxGrabBonus wide and otherwise fits its longer
+                    // The switch is at least 150 wide and otherwise fits its longer
                     // label. It is raised 2px to sit on the status row.
-                    float pw = Mathf.Max(MaxGrabBonus, Mathf.Max(TextW("> PRESTIGE TREE", _btn),
+                    float pw = Mathf.Max(150f, Mathf.Max(TextW("> PRESTIGE TREE", _btn),
                         TextW("> MAIN TREES", _btn)) + S4);
                     var pr = new Rect(x0 + rw - pw, y - 2f, pw, BtnH);
                     if (Btn(pr, _prestigeTab ? "Main trees" : "Prestige tree", true))
