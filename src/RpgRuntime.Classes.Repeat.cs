@@ -212,13 +212,13 @@ internal sealed partial class RpgRuntime
 
     private void MimicAfterUse()
     {
-        float refund = Mathf.Clamp(ClassStat("mimic.refund"), 0f, TradeSeconds);
+        float refund = Mathf.Clamp(ClassStat("mimic.refund"), 0f, 60f);
         if (refund > 0f && _cooldownEnd > Time.time)
         {
             _cooldownEnd -= CooldownSeconds() * refund / 100f;
         }
 
-        float cross = Mathf.Clamp(ClassStat("mimic.cross"), 0f, TradeSeconds);
+        float cross = Mathf.Clamp(ClassStat("mimic.cross"), 0f, 60f);
         if (cross > 0f && ClassStat("mimic.split") > 0f)
         {
             int other = 1 - _copySlot;

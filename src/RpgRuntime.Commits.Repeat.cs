@@ -109,7 +109,7 @@ namespace RepoRPG
             float rx = resetBtn.x - 8f - GW(resetLabel);
             float uw = Mathf.Max(120f, TextW("> UNDO", _btn) + S4);
             var undoBtn = new Rect(rx - 16f - uw, by, uw, h);
-            float summaryMax = Mathf.Max(TradeSeconds, undoBtn.x - bar.x - PadIn - 16f);
+            float summaryMax = Mathf.Max(60f, undoBtn.x - bar.x - PadIn - 16f);
 
             float fs = LineH(_smallLine);
             if (TextW(summary, _smallLine) <= summaryMax)
@@ -217,7 +217,7 @@ namespace RepoRPG
             }
             y += BtnH + 16f;
 
-            var body = new Rect(area.x, y, area.width, Mathf.Max(TradeSeconds, area.yMax - y));
+            var body = new Rect(area.x, y, area.width, Mathf.Max(60f, area.yMax - y));
             if (_perkView == 0) DrawPerkPicks(body, run, sets, picks, busy);
             else if (_perkView == 1) DrawOwnedPerks(body, run);
             else DrawAllPerks(body, run, sets);

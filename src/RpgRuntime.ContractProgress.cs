@@ -148,11 +148,11 @@ namespace RepoRPG
         private bool BonusMet(ContractState c)
         {
             // The within bonus needs doneAt to be set (not negative) and no later than bonusArg
-            // units of TradeSeconds. Flag bonuses count as met unless an event stored 2.
+            // units of 60 seconds. Flag bonuses count as met unless an event stored 2.
             switch (c.bonus)
             {
                 case "": return false;
-                case "within": return c.doneAt >= 0f && c.doneAt <= c.bonusArg * TradeSeconds;
+                case "within": return c.doneAt >= 0f && c.doneAt <= c.bonusArg * 60f;
                 case "fastrevive": return c.bonusState == 1;
                 case "double": return c.progress >= Goal(c);
                 default: return c.bonusState != 2; // nodamage/nodeath/nobreak/nosave

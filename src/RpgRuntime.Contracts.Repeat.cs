@@ -145,7 +145,7 @@ namespace RepoRPG
 
                 if (c.obj == "speed" || c.obj == "speedall")
                 {
-                    if (sec > c.target * TradeSeconds)
+                    if (sec > c.target * 60f)
                         FailContract(c, "out of time");
                 }
             }
@@ -650,7 +650,7 @@ namespace RepoRPG
                 {
                     case "speed":
                     case "speedall":
-                        if (sec <= c.target * TradeSeconds) CompleteContract(c);
+                        if (sec <= c.target * 60f) CompleteContract(c);
                         else FailContract(c, "out of time");
                         break;
 
@@ -867,7 +867,7 @@ namespace RepoRPG
         private bool BonusMet(ContractState c) => c.bonus switch
         {
             "" => false,
-            "within" => c.doneAt >= 0f && c.doneAt <= c.bonusArg * TradeSeconds,
+            "within" => c.doneAt >= 0f && c.doneAt <= c.bonusArg * 60f,
             "fastrevive" => c.bonusState == 1,
             "double" => c.progress >= c.target * 2,
             _ => c.bonusState != 2

@@ -354,9 +354,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // Ask the host again for a finished contract it hasn't paid yet; fail a timed objective whose time ran out.
             if (c.status == Contracts.Done && !c.claimed && c.kind != ContractKind.Rival) RetryClaim(c);
             if (c.status != Contracts.Active) continue;
-            // The target is counted in TradeSeconds, so a target of 3 fails once the level has run
+            // The target is counted in units of 60 seconds, so a target of 3 fails once the level has run
             // longer than three of them.
-            if ((c.obj == "speed" || c.obj == "speedall") && elapsed > c.target * TradeSeconds)
+            if ((c.obj == "speed" || c.obj == "speedall") && elapsed > c.target * 60f)
                 FailContract(c, "out of time");
         }
 
@@ -704,7 +704,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             {
                 case "speed":
                 case "speedall":
-                    if (elapsed <= c.target * TradeSeconds) CompleteContract(c);
+                    if (elapsed <= c.target * 60f) CompleteContract(c);
                     else FailContract(c, "out of time");
                     break;
                 case "unscathed":

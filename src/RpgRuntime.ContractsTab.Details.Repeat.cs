@@ -79,7 +79,7 @@ namespace RepoRPG
             string note = open
                 ? $"<color=#73ff66>BOARD OPEN</color>  ·  Slots {CtUsedSlots}/{ContractBoard.Slots}"
                 : "<color=#9a9ca0>BOARD CLOSED</color> - it opens in the lobby and the shop between levels";
-            if (Game.InLevel()) note += $"  ·  Level time {Mathf.FloorToInt(LevelElapsed / TradeSeconds)}:{Mathf.FloorToInt(LevelElapsed % TradeSeconds):00}";
+            if (Game.InLevel()) note += $"  ·  Level time {Mathf.FloorToInt(LevelElapsed / 60f)}:{Mathf.FloorToInt(LevelElapsed % 60f):00}";
             int price = RerollPrice;
             string rerollLabel = price > 0 ? "Reroll board  " + Scrap.Price(price) : "Reroll board (free)";
             float rerollW = Mathf.Min(area.width * 0.4f, TextW("> " + rerollLabel.ToUpperInvariant(), _btn) + S4);
@@ -381,8 +381,8 @@ namespace RepoRPG
             {
                 case "speed":
                 case "speedall":
-                    float s = Mathf.Max(0, c.target * TradeSeconds - left);
-                    return Mathf.FloorToInt(s / TradeSeconds) + ":" + Mathf.FloorToInt(s % TradeSeconds).ToString("00") + " left";
+                    float s = Mathf.Max(0, c.target * 60f - left);
+                    return Mathf.FloorToInt(s / 60f) + ":" + Mathf.FloorToInt(s % 60f).ToString("00") + " left";
                 case "unscathed":
                     return c.progress + "/" + c.target + " damage taken";
                 case "nodeath":
@@ -421,7 +421,7 @@ namespace RepoRPG
             Label(new Rect(x, y, cw, bh + 1), body, _small);
             y += bh + 4;
             // Timed objectives fill as time runs out, so the bar shows the time left rather than looking empty.
-            float frac = c.obj == "speed" || c.obj == "speedall" ? 1 - Mathf.Clamp01(LevelElapsed / Mathf.Max(1, c.target * TradeSeconds)) :
+            float frac = c.obj == "speed" || c.obj == "speedall" ? 1 - Mathf.Clamp01(LevelElapsed / Mathf.Max(1, c.target * 60f)) :
                          c.obj == "unscathed" ? 1 - Mathf.Clamp01((float)c.progress / Mathf.Max(1, c.target)) :
                          (done ? 1 : (float)c.progress / Mathf.Max(1, c.target));
             Bar(new Rect(x, y, cw, 10), frac, failed ? new Color(0.5f, 0.5f, 0.5f) : done ? new Color(0.45f, 0.95f, 0.45f) : col);

@@ -274,7 +274,7 @@ namespace RepoRPG
             string dollSlot = DrawPaperDoll(dollR, run);
             // The lower half is live gear math: loadouts, set progress, uniques.
             Rect playR = new Rect(left.x, dollR.yMax + 8f, split, left.yMax - dollR.yMax - 8f);
-            if (playR.height > TradeSeconds) DrawGearSidePanel(playR, run);
+            if (playR.height > 60f) DrawGearSidePanel(playR, run);
 
             fy += SectionHeader(new Rect(right.x, right.y, right.width, HeaderH), $"INVENTORY  {run.inventory.Count}/{InventoryCap}");
             fy += 4f;

@@ -570,9 +570,9 @@ namespace RepoRPG
             // A roster change brings the send to within 2s but never pushes a sooner one back.
             if (n != _summaryPlayers) { _summaryPlayers = n; _summaryAt = Mathf.Min(_summaryAt, Time.unscaledTime + 2f); }
             if (Time.unscaledTime < _summaryAt) return;
-            // The next send is scheduled before this one goes out, so the TradeSeconds cadence
+            // The next send is scheduled before this one goes out, so the 60s cadence
             // holds whatever the send does.
-            _summaryAt = Time.unscaledTime + TradeSeconds;
+            _summaryAt = Time.unscaledTime + 60f;
             string s = Account.Summary();
             _summarySent = s;
             Net.SendAccountSummary(s);

@@ -304,8 +304,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     ShadowLabel(initR, d.Initial, _smallCenter!, ClassTheme.Readable(Color.white, d.Col), 1f);
                     float tx = initR.xMax + 8 * _fontMul;
                     // The name is cut short so it ends before the reserved scrap width and a
-                    // further TradeSeconds * _fontMul.
-                    float nameW = Mathf.Min(TextW(d.Name, _hud!), idR.xMax - scw - tx - TradeSeconds * _fontMul); // leave room for the scrap label
+                    // further 60 * _fontMul.
+                    float nameW = Mathf.Min(TextW(d.Name, _hud!), idR.xMax - scw - tx - 60f * _fontMul); // leave room for the scrap label
                     var nameR = new Rect(tx, idR.y, nameW, idR.height);
                     ShadowLabel(nameR, d.Name, _hud!, d.ColText, 2f);
                     float lvW = TextW(d.Level, _smallLine!);
@@ -654,7 +654,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // scaled Time.time.
         if (ClassHost.DebugLines.Count == 0 || Time.time - ClassHost.DebugLinesAt > 1f) return;
         float lh = LineH(_smallLine!);
-        float y = TradeSeconds;
+        float y = 60f;
         float w = Mathf.Min(vw * 0.5f, 720f * _fontMul);
         // The dark backing is sized to the line count plus 8 units.
         Fill(new Rect(16f, y - 4f, w, ClassHost.DebugLines.Count * lh + 8f), new Color(0, 0, 0, 0.55f));

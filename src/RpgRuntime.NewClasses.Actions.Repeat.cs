@@ -523,9 +523,9 @@ internal sealed partial class RpgRuntime
                     return false;
                 }
                 float fire = Mathf.Clamp(act.value * power, 0f, 100f);
-                Net.SendGunState(Game.ActorNumber(local), duration, fire, Mathf.Clamp(fire * 0.75f, 0f, TradeSeconds));
+                Net.SendGunState(Game.ActorNumber(local), duration, fire, Mathf.Clamp(fire * 0.75f, 0f, 60f));
                 Plugin.Log.LogInfo(
-                    $"[overclock] on for {duration:0.#}s: +{fire:0}% fire rate, +{Mathf.Clamp(fire * 0.75f, 0f, TradeSeconds):0}% gun damage, no battery; held {held.name}: {weapon}{(copied ? " (Mimic copy)" : "")}.");
+                    $"[overclock] on for {duration:0.#}s: +{fire:0}% fire rate, +{Mathf.Clamp(fire * 0.75f, 0f, 60f):0}% gun damage, no battery; held {held.name}: {weapon}{(copied ? " (Mimic copy)" : "")}.");
                 return true;
             }
             case "Pacify":

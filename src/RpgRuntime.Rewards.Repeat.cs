@@ -216,7 +216,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     private void TickPerkReport()
     {
         if (Time.unscaledTime < _nextPerkReport) return;
-        _nextPerkReport = Time.unscaledTime + TradeSeconds;
+        _nextPerkReport = Time.unscaledTime + 60f;
         Net.ReportPerks(_store.Data.perks.ToArray());
     }
     public void BuyRespecSkills() => Buy("respec", "skill respec", Plugin.Cfg.PriceRespec.Value, Respec);

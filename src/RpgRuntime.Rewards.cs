@@ -478,12 +478,12 @@ namespace RepoRPG
             Notify(PopupKind.Other, who + " bought " + what + " (" + Scrap.Price(charged) + ")");
         }
 
-        // Reports the perk list at most once every TradeSeconds.
+        // Reports the perk list at most once every 60s.
         void TickPerkReport()
         {
             // Unscaled time keeps the report rate steady while the game is paused or slowed.
             if (Time.unscaledTime < _nextPerkReport) return;
-            _nextPerkReport = Time.unscaledTime + TradeSeconds;
+            _nextPerkReport = Time.unscaledTime + 60f;
             Net.ReportPerks(_store.Data.perks.ToArray());
         }
 

@@ -30,7 +30,7 @@ internal sealed partial class RpgRuntime
 		if (cam == null || me == null) return;
 		EnsureScanTextures();
 
-		float range = Mathf.Clamp(Plugin.Cfg.NameplateRange.Value, 5f, TradeSeconds);
+		float range = Mathf.Clamp(Plugin.Cfg.NameplateRange.Value, 5f, 60f);
 		float scale = Mathf.Max(0.01f, _lastUiScale);
 		bool freeSee = Plugin.Cfg.NameplatesThroughWalls.Value;
 		GUIStyle style = ScanStyle();

@@ -285,8 +285,8 @@ namespace RepoRPG
             Camera cam = Camera.main; PlayerAvatar self = Game.LocalPlayer();
             if (cam == null || self == null) return;
             EnsureScanTextures();
-            // The configured range is clamped to at least 5 and at most TradeSeconds.
-            float range = Mathf.Clamp(Plugin.Cfg.NameplateRange.Value, 5f, TradeSeconds);
+            // The configured range is clamped to at least 5 and at most 60.
+            float range = Mathf.Clamp(Plugin.Cfg.NameplateRange.Value, 5f, 60f);
             float s = Mathf.Max(0.01f, _lastUiScale);
             bool through = Plugin.Cfg.NameplatesThroughWalls.Value;
             GUIStyle sl = ScanStyle(); float szh = LineH(sl) + 2;

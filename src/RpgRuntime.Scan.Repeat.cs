@@ -129,7 +129,7 @@ public void OnScanShared(int sender, int[] ids, float seconds, Vector3 from)
     var local = Game.LocalPlayer();
     if (local == null || (local.transform.position - from).sqrMagnitude
         > Mathf.Pow(Plugin.Cfg.ShareScanRange.Value, 2)) return;
-    float until = Time.time + Mathf.Clamp(seconds, 1f, TradeSeconds);
+    float until = Time.time + Mathf.Clamp(seconds, 1f, 60f);
     int cap = ScrollHost, added = 0, seen = 0;
     bool wasEmpty = _tracked.Count == 0;
     if (_scanTill <= Time.time) RefreshCartSet(_inCarts);

@@ -168,7 +168,7 @@ internal sealed partial class RpgRuntime {
                 GUI.color = Color.white;
                 // the label is pulled back toward the centre by 1.6 arrow sizes along dir, then
                 // moved off the HUD by AvoidHud.
-                Rect at = AvoidHud(new Rect(ep.x - TradeSeconds * _fontMul - dir.x * ptr * 1.6f, ep.y - lineH / 2f - dir.y * ptr * 1.6f,
+                Rect at = AvoidHud(new Rect(ep.x - 60f * _fontMul - dir.x * ptr * 1.6f, ep.y - lineH / 2f - dir.y * ptr * 1.6f,
                                  120f * _fontMul, lineH), vw, vh);
                 ShadowLabel(at, Mark(m) + m.Name + " " + dist.ToString("0") + "m", tiny, col, 2f);
                 continue;
@@ -180,7 +180,7 @@ internal sealed partial class RpgRuntime {
             // one rect covers the text line, a 2-unit gap and the bar, centred on px and ending
             // above py.
             Rect bar = AvoidHud(new Rect(px - fullW / 2f, py - lineH - barH - 2f, fullW, lineH + barH + 2f), vw, vh);
-            ShadowLabel(new Rect(bar.x - 30f, bar.y, bar.width + TradeSeconds, lineH),
+            ShadowLabel(new Rect(bar.x - 30f, bar.y, bar.width + 60f, lineH),
                 Mark(m) + (m.Down ? "DOWN " + dist.ToString("0") + "m" : m.BarText), tiny, col, 2f);
             Rect b = new Rect(bar.x, bar.y + lineH + 2f, fullW, barH);
             // a dark outline one unit wider on each side, drawn before the fill so the empty part

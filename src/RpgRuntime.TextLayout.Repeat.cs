@@ -31,7 +31,7 @@ namespace RepoRPG
             AvoidCornerUi(now, vh);
             bool reduced = ReducedMotion;
             if (_hcShownH < 0f || reduced) { _hcShownH = _hcH; }
-            else _hcShownH = Mathf.MoveTowards(_hcShownH, _hcH, Mathf.Max(TradeSeconds, Mathf.Abs(_hcH - _hcShownH) * PromptGapTight) * Mathf.Min(0.1f, Time.unscaledDeltaTime));
+            else _hcShownH = Mathf.MoveTowards(_hcShownH, _hcH, Mathf.Max(60f, Mathf.Abs(_hcH - _hcShownH) * PromptGapTight) * Mathf.Min(0.1f, Time.unscaledDeltaTime));
             Vector2 box = HcAnchor(vh);
             float g = Mathf.Clamp(Plugin.Cfg.HudScale.Value, 1f, 1.6f);
             Matrix4x4 prev = GUI.matrix;
@@ -107,7 +107,7 @@ namespace RepoRPG
                 ShadowLabel(badge, d.Initial, _smallCenter, ClassTheme.Readable(Color.white, d.Col, 4.5f), 1f);
                 float nameX = badge.xMax + 8f * _fontMul;
                 float cur = TextW(d.Scrap, _smallLine) + 22f * _fontMul;
-                float nameW = Mathf.Min(TextW(d.Name, _hud), id.xMax - cur - nameX - TradeSeconds * _fontMul);
+                float nameW = Mathf.Min(TextW(d.Name, _hud), id.xMax - cur - nameX - 60f * _fontMul);
                 ShadowLabel(new Rect(nameX, id.y, nameW, id.height), d.Name, _hud, d.ColText, 2f);
                 float lvW = TextW(d.Level, _smallLine);
                 ShadowLabel(new Rect(nameX + nameW + 8f * _fontMul, id.y + (id.height - LineH(_smallLine)) / 2f + 1f, lvW + 4f, LineH(_smallLine)), d.Level, _smallLine, TextMain, 2f);

@@ -109,7 +109,7 @@ namespace RepoRPG
         {
             _vuScene = _vuSceneSerial;
             bool walkin = _vuUntil >= now && _vuWhy.StartsWith("a late join");
-            StartUnstickWatch(walkin ? _vuWhy : "a new scene", TradeSeconds);
+            StartUnstickWatch(walkin ? _vuWhy : "a new scene", 60f);
             _vuStart = now;
             _vuSince.Clear();
             _vuDone.Clear();

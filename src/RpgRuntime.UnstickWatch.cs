@@ -134,9 +134,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     private void OnDeathSave()
     {
-        // The heal is save_heal rounded and clamped to 0..TradeSeconds; it is stored with a time
+        // The heal is save_heal rounded and clamped to 0..60; it is stored with a time
         // 0.3 seconds ahead, not applied here.
-        int heal = Mathf.RoundToInt(Mathf.Clamp(_stats.Custom("survivor.save_heal"), 0f, TradeSeconds));
+        int heal = Mathf.RoundToInt(Mathf.Clamp(_stats.Custom("survivor.save_heal"), 0f, 60f));
         if (heal > 0)
             {
                 _saveHeal = heal;
@@ -165,7 +165,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             Inspire = CurrentId == "herald" ? Mathf.Clamp(_inspire, 0f, 100f) : 0f,
             InspireRadius = Mathf.Clamp(ClassStat("herald.inspire_radius"), 0f, 25f),
             InspireSpeed = Mathf.Clamp(ClassStat("herald.inspire_speed"), 0f, 40f),
-            InspireGrip = Mathf.Clamp(ClassStat("herald.inspire_grip"), 0f, TradeSeconds)
+            InspireGrip = Mathf.Clamp(ClassStat("herald.inspire_grip"), 0f, 60f)
         };
     }
 
@@ -338,14 +338,14 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             _vuSince.Clear();
             return;
         }
-        // On a new scene, the watch restarts for TradeSeconds and keeps the late-join label if
+        // On a new scene, the watch restarts for 60s and keeps the late-join label if
         // that watch is still running. The explicit clears follow because StartUnstickWatch leaves
         // the counters alone while a watch is active.
         if (_vuScene != _vuSceneSerial)
         {
             _vuScene = _vuSceneSerial;
             bool lateJoin = _vuUntil >= now && _vuWhy.StartsWith("a late join");
-            StartUnstickWatch(lateJoin ? _vuWhy : "a new scene", TradeSeconds);
+            StartUnstickWatch(lateJoin ? _vuWhy : "a new scene", 60f);
             _vuStart = now;
             _vuSince.Clear();
             _vuDone.Clear();
