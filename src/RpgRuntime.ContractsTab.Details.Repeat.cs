@@ -191,8 +191,8 @@ namespace RepoRPG
             k = 0;
             if (!_ctFlash.TryGetValue(uid, out float t)) return false;
             float age = Time.unscaledTime - t;
-            if (age > MantleReach) return false;
-            k = 1 - age / MantleReach;
+            if (age > 1.5f) return false;
+            k = 1 - age / 1.5f;
             return true;
         }
 

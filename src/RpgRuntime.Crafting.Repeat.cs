@@ -109,7 +109,7 @@ namespace RepoRPG
                         float hi = af.max * rd.mult;
                         float v = e.value + (af.max - af.min) * rd.mult / 4f;
                         v = hi >= 0f ? Mathf.Min(v, hi) : Mathf.Max(v, hi);
-                        g.effects[line] = new EffectDef { stat = e.stat, value = Mathf.Abs(af.max) >= MantleReach ? Mathf.Round(v) : (float)Math.Round(v, 2) };
+                        g.effects[line] = new EffectDef { stat = e.stat, value = Mathf.Abs(af.max) >= 1.5f ? Mathf.Round(v) : (float)Math.Round(v, 2) };
                         break;
                     }
                 default:
@@ -120,7 +120,7 @@ namespace RepoRPG
                         float factor = Gear.Rarity(up).mult / Mathf.Max(0.01f, rd.mult);
                         var list = new List<EffectDef>();
                         foreach (EffectDef e in g.effects)
-                            list.Add(new EffectDef { stat = e.stat, value = Mathf.Abs(e.value) >= MantleReach ? Mathf.Round(e.value * factor) : (float)Math.Round(e.value * factor, 2) });
+                            list.Add(new EffectDef { stat = e.stat, value = Mathf.Abs(e.value) >= 1.5f ? Mathf.Round(e.value * factor) : (float)Math.Round(e.value * factor, 2) });
                         int slot = Plugin.Rpg.SlotIndex(g.slot);
                         List<AffixDef> pool = new List<AffixDef>(Plugin.Rpg.slots[slot].affixes);
                         pool.RemoveAll(a => Array.Exists(g.effects, e => string.Equals(e.stat, a.stat, StringComparison.OrdinalIgnoreCase)));
@@ -157,7 +157,7 @@ namespace RepoRPG
         private static float RollValue(AffixDef af, float mult, System.Random rng)
         {
             double raw = (af.min + (af.max - af.min) * rng.NextDouble()) * mult;
-            float v = Math.Abs(af.max) >= MantleReach ? (float)Math.Round(raw) : (float)Math.Round(raw, 2);
+            float v = Math.Abs(af.max) >= 1.5f ? (float)Math.Round(raw) : (float)Math.Round(raw, 2);
             if (v != 0) return v;
             return af.max < 0 ? -1f : 1f;
         }

@@ -187,7 +187,7 @@ internal sealed partial class RpgRuntime {
             || _bellLevel == RunInfo.LevelIndex || !Game.InLevel()) return;
         if ((who.transform.position - local.transform.position).sqrMagnitude > 100f) return;
         _bellLevel = RunInfo.LevelIndex;
-        Net.SendEnemyEffect(who.transform.position, MantleReach + 4.5f, 0, ring, 0f, 0f);
+        Net.SendEnemyEffect(who.transform.position, 1.5f + 4.5f, 0, ring, 0f, 0f);
         Toast("Shepherd's Bell rang", new Color(1f, 0.85f, 0.4f), 3f);
     }
 

@@ -226,7 +226,7 @@ namespace RepoRPG
             }
 
             if (top.y - from.y > maxClimb + range) { why = "too high"; return false; }
-            if (Vector3.Distance(from, top) > range + MantleReach) { why = "too far"; return false; }
+            if (Vector3.Distance(from, top) > range + 1.5f) { why = "too far"; return false; }
             if (!CanStand(top, local, out string standWhy)) { why = standWhy; return false; }
 
             if (wallHit.HasValue && wallHit.Value.y > from.y + 0.3f)
@@ -263,11 +263,11 @@ namespace RepoRPG
                 // Stand off the wall so the body rests outside it, 1.3m below the strike point.
                 c = h.point + face * WallStandoff + Vector3.down * 1.3f;
                 // If there's floor close below the standoff, raise the cling so it rests on it instead of sinking into it.
-                if (StaticRay(h.point + face * WallStandoff + Vector3.up * 0.1f, Vector3.down, MantleReach, local, out var floor)
+                if (StaticRay(h.point + face * WallStandoff + Vector3.up * 0.1f, Vector3.down, 1.5f, local, out var floor)
                     && c.y < floor.point.y + 0.05f) c.y = floor.point.y + 0.05f;
             }
 
-            if (Vector3.Distance(from, c) > range + MantleReach) { why = "too far"; return false; }
+            if (Vector3.Distance(from, c) > range + 1.5f) { why = "too far"; return false; }
             if (!BodyFits(c, local)) { why = "no room to hang there"; return false; }
             if (!InsideLevel(c + Vector3.up * 0.5f, local)) { why = "outside the level"; return false; }
 
@@ -365,7 +365,7 @@ namespace RepoRPG
             float length = 0f;
             Vector3 prev = local.transform.position;
             foreach (Vector3 p in plan.Points) { length += Vector3.Distance(prev, p); prev = p; }
-            plan.Timeout = length / plan.Speed * 2.2f + MantleReach;
+            plan.Timeout = length / plan.Speed * 2.2f + 1.5f;
             plan.HealthAtStart = local.playerHealth != null ? Game.Health(local.playerHealth) : 0;
             plan.Phase = PullPhase.Travel;
             bool clings = plan.Kind == HookAim.Wall || plan.Kind == HookAim.Ceiling;

@@ -182,23 +182,23 @@ internal sealed partial class RpgRuntime
         switch (fx)
         {
             case ClassHost.Fx.Dispatch:
-                ClassFx.Show(pos, radius, seconds, CourierCol, MantleReach);
+                ClassFx.Show(pos, radius, seconds, CourierCol, 1.5f);
                 AddMark(MarkKind.Countdown, pos, seconds);
                 break;
 
             case ClassHost.Fx.DispatchEnd:
-                if (radius < MantleReach)
+                if (radius < 1.5f)
                 {
                     var m = NearestMark(MarkKind.Countdown, pos, 2f);
                     if (m != null) _marks.Remove(m);
-                    ClassFx.EndNear(pos, MantleReach);
+                    ClassFx.EndNear(pos, 1.5f);
                 }
                 if (radius < 0.5f)
                 {
                     ClassFx.Show(pos, 1.2f, 0.8f, CancelCol, 0f);
                     AddMark(MarkKind.Cancelled, pos, 1.6f);
                 }
-                else if (radius > MantleReach)
+                else if (radius > 1.5f)
                 {
                     ClassFx.Show(pos, 1f, seconds, CourierCol, 0f);
                     AddMark(MarkKind.Landed, pos, seconds);
@@ -209,7 +209,7 @@ internal sealed partial class RpgRuntime
                 if (CurrentId != "courier")
                 {
                     // not the Courier's: any Pad fx still drawn ends
-                    if (_padUntil > 0f) { ClassFx.EndNear(_padPos, MantleReach); _padUntil = 0f; }
+                    if (_padUntil > 0f) { ClassFx.EndNear(_padPos, 1.5f); _padUntil = 0f; }
                 }
                 else
                 {

@@ -145,7 +145,7 @@ void DrawBrackets(Camera cam, Tracked t, float scale, float alpha)
     }
     float len = 4f;
     float arm = Mathf.Clamp(Mathf.Min(maxX - minX, maxY - minY) * 0.3f, 4f, 22f);
-    float t2 = Mathf.Max(MantleReach, 2f * _fontMul * 0.75f);
+    float t2 = Mathf.Max(1.5f, 2f * _fontMul * 0.75f);
     minX -= len; minY -= len; maxX += len; maxY += len;
     GUI.color = new Color(t.Col.r, t.Col.g, t.Col.b, alpha * 0.9f);
     var w = Texture2D.whiteTexture;

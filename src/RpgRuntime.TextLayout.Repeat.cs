@@ -288,7 +288,7 @@ namespace RepoRPG
                 _hudBadSince = -1f; _hudHadClass = Current != null; return false;
             }
             if (_hudBadSince < 0f) { _hudBadSince = now; _diagHolds++; if (HudDiag) Plugin.Log.LogInfo($"[hud] holding the last HUD: run ready {RunReady} (store '{_store.RunKey}' vs run '{RunInfo.Key}'), class {Current?.id ?? "none"}"); }
-            return now - _hudBadSince < MantleReach && _hudLeft.Count > 0;
+            return now - _hudBadSince < 1.5f && _hudLeft.Count > 0;
         }
 
         private void NoteRunReload(string why)
@@ -445,7 +445,7 @@ namespace RepoRPG
         {
             Box(r, false, false, true);
             Rect ir = Inset(r, PadIn);
-            float ew = Mathf.Min(ir.width, 620f * Mathf.Min(_fontMul, MantleReach));
+            float ew = Mathf.Min(ir.width, 620f * Mathf.Min(_fontMul, 1.5f));
             float dH = desc != "" ? TextH(desc, SmallCenterWrap, ew) : 0f;
             float icn = Mathf.Min(48f * Mathf.Max(1f, _fontMul * 0.8f), ir.height * 0.3f);
             float bh = (actLabel != "" && act != null ? BtnH + 16f : 0f);

@@ -60,7 +60,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 			out var why);
 		var cam = Camera.main;
 		var shoulder = cam != null ? cam.transform.position
-			: local.transform.position + Vector3.up * MantleReach;
+			: local.transform.position + Vector3.up * 1.5f;
 		if (aim == HookAim.None)
 		{
 			Toast("Hook: nothing in reach", Color.gray, 3f);
