@@ -108,7 +108,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     else for (int i = 0, n = UnityEngine.Mathf.RoundToInt(act.value); i < n; i++) AddFrenzy();
                     break;
                 case "GainScar":
-                    if (copied) AddSelfBuff(new AllyBuff { Guard = act.value * scale, Duration = PromptGapTight, Source = a.name });
+                    if (copied) AddSelfBuff(new AllyBuff { Guard = act.value * scale, Duration = 10f, Source = a.name });
                     else AddScar(act.value);
                     break;
                 case "ScanValuables":
@@ -331,7 +331,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         AttrOnRevived(local, revived, dist <= Plugin.Cfg.ReviveShareRadius.Value);
         if (dist <= Plugin.Cfg.ReviveShareRadius.Value)
         {
-            bool clutch = downFor >= 0f && downFor <= PromptGapTight;
+            bool clutch = downFor >= 0f && downFor <= 10f;
             CEv("revive", 1f, clutch ? 1 : 0, 0);
             if (clutch && CurrentId == "medic") CEv("cls.medic");
             TeamPlay.Add(TeamPlay.Ev.Revives);
@@ -344,7 +344,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Revive heal happens for everyone in the radius (it is a gift, not a deed). Aura range gates it.
         float cap = Mathf.Max(0f, Plugin.Cfg.MaxReviveHeal.Value - Compat.MoreReviveExtra);
         int amt = Difficulty.IronBodies ? 0 : UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Min(_stats[Stat.ReviveHeal] * HealMoreMult, cap));
-        if (amt > 0 && dist <= UnityEngine.Mathf.Max(_stats[Stat.AuraRadius], PromptGapTight))
+        if (amt > 0 && dist <= UnityEngine.Mathf.Max(_stats[Stat.AuraRadius], 10f))
             StartCoroutine(HealAfter(revived, amt, 0.75f));
     }
 

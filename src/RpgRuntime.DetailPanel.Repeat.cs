@@ -309,7 +309,7 @@ namespace RepoRPG
             float aw = Mathf.Min(r.width / 3f, ArrowW);
             Rect lr = new Rect(r.x, r.y, aw, r.height);
             Rect rr = new Rect(r.xMax - aw, r.y, aw, r.height);
-            Rect vr = new Rect(lr.xMax + 4f, r.y, Mathf.Max(PromptGapTight, rr.x - 4f - (lr.xMax + 4f)), r.height);
+            Rect vr = new Rect(lr.xMax + 4f, r.y, Mathf.Max(10f, rr.x - 4f - (lr.xMax + 4f)), r.height);
             ArrowBtn(lr, false, dec, dec, inc);
             int key = KeyFor(vr);
             bool edit = _numEditKey != 0 && _numEditKey == key;

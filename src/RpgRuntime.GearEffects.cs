@@ -450,7 +450,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         }
         // Leech Coil heals each other living player within 6 m by the rounded value. It never
         // heals the killer and is off under Iron Bodies.
-        int leech = Mathf.RoundToInt(Mathf.Clamp(GearStat("gear.kill_heal"), 0f, PromptGapTight));
+        int leech = Mathf.RoundToInt(Mathf.Clamp(GearStat("gear.kill_heal"), 0f, 10f));
         if (leech > 0 && !Difficulty.IronBodies)
             foreach (var o in Game.Players())
                 if (o != null && o != local && Game.IsAlive(o) && o.playerHealth != null &&

@@ -492,7 +492,7 @@ namespace RepoRPG
 
             GuideTopic topic = Guide.Get(_guideTopic);
             if (topic == null) return;
-            float txtW = ScrollW(new Rect(0, 0, text.width, PromptGapTight));
+            float txtW = ScrollW(new Rect(0, 0, text.width, 10f));
             EnsureGuideView(topic, txtW);
             float hh = LineH(_h2);
             ShadowLabel(new Rect(text.x, text.y, text.width, hh + 2f), topic.title.ToUpperInvariant(), _h2, Accent, 2f);

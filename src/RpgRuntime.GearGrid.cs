@@ -64,8 +64,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour {
             // Cascade: newly arrived tiles fade and rise in, 50 ms apart.
             float rev = Reduced || !fresh ? 1f : Mathf.Clamp01((now - _gearRevealAt - i * 0.05f) / 0.3f);
             // Column is i % cols and row i / cols; while a fresh tile reveals, it sits lower by (1
-            // - rev) * PromptGapTight and reaches its slot when rev hits 1.
-            Rect rr = new Rect((i % cols) * (cw + 8f), (i / cols) * (rowH + 8f) + (1f - rev) * PromptGapTight, cw, rowH);
+            // - rev) * 10 and reaches its slot when rev hits 1.
+            Rect rr = new Rect((i % cols) * (cw + 8f), (i / cols) * (rowH + 8f) + (1f - rev) * 10f, cw, rowH);
             Color oldC = GUI.color;
             // The reveal also scales the tile's alpha; the colour saved in oldC is put back after
             // the sockets are drawn.
@@ -526,7 +526,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour {
         if (_guideWalk) { DrawGuideWalkthrough(main); return; }
         GuideTopic g = Guide.Get(_guideTopic);
         if (g == null) return;
-        EnsureGuideView(g, ScrollW(new Rect(0f, 0f, main.width, PromptGapTight)));
+        EnsureGuideView(g, ScrollW(new Rect(0f, 0f, main.width, 10f)));
         float headH = LineH(_h2);
         ShadowLabel(new Rect(main.x, main.y, main.width, headH + 2f), g.title.ToUpperInvariant(), _h2, Accent, 2f);
         string body = "<b>" + ResolveGuide(g.summary) + "</b>";

@@ -370,8 +370,8 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 _classStatsSendAt = 0f;
         }
         if (Time.unscaledTime < _classStatsSendAt) return;
-        // Otherwise sends are spaced PromptGapTight (10) s apart.
-        _classStatsSendAt = Time.unscaledTime + PromptGapTight;
+        // Otherwise sends are spaced 10 s apart.
+        _classStatsSendAt = Time.unscaledTime + 10f;
         var cls = CurrentId;
         // Class-prefixed stats go in first. The set, perk, attr, gear and shop stats are merged
         // over them, and a later write wins on an equal key.

@@ -120,7 +120,7 @@ namespace RepoRPG
 
             // Two columns when the list is long so it still fits.
             _rosterSelfRect = Rect.zero;
-            float colInner = (wantW - 2 * pad) / cols, dot = PromptGapTight * _fontMul;
+            float colInner = (wantW - 2 * pad) / cols, dot = 10f * _fontMul;
             for (int i = 0; i < showing; i++)
             {
                 RosterLine ln = _rosterLines[i];
@@ -434,7 +434,7 @@ namespace RepoRPG
             ShadowLabel(new Rect(area.x + pad, area.y + pad, wantW - 2 * pad, LineH(_hud)), $"TEAM   {total} player{(total == 1 ? "" : "s")}", _hud, TextMain);
             if (subTitle != "") ShadowLabel(new Rect(area.x + pad, area.y + pad + LineH(_hud) + 4, wantW - 2 * pad, LineH(f)), subTitle, f, Accent);
 
-            float colInner = (wantW - 2 * pad) / cols, dot = PromptGapTight * _fontMul, barH = 3 * _fontMul;
+            float colInner = (wantW - 2 * pad) / cols, dot = 10f * _fontMul, barH = 3 * _fontMul;
             for (int i = 0; i < showing; i++)
             {
                 TeamLine ln = _teamPanelLines[i];

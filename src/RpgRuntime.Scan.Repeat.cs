@@ -254,7 +254,7 @@ void DrawScanHighlights(float now)
     foreach (var t in _tracked)
     {
         // close items fainter, so the tint doesn't swamp them
-        float dist = local != null ? Vector3.Distance(t.Bounds.center, local.transform.position) : PromptGapTight;
+        float dist = local != null ? Vector3.Distance(t.Bounds.center, local.transform.position) : 10f;
         float alpha = breathe * Mathf.Lerp(0.35f, 1f, Mathf.InverseLerp(1f, 3f, dist))
                     * FadeOut(t, now);
         _outlineMpb.SetColor("_Color", new Color(t.Col.r, t.Col.g, t.Col.b, alpha));

@@ -313,10 +313,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
     private void DrawShopCrates(Rect r, RunSave run, bool open)
     {
-        // Luck adds gear luck, a bonus scaled by PromptGapTight when difficulty payout is above 1,
+        // Luck adds gear luck, a bonus scaled by 10 when difficulty payout is above 1,
         // the threat bonus and the run-shape bonus. It only changes the odds shown and passed to
         // CrateOdds.
-        float y = r.y, luck = _stats[Stat.GearLuck] + Mathf.Max(0f, Difficulty.Payout() - 1f) * PromptGapTight + RunThreat.LuckBonus(RunThreat.Ahead) + RunShape.LuckBonus;
+        float y = r.y, luck = _stats[Stat.GearLuck] + Mathf.Max(0f, Difficulty.Payout() - 1f) * 10f + RunThreat.LuckBonus(RunThreat.Ahead) + RunShape.LuckBonus;
         for (int k = 0; k < 2; k++)
         {
             bool premium = k == 1;

@@ -31,7 +31,7 @@ namespace RepoRPG
             AvoidCornerUi(now, vh);
             bool reduced = ReducedMotion;
             if (_hcShownH < 0f || reduced) { _hcShownH = _hcH; }
-            else _hcShownH = Mathf.MoveTowards(_hcShownH, _hcH, Mathf.Max(60f, Mathf.Abs(_hcH - _hcShownH) * PromptGapTight) * Mathf.Min(0.1f, Time.unscaledDeltaTime));
+            else _hcShownH = Mathf.MoveTowards(_hcShownH, _hcH, Mathf.Max(60f, Mathf.Abs(_hcH - _hcShownH) * 10f) * Mathf.Min(0.1f, Time.unscaledDeltaTime));
             Vector2 box = HcAnchor(vh);
             float g = Mathf.Clamp(Plugin.Cfg.HudScale.Value, 1f, 1.6f);
             Matrix4x4 prev = GUI.matrix;
@@ -302,7 +302,7 @@ namespace RepoRPG
             if (!HudDiag) return;
             float now = Time.unscaledTime;
             if (now < _diagNext) return;
-            _diagNext = now + PromptGapTight;
+            _diagNext = now + 10f;
             int themeChanges = _diagThemeAt < 0 ? 0 : ClassTheme.Version - _diagThemeAt;
             _diagThemeAt = ClassTheme.Version;
             Plugin.Log.LogInfo($"[hud] last 10s: font texture rebuilds {_diagFontRebuilds}, HUD hidden {_diagHides}, held {_diagHolds}, " +
@@ -472,7 +472,7 @@ namespace RepoRPG
         {
             float gw = GlyphW(glyph);
             DrawGlyph(new Rect(r.x, r.y, gw, r.height), glyph, enabled);
-            ShadowLabel(new Rect(r.x + gw + 8f, r.y, Mathf.Max(PromptGapTight, r.width - gw - 8f), r.height), hint, _promptStyle, enabled ? TextMain : TextMuted, 1f);
+            ShadowLabel(new Rect(r.x + gw + 8f, r.y, Mathf.Max(10f, r.width - gw - 8f), r.height), hint, _promptStyle, enabled ? TextMain : TextMuted, 1f);
         }
     }
 }

@@ -234,7 +234,7 @@ namespace RepoRPG
             // pips
             for (int k = 0; k < n.maxRank; k++)
             {
-                var pip = new Rect(r.xMax - PadIn + 4f - (n.maxRank - k) * 14f, r.y + PadIn + (LineH(_body) - PromptGapTight) / 2f, PromptGapTight, PromptGapTight);
+                var pip = new Rect(r.xMax - PadIn + 4f - (n.maxRank - k) * 14f, r.y + PadIn + (LineH(_body) - 10f) / 2f, 10f, 10f);
                 if (k < rank) Fill(pip, Accent);          // confirmed
                 else if (k < now) { Fill(pip, new Color(Accent.r, Accent.g, Accent.b, 0.35f)); Border(pip, Accent, 1.5f); }
                 else Fill(pip, new Color(1, 1, 1, 0.15f));

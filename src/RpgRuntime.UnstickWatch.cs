@@ -160,7 +160,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             GuardRadius = Mathf.Clamp(_stats[Stat.GuardRadius], 0f, 25f),
             Stabilize = Mathf.Clamp(_stats[Stat.StabilizeAura], 0f, Plugin.Cfg.MaxStabilize.Value),
             StabilizeRadius = Mathf.Clamp(_stats[Stat.AuraRadius], 0f, 25f),
-            Link = Mathf.Clamp(_stats[Stat.LinkStamina], 0f, PromptGapTight),
+            Link = Mathf.Clamp(_stats[Stat.LinkStamina], 0f, 10f),
             LinkRadius = Mathf.Clamp(_stats[Stat.LinkRadius], 0f, 25f),
             Inspire = CurrentId == "herald" ? Mathf.Clamp(_inspire, 0f, 100f) : 0f,
             InspireRadius = Mathf.Clamp(ClassStat("herald.inspire_radius"), 0f, 25f),

@@ -62,9 +62,9 @@ namespace RepoRPG
             if (mine.Count > 0)
             {
                 // Only the oldest owed milestone gets a card. "asked" stays true only while the
-                // player has already asked for this milestone and fewer than PromptGapTight
+                // player has already asked for this milestone and fewer than 10
                 // seconds have passed.
-                int ms = mine[0]; bool asked = _rsAsked.Contains(ms) && Time.unscaledTime - _rsAskedAt < PromptGapTight;
+                int ms = mine[0]; bool asked = _rsAsked.Contains(ms) && Time.unscaledTime - _rsAskedAt < 10f;
                 int scr = RunShape.PayoutFor(ms);
                 var c = NewCard();
                 c.Id = "milestone"; c.Kind = "Milestone reward"; c.Icon = "loot"; c.Col = new Color(1f, 0.82f, 0.3f);
