@@ -307,8 +307,8 @@ namespace RepoRPG
             Color ghost = new Color(0.5f, 0.52f, 0.56f);
             Color brightRing = Color.Lerp(col, Color.white, 0.45f);
 
-            // Pulse strength, fading out over ConfirmPopTime after a transition.
-            float rp = reduced ? 0f : Mathf.Clamp01(1f - (now - _ringReadyPulse) / ConfirmPopTime);
+            // Pulse strength, fading out over 0.7s after a transition.
+            float rp = reduced ? 0f : Mathf.Clamp01(1f - (now - _ringReadyPulse) / 0.7f);
 
             // Ready glow behind the ring, brighter and larger while the pulse runs.
             if (ready && !reduced)

@@ -54,7 +54,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             var col = mult <= 0f
                 ? new Color(1f, 0.42f, 0.38f)
                 : mult <= 1.001f
-                    ? new Color(ConfirmPopTime, ConfirmPopTime, 0.72f)
+                    ? new Color(0.7f, 0.7f, 0.72f)
                     : new Color(1f, 0.18f, 0.6f);
             Notify(PopupKind.Other, message, col);
             // Zeroing this makes the next HUD build due at once.

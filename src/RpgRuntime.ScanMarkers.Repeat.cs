@@ -68,7 +68,7 @@ void DrawScanMarkers(float vw, float vh)
             // arrow pointing toward the target
             GUI.color = new Color(t.Col.r, t.Col.g, t.Col.b, fade);
             GUIUtility.RotateAroundPivot(Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg + 90f, a * s);
-            GUI.DrawTexture(new Rect(a.x - tk * ConfirmPopTime, a.y - tk * ConfirmPopTime, tk * 1.4f, tk * 1.4f), _texTri);
+            GUI.DrawTexture(new Rect(a.x - tk * 0.7f, a.y - tk * 0.7f, tk * 1.4f, tk * 1.4f), _texTri);
             GUI.matrix = savedMat;
             a -= dir * (tk * 1.2f); // pull the label inward, clear of the screen edge + arrow
         }
@@ -95,7 +95,7 @@ void DrawScanMarkers(float vw, float vh)
         if (vArt)
         {
             // elevation badge: the triangle is flipped when the item is below you
-            float bs = tk * ConfirmPopTime;
+            float bs = tk * 0.7f;
             var ar = new Rect(lr.xMax - 2f, lr.y + (lh - bs) / 2f, bs, bs);
             GUI.color = new Color(t.Col.r, t.Col.g, t.Col.b, fade);
             if (dy < 0f) GUIUtility.RotateAroundPivot(TreeMinW, ar.center * s);

@@ -419,7 +419,7 @@ namespace RepoRPG
             float by = r.y + (r.height - blockH) / 2f;
             DrawSlotIcon(new Rect(bx, r.y + (r.height - iconDia) / 2f, iconDia, iconDia), icon, col);
             float tx = bx + iconDia + PadIn, tw = r.xMax - tx;
-            if (showDesc && TextW(desc, _smallLine) * ConfirmPopTime > tw) showDesc = false;
+            if (showDesc && TextW(desc, _smallLine) * 0.7f > tw) showDesc = false;
             ShadowLabel(new Rect(tx, by, tw, LineH(_bodyB)), title, _bodyB, col, 1f);
             by += LineH(_bodyB) + 4f;
             if (showDesc) ShadowLabel(new Rect(tx, by, tw, LineH(_smallLine)), desc, _smallLine, TextSecondary, 1f);

@@ -563,7 +563,7 @@ namespace RepoRPG
             float tw = r.xMax - tx;
 
             // A description too wide for the space beside the icon is left out
-            if (withDesc && TextW(desc, _smallLine) * ConfirmPopTime > tw)
+            if (withDesc && TextW(desc, _smallLine) * 0.7f > tw)
             {
                 withDesc = false;
             }
@@ -1053,7 +1053,7 @@ namespace RepoRPG
             else if (_hintDot)
             {
                 // The dot is an 8-pixel square overlapping the top-right corner.
-                Fill(new Rect(box.xMax - 6f, y - 3f, 8f, 8f), new Color(1f, ConfirmPopTime, DetailFadeTime));
+                Fill(new Rect(box.xMax - 6f, y - 3f, 8f, 8f), new Color(1f, 0.7f, DetailFadeTime));
             }
         }
 

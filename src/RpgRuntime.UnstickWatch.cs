@@ -235,10 +235,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // The remaining frenzy time is floored at zero, so an expired window with stacks left
         // shows "0s".
         if (_frenzy > 0) lines.Add(($"Frenzy x{_frenzy}  {Mathf.Max(0f, _frenzyEnd - Time.time):0}s", new Color(1f, 0.4f, 0.35f)));
-        if (Time.time < _shadowstepEnd) lines.Add(($"Shadowstep  {_shadowstepEnd - Time.time:0.0}s", new Color(ConfirmPopTime, 0.75f, 0.95f)));
+        if (Time.time < _shadowstepEnd) lines.Add(($"Shadowstep  {_shadowstepEnd - Time.time:0.0}s", new Color(0.7f, 0.75f, 0.95f)));
         if (_stats[Stat.ScarTissue] > 0f && _scar > 0f) lines.Add(($"Scar Tissue  -{_scar:0.#}% damage", new Color(0.65f, 0.8f, 0.45f)));
         if (_guardedBy > 0f) lines.Add(($"Shield Wall  -{_guardedBy:0}% damage", new Color(1f, 0.75f, 0.35f)));
-        if (_linkRegen > 0f) lines.Add(($"Power Link  +{_linkRegen:0.#} stamina/s", new Color(ConfirmPopTime, 0.6f, 1f)));
+        if (_linkRegen > 0f) lines.Add(($"Power Link  +{_linkRegen:0.#} stamina/s", new Color(0.7f, 0.6f, 1f)));
         NewClassHudLines(lines);
     }
 

@@ -230,7 +230,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             case "carry": return InBox(x, y, DetailFadeTime, 0.4f, 0.88f, 0.9f) && !InBox(x, y, DetailFadeTime, 0.58f, 0.88f, 0.62f)
                 || InFrame(x, y, 0.32f, 0.14f, 0.68f, 0.44f, 0.08f);
             // throwing: a path with an arrowhead.
-            case "throw": return InCapsule(x, y, 0.16f, 0.84f, ConfirmPopTime, 0.3f, 0.07f)
+            case "throw": return InCapsule(x, y, 0.16f, 0.84f, 0.7f, 0.3f, 0.07f)
                 || InPoly(new[] { new Vector2(0.86f, 0.14f), new Vector2(0.86f, 0.5f), new Vector2(0.5f, 0.14f) }, x, y);
             // stealth: a ring and band struck through.
             case "stealth": return (Ring(x, y, 0.5f, 0.5f, DetailFadeTime, 0.2f)
@@ -250,7 +250,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             case "ability": return InPoly(BoltPts, x, y);
             // travel: bars.
             case "mobility": return InBox(x, y, 0.3f, 0.2f, 0.92f, 0.3f) || InBox(x, y, 0.08f, 0.45f, 0.8f, 0.55f)
-                || InBox(x, y, 0.3f, ConfirmPopTime, 0.92f, 0.8f);
+                || InBox(x, y, 0.3f, 0.7f, 0.92f, 0.8f);
             // assembly: a flag on a pole.
             case "lobby": return InBox(x, y, 0.16f, 0.08f, 0.26f, 0.94f) || InPoly(FlagPts, x, y);
             // form: a panel with its top bar.
@@ -269,7 +269,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 && Mathf.Abs(x - 0.5f) <= (0.94f - y) * 0.5f && Mathf.Abs(x - 0.5f) <= 0.22f);
             // notice: a panel with text lines.
             case "panels & notices": return InFrame(x, y, 0.08f, 0.1f, 0.92f, 0.44f, 0.08f)
-                || InBox(x, y, 0.08f, 0.56f, 0.92f, 0.66f) || InBox(x, y, 0.08f, 0.78f, ConfirmPopTime, 0.88f);
+                || InBox(x, y, 0.08f, 0.56f, 0.92f, 0.66f) || InBox(x, y, 0.08f, 0.78f, 0.7f, 0.88f);
             // attention: an exclamation mark.
             case "action needed": return Disc(x, y, 0.5f, 0.86f, 0.08f)
                 || (y >= 0.2f && y <= 0.76f && Mathf.Abs(x - 0.5f) <= 0.14f + (y - 0.2f) * 0.42f
@@ -286,7 +286,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // authority: a crown.
             case "host settings": return InPoly(CrownPts, x, y);
             // alert: a framed note.
-            case "notifications": return InFrame(x, y, 0.08f, 0.14f, 0.92f, ConfirmPopTime, 0.09f)
+            case "notifications": return InFrame(x, y, 0.08f, 0.14f, 0.92f, 0.7f, 0.09f)
                 || InPoly(new[] { new Vector2(0.24f, 0.66f), new Vector2(0.48f, 0.66f), new Vector2(0.22f, 0.9f) }, x, y);
             // keyboard: keys.
             case "keyboard": return InFrame(x, y, 0.04f, 0.24f, 0.96f, 0.78f, 0.07f)
@@ -296,7 +296,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             case "controller": return (InBox(x, y, 0.2f, 0.3f, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
                 || Disc(x, y, 0.78f, 0.55f, 0.18f))
                 && !InBox(x, y, 0.17f, 0.46f, 0.37f, 0.52f) && !InBox(x, y, 0.24f, 0.39f, 0.3f, 0.59f)
-                && !Disc(x, y, ConfirmPopTime, 0.45f, 0.045f) && !Disc(x, y, 0.8f, 0.55f, 0.045f);
+                && !Disc(x, y, 0.7f, 0.45f, 0.045f) && !Disc(x, y, 0.8f, 0.55f, 0.045f);
             // A key listed in IconKeys but not handled here would build a fully transparent mask.
             default: return false;
         }
