@@ -144,7 +144,7 @@ namespace RepoRPG
                 if (!inDev) Fill(new Rect(r.x, r.y, 3, r.height), accent);
                 if (st2 == Research.Status.Done)
                     Fill(new Rect(r.x + 3, r.y, r.width - 3, r.height),
-                        new Color(accent.r, accent.g, accent.b, DetailFadeTime));
+                        new Color(accent.r, accent.g, accent.b, 0.12f));
                 if (sel) Border(r, Accent, 2f);
 
                 string tag;

@@ -122,7 +122,7 @@ namespace RepoRPG
                 Fill(xr, new Color(0f, 0f, 0f, 0.55f));
                 Color fill = Color.Lerp(d.Col, Color.white, Mathf.Max(pulse * 0.5f, flash));
                 Fill(new Rect(xr.x, xr.y, xr.width * d.Xp, xr.height), fill);
-                Border(xr, new Color(1f, 1f, 1f, DetailFadeTime), 1f);
+                Border(xr, new Color(1f, 1f, 1f, 0.12f), 1f);
 
                 // Ability row: ring, key, name and status.
                 Rect ab = _hcAbR;

@@ -1053,7 +1053,7 @@ namespace RepoRPG
             else if (_hintDot)
             {
                 // The dot is an 8-pixel square overlapping the top-right corner.
-                Fill(new Rect(box.xMax - 6f, y - 3f, 8f, 8f), new Color(1f, 0.7f, DetailFadeTime));
+                Fill(new Rect(box.xMax - 6f, y - 3f, 8f, 8f), new Color(1f, 0.7f, 0.12f));
             }
         }
 

@@ -78,10 +78,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // Alpha holds at 1 until age reaches 0.35, then falls linearly to 0 at twice
         // 0.35; at age 1.5×0.35 it is 1 − 0.5 = 0.5.
         float a = 1f - Mathf.Clamp01((age - 0.35f) / 0.35f);
-        // Scale grows from 0.6 to 1 over DetailFadeTime. For the first 0.24s a half-sine
+        // Scale grows from 0.6 to 1 over 0.12s. For the first 0.24s a half-sine
         // bounce is added on top, peaking at +0.08 at 0.12s. Reduced motion pins the scale at 1.
         float s = ReducedMotion ? 1f
-            : Mathf.Lerp(0.6f, 1f, Mathf.Clamp01(age / DetailFadeTime)) + (age < 0.24f ? 0.08f * Mathf.Sin(age / 0.24f * Mathf.PI) : 0f);
+            : Mathf.Lerp(0.6f, 1f, Mathf.Clamp01(age / 0.12f)) + (age < 0.24f ? 0.08f * Mathf.Sin(age / 0.24f * Mathf.PI) : 0f);
         // The mark's bottom edge sits PromptGapTight above the action row when _tplOn, otherwise
         // above _contentBottom.
         float by = (_tplOn ? _rActions.y : _contentBottom) - PromptGapTight;
@@ -227,17 +227,17 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         switch (key.ToLowerInvariant())
         {
             // carrying: a box with a load lifted above it.
-            case "carry": return InBox(x, y, DetailFadeTime, 0.4f, 0.88f, 0.9f) && !InBox(x, y, DetailFadeTime, 0.58f, 0.88f, 0.62f)
+            case "carry": return InBox(x, y, 0.12f, 0.4f, 0.88f, 0.9f) && !InBox(x, y, 0.12f, 0.58f, 0.88f, 0.62f)
                 || InFrame(x, y, 0.32f, 0.14f, 0.68f, 0.44f, 0.08f);
             // throwing: a path with an arrowhead.
             case "throw": return InCapsule(x, y, 0.16f, 0.84f, 0.7f, 0.3f, 0.07f)
                 || InPoly(new[] { new Vector2(0.86f, 0.14f), new Vector2(0.86f, 0.5f), new Vector2(0.5f, 0.14f) }, x, y);
             // stealth: a ring and band struck through.
-            case "stealth": return (Ring(x, y, 0.5f, 0.5f, DetailFadeTime, 0.2f)
+            case "stealth": return (Ring(x, y, 0.5f, 0.5f, 0.12f, 0.2f)
                 || Mathf.Abs(y - 0.5f) <= 0.3f - 0.75f * (x - 0.5f) * (x - 0.5f) * 2.2f
                     && Mathf.Abs(y - 0.5f) >= 0.22f - 0.75f * (x - 0.5f) * (x - 0.5f) * 2.2f && x > 0.08f && x < 0.92f)
-                && !InCapsule(x, y, 0.15f, 0.88f, 0.85f, DetailFadeTime, 0.1f)
-                || InCapsule(x, y, 0.15f, 0.88f, 0.85f, DetailFadeTime, 0.05f);
+                && !InCapsule(x, y, 0.15f, 0.88f, 0.85f, 0.12f, 0.1f)
+                || InCapsule(x, y, 0.15f, 0.88f, 0.85f, 0.12f, 0.05f);
             // aid: a cross.
             case "support": return InBox(x, y, 0.38f, 0.1f, 0.62f, 0.9f) || InBox(x, y, 0.1f, 0.38f, 0.9f, 0.62f);
             // gather: an open ring with a mark at its centre.
@@ -265,7 +265,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 || (Mathf.Abs((x - 0.5f) * 0.6f + (y - 0.6f) * 0.8f) < 0.05f && y < 0.62f && y > 0.28f && x > 0.5f)
                 || InBox(x, y, 0.44f, 0.56f, 0.56f, 0.68f);
             // three-dimensional: a marker over a ring.
-            case "in-world": return Ring(x, y, 0.5f, 0.38f, DetailFadeTime, 0.26f) || (y > 0.5f && y < 0.94f
+            case "in-world": return Ring(x, y, 0.5f, 0.38f, 0.12f, 0.26f) || (y > 0.5f && y < 0.94f
                 && Mathf.Abs(x - 0.5f) <= (0.94f - y) * 0.5f && Mathf.Abs(x - 0.5f) <= 0.22f);
             // notice: a panel with text lines.
             case "panels & notices": return InFrame(x, y, 0.08f, 0.1f, 0.92f, 0.44f, 0.08f)
@@ -290,7 +290,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 || InPoly(new[] { new Vector2(0.24f, 0.66f), new Vector2(0.48f, 0.66f), new Vector2(0.22f, 0.9f) }, x, y);
             // keyboard: keys.
             case "keyboard": return InFrame(x, y, 0.04f, 0.24f, 0.96f, 0.78f, 0.07f)
-                || (InBox(x, y, 0.16f, RingInner, 0.84f, 0.66f) && Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f && Mathf.Repeat(y - RingInner, DetailFadeTime) < 0.07f)
+                || (InBox(x, y, 0.16f, RingInner, 0.84f, 0.66f) && Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f && Mathf.Repeat(y - RingInner, 0.12f) < 0.07f)
                 || InBox(x, y, 0.28f, 0.6f, 0.72f, 0.66f);
             // pad: a body with two grips.
             case "controller": return (InBox(x, y, 0.2f, 0.3f, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
