@@ -335,7 +335,7 @@ namespace RepoRPG
                     var def = Plugin.Rpg.Perk(set[i]);
                     if (def == null) continue;
                     float t = Reduced ? 1f : Mathf.Clamp01((now - _perkRevealAt - (p * count + i) * 0.07f) / 0.22f);
-                    var r = new Rect(i * (cw + 16f), py + (1f - t) * MinTextPx, cw, heights[p]);   // settle 14 px
+                    var r = new Rect(i * (cw + 16f), py + (1f - t) * 14f, cw, heights[p]);   // settle 14 px
                     var prevG = GUI.color;
                     GUI.color = new Color(prevG.r, prevG.g, prevG.b, prevG.a * t);
                     bool sel = chosen == def.id;

@@ -425,7 +425,7 @@ namespace RepoRPG
                          c.obj == "unscathed" ? 1 - Mathf.Clamp01((float)c.progress / Mathf.Max(1, c.target)) :
                          (done ? 1 : (float)c.progress / Mathf.Max(1, c.target));
             Bar(new Rect(x, y, cw, 10), frac, failed ? new Color(0.5f, 0.5f, 0.5f) : done ? new Color(0.45f, 0.95f, 0.45f) : col);
-            y += MinTextPx;
+            y += 14f;
             ContractGiverDef g = ContractBoard.Giver(c.giver);
             if (g != null) Label(new Rect(x, y, cw, LineH(_smallLine) + 1), "<color=#9a9ca0>" + g.name + "</color>", _smallLine);
         }

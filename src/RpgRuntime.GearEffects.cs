@@ -76,7 +76,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         Banner($"CURSED: {def.name.ToUpperInvariant()}", Cursed.Text, 5f);
         MenuSound(UiSound.Error);
         // Mark the drop spot with a beam.
-        if (Cursed.TryParsePos(at, out var spot)) ClassFx.Beam(spot, MinTextPx, Cursed.Frame);
+        if (Cursed.TryParsePos(at, out var spot)) ClassFx.Beam(spot, 14f, Cursed.Frame);
     }
 
     /// <summary>The cursed item currently worn in another slot, if any (besides <paramref name="except"/>).</summary>
@@ -424,7 +424,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // The echo curse's noise is scaled by the curse value and sent from the player's position.
         float noisy = Curse("echo");
         var me = Game.LocalPlayer();                            // echo curse: using an ability makes noise
-        if (noisy > 0f && me != null) Net.SendClassAction(ClassHost.Act.CurseNoise, me.transform.position, new[] { MinTextPx * noisy });
+        if (noisy > 0f && me != null) Net.SendClassAction(ClassHost.Act.CurseNoise, me.transform.position, new[] { 14f * noisy });
 
         // Charged: the first shop ability each level refunds 30% of its cooldown timer
         if (GearStat("gear.charged") > 0f && _chargedLevel != RunInfo.LevelIndex && _cooldownEnd > Time.time)

@@ -445,9 +445,9 @@ namespace RepoRPG
             float fx = Mathf.Max(inner.y + ic, inner.y + LineH(_smallLine) + 2f + nameH) + 4f;
             var lines = Lines(g);
             float lh = LineH(_smallLine);
-            // Counts how many stat lines fit above a bottom band of MinTextPx kept for the
+            // Counts how many stat lines fit above a bottom band of 14 pixels kept for the
             // attunement bar; never less than 0.
-            int maxLines = Mathf.Max(0, Mathf.FloorToInt((inner.yMax - MinTextPx - fx) / lh));
+            int maxLines = Mathf.Max(0, Mathf.FloorToInt((inner.yMax - 14f - fx) / lh));
             // When lines overflow, the last visible row becomes a count of the lines not shown,
             // including that row. With 6 lines and room for 4, rows 0 to 2 show and row 3 reads
             // "+3 more".
@@ -455,12 +455,12 @@ namespace RepoRPG
                 Label(new Rect(inner.x, fx + i * lh, inner.width, lh + 2f),
                     i == maxLines - 1 && lines.Count > maxLines ? $"<color=#9a9ca0>+{lines.Count - i} more</color>" : lines[i], _smallLine);
             // The attunement bar is shortened to leave room at the right for the socket squares.
-            DrawAttuneBar(new Rect(inner.x, inner.yMax - 8f, inner.width - (g.sockets > 0 ? g.sockets * MinTextPx + 6f : 0f), 6f), g);
+            DrawAttuneBar(new Rect(inner.x, inner.yMax - 8f, inner.width - (g.sockets > 0 ? g.sockets * 14f + 6f : 0f), 6f), g);
             for (int s = 0; s < g.sockets; s++)
             {
                 // Socket squares are right-aligned; a socket shows a filled centre when its module
                 // id is not empty.
-                Rect sox = new Rect(inner.xMax - (g.sockets - s) * MinTextPx, inner.yMax - 11f, 11f, 11f);
+                Rect sox = new Rect(inner.xMax - (g.sockets - s) * 14f, inner.yMax - 11f, 11f, 11f);
                 Fill(sox, new Color(0f, 0f, 0f, 0.7f));
                 if (s < g.modules.Length && g.modules[s] != "")
                     Fill(new Rect(sox.x + 2f, sox.y + 2f, 7f, 7f), new Color(0.5f, 0.85f, 1f));

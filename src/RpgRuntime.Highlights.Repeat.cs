@@ -40,7 +40,7 @@ namespace RepoRPG
             // Title line + stats line + a few px of breathing room.
             float rowH = LineH(_bodyB) + LineH(_smallLine) + 8f;
             float titleH = LineH(_h2Center) + PromptGapTight;
-            float hintH = LineH(_smallCenter) + MinTextPx;
+            float hintH = LineH(_smallCenter) + 14f;
             float ch = titleH + _card.Count * rowH + hintH + Pad0;
             Rect card = new Rect((vw - cw) / 2f, Mathf.Clamp(vh * 0.12f, 40f, 120f), cw,
                 Mathf.Min(ch, vh * 0.7f));

@@ -179,7 +179,7 @@ namespace RepoRPG
             float pad = 12f;
             // One row holds a bold title line and a small line, plus 8px of spacing.
             float rowH = LineH(_bodyB) + LineH(_smallLine) + 8f;
-            float barH = LineH(_smallCenter) + MinTextPx;
+            float barH = LineH(_smallCenter) + 14f;
             float w = Mathf.Min(600f * _fontMul, vw - 32f);
             float headerH = LineH(_h2Center) + 10f;
             // Height is the header, one row per entry, the timer bar with its prompt, and padding.

@@ -59,10 +59,10 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             int i = 0;
             foreach (var (ct, _) in d.Chips)
             {
-                // A chip's width is its text width plus MinTextPx * _fontMul of padding, plus
+                // A chip's width is its text width plus 14 * _fontMul of padding, plus
                 // HcIconW for the first RunChips chips, which get a diamond. The width is capped
                 // at the full row. The i++ keeps the chip index in step with the foreach.
-                float w = Mathf.Min(inner, TextW(ct, _smallCenter!) + MinTextPx * _fontMul + (i++ < d.RunChips ? HcIconW : 0f));
+                float w = Mathf.Min(inner, TextW(ct, _smallCenter!) + 14f * _fontMul + (i++ < d.RunChips ? HcIconW : 0f));
                 // A chip wraps only when it is not first on its row (cx > 0), so an over-wide chip
                 // still gets a row to itself. With inner 300, cx 200 and w 120, the chip starts a
                 // new row rowH + 4 lower.

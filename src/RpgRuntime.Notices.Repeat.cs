@@ -839,7 +839,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             _hintKey = key;
             _hintGlyph = glyph;
             _hintLabel = label.ToUpperInvariant();
-            _hintW = TextW(_hintGlyph, _tabStyle) + 16f + 8f + TextW(_hintLabel, _hud) + MinTextPx;
+            _hintW = TextW(_hintGlyph, _tabStyle) + 16f + 8f + TextW(_hintLabel, _hud) + 14f;
         }
 
         var h = Mathf.Max(GlyphRowH, LineH(_hud)) + 8f;

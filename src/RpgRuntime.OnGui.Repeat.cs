@@ -603,7 +603,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
             string tag = $"BOSS  {b.Name}  {dist:0}m";
             _measure.text = tag;
-            float tagW = Mathf.Max(_smallCenter.CalcSize(_measure).x + MinTextPx, 120f * _fontMul);
+            float tagW = Mathf.Max(_smallCenter.CalcSize(_measure).x + 14f, 120f * _fontMul);
             var tr = new Rect(sx - tagW / 2f, sy - marksH - barH - 4f, tagW, marksH);
             if (tr.xMax > vw * 0.6f && tr.y < vh * 0.3f) continue; // top-right HUD card
             bool overlap = false;

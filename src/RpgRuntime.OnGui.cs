@@ -321,7 +321,7 @@ namespace RepoRPG
                     GUI.color = new Color(1f, 1f, 1f, popIn);
                     // Multiplied onto the scaled matrix, so the rise is in virtual units and is
                     // undone along with the scale at the matrix restore below.
-                    GUI.matrix *= Matrix4x4.Translate(new Vector3(0f, (1f - popIn) * (1f - popIn) * MinTextPx, 0f));
+                    GUI.matrix *= Matrix4x4.Translate(new Vector3(0f, (1f - popIn) * (1f - popIn) * 14f, 0f));
                 }
                 Perf.Mark _gm = Perf.Start();
                 DrawMenu(vw, vh);

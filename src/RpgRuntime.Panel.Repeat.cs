@@ -127,7 +127,7 @@ namespace RepoRPG
         private float GlyphW(string g)
         {
             _measure.text = g;
-            return Mathf.Max(PromptRowH, _tabStyle.CalcSize(_measure).x + MinTextPx * _fontMul);
+            return Mathf.Max(PromptRowH, _tabStyle.CalcSize(_measure).x + 14f * _fontMul);
         }
         private float LabelW(string label)
         {

@@ -43,7 +43,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // unlocks in 2 columns need 3 rows.
         int cols = area.width > VH ? 2 : 1;
         float cw = (area.width - S4 - (cols - 1) * Gap) / cols;
-        float rowH = S4 + LineH(_bodyB) + 2f * LineH(_small) + MinTextPx;
+        float rowH = S4 + LineH(_bodyB) + 2f * LineH(_small) + 14f;
         int rows = (shown.Count + cols - 1) / cols;
         Rect viewport = new(area.x, top, area.width, area.yMax - top);
         // The content height never drops below the viewport height, so a short list still fills

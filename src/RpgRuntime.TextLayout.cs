@@ -1014,8 +1014,8 @@ namespace RepoRPG
                 _hintGlyph = glyph;
                 _hintLabel = label.ToUpperInvariant();
                 // The pill's width is the glyph text, 16 pixels, an 8-pixel gap, the label in the
-                // HUD style, and MinTextPx.
-                _hintW = TextW(_hintGlyph, _tabStyle) + 16f + 8f + TextW(_hintLabel, _hud) + MinTextPx;
+                // HUD style, and 14 pixels.
+                _hintW = TextW(_hintGlyph, _tabStyle) + 16f + 8f + TextW(_hintLabel, _hud) + 14f;
             }
             string gl = _hintGlyph;
             string txt = _hintLabel;

@@ -161,7 +161,7 @@ namespace RepoRPG
             // then the status line. The first tier that fits is used.
             var tiers = new (int EffectLines, bool Status, float Pad, float Gap)[]
             {
-                (3, true, PadIn, MinTextPx),
+                (3, true, PadIn, 14f),
                 (3, true, 8f, 8f), (2, true, 8f, 8f),
                 (2, true, 6f, 6f), (1, true, 6f, 6f),
                 (1, true, 5f, 4f), (0, true, 5f, 4f),

@@ -303,7 +303,7 @@ namespace RepoRPG
                 var it = items[i];
                 Label(new Rect(cr.x + 8f, cr.y + (cr.height - LineH(_smallLine)) / 2f, wSlot - PadIn,
                         LineH(_smallLine) + 2f),
-                    FitWidth("ac|" + vc.id + i + "|" + it.head + wSlot.ToString("0"), it.head, _smallLine, wSlot - MinTextPx), _smallLine);
+                    FitWidth("ac|" + vc.id + i + "|" + it.head + wSlot.ToString("0"), it.head, _smallLine, wSlot - 14f), _smallLine);
                 if (hov && Event.current.type == EventType.Repaint) SetTip(cr, it.tag, it.body, it.foot);
                 if (i == altSlot && Clicked(cr))
                 {

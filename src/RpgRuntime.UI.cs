@@ -378,7 +378,7 @@ namespace RepoRPG
                 bool hov = Hover(b);
                 Box(b, false, hov, muted: false);
                 Label(new Rect(b.x + 8, b.y + (b.height - LineH(_smallLine)) / 2f, chipW - 12, LineH(_smallLine) + 2),
-                    FitWidth("ac|" + vc.id + i + "|" + c.Short + chipW.ToString("0"), c.Short, _smallLine, chipW - MinTextPx), _smallLine);
+                    FitWidth("ac|" + vc.id + i + "|" + c.Short + chipW.ToString("0"), c.Short, _smallLine, chipW - 14f), _smallLine);
                 if (hov && Event.current.type == EventType.Repaint) { SetTip(b, c.Kind, c.Desc, c.Foot); }
                 // Only the mastery chip reacts to clicks. With points spent it plays the error
                 // sound and leaves altClasses unchanged.
