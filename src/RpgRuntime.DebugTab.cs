@@ -54,7 +54,7 @@ namespace RepoRPG
             Rect Next()
             {
                 Rect r = new Rect(area.x + (i % 4) * (bw + 14f),
-                    area.y + RightTopMin + (i / 4) * (bh + 14f), bw, bh);
+                    area.y + 44f + (i / 4) * (bh + 14f), bw, bh);
                 i++;
                 return r;
             }
@@ -81,7 +81,7 @@ namespace RepoRPG
                 case 4: DrawDebugFeatures(dArea); return;
             }
             // General page reuses the full panel - its rows sit below the tab bar.
-            area = new Rect(dArea.x, dArea.y - RightTopMin, dArea.width, dArea.height + RightTopMin);
+            area = new Rect(dArea.x, dArea.y - 44f, dArea.width, dArea.height + 44f);
             // Four columns with three 14px gaps between them.
             bw = (area.width - 42f) / 4f;
             bh = 52f;
@@ -269,8 +269,8 @@ namespace RepoRPG
                 StartLayoutCheck();
             // (i + 3) / 4 rounds the number of rows up. The 21 buttons above give 6 rows, and the
             // note starts 10px below the last row.
-            float y = area.y + RightTopMin + ((i + 3) / 4) * (bh + 14f) + 10f;
-            Label(new Rect(area.x, y, area.width, RightTopMin),
+            float y = area.y + 44f + ((i + 3) / 4) * (bh + 14f) + 10f;
+            Label(new Rect(area.x, y, area.width, 44f),
                 "XP to everyone also works for players with the mod; everything else affects only you or the host's world (elites, money, level skip)." +
                 (LayoutCheckSummary != "" ? "  <color=#ffd75a>Layout check:</color> " + LayoutCheckSummary : ""), _small);
             // Shows at most the first six problems. The full list is in the log.

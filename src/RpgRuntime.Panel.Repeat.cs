@@ -172,7 +172,7 @@ namespace RepoRPG
         private float PromptStripHeight(Rect win)
         {
             BuildPrompts(maximal: true);
-            float usable = win.width - RightTopMin;
+            float usable = win.width - 44f;
             int rows = PromptRows(usable, out float gap);
             _promptStripH = rows * PromptRowH + (rows - 1) * 6f + 18f;
             return _promptStripH;
@@ -191,7 +191,7 @@ namespace RepoRPG
                 new Color(p.Accent.r, p.Accent.g, p.Accent.b, 0.35f));
             BuildPrompts(maximal: false);
             // Same row metrics PromptStripHeight reserved.
-            float usable = strip.width - RightTopMin;
+            float usable = strip.width - 44f;
             PromptRows(usable, out float gap);
             float rowH = PromptRowH;
             float wrapLeft = strip.x + 22f;
