@@ -564,14 +564,14 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         var cut = 0f;
         foreach (var b in _buffs)
             cut = Mathf.Max(cut, b.Guard);
-        var mul = 1f - Mathf.Clamp(cut, 0f, NavMainH) / 100f;
+        var mul = 1f - Mathf.Clamp(cut, 0f, 50f) / 100f;
         // Class reductions multiply on top, each capped at 40% or 30%. For example, a 30% guard
         // and a 20% herald near_guard give 0.7 × 0.8 = 0.56.
         switch (CurrentId)
         {
             case "herald":
                 if (_monsterNear) mul *= 1f - Mathf.Clamp(ClassStat("herald.near_guard"), 0f, 40f) / 100f;
-                if (_inspire > NavMainH) mul *= 1f - Mathf.Clamp(ClassStat("herald.rod_guard"), 0f, 40f) / 100f;
+                if (_inspire > 50f) mul *= 1f - Mathf.Clamp(ClassStat("herald.rod_guard"), 0f, 40f) / 100f;
                 break;
             case "undertaker":
                 if (HoldingHead()) mul *= 1f - Mathf.Clamp(ClassStat("undertaker.carry_guard"), 0f, 40f) / 100f;

@@ -239,7 +239,7 @@ namespace RepoRPG
             if (unsaved) { float cw = ChipW("Changed", true); Chip(rEdge - cw, row.y + (row.height - ChipH) / 2f, UiStatus.Pending, "Changed"); rEdge -= cw + 8f; }
             string note = SettingSummary(e);
             float slack = rEdge - sx;
-            if (note != "" && slack > NavMainH) Label(new Rect(sx, row.y + (row.height - smallH) / 2f, slack, smallH + 2f), FitWidth("ss|" + name + slack.ToString("0"), note, _smallLine, slack), _smallLine);
+            if (note != "" && slack > 50f) Label(new Rect(sx, row.y + (row.height - smallH) / 2f, slack, smallH + 2f), FitWidth("ss|" + name + slack.ToString("0"), note, _smallLine, slack), _smallLine);
         }
 
         /// <summary>One boolean row: the frame above and an ON/OFF toggle; a click or left/right calls <c>flip</c>.</summary>

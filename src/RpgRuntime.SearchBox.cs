@@ -442,8 +442,8 @@ namespace RepoRPG
                 right -= cw + 8;
             }
             string summary1 = SettingSummary(e); float descW = right - descX;
-            // The description is drawn only when it is non-empty and its space exceeds NavMainH.
-            if (summary1 != "" && descW > NavMainH)
+            // The description is drawn only when it is non-empty and its space exceeds 50.
+            if (summary1 != "" && descW > 50f)
                 Label(new Rect(descX, row.y + (row.height - sh) / 2, descW, sh + 2),
                     FitWidth("ss|" + name + descW.ToString("0"), summary1, _smallLine, descW),
                     _smallLine);
