@@ -238,7 +238,7 @@ namespace RepoRPG
                 return;
             }
             float w = ScrollW(r);
-            int cols = w >= VH ? 3 : (w >= 560 ? 2 : 1);
+            int cols = w >= 900f ? 3 : (w >= 560 ? 2 : 1);
             float cardW = (w - (cols - 1) * 8f) / cols;
             var groups = new List<(string, List<ContractState>)>();
             foreach (ContractGiverDef g in ContractBoard.Data.givers)

@@ -29,7 +29,7 @@ namespace RepoRPG
             }
             // Three columns from 900px up, two below, so each card stays wide
             // enough for its stat lines.
-            int cols = r.width >= VH ? 3 : 2;
+            int cols = r.width >= 900f ? 3 : 2;
             float cellW = (ScrollW(r) - (cols - 1) * 8f) / cols;
             float line = cellW - S4 - 6f;
             float row = S4 + LineH(_bodyB) + 4f + LineH(_smallLine) + 4f + PromptGapTight;

@@ -597,11 +597,11 @@ internal sealed partial class RpgRuntime : MonoBehaviour
 
         // Scrolling: the right stick, and PageUp / PageDown in fixed steps.
         var scroll = 0f;
-        // Right-stick scrolling scales with deflection, VH and frame time, so its speed does not
+        // Right-stick scrolling scales with deflection, 900 and frame time, so its speed does not
         // depend on frame rate. Pushing up, a positive y, scrolls toward the top.
         if (Pad.Connected && Mathf.Abs(Pad.RightStick.y) > 0.3f)
         {
-            scroll = -Pad.RightStick.y * VH * Time.unscaledDeltaTime;
+            scroll = -Pad.RightStick.y * 900f * Time.unscaledDeltaTime;
         }
         // Each PageUp or PageDown moves 400 units, and pressing both in one tick cancels out.
         if (pageUp)

@@ -39,9 +39,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             shown.Add(u);
         }
 
-        // Two columns are used only when the area is wider than VH. The row count rounds up, so 5
+        // Two columns are used only when the area is wider than 900. The row count rounds up, so 5
         // unlocks in 2 columns need 3 rows.
-        int cols = area.width > VH ? 2 : 1;
+        int cols = area.width > 900f ? 2 : 1;
         float cw = (area.width - S4 - (cols - 1) * Gap) / cols;
         float rowH = S4 + LineH(_bodyB) + 2f * LineH(_small) + 14f;
         int rows = (shown.Count + cols - 1) / cols;

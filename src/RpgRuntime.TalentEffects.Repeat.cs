@@ -353,7 +353,7 @@ namespace RepoRPG
             var rect = new Rect(area.x + pad, area.y + pad + hdrH + 8f,
                 area.width - 2f * pad, area.height - 2f * pad - hdrH - 8f);
             // Two columns only when wide enough
-            bool two = rect.width >= VH * Mathf.Max(1f, _fontMul);
+            bool two = rect.width >= 900f * Mathf.Max(1f, _fontMul);
             float colW = ScrollW(rect);
             float wH = two ? (colW - 16f) / 2f : colW;
             int cph = 0;

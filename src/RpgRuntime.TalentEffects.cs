@@ -498,9 +498,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         float pad = PadIn;
         float headH = Mathf.Max(LineH(_h2), BtnH);
         var body = new Rect(area.x + pad, area.y + pad + headH + 8f, area.width - 2f * pad, area.height - 2f * pad - headH - 8f);
-        // Two columns once the body width reaches VH scaled by the font multiplier (taken as at
+        // Two columns once the body width reaches 900 scaled by the font multiplier (taken as at
         // least 1).
-        bool twoCols = body.width >= VH * Mathf.Max(1f, _fontMul);
+        bool twoCols = body.width >= 900f * Mathf.Max(1f, _fontMul);
         float viewW = ScrollW(body);
         // Columns are separated by a 16-unit gap.
         float colW = twoCols ? (viewW - 16f) / 2f : viewW;

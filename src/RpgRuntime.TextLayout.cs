@@ -1088,7 +1088,7 @@ namespace RepoRPG
             }
 
             // Measured again only when the text or the font scale changes
-            float w = Mathf.Min(vw - 40f, VH);
+            float w = Mathf.Min(vw - 40f, 900f);
             if (text != _bannerShown || _bannerMul != _fontMul)
             {
                 _bannerShown = text;
