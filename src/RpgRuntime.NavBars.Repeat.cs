@@ -295,7 +295,7 @@ namespace RepoRPG
                     dx = x - 0.5f;
                     dy = y - 0.5f;
                     float dist = Mathf.Sqrt(dx * dx + dy * dy);
-                    float outer = Mathf.Cos(Mathf.Atan2(dy, dx) * 8f) > 0.3f ? 0.46f : RingInner;
+                    float outer = Mathf.Cos(Mathf.Atan2(dy, dx) * 8f) > 0.3f ? 0.46f : 0.36f;
                     return dist <= outer && dist >= 0.15f;
             }
         }

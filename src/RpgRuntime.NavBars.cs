@@ -426,9 +426,9 @@ namespace RepoRPG
                 default: // a toothed ring
                     float dx = x - 0.5f, dy = y - 0.5f, r = Mathf.Sqrt(dx * dx + dy * dy);
                     // cos(8θ) has eight peaks around the circle, so the outer radius switches
-                    // between 0.46 and RingInner to form eight teeth, with a hole of radius 0.15
+                    // between 0.46 and 0.36 to form eight teeth, with a hole of radius 0.15
                     // in the middle.
-                    float outer = Mathf.Cos(Mathf.Atan2(dy, dx) * 8f) > 0.3f ? 0.46f : RingInner;
+                    float outer = Mathf.Cos(Mathf.Atan2(dy, dx) * 8f) > 0.3f ? 0.46f : 0.36f;
                     return r <= outer && r >= 0.15f;
             }
         }

@@ -443,9 +443,9 @@ namespace RepoRPG
                 if (ln.Self) Fill(r, new Color(1f, 1f, 1f, 0.06f));
                 // The color square is centered in the space above the XP bar.
                 Fill(new Rect(r.x, r.y + (lh - barH - dot) / 2f, dot, dot), ln.Col);
-                // The name takes the fraction RingInner of the column; class text fills what
+                // The name takes the fraction 0.36 of the column; class text fills what
                 // remains after the badges.
-                float ring = colInner * RingInner, ringH = lh - barH - 2;
+                float ring = colInner * 0.36f, ringH = lh - barH - 2;
                 ShadowLabel(new Rect(r.x + dot + 6, r.y, ring, ringH), ln.Name, f, TextMain);
                 float badgeW = TextW(ln.Badges, f) + 4;
                 ShadowLabel(new Rect(r.x + dot + 6 + ring, r.y, r.width - dot - 6 - ring - badgeW, ringH), ln.Cls, f, ln.Col);

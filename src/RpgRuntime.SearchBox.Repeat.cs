@@ -419,7 +419,7 @@ namespace RepoRPG
             float rowH = BtnH;
             int tier = ShopTier, next = tier + 1 < ShopX.TierAt.Length ? ShopX.TierAt[tier + 1] : -1;
             // The cart's action buttons sized to what they say at this scale, so nothing reads as cut short.
-            float cartW = Mathf.Min(area.width * RingInner, Mathf.Max(300f, TextW("> BUY CART: 10  (9,999 SCRAP)", _btn) + TextW("> CLEAR", _btn) + 48f));
+            float cartW = Mathf.Min(area.width * 0.36f, Mathf.Max(300f, TextW("> BUY CART: 10  (9,999 SCRAP)", _btn) + TextW("> CLEAR", _btn) + 48f));
             float statW = Mathf.Max(120f, area.xMax - cartW - 16f - area.x);
             string unlocks = next > 0 ? "next (" + ShopX.TierNames[tier + 1] + "): " + ShopX.TierUnlocks[tier + 1] : "every tier unlocked";
             Label(new Rect(area.x, area.y + 2f, statW, LineH(_smallLine) + 2f), "<color=#ffd75a>REPUTATION: " + ShopX.TierNames[tier].ToUpperInvariant() + "</color>  " + (next > 0 ? string.Format("{0}/{1}", run.shopRep, next) : "max") + "  <color=#9a9ca0>· " + unlocks + "</color>", _smallLine);

@@ -245,7 +245,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // hostile: a warning triangle.
             case "monster": return InPoly(WarnPts, x, y) && !InPoly(WarnIn, x, y) || Disc(x, y, 0.5f, 0.64f, 0.08f);
             // exposure: a ring around a mark.
-            case "risk": return Ring(x, y, 0.5f, 0.5f, RingInner, 0.46f) || InBox(x, y, 0.44f, 0.24f, 0.56f, 0.58f) || Disc(x, y, 0.5f, 0.72f, 0.07f);
+            case "risk": return Ring(x, y, 0.5f, 0.5f, 0.36f, 0.46f) || InBox(x, y, 0.44f, 0.24f, 0.56f, 0.58f) || Disc(x, y, 0.5f, 0.72f, 0.07f);
             // energy: a bolt.
             case "ability": return InPoly(BoltPts, x, y);
             // travel: bars.
@@ -256,9 +256,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             // form: a panel with its top bar.
             case "interface": return InFrame(x, y, 0.08f, 0.14f, 0.92f, 0.86f, 0.08f) || InBox(x, y, 0.08f, 0.14f, 0.92f, 0.32f);
             // readout: corner brackets.
-            case "hud": return InBox(x, y, 0.08f, 0.1f, RingInner, 0.18f) || InBox(x, y, 0.08f, 0.1f, 0.16f, 0.38f)
+            case "hud": return InBox(x, y, 0.08f, 0.1f, 0.36f, 0.18f) || InBox(x, y, 0.08f, 0.1f, 0.16f, 0.38f)
                 || InBox(x, y, 0.64f, 0.1f, 0.92f, 0.18f) || InBox(x, y, 0.84f, 0.1f, 0.92f, 0.38f)
-                || InBox(x, y, 0.08f, 0.82f, RingInner, 0.9f) || InBox(x, y, 0.08f, 0.62f, 0.16f, 0.9f)
+                || InBox(x, y, 0.08f, 0.82f, 0.36f, 0.9f) || InBox(x, y, 0.08f, 0.62f, 0.16f, 0.9f)
                 || InBox(x, y, 0.64f, 0.82f, 0.92f, 0.9f) || InBox(x, y, 0.84f, 0.62f, 0.92f, 0.9f);
             // speed: an arc with a needle.
             case "performance": return (Ring(x, y, 0.5f, 0.6f, 0.3f, 0.4f) && y < 0.62f)
@@ -290,7 +290,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 || InPoly(new[] { new Vector2(0.24f, 0.66f), new Vector2(0.48f, 0.66f), new Vector2(0.22f, 0.9f) }, x, y);
             // keyboard: keys.
             case "keyboard": return InFrame(x, y, 0.04f, 0.24f, 0.96f, 0.78f, 0.07f)
-                || (InBox(x, y, 0.16f, RingInner, 0.84f, 0.66f) && Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f && Mathf.Repeat(y - RingInner, 0.12f) < 0.07f)
+                || (InBox(x, y, 0.16f, 0.36f, 0.84f, 0.66f) && Mathf.Repeat(x - 0.16f, 0.17f) < 0.11f && Mathf.Repeat(y - 0.36f, 0.12f) < 0.07f)
                 || InBox(x, y, 0.28f, 0.6f, 0.72f, 0.66f);
             // pad: a body with two grips.
             case "controller": return (InBox(x, y, 0.2f, 0.3f, 0.8f, 0.72f) || Disc(x, y, 0.22f, 0.55f, 0.18f)
