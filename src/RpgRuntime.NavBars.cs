@@ -159,10 +159,10 @@ namespace RepoRPG
         private static string LcShort(string text)
         {
             // ColorTags' pattern and the bold and italic tags are stripped, and newlines become
-            // spaces, so the report line stays on one line. Text longer than ShapeN characters
-            // keeps its first ShapeN characters plus "...".
+            // spaces, so the report line stays on one line. Text longer than 48 characters
+            // keeps its first 48 characters plus "...".
             string s = ColorTags.Replace(text, "").Replace("<b>", "").Replace("</b>", "").Replace("<i>", "").Replace("</i>", "").Replace('\n', ' ');
-            return s.Length <= ShapeN ? s : s.Substring(0, ShapeN) + "...";
+            return s.Length <= 48 ? s : s.Substring(0, 48) + "...";
         }
 
         /// <summary>Checks where one piece of text actually lands. Read-only: never moves anything.</summary>
