@@ -687,7 +687,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
     {
         // Resets all late-join state so TickLateJoinJoiner starts a fresh wait from now.
         _ljJoining = true; _ljSince = Time.unscaledTime; _ljNextAsk = 0f; _ljAsks = 0; _ljToldSlow = false;
-        StartUnstickWatch("a late join", TreeMinW);
+        StartUnstickWatch("a late join", 180f);
         // where 2 is mid-level, 1 is the shop, and any other value is the truck.
         Plugin.Log.LogInfo($"[late join] joined {(where == 2 ? "mid-level" : where == 1 ? "in the shop" : "in the truck")}: building the scene.");
     }

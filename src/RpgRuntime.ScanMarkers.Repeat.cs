@@ -98,7 +98,7 @@ void DrawScanMarkers(float vw, float vh)
             float bs = tk * 0.7f;
             var ar = new Rect(lr.xMax - 2f, lr.y + (lh - bs) / 2f, bs, bs);
             GUI.color = new Color(t.Col.r, t.Col.g, t.Col.b, fade);
-            if (dy < 0f) GUIUtility.RotateAroundPivot(TreeMinW, ar.center * s);
+            if (dy < 0f) GUIUtility.RotateAroundPivot(180f, ar.center * s);
             GUI.DrawTexture(ar, _texTri);
             GUI.matrix = savedMat;
         }
