@@ -227,7 +227,7 @@ namespace RepoRPG
 
         void CancelDispatch(Dispatched d, Vector3 pos, string why, float refundPct)
         {
-            Net.SendFx(Fx.DispatchEnd, pos, 0f, ArriveDist);
+            Net.SendFx(Fx.DispatchEnd, pos, 0f, 1.6f);
             var owner = PlayerOf(d.Owner);
             if (owner == null) return;
             Net.SendNotice(owner, Notice.Text, 0f, "Dispatch cancelled: " + why);
@@ -356,7 +356,7 @@ namespace RepoRPG
         static bool OnPad(Vector3 padPos, Vector3 p)
         {
             Vector3 d = p - padPos;
-            return d.y > -0.4f && d.y < ArriveDist && d.x * d.x + d.z * d.z <= 1f;
+            return d.y > -0.4f && d.y < 1.6f && d.x * d.x + d.z * d.z <= 1f;
         }
 
         // Re-check the pad: courier-carried small or medium valuables sitting

@@ -199,7 +199,7 @@ namespace RepoRPG
         private void CancelDispatch(Dispatched d, Vector3 pos, string why, float refundPct)
         {
             // The end effect plays even when the owner has left; only the notices need an owner.
-            Net.SendFx(Fx.DispatchEnd, pos, 0f, ArriveDist);
+            Net.SendFx(Fx.DispatchEnd, pos, 0f, 1.6f);
             PlayerAvatar owner = PlayerOf(d.Owner);
             if (owner == null) return;
             // The reason and the refund travel as separate notices.
@@ -347,10 +347,10 @@ namespace RepoRPG
         private static bool OnPad(Vector3 padPos, Vector3 p)
         {
             Vector3 d = p - padPos;
-            // The height window runs from 0.4 m below the pad up to ArriveDist, and the horizontal
+            // The height window runs from 0.4 m below the pad up to 1.6, and the horizontal
             // radius is 1 m. An offset of (0.8, 0.1, 0.5) gives 0.64 + 0.25 = 0.89, which is on
             // the pad.
-            return d.y > -0.4f && d.y < ArriveDist && d.x * d.x + d.z * d.z <= 1f;
+            return d.y > -0.4f && d.y < 1.6f && d.x * d.x + d.z * d.z <= 1f;
         }
 
         // Counts the valuables the Courier brought that rest on the pad, and what banking

@@ -293,7 +293,7 @@ internal sealed partial class ClassHost : MonoBehaviour
         f.Agent = en != null ? Game.Get<EnemyNavMeshAgent>(en, "NavMeshAgent") : null;
         if (f.Agent == null) FightLog($"host: {EnemyName(attacker)} has no navigation agent - it fights where it stands.");
         _fights.Add(f);
-        Net.SendFx(Fx.Fight, target.transform.position, ArriveDist, seconds);
+        Net.SendFx(Fx.Fight, target.transform.position, 1.6f, seconds);
         Net.SendFx(Fx.FightLink, attacker.transform.position, 0f, seconds);
         if (owner > 0) ContractHost.NoteClassEvent(owner, "instigator", 1f);
         DiagLog($"host: fight {(badBlood ? "(Bad Blood) " : "")}{EnemyName(attacker)} -> {EnemyName(target)} for {seconds:0.#}s");
@@ -442,7 +442,7 @@ internal sealed partial class ClassHost : MonoBehaviour
                         en.DisableChase(0.5f);
                         if (f.Agent != null)
                         {
-                            float speed = Game.Get<float>(f.Agent, "DefaultSpeed", 3f) * ArriveDist;
+                            float speed = Game.Get<float>(f.Agent, "DefaultSpeed", 3f) * 1.6f;
                             FightNav.Set(f.Agent, tp, speed);
                             FightNav.Ours = true;
                             try

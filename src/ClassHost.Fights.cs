@@ -285,7 +285,7 @@ internal sealed partial class ClassHost : MonoBehaviour
         f.Agent = enemy != null ? Game.Get<EnemyNavMeshAgent>(enemy, "NavMeshAgent") : null;
         if (f.Agent == null) FightLog($"host: {EnemyName(attacker)} has no navigation agent - it fights where it stands.");
         _fights.Add(f);
-        Net.SendFx(Fx.Fight, target.transform.position, ArriveDist, seconds);
+        Net.SendFx(Fx.Fight, target.transform.position, 1.6f, seconds);
         Net.SendFx(Fx.FightLink, attacker.transform.position, 0, seconds);
         // Credits the provoking player only when the owner actor number is positive.
         if (owner > 0) ContractHost.NoteClassEvent(owner, "instigator", 1);
@@ -451,8 +451,8 @@ internal sealed partial class ClassHost : MonoBehaviour
                         if (f.Agent != null)
                         {
                             // Speed is the agent's DefaultSpeed, or 3 when unreadable, multiplied
-                            // by ArriveDist.
-                            float speed = Game.Get<float>(f.Agent, "DefaultSpeed", 3f) * ArriveDist;
+                            // by 1.6.
+                            float speed = Game.Get<float>(f.Agent, "DefaultSpeed", 3f) * 1.6f;
                             FightNav.Set(f.Agent, dest, speed);
                             // FightNav.Ours is true only around these two agent calls. The finally
                             // block resets it even if a call throws.

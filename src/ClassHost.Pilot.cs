@@ -539,7 +539,7 @@ namespace RepoRPG
                 var wantDir = dir;
                 if (Mathf.Abs(pl.Nudge) > 0.01f)
                     wantDir = (dir + Vector3.Cross(Vector3.up, dir) * pl.Nudge).normalized;
-                VizMark(pl, pos + lift, pos + lift + wantDir * ArriveDist, Color.white);
+                VizMark(pl, pos + lift, pos + lift + wantDir * 1.6f, Color.white);
                 var cross = Vector3.Cross(Vector3.up, dir);
                 // Wall rays are solid while the front is narrow and faded otherwise.
                 if (lF < cap) VizMark(pl, fwd + Vector3.up * 0.35f, fwd + Vector3.up * 0.35f - cross * lF, ahead ? new Color(0.3f, 0.5f, 1f) : new Color(0.3f, 0.5f, 1f, 0.35f));

@@ -509,7 +509,7 @@ internal sealed partial class ClassHost : MonoBehaviour
     private float WallDist(Pilot pl, Vector3 floorPoint, Vector3 dir, float cap)
     {
         float min = cap;
-        foreach (float h in new[] { 0.35f, Mathf.Clamp(pl.Height - 0.15f, 0.5f, ArriveDist) })
+        foreach (float h in new[] { 0.35f, Mathf.Clamp(pl.Height - 0.15f, 0.5f, 1.6f) })
         {
             int n = Physics.RaycastNonAlloc(floorPoint + Vector3.up * h, dir, _rayHits, cap, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)

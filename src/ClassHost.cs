@@ -693,7 +693,7 @@ namespace RepoRPG
             float best = cap;
             // Two probe heights: 0.35 m, and the cart's height minus 0.15 m clamped to 0.5-1.6 m;
             // the nearer hit of the two is kept.
-            float[] heights = { 0.35f, Mathf.Clamp(pl.Height - 0.15f, 0.5f, ArriveDist) };
+            float[] heights = { 0.35f, Mathf.Clamp(pl.Height - 0.15f, 0.5f, 1.6f) };
             foreach (float hy in heights)
             {
                 Vector3 src = floorPoint + Vector3.up * hy;
