@@ -347,7 +347,7 @@ namespace RepoRPG
         private static bool OnPad(Vector3 padPos, Vector3 p)
         {
             Vector3 d = p - padPos;
-            // The height window runs from 0.4 m below the pad up to 1.6, and the horizontal
+            // The height window runs from 0.4 m below the pad up to 1.6 m, and the horizontal
             // radius is 1 m. An offset of (0.8, 0.1, 0.5) gives 0.64 + 0.25 = 0.89, which is on
             // the pad.
             return d.y > -0.4f && d.y < 1.6f && d.x * d.x + d.z * d.z <= 1f;
