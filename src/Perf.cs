@@ -495,7 +495,7 @@ internal static class Perf
 
         string role = Game.IsMaster() ? "host" : "client";
         // Minutes since the session start, rounded. For example, 125 s gives 2.08, shown as 2.
-        int minute = Mathf.RoundToInt((Time.unscaledTime - _sessionStart) / Window);
+        int minute = Mathf.RoundToInt((Time.unscaledTime - _sessionStart) / 60f);
         // Must run before the line is built, because it refreshes the _growTop value used in it.
         Growth();
         string line = string.Format("{0,4}  {1,-26} {2,-6} {3,2}p {4,3}m  FPS {5,5:0} (1% low {6,4:0})  frame {7,5:0.0} ms  RepoRPG {8,5:0.00} ms (worst {9,5:0.0})  ", minute, Where(), role, players.Count, mon, avgFps, low1, frameMs, modMs, worstMs) +
