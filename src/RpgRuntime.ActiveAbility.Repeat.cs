@@ -100,7 +100,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                     }
                     break;
                 case "FillMomentum":
-                    if (copied) AddSelfBuff(new AllyBuff { Speed = PadIn * scale, Duration = 6f, Source = a.name });
+                    if (copied) AddSelfBuff(new AllyBuff { Speed = 12f * scale, Duration = 6f, Source = a.name });
                     else FillMomentum();
                     break;
                 case "GainFrenzy":

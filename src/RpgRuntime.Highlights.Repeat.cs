@@ -371,7 +371,7 @@ namespace RepoRPG
 
             // Charge count: a class-tinted chip off the corner.
             // This is the number that tells you you have spare casts.
-            float chip = Mathf.Max(PadIn * _fontMul, r.width * 0.42f);
+            float chip = Mathf.Max(12f * _fontMul, r.width * 0.42f);
             if (max > 1 && !locked)
             {
                 Rect badge = new Rect(r.xMax - chip * 0.62f, r.yMax - chip * 0.62f, chip * 0.85f, chip * 0.85f);

@@ -312,7 +312,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         if (cam == null) return;
         var s = UnityEngine.Mathf.Max(0.01f, _lastUiScale);
         var cw = 22f * _fontMul;
-        var ch = PadIn * _fontMul;
+        var ch = 12f * _fontMul;
         var lh = LineH(_smallCenter);
         foreach (var m0 in _ccMarks)
         {

@@ -86,9 +86,9 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         // above _contentBottom.
         float by = (_tplOn ? _rActions.y : _contentBottom) - PromptGapTight;
         float sz = 54f * s;
-        // The mark starts PadIn lower and slides up to rest over 0.15s; at 0.075s it is still
-        // PadIn/2 low.
-        float rise = ReducedMotion ? 0f : (1f - Mathf.Clamp01(age / 0.15f)) * PadIn;
+        // The mark starts 12 px lower and slides up to rest over 0.15s; at 0.075s it is still
+        // 6 px low.
+        float rise = ReducedMotion ? 0f : (1f - Mathf.Clamp01(age / 0.15f)) * 12f;
         // Centred on the menu window horizontally; width and height both follow the animated size.
         var r = new Rect(_menuWin.center.x - sz / 2f, by - sz + rise, sz, sz);
 
