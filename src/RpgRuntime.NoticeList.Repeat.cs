@@ -96,7 +96,7 @@ internal sealed partial class RpgRuntime
                 var rowH = LineH(_small) + 2f;
                 var h = S4 + LineH(_h2) + 4f + _nbLines.Count * rowH;
                 var y = vh * 0.1f + (BannerShowing ? LineH(_h2) + 16f : 0f);
-                var slide = ReducedMotion ? 0f : (1f - fadeOut) * S4;
+                var slide = ReducedMotion ? 0f : (1f - fadeOut) * 24f;
                 var r = new Rect((vw - w) / 2f, y + slide, w, h);
                 var prev = GUI.color;
                 GUI.color = new Color(1f, 1f, 1f, alpha);

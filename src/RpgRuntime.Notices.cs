@@ -645,8 +645,8 @@ namespace RepoRPG
             // The banner sits at a tenth of the screen height, lowered by a heading line plus 16
             // while BannerShowing is true.
             float bannerTop = vh * 0.1f + (BannerShowing ? LineH(_h2) + 16f : 0f);
-            // As it fades out, the banner drifts down by up to S4.
-            float rise = ReducedMotion ? 0f : (1f - fadeOut) * S4;
+            // As it fades out, the banner drifts down by up to 24 px.
+            float rise = ReducedMotion ? 0f : (1f - fadeOut) * 24f;
             var r = new Rect((vw - w) / 2f, bannerTop + rise, w, h);
 
             // GUI.color carries the fade alpha and is restored at the end, so later GUI drawing is

@@ -667,7 +667,7 @@ namespace RepoRPG
         {
             // The slot is a dark fill with a border in the icon colour at 55% of its alpha.
             Fill(r, new Color(0f, 0f, 0f, 0.35f));
-            Border(r, new Color(c.r, c.g, c.b, c.a * 0.55f), Mathf.Max(1f, r.width / S4));
+            Border(r, new Color(c.r, c.g, c.b, c.a * 0.55f), Mathf.Max(1f, r.width / 24f));
             // One grid unit is a tenth of the slot width, and Px turns grid coordinates into
             // pixels: a 50-pixel slot gives 5 pixels per unit, so Px(2.2, 2.2, 1, 1) fills a 5 by
             // 5 square 11 pixels in from the corner.
