@@ -120,7 +120,7 @@ namespace RepoRPG
             {
                 var t = Team;
                 return t != null && Has("hazard_pay") && t.levelElitesAt == RunInfo.LevelIndex
-                    ? 1f + Mathf.Min(MaxCrew, t.levelElites) / 100f : 1f;
+                    ? 1f + Mathf.Min(10, t.levelElites) / 100f : 1f;
             }
         }
 
@@ -440,7 +440,7 @@ namespace RepoRPG
             var t = HostTeam();
             if (t == null || !Game.IsMaster() || !Game.InLevel()) return;
             Totals(t, p).deaths++;
-            var per = Mathf.Clamp(C.StreakDeath.Value, 0, MaxCrew);
+            var per = Mathf.Clamp(C.StreakDeath.Value, 0, 10);
             if (t.boons.Contains("hold_the_line")) per /= 2;
             var note = "";
             if (C.StreaksOn.Value && per > 0 && t.streak > 0)
