@@ -317,7 +317,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             NoteHeal(0, HealKind.Revive);
             NotTodayOnRevived(local);
         }
-        if (revived == local && Ascension.AtLeast(ScrollAttrSide)) _ascReviveAt = Time.time + 0.6f;
+        if (revived == local && Ascension.AtLeast(13)) _ascReviveAt = Time.time + 0.6f;
         if (revived == local && RunShape.Has("rapid_response"))
         {
             _invulnUntil = UnityEngine.Mathf.Max(_invulnUntil, Time.time + 5f);
@@ -431,7 +431,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         else
         {
             GiveXp(Plugin.Cfg.LevelCompleteXp.Value, Stat.LevelXp, "level complete");
-            AttuneAdd(ScrollHost);
+            AttuneAdd(10);
             Account.Count("levels", 1);
             if (Difficulty.Tier >= Difficulty.Brutal) Account.Count("brutal", 1);
             RewardContracts(Contracts.LevelCompleted(_store.Data.contracts, Time.time - _levelStartTime));
@@ -493,7 +493,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
             foreach (GearItem g in d.inventory)
             {
                 if (d.IsEquipped(g) || g == item || GearX.Soulbound(g) || Cursed.Is(g) || Starters.Is(g)) continue;
-                if (oldest != null && g.rarity + (g.set != "" ? ScrollHost : 0) >= oldest.rarity + (oldest.set != "" ? ScrollHost : 0)) continue;
+                if (oldest != null && g.rarity + (g.set != "" ? 10 : 0) >= oldest.rarity + (oldest.set != "" ? 10 : 0)) continue;
                 oldest = g;
             }
             if (oldest == null) break;

@@ -26,7 +26,7 @@ namespace RepoRPG
                 if (c == null || !c.isActiveAndEnabled || !c.isRootCanvas || c.renderMode != RenderMode.ScreenSpaceOverlay) continue;
                 foreach (RectTransform rt in c.GetComponentsInChildren<RectTransform>(false))
                 {
-                    if (rt == null || rt == c.transform || _overlapParts.Count >= ScrollPerkSide) continue;
+                    if (rt == null || rt == c.transform || _overlapParts.Count >= 12) continue;
                     string txt = TextOf(rt);
                     if (txt == "") continue;
                     rt.GetWorldCorners(_hudCorners);

@@ -130,7 +130,7 @@ public void OnScanShared(int sender, int[] ids, float seconds, Vector3 from)
     if (local == null || (local.transform.position - from).sqrMagnitude
         > Mathf.Pow(Plugin.Cfg.ShareScanRange.Value, 2)) return;
     float until = Time.time + Mathf.Clamp(seconds, 1f, 60f);
-    int cap = ScrollHost, added = 0, seen = 0;
+    int cap = 10, added = 0, seen = 0;
     bool wasEmpty = _tracked.Count == 0;
     if (_scanTill <= Time.time) RefreshCartSet(_inCarts);
     foreach (int id in ids)
@@ -240,7 +240,7 @@ void DrawScanHighlights(float now)
         if (shader == null) return;
         _outlineMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave };
         _outlineMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
-        _outlineMat.SetInt("_DstBlend", ScrollHost);
+        _outlineMat.SetInt("_DstBlend", 10);
         _outlineMat.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
         _outlineMat.SetInt("_ZWrite", 0);
         _outlineMat.SetInt("_ZTest", (int)UnityEngine.Rendering.CompareFunction.Always);

@@ -17,14 +17,14 @@ namespace RepoRPG
     internal sealed partial class RpgRuntime : MonoBehaviour
     {
         /// <summary>The on-screen keyboard: one button per preset key, then Space, Delete, Clear and Done, laid out up to
-        /// <see cref="ScrollCtBoard"/> columns wide.</summary>
+        /// 18 columns wide.</summary>
         private float DrawSearchKeys(Rect area, float y, ref string query, int maxLen)
         {
             // Sized so the keyboard spans the panel width instead of leaving a wide empty band on the right.
             float padIn = PadIn;
             float avail = area.width - 2f * padIn;
             float kw = Mathf.Max(BtnH * 1.1f, TextW("> W", _btn) + S4);
-            int wide = Mathf.Clamp(Mathf.FloorToInt((avail + 4f) / (kw + 4f)), 4, ScrollCtBoard);
+            int wide = Mathf.Clamp(Mathf.FloorToInt((avail + 4f) / (kw + 4f)), 4, 18);
             if (wide * (kw + 4f) - 4f > avail) kw = (avail - (wide - 1) * 4f) / wide;
             int keyRows = (PresetKeys.Length + wide - 1) / wide;
             float wideBtn = Mathf.Max(kw * 2f, TextW("> DELETE", _btn) + S4);
@@ -214,7 +214,7 @@ namespace RepoRPG
             // Drop a short leading prefix, so the meaning survives the column being cut short.
             string t = e.Description?.Description ?? "";
             int n = t.IndexOf(": ", StringComparison.Ordinal);
-            if (n > 0 && n < ScrollEffects) t = t.Substring(n + 2);
+            if (n > 0 && n < 24) t = t.Substring(n + 2);
             int i = t.IndexOf(". ", StringComparison.Ordinal);
             if (i > 0) t = t.Substring(0, i);
             t = t.TrimEnd('.');
