@@ -91,7 +91,7 @@ static class ElementFx
     {
         if (Plugin.Cfg.ElementVfx.Value != ElementVfx.Full) return;
         if (!glow && Plugin.Cfg.ReducedEffects.Value) return;
-        if (element < Elements.Fire || element > 5) return;
+        if (element < Elements.Fire || element > Elements.Void) return;
         ParticleSystem ps;
         try { ps = Take(); } catch { return; }
         if (ps == null) return;
@@ -100,7 +100,7 @@ static class ElementFx
         main.startColor = Elements.Colors[element];
         // Positive values pull particles down and Fire's negative value lifts them; unlisted
         // elements get no gravity.
-        main.gravityModifier = element switch { Elements.Rot => 0.4f, 3 => 0.15f, Elements.Fire => -0.25f, _ => 0f };
+        main.gravityModifier = element switch { Elements.Rot => 0.4f, Elements.Frost => 0.15f, Elements.Fire => -0.25f, _ => 0f };
         var shape = ps.shape;
         shape.radius = Mathf.Clamp(radius, 0.1f, 1.5f);
         // The count is capped at 24, the system's particle limit set in Take.

@@ -263,12 +263,12 @@ namespace RepoRPG
             steps = Mathf.Clamp(steps, 0, ArcSteps);
             // A cached texture that Unity has destroyed compares equal to null and is rebuilt.
             if (ArcTex.TryGetValue(steps, out var cached) && cached != null) return cached;
-            const int size = 96;
+            const int size = RingTexSize;
             var t = new Texture2D(size, size, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
             var px = new Color32[size * size];
             // The ring runs from about 34.6px to 48px radius on a 96px texture. The two Clamp01
             // factors give each edge a 1px ramp.
-            float c = (size - 1) / 2f, outer = 0.50f * size, inner = 0.36f * size;
+            float c = (size - 1) / 2f, outer = RingOuter * size, inner = RingInner * size;
             // The sweep in radians: ArcSteps/4 steps gives π/2, a quarter turn.
             float span = steps / (float)ArcSteps * Mathf.PI * 2f;
             for (int y = 0; y < size; y++)
@@ -298,7 +298,7 @@ namespace RepoRPG
         private static Texture2D Disc()
         {
             if (_discTex != null) return _discTex;
-            const int size = 96;
+            const int size = RingTexSize;
             var t = new Texture2D(size, size, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp };
             var px = new Color32[size * size];
             // Radius about 31.7px, inside the arc's inner edge at the same rect size, so the well
