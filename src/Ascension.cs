@@ -211,17 +211,20 @@ namespace RepoRPG
         public static void NoteScrap(PlayerAvatar p, double amount)
         {
             if (!AtLeast(19) || p == null || amount <= 0) return;
-            int lvl = RunInfo.LevelIndex;
-            if (_scrapLevel != lvl)
-            {
-                ScrapLastLevel.Clear();
-                foreach (var kv in ScrapThisLevel) ScrapLastLevel[kv.Key] = kv.Value;
-                ScrapThisLevel.Clear();
-                _scrapLevel = lvl;
-            }
+            RollScrapLevel(RunInfo.LevelIndex);
             int actor = Game.ActorNumber(p);
             ScrapThisLevel.TryGetValue(actor, out double have);
             ScrapThisLevel[actor] = have + amount;
+        }
+
+        /// <summary>On the first call in a new level, this level's Scrap becomes last level's.</summary>
+        private static void RollScrapLevel(int lvl)
+        {
+            if (_scrapLevel == lvl) return;
+            ScrapLastLevel.Clear();
+            foreach (var kv in ScrapThisLevel) ScrapLastLevel[kv.Key] = kv.Value;
+            ScrapThisLevel.Clear();
+            _scrapLevel = lvl;
         }
 
         private static float _nextTick;
@@ -245,13 +248,7 @@ namespace RepoRPG
             if (AtLeast(19) && _markLevel != lvl)
             {
                 _markLevel = lvl;
-                if (_scrapLevel != lvl)
-                {
-                    ScrapLastLevel.Clear();
-                    foreach (var s in ScrapThisLevel) ScrapLastLevel[s.Key] = s.Value;
-                    ScrapThisLevel.Clear();
-                    _scrapLevel = lvl;
-                }
+                RollScrapLevel(lvl);
                 MarkedActor = 0;
                 double top = 0;
                 foreach (var kv in ScrapLastLevel)
