@@ -154,14 +154,14 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         activated = false;
         bool hover = Hover(r);
         bool pinned = _ctPin == id;
+        // A pinned row marks the pin as seen on every repaint, probing or not.
+        if (Event.current.type == EventType.Repaint && pinned) _ctPinSeen = true;
         // Detail text is filled only on repaint and not while probing, so layout and input passes
         // do not rebuild it.
-        if (Event.current.type == EventType.Repaint && pinned) _ctPinSeen = true;
         if (Event.current.type == EventType.Repaint && !_probeOn)
         {
             if (pinned)
             {
-                _ctPinSeen = true;
                 // A pinned row rebuilds the detail when the detail belongs to another tab, another
                 // id or an older version. Because ver folds in the row's state, a pinned contract
                 // refreshes as its progress changes.
