@@ -264,24 +264,9 @@ internal sealed class StatSheet
             }
         }
 
-        if (run.dieLevel == RunInfo.LevelIndex && run.dieLevel >= 0 && run.EquippedItems().Any(x => GearX.Has(x, "gear.die")))
+        foreach (var (item, effect, mult) in DieRolls(run))
         {
-            foreach (var (dk, dm) in new[] { (run.dieUp, 1f), (run.dieDown, -0.5f) })
-            {
-                var h = dk.IndexOf('#');
-                if (h <= 0 || !int.TryParse(dk.Substring(h + 1), out var i))
-                {
-                    continue;
-                }
-
-                var di = run.FindItem(dk.Substring(0, h));
-                if (di == null || !run.IsEquipped(di) || i < 0 || i >= di.effects.Length || di.effects[i].StatIndex < 0)
-                {
-                    continue;
-                }
-
-                Sr("Die: " + di.name, new[] { di.effects[i] }, dm);
-            }
+            Sr("Die: " + item.name, new[] { effect }, mult);
         }
 
         foreach (var ck in run.consActive)
@@ -330,36 +315,44 @@ internal sealed class StatSheet
 
     private void DieEffects(RunSave run)
     {
-        void Apply(string key, float mult)
+        foreach (var (_, effect, mult) in DieRolls(run))
         {
-            var h = key.IndexOf('#');
-            if (h <= 0 || !int.TryParse(key.Substring(h + 1), out var i))
-            {
-                return;
-            }
-
-            var it = run.FindItem(key.Substring(0, h));
-            if (it == null || !run.IsEquipped(it) || i < 0 || i >= it.effects.Length || it.effects[i].StatIndex < 0)
-            {
-                return;
-            }
-
-            Add(_perm, it.effects[i], mult);
+            Add(_perm, effect, mult);
         }
+    }
 
+    /// <summary>The die's two rolled lines this level, dieUp at full strength and dieDown at minus half: the equipped
+    /// item each key names, and that item's effect at the key's index. Nothing when the die is not worn or rolled for
+    /// another level.</summary>
+    private static IEnumerable<(GearItem Item, EffectDef Effect, float Mult)> DieRolls(RunSave run)
+    {
         if (run.dieLevel != RunInfo.LevelIndex || run.dieLevel < 0)
         {
-            return;
+            yield break;
         }
 
         var has = run.EquippedItems().Any(it => GearX.Has(it, "gear.die"));
         if (!has)
         {
-            return;
+            yield break;
         }
 
-        Apply(run.dieUp, 1f);
-        Apply(run.dieDown, -0.5f);
+        foreach (var (key, mult) in new[] { (run.dieUp, 1f), (run.dieDown, -0.5f) })
+        {
+            var h = key.IndexOf('#');
+            if (h <= 0 || !int.TryParse(key.Substring(h + 1), out var i))
+            {
+                continue;
+            }
+
+            var it = run.FindItem(key.Substring(0, h));
+            if (it == null || !run.IsEquipped(it) || i < 0 || i >= it.effects.Length || it.effects[i].StatIndex < 0)
+            {
+                continue;
+            }
+
+            yield return (it, it.effects[i], mult);
+        }
     }
 
     public void AddPermEffects(EffectDef[] effects, float mult)
