@@ -203,11 +203,13 @@ namespace RepoRPG
                         break;
                 }
 
-                // Bullets, terms and stat rows sit 4px apart so lists read as one block. Every
-                // other kind gets 8px.
-                y += it.Height + (it.Kind == GKind.Bullet || it.Kind == GKind.Term || it.Kind == GKind.Row ? 4f : 8f);
+                y += it.Height + GuideGap(it.Kind);
             }
         }
+
+        // Bullets, terms and stat rows sit 4px apart so lists read as one block. Every
+        // other kind gets 8px.
+        private static float GuideGap(GKind kind) => kind == GKind.Bullet || kind == GKind.Term || kind == GKind.Row ? 4f : 8f;
 
         // Focus ring for the guide rows a pad can step through.
         private void FocusRing(Rect r)
@@ -343,7 +345,7 @@ namespace RepoRPG
 
             foreach (GItem it in _gItems)
             {
-                _gTotalH += it.Height + (it.Kind == GKind.Bullet || it.Kind == GKind.Term || it.Kind == GKind.Row ? 4f : 8f);
+                _gTotalH += it.Height + GuideGap(it.Kind);
             }
 
             _gTotalH += 16f;
