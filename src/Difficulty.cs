@@ -226,7 +226,7 @@ namespace RepoRPG
             return changed;
         }
 
-        static object Effective(BepInEx.Configuration.ConfigEntryBase e)
+        internal static object Effective(BepInEx.Configuration.ConfigEntryBase e)
             => HostSettings.IsScheduled(e, out var s) ? s : e.BoxedValue;
 
         static Dictionary<string, BepInEx.Configuration.ConfigEntryBase> _byKey;

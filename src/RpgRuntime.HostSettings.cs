@@ -548,8 +548,7 @@ namespace RepoRPG
             if (!CanEditHost) return;
             // Compares boxed values, so stepping back to the scheduled value, or the live value when
             // none is scheduled (boxed 5 against boxed 5), removes the pending entry.
-            object baseline = HostSettings.IsScheduled(e, out var sched) ? sched : e.BoxedValue;
-            if (Equals(v, baseline)) _hostPending.Remove(e); else _hostPending[e] = v;
+            if (Equals(v, DifficultyPresets.Effective(e))) _hostPending.Remove(e); else _hostPending[e] = v;
         }
 
         // the acceptable values when there are any, otherwise the spec's range widened to hold the current value

@@ -385,7 +385,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
                 if (edit && Btn(new Rect(barW - rw, gy, rw, BtnH), "Reset group", true))
                 {
                     foreach (var b in entries)
-                        if (object.Equals(HostSettings.IsScheduled(b, out var sv) ? sv : b.BoxedValue, b.DefaultValue)) _hostPending.Remove(b);
+                        if (object.Equals(DifficultyPresets.Effective(b), b.DefaultValue)) _hostPending.Remove(b);
                         else _hostPending[b] = b.DefaultValue;
                 }
             }
