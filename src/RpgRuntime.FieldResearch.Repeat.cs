@@ -220,7 +220,7 @@ internal sealed partial class RpgRuntime : MonoBehaviour
         {
             if (p == null) return;
             string why = reason switch { "equipped" => "unequip it first", "gone" => "the host doesn't have that item (try again in a moment)", "done" => "it was already salvaged", _ => reason };
-            if (reason == "done" && g != null) { run.inventory.Remove(g); _gearRowText.Remove(uid); _store.MarkDirty(); }
+            if (reason == "done" && g != null) { ModulesBackToBag(g); run.inventory.Remove(g); _gearRowText.Remove(uid); _store.MarkDirty(); }
             Toast("Couldn't salvage " + p.Name + ": " + why, new Color(1f, 0.4f, 0.35f), 3f);
             MenuSound(UiSound.Error);
             return;

@@ -598,8 +598,8 @@ internal sealed partial class RpgRuntime
                 _ => reason,
             };
             // "done" means the host already credited the piece, so a local copy still in the bag
-            // is dropped to match.
-            if (reason == "done" && g != null) { save.inventory.Remove(g); _gearRowText.Remove(uid); _store.MarkDirty(); }
+            // is dropped to match, its modules back in the bag as on a success.
+            if (reason == "done" && g != null) { ModulesBackToBag(g); save.inventory.Remove(g); _gearRowText.Remove(uid); _store.MarkDirty(); }
             Toast($"Couldn't salvage {p.Name}: {why}", new Color(1f, 0.4f, 0.35f));
             MenuSound(UiSound.Error);
             return;

@@ -94,6 +94,27 @@ namespace RepoRPG.Tests
             Assert.Equal(inventory[^2] - 1, inventory[^1]);
         }
 
+        // Gear, salvage as a client: when the host's first answer is lost and it answers the resend with "already done", the piece
+        // leaves the bag and the module in its socket goes back to the module bag, as on a plain salvage.
+        [Fact]
+        public void SalvageAnsweredAsAlreadyDoneGivesTheModulesBack()
+        {
+            string folder = RunTests.WithConfig(RunTests.NewFolder(), "[Debug]\nDebugTools = true\n");
+            HostRun.RunIn(folder, "frames 5", "level", "frames 60", "key K", "key Alpha4", "click DEBUG", "click Spawn Legendary", "click Element module",
+                "key Alpha5", "frames 2", "click NEW", "frames 2", "scroll 20 Salvage:", "frames 2", "click Socket 1", "frames 2", "scroll 20 Salvage:", "frames 2",
+                "click Fire Module", "frames 2", "key K", "level", "frames 5");
+            string save = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(folder, "persistent", "saves"))[0]);
+            string run = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "RepoRPG", "saves", save + ".json"));
+            Assert.Contains("\"moduleBag\":[]", run);
+            string uid = Regex.Match(run, "\"uid\":\"(\\w+)\"").Groups[1].Value;
+
+            var output = HostRun.RunIn(folder, "frames 5", "load " + save, "lobby", "frames 5", "join Bob", "frames 5", "master 2", "frames 3", "key K", "key Alpha5",
+                "frames 2", "click Legendary", "frames 2", "click SALVAGE +", "frames 5", "click SALVAGE", "frames 5", $"send 2 150 [ 1397903431 4 39b [ 1 false {uid} 0 done ] ]",
+                "frames 5", "screen");
+            Assert.Contains("INVENTORY  0/16", output);
+            Assert.Contains("MODULE BAG 1/10", output);
+        }
+
         // Gear, upgrade: with a third valuable's Scrap to spare, UPGRADE +1 on the new crate item (the extraction's Sinew; its row is scrolled to once
         // the first open's layout check is over) shows at once on its card; then RARITY UP, confirmed, costs its price in Scrap and upgrades the gear.
         // Legendary, which has no rarity above it, is taken out of the crate's roll.
